@@ -1,0 +1,7 @@
+namespace obnora.DTO
+{
+    public class CreateAuthTokenRequest
+    {
+        public string? Token { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace obnora.DTO
+{
+    public class EditorImageUploadRequest
+    {
+        public IFormFile Upload { get; set; }   
+    }
+}

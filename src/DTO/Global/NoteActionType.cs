@@ -1,0 +1,8 @@
+namespace obnora.DTO.Global;
+
+public enum NoteActionType
+{
+    Organization,
+    Contact,
+    Product
+}

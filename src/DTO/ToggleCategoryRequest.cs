@@ -1,0 +1,7 @@
+namespace obnora.DTO
+{
+    public class ToggleCategoryRequest
+    {
+        public List<String> Ids { get; set; }
+    }
+}

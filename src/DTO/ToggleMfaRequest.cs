@@ -1,0 +1,7 @@
+namespace obnora.DTO
+{
+    public class ToggleMfaRequest
+    {
+        public bool IsMfa { get; set; }
+    }
+}

@@ -1,0 +1,11 @@
+using Microsoft.EntityFrameworkCore.Migrations;
+
+namespace obnora.Migrations
+{
+    public partial class addedLinkedConversationFolderAndOthersOnDealsTable : Migration
+    {
+        public addedLinkedConversationFolderAndOthersOnDealsTable()
+        {
+        }
+    }
+}

@@ -1,0 +1,87 @@
+using obnora.DTO;
+using obnora.DTO.Dashboard;
+using obnora.Models;
+using obnora.Utils;
+using obnora.Utils.Helper;
+using Microsoft.EntityFrameworkCore;
+using static obnora.Utils.Enums.RoleEnums;
+
+namespace obnora.Repositories.Dashboard
+{
+    public partial class DashboardRepo
+    {
+        public async Task<DashboardKPIDetailDto?> GetFrtResponseBreached(
+            Guid authUserId, VisibilityLevel visibilityLevel,
+            List<Guid>? userTeamIds, string userTimezone, RangeType rangeType)
+        {
+            var deals = await appDbContext.Deals
+                 .Where(d => d.DealUsers.Any(vu => vu.UserId == authUserId) || d.DealTeams.Any(tu => userTeamIds!.Contains(tu.TeamId))
+                 )
+                 .Where(d => d.Deleted == false)
+                .Include(d => d.SupportSlaPolicy)
+                    .ThenInclude(ssp => ssp.ResolutionTimeFrameroups)
+                .Include(d => d.FirstResponse)
+                .ToListAsync();
+
+            if (deals == null || deals.Count == 0)
+                return null;
+
+            var (currentStartDate, currentEndDate, previousStartDate, previousEndDate)
+                = TimeRange.GetTimeRange(DateTime.Now, rangeType);
+
+            var resolutionCount = deals.Count(d =>
+            PassedFirstResponseAt(d) >= currentStartDate &&
+            PassedFirstResponseAt(d) <= currentEndDate &&
+            d.FirstResponse != null && d.FirstResponse.IsResponseBreached == true);
+
+            var resolutionBreachedCount = deals.Count(d =>
+            PassedFirstResponseAt(d) >= previousStartDate &&
+            PassedFirstResponseAt(d) <= previousEndDate &&
+            d.FirstResponse != null && d.FirstResponse.IsResponseBreached == true);
+
+            return new DashboardKPIDetailDto
+            {
+                CurrentValue = resolutionCount,
+                PreviousValue = resolutionBreachedCount
+            };
+        }
+
+        public async Task<(List<Deal>, int)?> GetFrtResponseBreachedData(
+            Guid authUserId, VisibilityLevel visibilityLevel,
+            List<Guid>? userTeamIds, RangeType rangeType, PaginationFilter paginationFilter)
+        {
+            var dealQuery = appDbContext.Deals
+                .Where(d => d.DealUsers.Any(vu => vu.UserId == authUserId) || d.DealTeams.Any(tu => userTeamIds!.Contains(tu.TeamId))
+                 )
+                  .Where(d => d.Deleted == false)
+                  .Include(d => d.SupportSlaPolicy)
+                    .ThenInclude(ssp => ssp.ResolutionTimeFrameroups)
+                    .Include(d => d.FirstResponse);
+
+            var deals = dealQuery
+                .AsEnumerable() // Bring data into memory for LINQ to Objects
+                .Where(d => d.FirstResponse != null && d.FirstResponse.IsResponseBreached == true)
+                .ToList();
+
+            if (deals == null || deals.Count == 0)
+                return null;
+
+            var totalRows = deals.Count();
+
+            var dto = deals
+              .OrderByDescending(d => d.CreatedAt)
+              .Skip((paginationFilter.PageNumber - 1) * paginationFilter.PageSize)
+              .Take(paginationFilter.PageSize)
+              .ToList();
+
+            return (dto, totalRows);
+        }
+
+        static DateTime PassedFirstResponseAt(Deal deal) => deal.FirstResponse.UpdatedAt != null
+            ? DateTime.SpecifyKind(deal.FirstResponse.UpdatedAt, DateTimeKind.Utc)
+            : DateTime.SpecifyKind(deal.SupportSlaPolicy.ResolutionTimeFrameroups
+            .OrderBy(u => u.Value)
+            .Select(u => deal.CreatedAt.AddMinutes(u.Value))
+            .First(), DateTimeKind.Utc);
+    }
+}

@@ -1,0 +1,6 @@
+namespace obnora.Repositories.SalesRepo;
+using obnora.Utils.ResponseTypes;
+public interface IDropDownRepo
+{
+    Task<object> GetDropdownData();
+}

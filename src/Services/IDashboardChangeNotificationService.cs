@@ -1,0 +1,7 @@
+namespace obnora.Services
+{
+    public interface IDashboardChangeNotificationService
+    {
+        Task NotifyDashboardUpdateAsync();
+    }
+}

@@ -1,0 +1,18 @@
+using obnora.DTO.Global.ListDto.ContactDtos;
+using obnora.DTO.Pagination;
+using obnora.DTO.Sales.PipelineDto.DealNoteDto;
+using obnora.Utils.ResponseTypes;
+
+using Microsoft.AspNetCore.Http;
+
+namespace obnora.Services.Sales.Pipelines;
+
+public interface IDealAttachmentService
+{
+    Task<ResponseType> DownloadAttachmnet(Guid Id);
+    Task<ResponseType> AddAttachment(AddDealAttachmentDto dto);
+    Task<ResponseType> UpdateAttachment(UpdateDealAttachment dto);
+    Task<ResponseType> DeleteAttachment(Guid Id, Guid DealId);
+    Task<ResponseType> GetAttachments(Guid dealId, PaginationFilter paginationFilter, string search, AttachmentSortBy? sortBy);
+
+}

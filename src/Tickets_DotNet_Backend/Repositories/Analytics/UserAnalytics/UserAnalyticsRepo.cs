@@ -1,0 +1,205 @@
+using obnora.Configurations;
+using obnora.DTO.Analytics.UserAnalytics;
+using obnora.Models;
+using obnora.Utils.Helper;
+using obnora.Utils.ResponseTypes;
+using obnora.Utils.TokenClaims;
+using obnora.Utils.Helper.TimezoneHelpers;
+using Microsoft.EntityFrameworkCore;
+using obnora.Utils.Enums.Analytics;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+
+namespace obnora.Repositories.Analytics.UserAnalytics
+{
+    public partial class UserAnalyticsRepo : IUserAnalyticsRepo
+    {
+        public async Task<ResponseType> GetProducts(UserAnalyticsFilter dto) 
+        {
+            try
+            {
+                // Getting Timezone and Dateformat of logged in user
+                string userTimezone = fgd.ExtractTimezone();
+                string userDateformat = fgd.ExtractDateFormat();
+
+                // Get the ParentId of the logged-in user
+                var userId = fgd.ExtractUserId();
+                ExtractParentId extractParentId = new ExtractParentId(fgc);
+                Guid parentId = await extractParentId.GetParentIdAsync(userId);
+
+                List<string> formattedDates = null;
+                double? duration = 0;
+                DateTime startDate = DateTime.MinValue, endDate = DateTime.MinValue;
+
+                // Filter by Days/Weeks/Months/Years
+                if (dto.FilterBy.HasValue)
+                {
+                    (startDate, endDate, _, _) = fgf.GetFilteredDates(dto.FilterBy.Value);
+                    startDate = fge.ConvertToUtc(startDate, userTimezone);
+                    endDate = fge.ConvertToUtc(endDate, userTimezone);
+                }
+
+                // Filter by Start and End Date
+                if (dto.StartDate.HasValue && dto.EndDate.HasValue)
+                {
+                    var currentTime = DateTime.Now;
+                    startDate = new DateTime(dto.StartDate.Value.Year, dto.StartDate.Value.Month, dto.StartDate.Value.Day, currentTime.Hour, currentTime.Minute, currentTime.Second);
+                    endDate = dto.EndDate.Value.Date.AddDays(1).AddTicks(-1);
+
+                    // Convert dates to UTC using the user's timezone before proceeding
+                    startDate = fge.ConvertToUtc(startDate, userTimezone);
+                    endDate = fge.ConvertToUtc(endDate, userTimezone);
+                }
+
+                if (!string.IsNullOrEmpty(dto.userTeamId))
+                {
+                    // Fetch products of the parent account created by the selected user
+                    var products = await fgc.Products.AsNoTracking().Include(p => p.User).Where(p =>
+                        p.UserId == parentId && p.CreatedById == Guid.Parse(dto.userTeamId) && ((p.CreatedAt.Date >= startDate.Date && p.CreatedAt.Date <= endDate.Date) || (p.UpdatedAt.Date >= startDate.Date && p.UpdatedAt.Date <= endDate.Date))).ToListAsync();
+
+                    if (products.Count() <= 0) return new ResponseType { StatusCode = 404, Message = "No products found!", };
+
+                    // Select the important feilds and convert to local timezone
+                    var cat = products.Select(p => new {
+                        p.Id,
+                        p.Name,
+                        CreatedAt = fge.ConvertToLocalTime(p.CreatedAt, userTimezone).ToString(userDateformat),
+                        UpdatedAt = fge.ConvertToLocalTime(p.UpdatedAt, userTimezone).ToString(userDateformat)
+                    });
+
+                    startDate = fge.ConvertToLocalTime(startDate, userTimezone);
+                    endDate = fge.ConvertToLocalTime(endDate, userTimezone);
+
+                    // Group Products by time
+                    formattedDates = dto.FilterBy.HasValue ? fgf.GenerateCategoriesByFilter(dto.FilterBy.Value, startDate, endDate) : fgf.GenerateCategoriesByDateRange(startDate, endDate);
+                    duration = (startDate - endDate).TotalDays;
+
+                    var DateGroupedData = cat
+                        .GroupBy(p => fgf.FormatDateForGrouping(DateTime.Parse(p.CreatedAt).CompareTo(DateTime.Parse(p.UpdatedAt)) >= 0 ? DateTime.Parse(p.CreatedAt) : DateTime.Parse(p.UpdatedAt), dto.FilterBy, duration))
+                        .ToDictionary(g => g.Key, g => g.ToList());
+
+                    List<int> counts = new();
+                    List<dynamic> categoryData = new();
+
+                    foreach (var period in formattedDates)
+                    {
+                        DateGroupedData.TryGetValue(period, out var productsInCategory);
+                        counts.Add(productsInCategory?.Count() ?? 0);
+
+                        // Convert productsInCategory into a list of objects with all required properties
+                        categoryData.Add(new
+                        {
+                            products = productsInCategory?.Select(p => new {
+                                date = p.CreatedAt,
+                                name = p.Name,
+                                count = productsInCategory.Count()
+                            }).Cast<object>().ToList() ?? new List<object>()
+                        });
+                    }
+                
+                    return new ResponseType { StatusCode = 200, Message = "Products fetched successfully.", Data = new { categories = formattedDates, counts = counts, categoryData = categoryData } };
+                }
+                
+                return new ResponseType { StatusCode = 400, Message = "Either user or team must be selected.", };
+            }
+            catch (Exception e)
+            {
+                return new ResponseType { StatusCode = 500, Message = e.InnerException?.Message ?? e.Message };
+            }       
+        }
+
+        public async Task<ResponseType> GetClosedDeals(UserAnalyticsFilter dto) 
+        {
+            try
+            {
+                // Getting Timezone and Dateformat of logged in user
+                string userTimezone = fgd.ExtractTimezone();
+                string userDateformat = fgd.ExtractDateFormat();
+
+                // Get the ParentId of the logged-in user
+                var userId = fgd.ExtractUserId();
+                ExtractParentId extractParentId = new ExtractParentId(fgc);
+                Guid parentId = await extractParentId.GetParentIdAsync(userId);
+
+                List<string> formattedDates = null;
+                double? duration = 0;
+                DateTime startDate = DateTime.MinValue, endDate = DateTime.MinValue;
+
+                // Filter by Days/Weeks/Months/Years
+                if (dto.FilterBy.HasValue)
+                {
+                    (startDate, endDate, _, _) = fgf.GetFilteredDates(dto.FilterBy.Value);
+                    startDate = fge.ConvertToUtc(startDate, userTimezone);
+                    endDate = fge.ConvertToUtc(endDate, userTimezone);
+                }
+
+                // Filter by Start and End Date
+                if (dto.StartDate.HasValue && dto.EndDate.HasValue)
+                {
+                    var currentTime = DateTime.Now;
+                    startDate = new DateTime(dto.StartDate.Value.Year, dto.StartDate.Value.Month, dto.StartDate.Value.Day, currentTime.Hour, currentTime.Minute, currentTime.Second);
+                    endDate = dto.EndDate.Value.Date.AddDays(1).AddTicks(-1);
+
+                    // Convert dates to UTC using the user's timezone before proceeding
+                    startDate = fge.ConvertToUtc(startDate, userTimezone);
+                    endDate = fge.ConvertToUtc(endDate, userTimezone);
+                }
+
+                if (!string.IsNullOrEmpty(dto.userTeamId))
+                {
+                    // Fetch won deals of the selected pipeline assigned to the selected user or team
+                    var deals = await fgc.Deals.AsNoTracking().Include(d => d.Board).Include(d => d.DealUsers).Include(d => d.DealTeams).Where(d =>
+                    ((d.CreatedAt.Date >= startDate.Date && d.CreatedAt.Date <= endDate.Date) || (d.UpdatedAt.Date >= startDate.Date && d.UpdatedAt.Date <= endDate.Date)) && d.Board.Name == "Won" && d.Board.PipelineId == Guid.Parse(dto.dealsClosedPipelineId) && (d.DealUsers.Any(pu => pu.UserId == Guid.Parse(dto.userTeamId)) || d.DealTeams.Any(dt => dt.TeamId == Guid.Parse(dto.userTeamId)))).ToListAsync();
+
+                    if (deals.Count() <= 0) return new ResponseType { StatusCode = 404, Message = "No deals found", };
+
+                    // Select the important feilds and convert to local timezone
+                    var cat = deals.Select(d => new {
+                        d.Id,
+                        d.Name,
+                        ClosedDate = fge.ConvertToLocalTime(d.CreatedAt > d.UpdatedAt ? d.CreatedAt : d.UpdatedAt, userTimezone).ToString(userDateformat)
+                    });
+
+                    startDate = fge.ConvertToLocalTime(startDate, userTimezone);
+                    endDate = fge.ConvertToLocalTime(endDate, userTimezone);
+
+                    // Group Deals by time
+                    formattedDates = dto.FilterBy.HasValue ? fgf.GenerateCategoriesByFilter(dto.FilterBy.Value, startDate, endDate) : fgf.GenerateCategoriesByDateRange(startDate, endDate);
+                    duration = (startDate - endDate).TotalDays;
+
+                    var DateGroupedData = cat
+                        .GroupBy(d => fgf.FormatDateForGrouping(DateTime.Parse(d.ClosedDate), dto.FilterBy, duration))
+                        .ToDictionary(g => g.Key, g => g.ToList());
+
+                    List<int> counts = new();
+                    List<dynamic> categoryData = new();
+
+                    foreach (var period in formattedDates)
+                    {
+                        DateGroupedData.TryGetValue(period, out var dealsInCategory);
+                        counts.Add(dealsInCategory != null ? dealsInCategory.Count() : 0);
+
+                        // Convert dealsInCategory into a list of objects with all required properties
+                        categoryData.Add(new
+                        {
+                            deals = dealsInCategory?.Select(d => new {
+                                date = d.ClosedDate,
+                                name = d.Name,
+                            }).Cast<object>().ToList() ?? new List<object>()
+                        });
+                    }
+
+                    return new ResponseType { StatusCode = 200, Message = "Deals fetched successfully.", Data = new { categories = formattedDates, counts = counts, categoryData = categoryData } };
+                }
+                
+                return new ResponseType { StatusCode = 400, Message = "Either user or team must be selected.", };
+            }
+            catch (Exception e)
+            {
+                return new ResponseType { StatusCode = 500, Message = e.InnerException?.Message ?? e.Message };
+            }     
+        }
+    }
+}

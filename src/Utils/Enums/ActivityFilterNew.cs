@@ -1,0 +1,8 @@
+namespace obnora.Utils.Enums;
+
+public enum ActivityFilterNew
+{
+    OverDueActivities,
+    NotOverDueActivities,
+    AllActivities,
+}

@@ -1,0 +1,7 @@
+namespace obnora.Utils.Enums;
+
+public enum ActivityStatusType
+{
+    Closed,
+    Active
+}

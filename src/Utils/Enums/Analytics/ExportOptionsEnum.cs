@@ -1,0 +1,7 @@
+namespace obnora.Utils.Enums.Analytics;
+
+public enum ExportOptionsEnum
+{
+    PDF,
+    EXCEL
+}

@@ -1,0 +1,9 @@
+namespace obnora.Utils.Enums.Analytics;
+
+public enum ReportOptionsEnum
+{
+    PiplineStats,
+    TicketsByUser,
+    OpenTicketsByPriority,
+    AverageHandlingTime
+}

@@ -1,0 +1,8 @@
+namespace obnora.Utils.Enums;
+public enum BoardType
+{
+    OnHold,
+    Escalated,
+    Closed,
+    OtherType
+}

@@ -1,0 +1,10 @@
+using System.Text.Json.Serialization;
+
+namespace obnora.Utils.Enums.Dashboard;
+
+[JsonConverter(typeof(JsonStringEnumConverter))]
+public enum DashboardKPIDetailFilterBy
+{
+    Team,
+    User
+}

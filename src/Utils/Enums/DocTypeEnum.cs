@@ -1,0 +1,9 @@
+namespace obnora.Utils.Enums;
+
+public enum DocTypeEnum
+{
+    Csv,
+    Xls,
+    Xlsx,
+    Vcf
+}

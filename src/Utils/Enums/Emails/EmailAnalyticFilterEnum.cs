@@ -1,0 +1,7 @@
+namespace obnora.Utils.Enums.Emails;
+
+public enum EmailAnalyticFilterEnum
+{
+    All,
+    Selected
+}

@@ -1,0 +1,9 @@
+namespace obnora.Utils.Enums;
+
+public enum GlobalSearchFilter
+{
+    All,
+    Deals,
+    Organization,
+    Contact,
+}

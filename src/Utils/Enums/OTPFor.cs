@@ -1,0 +1,8 @@
+namespace obnora.Utils.Enums;
+
+public enum OTPFor
+{
+    ProfileChangePassword = 1,
+    ProfileEmailChangeOldEmailOTP,
+    ProfileEmailChangeNewEmailOTP
+}

@@ -1,0 +1,11 @@
+using System.ComponentModel.DataAnnotations;
+
+namespace obnora.Utils.Enums;
+public enum OtpTargetType
+{
+    [Display(Name="Email")]
+    Email,
+    
+    [Display(Name="PhoneNumber")]
+    PhoneNumber
+}

@@ -1,0 +1,8 @@
+namespace obnora.Utils.Enums;
+    public enum ReasonType
+    {
+        OnHold,
+        Escalated,
+        Closed,
+        Retrieval
+    }

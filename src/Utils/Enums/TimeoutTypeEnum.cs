@@ -1,0 +1,11 @@
+using System.ComponentModel.DataAnnotations;
+
+namespace obnora.Utils.Enums;
+public enum TimeoutTypeEnum
+{
+    [Display(Name="Default")]
+    Default,
+    
+    [Display(Name="Custom")]
+    Custom
+}

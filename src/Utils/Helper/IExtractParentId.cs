@@ -1,0 +1,6 @@
+namespace obnora.Utils.Helper;
+
+public interface IExtractParentId
+{
+    Task<Guid> GetParentIdAsync(Guid id);
+}

@@ -1,0 +1,28 @@
+using Microsoft.EntityFrameworkCore.Migrations;
+
+
+
+#nullable disable
+
+
+
+namespace obnora.Migrations
+{
+
+    /// <inheritdoc />
+
+    public partial class addSurvey : Migration
+
+    {
+
+        public addSurvey()
+
+        {
+
+
+
+        }
+
+    }
+
+}

@@ -1,0 +1,426 @@
+using AutoMapper;
+using AutoMapper.QueryableExtensions;
+using obnora.Configurations;
+using obnora.DTO.Common;
+using obnora.DTO.Sales.ActivityModule;
+using obnora.DTO.Sales.CallAppDtos;
+using obnora.DTO.Sales.PipelineDto;
+using obnora.DTO.Sales.TaskDtos;
+using obnora.Environment;
+using obnora.Models;
+using obnora.Repositories.SettingsRepo.TeamMembersRepo;
+using obnora.Services.Email;
+using obnora.Utils.Enums;
+using obnora.Utils.Helper;
+using obnora.Utils.ResponseTypes;
+using obnora.Utils.Templates.EmailTemplates;
+using obnora.Utils.TokenClaims;
+using FluentValidation;
+using Hangfire;
+using Microsoft.EntityFrameworkCore;
+using Azure;
+using Azure.Core;
+using Resources = obnora.Utils.Resources;
+using System.Data;
+using Microsoft.Extensions.Options;
+namespace obnora.Repositories.SalesRepo.ActivitiesRepo;
+public partial class ActivityRepo : IActivitiesRepo
+{
+    #region Fetch Filter DDL (with permission filtering)
+    public async Task<ResponseType> GetPipelineDealsDDL()
+    {
+        try
+        {
+            Guid userId = fej.ExtractUserId();
+            var ep = new ExtractParentId(fei);
+            Guid parentId = await ep.GetParentIdAsync(userId);
+            bool isParent = parentId == userId;
+
+            var pipelinesWithTickets = new List<PipelineDealsDto>();
+
+            if (isParent)
+            {
+                pipelinesWithTickets = await FetchPipelinesForParent(parentId);
+            }
+            else
+            {
+                pipelinesWithTickets = await FetchPipelinesForChildUser(userId);
+            }
+
+            // If no pipelines found
+            if (!pipelinesWithTickets.Any())
+            {
+                return new ResponseType
+                {
+                    StatusCode = 404,
+                    Message = "No pipeline and tickets found."
+                };
+            }
+
+            return new ResponseType
+            {
+                StatusCode = 200,
+                Message = "Pipeline and tickets fetch successfully.",
+                Data = pipelinesWithTickets
+            };
+        }
+        catch (Exception ex)
+        {
+            return new ResponseType
+            {
+                StatusCode = 500,
+                Message = ex.InnerException?.Message ?? ex.Message
+            };
+        }
+    }
+    #endregion
+
+    #region Update Activity Status
+    public async Task<ResponseType> UpdateStatus(Guid Id, Guid statusId)
+    {
+        try
+        {
+
+            Guid authUserId = fej.ExtractUserId();
+
+            var activity = await fei.Activities.FindAsync(Id);
+            if (activity is null)
+            {
+                return new ResponseType
+                {
+                    StatusCode = 404,
+                    Message = "No activity found"
+                };
+            }
+
+            activity.ActivityStatusId = statusId != Guid.Empty ? statusId : null;
+
+            fei.Activities.Update(activity);
+            await fei.SaveChangesAsync();
+
+            // Create Activity Log
+            await fek.CreateActivityLog(authUserId, activity.Id, $"<div><div>Activity status updated</div>" + $"<div style='font-weight: 600;'>{activity.Name}</div></div>");
+
+            return new ResponseType
+            {
+                StatusCode = 200,
+                Message = $"Status has been changed successfully"
+            };
+        }
+        catch (Exception ex)
+        {
+            return new ResponseType
+            {
+                StatusCode = 500,
+                Message = ex.InnerException?.Message ?? ex.Message
+            };
+        }
+    }
+    #endregion
+
+    #region Close Activity
+    public async Task<ResponseType> CloseActivity(Guid activityId)
+    {
+        try
+        {
+            Guid authUserId = fej.ExtractUserId();
+
+            var ep = new ExtractParentId(fei);
+            Guid parentId = await ep.GetParentIdAsync(authUserId);
+
+            var activity = await fei.Activities
+                .Include(a => a.ActivityStatus)
+                .FirstOrDefaultAsync(a => a.Id == activityId && a.UserId == parentId);
+
+            if (activity is null)
+            {
+                return new ResponseType
+                {
+                    StatusCode = 404,
+                    Message = "No activity found"
+                };
+            }
+
+            // Get or create default statuses for this user
+            var (openStatus, closedStatus) = await GetOrCreateDefaultActivityStatusesAsync(parentId);
+
+            // Check if activity is already closed
+            if (activity.ActivityStatusId == closedStatus.Id)
+            {
+                return new ResponseType
+                {
+                    StatusCode = 409,
+                    Message = "Activity is already closed"
+                };
+            }
+
+            string previousStatusName = activity.ActivityStatus?.Name ?? "Open";
+            activity.ActivityStatusId = closedStatus.Id;
+
+            fei.Activities.Update(activity);
+            await fei.SaveChangesAsync();
+
+            // Create Activity Log
+            await fek.CreateActivityLog(authUserId, activity.Id, $"<div><div>Activity status updated from {previousStatusName} to {closedStatus.Name}</div>" + $"<div style='font-weight: 600;'>{activity.Name}</div></div>");
+
+            return new ResponseType
+            {
+                StatusCode = 200,
+                Message = "Activity has been closed successfully"
+            };
+        }
+        catch (Exception ex)
+        {
+            return new ResponseType
+            {
+                StatusCode = 500,
+                Message = ex.InnerException?.Message ?? ex.Message
+            };
+        }
+    }
+    #endregion
+
+    #region Open Activity
+    public async Task<ResponseType> OpenActivity(Guid activityId)
+    {
+        try
+        {
+            Guid authUserId = fej.ExtractUserId();
+
+            var ep = new ExtractParentId(fei);
+            Guid parentId = await ep.GetParentIdAsync(authUserId);
+
+            var activity = await fei.Activities
+                .Include(a => a.ActivityStatus)
+                .FirstOrDefaultAsync(a => a.Id == activityId && a.UserId == parentId);
+
+            if (activity is null)
+            {
+                return new ResponseType
+                {
+                    StatusCode = 404,
+                    Message = "No activity found"
+                };
+            }
+
+            // Get or create default statuses for this user
+            var (openStatus, closedStatus) = await GetOrCreateDefaultActivityStatusesAsync(parentId);
+
+            // Check if activity is already open
+            if (activity.ActivityStatusId == openStatus.Id)
+            {
+                return new ResponseType
+                {
+                    StatusCode = 200,
+                    Message = "Activity is already open"
+                };
+            }
+
+            string previousStatusName = activity.ActivityStatus?.Name ?? "Closed";
+            activity.ActivityStatusId = openStatus.Id;
+
+            fei.Activities.Update(activity);
+            await fei.SaveChangesAsync();
+
+            // Create Activity Log
+            await fek.CreateActivityLog(authUserId, activity.Id, $"<div><div>Activity status updated from {previousStatusName} to {openStatus.Name}</div>" + $"<div style='font-weight: 600;'>{activity.Name}</div></div>");
+
+            return new ResponseType
+            {
+                StatusCode = 200,
+                Message = "Activity has been opened successfully"
+            };
+        }
+        catch (Exception ex)
+        {
+            return new ResponseType
+            {
+                StatusCode = 500,
+                Message = ex.InnerException?.Message ?? ex.Message
+            };
+        }
+    }
+    #endregion
+
+    #region Delete Activity
+    public async Task<ResponseType> DeleteActivity(Guid Id)
+    {
+        try
+        {
+
+            var activity = await fei.Activities
+                .Include(x => x.ActivityUsers)
+                .Where(a => a.Id == Id)
+                .FirstOrDefaultAsync();
+            if (activity is null)
+            {
+                return new ResponseType
+                {
+                    StatusCode = 404,
+                    Message = "No activity found"
+                };
+            }
+
+            var notes = await fei.Notes.Where(a => a.ActivityId == activity.Id).ToListAsync();
+            if (notes.Any())
+            {
+                fei.Notes.RemoveRange(notes);
+                await fei.SaveChangesAsync();
+            }
+
+            var attachments = await fei.Attachments.Where(a => a.ActivityId == activity.Id).ToListAsync();
+            if (attachments.Any())
+            {
+                fei.Attachments.RemoveRange(attachments);
+                await fei.SaveChangesAsync();
+            }
+
+            if (activity.ActivityUsers != null)
+            {
+                var users = await fei.ActivityUsers.Where(a => a.ActivityId == activity.Id).ToListAsync();
+                fei.ActivityUsers.RemoveRange(users);
+                await fei.SaveChangesAsync();
+            }
+
+            var logs = await fei.ActivityLogs.Where(a => a.ActivityId == activity.Id).ToListAsync();
+            if (logs.Any())
+            {
+                fei.ActivityLogs.RemoveRange(logs);
+                await fei.SaveChangesAsync();
+            }
+
+            var activityTask = await fei.ActivityTasks.Where(a => a.ActivityId == activity.Id).ToListAsync();
+            if (activityTask.Any())
+            {
+                fei.ActivityTasks.RemoveRange(activityTask);
+                await fei.SaveChangesAsync();
+            }
+
+            fei.Activities.Remove(activity);
+            await fei.SaveChangesAsync();
+
+            return new ResponseType
+            {
+                StatusCode = 200,
+                Message = $"Activity deleted successfully"
+            };
+        }
+        catch (Exception ex)
+        {
+            return new ResponseType
+            {
+                StatusCode = 500,
+                Message = ex.InnerException?.Message ?? ex.Message
+            };
+        }
+    }
+    #endregion
+
+    #region Delete Activity Status
+    public async Task<ResponseType> DeleteActivityStatus(Guid Id, Guid? statusId)
+    {
+        try
+        {
+            var activityStatus = await fei.ActivityStatuses
+                .Include(a => a.Activities)
+                .Where(a => a.Id == Id)
+                .FirstOrDefaultAsync();
+
+            if (activityStatus is null)
+            {
+                return new ResponseType
+                {
+                    StatusCode = 200,
+                    Message = "No Activity Status found"
+                };
+            }
+
+            if (activityStatus.StatusType == ActivityStatusType.Active || activityStatus.StatusType == 0)
+            {
+                return new ResponseType
+                {
+                    StatusCode = 409,
+                    Message = "Cannot delete default activity statuses."
+                };
+            }
+
+            if (activityStatus.Activities.Any())
+            {
+                foreach (var activity in activityStatus.Activities)
+                {
+                    activity.ActivityStatusId = statusId;
+                }
+
+                fei.Activities.UpdateRange(activityStatus.Activities);
+                await fei.SaveChangesAsync();
+            }
+
+            fei.ActivityStatuses.Remove(activityStatus);
+            await fei.SaveChangesAsync();
+
+            return new ResponseType
+            {
+                StatusCode = 200,
+                Message = "Activity Status deleted successfully"
+            };
+        }
+        catch (Exception ex)
+        {
+            return new ResponseType
+            {
+                StatusCode = 500,
+                Message = ex.InnerException?.Message ?? ex.Message
+            };
+        }
+    }
+    #endregion
+
+    #region Private Methods for Default Activity Statuses
+    private async Task<(ActivityStatus openStatus, ActivityStatus closedStatus)> GetOrCreateDefaultActivityStatusesAsync(Guid parentUserId)
+    {
+        var existingStatuses = await fei.ActivityStatuses
+            .Where(s => s.UserId == parentUserId && (s.Name.ToLower() == "open" || s.Name.ToLower() == "closed"))
+            .ToListAsync();
+
+        var openStatus = existingStatuses.FirstOrDefault(s => s.Name.ToLower() == "open");
+        var closedStatus = existingStatuses.FirstOrDefault(s => s.Name.ToLower() == "closed");
+
+        if (openStatus == null)
+        {
+            openStatus = new ActivityStatus
+            {
+                Id = Guid.NewGuid(),
+                Name = "Open",
+                Color = "#28a745", // Green
+                StatusType = ActivityStatusType.Active,
+                UserId = parentUserId,
+                CreatedAt = DateTime.UtcNow,
+                UpdatedAt = DateTime.UtcNow
+            };
+            fei.ActivityStatuses.Add(openStatus);
+        }
+
+        if (closedStatus == null)
+        {
+            closedStatus = new ActivityStatus
+            {
+                Id = Guid.NewGuid(),
+                Name = "Closed",
+                Color = "#6c757d", // Gray
+                StatusType = ActivityStatusType.Closed,
+                UserId = parentUserId,
+                CreatedAt = DateTime.UtcNow,
+                UpdatedAt = DateTime.UtcNow
+            };
+            fei.ActivityStatuses.Add(closedStatus);
+        }
+
+        if (openStatus == null || closedStatus == null || fei.ChangeTracker.HasChanges())
+        {
+            await fei.SaveChangesAsync();
+        }
+
+        return (openStatus, closedStatus);
+    }
+    #endregion
+}

@@ -1,0 +1,9 @@
+namespace obnora.DTO.Emails
+{
+    public enum SearchMessageType
+    {
+        All,
+        Selected
+    }
+
+}

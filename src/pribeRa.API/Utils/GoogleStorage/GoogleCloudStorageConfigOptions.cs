@@ -1,0 +1,9 @@
+using Microsoft.Extensions.Options;
+
+namespace obnora.Utils.GoogleStorage;
+public class GoogleCloudStorageConfigOptions
+{
+    public string? GCPStorageAuthFile { get; set; }
+    public string? GoogleCloudStorageBucketName { get; set; }
+    public string? GoogleCloudPublicBucketName { get; set; }
+}

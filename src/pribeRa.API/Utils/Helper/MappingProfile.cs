@@ -1,0 +1,11 @@
+using AutoMapper;
+
+namespace obnora.Utils.Helper
+{
+    public class MappingProfile : Profile
+    {
+        public MappingProfile()
+        {
+        }
+    }
+}

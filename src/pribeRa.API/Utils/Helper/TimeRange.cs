@@ -1,0 +1,12 @@
+namespace obnora.Utils.Helper
+{
+    public static class TimeRange
+    {
+        public static bool IsWithinDateRange(DateTime date, DateTime start, DateTime end)
+        {
+           return date.Date >= start.Date && date.Date <= end.Date;
+        }
+  
+    }
+
+}

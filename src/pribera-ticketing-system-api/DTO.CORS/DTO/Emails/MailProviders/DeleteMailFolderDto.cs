@@ -1,0 +1,10 @@
+using Microsoft.Build.Framework;
+
+namespace obnora.DTO.Emails
+{
+    public class DeleteMailFolderDto : EmailAccessTokenDto
+    {
+        [Required]
+        public string FolderId { get; set; }
+    }
+}

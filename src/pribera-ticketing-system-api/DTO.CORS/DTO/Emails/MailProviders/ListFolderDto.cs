@@ -1,0 +1,4 @@
+namespace obnora.DTO.Emails
+{
+    public class ListFolderDto : EmailAccessTokenDto { }
+}

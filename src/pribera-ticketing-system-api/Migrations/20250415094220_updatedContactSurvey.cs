@@ -1,0 +1,11 @@
+using Microsoft.EntityFrameworkCore.Migrations;
+
+#nullable disable
+
+namespace obnora.Migrations
+{
+    /// <inheritdoc />
+    public partial class updatedContactSurvey : Migration
+    {
+    }
+}

@@ -1,0 +1,15 @@
+using obnora.Configurations;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+
+#nullable disable
+
+namespace obnora.Migrations
+{
+    /// <inheritdoc />
+    [DbContext(typeof(DatabaseContext))]
+    [Migration("20250415151245_addedIsStatic")]
+    public partial class addedIsStatic : Migration
+    {
+    }
+}

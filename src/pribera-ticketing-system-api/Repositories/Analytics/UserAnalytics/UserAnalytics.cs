@@ -1,0 +1,403 @@
+using obnora.Configurations;
+using obnora.DTO.Analytics.Module.Deal;
+using obnora.DTO.Analytics.UserAnalytics;
+using obnora.Models;
+using obnora.Utils.Enums;
+using obnora.Utils.Enums.Analytics;
+using obnora.Utils.Helper;
+using obnora.Utils.Helper.TimezoneHelpers;
+using obnora.Utils.ResponseTypes;
+using obnora.Utils.TokenClaims;
+using Microsoft.EntityFrameworkCore;
+
+namespace obnora.Repositories.Analytics.UserAnalytics
+{
+    public partial class UserAnalyticsRepo : IUserAnalyticsRepo
+    {
+        public async Task<ResponseType> GetOrganizationsContacts(UserAnalyticsFilter dto)
+        {
+            try
+            {
+                string userTimezone = fgd.ExtractTimezone();
+                string userDateformat = fgd.ExtractDateFormat();
+
+                Guid userId = fgd.ExtractUserId();
+
+                ExtractParentId extractParentId = new ExtractParentId(fgc);
+                Guid parentId = await extractParentId.GetParentIdAsync(userId);
+
+                List<string>? labels = null;
+                double? duration = 0;
+
+                // Initialize StartDate and EndDate
+                DateTime startDate = DateTime.MinValue;
+                DateTime endDate = DateTime.MinValue;
+
+                // Check if FilterBy is provided
+                if (dto.FilterBy != null)
+                {
+                    // Get StartDate and EndDate from FilterBy
+                    (startDate, endDate, _, _) = fgf.GetFilteredDates(dto.FilterBy);
+                    startDate = fge.ConvertToUtc(startDate, userTimezone);
+                    endDate = fge.ConvertToUtc(endDate, userTimezone);
+                }
+
+                // Check if StartDate and EndDate are provided
+                if (dto.StartDate.HasValue)
+                {
+                    if (dto.EndDate.HasValue)
+                    {
+                        DateTime currentTime = DateTime.Now;
+                        startDate = new DateTime(dto.StartDate.Value.Year, dto.StartDate.Value.Month, dto.StartDate.Value.Day, currentTime.Hour, currentTime.Minute, currentTime.Second);
+                        endDate = dto.EndDate.Value.Date.AddDays(1).AddTicks(-1);
+
+                        startDate = fge.ConvertToUtc(startDate, userTimezone);
+                        endDate = fge.ConvertToUtc(endDate, userTimezone);
+                    }
+                }
+
+                if (!string.IsNullOrEmpty(dto.userTeamId))
+                {
+                    var contacts = await fgc.Contacts
+                              .AsNoTracking()
+                              .Include(c => c.ContactTeams)
+                              .Include(c => c.ContactUsers)
+                              .Where(c => ((c.CreatedAt.Date >= startDate.Date && c.CreatedAt.Date <= endDate.Date) || (c.UpdatedAt.Date >= startDate.Date && c.UpdatedAt.Date <= endDate.Date))
+                              && (c.ContactTeams.Any(ct => ct.TeamId == Guid.Parse(dto.userTeamId!)) || c.ContactUsers.Any(cu => cu.UserId == Guid.Parse(dto.userTeamId!)))).ToListAsync();
+
+
+                    var organizations = await fgc.Organizations
+                              .AsNoTracking()
+                              .Include(c => c.OrganizationTeams)
+                              .Include(c => c.OrganizationUsers)
+                              .Where(c => ((c.CreatedAt.Date >= startDate.Date && c.CreatedAt.Date <= endDate.Date) || (c.UpdatedAt.Date >= startDate.Date && c.UpdatedAt.Date <= endDate.Date))
+                              && (c.OrganizationTeams.Any(ct => ct.TeamId == Guid.Parse(dto.userTeamId!)) || c.OrganizationUsers.Any(cu => cu.UserId == Guid.Parse(dto.userTeamId!)))).ToListAsync();
+
+                    // Step 2: Project into specific data structure
+                    var projectedContacts = contacts.Select(p => new
+                    {
+                        Id = p.Id,
+                        Name = p.FirstName + " " + (p.LastName != null ? p.LastName : ""),
+                        CreatedAt = fge.ConvertToLocalTime(p.CreatedAt, userTimezone).ToString(userDateformat),
+                        UpdatedAt = fge.ConvertToLocalTime(p.UpdatedAt, userTimezone).ToString(userDateformat)
+                    });
+
+                    var projectedOrganizations = organizations.Select(p => new
+                    {
+                        Id = p.Id,
+                        Name = p.Name,
+                        CreatedAt = fge.ConvertToLocalTime(p.CreatedAt, userTimezone).ToString(userDateformat),
+                        UpdatedAt = fge.ConvertToLocalTime(p.UpdatedAt, userTimezone).ToString(userDateformat),
+                    });
+
+                    //Adjust startDate and endDate to the correct timezone
+
+                    startDate = fge.ConvertToLocalTime(startDate, userTimezone);
+                    endDate = fge.ConvertToLocalTime(endDate, userTimezone);
+
+                    //Generate catogeries by filters
+                    labels = dto.FilterBy != null
+                        ? fgf.GenerateCategoriesByFilter(dto.FilterBy.Value, startDate, endDate)
+                        : fgf.GenerateCategoriesByDateRange(startDate, endDate);
+
+                    //Calculate Duration
+                    duration = (startDate - endDate).TotalDays;
+
+                    var groupedContacts = projectedContacts
+                              .GroupBy(p => fgf.FormatDateForGrouping(DateTime.Parse(p.CreatedAt).CompareTo(DateTime.Parse(p.UpdatedAt)) >= 0 ? DateTime.Parse(p.CreatedAt) : DateTime.Parse(p.UpdatedAt), dto.FilterBy, duration))
+                              .ToDictionary(g => g.Key, g => g.ToList());
+
+
+
+                    var groupedOrganizations = projectedOrganizations
+                              .GroupBy(p => fgf.FormatDateForGrouping(DateTime.Parse(p.CreatedAt).CompareTo(DateTime.Parse(p.UpdatedAt)) >= 0 ? DateTime.Parse(p.CreatedAt) : DateTime.Parse(p.UpdatedAt), dto.FilterBy, duration))
+                              .ToDictionary(g => g.Key, g => g.ToList());
+
+                    // Initialize lists for chart data
+                    List<int> contactValues = new List<int>();
+                    List<object> contactsData = new List<object>(); // List of arrays for each label
+                    List<int> organizationValues = new List<int>();
+                    List<object> organizationsData = new List<object>();
+
+                    // Populate lists based on labels
+                    foreach (var label in labels)
+                    {
+                        groupedContacts.TryGetValue(label, out var contactsInCategory);
+                        groupedOrganizations.TryGetValue(label, out var organizationsInCategory);
+
+                        contactValues.Add(contactsInCategory?.Count ?? 0);
+                        organizationValues.Add(organizationsInCategory?.Count ?? 0);
+
+                        contactsData.Add(new
+                        {
+                            chart = contactsInCategory?.Select(p => new
+                            {
+                                date = p.CreatedAt,
+                                status = p.Name,
+                                count = contactsInCategory.Count
+                            }).Cast<object>().ToList() ?? new List<object>()
+                        });
+
+                        organizationsData.Add(new
+                        {
+                            chart = organizationsInCategory?.Select(p => new
+                            {
+                                date = p.CreatedAt,
+                                status = p.Name,
+                                count = organizationsInCategory.Count
+                            }).Cast<object>().ToList() ?? new List<object>()
+                        });
+
+                    }
+
+                    var responseStructure = new
+                    {
+                        label = labels,
+                        countValues = contactValues,
+                        organizationsCount = organizationValues,
+                        contacts = contactsData,
+                        organizations = organizationsData
+                    };
+
+                    return new ResponseType
+                    {
+                        StatusCode = 200,
+                        Message = "Contacts and organizations fetched successfully.",
+                        Data = responseStructure
+                    };
+
+
+
+                }
+
+                return new ResponseType
+                {
+                    StatusCode = 400,
+                    Message = "Either user or team must be selected."
+                };
+            }
+            catch (Exception ex)
+            {
+                return new ResponseType
+                {
+                    StatusCode = 500,
+                    Message = ex.InnerException?.Message ?? ex.Message
+                };
+            }
+        }
+
+        public async Task<ResponseType> GetMovedDeals(UserAnalyticsFilter dto)
+        {
+            try
+            {
+                string userTimezone = fgd.ExtractTimezone();
+                string userDateformat = fgd.ExtractDateFormat();
+
+                Guid userId = fgd.ExtractUserId();
+                ExtractParentId extractParentId = new ExtractParentId(fgc);
+                Guid parentId = await extractParentId.GetParentIdAsync(userId);
+
+                // Initialize StartDate and EndDate
+                DateTime startDate = DateTime.MinValue;
+                DateTime endDate = DateTime.MinValue;
+
+                // Check if FilterBy is provided
+                if (dto.FilterBy != null)
+                {
+                    // Get StartDate and EndDate from FilterBy
+                    (startDate, endDate, _, _) = fgf.GetFilteredDates(dto.FilterBy);
+                    startDate = fge.ConvertToUtc(startDate, userTimezone);
+                    endDate = fge.ConvertToUtc(endDate, userTimezone);
+                }
+
+                // Check if StartDate and EndDate are provided
+                if (dto.StartDate.HasValue)
+                {
+                    if (dto.EndDate.HasValue)
+                    {
+                        DateTime currentTime = DateTime.Now;
+                        startDate = new DateTime(dto.StartDate.Value.Year, dto.StartDate.Value.Month, dto.StartDate.Value.Day, currentTime.Hour, currentTime.Minute, currentTime.Second);
+                        endDate = dto.EndDate.Value.Date.AddDays(1).AddTicks(-1);
+
+                        startDate = fge.ConvertToUtc(startDate, userTimezone);
+                        endDate = fge.ConvertToUtc(endDate, userTimezone);
+                    }
+                }
+
+                var agentDeals = await fgc.Boards.Include(b => b.Deals)
+                .ThenInclude(d => d.MovedFrom)
+                .Include(b => b.Pipeline)
+                .ThenInclude(p => p.Boards)
+                .Where(board => board.Deals.Any(d => d.MovedFrom != null && d.UpdatedAt.Date >= startDate.Date && d.UpdatedAt.Date <= endDate.Date
+                && (d.DealUsers.Any(du => du.UserId == Guid.Parse(dto.userTeamId)) || d.DealTeams.Any(dt => dt.TeamId == Guid.Parse(dto.userTeamId))))) // Ensure the board has deals
+                .Select(board => new
+                {
+                    Board = board,
+                    Deals = board.Deals
+                        .Where(d => d.MovedFrom != null && d.UpdatedAt.Date >= startDate.Date && d.UpdatedAt.Date <= endDate.Date
+                        && (d.DealUsers.Any(du => du.UserId == Guid.Parse(dto.userTeamId)) || d.DealTeams.Any(dt => dt.TeamId == Guid.Parse(dto.userTeamId)))) // Ensure each deal passes the condition
+                })
+                .ToListAsync();
+
+                var userDeals = await fgc.Deals
+                    .AsNoTracking()
+                    .Include(d => d.Board)
+                        .ThenInclude(b => b.Pipeline)
+                    .Include(d => d.MovedFrom)
+                    .Where(d => (d.CreatedAt.Date >= startDate.Date && d.CreatedAt.Date <= endDate.Date || d.UpdatedAt.Date >= startDate.Date && d.UpdatedAt.Date <= endDate.Date) &&
+                    (d.DealUsers.Any(du => du.UserId == Guid.Parse(dto.userTeamId)) ||
+                     d.DealTeams.Any(dt => dt.TeamId == Guid.Parse(dto.userTeamId))))
+                    .ToListAsync();
+
+
+                // Project the deals
+                var projectedDeals = userDeals.Select(deal => new
+                {
+                    Id = deal.Id,
+                    Index = deal.Board.Index,
+                    MovedFrom = deal.MovedFrom != null ? deal.MovedFrom.Name : "Deal Creation",
+                    MovedTo = deal.Board != null ? deal.Board.Name : "Deal Creation",
+                    Date = fge.ConvertToLocalTime(deal.UpdatedAt, userTimezone).ToString(userDateformat),
+                });
+
+                //Adjust startDate and endDate to the correct timezone
+
+                startDate = fge.ConvertToLocalTime(startDate, userTimezone);
+                endDate = fge.ConvertToLocalTime(endDate, userTimezone);
+
+                //Generate catogeries by filters
+                List<string> labels = dto.FilterBy != null
+                    ? fgf.GenerateCategoriesByFilter(dto.FilterBy.Value, startDate, endDate)
+                    : fgf.GenerateCategoriesByDateRange(startDate, endDate);
+
+                //Calculate Duration
+                var duration = (startDate - endDate).TotalDays;
+
+                var agentDealsData = agentDeals.SelectMany(agentDeal => agentDeal.Deals.Select(d => new
+                {
+                    label = d.MovedFrom.Name + "-to-" + agentDeal.Board.Name, // Trigger
+                    status = d.Board.Index.ToString(), // Deal count
+                    date = fgf.FormatDateForGrouping(d.UpdatedAt, dto.FilterBy, duration) // Grouping key
+                }).GroupBy(p => new { p.date, p.label }) // Group by the processed date
+                  .Select(group => new
+                  {
+                      Date = group.Key.date,
+                      Label = group.Key.label,
+                      Count = group.Count() // Aggregate count by label within the same date
+                  }))
+                .ToList();
+
+                //Project the grouped data
+                var groupedAgentsDeals = projectedDeals
+                          .Select(d => new
+                          {
+                              label = d.MovedFrom + "-to-" + d.MovedTo, // Trigger
+                              status = d.Index.ToString(), // Deal count
+                              date = fgf.FormatDateForGrouping(DateTime.Parse(d.Date), dto.FilterBy, duration) // Grouping key
+                          })
+                          .GroupBy(p => new { p.date, p.label }) // Group by the processed date
+                          .Select(group => new
+                          {
+                              Name = group.Key.label,
+                              Revenue = group.Count() // Aggregate count by label within the same date
+                          })
+                          .ToList();
+
+
+
+                // Extract dataset labels dynamically from all unique Name values
+                var movedTo = groupedAgentsDeals.Select(d => d.Name).ToList();
+
+                //Copy the grouped data into a single list for pivoting
+                var groupedDataOfAgentsDeals = agentDealsData
+                    .ToList();
+
+                // Group data by unique keys (Date and Index)
+                var pivotedDataOfAgentsDealsSummary = groupedDataOfAgentsDeals
+                    .GroupBy(d => new { d.Date, d.Label }) // Group by Date and Label
+                    .Select(group => new
+                    {
+                        Date = group.Key.Date,
+                        Label = group.Key.Label,
+                        Counts = groupedDataOfAgentsDeals
+                            .Where(d => d.Date == group.Key.Date)
+                            .ToDictionary(d => d.Label, d => (double?)d.Count) // Convert quantity to Double
+                    })
+                    .ToList();
+
+                // Dictionary to store dataset-wise QuantityChanges
+                Dictionary<string, List<double?>> datasetValuesAgents = new();
+
+                // Populate lists per dataset
+                foreach (var label in movedTo)
+                {
+                    List<double?> labelSpecificValues = new();
+
+                    foreach (var item in pivotedDataOfAgentsDealsSummary)
+                    {
+                        labelSpecificValues.Add(item.Counts.ContainsKey(label) ? item.Counts[label] : 0);
+                    }
+
+                    datasetValuesAgents[label] = labelSpecificValues;
+                }
+
+                var groupedDeals = projectedDeals
+                          .GroupBy(p => fgf.FormatDateForGrouping(DateTime.Parse(p.Date), dto.FilterBy, duration))
+                          .ToDictionary(g => g.Key, g => g.ToList());
+
+                // Initialize lists for chart data
+                List<double?> counts = new List<double?>();
+                List<object> charts = new List<object>(); // List of arrays for each label
+
+                // Populate lists based on labels
+                foreach (var label in labels)
+                {
+                    groupedDeals.TryGetValue(label, out var dealsInCategory);
+
+                    counts.Add((double?)(dealsInCategory?.Count ?? 0));
+
+                    charts.Add(new
+                    {
+                        deals = dealsInCategory?.Select(p => new
+                        {
+                            Id = p.Id,
+                            MovedFrom = p.MovedFrom,
+                            MovedTo = p.MovedTo,
+                            Index = p.Index,
+                            Date = p.Date,
+                            Month = fgf.FormatDateForGrouping(DateTime.Parse(p.Date), dto.FilterBy, duration)
+
+                        }).Cast<object>().ToList() ?? new List<object>()
+                    });
+
+                }
+
+                var movedDealsResponse = new
+                {
+                    label = labels,
+                    datasetLabels = movedTo,
+                    counts = counts,
+                    datasetValues = datasetValuesAgents,
+                    count = projectedDeals.Count(),
+                    DealsChanges = charts
+                };
+
+                return new ResponseType
+                {
+                    StatusCode = 200,
+                    Message = "Dashboard fetched successfully.",
+                    Data = movedDealsResponse
+                };
+
+            }
+            catch (Exception ex)
+            {
+                return new ResponseType
+                {
+                    StatusCode = 500,
+                    Message = ex.InnerException?.Message ?? ex.Message
+                };
+            }
+        }
+    }
+}

@@ -1,0 +1,114 @@
+using obnora.DTO;
+using obnora.DTO.Pagination;
+using obnora.Models;
+using obnora.Repositories.EmailServiceRepo.EmailService;
+using obnora.Repositories.TemplateBgcodeRepo;
+using obnora.Services.Validation.Sales.ActivityValidation;
+using obnora.Utils.DTOs;
+using obnora.Utils.Helper;
+using obnora.Utils.Helper.Emails;
+using obnora.Utils.Helper.SignalR;
+using obnora.Utils.Helper.TimezoneHelpers;
+using Microsoft.EntityFrameworkCore;
+using System.Linq.Expressions;
+using static obnora.Utils.Enums.Enums;
+using static obnora.Utils.Enums.RoleEnums;
+
+namespace obnora.Repositories.SalesRepo.ActivitiesRepo
+{
+    public partial class ActivityRepo : IActivitiesRepo
+    {
+        public async Task<ActivityDisplayTypeResponse?> GetAllActivitiesAsync(string? filterBy, string? sortBy, PaginationFilter paginationFilter, string search)
+        {
+
+            string userTimezone = _user.ExtractTimezone();
+            string userDateFormat = _user.ExtractDateFormat();
+            string userTimeFormat = _user.ExtractTimeFormat();
+            string userCurrency = _user.ExtractCurrency();
+            Guid userId = _user.ExtractUserId();
+            Guid parentId = await new ExtractParentId(httpContextAccessor).GetParentIdAsync(userId);
+            VisibilityLevel visibilityLevel = await new GetVisibilityLevel(httpContextAccessor).GetVisibilityAsync(userId, nameof(VisibilityTable.Activities));
+
+            
+            var activitiesQuery = parentId == userId || visibilityLevel == VisibilityLevel.All ?
+                                                    GetAllActivities(parentId) :
+                                                    await GetActivitiesForTeamsOrSelf(parentId, userId, visibilityLevel);
+
+            activitiesQuery = ApplyFilters(activitiesQuery, filterBy);
+
+            activitiesQuery = ApplySorting(activitiesQuery, sortBy);
+
+            activitiesQuery = ApplySearch(activitiesQuery, search);
+
+            var dto = await activitiesQuery.Select(a => new ActivitiesStatusDto
+            {
+                Id = a.Id,
+                UserName = a.User.Name,
+                Name = a.Name,
+                DueTime = a.DueTime,
+                Description = a.Description,
+               
+                RelatedTo = a.Deal != null ? new RelatedToDto
+                {
+                    PipelineId = a.Deal.Board.PipelineId,
+                    DealId = a.Deal.Id,
+                    DealName = a.Deal.Name,
+                    ClosingDate = _timezoneHelper.ConvertToLocalTime(a.Deal.ClosingDate.Value, userTimezone).ToString(userDateFormat),
+                    Amount = $"{userCurrency[0]} {a.Deal.Amount.Value.ToString("N2")}",
+                    Stage = a.Deal.Board.Name,
+                } : null,
+                ClosingDate = _timezoneHelper.ConvertToLocalTime(a.Date, userTimezone).ToString(userDateFormat),
+                ActivityDescription = a.Description,
+                CreatedAt = _timezoneHelper.ConvertToLocalTime(a.CreatedAt, userTimezone).ToString(userDateFormat + " - " + userTimeFormat),
+                UpdatedAt = _timezoneHelper.ConvertToLocalTime(a.UpdatedAt, userTimezone).ToString(userDateFormat + " - " + userTimeFormat),
+                AssignedTo = a.ActivityUsers.Select(au => new ActivityUserTeamDto() { Id = au.UserId, Name = au.User.Name }).ToList(),
+
+                Status = a.ActivityStatus != null ?
+             new StatusDto
+             {
+                 Id = a.ActivityStatus.Id,
+                 Name = a.ActivityStatus.Name,
+                 Color = a.ActivityStatus.Color,
+                 Type = a.ActivityStatus.StatusType.ToString() // 👈 include status type
+             } :
+             new StatusDto
+             {
+                 Id = Guid.Empty,
+                 Name = "Without Status",
+                 Color = "#949CAF",
+                 Type = "None"
+             },
+
+                CreatedBy = a.CreatedBy != null ? a.CreatedBy.Name : null
+
+            }).ToListAsync();
+
+            var validFilter = new PaginationFilter(paginationFilter.PageNumber, paginationFilter.PageSize);
+
+            var pagedData = dto.Skip((validFilter.PageNumber - 1) * validFilter.PageSize)
+                   .Take(validFilter.PageSize).ToList();
+
+            var totalRecords = dto.Count();
+
+            var response = new ActivityTableResponse
+            {
+                
+
+                HasNext = validFilter.PageNumber * validFilter.PageSize < totalRecords ? true : false,
+                HasPrevious = validFilter.PageNumber > 1 ? true : false,
+                CurrentPage = validFilter.PageNumber,
+                PageSize = validFilter.PageSize,
+                TotalCount = totalRecords,
+                TotalPages = (int)Math.Ceiling((double)totalRecords / validFilter.PageSize),
+
+                Data = pagedData
+            };
+
+            return new ActivityDisplayTypeResponse
+            {
+               
+                ResponseTable = response
+            };
+        }
+    }
+}

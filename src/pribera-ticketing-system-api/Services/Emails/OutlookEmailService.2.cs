@@ -1,0 +1,122 @@
+using AutoMapper;
+using AutoMapper.Execution;
+using Azure.Core;
+using DnsClient;
+using obnora.Data;
+using obnora.DTO.Config;
+using obnora.DTO.Emails;
+using obnora.Models;
+using obnora.Utils;
+using obnora.Utils.Config;
+using obnora.Utils.Helpers;
+using obnora.Utils.Queue;
+using obnora.Utils.ResponseTypes;
+using obnora.Utils.Storage.Bucket;
+using Google.Api.Gax;
+using Google.Api.Gax.Grpc;
+using HtmlAgilityPack;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Graph;
+using Microsoft.Graph.Me.SendMail;
+using Microsoft.Graph.Models;
+using Microsoft.Graph.Models.ODataErrors;
+using Microsoft.Identity.Client;
+using Microsoft.OpenApi.Models;
+using MimeKit;
+using Newtonsoft.Json;
+using Pathoschild.Http.Client;
+using System.Net.Cache;
+using System.Net.Http.Headers;
+using static obnora.Utils.Helpers.ClientIdentity;
+using File = System.IO.File;
+using ResponseType = obnora.Utils.ResponseTypes.ResponseType;
+
+namespace obnora.Services.Emails
+{
+    public partial class OutlookEmailService : IEmailService
+    {
+        public async Task<ResponseType> SearchMessageAsync(SearchMessageDto searchMessageDto)
+        {
+            ResponseType response = new ResponseType();
+            try
+            {
+                dynamic emailAccounts = await CheckEmailAccount(searchMessageDto.AccountId);
+                if (emailAccounts.StatusCode != 200)
+                {
+                    response.StatusCode = (int)emailAccounts.StatusCode;
+                    response.Message = emailAccounts.Message;
+                    return response;
+                }
+                dynamic clientData = emailAccounts.Data;
+                string[] scopes = new[] { "Mail.Read", "Mail.ReadWrite" };
+
+                var graphClient = new GraphServiceClient(new SimpleTokenCredential(clientData), scopes);
+
+                MailSearchFolder parentSearchFolder = new MailSearchFolder {
+                    OdataType = "microsoft.graph.mailSearchFolder",
+                    DisplayName = searchMessageDto.Query,
+                    IncludeNestedFolders = true,
+                    SourceFolderIds = new List<string>(),
+                    FilterQuery = "contains(subject, '" + searchMessageDto.Query?.Replace("'", "''") + "')"
+                };
+
+                var newFolder = await graphClient.Me.MailFolders[searchMessageDto.FolderId].ChildFolders.PostAsync(parentSearchFolder);
+
+                response.StatusCode = 200;
+                response.Message = "Message search result fetched successfully!";
+                response.Data = newFolder;
+                return response;
+            }
+            catch (Exception ex)
+            {
+                response.StatusCode = 500;
+                response.Message = ex.Message;
+                return response;
+            }
+        }
+        public async Task<ResponseType> CreateMailFolderAsync(CreateMailFolderDto createMailFolderDto)
+        {
+            ResponseType response = new ResponseType();
+            try {
+                dynamic emailAccounts = await CheckEmailAccount(createMailFolderDto.AccountId);
+                if (emailAccounts.StatusCode != 200)
+                {
+                    response.StatusCode = (int)emailAccounts.StatusCode;
+                    response.Message = emailAccounts.Message;
+                    return response;
+                }
+                dynamic clientData = emailAccounts.Data;
+                string[] scopes = new[] { "Mail.Read", "Mail.ReadWrite" };
+
+                var graphClient = new GraphServiceClient(new SimpleTokenCredential(clientData), scopes);
+
+                var newMailFolder = new MailFolder
+                {
+                    DisplayName = createMailFolderDto.FolderName,
+                    IsHidden = createMailFolderDto.IsHidden
+                };
+
+                if (!string.IsNullOrEmpty(createMailFolderDto.ParentId))
+                {
+                    var childMailFolder = await graphClient.Me.MailFolders[createMailFolderDto.ParentId].ChildFolders.PostAsync(newMailFolder);
+                    response.StatusCode = 200;
+                    response.Message = "Mail folder has been created successfully!";
+                    response.Data = childMailFolder;
+                    return response;
+                }
+                var mailFolder = await graphClient.Me.MailFolders.PostAsync(newMailFolder);
+
+                response.StatusCode = 200;
+                response.Message = "Mail folder has been created successfully!";
+                response.Data = mailFolder;
+                return response;
+            } catch (Exception ex)
+            {
+                response.StatusCode = 500;
+                response.Message = ex.Message;
+                return response;
+            }
+
+        }
+    }
+}

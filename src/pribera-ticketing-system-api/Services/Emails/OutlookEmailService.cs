@@ -1,0 +1,130 @@
+using obnora.DTO.Emails;
+using Microsoft.Graph;
+using Microsoft.Graph.Models;
+using Microsoft.Kiota.Abstractions.Serialization;
+using System.Web;
+
+using Microsoft.Graph.Models.ODataErrors;
+
+using Microsoft.AspNetCore.Hosting.Server;
+using obnora.Utils.ResponseTypes;
+using obnora.Utils.Config;
+using static System.Net.WebRequestMethods;
+using Microsoft.Graph.Me.Messages.Item.Move;
+
+namespace obnora.Services.Emails
+{
+    public partial class OutlookEmailService : IEmailService
+    {
+        public async Task<ResponseType> MoveMessageAsync(MoveMessageDto moveMessageDto)
+        {
+            ResponseType response = new ResponseType();
+            try
+            {
+                var account = await CheckEmailAccount(moveMessageDto.AccountId);
+                if (account.StatusCode != StatusCodes.Status200OK)
+                {
+                    response.StatusCode = account.StatusCode;
+                    response.Message = account.Message;
+                    return response;
+                }
+
+                dynamic emailAccount = account.Data;
+
+                var scopes = new[] { "Mail.Read", "Mail.ReadWrite" };
+                var simpleToken = new SimpleTokenCredential(emailAccount);
+                var graphClient = new GraphServiceClient(simpleToken, scopes);
+
+                foreach (var messageId in moveMessageDto.MessageIds)
+                {
+                    var system_message = await graphClient.Me.Messages[messageId].GetAsync();
+
+                    if (system_message != null)
+                    {
+                        var messages = await graphClient.Me.Messages.GetAsync((requestConfiguration) =>
+                        {
+                            requestConfiguration.QueryParameters.Select = new string[] {
+                            "id", "receivedDateTime", "conversationId", "importance", "bodyPreview","from","subject","hasAttachments","singleValueExtendedProperties"
+                        };
+                            requestConfiguration.QueryParameters.Filter = $"conversationId eq '{system_message.ConversationId}'";
+                        });
+
+                        foreach (var message in messages.Value)
+                        {
+                            var move_message = new MovePostRequestBody
+                            {
+                                DestinationId = moveMessageDto.DestinationFolderId
+                            };
+
+                            var result = await graphClient.Me.Messages[message.Id].Move.PostAsync(move_message);
+                        }
+                    }
+                    else
+                    {
+                        var move_message = new MovePostRequestBody
+                        {
+                            DestinationId = moveMessageDto.DestinationFolderId
+                        };
+
+                        var result = await graphClient.Me.Messages[messageId].Move.PostAsync(move_message);
+                    }
+
+                }
+
+                response.StatusCode = StatusCodes.Status200OK;
+                response.Message = "Message has been moved to the destination folder successfully!";
+                return response;
+            }
+            catch (Exception e)
+            {
+                response.StatusCode = StatusCodes.Status500InternalServerError;
+                response.Message = e.Message;
+                return response;
+            }
+        }
+
+        public async Task<ResponseType> RecoverMessagesAsync(RecoverMessageDto recoverMessageDto)
+        {
+            ResponseType response = new ResponseType();
+            try
+            {
+                var account = await CheckEmailAccount(recoverMessageDto.AccountId);
+
+                if (account.StatusCode != StatusCodes.Status200OK)
+                {
+                    response.StatusCode = account.StatusCode;
+                    response.Message = account.Message;
+                    return response;
+                }
+
+                dynamic emailAccount = account.Data;
+
+                var scopes = new[] { "Mail.Read", "Mail.ReadWrite" };
+                var simpleToken = new SimpleTokenCredential(emailAccount);
+                var graphClient = new GraphServiceClient(simpleToken, scopes);
+
+                foreach (var messageId in recoverMessageDto.Ids)
+                {
+                    var message = await graphClient.Me.Messages[messageId].GetAsync();
+
+                    var move_message = new MovePostRequestBody
+                    {
+                        DestinationId = "DestinationFolderId"
+                    };
+
+                    var result = await graphClient.Me.Messages[messageId].Move.PostAsync(move_message);
+                }
+
+                response.StatusCode = StatusCodes.Status200OK;
+                response.Message = "Message has been moved to the destination folder successfully!";
+                return response;
+            }
+            catch (Exception e)
+            {
+                response.StatusCode = StatusCodes.Status500InternalServerError;
+                response.Message = e.Message;
+                return response;
+            }
+        }
+    }
+}

@@ -1,0 +1,338 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Dynamic;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Threading;
+using System.Threading.Tasks;
+using ClosedXML.Excel;
+using obnora.Configurations;
+using obnora.DTO.Imports;
+using obnora.Models;
+using obnora.Services.Global;
+using obnora.Utils.Enums;
+using ExcelDataReader;
+using Microsoft.AspNetCore.Authentication;
+using Microsoft.AspNetCore.Http.HttpResults;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Storage;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging;
+using Microsoft.IdentityModel.Tokens;
+using Newtonsoft.Json;
+
+namespace obnora.ServiceWorkers.ImportServiceWorker;
+
+public class PipelineImportWorker : IHostedService
+{
+    private readonly ILogger<PipelineImportWorker> _logger;
+    private readonly IServiceProvider _serviceProvider;
+    private readonly IConfiguration _configuration;
+    private readonly IGoogleCloudStorageService _storageService;
+    
+    public PipelineImportWorker(ILogger<PipelineImportWorker> logger, IServiceProvider serviceProvider, IConfiguration configuration, IGoogleCloudStorageService storageService)
+    {
+        _logger = logger;
+        _serviceProvider = serviceProvider;
+        _configuration = configuration;
+        _storageService = storageService;
+    }
+
+    public async Task StartAsync(CancellationToken stoppingToken)
+    {
+        while (!stoppingToken.IsCancellationRequested)
+        {
+            await DoThePipelineImport(stoppingToken);
+            await Task.Delay(600000, stoppingToken);
+        }
+    }
+
+    public async Task StopAsync(CancellationToken cancellationToken)
+    {
+    }
+    
+    private async Task DoThePipelineImport(CancellationToken stoppingToken)
+    {
+        using (var scope = _serviceProvider.CreateScope())
+        {
+            var dbContext = scope.ServiceProvider.GetRequiredService<DatabaseContext>();
+            List<PipelineRecord> pipelineRecords = await dbContext.PipelineRecords
+                .Where(query => query.IsCompleted == false)
+                .ToListAsync(stoppingToken);
+
+            if (pipelineRecords.Count > 0)
+            {
+                using (HttpClient httpClient = new HttpClient())
+                {
+                    foreach (PipelineRecord record in pipelineRecords)
+                    {
+                        string filePath = await _storageService.GetAsync(record.FileUrl, 30);
+                        
+                        if (record.FileExtension == DocTypeEnum.Xls || record.FileExtension == DocTypeEnum.Xlsx)
+                        {
+                            try
+                            {
+                                byte[] fileBytes = await httpClient.GetByteArrayAsync(filePath, stoppingToken);
+                            
+                                // Parse Excel file
+                                using (MemoryStream stream = new MemoryStream(fileBytes))
+                                {
+                                    System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
+                                    using (var reader = ExcelReaderFactory.CreateReader(stream))
+                                    {
+                                        List<PipelineRecordDto> pipelines = new List<PipelineRecordDto>();
+                                        do
+                                        {
+                                            while (reader.Read()) 
+                                            {
+                                                if(reader.Depth != 0)
+                                                {
+                                                   
+                                                    PipelineRecordDto pipeline = new PipelineRecordDto
+                                                    {
+                                                        PipelineName = reader.GetValue(0).ToString(),
+                                                        SubPipelineName = reader.GetValue(1)?.ToString(),
+                                                        PipelineStageName = reader.GetValue(2)?.ToString(),
+                                                        PipelineStageColor = "#000000",
+                                                    };
+                                                    
+                                                    pipelines.Add(pipeline);
+                                                }
+                                            }
+                                        } while (reader.NextResult());
+                                        
+                                        await ProcessPipelines(pipelines, record, dbContext, stoppingToken);
+                                    }
+                                }
+                            }
+                            catch (Exception e)
+                            {
+                                Console.WriteLine(e);
+                            }
+                        }
+
+                        record.IsCompleted = true;
+                        dbContext.PipelineRecords.Update(record);
+                        await dbContext.SaveChangesAsync(stoppingToken);
+                    }
+                }
+
+            }
+        }
+    }
+    
+    private async Task ProcessPipelines(List<PipelineRecordDto> records, PipelineRecord record, DatabaseContext dbContext, CancellationToken stoppingToken)
+    {
+        using (var transaction = await dbContext.Database.BeginTransactionAsync(stoppingToken))
+        {
+            try
+            {
+                
+                int index = 0;
+                foreach (PipelineRecordDto item in records)
+                {
+                    string pipelineName = item.PipelineName;
+                    Pipeline? pipelineRecord =
+                        await dbContext
+                            .Pipelines
+                            .Where(query =>
+                                query.Name == pipelineName &&
+                                query.UserId == record.UserId)
+                            .FirstOrDefaultAsync(stoppingToken);
+                    Guid pipelineId;
+                    
+                    if (pipelineRecord == null)
+                    {
+                        string parentId = "";
+                        dynamic newPipeline = await CreatePipeline(item, record, parentId, dbContext, stoppingToken);
+                        if (newPipeline.Status != 200)
+                        {
+                            await transaction.RollbackAsync(stoppingToken);
+                            return;
+                        }
+                        pipelineId = newPipeline.PipelineId;
+                    }
+                    else
+                    {
+                        pipelineId = pipelineRecord.Id;
+                    }
+
+                    if (!string.IsNullOrEmpty(item.SubPipelineName))
+                    {
+                        string parentId = pipelineId.ToString();
+                        Pipeline? subPipelineRecord = await dbContext
+                                .Pipelines
+                                .Where(query =>
+                                    query.ParentId == pipelineId &&
+                                    query.Name == item.SubPipelineName &&
+                                    query.UserId == record.UserId)
+                                .FirstOrDefaultAsync(stoppingToken);
+
+                        if (subPipelineRecord == null)
+                        {
+                            dynamic newPipeline = await CreatePipeline(item, record, parentId, dbContext, stoppingToken);
+                            if (newPipeline.Status != 200)
+                            {
+                                await transaction.RollbackAsync(stoppingToken);
+                                return;
+                            }
+                            pipelineId = newPipeline.PipelineId;
+                        }
+                        else
+                        {
+                            pipelineId = subPipelineRecord.Id;
+
+                        }
+                    }
+
+                    
+                    dynamic stageBoard = await CreateStages(pipelineId, index, item, dbContext, stoppingToken);
+                    if (stageBoard.Status != 200)
+                    {
+                        await transaction.RollbackAsync(stoppingToken);
+                        return;
+                    }
+
+                    index++;
+                }
+
+                await transaction.CommitAsync(stoppingToken);
+            }
+            catch (Exception ex)
+            {
+                await transaction.RollbackAsync(stoppingToken);
+                Console.WriteLine(ex);
+            }
+        }
+    }
+
+    private async Task<ExpandoObject> CreatePipeline(PipelineRecordDto pipeline, PipelineRecord record, string parentId,
+        DatabaseContext dbContext, CancellationToken stoppingToken)
+    {
+        dynamic response = new ExpandoObject();
+        try
+        {
+
+            Pipeline newPipeline = new Pipeline
+            {
+                Name = pipeline.PipelineName,
+                UserId = record.UserId
+            };
+
+            if (!string.IsNullOrEmpty(parentId))
+            {
+                newPipeline.ParentId = Guid.Parse(parentId);
+                newPipeline.Name = pipeline.SubPipelineName;
+            }
+
+
+            dbContext.Pipelines.Add(newPipeline);
+            await dbContext.SaveChangesAsync(stoppingToken);
+
+            response.Status = 200;
+            response.PipelineId = newPipeline.Id;
+            response.Message = "Pipeline added successfully";
+            
+            return response;
+        }
+        catch (Exception e)
+        {
+            Console.WriteLine(e);
+            response.Status = 500;
+            response.Message = e.Message;
+            
+            return response;
+        }
+    }
+    
+    private async Task<ExpandoObject> CreateStages(Guid pipelineId, int index,PipelineRecordDto record, DatabaseContext dbContext, CancellationToken stoppingToken)
+    {
+        dynamic response = new ExpandoObject();
+        try
+        {
+
+            Stage stage = new Stage
+            {
+                Name = record.PipelineStageName,
+                PipelineId = pipelineId,
+                Color = record.PipelineStageColor,
+                Position = index
+            };
+            
+            dbContext.Stages.Add(stage);
+            await dbContext.SaveChangesAsync(stoppingToken);
+
+            // Resolve Closed Board
+            string[] closedBoardNames = new[] { "closed won", "closed lost" };
+            if (closedBoardNames.Contains(stage.Name!.ToLower()))
+            {
+                var existingClosedBoard = await dbContext.Boards
+                    .Where(b => b.IsClosed == true && b.PipelineId == pipelineId)
+                    .FirstOrDefaultAsync(stoppingToken);
+
+                if (existingClosedBoard == null)
+                {
+                    Board closedBoard = new Board
+                    {
+                        Name = stage.Name,
+                        IsClosed = true,
+                        PipelineId = pipelineId,
+                        BoardCode = "BP-" + Guid.NewGuid().ToString().Substring(0,7)
+                    };
+                    dbContext.Boards.Add(closedBoard);
+                    await dbContext.SaveChangesAsync(stoppingToken);
+                    existingClosedBoard = closedBoard;
+                }
+
+                StageBoard closedStageBoard = new StageBoard
+                {
+                    StageId = stage.Id,
+                    BoardId = existingClosedBoard.Id
+                };
+                dbContext.StageBoards.Add(closedStageBoard);
+
+                response.Status = 200;
+                response.StageBoardId = closedStageBoard.Id;
+                response.Message = "Stage board added successfully";
+                return response;
+            }
+
+            Board newBoard = new Board
+            {
+                Name = $"{stage.Name} Stage 1", 
+                IsClosed = false,
+                PipelineId = pipelineId,
+                BoardCode = "BP-" + Guid.NewGuid().ToString().Substring(0,7)
+            };
+            
+            dbContext.Boards.Add(newBoard);
+            await dbContext.SaveChangesAsync(stoppingToken);
+            
+            StageBoard stageBoard = new StageBoard
+            {
+                StageId = stage.Id,
+                BoardId = newBoard.Id
+            };
+            
+            dbContext.StageBoards.Add(stageBoard);
+
+            response.Status = 200;
+            response.StageBoardId = stageBoard.Id;
+            response.Message = "Stage board added successfully";
+            
+            return response;
+        }
+        catch (Exception e)
+        {
+            Console.WriteLine(e);
+            response.Status = 500;
+            response.Message = e.Message;
+            
+            return response;
+        }
+    }
+}

@@ -1,0 +1,8 @@
+using Microsoft.EntityFrameworkCore.Migrations;
+
+namespace obnora.Migrations
+{
+    public partial class AddedHasMesageOnDealsTable : Migration
+    {
+    }
+}
