@@ -1,0 +1,16 @@
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Mvc.Testing;
+
+namespace obnora.Tests;
+
+// Hosts the real Program against a PostgreSQL database made fresh for the run.
+public class ObnoraFactory : WebApplicationFactory<Program>
+{
+    public string Database { get; } = "obnora_test_" + Guid.NewGuid().ToString("N")[..12];
+
+    protected override void ConfigureWebHost(IWebHostBuilder builder)
+    {
+        builder.UseSetting("ConnectionStrings:DefaultConnection",
+            $"Host=127.0.0.1;Port=5432;Database={Database};Username=postgres;Password=obnora");
+    }
+}
