@@ -8,5 +8,6 @@ namespace obnora.Migrations
 {
     public partial class updatedTimestampValueForBoards : Migration
     {
+        protected override void Up(MigrationBuilder migrationBuilder) { }
     }
 }

@@ -7,6 +7,7 @@ namespace obnora.Migrations
     /// <inheritdoc />
     public partial class initialTicketingSystemMigrations : Migration
     {
+        protected override void Up(MigrationBuilder migrationBuilder) { }
         /// <inheritdoc />
         protected override void Down(MigrationBuilder migrationBuilder)
         {

@@ -4,6 +4,7 @@ namespace obnora.Migrations
 {
     public partial class addedLinkedConversationFolderAndOthersOnDealsTable : Migration
     {
+        protected override void Up(MigrationBuilder migrationBuilder) { }
         public addedLinkedConversationFolderAndOthersOnDealsTable()
         {
         }

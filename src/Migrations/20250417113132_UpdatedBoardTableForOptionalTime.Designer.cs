@@ -14,5 +14,6 @@ namespace obnora.Migrations
     [Migration("20250417113132_UpdatedBoardTableForOptionalTime")]
     public partial class UpdatedBoardTableForOptionalTime : Migration
     {
+        protected override void Up(MigrationBuilder migrationBuilder) { }
     }
 }

@@ -6,6 +6,7 @@ namespace obnora.Migrations
     /// <inheritdoc />
     public partial class AddedNewAutoReplyTables : Migration
     {
+        protected override void Up(MigrationBuilder migrationBuilder) { }
         /// <inheritdoc />
         protected override void Down(MigrationBuilder migrationBuilder)
         {

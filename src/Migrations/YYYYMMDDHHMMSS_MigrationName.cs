@@ -8,5 +8,6 @@ namespace obnora.Migrations
     /// <inheritdoc />
     public partial class otpCode : Migration
     {
+        protected override void Up(MigrationBuilder migrationBuilder) { }
     }
 }

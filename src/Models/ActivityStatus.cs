@@ -8,7 +8,7 @@ public class ActivityStatus : BaseModel, ITimezoneAware
 {
     public string? Name { get; set; }
     public string? Color { get; set; }
-    [Column(TypeName = "nvarchar(100)")]
+    [Column(TypeName = "varchar(100)")]
     public ActivityStatusType StatusType { get; set; }
     public Guid UserId { get; set; }
     public User? User { get; set; }

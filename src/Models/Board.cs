@@ -17,7 +17,7 @@ public class Board : BaseModel, ITimezoneAware
     public string? Color { get; set; }
     public Guid PipelineId { get; set; }
     public int ExpectedTime { get; set; }
-    [Column(TypeName = "nvarchar(100)")]
+    [Column(TypeName = "varchar(100)")]
     public BoardType BoardType { get; set; } = BoardType.OtherType;
     public Pipeline? Pipeline { get; set; }
     public List<Deal>? Deals { get; set; }

@@ -13,6 +13,7 @@ namespace obnora.Migrations
     [Migration("20250910141844_addedUserPinnedPipeline")]
     public partial class addedUserPinnedPipeline : Migration
     {
+        protected override void Up(MigrationBuilder migrationBuilder) { }
         public addedUserPinnedPipeline()
         {
         }

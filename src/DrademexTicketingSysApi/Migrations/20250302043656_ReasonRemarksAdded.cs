@@ -11,5 +11,6 @@ namespace obnora.Migrations
     [Migration("20250302043656_ReasonRemarksAdded")]
     public partial class ReasonRemarksAdded : Migration
     {
+        protected override void Up(MigrationBuilder migrationBuilder) { }
     }
 }

@@ -1,6 +1,5 @@
 using obnora.DTO.Pagination;
 using obnora.Utils.ResponseTypes;
-using obnora.Utils.Services;
 
 namespace obnora.Repositories.GlobalModulesRepo
 {

@@ -7,5 +7,8 @@ public enum LogoutTimeoutTypeEnum
     Default,
     
     [Display(Name="Custom")]
-    Custom
+    Custom,
+
+    [Display(Name="Never")]
+    Never
 }

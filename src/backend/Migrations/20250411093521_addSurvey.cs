@@ -14,6 +14,7 @@ namespace obnora.Migrations
     public partial class addSurvey : Migration
 
     {
+        protected override void Up(MigrationBuilder migrationBuilder) { }
 
         public addSurvey()
 

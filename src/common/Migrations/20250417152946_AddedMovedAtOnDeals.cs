@@ -8,5 +8,6 @@ namespace obnora.Migrations
     /// <inheritdoc />
     public partial class AddedMovedAtOnDeals : Migration
     {
+        protected override void Up(MigrationBuilder migrationBuilder) { }
     }
 }

@@ -11,5 +11,6 @@ namespace obnora.Migrations
     [Migration("20250307113616_addedLinkedEmailAddressOnTicketsTable")]
     public partial class addedLinkedEmailAddressOnTicketsTable : Migration
     {
+        protected override void Up(MigrationBuilder migrationBuilder) { }
     }
 }

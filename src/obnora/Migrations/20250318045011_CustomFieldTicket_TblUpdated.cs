@@ -11,5 +11,6 @@ namespace obnora.Migrations
     [Migration("20250318045011_CustomFieldTicket_TblUpdated")]
     public partial class CustomFieldTicket_TblUpdated : Migration
     {
+        protected override void Up(MigrationBuilder migrationBuilder) { }
     }
 }

@@ -11,5 +11,6 @@ namespace obnora.Migrations
     /// <inheritdoc />
     public partial class addedPipelineIdsOnEmailsTable : Migration
     {
+        protected override void Up(MigrationBuilder migrationBuilder) { }
     }
 }

@@ -13,6 +13,7 @@ namespace obnora.Migrations
     [Migration("20250304150139_modifiedEmailPipelineRelationsTable")]
     public partial class modifiedEmailPipelineRelationsTable : Migration
     {
+        protected override void Up(MigrationBuilder migrationBuilder) { }
     }
 }
 #pragma warning restore MA0017, MA0062, MA0069, MA0094

@@ -12,5 +12,6 @@ namespace obnora.Migrations
     [Migration("20250305091342_RemoveNUllableConstraintOnPipelineId")]
     public partial class RemoveNUllableConstraintOnPipelineId : Migration
     {
+        protected override void Up(MigrationBuilder migrationBuilder) { }
     }
 }

@@ -13,5 +13,6 @@ namespace obnora.Migrations
     [Migration("20250305215056_TicketNotification_Added")]
     public partial class TicketNotification_Added : Migration
     {
+        protected override void Up(MigrationBuilder migrationBuilder) { }
     }
 }

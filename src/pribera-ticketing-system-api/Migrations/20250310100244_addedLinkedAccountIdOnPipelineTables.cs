@@ -9,5 +9,6 @@ namespace obnora.Migrations
     /// <inheritdoc />
     public partial class addedLinkedAccountIdOnPipelineTables : Migration
     {
+        protected override void Up(MigrationBuilder migrationBuilder) { }
     }
 }

@@ -11,5 +11,6 @@ namespace obnora.Migrations
     [Migration("20250310134223_addedTicketIdONTicketsTable")]
     public partial class addedTicketIdONTicketsTable : Migration
     {
+        protected override void Up(MigrationBuilder migrationBuilder) { }
     }
 }

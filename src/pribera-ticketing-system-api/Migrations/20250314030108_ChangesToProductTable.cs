@@ -13,5 +13,6 @@ namespace obnora.Migrations
     [Migration("20250314030108_ChangesToProductTable")]
     public partial class ChangesToProductTable : Migration
     {
+        protected override void Up(MigrationBuilder migrationBuilder) { }
     }
 }

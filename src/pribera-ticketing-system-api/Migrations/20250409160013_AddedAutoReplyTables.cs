@@ -6,6 +6,7 @@ namespace obnora.Migrations
 {
     public partial class AddedAutoReplyTables : Migration
     {
+        protected override void Up(MigrationBuilder migrationBuilder) { }
         protected override void Down(MigrationBuilder migrationBuilder)
         {
             migrationBuilder.DropTable(

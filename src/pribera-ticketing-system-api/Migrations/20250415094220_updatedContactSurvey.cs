@@ -7,5 +7,6 @@ namespace obnora.Migrations
     /// <inheritdoc />
     public partial class updatedContactSurvey : Migration
     {
+        protected override void Up(MigrationBuilder migrationBuilder) { }
     }
 }

@@ -13,6 +13,7 @@ namespace obnora.Migrations
     [Migration("20260324122420_AddAuditLogTable")]
     public partial class AddAuditLogTable : Migration
     {
+        protected override void Up(MigrationBuilder migrationBuilder) { }
 
     }
 }

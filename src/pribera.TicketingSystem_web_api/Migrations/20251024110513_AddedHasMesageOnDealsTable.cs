@@ -4,5 +4,6 @@ namespace obnora.Migrations
 {
     public partial class AddedHasMesageOnDealsTable : Migration
     {
+        protected override void Up(MigrationBuilder migrationBuilder) { }
     }
 }

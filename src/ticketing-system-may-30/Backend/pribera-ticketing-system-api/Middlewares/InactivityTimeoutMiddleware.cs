@@ -81,7 +81,7 @@ namespace obnora.Middlewares
                     var idleDuration = DateTime.UtcNow - user.LastAccessAt.Value;
 
                     int idleMinutes = 0;
-                    if (parentUser == null || parentUser.LogoutTimeoutType == LogoutTimeoutType.Never)
+                    if (parentUser == null || parentUser.LogoutTimeoutType == LogoutTimeoutTypeEnum.Never)
                     {
                         idleMinutes = 30;
                     }

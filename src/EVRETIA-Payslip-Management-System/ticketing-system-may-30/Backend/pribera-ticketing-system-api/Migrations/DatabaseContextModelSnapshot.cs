@@ -11,5 +11,6 @@ namespace obnora.Migrations
     [DbContext(typeof(DatabaseContext))]
     partial class DatabaseContextModelSnapshot : ModelSnapshot
     {
+        protected override void BuildModel(ModelBuilder modelBuilder) { }
     }
 }

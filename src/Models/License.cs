@@ -1,0 +1,5 @@
+namespace obnora.Models;
+
+public class License : BaseModel
+{
+}

@@ -1,0 +1,6 @@
+namespace obnora.Models;
+
+public class NoteCategory : BaseModel
+{
+    public string Name { get; set; } = string.Empty;
+}

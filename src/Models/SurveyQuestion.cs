@@ -1,0 +1,6 @@
+namespace obnora.Models;
+
+public class SurveyQuestion : BaseModel
+{
+    public bool isStatic { get; set; } = false;
+}

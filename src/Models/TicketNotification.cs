@@ -1,0 +1,6 @@
+namespace obnora.Models;
+
+public class TicketNotification : BaseModel
+{
+    public Guid UserId { get; set; }
+}
