@@ -7,5 +7,4 @@ public class DealDisplayField : BaseModel
     public bool IsCustomField { get; set; }
     public int Index { get; set; }
     public Guid UserId { get; set; }
-    public User? User { get; set; }
 }

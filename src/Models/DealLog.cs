@@ -5,7 +5,6 @@ namespace obnora.Models;
 public class DealLog : BaseModel, ITimezoneAware
 {
     public Guid DealId { get; set; }
-    public Deal? Deal { get; set; }
     public string? Text { get; set; }
     public Guid UserId { get; set; }
     public User? User { get; set; }

@@ -3,7 +3,6 @@ namespace obnora.Models;
 public class DealReason : BaseModel
 {
     public Guid DealId { get; set; }
-    public Deal? Deal { get; set; }
     public Guid ReasonId { get; set; }
     public Reason? Reason { get; set; }
     public Guid? ReasonRemarkId { get; set; }

@@ -1,10 +1,9 @@
 using obnora.Utils.Enums;
-using obnora.Utils.Helper.TimezoneHelpers;
 using System.ComponentModel.DataAnnotations.Schema;
 
 namespace obnora.Models;
 
-public class Email : BaseModel, ITimezoneAware
+public class Email : BaseModel
 {
     public string UserEmail { get; set; } = string.Empty;
     public string Password { get; set; } = string.Empty;

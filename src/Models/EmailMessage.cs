@@ -9,7 +9,6 @@ public class EmailMessage : BaseModel
     public Guid EmailId { get; set; }
     public Email? Email { get; set; }
     public Guid? DealId { get; set; }
-    public Deal? Deal { get; set; }
     public Guid? ContactId { get; set; }
     public Guid? OrganizationId { get; set; }
 }

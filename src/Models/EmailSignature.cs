@@ -1,8 +1,6 @@
-using obnora.Utils.Helper.TimezoneHelpers;
-
 namespace obnora.Models;
 
-public class EmailSignature : BaseModel, ITimezoneAware
+public class EmailSignature : BaseModel
 {
     public Guid? EmailId { get; set; }
     public Email? Email { get; set; }

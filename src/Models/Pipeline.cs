@@ -1,10 +1,9 @@
-using obnora.Utils.Helper.TimezoneHelpers;
 using System.ComponentModel.DataAnnotations;
 using System.ComponentModel.DataAnnotations.Schema;
 
 namespace obnora.Models;
 
-public class Pipeline : BaseModel, ITimezoneAware
+public class Pipeline : BaseModel
 {
     [Required]
     public string? Name { get; set; }

@@ -14,7 +14,7 @@ public class Product : BaseModel, ITimezoneAware
     public int? Stock { get; set; }
     public double? UnitPrice { get; set; }
     public string? EstimateId { get; set; }
-    public ProductStatus Status { get; set; } = ProductStatus.Active;
+    public ProductStatus Status { get; set; }
     public bool IsDeleted { get; set; }
     public Guid? UserId { get; set; }
     [ForeignKey("UserId")]

@@ -5,8 +5,6 @@ namespace obnora.Models;
 public class ProductLog : BaseModel, ITimezoneAware
 {
     public Guid ProductId { get; set; }
-    public Product? Product { get; set; }
     public string? Text { get; set; }
     public Guid UserId { get; set; }
-    public User? User { get; set; }
 }

@@ -1,9 +1,8 @@
 using obnora.Utils.Enums;
-using obnora.Utils.Helper.TimezoneHelpers;
 
 namespace obnora.Models;
 
-public class Reason : BaseModel, ITimezoneAware
+public class Reason : BaseModel
 {
     public string Title { get; set; } = string.Empty;
     public ReasonType ReasonType { get; set; }

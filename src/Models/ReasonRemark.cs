@@ -6,9 +6,7 @@ public class ReasonRemark : BaseModel, ITimezoneAware
 {
     public string? Remarks { get; set; }
     public Guid? ReasonId { get; set; }
-    public Reason? Reason { get; set; }
     public Guid? DealId { get; set; }
-    public Deal? Deal { get; set; }
     public Guid? UserId { get; set; }
     public User? User { get; set; }
 }
