@@ -1,5 +1,6 @@
 #!/usr/bin/env bash
-# Installs (when missing) and starts what obnora needs on this machine: PostgreSQL on loopback.
+# Installs (when missing) and starts what obnora needs on this machine: PostgreSQL, postfix (SMTP) and the
+# Google Cloud Storage stand-in, all on loopback.
 set -euo pipefail
 export DEBIAN_FRONTEND=noninteractive
 PGPASS="${OBNORA_DB_PASSWORD:-obnora}"
@@ -18,3 +19,38 @@ fi
 pg_ctlcluster "$PGVER" main start 2>/dev/null || true
 for i in $(seq 1 30); do pg_isready -q -h 127.0.0.1 && break; sleep 1; done
 su postgres -c "psql -q -c \"ALTER USER postgres PASSWORD '$PGPASS';\"" >/dev/null
+
+# Mail: postfix on 127.0.0.1:25 takes the program's mails (OTP, verification, password) for any address
+# and delivers them all to the local user "obnora" in ~obnora/Maildir (tests read them there).
+if ! command -v postfix >/dev/null; then
+  echo "postfix postfix/main_mailer_type select Local only" | debconf-set-selections
+  echo "postfix postfix/mailname string obnora.local" | debconf-set-selections
+  apt-get update -qq && apt-get install -y -qq postfix >/dev/null
+fi
+id obnora >/dev/null 2>&1 || useradd -m -s /usr/sbin/nologin obnora
+echo '/.*/ obnora@localhost' > /etc/postfix/obnora_catchall
+postconf -e "inet_interfaces = 127.0.0.1" "inet_protocols = ipv4" "myhostname = obnora.local" \
+  "mydestination = localhost, obnora.local" "mynetworks = 127.0.0.0/8" "home_mailbox = Maildir/" \
+  "virtual_alias_maps = regexp:/etc/postfix/obnora_catchall" "smtputf8_enable = no"
+# (re)start only when it is not already listening
+if postfix status >/dev/null 2>&1; then postfix reload >/dev/null 2>&1 || true; else postfix start >/dev/null 2>&1 || true; fi
+for i in $(seq 1 20); do (exec 3<>/dev/tcp/127.0.0.1/25) 2>/dev/null && break; sleep 0.5; done
+
+# Google Cloud Storage stand-in (stubs/GoogleCloudStorage/gcs_stub.py) on 127.0.0.1:4443, objects on disk,
+# with the stand-in service-account file that GoogleCloudStorage:GCPStorageAuthFile names.
+STUBS="${OBNORA_STUBS_DIR:-/tmp/obnora-stubs}"
+mkdir -p "$STUBS/gcs/data" "$STUBS/sms"
+if [ ! -s "$STUBS/gcs/service-account.json" ]; then
+  openssl genpkey -algorithm RSA -pkeyopt rsa_keygen_bits:2048 -out "$STUBS/gcs/key.pem" 2>/dev/null
+  python3 - "$STUBS/gcs" <<'PY'
+import json, sys
+d = sys.argv[1]
+json.dump({"type": "service_account", "project_id": "obnora-local", "private_key_id": "stand-in",
+           "private_key": open(d + "/key.pem").read(), "client_email": "obnora@obnora-local.iam.gserviceaccount.com",
+           "client_id": "1", "token_uri": "http://127.0.0.1:4443/token"}, open(d + "/service-account.json", "w"))
+PY
+fi
+if ! (exec 3<>/dev/tcp/127.0.0.1/4443) 2>/dev/null; then
+  nohup python3 "$(dirname "$0")/../stubs/GoogleCloudStorage/gcs_stub.py" 4443 "$STUBS/gcs/data" >"$STUBS/gcs/stub.log" 2>&1 &
+  for i in $(seq 1 20); do (exec 3<>/dev/tcp/127.0.0.1/4443) 2>/dev/null && break; sleep 0.5; done
+fi

@@ -1,4 +1,4 @@
-using Microsoft.Build.Framework;
+using System.ComponentModel.DataAnnotations; // was Microsoft.Build.Framework, whose assembly does not load at run time
 
 namespace obnora.DTO
 {

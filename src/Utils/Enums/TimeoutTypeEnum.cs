@@ -7,5 +7,8 @@ public enum TimeoutTypeEnum
     Default,
     
     [Display(Name="Custom")]
-    Custom
+    Custom,
+
+    [Display(Name="Fix")]
+    Fix
 }

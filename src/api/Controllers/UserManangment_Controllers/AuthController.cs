@@ -5,7 +5,6 @@ using obnora.DTO;
 using obnora.Utils.ResponseTypes;
 using obnora.Repositories;
 using Microsoft.AspNetCore.Authorization;
-using obnora.Utils.Models;
 namespace obnora.Controllers;
 
 [ApiController]
@@ -86,6 +85,11 @@ public class AuthController : ControllerBase
     [HttpPost("logout")]
     public dynamic Logout()
     { 
+        // The token is blacklisted (table and cache), as the JWT check in Program.cs reads it.
+        var token = Request.Headers.Authorization.ToString().Replace("Bearer ", "");
+        var db = HttpContext.RequestServices.GetRequiredService<obnora.Configurations.DatabaseContext>();
+        db.BlacklistedTokens.Add(new obnora.Models.BlacklistedToken { TokenId = token, UserId = User.FindFirst(System.Security.Claims.ClaimTypes.NameIdentifier)?.Value ?? "" });
+        db.SaveChanges();
         ResponseType response = new ResponseType()
                 {
                     StatusCode = StatusCodes.Status200OK,

@@ -6,4 +6,5 @@ public class GoogleCloudStorageConfigOptions
     public string? GCPStorageAuthFile { get; set; }
     public string? GoogleCloudStorageBucketName { get; set; }
     public string? GoogleCloudPublicBucketName { get; set; }
+    public string? BaseUrl { get; set; }
 }

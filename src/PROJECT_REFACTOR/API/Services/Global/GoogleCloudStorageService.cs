@@ -47,6 +47,9 @@ public class GoogleCloudStorageService : IGoogleCloudStorageService
 
     #endregion
 
+    // The storage host comes from the setting GoogleCloudStorage:BaseUrl when it is set (the local stand-in).
+    private StorageClient CreateClient() => new StorageClientBuilder { Credential = _googleCredential, BaseUri = _options.BaseUrl }.Build();
+
     public async Task<string> GetAsync(string fileNameToRead, int timeOutInMinutes = 30)
     {
         try
@@ -85,7 +88,7 @@ public class GoogleCloudStorageService : IGoogleCloudStorageService
                 await fileToUpload.CopyToAsync(memoryStream);
                 memoryStream.Position = 0;
 
-                using (var storage = StorageClient.Create(_googleCredential))
+                using (var storage = CreateClient())
                 {
                     var fileInformation = await storage.UploadObjectAsync(
                         _options.GoogleCloudStorageBucketName,
@@ -119,7 +122,7 @@ public class GoogleCloudStorageService : IGoogleCloudStorageService
 
         try
         {
-            using (var storage = StorageClient.Create(_googleCredential))
+            using (var storage = CreateClient())
             {
                 await storage.DeleteObjectAsync(_options.GoogleCloudStorageBucketName, fileNameToDelete);
             }
@@ -145,7 +148,7 @@ public class GoogleCloudStorageService : IGoogleCloudStorageService
     /// </summary>
     public async Task<byte[]> DownloadAsync(string fileName)
     {
-        using (var storage = StorageClient.Create(_googleCredential))
+        using (var storage = CreateClient())
         {
             using (var memoryStream = new MemoryStream())
             {
@@ -175,7 +178,7 @@ public class GoogleCloudStorageService : IGoogleCloudStorageService
                 await fileToUpload.CopyToAsync(memoryStream);
                 memoryStream.Position = 0;
 
-                using (var storage = StorageClient.Create(_googleCredential))
+                using (var storage = CreateClient())
                 {
                     await storage.UploadObjectAsync(
                         new Object
