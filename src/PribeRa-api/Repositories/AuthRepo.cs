@@ -163,7 +163,7 @@ namespace obnora.Repositories
                         DateTime istOtpTime = DateTime.Parse(existingUser.EmailOTPTime.ToString());
                         TimeSpan fiveMinutes = TimeSpan.FromMinutes(5);
                         DateTime newTime = istOtpTime.Add(fiveMinutes);
-                        DateTime nowDate = DateTime.UtcNow;
+                        DateTime nowDate = DateTime.Now;
                         if (newTime >= nowDate)
                         {
                             existingUser.IsEmailEnable = false;
@@ -423,7 +423,7 @@ namespace obnora.Repositories
                     try
                     {
                         user.EmailOtp = OtpCode;
-                        user.EmailOTPTime = DateTime.UtcNow;
+                        user.EmailOTPTime = DateTime.Now;
 
                         await _context.SaveChangesAsync();
                     }
@@ -478,7 +478,7 @@ namespace obnora.Repositories
                         );
 
                 user.PhoneOTP = OtpCode;
-                user.PhoneOTPTime = DateTime.UtcNow;
+                user.PhoneOTPTime = DateTime.Now;
 
                 await _context.SaveChangesAsync();
                 response.StatusCode = StatusCodes.Status200OK;
@@ -517,7 +517,7 @@ namespace obnora.Repositories
                     DateTime istOtpTime = DateTime.Parse(user.EmailOTPTime.ToString());
                     TimeSpan fiveMinutes = TimeSpan.FromMinutes(5);
                     DateTime newTime = istOtpTime.Add(fiveMinutes);
-                    DateTime nowDate = DateTime.UtcNow;
+                    DateTime nowDate = DateTime.Now;
                     if (newTime >= nowDate)
                     {
                         isSuccessful = true;
@@ -575,7 +575,7 @@ namespace obnora.Repositories
                     DateTime istOtpTime = DateTime.Parse(user.PhoneOTPTime.ToString());
                     TimeSpan fiveMinutes = TimeSpan.FromMinutes(5);
                     DateTime newTime = istOtpTime.Add(fiveMinutes);
-                    DateTime nowDate = DateTime.UtcNow;
+                    DateTime nowDate = DateTime.Now;
                     if (newTime >= nowDate)
                     {
                         isSuccessful = true;
