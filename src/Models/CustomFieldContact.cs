@@ -18,5 +18,6 @@ public class CustomFieldContact : BaseModel
     public int Index { get; set; }
     public ICollection<ContactCustomField>? ContactCustomFields { get; set; }
     public User? User { get; set; }
-
+    public obnora.Utils.Enums.CustomFieldFor FieldFor { get; set; }
+    public bool UpdatedStatus { get; set; }
 }

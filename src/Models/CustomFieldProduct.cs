@@ -18,4 +18,6 @@ public class CustomFieldProduct : BaseModel
     public int Index { get; set; }
     public ICollection<ProductCustomField>? ProductCustomFields { get; set; }
     public User? User { get; set; }
+    public obnora.Utils.Enums.CustomFieldFor FieldFor { get; set; }
+    public bool UpdatedStatus { get; set; }
 }

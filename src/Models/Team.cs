@@ -9,4 +9,5 @@ public class Team : BaseModel, ITimezoneAware
     public Guid? CreatedById { get; set; }
     public User? CreatedBy { get; set; }
     public ICollection<UserTeam>? UserTeams { get; set; }
+    public ICollection<User>? TeamUsers { get; set; }
 }

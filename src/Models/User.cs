@@ -68,4 +68,5 @@ public class User : BaseModel, ITimezoneAware
     public ICollection<NoteTemplate>? CreatedNoteTemplates { get; set; }
     public ICollection<Email>? CreatedEmails { get; set; }
     public ICollection<Activity>? CreatedActivities { get; set; }
+    public bool IsAvailable { get; set; } = true;
 }

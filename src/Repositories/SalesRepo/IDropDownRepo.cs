@@ -2,5 +2,5 @@ namespace obnora.Repositories.SalesRepo;
 using obnora.Utils.ResponseTypes;
 public interface IDropDownRepo
 {
-    Task<object> GetDropdownData();
+    Task<ResponseType> GetDropdownData();
 }

@@ -14,5 +14,8 @@ public enum UserStatus
     Pending,
     
     [Display(Name="Invited")]
-    Invited
+    Invited,
+
+    [Display(Name="Deleted")]
+    Deleted
 }

@@ -7,6 +7,7 @@ public static class DbInitializer
     public static void Initialize(DatabaseContext context)
     {
         context.Database.EnsureCreated();
+        UserReferences.CreateReassignProcedure(context);
 
         var existingService = context.ServiceLocks.Count();
         if (existingService == 0)

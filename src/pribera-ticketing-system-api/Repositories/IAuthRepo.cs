@@ -1,6 +1,5 @@
 using obnora.DTO.Auth;
 using obnora.DTO.Mfa;
-using obnora.DTO.VerificationCode;
 using obnora.Models;
 using obnora.Utils.ResponseTypes;
 using Google.Apis.Auth;

@@ -3,7 +3,6 @@ using obnora.DTO;
 using obnora.DTO.Global.SettingDto.User;
 using obnora.DTO.Pagination;
 using obnora.Repositories.GlobalModulesRepo.SettingsRepo;
-using obnora.Services.File.Tracker;
 using obnora.Utils.Enums;
 using obnora.Utils.ResponseTypes;
 using Microsoft.AspNetCore.Authorization;

@@ -269,7 +269,7 @@ public class NoteTemplateRepo :  INoteTemplateRepo
 
             var visbilityHelper = new GetVisibilityLevel(_context);
 
-            var visibility = await visbilityHelper.GetVisibilityAsync(authUserId, "Notes");
+            var visibility = await visbilityHelper.GetVisibilityAsync(authUserId, "NoteTemplates");
   
             var userTeamIds = new List<Guid>();
 

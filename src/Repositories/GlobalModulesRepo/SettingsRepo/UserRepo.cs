@@ -1,10 +1,8 @@
-using obnora.DTO.Global.SettingDto.Tag;
 using AutoMapper;
 using obnora.Configurations;
 using obnora.DTO.Global.SettingDto.User;
 using obnora.DTO.Pagination;
 using obnora.Models;
-using obnora.Repositories.GlobalModulesRepo.SignUp;
 using obnora.Services.Global;
 using obnora.Utils.Enums;
 using obnora.Utils.Extensions;
@@ -196,16 +194,12 @@ public partial class UserRepo : IUserRepo
         {
             var authUserId = _jwt.ExtractUserId();
 
-            int? callerAccountId = _dbContext.Users
-                            .Where(user => user.Id == authUserId)
-                            .Select(user => (int?)user.AccountId)
-                            .FirstOrDefault();
+            Guid? callerAccountId = await new ExtractParentId(_dbContext).GetParentIdAsync(authUserId); // the account is its owner
 
             User deletedUser = _dbContext.Users
                             .Include(user => user.UserTeams)
                             .Include(user => user.AssignLicenses)
-                            .Include(user => user.Account)
-                            .FirstOrDefault(user => user.Id == id && user.AccountId == callerAccountId);
+                            .FirstOrDefault(user => user.Id == id && user.ParentId == callerAccountId);
 
             if (deletedUser == null)
             {
@@ -218,7 +212,7 @@ public partial class UserRepo : IUserRepo
 
             User reassignedUser = _dbContext.Users
                             .Include(user => user.Role)
-                            .FirstOrDefault(user => user.Id == dto.ReassignedId && user.AccountId == callerAccountId);
+                            .FirstOrDefault(user => user.Id == dto.ReassignedId && (user.Id == callerAccountId || user.ParentId == callerAccountId));
 
             if(reassignedUser == null)
             {
@@ -235,9 +229,9 @@ public partial class UserRepo : IUserRepo
                                 ";
 
             await _dbContext.Database.ExecuteSqlRawAsync(sqlStatement,
-                    new MySqlConnector.MySqlParameter("deleted_user_id", deletedUser.Id),
-                    new MySqlConnector.MySqlParameter("reassigned_user_id", reassignedUser.Id),
-                    new MySqlConnector.MySqlParameter("reassigned_user_role_id", reassignedUser.RoleId));
+                    new Npgsql.NpgsqlParameter("deleted_user_id", deletedUser.Id),
+                    new Npgsql.NpgsqlParameter("reassigned_user_id", reassignedUser.Id),
+                    new Npgsql.NpgsqlParameter("reassigned_user_role_id", (object?)reassignedUser.RoleId ?? DBNull.Value));
 
             // remove the user from database
 
@@ -265,6 +259,7 @@ public partial class UserRepo : IUserRepo
                 }
             }
 
+#if STORAGE_MODULE // the storage and account parts of another product; this one keeps no files per user
             if (dto.StorageReassignedId == -1)
             {
                 // delete all files released to the storage
@@ -381,6 +376,7 @@ public partial class UserRepo : IUserRepo
                     _dbContext.Storages.Update(storage);
                 }
             }
+#endif
 
             deletedUser.Status = UserStatus.Deleted;
             deletedUser.IsAvailable = false;

@@ -3,9 +3,7 @@ using obnora.Models;
 using obnora.Configurations;
 using obnora.Utils.ResponseTypes;
 using obnora.Utils.TokenClaims;
-using obnora.DTO.Common.TableFilter;
 using obnora.Utils.Enums;
-using obnora.Services.Common.NamingValidator;
 using obnora.DTO.Sales.ConfigDto.SaleCustomFieldDto;
 using obnora.Utils.Helper;
 

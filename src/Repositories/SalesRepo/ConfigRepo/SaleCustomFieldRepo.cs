@@ -1,8 +1,5 @@
 using obnora.Configurations;
 using obnora.DTO.Sales.ConfigDto.SaleCustomFieldDto;
-using obnora.Repositories.GlobalModulesRepo.ListRepo;
-using obnora.Repositories.SalesRepo.PipelinesRepo;
-using obnora.Repositories.SalesRepo.ProductsRepo;
 using obnora.Utils.Enums;
 using obnora.Utils.Helper;
 using obnora.Utils.ResponseTypes;
@@ -15,10 +12,6 @@ public partial class SaleCustomFieldRepo(DatabaseContext context, IJwtToken jwtT
 {
     private readonly DatabaseContext _db = context;
     private readonly IJwtToken _jwtToken = jwtToken;
-    private readonly IOrganizationRepo _repo;
-    private readonly IContactRepo _contactRepo;
-    private readonly IProductRepo _productRepo;
-    private readonly IDealRepo _dealRepo;
 
     public async Task<DynamicResponseType<GetSaleCustomFieldResponseDtoMain>> GetAll(CustomFieldFor customFieldFor)
     {

@@ -1,8 +1,6 @@
 using AutoMapper;
 using obnora.Configurations;
-using obnora.DTO.CompanyDto;
 using obnora.DTO.Global.SettingDto.EventsTypeDtos;
-using obnora.DTO.TicketDto;
 using obnora.Models;
 using obnora.Utils;
 using obnora.Utils.Helper;

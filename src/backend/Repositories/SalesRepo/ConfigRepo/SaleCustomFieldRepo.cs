@@ -1,13 +1,9 @@
 #pragma warning disable
 using AutoMapper;
-using obnora.Data;
 using obnora.DTO.CommonDto;
 using obnora.DTO.Sales.ConfigDto.SaleCustomFieldDto;
-using obnora.DTO.Sales.InventoryDto.ProductDto;
-using obnora.DTO.Sales.ProcessDto.PipelineDto;
 using obnora.Models;
 using obnora.Utils.ResponseTypes;
-using obnora.Repositories.GeneralRepo;
 using obnora.Utils.Enums;
 using obnora.Utils.Helper;
 using Microsoft.EntityFrameworkCore;

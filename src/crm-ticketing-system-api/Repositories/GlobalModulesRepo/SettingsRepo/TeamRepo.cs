@@ -2,16 +2,13 @@ using obnora.Configurations;
 using obnora.DTO.Global.SettingDto.TeamDtos;
 using obnora.DTO.Pagination;
 using obnora.DTO.TeamDtos;
-using obnora.Interfaces.Repo.GlobalModulesRepo.SettingsRepo.TeamInterfaces;
 using obnora.Models;
-using obnora.Utils.ResponseFormat;
 using obnora.Utils.ResponseTypes;
 using obnora.Utils.TokenClaims;
 using Microsoft.EntityFrameworkCore;
 using obnora;
 using ILogger = Microsoft.Extensions.Logging.ILogger;
  
-using obnora.DTO.Team;
 using obnora.Utils.Helper;
 using obnora.Utils.Helper.TimezoneHelpers;
 using obnora.Repositories.GlobalModulesRepo.SettingsRepo;
@@ -322,7 +319,7 @@ namespace obnora.Repositories.GlobalModulesRepo.SettingsRepo
                 // Fetch data with projection using Select
                 var userList = await _dbContext.Users
                              
-               .Where(x => x.ParentId == parentId && (x.Status == 0 || x.Status == UserStatusMainDto.Invited))
+               .Where(x => x.ParentId == parentId && (x.Status == 0 || x.Status == Utils.Enums.UserStatus.Invited))
                .Select(role => new
                 {
                     Id = role.Id,

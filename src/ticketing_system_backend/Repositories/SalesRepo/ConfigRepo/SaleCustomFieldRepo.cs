@@ -18,6 +18,10 @@ namespace obnora.Repositories.SalesRepo.ConfigRepo
 {
     public partial class SaleCustomFieldRepo : ISaleCustomFieldRepo
     {
+        // The pieces read the context and the token service as fdt and fdu.
+        private DatabaseContext fdt => _db;
+        private IJwtToken fdu => _jwtToken;
+
         public async Task<DynamicResponseType<GetSaleCustomFieldResponseDto>> GetById(Guid customFieldId)
         {
             DynamicResponseType<GetSaleCustomFieldResponseDto> response = new();
