@@ -188,6 +188,7 @@ public class NoteTemplateRepo :  INoteTemplateRepo
 
             var findNoteTemplate = await _context.NoteTemplates
             .Include(et => et.NoteTemplateTeams)
+            .Include(et => et.UserNoteTemplateSettings)
             .Where(et => et.Id == Id &&
             ((et.AccessType == NoteTemplateAccessType.Personal && et.UserId == authUserId)
             || (et.AccessType == NoteTemplateAccessType.Shared && et.UserId == parentId)))
@@ -208,6 +209,8 @@ public class NoteTemplateRepo :  INoteTemplateRepo
             {
                 _context.NoteTemplateTeams.RemoveRange(noteTemplateTeams);
             }
+
+            _context.UserNoteTemplateSettings.RemoveRange(findNoteTemplate.UserNoteTemplateSettings!); // the users' own order of it
 
             _context.NoteTemplates.Remove(findNoteTemplate);
 

@@ -5,23 +5,22 @@ using obnora.Utils.Enums.CustomFields;
 
 namespace obnora.DTO.Sales.ConfigDto.SaleCustomFieldDto
 {
-    // GetAll fills the PascalCase trio, GetById the camelCase members; the trio keeps its own JSON names
-    // so that the two sets do not collide when serialized in camelCase.
+    // GetAll fills Id, FieldName and IsRequired, GetById the camelCase members; fieldName and isRequired
+    // are the same values under the other case, so that the JSON (camelCase) holds each name once.
     public class GetSaleCustomFieldResponseDto
     {
-        [JsonPropertyName("Id")]
         public Guid Id { get; set; }
-        [JsonPropertyName("FieldName")]
         public string? FieldName { get; set; }
-        [JsonPropertyName("IsRequired")]
         public bool IsRequired { get; set; }
 
         public Guid customFieldId { get; set; }
-        public string? fieldName { get; set; }
+        [JsonIgnore]
+        public string? fieldName { get => FieldName; set => FieldName = value; }
         public CustomFieldFor fieldFor { get; set; }
         public CustomFieldType? fieldType { get; set; }
         public SubType? subType { get; set; }
-        public bool isRequired { get; set; }
+        [JsonIgnore]
+        public bool isRequired { get => IsRequired; set => IsRequired = value; }
         public string[]? fieldMultiValue { get; set; }
         public bool isEncrypted { get; set; }
         public int? phoneCharacterLength { get; set; }
