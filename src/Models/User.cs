@@ -1,3 +1,4 @@
+using System.ComponentModel.DataAnnotations.Schema;
 using obnora.Utils.Enums;
 using obnora.Utils.Helper.TimezoneHelpers;
 using System.ComponentModel.DataAnnotations;
@@ -19,6 +20,8 @@ public class User : BaseModel, ITimezoneAware
     public User? Parent { get; set; }
     public Guid? RoleId { get; set; }
     public Role? Role { get; set; }
+    public Guid? SettingId { get; set; }
+    [ForeignKey("SettingId")]
     public UserSetting? Setting { get; set; }
     public bool IsFirstLogin { get; set; }
     public DateTime? LastAccessAt { get; set; }
@@ -68,4 +71,5 @@ public class User : BaseModel, ITimezoneAware
     public ICollection<NoteTemplate>? CreatedNoteTemplates { get; set; }
     public ICollection<Email>? CreatedEmails { get; set; }
     public ICollection<Activity>? CreatedActivities { get; set; }
+    public bool IsAvailable { get; set; } = true;
 }
