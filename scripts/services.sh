@@ -19,6 +19,12 @@ fi
 pg_ctlcluster "$PGVER" main start 2>/dev/null || true
 for i in $(seq 1 30); do pg_isready -q -h 127.0.0.1 && break; sleep 1; done
 su postgres -c "psql -q -c \"ALTER USER postgres PASSWORD '$PGPASS';\"" >/dev/null
+# every test host keeps its own pool and Hangfire workers: allow more than the default 100 connections
+if [ "$(su postgres -c "psql -tAq -c 'SHOW max_connections'")" -lt 500 ]; then
+  su postgres -c "psql -q -c 'ALTER SYSTEM SET max_connections = 500'" >/dev/null
+  pg_ctlcluster "$PGVER" main restart
+  for i in $(seq 1 30); do pg_isready -q -h 127.0.0.1 && break; sleep 1; done
+fi
 
 # Mail: postfix on 127.0.0.1:25 takes the program's mails (OTP, verification, password) for any address
 # and delivers them all to the local user "obnora" in ~obnora/Maildir (tests read them there).

@@ -13,4 +13,13 @@ public class ObnoraFactory : WebApplicationFactory<Program>
         builder.UseSetting("ConnectionStrings:DefaultConnection",
             $"Host=127.0.0.1;Port=5432;Database={Database};Username=postgres;Password=obnora");
     }
+
+    public override async ValueTask DisposeAsync()
+    {
+        await base.DisposeAsync();
+        Npgsql.NpgsqlConnection.ClearAllPools();
+        await using var connection = new Npgsql.NpgsqlConnection("Host=127.0.0.1;Port=5432;Database=postgres;Username=postgres;Password=obnora");
+        await connection.OpenAsync();
+        await new Npgsql.NpgsqlCommand($"DROP DATABASE IF EXISTS \"{Database}\" WITH (FORCE)", connection).ExecuteNonQueryAsync();
+    }
 }
