@@ -2,15 +2,11 @@ using Microsoft.EntityFrameworkCore;
 using obnora.Configurations;
 using obnora.DTO;
 using obnora.DTO.Dashboard;
-using obnora.DTO.TicketsListView;
 using obnora.Utils.Enums;
 using obnora.Utils.Helper;
-using obnora.Utils.Helper.SalesIQ;
 using obnora.Utils.Helper.TimezoneHelpers;
-using obnora.Utils.HttpClientService;
 using obnora.Utils.TokenClaims;
 using obnora.Models;
-using obnora.Utils.MsGraphAuth;
 using Hangfire;
 using VisibilityLevel = obnora.Utils.Enums.RoleEnums.VisibilityLevel;
 
@@ -18,6 +14,12 @@ namespace obnora.Repositories.Dashboard
 {
     public partial class DashboardRepo: IDashboardRepo
     {
+        private DatabaseContext ffn => _dbContext;
+        private IJwtToken ffo => _jwtToken;
+        private ITimezoneHelper ffp => _timezoneHelper;
+        private IExtractParentId ffr => _getParent;
+        private Task<Guid> GetParentIdAsync(Guid userId) => _getParent.GetParentIdAsync(userId);
+
         private async Task<List<TicketMetric>> CountDealsAndActivities(DateTime startDate, DateTime endDate, List<string>? pipelineIds, Guid userId, bool isExportingReportData = false)
         {
             string userTimezone = "America/Los_Angeles";
@@ -37,8 +39,6 @@ namespace obnora.Repositories.Dashboard
 
             IQueryable<Deal> query = ffn.Deals
                  .Include(d => d.Board)
-                     .ThenInclude(d => d.Activities)
-                         .ThenInclude(d => d.ActivityStatus)
                  .AsQueryable();
             if (pipelineIds == null || !pipelineIds.Any())
             {
@@ -122,14 +122,14 @@ namespace obnora.Repositories.Dashboard
                 new TicketMetric { Name = "Open Tickets", Count = queryForClosedTickets.Count(od=>od.Board.Name!= "Closed") },
                 new TicketMetric { Name = "On Hold Tickets", Count =queryForClosedTickets.Count(wd=>wd.Board.Name =="On Hold") },
                 new TicketMetric { Name = "Escalated Tickets", Count =queryForClosedTickets.Count(wd=>wd.Board.Name =="Escalated") },
-                new TicketMetric { Name = "Total Overdue Tickets", Count = query.Count(wd=>wd.Board.Name!="Closed" && wd.Board.ExpectedTime>0 && (EF.Functions.DateDiffHour(wd.CreatedAt,DateTime.UtcNow))>wd.Board.ExpectedTime && ((wd.CreatedAt.AddHours((double)wd.Board.ExpectedTime))>=startDate &&(wd.CreatedAt.AddHours((double)wd.Board.ExpectedTime))<= endDate)) },
-                new TicketMetric { Name = "High Priority Overdue Tickets", Count = query.Count(wd=>wd.Board.Name!="Closed" && wd.Board.ExpectedTime>0 && (EF.Functions.DateDiffHour(wd.CreatedAt,DateTime.UtcNow))>wd.Board.ExpectedTime &&((wd.CreatedAt.AddHours((double)wd.Board.ExpectedTime))>=startDate &&(wd.CreatedAt.AddHours((double)wd.Board.ExpectedTime))<= endDate)&& wd.TicketPriority==TicketPriorityStatusEnum.High) },
-                new TicketMetric { Name = "Medium Priority Overdue Tickets", Count = query.Count(wd=>wd.Board.Name!="Closed" && wd.Board.ExpectedTime>0 && (EF.Functions.DateDiffHour(wd.CreatedAt,DateTime.UtcNow))>wd.Board.ExpectedTime &&((wd.CreatedAt.AddHours((double)wd.Board.ExpectedTime))>=startDate &&(wd.CreatedAt.AddHours((double)wd.Board.ExpectedTime))<= endDate)&& wd.TicketPriority==TicketPriorityStatusEnum.Medium) },
-                new TicketMetric { Name = "Low Priority Overdue Tickets", Count = query.Count(wd=>wd.Board.Name!="Closed" && wd.Board.ExpectedTime>0 && (EF.Functions.DateDiffHour(wd.CreatedAt,DateTime.UtcNow))>wd.Board.ExpectedTime &&((wd.CreatedAt.AddHours((double)wd.Board.ExpectedTime))>=startDate &&(wd.CreatedAt.AddHours((double)wd.Board.ExpectedTime))<= endDate)&& wd.TicketPriority==TicketPriorityStatusEnum.Low) },
-                new TicketMetric { Name = "Total Not Overdue Tickets", Count = query.Count(wd=>wd.Board.Name!="Closed" &&(wd.Board.ExpectedTime==0 || wd.Board.ExpectedTime>0 &&((EF.Functions.DateDiffHour(wd.CreatedAt,DateTime.UtcNow))<wd.Board.ExpectedTime) && ((wd.CreatedAt.AddHours((double)wd.Board.ExpectedTime))>=startDate &&(wd.CreatedAt.AddHours((double)wd.Board.ExpectedTime))<= endDate))) },
-                new TicketMetric { Name = "High Priority Not Overdue Tickets", Count = query.Count(wd=> wd.Board.Name!="Closed" &&(wd.Board.ExpectedTime==0 || wd.Board.ExpectedTime>0 &&((EF.Functions.DateDiffHour(wd.CreatedAt,DateTime.UtcNow))<wd.Board.ExpectedTime) && ((wd.CreatedAt.AddHours((double)wd.Board.ExpectedTime))>=startDate &&(wd.CreatedAt.AddHours((double)wd.Board.ExpectedTime))<= endDate)) && wd.TicketPriority==TicketPriorityStatusEnum.High) },
-                new TicketMetric { Name = "Medium Priority Not Overdue Tickets", Count = query.Count(wd=>wd.Board.Name!="Closed" &&(wd.Board.ExpectedTime==0 || wd.Board.ExpectedTime>0 && ((EF.Functions.DateDiffHour(wd.CreatedAt,DateTime.UtcNow))<wd.Board.ExpectedTime) &&((wd.CreatedAt.AddHours((double)wd.Board.ExpectedTime))>=startDate &&(wd.CreatedAt.AddHours((double)wd.Board.ExpectedTime))<= endDate)) &&wd.TicketPriority==TicketPriorityStatusEnum.Medium) },
-                new TicketMetric { Name = "Low Priority Not Overdue Tickets", Count = query.Count(wd=> wd.Board.Name!="Closed" &&(wd.Board.ExpectedTime==0 || wd.Board.ExpectedTime>0 && ((EF.Functions.DateDiffHour(wd.CreatedAt,DateTime.UtcNow))<wd.Board.ExpectedTime) &&((wd.CreatedAt.AddHours((double)wd.Board.ExpectedTime))>=startDate &&(wd.CreatedAt.AddHours((double)wd.Board.ExpectedTime))<= endDate)) &&wd.TicketPriority==TicketPriorityStatusEnum.Low) },
+                new TicketMetric { Name = "Total Overdue Tickets", Count = query.Count(wd=>wd.Board.Name!="Closed" && wd.Board.ExpectedTime>0 && ((DateTime.UtcNow - wd.CreatedAt).TotalHours)>wd.Board.ExpectedTime && ((wd.CreatedAt.AddHours((double)wd.Board.ExpectedTime))>=startDate &&(wd.CreatedAt.AddHours((double)wd.Board.ExpectedTime))<= endDate)) },
+                new TicketMetric { Name = "High Priority Overdue Tickets", Count = query.Count(wd=>wd.Board.Name!="Closed" && wd.Board.ExpectedTime>0 && ((DateTime.UtcNow - wd.CreatedAt).TotalHours)>wd.Board.ExpectedTime &&((wd.CreatedAt.AddHours((double)wd.Board.ExpectedTime))>=startDate &&(wd.CreatedAt.AddHours((double)wd.Board.ExpectedTime))<= endDate)&& wd.TicketPriority==TicketPriorityStatusEnum.High) },
+                new TicketMetric { Name = "Medium Priority Overdue Tickets", Count = query.Count(wd=>wd.Board.Name!="Closed" && wd.Board.ExpectedTime>0 && ((DateTime.UtcNow - wd.CreatedAt).TotalHours)>wd.Board.ExpectedTime &&((wd.CreatedAt.AddHours((double)wd.Board.ExpectedTime))>=startDate &&(wd.CreatedAt.AddHours((double)wd.Board.ExpectedTime))<= endDate)&& wd.TicketPriority==TicketPriorityStatusEnum.Medium) },
+                new TicketMetric { Name = "Low Priority Overdue Tickets", Count = query.Count(wd=>wd.Board.Name!="Closed" && wd.Board.ExpectedTime>0 && ((DateTime.UtcNow - wd.CreatedAt).TotalHours)>wd.Board.ExpectedTime &&((wd.CreatedAt.AddHours((double)wd.Board.ExpectedTime))>=startDate &&(wd.CreatedAt.AddHours((double)wd.Board.ExpectedTime))<= endDate)&& wd.TicketPriority==TicketPriorityStatusEnum.Low) },
+                new TicketMetric { Name = "Total Not Overdue Tickets", Count = query.Count(wd=>wd.Board.Name!="Closed" &&(wd.Board.ExpectedTime==0 || wd.Board.ExpectedTime>0 &&(((DateTime.UtcNow - wd.CreatedAt).TotalHours)<wd.Board.ExpectedTime) && ((wd.CreatedAt.AddHours((double)wd.Board.ExpectedTime))>=startDate &&(wd.CreatedAt.AddHours((double)wd.Board.ExpectedTime))<= endDate))) },
+                new TicketMetric { Name = "High Priority Not Overdue Tickets", Count = query.Count(wd=> wd.Board.Name!="Closed" &&(wd.Board.ExpectedTime==0 || wd.Board.ExpectedTime>0 &&(((DateTime.UtcNow - wd.CreatedAt).TotalHours)<wd.Board.ExpectedTime) && ((wd.CreatedAt.AddHours((double)wd.Board.ExpectedTime))>=startDate &&(wd.CreatedAt.AddHours((double)wd.Board.ExpectedTime))<= endDate)) && wd.TicketPriority==TicketPriorityStatusEnum.High) },
+                new TicketMetric { Name = "Medium Priority Not Overdue Tickets", Count = query.Count(wd=>wd.Board.Name!="Closed" &&(wd.Board.ExpectedTime==0 || wd.Board.ExpectedTime>0 && (((DateTime.UtcNow - wd.CreatedAt).TotalHours)<wd.Board.ExpectedTime) &&((wd.CreatedAt.AddHours((double)wd.Board.ExpectedTime))>=startDate &&(wd.CreatedAt.AddHours((double)wd.Board.ExpectedTime))<= endDate)) &&wd.TicketPriority==TicketPriorityStatusEnum.Medium) },
+                new TicketMetric { Name = "Low Priority Not Overdue Tickets", Count = query.Count(wd=> wd.Board.Name!="Closed" &&(wd.Board.ExpectedTime==0 || wd.Board.ExpectedTime>0 && (((DateTime.UtcNow - wd.CreatedAt).TotalHours)<wd.Board.ExpectedTime) &&((wd.CreatedAt.AddHours((double)wd.Board.ExpectedTime))>=startDate &&(wd.CreatedAt.AddHours((double)wd.Board.ExpectedTime))<= endDate)) &&wd.TicketPriority==TicketPriorityStatusEnum.Low) },
                 new TicketMetric { Name = "Total Closed Tickets", Count = queryForClosedTickets.Count(wd=>wd.Board.Name =="Closed") },
                 new TicketMetric { Name = "High Priority Closed Tickets", Count = queryForClosedTickets.Count(wd=> wd.Board.Name =="Closed" && wd.TicketPriority==TicketPriorityStatusEnum.High) },
                 new TicketMetric { Name = "Medium Priority Closed Tickets", Count = queryForClosedTickets.Count(wd=> wd.Board.Name =="Closed" && wd.TicketPriority==TicketPriorityStatusEnum.Medium) },

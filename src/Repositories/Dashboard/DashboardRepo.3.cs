@@ -292,7 +292,7 @@ namespace obnora.Repositories.Dashboard
                 query = query.Where(x => x.Id == existingPipelineId);
             }
 
-            if (visibility == Utils.Enums.RoleEnums.VisibilityLevel.Created)
+            if (visibility.ToString() == "Created")
             {
                 query = query.Where(x => x.UserId == userId);
             }

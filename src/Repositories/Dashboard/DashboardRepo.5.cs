@@ -80,7 +80,7 @@ namespace obnora.Repositories.Dashboard
                                 bool isAlt = false;
                                 foreach (var item in dashboardMetrics)
                                 {
-                                    var bgColorFunc = isAlt ? (IContainer c) => c.Background(Colors.Grey.Lighten3) : (IContainer c) => c.Background(Colors.White);
+                                    Func<IContainer, IContainer> bgColorFunc = isAlt ? (IContainer c) => c.Background(Colors.Grey.Lighten3) : (IContainer c) => c.Background(Colors.White);
 
                                     table.Cell().Element(bgColorFunc).Element(CellContent).Text(item.Name);
                                     table.Cell().Element(bgColorFunc).Element(CellContent).Text(item.Count.ToString()).AlignRight();
@@ -111,7 +111,7 @@ namespace obnora.Repositories.Dashboard
 
                                 for (int i = 0; i < 3; i++)
                                 {
-                                    var bgColorFunc = (i % 2 == 0) ? (IContainer c) => c.Background(Colors.Grey.Lighten3) : (IContainer c) => c.Background(Colors.White);
+                                    Func<IContainer, IContainer> bgColorFunc = (i % 2 == 0) ? (IContainer c) => c.Background(Colors.Grey.Lighten3) : (IContainer c) => c.Background(Colors.White);
 
                                     table.Cell().Element(bgColorFunc).Element(CellContent).Text(cats[i]);
                                     table.Cell().Element(bgColorFunc).Element(CellContent).Text(counts[i].ToString()).AlignRight();
@@ -161,7 +161,7 @@ namespace obnora.Repositories.Dashboard
                                     bool isAlt = false;
                                     foreach (var item in userAvgList)
                                     {
-                                        var bgColorFunc = isAlt ? (IContainer c) => c.Background(Colors.Grey.Lighten3) : (IContainer c) => c.Background(Colors.White);
+                                        Func<IContainer, IContainer> bgColorFunc = isAlt ? (IContainer c) => c.Background(Colors.Grey.Lighten3) : (IContainer c) => c.Background(Colors.White);
 
                                         table.Cell().Element(bgColorFunc).Element(CellContent).Text(item.UserName ?? "Unknown");
                                         table.Cell().Element(bgColorFunc).Element(CellContent).Text(item.AverageResponseTime ?? "00:00");
@@ -195,7 +195,7 @@ namespace obnora.Repositories.Dashboard
                                     bool isAlt = false;
                                     for (int i = 0; i < xAxis.Count; i++)
                                     {
-                                        var bgColorFunc = isAlt ? (IContainer c) => c.Background(Colors.Grey.Lighten3) : (IContainer c) => c.Background(Colors.White);
+                                        Func<IContainer, IContainer> bgColorFunc = isAlt ? (IContainer c) => c.Background(Colors.Grey.Lighten3) : (IContainer c) => c.Background(Colors.White);
 
                                         double val = (i < revData.Count) ? revData[i] : 0;
 

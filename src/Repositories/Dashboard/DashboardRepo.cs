@@ -1,9 +1,5 @@
 using AutoMapper;
-using Azure.Core;
-using ClosedXML.Excel;
-using Google.Cloud.Storage.V1;
 using Hangfire;
-using HtmlAgilityPack;
 using Microsoft.EntityFrameworkCore;
 using System;
 using System.IdentityModel.Tokens.Jwt;
@@ -19,6 +15,9 @@ namespace obnora.Repositories.Dashboard
 {
     public partial class DashboardRepo : IDashboardRepo
     {
+        private Configurations.DatabaseContext _context => _dbContext;
+        private Utils.TokenClaims.IJwtToken _jwt => _jwtToken;
+
         public async Task<ResponseType> GetTeamAverageResponseAndResolutionTimeAsync(
             DashboardResolutionTimeRequest dto,
             Guid userId,
@@ -141,7 +140,7 @@ namespace obnora.Repositories.Dashboard
             try
             {
                 var team = await _context.Teams
-                    .Include(query => query.TeamsUsers)
+                    .Include(query => query.UserTeams)
                     .ThenInclude(query => query.User)
                     .FirstOrDefaultAsync(query => query.Id == Guid.Parse(teamId));
 
@@ -154,15 +153,14 @@ namespace obnora.Repositories.Dashboard
 
                 response.StatusCode = 200;
                 response.Message = "Team and users fetched successfully.";
-                response.Data = team.TeamsUsers
-                    .Where(query => !query.IsDeleted && query.User != null && query.User.RoleId != 1)
+                response.Data = team.UserTeams!
+                    .Where(query => query.User != null)
                     .Select(query => new DashboardTeamUserResponse
                     {
                         UserId = query.UserId,
-                        FirstName = query.User.FirstName,
-                        LastName = query.User.LastName,
-                        Avatar = query.User.Avatar,
-                        WorkTitle = query.User.WorkTitle
+                        Name = query.User!.Name,
+                        Email = query.User.Email,
+                        Designation = query.User.Designation
                     })
                     .ToList();
 
@@ -172,118 +170,6 @@ namespace obnora.Repositories.Dashboard
             {
                 response.StatusCode = 500;
                 response.Message = ex.Message;
-                return response;
-            }
-        }
-
-        public async Task<ResponseType> GetUserAverageResponseAndResolutionTimeAsync(
-            UserDashboardResolutionTimeRequest dto,
-            Guid userId,
-            bool isExportingReportData = false
-        )
-        {
-            var response = new ResponseType();
-            try
-            {
-                var tmz = "America/Los_Angeles";
-                Guid auth_user_id = userId;
-                if (!isExportingReportData)
-                {
-                    tmz = _jwt.ExtractTimezone();
-                    auth_user_id = _jwt.ExtractUserId();
-                }
-
-                var parentId = await GetParentIdAsync(auth_user_id);
-                Guid guid = parentId;
-
-                var visibilityHelper = new GetVisibilityLevel(_context);
-                var visibilityLevel = await visibilityHelper.GetVisibilityAsync(auth_user_id, "Dashboard");
-
-                var startDate = DateTime.MinValue;
-                var endDate = DateTime.MinValue;
-                var prevStartDate = DateTime.MinValue;
-                var prevEndDate = DateTime.MinValue;
-
-                if (dto.FilterBy != null)
-                {
-                    (startDate, endDate, prevStartDate, prevEndDate) = GetFilteredDates(
-                        dto.FilterBy,
-                        isExportingReportData
-                    );
-                }
-
-                if (dto.StartDate != null && dto.EndDate != null)
-                {
-                    var time = DateTime.Now;
-                    var customStartDate = new DateTime(
-                        dto.StartDate.Value.Year,
-                        dto.StartDate.Value.Month,
-                        dto.StartDate.Value.Day,
-                        time.Hour,
-                        time.Minute,
-                        time.Second
-                    );
-                    var customEndDate = dto.EndDate.Value.Date.AddDays(1).AddTicks(-1);
-                    startDate = customStartDate;
-                    endDate = customEndDate;
-
-                    (prevStartDate, prevEndDate) = GetPreviousPeriod(startDate, endDate);
-                }
-
-                var query = await _context.ManagerUsers
-                    .Include(q => q.SalesAgentUser)
-                        .ThenInclude(q => q.SalesAgentDeals)
-                            .ThenInclude(q => q.Deal)
-                    .Where(query => query.ManagerId == userId && query.SalesAgentUserId == Guid.Parse(dto.UserId))
-                    .ToListAsync();
-
-                var deal = query
-                    .Select(query => query.SalesAgentUser)
-                    .SelectMany(query => query.SalesAgentDeals)
-                    .Select(query => query.Deal)
-                    .OrderBy(query => query.Number)
-                    .ToList();
-
-                var deals = deal
-                    .Where(query => query.TicketClosedAt != null && TimeRange.IsWithinDateRange(query.CreatedAt, startDate, endDate))
-                    .ToList();
-                var responded = deal
-                    .Where(query => query.IsResponded && query.TicketCreatedAt != null)
-                    .ToList();
-                
-                var minutes = new double[] { 0, 0 };
-                if (deals.Count > 0)
-                {
-                    minutes[0] = deals
-                        .Where(ticket => ticket.TicketCreatedAt != null && ticket.TicketClosedAt != null)
-                        .Select(ticket => (ticket.TicketClosedAt!.Value - ticket.TicketCreatedAt!.Value).TotalMinutes)
-                        .DefaultIfEmpty(0)
-                        .Average();
-                }
-
-                if (responded.Count > 0)
-                {
-                    minutes[1] = responded
-                        .Where(ticket => ticket.IsResponded && ticket.FirstResponseTime != null)
-                        .Select(ticket => (ticket.FirstResponseTime!.Value - ticket.TicketCreatedAt!.Value).TotalMinutes)
-                        .DefaultIfEmpty(0)
-                        .Average();
-                }
-
-                response.StatusCode = 200;
-                response.Message = "Average response & resolution time fetched successfully.";
-                response.Data = new TeamAverageResolutionResponse()
-                {
-                    AverageResolutionTime = TimeSpan.FromMinutes(minutes[0]).ToString(@"hh\:mm\:ss"),
-                    AverageResponseTime = TimeSpan.FromMinutes(minutes[1]).ToString(@"hh\:mm\:ss"),
-                };
-
-                return response;
-            }
-            catch (Exception ex)
-            {
-                response.StatusCode = 500;
-                response.Message = ex.InnerException != null ? ex.InnerException.Message : ex.Message;
                 return response;
             }
         }

@@ -116,7 +116,7 @@ namespace obnora.Services
                     var dashboardResponse = await _dashboardRepo.GetDashboardData(
                         connection.Filters, 
                         connection.UserId, 
-                        isDateTimeConvert: false);
+                        false);
 
                     if (dashboardResponse.StatusCode != 200 || dashboardResponse.Data == null)
                     {

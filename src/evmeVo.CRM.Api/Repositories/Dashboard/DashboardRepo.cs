@@ -1,9 +1,7 @@
 using obnora.Configurations;
 using obnora.DTO.Dashboard;
-using obnora.DTO.UserConfig;
 using obnora.Models;
 using obnora.Utils;
-using obnora.Utils.AccessHistoryConfig;
 using obnora.Utils.Enums;
 using obnora.Utils.Enums.Dashboard;
 using obnora.Utils.Helper;

@@ -1,5 +1,5 @@
-using obnora.Data;
 using obnora.DTO;
+using obnora.DTO.Dashboard;
 using obnora.Models;
 using obnora.Utils.Enums.Dashboard;
 using obnora.Utils.Helper;
@@ -14,8 +14,11 @@ namespace obnora.Repositories.Dashboard
 {
     public partial class DashboardRepo : IDashboardRepo
     {
+        private Utils.TokenClaims.IJwtToken httpContextAccessor => _jwtToken;
+        private Configurations.DatabaseContext context => _dbContext;
+
         #region Get User Dashboard Resolution Time
-        public async Task<ResponseType> GetUserDashboardResolutionTimeAsync(UserDashboardResolutionTimeRequest dto, Guid userId, bool isExportingReportData = false)
+        public async Task<ResponseType> GetUserAverageResponseAndResolutionTimeAsync(UserDashboardResolutionTimeRequest dto, Guid userId, bool isExportingReportData = false)
         {
             ResponseType response = new ResponseType();
 

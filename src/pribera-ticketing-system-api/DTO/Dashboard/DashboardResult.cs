@@ -1,6 +1,5 @@
 using obnora.Models;
 using FluentValidation.Results;
-using Microsoft.Graph.Models;
 
 namespace obnora.DTO.Dashboard
 {

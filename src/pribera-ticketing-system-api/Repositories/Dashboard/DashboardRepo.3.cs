@@ -1,13 +1,10 @@
-using DocumentFormat.OpenXml.Bibliography;
 using obnora.DTO.Dashboard;
 using obnora.Models;
-using obnora.Repositories.JWT;
 using obnora.Utils.Enums.Dashboard;
 using obnora.Utils.Enums;
 using obnora.Utils.Helper;
 using obnora.Utils.ResponseTypes;
 using System.Linq;
-using obnora.Repositories.Timezone;
 using obnora.DTO.Pagination;
 using Microsoft.EntityFrameworkCore;
 
@@ -15,6 +12,9 @@ namespace obnora.Repositories.Dashboard
 {
     public partial class DashboardRepo : IDashboardRepo
     {
+        private IExtractParentId userRepository => _getParent;
+        private Utils.Helper.TimezoneHelpers.ITimezoneHelper timezoneHelper => _timezoneHelper;
+
         public async Task<ResponseType> FetchKPIDetailData(DashboardKPIDetailDto dto, PaginationFilter paginationFilter)
         {
             try
@@ -48,9 +48,9 @@ namespace obnora.Repositories.Dashboard
 
                 #region FILTER DEALS BY USER JWT TOKEN
 
-                var userTimezone = httpContextAccessor.HttpContext.ExtractTimezone();
+                var userTimezone = httpContextAccessor.ExtractTimezone();
 
-                var authUserId = httpContextAccessor.HttpContext.ExtractUserId();
+                var authUserId = httpContextAccessor.ExtractUserId();
                 var parentId = await userRepository.GetParentIdAsync(authUserId);
 
                 var visibility = new GetVisibilityLevel(context);
@@ -158,14 +158,14 @@ namespace obnora.Repositories.Dashboard
                     case DashboardKPI.TotalOverdueTickets:
                         deals = deals.Where(wd => wd.Board.Name != "Closed"
                                                     && wd.Board.ExpectedTime > 0
-                                                    && EF.Functions.DateDiffHour(wd.CreatedAt, DateTime.UtcNow) > wd.Board.ExpectedTime
+                                                    && (DateTime.UtcNow - wd.CreatedAt).TotalHours > wd.Board.ExpectedTime
                                                     && wd.CreatedAt.AddHours(Convert.ToDouble(wd.Board.ExpectedTime)) >= currentStartDate
                                                     && wd.CreatedAt.AddHours(Convert.ToDouble(wd.Board.ExpectedTime)) <= currentEndDate);
                         break;
                     case DashboardKPI.HighPriorityOverdueTickets:
                         deals = deals.Where(wd => wd.Board.Name != "Closed"
                                                     && wd.Board.ExpectedTime > 0
-                                                    && EF.Functions.DateDiffHour(wd.CreatedAt, DateTime.UtcNow) > wd.Board.ExpectedTime
+                                                    && (DateTime.UtcNow - wd.CreatedAt).TotalHours > wd.Board.ExpectedTime
                                                     && wd.CreatedAt.AddHours(Convert.ToDouble(wd.Board.ExpectedTime)) >= currentStartDate
                                                     && wd.CreatedAt.AddHours(Convert.ToDouble(wd.Board.ExpectedTime)) <= currentEndDate
                                                     && (int)wd.TicketPriority == (int)TicketPriorityStatusEnum.High);
@@ -173,7 +173,7 @@ namespace obnora.Repositories.Dashboard
                     case DashboardKPI.MediumPriorityOverdueTickets:
                         deals = deals.Where(wd => wd.Board.Name != "Closed"
                                                     && wd.Board.ExpectedTime > 0
-                                                    && EF.Functions.DateDiffHour(wd.CreatedAt, DateTime.UtcNow) > wd.Board.ExpectedTime
+                                                    && (DateTime.UtcNow - wd.CreatedAt).TotalHours > wd.Board.ExpectedTime
                                                     && wd.CreatedAt.AddHours(Convert.ToDouble(wd.Board.ExpectedTime)) >= currentStartDate
                                                     && wd.CreatedAt.AddHours(Convert.ToDouble(wd.Board.ExpectedTime)) <= currentEndDate
                                                     && (int)wd.TicketPriority == (int)TicketPriorityStatusEnum.Medium);
@@ -181,7 +181,7 @@ namespace obnora.Repositories.Dashboard
                     case DashboardKPI.LowPriorityOverdueTickets:
                         deals = deals.Where(wd => wd.Board.Name != "Closed"
                                                     && wd.Board.ExpectedTime > 0
-                                                    && EF.Functions.DateDiffHour(wd.CreatedAt, DateTime.UtcNow) > wd.Board.ExpectedTime
+                                                    && (DateTime.UtcNow - wd.CreatedAt).TotalHours > wd.Board.ExpectedTime
                                                     && wd.CreatedAt.AddHours(Convert.ToDouble(wd.Board.ExpectedTime)) >= currentStartDate
                                                     && wd.CreatedAt.AddHours(Convert.ToDouble(wd.Board.ExpectedTime)) <= currentEndDate
                                                     && (int)wd.TicketPriority == (int)TicketPriorityStatusEnum.Low);
@@ -190,7 +190,7 @@ namespace obnora.Repositories.Dashboard
                         deals = deals.Where(wd => wd.Board.Name != "Closed"
                                                     && (wd.Board.ExpectedTime == 0
                                                         || (wd.Board.ExpectedTime > 0
-                                                            && EF.Functions.DateDiffHour(wd.CreatedAt, DateTime.UtcNow) < wd.Board.ExpectedTime
+                                                            && (DateTime.UtcNow - wd.CreatedAt).TotalHours < wd.Board.ExpectedTime
                                                             && wd.CreatedAt.AddHours(Convert.ToDouble(wd.Board.ExpectedTime)) >= currentStartDate.Date
                                                             && wd.CreatedAt.AddHours(Convert.ToDouble(wd.Board.ExpectedTime)) <= currentEndDate.Date)));
                         break;
@@ -198,7 +198,7 @@ namespace obnora.Repositories.Dashboard
                         deals = deals.Where(wd => wd.Board.Name != "Closed"
                                                     && (wd.Board.ExpectedTime == 0
                                                         || (wd.Board.ExpectedTime > 0
-                                                            && EF.Functions.DateDiffHour(wd.CreatedAt, DateTime.UtcNow) < wd.Board.ExpectedTime
+                                                            && (DateTime.UtcNow - wd.CreatedAt).TotalHours < wd.Board.ExpectedTime
                                                             && wd.CreatedAt.AddHours(Convert.ToDouble(wd.Board.ExpectedTime)) >= currentStartDate
                                                             && wd.CreatedAt.AddHours(Convert.ToDouble(wd.Board.ExpectedTime)) <= currentEndDate))
                                                     && (int)wd.TicketPriority == (int)TicketPriorityStatusEnum.High);
@@ -207,7 +207,7 @@ namespace obnora.Repositories.Dashboard
                         deals = deals.Where(wd => wd.Board.Name != "Closed"
                                                     && (wd.Board.ExpectedTime == 0
                                                         || (wd.Board.ExpectedTime > 0
-                                                            && EF.Functions.DateDiffHour(wd.CreatedAt, DateTime.UtcNow) < wd.Board.ExpectedTime
+                                                            && (DateTime.UtcNow - wd.CreatedAt).TotalHours < wd.Board.ExpectedTime
                                                             && wd.CreatedAt.AddHours(Convert.ToDouble(wd.Board.ExpectedTime)) >= currentStartDate
                                                             && wd.CreatedAt.AddHours(Convert.ToDouble(wd.Board.ExpectedTime)) <= currentEndDate))
                                                     && (int)wd.TicketPriority == (int)TicketPriorityStatusEnum.Medium);
@@ -216,7 +216,7 @@ namespace obnora.Repositories.Dashboard
                         deals = deals.Where(wd => wd.Board.Name != "Closed"
                                                     && (wd.Board.ExpectedTime == 0
                                                         || (wd.Board.ExpectedTime > 0
-                                                            && EF.Functions.DateDiffHour(wd.CreatedAt, DateTime.UtcNow) < wd.Board.ExpectedTime
+                                                            && (DateTime.UtcNow - wd.CreatedAt).TotalHours < wd.Board.ExpectedTime
                                                             && wd.CreatedAt.AddHours(Convert.ToDouble(wd.Board.ExpectedTime)) >= currentStartDate
                                                             && wd.CreatedAt.AddHours(Convert.ToDouble(wd.Board.ExpectedTime)) <= currentEndDate))
                                                     && (int)wd.TicketPriority == (int)TicketPriorityStatusEnum.Low);

@@ -7,9 +7,7 @@ using obnora.DTO.Dashboard;
 using Microsoft.EntityFrameworkCore;
 using obnora.Models;
 using obnora.Utils.Helper.TimezoneHelpers;
-using static Google.Apis.Util.Utilities;
 using obnora.Utils.Enums.Dashboard;
-using obnora.DTO.Common;
 using obnora.Utils.Enums.RoleEnums;
 using obnora.Utils.Helper;
 
@@ -17,6 +15,10 @@ namespace obnora.Repositories.Dashboard
 {
     public partial class DashboardRepo : IDashboardRepo
     {
+        private Utils.TokenClaims.IJwtToken _JwtToken => _jwtToken;
+        private IExtractParentId _extractParentId => _getParent;
+        private ITimezoneHelper _timezoneService => _timezoneHelper;
+
         private async Task<List<DealsByUserResponseDto>> GetDealsByUser(DateTime startDate, DateTime endDate, string userTeamId)
         {
             var userTimezone = _JwtToken.ExtractTimezone();

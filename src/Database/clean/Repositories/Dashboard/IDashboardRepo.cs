@@ -9,15 +9,15 @@ namespace obnora.Repositories.Dashboard
 {
     public interface IDashboardRepo
     {
-        Task<ResponseType> GetDashboardData(DashboardFilteringDto dto, Guid userId, bool isExportingReportsData = false);
+        Task<ResponseType> GetDashboardData(DashboardFilteringDto dto, Guid userId = default, bool isExportingReportsData = false);
         Task<ResponseType> GetKPIDetails(PaginationFilter paginationFilter, DashboardKPIDetailDto dto);
-        Task<ResponseType> GetTeamAverageResponseAndResolutionTimeAsync(DashboardResolutionTimeRequest dto, Guid userId, bool isExportingReportData = false);
+        Task<ResponseType> GetTeamAverageResponseAndResolutionTimeAsync(DashboardResolutionTimeRequest dto, Guid userId = default, bool isExportingReportData = false);
         Task<ResponseType> GetTeamUsersAsync(string teamId);
-        Task<ResponseType> GetUserAverageResponseAndResolutionTimeAsync(UserDashboardResolutionTimeRequest dto, Guid userId, bool isExportingReportData = false);
+        Task<ResponseType> GetUserAverageResponseAndResolutionTimeAsync(UserDashboardResolutionTimeRequest dto, Guid userId = default, bool isExportingReportData = false);
         Task<ResponseType> GetPipelinesAndChildPipelines(string userTeamId);
         Task<ResponseType> GetStagesByPipeline(string pipelineId);
         Task<ResponseType> GetPipelineStats(DashboardFilteringDto dto);
-        Task<ResponseType> GetUsersRevenue(DashboardFilteringDto dto, Guid userId, bool isExportingReportData = false);
+        Task<ResponseType> GetUsersRevenue(DashboardFilteringDto dto, Guid userId = default, bool isExportingReportData = false);
 
         #region Not Posted API
 
@@ -26,7 +26,7 @@ namespace obnora.Repositories.Dashboard
 
         //Emails charts
         Task<ResponseType> GetEmailKpisAsync(EmailKpiDto emailKpiDto);
-        Task<ResponseType> OpenTicketByPriorityAsync(OpenTicketByPriorityDto dto, Guid userId, bool isExportingReportData = false);
+        Task<ResponseType> OpenTicketByPriorityAsync(OpenTicketByPriorityDto dto, Guid userId = default, bool isExportingReportData = false);
         Task<ResponseType> GetEmailClosedKpisAsync(EmailKpiDto emailKpiDto);
         Task<ResponseType> GetEmailAnalysisKpisAsync(EmailKpiDto emailKpiDto);
         Task<ResponseType> GetEmailDDLAsync();

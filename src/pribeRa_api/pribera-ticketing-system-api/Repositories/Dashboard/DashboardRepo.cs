@@ -5,20 +5,11 @@ using obnora.Utils.ResponseTypes;
 using System;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
-using obnora.Entities.Organizations;
-using obnora.Entities.Deal;
 using obnora.Utils.Helper;
-using obnora.Entities.Branch;
-using obnora.Utils.Enums.Activity;
-using obnora.Entities.Pipeline;
-using obnora.Utils.Enums.Deals;
-using obnora.Utils.Generators;
-using obnora.Entities.GroupPipeline;
 using obnora.DTO.Dashboard;
 using obnora.DTO.Pagination;
 using obnora.Utils.Enums.Dashboard;
 using Microsoft.Extensions.Logging;
-using obnora.Utils.Enums.DealDiscussionEnums;
 using System.Text.RegularExpressions;
 
 namespace obnora.Repositories.Dashboard
@@ -257,21 +248,20 @@ namespace obnora.Repositories.Dashboard
 
         private async Task<List<SingleStageStatsDto>> GetSingleStageStats(string boardId, string pipelineId, DateTime startDate, DateTime endDate)
         {
-            var stages = await _dbContext.Stages.Where(x => x.Pipeline!.BoardId!.ToString() == boardId && 
-                                                            x.PipelineId!.ToString() == pipelineId)
+            var stages = await _dbContext.Boards.Where(x => x.Id.ToString() == boardId && x.PipelineId.ToString() == pipelineId)
                 .ToListAsync();
 
             var stageDtos = new List<SingleStageStatsDto>();
             foreach (var stage in stages)
             {
                 // Get all pipelines for each board
-                var singleStageStats = await _dbContext.Stages
+                var singleStageStats = await _dbContext.Boards
                     .Where(x => x.CreatedAt >= startDate &&
                                 x.UpdatedAt <= endDate && 
                                 x.Id == stage.Id)
                     .Select(stage => new SingleStageStatsDto
                     {
-                        StageName = stage.StageName!,
+                        StageName = stage.Name!,
                         DealsCount = stage.Deals == null ? 0 : stage.Deals.Count,
                         CreatedDate = stage.CreatedAt.ToString(),
                         UpdatedDate = stage.UpdatedAt.ToString(),
@@ -289,7 +279,7 @@ namespace obnora.Repositories.Dashboard
                 {
                     var emptyStageStats = new SingleStageStatsDto
                     {
-                        StageName = stage.StageName!,
+                        StageName = stage.Name!,
                         DealsCount = 0,
                         CreatedDate = stage.CreatedAt.ToString(),
                         UpdatedDate = stage.UpdatedAt.ToString(),
@@ -307,7 +297,7 @@ namespace obnora.Repositories.Dashboard
         {
             var pipeline = await _dbContext.Pipelines
                 .Where(x => x.Id == Guid.Parse(pipelineId))
-                .Include(x => x.Stages)
+                .Include(x => x.Boards!)
                 .ThenInclude(x => x.Deals)
                 .FirstOrDefaultAsync();
 
@@ -315,20 +305,8 @@ namespace obnora.Repositories.Dashboard
                 throw new InvalidOperationException($"Pipeline with ID {pipelineId} not found.");
 
             // Query all stages with their corresponding creation dates
-            var stagesWithCreationDates = await (from s in _dbContext.Stages
-                                                 where s.PipelineId == pipeline.Id
-                                                 join sp in _dbContext.StagePipeline
-                                                 on s.Id equals sp.StageId
-                                                 join p in _dbContext.Pipelines
-                                                 on sp.PipelineId equals p.Id
-                                                 where sp.CreatedAt >= startDate && sp.CreatedAt <= endDate
-                                                 select new
-                                                 {
-                                                     Stage = s,
-                                                     CreatedDate = sp.CreatedAt,
-                                                     UpdatedDate = sp.UpdatedAt
-                                                 })
-            .ToListAsync();
+            var stagesWithCreationDates = pipeline.Boards!.Where(b => b.CreatedAt >= startDate && b.CreatedAt <= endDate)
+                .Select(b => new { Stage = new { StageName = b.Name, b.Deals }, CreatedDate = b.CreatedAt, UpdatedDate = b.UpdatedAt }).ToList();
 
             // Group stages by creation date and project into PipelineStatsDto
             var groupedStages = stagesWithCreationDates
@@ -399,80 +377,6 @@ namespace obnora.Repositories.Dashboard
                 {
                     StatusCode = 500,
                     Message = ex.InnerException?.Message ?? ex.Message
-                };
-            }
-        }
-
-        public async Task<ResponseType> GetKPIDetails(PaginationFilter paginationFilter, DashboardKPIDetailDto dto)
-        {
-            try
-            {
-                string userTimezone = _jwtToken.ExtractTimezone();
-
-                DateTime currentStartDate = DateTime.MinValue;
-                DateTime currentEndDate = DateTime.MinValue;
-                DateTime previousStartDate = DateTime.MinValue;
-                DateTime previousEndDate = DateTime.MinValue;
-
-                DateTime startDate, endDate;
-                DateTime startDateTime, endDateTime;
-
-                if (dto.FilterBy != null)
-                {
-                    (currentStartDate, currentEndDate, previousStartDate, previousEndDate) = GetFilteredDates(dto.FilterBy!.Value);
-
-                    currentStartDate = _timezoneHelper.ConvertToUtc(currentStartDate, userTimezone);
-                    currentEndDate = _timezoneHelper.ConvertToUtc(currentEndDate, userTimezone);
-
-                    previousStartDate = _timezoneHelper.ConvertToUtc(previousStartDate, userTimezone);
-                    previousEndDate = _timezoneHelper.ConvertToUtc(previousEndDate, userTimezone);
-                }
-
-                if (dto.StartDate != null)
-                {
-                    if (dto.EndDate != null)
-                    {
-                        startDate = DateTime.Now;
-                        startDateTime = new DateTime(dto.StartDate.Value.Year, dto.StartDate.Value.Month, dto.StartDate.Value.Day,
-                                          startDate.Hour, startDate.Minute, startDate.Second);
-                        endDateTime = (dto.EndDate.Value).Date.AddDays(1).AddTicks(-1);
-
-                        currentStartDate = startDateTime;
-                        currentEndDate = endDateTime;
-
-                        var duration = (dto.EndDate - dto.StartDate).Value.TotalDays;
-
-                        currentStartDate = _timezoneHelper.ConvertToUtc(currentStartDate, userTimezone);
-                        currentEndDate = _timezoneHelper.ConvertToUtc(currentEndDate, userTimezone);
-
-                        previousStartDate = _timezoneHelper.ConvertToUtc(previousStartDate, userTimezone);
-                        previousEndDate = _timezoneHelper.ConvertToUtc(previousEndDate, userTimezone);
-                    }
-                }
-
-                switch (dto.Entity!.Value)
-                {
-                    case DashboardSection.Sales:
-                        var salesResult = await GetSalesKPIs(dto.Section!.Value, dto.EntityName, currentStartDate, currentEndDate);
-                        return salesResult;
-                    case DashboardSection.CustomerSupport:
-                        var ticketResult = await GetCustomerSupportKPIs(paginationFilter, dto.Section!.Value, dto.EntityName, currentStartDate, currentEndDate);
-                        return ticketResult;                   
-                }
-
-                return new ResponseType
-                {
-                    StatusCode = 404,
-                    Message = "No data found."
-                };
-            }
-            catch (Exception ex)
-            {
-                return new ResponseType
-                {
-                    StatusCode = 500,
-                    Message = ex.InnerException?.Message ?? ex.Message,
-                    Data = null
                 };
             }
         }
