@@ -206,7 +206,8 @@ namespace obnora.Repositories.Dashboard
                 {
             new { Date = d.CreatedAt, Deal = d },
             new { Date = d.UpdatedAt, Deal = d }
-                });
+                })
+                .DistinctBy(s => (s.Date.Date, s.Deal.Id)); // a deal made and changed on one day counts once
 
             // 5. Group by date (day level) and calculate revenue per day
             var groupedRevenue = snapshots
