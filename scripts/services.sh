@@ -42,6 +42,11 @@ postconf -e "inet_interfaces = 127.0.0.1" "inet_protocols = ipv4" "myhostname = 
 if postfix status >/dev/null 2>&1; then postfix reload >/dev/null 2>&1 || true; else postfix start >/dev/null 2>&1 || true; fi
 for i in $(seq 1 20); do (exec 3<>/dev/tcp/127.0.0.1/25) 2>/dev/null && break; sleep 0.5; done
 
+# The PDF stand-in (stubs/QuestPDF) draws with the DejaVu fonts.
+if [ ! -d /usr/share/fonts/truetype/dejavu ]; then
+  apt-get update -qq && apt-get install -y -qq fonts-dejavu-core >/dev/null
+fi
+
 # Google Cloud Storage stand-in (stubs/GoogleCloudStorage/gcs_stub.py) on 127.0.0.1:4443, objects on disk,
 # with the stand-in service-account file that GoogleCloudStorage:GCPStorageAuthFile names.
 STUBS="${OBNORA_STUBS_DIR:-/tmp/obnora-stubs}"
