@@ -23,3 +23,8 @@ public class ObnoraFactory : WebApplicationFactory<Program>
         await new Npgsql.NpgsqlCommand($"DROP DATABASE IF EXISTS \"{Database}\" WITH (FORCE)", connection).ExecuteNonQueryAsync();
     }
 }
+
+// Hangfire's JobStorage.Current and the dashboard hub's subscriptions are static, one per process:
+// classes that use them run alone, after the others, on their own host.
+[CollectionDefinition("Statics", DisableParallelization = true)]
+public class StaticsCollection;

@@ -9,6 +9,7 @@ using static obnora.Tests.Http;
 namespace obnora.Tests.Dashboard;
 
 // DashboardController, DashboardHub (with DashboardChangeNotificationService) and TicketCreationHub.
+[Collection("Statics")]
 public class DashboardTests(ObnoraFactory f) : IClassFixture<ObnoraFactory>
 {
     private record Seed(Signed Admin, Signed Member, Guid P1, Guid P2, Guid Team, Guid Open, Guid Won);
