@@ -6,4 +6,6 @@ public class EmailSignature : BaseModel
     public Email? Email { get; set; }
     public Guid? CreatedById { get; set; }
     public User? CreatedBy { get; set; }
+    public string Name { get; set; } = string.Empty;
+    public string Signature { get; set; } = string.Empty;
 }

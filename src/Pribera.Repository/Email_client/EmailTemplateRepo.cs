@@ -400,6 +400,7 @@ namespace obnora.Repositories.Emails
             try
             {
                 var template = await _context.EmailTemplates.Include(et => et.EmailTemplateTeams)
+                                    .Include(et => et.UserEmailTemplateSettings)
                                     .FirstOrDefaultAsync(et => et.Id == Id);
                 if (template is null)
                 {
@@ -416,6 +417,7 @@ namespace obnora.Repositories.Emails
                     _context.EmailTemplateTeams.RemoveRange(teams);
                 }
 
+                _context.UserEmailTemplateSettings.RemoveRange(template.UserEmailTemplateSettings!); // the users' own order of it
                 _context.EmailTemplates.Remove(template);
                 await _context.SaveChangesAsync();
                 await transaction.CommitAsync();

@@ -89,7 +89,7 @@ namespace obnora.Controllers
         [HttpGet("all")]
         public async Task<ActionResult> GetAll([FromQuery] SearchPage searchPage,
              [FromQuery] SurveyType surveyType,
-             [FromQuery] string token)
+             [FromQuery] string? token)
         {
 
             var data = await surveyService.GetAll(surveyType, searchPage, string.IsNullOrEmpty(token) ? string.Empty : token);
