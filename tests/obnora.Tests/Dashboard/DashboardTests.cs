@@ -58,7 +58,7 @@ public class DashboardTests(ObnoraFactory f) : IClassFixture<ObnoraFactory>
         var (status, body) = await c.Send(Post, "/api/dashboard/get-deals-activities-count", Range(new[] { s.P1.ToString() }));
         Assert.Equal((200, 4, 3, 1), (status, Metric(body, "Total Tickets"), Metric(body, "Open Tickets"), Metric(body, "Total Closed Tickets")));
         Assert.Equal(1, Metric((await c.Send(Post, "/api/dashboard/get-deals-activities-count", Range(new[] { s.P2.ToString() }))).Body, "Total Tickets"));
-        var from = DateTime.UtcNow.AddDays(-1).ToString("yyyy-MM-dd"); var to = DateTime.UtcNow.AddDays(1).ToString("yyyy-MM-dd");
+        var from = DateTime.UtcNow.AddDays(-2).ToString("yyyy-MM-dd"); var to = DateTime.UtcNow.AddDays(1).ToString("yyyy-MM-dd"); // the start takes the time of day of now
         (status, body) = await c.Send(Get, $"/api/dashboard/get-kpi-details?KPI=OpenTickets&PipelineIds={s.P1}&StartDate={from}&EndDate={to}");
         Assert.Equal((200, 3), (status, body.GetProperty("data").GetProperty("records")[0].GetProperty("count").GetInt32()));
         (status, body) = await c.Send(Post, "/api/dashboard/open-tickets-by-priority", Range(new[] { s.P1.ToString() }));
