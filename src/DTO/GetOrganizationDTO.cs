@@ -7,7 +7,7 @@ namespace obnora.DTO
     {
         public Guid? Id { get; set; }
         public Guid? UserId { get; set; }
-        public Guid CreatedById { get; set; }
+        public Guid? CreatedById { get; set; }
         public string? CreatedByName { get; set; }
         public String? Name { get; set; }
         public string? Email { get; set; }

@@ -20,7 +20,7 @@ namespace obnora.Controllers.GlobalModules.List
         }
 
         [HttpPut("{id:guid}")]
-        public async Task<IActionResult> UpdateAttachmentAsync(Guid id, AttachmentUpdateDto dto)
+        public async Task<IActionResult> UpdateAttachmentAsync(Guid id, [FromForm] AttachmentUpdateDto dto)
         {
             ResponseType response = await _repo.UpdateAttachmentAsync(id, dto);
             return StatusCode(response.StatusCode, response);

@@ -44,7 +44,7 @@ namespace obnora.Repositories.GlobalModulesRepo.Attachments
                 if (dto.File.Name != attachment.FileName)
                 {
                     var filePath = $"{_configuration["FilePaths:DealAttachments"]}/{dto.File.FileName}";
-                    await _storageService.DeleteAsync(attachment.FileName);
+                    await _storageService.DeleteAsync(attachment.FilePath);
                     dynamic statusUpload = await _storageService.UploadAsync(dto.File, filePath);
                     if (statusUpload.StatusCode != 200)
                     {
@@ -129,7 +129,7 @@ namespace obnora.Repositories.GlobalModulesRepo.Attachments
                     return response;
                 }
 
-                await _storageService.DeleteAsync(attachment.FileName);
+                await _storageService.DeleteAsync(attachment.FilePath);
                 _context.Attachments.Remove(attachment);
                 await _context.SaveChangesAsync();
 

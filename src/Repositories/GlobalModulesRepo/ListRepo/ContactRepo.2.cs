@@ -1,26 +1,21 @@
 using obnora.DTO.Global.ListDto.ContactDtos;
 using obnora.DTO.Pagination;
-using obnora.DTO.ResponseDTOs;
-using obnora.Extensions;
 using obnora.Models;
-using obnora.Models.models_relationship;
 using obnora.Utils;
 using obnora.Utils.Enums;
+using obnora.Utils.Helper;
 using obnora.Utils.ResponseTypes;
-using obnora.Utils.UtilityServices.RedisCacheServices;
-using obnora.Utils.UtilityServices.StorageServices;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Linq.Expressions;
-using static obnora.Utils.Helper;
 
 namespace obnora.Repositories.GlobalModulesRepo.ListRepo
 {
     public partial class ContactRepo: IContactRepo
     {
-        public async Task<ResponseType> GetAllContacts(PaginationFilter paginationFilter, string? Name, string order, string sortBy, Utils.Enums.ContactEnums.ContactsFilterBy? filterBy)
+        public async Task<ResponseType> GetContacts(PaginationFilter paginationFilter, string? Name, string order, string sortBy, Utils.Enums.ContactEnums.ContactsFilterBy? filterBy)
         {
             var response = new ResponseType();
             try

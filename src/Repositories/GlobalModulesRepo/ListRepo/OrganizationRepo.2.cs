@@ -12,20 +12,12 @@ using Microsoft.IdentityModel.Tokens;
 using Microsoft.EntityFrameworkCore;
 
 using obnora.Configurations;
-using obnora.DTO.Global.CommonDto;
-using obnora.DTO.Global.AuthDtos;
 using obnora.DTO.Global.ListDto.ContactDtos;
 using obnora.DTO.Global.ListDto.OrganizationDtos;
-using obnora.DTO.Global.ListDto.CompanyDtos;
-using obnora.DTO.Global.BillingDtos;
-using obnora.DTO.Global.SubscriptionDtos;
 using obnora.Utils.TokenClaims;
 using obnora.Utils.ResponseTypes;
-using obnora.Utils.CustomFieldHandler;
 using obnora.Utils.Helper;
 using obnora.Utils.Enums.CustomFields;
-using obnora.Utils.Enums.ImportExport;
-using obnora.DTO.Global.CustomFieldDtos;
 using obnora.Models;
 
 
@@ -34,9 +26,6 @@ namespace obnora.Repositories.GlobalModulesRepo.ListRepo
 {
     public partial class OrganizationRepo : IOrganizationRepo
     {
-        private readonly DatabaseContext _context;
-        private readonly IJwtToken _jwt;
-        private readonly IAuditLogRepo _auditLogRepo;
 
         public async Task<object> AddOrganization(OrganizationDto organizationDto)
         {

@@ -3,12 +3,10 @@ using obnora.DTO;
 using obnora.DTO.Global.ListDto.ContactDtos;
 using obnora.DTO.Global.ListDto.OrganizationDtos;
 using obnora.DTO.Pagination;
-using obnora.Interfaces.GlobalModulesRepo.ListRepo;
 using obnora.Models;
 using obnora.Utils.Helper.TimezoneHelpers;
 using obnora.Utils.ResponseTypes;
 using obnora.Utils.TokenClaims;
-using ClosedXML.Excel;
 using System.Data;
 using Microsoft.EntityFrameworkCore;
 

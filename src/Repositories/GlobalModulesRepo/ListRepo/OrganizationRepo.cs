@@ -1,15 +1,10 @@
 using obnora.Configurations;
 using obnora.DTO;
-using obnora.Interfaces.ApplicationInterfaces.OrganizationInterfaces;
 using obnora.Models;
-using obnora.TransactionContext;
 using obnora.Utils;
-using obnora.Utils.File;
 using obnora.Utils.Helper;
 using obnora.Utils.Helper.TimezoneHelpers;
-using obnora.Utils.ListDataContainer;
 using obnora.Utils.ResponseTypes;
-using obnora.Utils.Sorts;
 using obnora.Utils.TokenClaims;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;

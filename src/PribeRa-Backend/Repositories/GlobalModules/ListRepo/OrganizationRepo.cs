@@ -2,7 +2,6 @@ using Microsoft.EntityFrameworkCore;
 using obnora.Configurations;
 using obnora.DTO;
 using obnora.DTO.Global.ListDto.OrganizationDtos;
-using obnora.Utils.Constants;
 using obnora.Utils.Enums;
 using obnora.Utils.Enums.OrganizationEnums;
 using obnora.Utils.TokenClaims;

@@ -1,26 +1,16 @@
-using CsvHelper;
-using CsvHelper.Configuration;
 using obnora.Configurations;
-using obnora.Constants;
-using obnora.DTO.Global.GlobalModuleDto;
-using obnora.DTO.Global.ListDto.AccountDtos;
 using obnora.DTO.Global.ListDto.ContactDtos;
 using obnora.DTO.Global.ListDto.OrganizationDtos;
 using obnora.DTO.Pagination;
 using obnora.Migrations;
 using obnora.Models;
 using obnora.Repositories.GlobalModulesRepo.ListRepo;
-using obnora.Utils.Email;
-using obnora.Utils.ExportContentDownload;
 using obnora.Utils.Helper.TimezoneHelpers;
 using obnora.Utils.ResponseTypes;
 using obnora.Utils.TokenClaims;
-using HtmlAgilityPack;
 using Microsoft.EntityFrameworkCore;
 using static obnora.DTO.SortBy.SortBy;
 using static obnora.DTO.Pagination.PaginationFilter;
-using ClosedXML.Excel;
-using obnora.Utils.LogHistoryUtil.ILogHistory;
 
 namespace obnora.Repositories.GlobalModulesRepo.ListRepo
 {

@@ -1,5 +1,4 @@
 using AutoMapper;
-using obnora.Context;
 using obnora.DTO.Global.ListDto.OrganizationDtos;
 using obnora.DTO.Pagination;
 using obnora.Models;
@@ -12,7 +11,7 @@ namespace obnora.Repositories.GlobalModulesRepo.ListRepo;
 
 public partial class OrganizationRepo : IOrganizationRepo
 {
-    public async Task<ResponseType> GetOrganizationList(PaginationFilter? paginationFilter, string? name,
+    public async Task<ResponseType> GetOrganizations(PaginationFilter? paginationFilter, string? name,
         string? order, string? sortBy, OrganizationEnums.OrganizationFilterBy? filterBy)
     {
         ResponseType response = new();

@@ -1,7 +1,6 @@
 using System;
 using System.Threading.Tasks;
 using obnora.Configurations;
-using obnora.DTO.Authentication;
 using obnora.DTO.Global.ListDto.ContactDtos;
 using obnora.DTO.Global.ListDto.OrganizationDtos;
 using obnora.Models;
@@ -13,8 +12,6 @@ using obnora.Utils.TokenClaims;
 using obnora.Utils.Helper.TimezoneHelpers;
 using Microsoft.EntityFrameworkCore;
 using obnora.DTO.Pagination;
-using HtmlAgilityPack;
-using obnora.Services.Global.AuditLog;
 namespace obnora.Repositories.GlobalModulesRepo.ListRepo
 {
     public partial class OrganizationRepo : IOrganizationRepo

@@ -2,10 +2,7 @@ using System.Dynamic;
 using System.Net.Mail;
 using obnora.Configurations;
 using obnora.DTO.Global.ListDto.OrganizationDtos;
-using obnora.DTO.Global.ListDto.TicketDtos;
 using obnora.Models;
-using obnora.Repositories.GlobalModulesRepo.ControlPanelRepo.TimeManagerRepo;
-using obnora.Repositories.GlobalRepo.GlobalMasterRepo;
 using obnora.Services;
 using obnora.Services.Global;
 using obnora.Utils.Enums.CustomFields;
@@ -568,9 +565,9 @@ namespace obnora.Repositories.GlobalModulesRepo.ListRepo
                 await transaction.CommitAsync();
 
                await _auditLogRepo.CreateAuditLog(
-                  performedByUserId: authUserId,
+                  userId: authUserId,
                   actionType: "Update",
-                  module: "Organization",
+                  category: "Organization",
                   description: $"Updated organization: {organization.Name}",
                   ipAddress: null,
                   entityType: "Organization",

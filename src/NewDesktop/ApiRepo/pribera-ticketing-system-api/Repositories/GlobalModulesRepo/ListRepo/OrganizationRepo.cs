@@ -13,7 +13,6 @@ using obnora.DTO;
 using obnora.DTO.Global.ListDto.OrganizationDtos;
 using obnora.Services.Global;
 using obnora.Utils.Enums;
-using obnora.Utils.Functions;
 using obnora.Utils.Helper;
 using obnora.Utils.Helper.TimezoneHelpers;
 using obnora.Utils.ResponseTypes;
