@@ -4,10 +4,10 @@
 GoogleCloudStorageService reaches it through the setting GoogleCloudStorage:BaseUrl (the JSON API root,
 e.g. http://127.0.0.1:4443/storage/v1/). It keeps objects on disk under DATA_DIR/<bucket>/ and serves the
 routes that Google.Cloud.Storage.V1's StorageClient calls: resumable and multipart upload, metadata and
-media download, delete; plus POST /token for the service-account credential's token_uri.
+media download, delete, GET of signed links (path style, expiry checked); plus POST /token for the service-account credential's token_uri.
 Usage: gcs_stub.py [port] [data_dir]
 """
-import base64, gzip, hashlib, json, os, sys, urllib.parse, uuid
+import base64, datetime, gzip, hashlib, json, os, sys, urllib.parse, uuid
 from email.parser import BytesParser
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 
@@ -66,6 +66,10 @@ class Handler(BaseHTTPRequestHandler):
             bucket = parts[3]
             name = "/".join(parts[5:]) if len(parts) > 5 else None
             return kind, bucket, name, q
+        # a signed link (UrlSigner, path style): /<bucket>/<object>?X-Goog-Date=..&X-Goog-Expires=..&X-Goog-Signature=..
+        if "X-Goog-Signature" in q and len(parts) >= 2:
+            expires = datetime.datetime.strptime(q["X-Goog-Date"], "%Y%m%dT%H%M%SZ") + datetime.timedelta(seconds=int(q["X-Goog-Expires"]))
+            return ("signed" if datetime.datetime.utcnow() <= expires else "expired"), parts[0], "/".join(parts[1:]), q
         return kind, None, None, q
 
     def meta(self, bucket, name):
@@ -128,8 +132,10 @@ class Handler(BaseHTTPRequestHandler):
         kind, bucket, name, q = self.route()
         if not bucket or not name or not os.path.exists(path_of(bucket, name)):
             return self.send(404, {"error": {"code": 404, "message": "No such object"}})
+        if kind == "expired":
+            return self.send(400, {"error": {"code": 400, "message": "Signed link expired"}})
         m = self.meta(bucket, name)
-        if q.get("alt") == "media":
+        if q.get("alt") == "media" or kind == "signed":
             with open(path_of(bucket, name), "rb") as f:
                 data = f.read()
             return self.send(200, data, m["contentType"], {"x-goog-hash": "crc32c=%s,md5=%s" % (m["crc32c"], m["md5Hash"])})

@@ -56,10 +56,12 @@ public class GoogleCloudStorageService : IGoogleCloudStorageService
         {
             var credential = _googleCredential.UnderlyingCredential as ServiceAccountCredential;
             var urlSigner = UrlSigner.FromServiceAccountCredential(credential);
+            // With GoogleCloudStorage:BaseUrl set (the local stand-in), the signed link points at that host.
+            var signOptions = UrlSigner.Options.FromDuration(TimeSpan.FromMinutes(timeOutInMinutes));
+            if (_options.BaseUrl != null) { var b = new Uri(_options.BaseUrl); signOptions = signOptions.WithScheme(b.Scheme).WithHost(b.Host).WithPort(b.Port); }
             var objectUrl = await urlSigner.SignAsync(
-                _options.GoogleCloudStorageBucketName,
-                fileNameToRead,
-                TimeSpan.FromMinutes(timeOutInMinutes));
+                UrlSigner.RequestTemplate.FromBucket(_options.GoogleCloudStorageBucketName).WithObjectName(fileNameToRead),
+                signOptions);
 
             _logger.LogInformation("Signed url obtained for file " + fileNameToRead);
 
