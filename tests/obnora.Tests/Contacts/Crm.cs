@@ -76,7 +76,7 @@ public static class Crm
         foreach (var (n, v) in fields) form.Add(new StringContent(v), n);
         var file = new ByteArrayContent(bytes);
         file.Headers.ContentType = new MediaTypeHeaderValue("text/plain");
-        form.Add(file, "File", fileName);
+        form.Add(file, fileName == "logo.png" ? "logo" : "File", fileName); // an organization's logo, else an attachment
         var response = await c.SendAsync(new HttpRequestMessage(method, url) { Content = form });
         var text = await response.Content.ReadAsStringAsync();
         return ((int)response.StatusCode, text.Length == 0 ? default : JsonDocument.Parse(text).RootElement.Clone());

@@ -38,11 +38,11 @@ namespace obnora.DTO.Global.ListDto.OrganizationDtos
 
         public string? expectedUsers { get; set; }
 
-        public IFormFile logo { get; set; }
+        public IFormFile? logo { get; set; }
 
-        public IList<Guid> teamIds { get; set; }
+        public IList<Guid>? teamIds { get; set; }
 
-        public IList<Guid> userIds { get; set; }
+        public IList<Guid>? userIds { get; set; }
 
         public List<UpdateCustomFields>? customFields { get; set; }
 
