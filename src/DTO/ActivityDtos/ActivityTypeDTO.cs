@@ -1,4 +1,3 @@
-using obnora.Data.Models;
 
 namespace obnora.DTO
 {

@@ -3,5 +3,6 @@ namespace obnora.Utils.Enums;
 public enum ActivityStatusType
 {
     Closed,
-    Active
+    Active,
+    Queued
 }

@@ -15,6 +15,9 @@ namespace obnora.Repositories.SalesRepo.ActivitiesRepo
 {
     public partial class ActivityRepo : IActivitiesRepo
     {
+        private IJwtToken _jwtToken => _jwt;
+        private DatabaseContext _databaseContext => _dbContext;
+
         #region filter activities
         private IQueryable<Activity> ApplyFilters(IQueryable<Activity> activitiesQuery, ActivityFilter? filterBy)
         {
@@ -74,6 +77,7 @@ namespace obnora.Repositories.SalesRepo.ActivitiesRepo
                 Guid parentId = await extractParentId.GetParentIdAsync(authUserId);
                 Guid companyId = parentId;
                 var newActivity = await CreateNewActivity(request, userTimezone, parentId);
+                if (request.userIds?.Any() == true) await AssignActivityToUsers(request.userIds, newActivity.Id);
                 //-----Log----//
                 await _activityLogsRepo.CreateActivityLog(authUserId,newActivity.Id,$"<div style='font-family: Arial, sans-serif;font-size: 14px;'>" +
                                                                                    $"  <div><span style='font-weight: 500;font-size: 16px;'>{user?.Name} created new activity</span> </div>" +
@@ -147,6 +151,7 @@ namespace obnora.Repositories.SalesRepo.ActivitiesRepo
                 return response;
                 }
                 var updateActivity = await UpdateActivityFields(activityUpdate, activity, userTimezone);
+                if (activityUpdate.userIds != null) await AssignActivityToUsers(activityUpdate.userIds, activity.Id);
                 await _activityLogsRepo.CreateActivityLog(authUserId,activity.Id, $"<div style='font-family: Arial, sans-serif;font-size: 14px;'><span style='font-weight: 500;font-size: 16px;'> " +
                                                                                 $"<div>{authUser?.Name} updated the activity</div></span>&nbsp;<div><span style='color: #666;'>Activity name</span> &nbsp;<span style='font-weight: 500;'>{activity.Name}</span></div>" +
                                                                                 $" </div>");

@@ -1,8 +1,5 @@
 using obnora.Configurations;
 using obnora.DTO;
-using obnora.DTO.OrganizationDto;
-using obnora.DTO.Request;
-using obnora.DTO.Sales.CommonDto;
 using obnora.DTO.Sales.PipelineDto.ActivityDto;
 using obnora.Models;
 using obnora.Utils;
@@ -13,7 +10,6 @@ using obnora.Utils.ResponseTypes;
 using obnora.Utils.TokenClaims;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
-using Serilog;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using Activity = obnora.Models.Activity;
@@ -23,6 +19,8 @@ namespace obnora.Repositories.SalesRepo.ActivitiesRepo
 {
     public partial class ActivityRepo : IActivitiesRepo
     {
+        private DatabaseContext _context => _dbContext;
+
         // NEW METHOD: Get Activity Statistics
         /// <summary>
         /// GET ACTIVITY STATISTICS (OVERDUE, NOT OVERDUE, OPEN, CLOSED, etc.)

@@ -15,7 +15,6 @@ using obnora.Utils.Extensions;
 using obnora.Utils.Helper;
 using obnora.Repositories.GlobalModulesRepo.ListRepo;
 using obnora.Repositories.SalesRepo.PipelinesRepo;
-using obnora.Utils.Helper.JwtHelpers;
 using obnora.Utils.Helper.TimezoneHelpers;
 using Microsoft.Extensions.Hosting;
 
@@ -39,7 +38,7 @@ namespace obnora.Repositories.SalesRepo.ActivitiesRepo
 
         public async Task<ResponseType> GetActivityById(Guid activityId)
         {
-            var response = new DynamicResponseType<Activity>();
+            var response = new ResponseType();
             try
             {
                 var existingActivity = await _dbContext.Activities.Include(a => a.User).Include(a => a.ActivityStatus).Include(a => a.CreatedBy).Include(a => a.Deal).ThenInclude(d => d!.Board).AsNoTracking().FirstOrDefaultAsync(a => a.Id == activityId);
@@ -154,25 +153,19 @@ namespace obnora.Repositories.SalesRepo.ActivitiesRepo
             var response = new DynamicResponseType<PaginatedResult<ActivitiesStatusDto>>();
             try
             {
-                if(!Guid.TryParse(_jwt.ExtractUserId()?.ToString(), out var authUserId)){
+                if(!Guid.TryParse(_jwt.ExtractUserId().ToString(), out var authUserId)){
                     response.StatusCode = 401;
                     response.Message = "Unauthorized access! Please login and try again.";
                     return response;
                 }
 
-                response.Pagination = filter;
                 
                 var extractAuthUserWithAccess = new ExtractParentId(_dbContext);
 
-                (Guid parentId, bool isMember) = await extractAuthUserWithAccess.GetParentIdWithAccessAsync(authUserId);
+                Guid parentId = await extractAuthUserWithAccess.GetParentIdAsync(authUserId);
 
 
-                if( !Guid.TryParse(_jwt.ExtractVisibility(), out var visibility))
-                {
-                    response.StatusCode = 403;
-                    response.Message = "Unauthorized access! Your Role does not have a visibility level! Please contact administrator.";
-                    return response;
-                }
+                var visibility = await new GetVisibilityLevel(_dbContext).GetVisibilityAsync(authUserId, "Activities");
 
                 var activitiesQuery = _dbContext.Activities
                         .Include(x => x.User)
@@ -207,48 +200,27 @@ namespace obnora.Repositories.SalesRepo.ActivitiesRepo
                 int maxPageSize = 10;
                 validPageSize = validPageSize > maxPageSize ? maxPageSize : validPageSize;
                 var pageList = await activitiesQuery.Skip((validPageNumber - 1) * validPageSize).Take(validPageSize).ToListAsync();
-                var errors = new List<Error>();
-                var pagedReponse = PaginatedResult<ActivitiesStatusDto>.Success(pageList.Select(x => new ActivitiesStatusDto
+                var userDateFormat = dateFormat;
+                var pagedReponse = new PaginatedResult<ActivitiesStatusDto>
                 {
-                    Id = x.Id,
-                    Name = x.Name,
-                    Date = x.Date,
-                    Priority = x.Priority,
-                    Description = x.Description,
-                    Type = x.Type,
-                    StatusId = x.ActivityStatusId,
-                    DealId = x.DealId,
-                    DealName = x.Deal?.Name,
-                    DealBoardName = x.Deal?.Board?.Name,
-                    DealWorthAmount = x.Deal?.WorthAmount,
-                    DealWorthCurrency = x.Deal?.WorthCurrency,
-                    DealContactName = x.Deal?.Contact?.FullName,
-                    DealOrgName = x.Deal?.Organization?.Name,
-                    TeamMemberCount = x.ActivityUsers.Count,
-                    CreatedBy = x.CreatedBy is null ? null : new CreatedByDto
+                    Data = pageList.Select(x => new ActivitiesStatusDto
                     {
-                        Id = x.CreatedBy.Id,
-                        FullName = $"{x.CreatedBy.FirstName} {x.CreatedBy.LastName}",
-                        ImageUrl = x.CreatedBy.ImageUrl ?? String.Empty
-                    },
-                    User = new UserLightDto
-                    {
-                        Id = x.User!.Id,
-                        FullName = $"{x.User.FirstName} {x.User.LastName}",
-                        ImageUrl = x.User.ImageUrl ?? string.Empty,
-                    },
-                    Team = new UserTeamCollection
-                    {
-                        Members = x.ActivityUsers.Take(5).Select(au => new UserLightDto
-                        {
-                            Id = au.UserId,
-                            FullName = $"{au.User.FirstName} {au.User.LastName}",
-                            ImageUrl = au.User.ImageUrl ?? string.Empty
-                        }).ToList()
-                    },
-                    CreatedAt = x.CreatedAt,
-                    UpdatedAt = x.UpdatedAt,
-                }).ToList(), totalCount, validPageNumber, validPageSize, errors);
+                        Id = x.Id,
+                        UserName = x.User?.Name,
+                        Name = x.Name,
+                        DueTime = x.DueTime,
+                        Description = x.Description,
+                        RelatedTo = x.Deal == null ? null : new RelatedToDto { PipelineId = x.Deal.Board.PipelineId, DealId = x.Deal.Id, DealName = x.Deal.Name, Stage = x.Deal.Board.Name },
+                        ClosingDate = _timezoneHelper.ConvertToLocalTime(x.Date, userTimezone).ToString(userDateFormat),
+                        ActivityDescription = x.Description,
+                        CreatedAt = _timezoneHelper.ConvertToLocalTime(x.CreatedAt, userTimezone).ToString(userDateFormat + " - " + timeFormat),
+                        UpdatedAt = _timezoneHelper.ConvertToLocalTime(x.UpdatedAt, userTimezone).ToString(userDateFormat + " - " + timeFormat),
+                        AssignedTo = x.ActivityUsers!.Select(au => new ActivityUserTeamDto { Id = au.UserId, Name = au.User!.Name }).ToList(),
+                        CreatedBy = x.CreatedBy?.Name
+                    }).ToList(),
+                    Count = totalCount,
+                    Pagination = new PaginationDetails { CurrentPage = validPageNumber, TotalPages = (int)Math.Ceiling(totalCount / (double)validPageSize), TotalCount = totalCount, HasNext = validPageNumber * validPageSize < totalCount, HasPrevious = validPageNumber > 1 }
+                };
 
                 response.Message = "Activities Fetched Successfully!";
                 response.StatusCode = 200;
@@ -298,7 +270,7 @@ namespace obnora.Repositories.SalesRepo.ActivitiesRepo
             ArgumentNullException.ThrowIfNull(paginationFilter);
             var extractParentId = new ExtractParentId(_dbContext);
             var authUserId = Guid.Parse(_jwt.ExtractUserId()!.ToString()!);
-            (Guid parentId, bool isTeam) = await extractParentId.GetParentIdWithAccessAsync(authUserId);
+            Guid parentId = await extractParentId.GetParentIdAsync(authUserId);
             var activitiesQuery = GetAllActivities(parentId);
             var feedbackResponse = await CreateTableResponse(activitiesQuery, search, sortBy, filterBy, paginationFilter);
             feedbackResponse.Pagination = paginationFilter;

@@ -1,7 +1,7 @@
 using obnora.DTO.Global.ListDto.ContactDtos;
 using obnora.DTO.Pagination;
 using obnora.DTO.Sales.ProductDto;
-using obnora.Models.Sales;
+
 using obnora.Utils.Enums;
 using obnora.Utils.ResponseTypes;
 

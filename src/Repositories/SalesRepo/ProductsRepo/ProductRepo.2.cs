@@ -1,13 +1,11 @@
-using obnora.Contexts;
+using obnora.Configurations;
 using obnora.DTO.Pagination;
 using obnora.DTO.Sales.ProductDto;
-using obnora.Utils.FileUploadService;
 using obnora.Utils.Helper;
 using obnora.Utils.Helper.TimezoneHelpers;
 using obnora.Utils.ResponseTypes;
-using obnora.Utils.ValidationService.SalesValidators.ProductValidators.AddProductValidator;
-using obnora.Utils.ValidationService.SalesValidators.ProductValidators.UpdateProductValidator;
-using obnora.Repositories.OnFilteredUserBase;
+using obnora.Utils.TokenClaims;
+using obnora.Services.Global;
 using Microsoft.EntityFrameworkCore;
 
 
@@ -15,9 +13,12 @@ using Microsoft.EntityFrameworkCore;
 namespace obnora.Repositories.SalesRepo.ProductsRepo
 {
     public partial class ProductRepo(
-        DBContext context,
-        IHttpContextAccessor httpContextAccessor,
-        IFileHandler fileHandler
+        DatabaseContext context,
+        IJwtToken httpContextAccessor,
+        ITimezoneHelper timezoneHelper,
+        IProductLogsRepo productLogsRepo,
+        IGoogleCloudStorageService storageService,
+        IConfiguration configuration
     ) : IProductRepo
     {
         public async Task<ResponseType> GetAll(string search, string sortBy, string order, PaginationFilter paginationFilter)
@@ -35,7 +36,7 @@ namespace obnora.Repositories.SalesRepo.ProductsRepo
                 {
                     products = await context.Products.AsNoTracking()
                     .Include(p => p.CreatedBy).AsNoTracking()
-                    .Include(p => p.ProductCustomFields).AsNoTracking()
+                    .Include(p => p.ProductCustomFields)
                     .ThenInclude(ocf => ocf.CustomFieldProduct)
                     .Where(p => p.UserId == parentId && p.IsDeleted == false)
                     .ToListAsync();
@@ -44,14 +45,14 @@ namespace obnora.Repositories.SalesRepo.ProductsRepo
                 {
                     products = await context.Products.AsNoTracking()
                     .Include(p => p.CreatedBy).AsNoTracking()
-                    .Include(p => p.ProductCustomFields).AsNoTracking()
+                    .Include(p => p.ProductCustomFields)
                     .ThenInclude(ocf => ocf.CustomFieldProduct)
                     .Where(p => p.CreatedById == authUserId && p.IsDeleted == false)
                     .ToListAsync();
                 }
 
                 var userCurrency = httpContextAccessor.ExtractCurrency();
-                products.ConvertDatesToLocalTime(httpContextAccessor, httpContextAccessor.ExtractTimezone()!, httpContextAccessor.ExtractDateFormat(), httpContextAccessor.ExtractTimeFormat());
+                products.ConvertDatesToLocalTime(timezoneHelper, httpContextAccessor.ExtractTimezone()!, httpContextAccessor.ExtractDateFormat(), httpContextAccessor.ExtractTimeFormat());
 
                 var result = products.Select(p => new ViewProductDTO
                 {
@@ -62,13 +63,13 @@ namespace obnora.Repositories.SalesRepo.ProductsRepo
                     Code = p.Code,
                     Name = p.Name,
                     Description = p.Description,
-                    Image = p.Image == null ? null : fileHandler.ReconstructPublicFileUrl(p.Image, DocumentType.ProfilePicture),
+                    Image = p.Image,
                     Price = p.Price,
                     Stock = p.Stock,
                     UnitPrice = p.UnitPrice,
                     EstimateId = p.EstimateId,
-                    Status = p.Status,
-                    CreatedBy = $"{p.CreatedBy.FirstName} {p.CreatedBy.LastName}"
+                    Status = p.Status.ToString(),
+                    CreatedBy = p.CreatedBy?.Name
                 }).ToList();
 
                 // Fetch ProductDisplayFields with custom fields

@@ -1,26 +1,21 @@
-using AutoMapper;
-using Azure;
-using obnora.Data;
-using obnora.Middlewares;
+using obnora.Configurations;
 using obnora.Models;
-using obnora.Models.TenantModels;
-using obnora.RequestModels;
-using obnora.Services.ProductService.ProductDTOs;
-using obnora.Utils.CustomValidation;
+using obnora.Utils.TokenClaims;
 using obnora.Utils.Enums.CustomFields;
 using obnora.Utils.Helper;
 using obnora.Utils.Helper.TimezoneHelpers;
-using obnora.Utils.HttpContextUser;
 using obnora.Utils.ResponseTypes;
 using Microsoft.EntityFrameworkCore;
-using Microsoft.EntityFrameworkCore.ChangeTracking.Internal;
 using Microsoft.EntityFrameworkCore.Storage;
-using MimeKit;
 
 namespace obnora.Repositories.SalesRepo.ProductsRepo
 {
     public partial class ProductRepo : IProductRepo
     {
+        private DatabaseContext _dbContext => context;
+        private IJwtToken _httpContextUser => httpContextAccessor;
+        private ITimezoneHelper _timezoneHelper => timezoneHelper;
+
         public async Task<ResponseType> GetProductByIdWithCustomField(Guid productId)
         {
             ResponseType response = new();

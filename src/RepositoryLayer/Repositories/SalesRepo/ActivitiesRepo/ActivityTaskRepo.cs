@@ -1,15 +1,12 @@
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using obnora.Configurations;
-using obnora.DTO.AccessControl.UserDto;
 using obnora.DTO.Pagination;
 using obnora.DTO.Sales.PipelineDto.ActivityDto;
 using obnora.Models;
-using obnora.Repositories.SalesRepo.DealRepo;
 using obnora.Utils.Helper.TimezoneHelpers;
 using obnora.Utils.ResponseTypes;
 using obnora.Utils.TokenClaims;
-using obnora.Utils.ValidationHelpers;
 
 namespace obnora.Repositories.SalesRepo.ActivitiesRepo
 {

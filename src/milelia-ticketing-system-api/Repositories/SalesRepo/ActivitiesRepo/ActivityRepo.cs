@@ -1,31 +1,26 @@
 using AutoMapper;
 using AutoMapper.QueryableExtensions;
 using obnora.Configurations;
-using obnora.DTO.Common;
-using obnora.DTO.Sales.ActivityModule;
-using obnora.DTO.Sales.CallAppDtos;
 using obnora.DTO.Sales.PipelineDto;
-using obnora.DTO.Sales.TaskDtos;
-using obnora.Environment;
 using obnora.Models;
-using obnora.Repositories.SettingsRepo.TeamMembersRepo;
-using obnora.Services.Email;
 using obnora.Utils.Enums;
 using obnora.Utils.Helper;
 using obnora.Utils.ResponseTypes;
-using obnora.Utils.Templates.EmailTemplates;
 using obnora.Utils.TokenClaims;
 using FluentValidation;
 using Hangfire;
 using Microsoft.EntityFrameworkCore;
 using Azure;
 using Azure.Core;
-using Resources = obnora.Utils.Resources;
 using System.Data;
 using Microsoft.Extensions.Options;
 namespace obnora.Repositories.SalesRepo.ActivitiesRepo;
 public partial class ActivityRepo : IActivitiesRepo
 {
+    private DatabaseContext fei => _dbContext;
+    private IJwtToken fej => _jwt;
+    private IActivityLogsRepo fek => _activityLogsRepo;
+
     #region Fetch Filter DDL (with permission filtering)
     public async Task<ResponseType> GetPipelineDealsDDL()
     {
@@ -72,6 +67,20 @@ public partial class ActivityRepo : IActivitiesRepo
                 Message = ex.InnerException?.Message ?? ex.Message
             };
         }
+    }
+    private Task<List<PipelineDealsDto>> FetchPipelinesForChildUser(Guid userId) => GetPipelineAndDealsByUserIdAsync(userId);
+
+    // The account's top pipelines with their deals and their child pipelines.
+    private async Task<List<PipelineDealsDto>> FetchPipelinesForParent(Guid parentId)
+    {
+        var pipelines = await fei.Pipelines.AsNoTracking().Where(p => p.UserId == parentId && !p.IsDeleted)
+            .Select(p => new { p.Id, p.Name, p.ParentId, Deals = p.Boards!.SelectMany(b => b.Deals!).Where(d => !d.IsDeleted).Select(d => new DealInPipelineDto { Id = d.Id, Label = d.Name }).ToList() })
+            .OrderBy(p => p.Name).ToListAsync();
+        return pipelines.Where(p => p.ParentId == null).Select(p => new PipelineDealsDto
+        {
+            Id = p.Id, Label = p.Name!, Deals = p.Deals,
+            ChildPipelines = pipelines.Where(c => c.ParentId == p.Id).Select(c => new ChildPipelineDto { Id = c.Id, Label = c.Name!, Deals = c.Deals }).ToList()
+        }).ToList();
     }
     #endregion
 

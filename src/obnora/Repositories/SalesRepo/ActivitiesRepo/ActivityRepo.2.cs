@@ -1,14 +1,16 @@
 using obnora.Models;
-using obnora.Models.Constant;
+using obnora.Utils.TokenClaims;
 using obnora.Utils.ResponseTypes;
 using obnora.Utils.Helper;
 using Microsoft.EntityFrameworkCore;
-using obnora.RequestParams;
 
 namespace obnora.Repositories.SalesRepo.ActivitiesRepo
 {
     public partial class ActivityRepo : IActivitiesRepo
     {
+        private IJwtToken _httpContextAccessor => _jwt;
+        public Task<ResponseType> GetUsersTeamsDDL() => GetJuniorUsersTeamNameOnly();
+
         public async Task<ResponseType> GetJuniorUsersTeamNameOnly()
         {
             ResponseType response = new ResponseType();

@@ -1,13 +1,8 @@
-using obnora.Data;
+using obnora.Configurations;
 using obnora.DTO;
-using obnora.Middleware;
+using obnora.DTO.Sales.PipelineDto.ActivityDto;
+using obnora.Utils.TokenClaims;
 using obnora.Models;
-using obnora.Models.MailConfig;
-using obnora.Models.MailModel;
-using obnora.Models.SettingModels;
-using obnora.Services.EmailService;
-using obnora.Static.Sales;
-using obnora.Static.Sepo;
 using obnora.Utils.Extensions;
 using obnora.Utils.Helper;
 using obnora.Utils.ResponseTypes;
@@ -19,6 +14,9 @@ namespace obnora.Repositories.SalesRepo.ActivitiesRepo
 {
     public partial class ActivityRepo : IActivitiesRepo
     {
+        private DatabaseContext context => _dbContext;
+        private IJwtToken extractUserId => _jwt;
+
         public async Task<ResponseType> GetActivityDetails(Guid activityId)
         {
             var responseType = new ResponseType();

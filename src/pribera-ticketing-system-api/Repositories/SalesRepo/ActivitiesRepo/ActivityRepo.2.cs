@@ -1,24 +1,22 @@
 using obnora.DTO;
 using obnora.DTO.Pagination;
 using obnora.Models;
-using obnora.Repositories.EmailServiceRepo.EmailService;
-using obnora.Repositories.TemplateBgcodeRepo;
-using obnora.Services.Validation.Sales.ActivityValidation;
-using obnora.Utils.DTOs;
+using obnora.Utils.Enums;
+using obnora.Utils.TokenClaims;
 using obnora.Utils.Helper;
-using obnora.Utils.Helper.Emails;
-using obnora.Utils.Helper.SignalR;
 using obnora.Utils.Helper.TimezoneHelpers;
 using Microsoft.EntityFrameworkCore;
 using System.Linq.Expressions;
-using static obnora.Utils.Enums.Enums;
-using static obnora.Utils.Enums.RoleEnums;
+using obnora.Utils.Enums.RoleEnums;
 
 namespace obnora.Repositories.SalesRepo.ActivitiesRepo
 {
     public partial class ActivityRepo : IActivitiesRepo
     {
-        public async Task<ActivityDisplayTypeResponse?> GetAllActivitiesAsync(string? filterBy, string? sortBy, PaginationFilter paginationFilter, string search)
+        private IJwtToken _user => _jwt;
+        private async Task<ActivityTableResponse> CreateTableResponse(IQueryable<Activity> activitiesQuery, string search, int? sortBy, ActivityFilter? filterBy, PaginationFilter paginationFilter) =>
+            (await GetAllActivitiesAsync(filterBy, sortBy, paginationFilter, search))!.ResponseTable;
+        public async Task<ActivityDisplayTypeResponse?> GetAllActivitiesAsync(ActivityFilter? filterBy, int? sortBy, PaginationFilter paginationFilter, string search)
         {
 
             string userTimezone = _user.ExtractTimezone();
@@ -26,8 +24,8 @@ namespace obnora.Repositories.SalesRepo.ActivitiesRepo
             string userTimeFormat = _user.ExtractTimeFormat();
             string userCurrency = _user.ExtractCurrency();
             Guid userId = _user.ExtractUserId();
-            Guid parentId = await new ExtractParentId(httpContextAccessor).GetParentIdAsync(userId);
-            VisibilityLevel visibilityLevel = await new GetVisibilityLevel(httpContextAccessor).GetVisibilityAsync(userId, nameof(VisibilityTable.Activities));
+            Guid parentId = await new ExtractParentId(_dbContext).GetParentIdAsync(userId);
+            VisibilityLevel visibilityLevel = await new GetVisibilityLevel(_dbContext).GetVisibilityAsync(userId, "Activities");
 
             
             var activitiesQuery = parentId == userId || visibilityLevel == VisibilityLevel.All ?
@@ -53,8 +51,8 @@ namespace obnora.Repositories.SalesRepo.ActivitiesRepo
                     PipelineId = a.Deal.Board.PipelineId,
                     DealId = a.Deal.Id,
                     DealName = a.Deal.Name,
-                    ClosingDate = _timezoneHelper.ConvertToLocalTime(a.Deal.ClosingDate.Value, userTimezone).ToString(userDateFormat),
-                    Amount = $"{userCurrency[0]} {a.Deal.Amount.Value.ToString("N2")}",
+                    ClosingDate = a.Deal.ClosingDate == null ? null : _timezoneHelper.ConvertToLocalTime(a.Deal.ClosingDate.Value, userTimezone).ToString(userDateFormat),
+                    Amount = a.Deal.Amount == null ? null : $"{userCurrency[0]} {a.Deal.Amount.Value.ToString("N2")}",
                     Stage = a.Deal.Board.Name,
                 } : null,
                 ClosingDate = _timezoneHelper.ConvertToLocalTime(a.Date, userTimezone).ToString(userDateFormat),

@@ -7,8 +7,10 @@ using Microsoft.EntityFrameworkCore;
 
 namespace obnora.Repositories.SalesRepo.ActivitiesRepo
 {
-    public class ActivityRepo(AppDbContext dbContext) : IActivitiesRepo
+    public partial class ActivityRepo : IActivitiesRepo
     {
+        private obnora.Configurations.DatabaseContext dbContext => _dbContext;
+
         public async Task<List<PipelineDealsDto>> GetPipelineAndDealsByUserIdAsync(Guid userId)
         {
             var parentId = await new ExtractParentId(dbContext).GetParentIdAsync(userId);
@@ -51,15 +53,16 @@ namespace obnora.Repositories.SalesRepo.ActivitiesRepo
 
             return pipelines.Select(p => new PipelineDealsDto
             {
-                PipelineId = p.Id,
-                PipelineName = p.Name,
+                Id = p.Id,
+                Label = p.Name!,
                 Deals = deals
                     .Where(d => d.PipelineId == p.Id)
-                    .Select(d => new PipelineDealDto
+                    .Select(d => new DealInPipelineDto
                     {
-                        DealName = d.Name,
-                        DealId = d.Id
-                    }).ToList()
+                        Label = d.Name,
+                        Id = d.Id
+                    }).ToList(),
+                ChildPipelines = new()
             }).ToList();
         }
     }

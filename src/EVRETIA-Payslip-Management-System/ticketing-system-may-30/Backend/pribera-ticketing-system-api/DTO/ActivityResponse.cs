@@ -29,5 +29,6 @@ namespace obnora.DTO
         public int TotalCount { get; set; }
         public int TotalPages { get; set; }
         public object Data { get; set; }
+        public obnora.DTO.Pagination.PaginationFilter? Pagination { get; set; }
     }
 }
