@@ -91,14 +91,6 @@ namespace obnora.DTO.Sales.PipelineDto.ActivityDto
 
 namespace obnora.DTO
 {
-    public class StatusDto
-    {
-        public Guid Id { get; set; }
-        public string? Name { get; set; }
-        public string? Color { get; set; }
-        public string? Type { get; set; }
-    }
-
     public class ActivitiesStatusDto
     {
         public Guid Id { get; set; }
