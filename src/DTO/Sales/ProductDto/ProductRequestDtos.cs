@@ -1,9 +1,11 @@
+using System.ComponentModel.DataAnnotations;
 using obnora.Utils.Enums;
 
 namespace obnora.DTO.Sales.ProductDto
 {
     public class ProductCreateRequestDto
     {
+        [Required]
         public string Name { get; set; } = string.Empty;
         public string? Code { get; set; }
         public string? Description { get; set; }

@@ -104,7 +104,7 @@ namespace obnora.Repositories.SalesRepo.ActivitiesRepo
                 {
                     string filePath = this._configuration["FilePaths:DealAttachments"] + "/" + dto.File.FileName;
 
-                    await this._storageService.DeleteAsync(attachment.FileName);
+                    await this._storageService.DeleteAsync(attachment.FilePath);
 
                     dynamic result = await this._storageService.UploadAsync(dto.File, filePath);
                     if (result.StatusCode != 200)
@@ -297,7 +297,7 @@ namespace obnora.Repositories.SalesRepo.ActivitiesRepo
                     };
                 }
 
-                await this._storageService.DeleteAsync(attachment.FileName);
+                await this._storageService.DeleteAsync(attachment.FilePath);
 
                 this._context.Attachments.Remove(attachment);
                 await this._context.SaveChangesAsync();

@@ -90,7 +90,7 @@ namespace obnora.Repositories.SalesRepo.ProductsRepo
                 {
                     result = result.Where(l =>
                        l.Name!.Contains(search, StringComparison.OrdinalIgnoreCase) ||
-                       l.Description!.Contains(search, StringComparison.OrdinalIgnoreCase) ||
+                       (l.Description ?? "").Contains(search, StringComparison.OrdinalIgnoreCase) ||
                        l.Price.ToString().Contains(search, StringComparison.OrdinalIgnoreCase) ||
                        l.Stock.ToString().Contains(search, StringComparison.OrdinalIgnoreCase) ||
                        l.UnitPrice.ToString().Contains(search, StringComparison.OrdinalIgnoreCase) ||

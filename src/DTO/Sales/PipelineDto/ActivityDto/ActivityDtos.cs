@@ -4,6 +4,7 @@ namespace obnora.DTO.Sales.PipelineDto.ActivityDto
 {
     public class CreateActivityDto
     {
+        [Required]
         public string name { get; set; } = string.Empty;
         public DateTime date { get; set; }
         public string? dealId { get; set; }
@@ -14,6 +15,7 @@ namespace obnora.DTO.Sales.PipelineDto.ActivityDto
 
     public class ActivityUpdateDto
     {
+        [Required]
         public string name { get; set; } = string.Empty;
         public DateTime date { get; set; }
         public string? DealId { get; set; }
@@ -24,6 +26,7 @@ namespace obnora.DTO.Sales.PipelineDto.ActivityDto
 
     public class AddActivityNoteDto
     {
+        [Required]
         public string ActivityId { get; set; } = string.Empty;
         public string Note { get; set; } = string.Empty;
     }
@@ -35,7 +38,9 @@ namespace obnora.DTO.Sales.PipelineDto.ActivityDto
 
     public class CreateActivityTaskDto
     {
+        [Required]
         public string ActivityId { get; set; } = string.Empty;
+        [Required]
         public string Name { get; set; } = string.Empty;
         public bool IsChecked { get; set; }
     }
