@@ -200,7 +200,6 @@ namespace obnora.Repositories.SalesRepo.ActivitiesRepo
                 int maxPageSize = 10;
                 validPageSize = validPageSize > maxPageSize ? maxPageSize : validPageSize;
                 var pageList = await activitiesQuery.Skip((validPageNumber - 1) * validPageSize).Take(validPageSize).ToListAsync();
-                var userDateFormat = dateFormat;
                 var pagedReponse = new PaginatedResult<ActivitiesStatusDto>
                 {
                     Data = pageList.Select(x => new ActivitiesStatusDto
@@ -211,10 +210,10 @@ namespace obnora.Repositories.SalesRepo.ActivitiesRepo
                         DueTime = x.DueTime,
                         Description = x.Description,
                         RelatedTo = x.Deal == null ? null : new RelatedToDto { PipelineId = x.Deal.Board.PipelineId, DealId = x.Deal.Id, DealName = x.Deal.Name, Stage = x.Deal.Board.Name },
-                        ClosingDate = _timezoneHelper.ConvertToLocalTime(x.Date, userTimezone).ToString(userDateFormat),
+                        ClosingDate = _timezoneHelper.ConvertToLocalTime(x.Date, userTimezone).ToString(dateFormat),
                         ActivityDescription = x.Description,
-                        CreatedAt = _timezoneHelper.ConvertToLocalTime(x.CreatedAt, userTimezone).ToString(userDateFormat + " - " + timeFormat),
-                        UpdatedAt = _timezoneHelper.ConvertToLocalTime(x.UpdatedAt, userTimezone).ToString(userDateFormat + " - " + timeFormat),
+                        CreatedAt = _timezoneHelper.ConvertToLocalTime(x.CreatedAt, userTimezone).ToString(dateFormat + " - " + timeFormat),
+                        UpdatedAt = _timezoneHelper.ConvertToLocalTime(x.UpdatedAt, userTimezone).ToString(dateFormat + " - " + timeFormat),
                         AssignedTo = x.ActivityUsers!.Select(au => new ActivityUserTeamDto { Id = au.UserId, Name = au.User!.Name }).ToList(),
                         CreatedBy = x.CreatedBy?.Name
                     }).ToList(),
