@@ -17,6 +17,7 @@ public class Email : BaseModel
     public bool IsReadReceipt { get; set; }
     public string? EmailServiceProvider { get; set; }
     public string? AccessToken { get; set; }
+    public string? RefreshToken { get; set; }
     public bool IsConnected { get; set; }
     public Guid UserId { get; set; }
     public Guid? CreatedById { get; set; }

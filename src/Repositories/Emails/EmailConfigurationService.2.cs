@@ -1,13 +1,7 @@
-using obnora.Context;
-using obnora.Exceptions;
 using obnora.Models;
 using obnora.Utils;
 using obnora.Utils.Enums;
 using obnora.Utils.ResponseTypes;
-using obnora.ViewModels;
-using obnora.ViewModels.EmailConfigurationVM;
-using obnora.ViewModels.UserVM;
-using obnora.ViewModels.TaskManagementVM;
 using MailKit.Net.Smtp;
 using MailKit.Search;
 using Microsoft.AspNetCore.Http.HttpResults;
@@ -15,13 +9,9 @@ using Microsoft.EntityFrameworkCore;
 using MimeKit;
 using MailKit.Security;
 using MailKit;
-using HtmlAgilityPack;
 using MimeKit.Cryptography;
-using obnora.ViewModels.PipelineDataTransferVM;
 using AutoMapper;
-using static obnora.Utils.Enums.SpamEnums;
 using Hangfire;
-using static obnora.Utils.Enums.EmailEnums;
 
 namespace obnora.Repositories.Emails
 {

@@ -1,6 +1,5 @@
 using obnora.DTO.Emails;
 using obnora.DTO.Emails.Custom;
-using obnora.Models.Emails;
 using obnora.Utils.ResponseTypes;
 
 namespace obnora.Repositories.Emails

@@ -6,9 +6,7 @@ using Microsoft.Graph.Me.Messages.Item.CreateReplyAll;
 using Microsoft.Graph.Me.Messages.Item.Move;
 using Microsoft.Graph.Models;
 using Azure.Identity;
-using obnora.Data.PriberaAdo;
 using obnora.Utils.Extensions;
-using obnora.Utils.QueryUtils;
 using obnora.Utils.ResponseTypes;
 using obnora.DTO.Emails;
 using obnora.Responses.emails;
@@ -17,7 +15,7 @@ using Microsoft.Graph.Me.SendMail;
 using Microsoft.Graph.Models.ODataErrors;
 using System;
 using System.Threading.Tasks;
-using HtmlAgilityPack;
+using ResponseType = obnora.Utils.ResponseTypes.ResponseType;
 
 
 namespace obnora.Services.Emails
@@ -39,7 +37,7 @@ namespace obnora.Services.Emails
                 var accessToken = account.Data;
                 string[] scopes = new[] { "Mail.Read", "Mail.ReadWrite" };
                 var simpleTokenCredential = new SimpleTokenCredential(accessToken);
-                var graphClient = new GraphServiceClient(simpleTokenCredential, scopes);
+                var graphClient = new GraphServiceClient(simpleTokenCredential, scopes, Settings.GraphBaseUrl);
 
                 var requestBody = new CreateReplyAllPostRequestBody();
                 var reuslt = await graphClient.Me.Messages[createDraftReplyAllDto.Id]
@@ -92,7 +90,7 @@ namespace obnora.Services.Emails
                 var accessToken = account.Data;
                 string[] scopes = new[] { "Mail.Read", "Mail.ReadWrite" };
                 var simpleTokenCredential = new SimpleTokenCredential(accessToken);
-                var graphClient = new GraphServiceClient(simpleTokenCredential, scopes);
+                var graphClient = new GraphServiceClient(simpleTokenCredential, scopes, Settings.GraphBaseUrl);
 
                 var requestBody = new CreateForwardPostRequestBody();
                 var result = await graphClient.Me.Messages[createForwardMessageDto.Id]

@@ -3,13 +3,13 @@ using System.Threading.Tasks;
 using obnora.DTO.Emails;
 using obnora.Responses.emails;
 using obnora.Utils.Config;
-using obnora.Utils.Helpers;
 using obnora.Utils.ResponseTypes;
 using Microsoft.Extensions.Options;
 using Microsoft.Graph;
 using Microsoft.Graph.Me.Messages.Item.CreateReply;
 using Microsoft.Graph.Me.Messages.Item.Move;
 using Microsoft.Graph.Models;
+using ResponseType = obnora.Utils.ResponseTypes.ResponseType;
 
 namespace obnora.Services.Emails
 {
@@ -33,7 +33,7 @@ namespace obnora.Services.Emails
                 string[] scopes = new[] { "Mail.Read",  "Mail.ReadWrite"};
                 var tokenCredential = new SimpleTokenCredential(accountData);
                 
-                var graphClient = new GraphServiceClient(tokenCredential, scopes);
+                var graphClient = new GraphServiceClient(tokenCredential, scopes, Settings.GraphBaseUrl);
 
                 foreach(var messageId in  markAsImportantDto.MessageIds)
                 {
@@ -79,7 +79,7 @@ namespace obnora.Services.Emails
                 string[] scopes = new[] { "Mail.Read",  "Mail.ReadWrite"};
                 var tokenCredential = new SimpleTokenCredential(accountData);
                 
-                var graphClient = new GraphServiceClient(tokenCredential, scopes);
+                var graphClient = new GraphServiceClient(tokenCredential, scopes, Settings.GraphBaseUrl);
 
                 var moveRequestBody = new CreateReplyPostRequestBody
                 {

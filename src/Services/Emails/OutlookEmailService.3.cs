@@ -3,7 +3,6 @@ using System.Net.Mime;
 using Microsoft.EntityFrameworkCore;
 using obnora.DTO.Emails;
 using obnora.Models;
-using obnora.Models.Login;
 using obnora.Utils.ResponseTypes;
 using System;
 using System.Net.Http;
@@ -13,6 +12,7 @@ using Microsoft.Graph;
 using Microsoft.Graph.Me.SendMail;
 using Microsoft.Graph.Models;
 using Microsoft.Kiota.Abstractions; 
+using ResponseType = obnora.Utils.ResponseTypes.ResponseType;
 namespace obnora.Services.Emails
 {
     public partial class OutlookEmailService : IEmailService
@@ -33,7 +33,7 @@ namespace obnora.Services.Emails
                     "Mail.ReadWrite"
                     };
 
-                    var graphClient = new GraphServiceClient(credentials, graphScopes);
+                    var graphClient = new GraphServiceClient(credentials, graphScopes, Settings.GraphBaseUrl);
                     var mailFolder = new MailFolder
                     {
                         DisplayName = updateMailFolderDto.FolderName,
@@ -74,7 +74,7 @@ namespace obnora.Services.Emails
                     "Mail.ReadWrite"
                     };
 
-                    var graphClient = new GraphServiceClient(credentials, graphScopes);
+                    var graphClient = new GraphServiceClient(credentials, graphScopes, Settings.GraphBaseUrl);
                     await graphClient.Me.MailFolders[dto.FolderId].DeleteAsync();
 
                     response.StatusCode = 200;

@@ -6,6 +6,7 @@ using Microsoft.Graph;
 using Microsoft.Graph.Models;
 using Microsoft.Kiota.Abstractions;
 using Microsoft.Graph.Me.Messages.Item;
+using ResponseType = obnora.Utils.ResponseTypes.ResponseType;
 
 namespace obnora.Services.Emails
 {
@@ -27,7 +28,7 @@ namespace obnora.Services.Emails
                 var accessToken = accountResponse.Data;
                 List<string> scopes = new[] { "Mail.Read", "Mail.ReadWrite" }.ToList(); 
                 var tokenCredential = new SimpleTokenCredential(accessToken);
-                var graphClient = new GraphServiceClient(tokenCredential!, scopes);
+                var graphClient = new GraphServiceClient(tokenCredential!, scopes, Settings.GraphBaseUrl);
 
                 foreach (string id in blockMessageDto.Ids)
                 {
@@ -82,7 +83,7 @@ namespace obnora.Services.Emails
                 var accessToken = accountResponse.Data;
                 List<string> scopes = new[] { "Mail.Read", "Mail.ReadWrite" }.ToList();
                 var tokenCredential = new SimpleTokenCredential(accessToken);
-                var graphClient = new GraphServiceClient(tokenCredential!, scopes);
+                var graphClient = new GraphServiceClient(tokenCredential!, scopes, Settings.GraphBaseUrl);
 
                 foreach (string id in pinMessageDto.Ids)
                 {

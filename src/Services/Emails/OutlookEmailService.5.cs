@@ -1,23 +1,14 @@
 using Azure.Core;
 using obnora.Utils.Config;
-using ExcelDataReader;
 using obnora.DTO.Emails;
-using obnora.Interfaces;
 using obnora.Models;
-using obnora.Models.Parameters;
-using obnora.Repository;
-using obnora.Repository.RepositoryInterfaces;
 using System.Linq.Expressions;
 using obnora.Responses.emails;
-using obnora.Utils.BusinessProcessDebugMode;
-using obnora.Utils.Emails;
 using obnora.Utils.Enums.Emails;
 using obnora.Utils.ResponseTypes;
-using obnora.utils.TicketingSystem;
 using FluentValidation;
 using FluentValidation.Results;
 using Hangfire;
-using HtmlAgilityPack;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Graph;
 using Microsoft.Graph.Me.Messages;
@@ -26,18 +17,18 @@ using Microsoft.Kiota.Abstractions.Authentication;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using Pathoschild.Http.Client;
-using Serilog;
 using System.Net;
 using System.Net.Mail;
 using AccessToken = Azure.Core.AccessToken;
 using BodyType = Microsoft.Graph.Models.BodyType;
 using Message = Microsoft.Graph.Models.Message;
+using ResponseType = obnora.Utils.ResponseTypes.ResponseType;
 
 namespace obnora.Services.Emails;
 
 public partial class OutlookEmailService : IEmailService
 {
-    public async Task<ResponseType> ListMessages(ListMessageDto? messageDto)
+    public async Task<ResponseType> ListMessagesAsync(ListMessageDto? messageDto)
     {
         var response = new ResponseType();
         try
@@ -55,9 +46,9 @@ public partial class OutlookEmailService : IEmailService
 
             var scopes = "Mail.Read";
             var tokenCredential = new SimpleTokenCredential(accessToken);
-            var graphClient = new GraphServiceClient(tokenCredential, new[] { scopes });
+            var graphClient = new GraphServiceClient(tokenCredential, new[] { scopes }, Settings.GraphBaseUrl);
 
-            var fluentClient = new FluentClient("https://graph.microsoft.com/v1.0/me/");
+            var fluentClient = new FluentClient(Settings.GraphBaseUrl + "/me/");
             fluentClient.BaseClient.DefaultRequestHeaders.Add("Authorization", $"Bearer {accessToken}");
 
 

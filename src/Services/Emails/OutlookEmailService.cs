@@ -1,11 +1,8 @@
 using Azure.Core;
-using obnora.Data;
-using obnora.Data.Entities;
 using obnora.DTO.Emails;
 using obnora.Models;
 using obnora.Responses.emails;
 using obnora.Utils.Config;
-using obnora.Utils.Helpers;
 using obnora.Utils.ResponseTypes;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Graph;
@@ -14,6 +11,7 @@ using Microsoft.Graph.Models.ODataErrors;
 using MimeKit;
 using Newtonsoft.Json;
 using Pathoschild.Http.Client;
+using ResponseType = obnora.Utils.ResponseTypes.ResponseType;
 
 namespace obnora.Services.Emails;
 
@@ -37,7 +35,7 @@ public partial class OutlookEmailService : IEmailService
             var accessToken = account.Data;
             var scopes = new[] { "Mail.Read" };
             var tokenCredential = new SimpleTokenCredential(accessToken);
-            var graphClient = new GraphServiceClient(tokenCredential, scopes);
+            var graphClient = new GraphServiceClient(tokenCredential, scopes, Settings.GraphBaseUrl);
             
             var folders = await graphClient.Me.MailFolders
                 .GetAsync((requestConfiguration) => {
@@ -132,7 +130,7 @@ public partial class OutlookEmailService : IEmailService
             var accessToken = account.Data;
             var scopes = new[] { "Mail.Read" };
             var tokenCredential = new SimpleTokenCredential(accessToken);
-            var graphClient = new GraphServiceClient(tokenCredential, scopes);
+            var graphClient = new GraphServiceClient(tokenCredential, scopes, Settings.GraphBaseUrl);
             
             var folder = await graphClient.Me.MailFolders[getFolderDto.Id].GetAsync();
 
@@ -174,7 +172,7 @@ public partial class OutlookEmailService : IEmailService
         {
             var scopes = new[] { "Mail.Read" };
             var tokenCredential = new SimpleTokenCredential(accessToken);
-            var graphClient = new GraphServiceClient(tokenCredential, scopes);
+            var graphClient = new GraphServiceClient(tokenCredential, scopes, Settings.GraphBaseUrl);
 
             var message = await graphClient.Me.Messages[messageId].GetAsync((requestConfiguration) =>
             {

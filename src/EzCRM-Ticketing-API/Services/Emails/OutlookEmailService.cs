@@ -6,17 +6,11 @@ using System.Net.Mime;
 using System.Text.Json;
 using System.Threading.Tasks;
 using AutoMapper;
-using obnora.Attributes;
-using obnora.ContextFolder;
 using obnora.DTO;
-using obnora.DTO.Deals;
 using obnora.DTO.Emails;
-using obnora.Hubs;
 using obnora.Models;
-using obnora.Repositories.Contracts;
 using obnora.Utils.Config;
 using obnora.Utils.Helper;
-using obnora.Utils.Mappings;
 using obnora.Utils.ResponseTypes;
 using Google;
 using Hangfire;
@@ -26,10 +20,8 @@ using Google.Apis.Auth.OAuth2;
 using Microsoft.Graph.Models;
 using MimeKit;
 using Newtonsoft.Json;
-using ReplyEntity = obnora.Models.Reply;
-using obnora.Utils.Scripts;
-using obnora.Repositories.Implementation;
 using Microsoft.AspNetCore.SignalR;
+using ResponseType = obnora.Utils.ResponseTypes.ResponseType;
 
 namespace obnora.Services.Emails;
 
@@ -74,7 +66,7 @@ public partial class OutlookEmailService : IEmailService
             };
 
             var credentials = new SimpleTokenCredential(accessToken);
-            var graphClient = new GraphServiceClient(credentials, scopes);
+            var graphClient = new GraphServiceClient(credentials, scopes, Settings.GraphBaseUrl);
             
             var message = await graphClient.Me.Messages[sendDraftMessageDto.Id].GetAsync();
 

@@ -300,7 +300,7 @@ namespace obnora.Controllers.Email
                 var request = new Bdev.Net.Dns.Request();
                 request.AddQuestion(new Bdev.Net.Dns.Question(domain, Bdev.Net.Dns.DnsType.MX, Bdev.Net.Dns.DnsClass.IN));
 
-                var nameServer = System.Net.IPAddress.Parse("8.8.8.8");
+                var nameServer = System.Net.IPAddress.Parse(HttpContext.RequestServices.GetRequiredService<IConfiguration>()["Dns:NameServer"]!);
 
                 var response = Bdev.Net.Dns.Resolver.Lookup(request, nameServer, true);
                 var answer = response.Answers.FirstOrDefault();

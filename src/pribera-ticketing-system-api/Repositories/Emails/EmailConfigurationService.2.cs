@@ -1,12 +1,7 @@
 using Azure.Core;
-using obnora.Data.Context;
 using obnora.Models;
-using obnora.Requests.emails;
 using obnora.Responses.emails;
-using obnora.Responses.integrations;
 using obnora.Utils.ResponseTypes;
-using PRIBERA.Data.Context;
-using HtmlAgilityPack;
 using MailKit;
 using MailKit.Net.Imap;
 using MailKit.Net.Pop3;
@@ -26,7 +21,7 @@ namespace obnora.Repositories.Emails
 {
     public partial class EmailConfigurationService : IEmailConfigurationService
     {
-        public async Task<ResponseType> ListAllDealLeadMessages(Guid id, string type)
+        public async Task<ResponseType> ListDealMessagesAsync(Guid id, string type)
         {
             var response = new ResponseType();
 

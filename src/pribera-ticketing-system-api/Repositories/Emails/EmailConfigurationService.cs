@@ -8,7 +8,6 @@ using obnora.Configurations;
 using obnora.DTO.Emails.Custom;
 using obnora.Models;
 using obnora.Responses.emails;
-using obnora.Responses.Pipelines;
 using obnora.Utils;
 using obnora.Utils.Enums;
 using obnora.Utils.Helper;

@@ -9,12 +9,13 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Threading.Tasks;
+using ResponseType = obnora.Utils.ResponseTypes.ResponseType;
 
 namespace obnora.Services.Emails
 {
     public partial class OutlookEmailService : IEmailService
     {
-        public async Task<ResponseType> GetByConversationAsync(GetMessageThreadDto getMessageDto)
+        public async Task<ResponseType> GetMessageThreadsAsync(GetMessageThreadDto getMessageDto)
         {
             ResponseType res = new ResponseType();
 
@@ -33,7 +34,7 @@ namespace obnora.Services.Emails
 
                 var simpleCredential = new SimpleTokenCredential(emailCheckValidity.Data);
 
-                var graphClient = new GraphServiceClient(simpleCredential, scopes);
+                var graphClient = new GraphServiceClient(simpleCredential, scopes, Settings.GraphBaseUrl);
 
                 var messages = await graphClient.Me.Messages.GetAsync(requestConfig =>
                 {

@@ -1,33 +1,23 @@
 using AutoMapper;
 using AutoMapper.Execution;
 using Azure.Core;
-using DnsClient;
-using obnora.Data;
-using obnora.DTO.Config;
 using obnora.DTO.Emails;
 using obnora.Models;
 using obnora.Utils;
 using obnora.Utils.Config;
-using obnora.Utils.Helpers;
-using obnora.Utils.Queue;
 using obnora.Utils.ResponseTypes;
-using obnora.Utils.Storage.Bucket;
 using Google.Api.Gax;
-using Google.Api.Gax.Grpc;
-using HtmlAgilityPack;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Graph;
 using Microsoft.Graph.Me.SendMail;
 using Microsoft.Graph.Models;
 using Microsoft.Graph.Models.ODataErrors;
 using Microsoft.Identity.Client;
-using Microsoft.OpenApi.Models;
 using MimeKit;
 using Newtonsoft.Json;
 using Pathoschild.Http.Client;
 using System.Net.Cache;
 using System.Net.Http.Headers;
-using static obnora.Utils.Helpers.ClientIdentity;
 using File = System.IO.File;
 using ResponseType = obnora.Utils.ResponseTypes.ResponseType;
 
@@ -50,7 +40,7 @@ namespace obnora.Services.Emails
                 dynamic clientData = emailAccounts.Data;
                 string[] scopes = new[] { "Mail.Read", "Mail.ReadWrite" };
 
-                var graphClient = new GraphServiceClient(new SimpleTokenCredential(clientData), scopes);
+                var graphClient = new GraphServiceClient(new SimpleTokenCredential(clientData), scopes, Settings.GraphBaseUrl);
 
                 MailSearchFolder parentSearchFolder = new MailSearchFolder {
                     OdataType = "microsoft.graph.mailSearchFolder",
@@ -88,7 +78,7 @@ namespace obnora.Services.Emails
                 dynamic clientData = emailAccounts.Data;
                 string[] scopes = new[] { "Mail.Read", "Mail.ReadWrite" };
 
-                var graphClient = new GraphServiceClient(new SimpleTokenCredential(clientData), scopes);
+                var graphClient = new GraphServiceClient(new SimpleTokenCredential(clientData), scopes, Settings.GraphBaseUrl);
 
                 var newMailFolder = new MailFolder
                 {

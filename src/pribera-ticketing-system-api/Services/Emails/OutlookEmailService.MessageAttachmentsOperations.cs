@@ -4,6 +4,7 @@ using obnora.Utils.ResponseTypes;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Graph;
 using Microsoft.Graph.Models;
+using ResponseType = obnora.Utils.ResponseTypes.ResponseType;
 
 namespace obnora.Services.Emails
 {
@@ -29,7 +30,7 @@ namespace obnora.Services.Emails
                 var scopes = new[] { "Mail.Read", "Mail.ReadWrite" };
                 var credential = new SimpleTokenCredential(account);
 
-                var graphClient = new GraphServiceClient(credential, scopes);
+                var graphClient = new GraphServiceClient(credential, scopes, Settings.GraphBaseUrl);
 
                 foreach (var attachmentFile in addAttachmentDto.Attachments)
                 {
@@ -75,7 +76,7 @@ namespace obnora.Services.Emails
 
                 var scopes = new[] { "Mail.Read", "Mail.ReadWrite" };
                 var credential = new SimpleTokenCredential(account);
-                var graphClient = new GraphServiceClient(credential, scopes);
+                var graphClient = new GraphServiceClient(credential, scopes, Settings.GraphBaseUrl);
 
                 var attachments = await graphClient.Me.Messages[listAttachmentDto.Id].Attachments.GetAsync((requestConfiguration) =>
                 {

@@ -11,6 +11,7 @@ using obnora.Utils.ResponseTypes;
 using obnora.Utils.Config;
 using static System.Net.WebRequestMethods;
 using Microsoft.Graph.Me.Messages.Item.Move;
+using ResponseType = obnora.Utils.ResponseTypes.ResponseType;
 
 namespace obnora.Services.Emails
 {
@@ -33,7 +34,7 @@ namespace obnora.Services.Emails
 
                 var scopes = new[] { "Mail.Read", "Mail.ReadWrite" };
                 var simpleToken = new SimpleTokenCredential(emailAccount);
-                var graphClient = new GraphServiceClient(simpleToken, scopes);
+                var graphClient = new GraphServiceClient(simpleToken, scopes, Settings.GraphBaseUrl);
 
                 foreach (var messageId in moveMessageDto.MessageIds)
                 {
@@ -101,7 +102,7 @@ namespace obnora.Services.Emails
 
                 var scopes = new[] { "Mail.Read", "Mail.ReadWrite" };
                 var simpleToken = new SimpleTokenCredential(emailAccount);
-                var graphClient = new GraphServiceClient(simpleToken, scopes);
+                var graphClient = new GraphServiceClient(simpleToken, scopes, Settings.GraphBaseUrl);
 
                 foreach (var messageId in recoverMessageDto.Ids)
                 {

@@ -1,4 +1,3 @@
-using obnora.Services.CommonService;
 using MailKit;
 using Microsoft.Build.Framework;
 using Microsoft.Graph.Models;
@@ -19,7 +18,7 @@ namespace obnora.DTO.Emails
 
         public string Subject { get; set; } = string.Empty;
 
-        public Importance? Importance { get; set; } = Importance.Normal;
+        public Importance? Importance { get; set; } = Microsoft.Graph.Models.Importance.Normal;
 
         public string BodyContent { get; set; } = string.Empty;
 
