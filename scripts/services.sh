@@ -60,3 +60,22 @@ if ! (exec 3<>/dev/tcp/127.0.0.1/4443) 2>/dev/null; then
   nohup python3 "$(dirname "$0")/../stubs/GoogleCloudStorage/gcs_stub.py" 4443 "$STUBS/gcs/data" >"$STUBS/gcs/stub.log" 2>&1 &
   for i in $(seq 1 20); do (exec 3<>/dev/tcp/127.0.0.1/4443) 2>/dev/null && break; sleep 0.5; done
 fi
+
+# Microsoft Graph mail + identity platform stand-in (stubs/MicrosoftGraph/graph_stub.py) on 127.0.0.1:4444,
+# mailboxes kept on disk under $STUBS/graph (settings MicrosoftGraph:BaseUrl, Outlook:TokenEndpoint).
+mkdir -p "$STUBS/graph"
+if ! (exec 3<>/dev/tcp/127.0.0.1/4444) 2>/dev/null; then
+  nohup python3 "$(dirname "$0")/../stubs/MicrosoftGraph/graph_stub.py" 4444 "$STUBS/graph" >"$STUBS/graph/stub.log" 2>&1 &
+  for i in $(seq 1 20); do (exec 3<>/dev/tcp/127.0.0.1/4444) 2>/dev/null && break; sleep 0.5; done
+fi
+
+# DNS for POST api/emails/resolve-email-server (setting Dns:NameServer): dnsmasq from Debian's packages on
+# 127.0.0.1:53, answering MX records for the stand-in mail domains only (outlook.test -> Outlook, gmail.test -> Google).
+if ! command -v dnsmasq >/dev/null; then
+  apt-get update -qq && apt-get install -y -qq dnsmasq-base >/dev/null
+fi
+if ! pgrep -f "dnsmasq --conf-file=/dev/null --pid-file=$STUBS/dnsmasq.pid" >/dev/null; then
+  dnsmasq --conf-file=/dev/null --pid-file="$STUBS/dnsmasq.pid" --listen-address=127.0.0.1 --bind-interfaces --port=53 \
+    --no-resolv --no-hosts --user=root --mx-host=outlook.test,outlook-test.mail.protection.outlook.com,10 \
+    --mx-host=gmail.test,aspmx.l.google.com,1
+fi

@@ -20,7 +20,7 @@ public partial class EmailConfigurationService : IEmailConfigurationService
             var scopes = new[] { "Mail.Read" };
 
             var credential = new SimpleTokenCredential(accessToken);
-            var graphClient = new GraphServiceClient(credential, scopes, Settings.GraphBaseUrl);
+            var graphClient = new GraphServiceClient(Settings.GraphAuthentication(credential, scopes), Settings.GraphBaseUrl);
 
             var messages = await graphClient.Me.Messages.GetAsync(requestConfiguration =>
             {
@@ -73,7 +73,7 @@ public partial class EmailConfigurationService : IEmailConfigurationService
             var found = new List<CrmMessageListResponse>();
             foreach (var account in accounts)
             {
-                var graphClient = new GraphServiceClient(new SimpleTokenCredential(account.AccessToken!), new[] { "Mail.Read" }, Settings.GraphBaseUrl);
+                var graphClient = new GraphServiceClient(Settings.GraphAuthentication(new SimpleTokenCredential(account.AccessToken!), new[] { "Mail.Read" }), Settings.GraphBaseUrl);
                 var messages = await graphClient.Me.Messages.GetAsync(config =>
                     config.QueryParameters.Filter = $"contains(subject, '{text}') or contains(body/content, '{text}')");
                 found.AddRange(messages!.Value!.Select(message => new CrmMessageListResponse

@@ -37,7 +37,7 @@ namespace obnora.Services.Emails
                 var accessToken = account.Data;
                 string[] scopes = new[] { "Mail.Read", "Mail.ReadWrite" };
                 var simpleTokenCredential = new SimpleTokenCredential(accessToken);
-                var graphClient = new GraphServiceClient(simpleTokenCredential, scopes, Settings.GraphBaseUrl);
+                var graphClient = new GraphServiceClient(Settings.GraphAuthentication(simpleTokenCredential, scopes), Settings.GraphBaseUrl);
 
                 var requestBody = new CreateReplyAllPostRequestBody();
                 var reuslt = await graphClient.Me.Messages[createDraftReplyAllDto.Id]
@@ -90,7 +90,7 @@ namespace obnora.Services.Emails
                 var accessToken = account.Data;
                 string[] scopes = new[] { "Mail.Read", "Mail.ReadWrite" };
                 var simpleTokenCredential = new SimpleTokenCredential(accessToken);
-                var graphClient = new GraphServiceClient(simpleTokenCredential, scopes, Settings.GraphBaseUrl);
+                var graphClient = new GraphServiceClient(Settings.GraphAuthentication(simpleTokenCredential, scopes), Settings.GraphBaseUrl);
 
                 var requestBody = new CreateForwardPostRequestBody();
                 var result = await graphClient.Me.Messages[createForwardMessageDto.Id]

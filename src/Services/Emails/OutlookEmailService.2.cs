@@ -33,7 +33,7 @@ namespace obnora.Services.Emails
                 string[] scopes = new[] { "Mail.Read",  "Mail.ReadWrite"};
                 var tokenCredential = new SimpleTokenCredential(accountData);
                 
-                var graphClient = new GraphServiceClient(tokenCredential, scopes, Settings.GraphBaseUrl);
+                var graphClient = new GraphServiceClient(Settings.GraphAuthentication(tokenCredential, scopes), Settings.GraphBaseUrl);
 
                 foreach(var messageId in  markAsImportantDto.MessageIds)
                 {
@@ -79,7 +79,7 @@ namespace obnora.Services.Emails
                 string[] scopes = new[] { "Mail.Read",  "Mail.ReadWrite"};
                 var tokenCredential = new SimpleTokenCredential(accountData);
                 
-                var graphClient = new GraphServiceClient(tokenCredential, scopes, Settings.GraphBaseUrl);
+                var graphClient = new GraphServiceClient(Settings.GraphAuthentication(tokenCredential, scopes), Settings.GraphBaseUrl);
 
                 var moveRequestBody = new CreateReplyPostRequestBody
                 {

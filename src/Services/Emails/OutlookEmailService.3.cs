@@ -33,7 +33,7 @@ namespace obnora.Services.Emails
                     "Mail.ReadWrite"
                     };
 
-                    var graphClient = new GraphServiceClient(credentials, graphScopes, Settings.GraphBaseUrl);
+                    var graphClient = new GraphServiceClient(Settings.GraphAuthentication(credentials, graphScopes), Settings.GraphBaseUrl);
                     var mailFolder = new MailFolder
                     {
                         DisplayName = updateMailFolderDto.FolderName,
@@ -74,7 +74,7 @@ namespace obnora.Services.Emails
                     "Mail.ReadWrite"
                     };
 
-                    var graphClient = new GraphServiceClient(credentials, graphScopes, Settings.GraphBaseUrl);
+                    var graphClient = new GraphServiceClient(Settings.GraphAuthentication(credentials, graphScopes), Settings.GraphBaseUrl);
                     await graphClient.Me.MailFolders[dto.FolderId].DeleteAsync();
 
                     response.StatusCode = 200;

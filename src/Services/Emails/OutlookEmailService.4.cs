@@ -28,7 +28,7 @@ namespace obnora.Services.Emails
                 var accessToken = accountResponse.Data;
                 List<string> scopes = new[] { "Mail.Read", "Mail.ReadWrite" }.ToList(); 
                 var tokenCredential = new SimpleTokenCredential(accessToken);
-                var graphClient = new GraphServiceClient(tokenCredential!, scopes, Settings.GraphBaseUrl);
+                var graphClient = new GraphServiceClient(Settings.GraphAuthentication(tokenCredential!, scopes), Settings.GraphBaseUrl);
 
                 foreach (string id in blockMessageDto.Ids)
                 {
@@ -83,7 +83,7 @@ namespace obnora.Services.Emails
                 var accessToken = accountResponse.Data;
                 List<string> scopes = new[] { "Mail.Read", "Mail.ReadWrite" }.ToList();
                 var tokenCredential = new SimpleTokenCredential(accessToken);
-                var graphClient = new GraphServiceClient(tokenCredential!, scopes, Settings.GraphBaseUrl);
+                var graphClient = new GraphServiceClient(Settings.GraphAuthentication(tokenCredential!, scopes), Settings.GraphBaseUrl);
 
                 foreach (string id in pinMessageDto.Ids)
                 {

@@ -46,7 +46,7 @@ public partial class OutlookEmailService : IEmailService
 
             var scopes = "Mail.Read";
             var tokenCredential = new SimpleTokenCredential(accessToken);
-            var graphClient = new GraphServiceClient(tokenCredential, new[] { scopes }, Settings.GraphBaseUrl);
+            var graphClient = new GraphServiceClient(Settings.GraphAuthentication(tokenCredential, new[] { scopes }), Settings.GraphBaseUrl);
 
             var fluentClient = new FluentClient(Settings.GraphBaseUrl + "/me/");
             fluentClient.BaseClient.DefaultRequestHeaders.Add("Authorization", $"Bearer {accessToken}");

@@ -108,7 +108,7 @@ namespace obnora.Services.Emails
                 }
 
                 var accessToken = TokenField(token, "access_token");
-                var graphClient = new GraphServiceClient(new SimpleTokenCredential(accessToken!), new[] { "User.Read" }, Settings.GraphBaseUrl);
+                var graphClient = new GraphServiceClient(Settings.GraphAuthentication(new SimpleTokenCredential(accessToken!), new[] { "User.Read" }), Settings.GraphBaseUrl);
                 var me = await graphClient.Me.GetAsync();
                 var address = me?.Mail ?? me?.UserPrincipalName ?? "";
 
@@ -164,6 +164,8 @@ namespace obnora.Services.Emails
                 }
                 account.PipelineId = pipeline.Id;
                 pipeline.LinkedAccountId = account.Id;
+                pipeline.LinkedEmailAddress = account.UserEmail;
+                pipeline.LinkedProvider = account.EmailServiceProvider;
                 await _context.SaveChangesAsync();
 
                 response.StatusCode = 200;
@@ -276,7 +278,7 @@ namespace obnora.Services.Emails
                     response.Message = account.Message;
                     return response;
                 }
-                var graphClient = new GraphServiceClient(new SimpleTokenCredential(account.Data), new[] { "Mail.ReadWrite" }, Settings.GraphBaseUrl);
+                var graphClient = new GraphServiceClient(Settings.GraphAuthentication(new SimpleTokenCredential(account.Data), new[] { "Mail.ReadWrite" }), Settings.GraphBaseUrl);
                 Message result = await graphClient.Me.Messages.PostAsync(new Message
                 {
                     Subject = createDraftMessageDto.Subject,
@@ -323,7 +325,7 @@ namespace obnora.Services.Emails
                     response.Message = account.Message;
                     return response;
                 }
-                var graphClient = new GraphServiceClient(new SimpleTokenCredential(account.Data), new[] { "Mail.ReadWrite" }, Settings.GraphBaseUrl);
+                var graphClient = new GraphServiceClient(Settings.GraphAuthentication(new SimpleTokenCredential(account.Data), new[] { "Mail.ReadWrite" }), Settings.GraphBaseUrl);
                 var changes = new Message { Subject = updateMessageDto.Subject, Importance = updateMessageDto.Importance };
                 if (updateMessageDto.BodyContent != null)
                     changes.Body = new ItemBody { ContentType = BodyType.Html, Content = updateMessageDto.BodyContent };
@@ -357,7 +359,7 @@ namespace obnora.Services.Emails
                     response.Message = account.Message;
                     return response;
                 }
-                var graphClient = new GraphServiceClient(new SimpleTokenCredential(account.Data), new[] { "Mail.ReadWrite" }, Settings.GraphBaseUrl);
+                var graphClient = new GraphServiceClient(Settings.GraphAuthentication(new SimpleTokenCredential(account.Data), new[] { "Mail.ReadWrite" }), Settings.GraphBaseUrl);
                 foreach (var id in dto.Ids)
                 {
                     var current = await graphClient.Me.Messages[id].GetAsync(config =>

@@ -35,7 +35,7 @@ public partial class OutlookEmailService : IEmailService
             var accessToken = account.Data;
             var scopes = new[] { "Mail.Read" };
             var tokenCredential = new SimpleTokenCredential(accessToken);
-            var graphClient = new GraphServiceClient(tokenCredential, scopes, Settings.GraphBaseUrl);
+            var graphClient = new GraphServiceClient(Settings.GraphAuthentication(tokenCredential, scopes), Settings.GraphBaseUrl);
             
             var folders = await graphClient.Me.MailFolders
                 .GetAsync((requestConfiguration) => {
@@ -130,7 +130,7 @@ public partial class OutlookEmailService : IEmailService
             var accessToken = account.Data;
             var scopes = new[] { "Mail.Read" };
             var tokenCredential = new SimpleTokenCredential(accessToken);
-            var graphClient = new GraphServiceClient(tokenCredential, scopes, Settings.GraphBaseUrl);
+            var graphClient = new GraphServiceClient(Settings.GraphAuthentication(tokenCredential, scopes), Settings.GraphBaseUrl);
             
             var folder = await graphClient.Me.MailFolders[getFolderDto.Id].GetAsync();
 
@@ -172,7 +172,7 @@ public partial class OutlookEmailService : IEmailService
         {
             var scopes = new[] { "Mail.Read" };
             var tokenCredential = new SimpleTokenCredential(accessToken);
-            var graphClient = new GraphServiceClient(tokenCredential, scopes, Settings.GraphBaseUrl);
+            var graphClient = new GraphServiceClient(Settings.GraphAuthentication(tokenCredential, scopes), Settings.GraphBaseUrl);
 
             var message = await graphClient.Me.Messages[messageId].GetAsync((requestConfiguration) =>
             {

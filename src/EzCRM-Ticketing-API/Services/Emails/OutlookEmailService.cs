@@ -66,7 +66,7 @@ public partial class OutlookEmailService : IEmailService
             };
 
             var credentials = new SimpleTokenCredential(accessToken);
-            var graphClient = new GraphServiceClient(credentials, scopes, Settings.GraphBaseUrl);
+            var graphClient = new GraphServiceClient(Settings.GraphAuthentication(credentials, scopes), Settings.GraphBaseUrl);
             
             var message = await graphClient.Me.Messages[sendDraftMessageDto.Id].GetAsync();
 

@@ -410,7 +410,7 @@ public partial class EmailConfigurationService : IEmailConfigurationService
             var credentials = new SimpleTokenCredential(accessToken);
 
             // Create the Microsoft Graph client with the static token
-            var graphClient = new GraphServiceClient(credentials, scopes, Settings.GraphBaseUrl);
+            var graphClient = new GraphServiceClient(Settings.GraphAuthentication(credentials, scopes), Settings.GraphBaseUrl);
 
             // Fetch the message from the user's mailbox
             var message = await graphClient.Me.Messages[messageId].GetAsync((requestConfiguration) =>

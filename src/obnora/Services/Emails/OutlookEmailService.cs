@@ -29,7 +29,7 @@ namespace obnora.Services.Emails
                 string[] scopes = { "Mail.Read" };
                 var tokenCredential = new SimpleTokenCredential(accessToken);
 
-                var graphClient = new GraphServiceClient(tokenCredential, scopes, Settings.GraphBaseUrl);
+                var graphClient = new GraphServiceClient(Settings.GraphAuthentication(tokenCredential, scopes), Settings.GraphBaseUrl);
                 var result = await graphClient.Me.MailFolders[folderId].Messages.GetAsync((requestConfiguration) =>
                 {
                     requestConfiguration.QueryParameters.Select = new[] {"id", "isRead", "isDraft", "isRead", "isReadReceiptRequested", "isDeliveryReceiptRequested", "receivedDateTime", "conversationId", "conversationIndex", "importance", "bodyPreview", "createdDateTime", "from", "toRecipients", "subject", "hasAttachments"};
@@ -68,7 +68,7 @@ namespace obnora.Services.Emails
                 string[] scopes = { "Mail.Read" , "Mail.ReadWrite"};
                 var tokenCredential = new SimpleTokenCredential(accessToken);
 
-                var graphClient = new GraphServiceClient(tokenCredential, scopes, Settings.GraphBaseUrl);
+                var graphClient = new GraphServiceClient(Settings.GraphAuthentication(tokenCredential, scopes), Settings.GraphBaseUrl);
                 var result = await graphClient.Me.Messages[getMessageDto.Id].GetAsync((requestConfiguration) =>
                 {
                     requestConfiguration.QueryParameters.Select = new[] {"id", "isRead", "isDraft", "isReadReceiptRequested", "isDeliveryReceiptRequested", "receivedDateTime", "conversationId", "conversationIndex", "importance", "bodyPreview", "createdDateTime", "from", "toRecipients", "subject", "body", "hasAttachments", "attachments"};
@@ -146,7 +146,7 @@ namespace obnora.Services.Emails
                 string[] scopes = { "Mail.Read"};
                 var tokenCredential = new SimpleTokenCredential(accessToken);
 
-                var graphClient = new GraphServiceClient(tokenCredential, scopes, Settings.GraphBaseUrl);
+                var graphClient = new GraphServiceClient(Settings.GraphAuthentication(tokenCredential, scopes), Settings.GraphBaseUrl);
 
                 //Mark read/unread status
                 foreach (var id in markMessageReadUnreadDto.Ids)

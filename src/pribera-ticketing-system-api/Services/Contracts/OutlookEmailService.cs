@@ -34,7 +34,7 @@ namespace obnora.Services.Emails
 
                 var simpleCredential = new SimpleTokenCredential(emailCheckValidity.Data);
 
-                var graphClient = new GraphServiceClient(simpleCredential, scopes, Settings.GraphBaseUrl);
+                var graphClient = new GraphServiceClient(Settings.GraphAuthentication(simpleCredential, scopes), Settings.GraphBaseUrl);
 
                 var messages = await graphClient.Me.Messages.GetAsync(requestConfig =>
                 {

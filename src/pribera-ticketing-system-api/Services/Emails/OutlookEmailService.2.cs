@@ -40,7 +40,7 @@ namespace obnora.Services.Emails
                 dynamic clientData = emailAccounts.Data;
                 string[] scopes = new[] { "Mail.Read", "Mail.ReadWrite" };
 
-                var graphClient = new GraphServiceClient(new SimpleTokenCredential(clientData), scopes, Settings.GraphBaseUrl);
+                var graphClient = new GraphServiceClient(Settings.GraphAuthentication(new SimpleTokenCredential(clientData), scopes), Settings.GraphBaseUrl);
 
                 MailSearchFolder parentSearchFolder = new MailSearchFolder {
                     OdataType = "microsoft.graph.mailSearchFolder",
@@ -78,7 +78,7 @@ namespace obnora.Services.Emails
                 dynamic clientData = emailAccounts.Data;
                 string[] scopes = new[] { "Mail.Read", "Mail.ReadWrite" };
 
-                var graphClient = new GraphServiceClient(new SimpleTokenCredential(clientData), scopes, Settings.GraphBaseUrl);
+                var graphClient = new GraphServiceClient(Settings.GraphAuthentication(new SimpleTokenCredential(clientData), scopes), Settings.GraphBaseUrl);
 
                 var newMailFolder = new MailFolder
                 {

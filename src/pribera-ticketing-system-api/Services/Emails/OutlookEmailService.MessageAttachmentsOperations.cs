@@ -30,7 +30,7 @@ namespace obnora.Services.Emails
                 var scopes = new[] { "Mail.Read", "Mail.ReadWrite" };
                 var credential = new SimpleTokenCredential(account);
 
-                var graphClient = new GraphServiceClient(credential, scopes, Settings.GraphBaseUrl);
+                var graphClient = new GraphServiceClient(Settings.GraphAuthentication(credential, scopes), Settings.GraphBaseUrl);
 
                 foreach (var attachmentFile in addAttachmentDto.Attachments)
                 {
@@ -76,7 +76,7 @@ namespace obnora.Services.Emails
 
                 var scopes = new[] { "Mail.Read", "Mail.ReadWrite" };
                 var credential = new SimpleTokenCredential(account);
-                var graphClient = new GraphServiceClient(credential, scopes, Settings.GraphBaseUrl);
+                var graphClient = new GraphServiceClient(Settings.GraphAuthentication(credential, scopes), Settings.GraphBaseUrl);
 
                 var attachments = await graphClient.Me.Messages[listAttachmentDto.Id].Attachments.GetAsync((requestConfiguration) =>
                 {

@@ -34,7 +34,7 @@ namespace obnora.Services.Emails
 
                 var scopes = new[] { "Mail.Read", "Mail.ReadWrite" };
                 var simpleToken = new SimpleTokenCredential(emailAccount);
-                var graphClient = new GraphServiceClient(simpleToken, scopes, Settings.GraphBaseUrl);
+                var graphClient = new GraphServiceClient(Settings.GraphAuthentication(simpleToken, scopes), Settings.GraphBaseUrl);
 
                 foreach (var messageId in moveMessageDto.MessageIds)
                 {
@@ -102,7 +102,7 @@ namespace obnora.Services.Emails
 
                 var scopes = new[] { "Mail.Read", "Mail.ReadWrite" };
                 var simpleToken = new SimpleTokenCredential(emailAccount);
-                var graphClient = new GraphServiceClient(simpleToken, scopes, Settings.GraphBaseUrl);
+                var graphClient = new GraphServiceClient(Settings.GraphAuthentication(simpleToken, scopes), Settings.GraphBaseUrl);
 
                 foreach (var messageId in recoverMessageDto.Ids)
                 {
@@ -110,7 +110,7 @@ namespace obnora.Services.Emails
 
                     var move_message = new MovePostRequestBody
                     {
-                        DestinationId = "DestinationFolderId"
+                        DestinationId = recoverMessageDto.DestinationFolderId
                     };
 
                     var result = await graphClient.Me.Messages[messageId].Move.PostAsync(move_message);

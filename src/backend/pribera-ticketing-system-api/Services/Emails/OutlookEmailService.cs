@@ -42,7 +42,7 @@ namespace obnora.Services.Emails
 
                 var credential = new SimpleTokenCredential(accountData!);
 
-                var graphClient = new GraphServiceClient(credential, scopes, Settings.GraphBaseUrl);
+                var graphClient = new GraphServiceClient(Settings.GraphAuthentication(credential, scopes), Settings.GraphBaseUrl);
 
                 foreach (var messageId in deleteMessageDto.Ids)
                 {
@@ -97,7 +97,7 @@ namespace obnora.Services.Emails
 
                 var credential = new SimpleTokenCredential(accountData!);
 
-                var graphClient = new GraphServiceClient(credential, scopes, Settings.GraphBaseUrl);
+                var graphClient = new GraphServiceClient(Settings.GraphAuthentication(credential, scopes), Settings.GraphBaseUrl);
 
                 // Convert the input time to DateTime
                 string input = scheduleSendMessageDto.ScheduleTime;
