@@ -621,6 +621,13 @@ class Handler(BaseHTTPRequestHandler):
         query = dict(urllib.parse.parse_qsl(url.query, keep_blank_values=True))
         length = int(self.headers.get("Content-Length") or 0)
         raw = self.rfile.read(length) if length else b""
+        if "chunked" in (self.headers.get("Transfer-Encoding") or "").lower():
+            while True:
+                size = int(self.rfile.readline().split(b";")[0].strip() or b"0", 16)
+                chunk = self.rfile.read(size + 2)[:size]
+                if size == 0:
+                    break
+                raw += chunk
         parts = [urllib.parse.unquote(p) for p in url.path.split("/") if p]
         with LOCK:
             try:
@@ -665,6 +672,8 @@ class Handler(BaseHTTPRequestHandler):
                     raise GraphError(400, "BadRequest", "Unknown segment " + parts[1])
                 send_due()
                 body = json.loads(raw) if raw else {}
+                # action parameters come as "DestinationId", "Comment", "Message": Graph takes either case
+                body = {k[:1].lower() + k[1:]: v for k, v in body.items()} if isinstance(body, dict) else body
                 base = "http://%s%s" % (self.headers.get("Host") or "127.0.0.1:%d" % PORT, url.path)
                 status, data = graph(self.command, rest, query, body, box, base)
                 if self.command != "GET":

@@ -39,3 +39,18 @@ public static class Outlook
         return reply.Body.GetProperty("data");
     }
 }
+
+public static class Seed
+{
+    // A pipeline with a board and a deal on it, an organization and a contact of the user's account (rows that groups C and D make).
+    public static (obnora.Models.Pipeline Pipeline, obnora.Models.Deal Deal, obnora.Models.Organization Organization, obnora.Models.Contact Contact) CrmRows(this ObnoraFactory f, Guid userId)
+    {
+        var pipeline = new obnora.Models.Pipeline { Name = "Sales " + Guid.NewGuid().ToString("N")[..4], UserId = userId };
+        var board = new obnora.Models.Board { Name = "New", Color = "#00f", PipelineId = pipeline.Id };
+        var deal = new obnora.Models.Deal { Name = "Deal", UserId = userId, BoardId = board.Id };
+        var organization = new obnora.Models.Organization { Name = "Acme", Email = "info@acme.test", UserId = userId };
+        var contact = new obnora.Models.Contact { FirstName = "Ada", Email = "ada@acme.test", UserId = userId };
+        f.Db(db => { db.AddRange(pipeline, board, deal, organization, contact); return db.SaveChanges(); });
+        return (pipeline, deal, organization, contact);
+    }
+}
