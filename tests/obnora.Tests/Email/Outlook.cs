@@ -26,11 +26,14 @@ public static class Outlook
     }
 
     // Puts a mail into the mailbox's Inbox as if it had arrived; answers its Graph id.
-    public static async Task<string> DeliverAsync(string to, string subject, string? conversationId = null, string from = "customer@example.test")
+    public static async Task<string> DeliverAsync(string to, string subject, string? conversationId = null, string from = "customer@example.test") =>
+        (await ArriveAsync(to, subject, conversationId, from)).GetProperty("id").GetString()!;
+
+    public static async Task<JsonElement> ArriveAsync(string to, string subject, string? conversationId = null, string from = "customer@example.test")
     {
         var reply = await Plain.PostAsJsonAsync($"{StandIn}/standin/deliver", new { to, from, subject, body = $"<p>{subject} body</p>", conversationId });
         Assert.True(reply.IsSuccessStatusCode);
-        return JsonDocument.Parse(await reply.Content.ReadAsStringAsync()).RootElement.GetProperty("id").GetString()!;
+        return JsonDocument.Parse(await reply.Content.ReadAsStringAsync()).RootElement;
     }
 
     public static JsonElement Data(this (int Status, JsonElement Body) reply)

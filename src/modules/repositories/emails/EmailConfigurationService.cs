@@ -387,8 +387,8 @@ public partial class EmailConfigurationService : IEmailConfigurationService
         var response = new ResponseType();
         try
         {
-              response.StatusCode = StatusCodes.Status200OK;
-              response.Message = "Okay";
+            // the pipelines with their boards, as GetPipelinesAsync lists them for the user's visibility
+            response = await GetPipelinesAsync();
         }
         catch(Exception ex)
         {
