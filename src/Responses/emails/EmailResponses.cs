@@ -22,7 +22,8 @@ namespace obnora.Responses.emails
         public string? Value { get; set; }
     }
 
-    public class ListMessageResponse
+    // What a message answers in lists and threads.
+    public class MessageResponse
     {
         public string? Id { get; set; }
         public bool? IsRead { get; set; }
@@ -36,41 +37,26 @@ namespace obnora.Responses.emails
         public string? Importance { get; set; }
         public string? BodyPreview { get; set; }
         public string? BodyContent { get; set; }
-        public ItemBody? Body { get; set; }
-        public EmailAddress? From { get; set; }
         public string? Subject { get; set; }
+        public bool? HasAttachments { get; set; }
+        public List<Attachment>? Attachments { get; set; }
+        public EmailAddress? From { get; set; }
         public List<Recipient>? ToRecipients { get; set; }
         public List<Recipient>? CcRecipients { get; set; }
         public List<Recipient>? BccRecipients { get; set; }
-        public bool? HasAttachments { get; set; }
-        public List<Attachment>? Attachments { get; set; }
+    }
+
+    public class ListMessageResponse : MessageResponse
+    {
+        public ItemBody? Body { get; set; }
         public List<ExtendedProperties>? SingleValueExtendedProperties { get; set; }
         public bool IsClosed { get; set; }
         public bool IsFlag { get; set; }
         public List<ListMessageResponse>? Threads { get; set; }
     }
 
-    public class MessageThreadViewResponse
+    public class MessageThreadViewResponse : MessageResponse
     {
-        public string? Id { get; set; }
-        public bool? IsRead { get; set; }
-        public bool? IsDraft { get; set; }
-        public bool? IsReadReceiptRequested { get; set; }
-        public bool? IsDeliveryReceiptRequested { get; set; }
-        public DateTimeOffset? ReceivedDateTime { get; set; }
-        public DateTimeOffset? CreatedDateTime { get; set; }
-        public string? ConversationId { get; set; }
-        public byte[]? ConversationIndex { get; set; }
-        public string? Importance { get; set; }
-        public string? BodyPreview { get; set; }
-        public string? BodyContent { get; set; }
-        public string? Subject { get; set; }
-        public bool? HasAttachments { get; set; }
-        public List<Attachment>? Attachments { get; set; }
-        public EmailAddress? From { get; set; }
-        public List<Recipient>? ToRecipients { get; set; }
-        public List<Recipient>? CcRecipients { get; set; }
-        public List<Recipient>? BccRecipients { get; set; }
         public List<SingleValueLegacyExtendedProperty>? SingleValueExtendedProperties { get; set; }
     }
 
