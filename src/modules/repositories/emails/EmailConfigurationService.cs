@@ -387,8 +387,8 @@ public partial class EmailConfigurationService : IEmailConfigurationService
         var response = new ResponseType();
         try
         {
-              response.StatusCode = StatusCodes.Status200OK;
-              response.Message = "Okay";
+            // the pipelines with their boards, as GetPipelinesAsync lists them for the user's visibility
+            response = await GetPipelinesAsync();
         }
         catch(Exception ex)
         {
@@ -410,7 +410,7 @@ public partial class EmailConfigurationService : IEmailConfigurationService
             var credentials = new SimpleTokenCredential(accessToken);
 
             // Create the Microsoft Graph client with the static token
-            var graphClient = new GraphServiceClient(credentials, scopes);
+            var graphClient = new GraphServiceClient(Settings.GraphAuthentication(credentials, scopes), Settings.GraphBaseUrl);
 
             // Fetch the message from the user's mailbox
             var message = await graphClient.Me.Messages[messageId].GetAsync((requestConfiguration) =>
