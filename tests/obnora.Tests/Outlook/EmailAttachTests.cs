@@ -1,6 +1,6 @@
 using static obnora.Tests.Http;
 
-namespace obnora.Tests.Email;
+namespace obnora.Tests.Outlook;
 
 // EmailController: messages attached to deals, organizations and contacts; the lists the mail screens read.
 public class EmailAttachTests(ObnoraFactory f) : IClassFixture<ObnoraFactory>

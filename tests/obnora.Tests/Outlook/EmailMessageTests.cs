@@ -1,7 +1,7 @@
 using System.Text.Json;
 using static obnora.Tests.Http;
 
-namespace obnora.Tests.Email;
+namespace obnora.Tests.Outlook;
 
 // EmailController: folders, messages, drafts and sending through Microsoft Graph (the stand-in).
 public class EmailMessageTests(ObnoraFactory f) : IClassFixture<ObnoraFactory>

@@ -1,7 +1,7 @@
 using System.Text;
 using static obnora.Tests.Http;
 
-namespace obnora.Tests.Email;
+namespace obnora.Tests.Outlook;
 
 // The rules the Outlook routes rest on: token refresh, paging and thread grouping, attach rules, errors, providers.
 public class EmailRuleTests(ObnoraFactory f) : IClassFixture<ObnoraFactory>

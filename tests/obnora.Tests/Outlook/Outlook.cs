@@ -1,7 +1,7 @@
 using System.Net.Http.Json;
 using System.Text.Json;
 
-namespace obnora.Tests.Email;
+namespace obnora.Tests.Outlook;
 
 // Signs mailboxes in at the Microsoft Graph stand-in (stubs/MicrosoftGraph) and connects them through the real routes.
 public static class Outlook

@@ -1,7 +1,7 @@
 using obnora.Models;
 using static obnora.Tests.Http;
 
-namespace obnora.Tests.Email;
+namespace obnora.Tests.Outlook;
 
 // EmailController: connecting an Outlook account and its configuration.
 public class EmailAccountTests(ObnoraFactory f) : IClassFixture<ObnoraFactory>
