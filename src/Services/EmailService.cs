@@ -16,8 +16,6 @@ using System.Threading;
 using MailKit;
 using Task = System.Threading.Tasks.Task;
 
-namespace obnora.Services
-{
     public partial class EmailService
     {
         public async Task<ResponseType> ReplyToEmail(ReplyDto replyDto)
@@ -437,4 +435,3 @@ namespace obnora.Services
 
         }
     }
-}

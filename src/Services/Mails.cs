@@ -6,13 +6,11 @@ using obnora.DTO;
 using obnora.DTO.Mails;
 using obnora.Models;
 using obnora.Repositories;
-using obnora.Services.External;
 using obnora.Services.Global;
 using obnora.Utils;
 using obnora.Utils.Helper;
 using obnora.Utils.ResponseTypes;
 using Google.Apis.Storage.v1.Data;
-using HtmlAgilityPack;
 using MailKit;
 using MailKit.Net.Imap;
 using MailKit.Net.Smtp;
@@ -25,10 +23,9 @@ using MimeKit;
 using MimeKit.Text;
 using Newtonsoft.Json;
 using Org.BouncyCastle.Utilities;
-using Serilog;
 using File = System.IO.File;
+using UniqueId = MailKit.UniqueId;
 
-namespace obnora.Services;
 
 public partial class EmailService
 {

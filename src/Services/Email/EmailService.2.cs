@@ -1,5 +1,4 @@
 using obnora.Configurations;
-using obnora.DTO.Email;
 using obnora.DTO.Mails;
 using obnora.Models;
 using obnora.Services.Global;
@@ -18,7 +17,6 @@ using MimeKit;
 using Newtonsoft.Json;
 using static Microsoft.EntityFrameworkCore.DbLoggerCategory;
 
-namespace obnora.Services.Email;
 
 public partial class EmailService
 {

@@ -11,7 +11,6 @@ using MailKit;
 using System.Linq;
 using obnora.DTO.Mails;
 using MailKit.Search;
-using obnora.DTO.Employees;
 using obnora.Services.Mail;
 using obnora.Services;
 

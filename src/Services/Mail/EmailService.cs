@@ -8,16 +8,12 @@ using System.Data;
 using Microsoft.EntityFrameworkCore;
 using System.Linq;
 using System.Threading.Tasks;
-using Microsoft.Graph;
-using Microsoft.Kiota.Abstractions;
-using Pathoschild.Http.Client;
 using obnora.DTO.Mails;
 using MailKit.Net.Imap;
 using SearchQuery = MailKit.Search.SearchQuery;
 using MailKit.Security;
 using obnora.Utils.ResponseTypes;
 using MailKit.Net.Smtp;
-using obnora.DTO.Mail;
 
 
 /// <summary>

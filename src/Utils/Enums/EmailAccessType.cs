@@ -3,5 +3,6 @@ namespace obnora.Utils.Enums;
 public enum EmailAccessType
 {
     Personal,
-    Shared
+    Shared,
+    Dedicated = Personal
 }

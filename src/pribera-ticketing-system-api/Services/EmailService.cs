@@ -1,7 +1,8 @@
-using syreren.Utils.JwtToken;
 using obnora.DTO.Mails;
 using obnora.Models;
 using obnora.Utils;
+using obnora.Utils.Enums;
+using Helper = obnora.Utils.Helper;
 using obnora.Utils.ResponseTypes;
 using Microsoft.EntityFrameworkCore;
 
@@ -47,7 +48,7 @@ public partial class EmailService
 
 
                 var publcEmailsData = await _context.Emails.Join(_context.EmailTeams, e => e.Id, et => et.EmailId, (e, et) => new { e, et })
-                                              .Where(joined => joined.e.AccessType == 1
+                                              .Where(joined => joined.e.AccessType == EmailAccessType.Shared
                                                             && userTeamIds.Contains(joined.et.TeamId))
                                               .Select(joined => new GetEmailsDDL
                                               {

@@ -17,9 +17,8 @@ using System.Threading.Tasks;
 
 using MimeMessage = MimeKit.MimeMessage;
 using MailMessage = System.Net.Mail.MailMessage;
+using Models = obnora.Models;
 
-namespace obnora.Services
-{
     public partial class EmailService
     {
         private async Task<IList<IMailFolder>> GetAllFoldersAsync(ImapClient client)
@@ -404,4 +403,3 @@ namespace obnora.Services
             return userEmails;
         }
     }
-}

@@ -13,7 +13,6 @@ using MimeKit;
 
 public partial class EmailService
 {
-    private readonly DatabaseContext _context;
 
 	public async Task<ResponseType> EmailDetails(Guid emailId, string uid, string FolderName)
     {
@@ -198,7 +197,7 @@ public partial class EmailService
 
                 // Debug: Print the MIME structure of the email body
                 Console.WriteLine("Email structure:");
-                PrintBodyStructure(message.Body, 0);
+                PrintPart(message.Body, 0);
 
                 ExtractAttachments(message.Body, attachments);
                 await client.DisconnectAsync(true);

@@ -1,12 +1,9 @@
 using System.Data.Common;
 using Microsoft.EntityFrameworkCore;
-using obnora.Helper.Exception;
 using obnora.Utils.ResponseTypes;
 using obnora.DTO.Mails;
 using Newtonsoft.Json;
 using Microsoft.AspNetCore.SignalR;
-using obnora.Utils.Configurations;
-using obnora.Helper.Utilities;
 using MailKit;
 using MailKit.Net.Imap;
 using MailKit.Security;
@@ -16,19 +13,13 @@ using Microsoft.Extensions.Options;
 using MailKit.Net.Smtp;
 using System.Net.Mail;
 using MimeKit.Utils;
-using obnora.Utils.Hubs;
-using obnora.Interface;
 using Hangfire;
 using Google.Apis.Storage.v1.Data;
-using Pathoschild.Http.Client;
 using System.Web;
 using obnora.Utils.Constants;
 using Twilio.Rest.Api.V2010.Account;
-using HtmlAgilityPack;
 
 
-namespace obnora.Services
-{
     /// <summary>
     /// Init Class For Service File
     /// </summary>
@@ -52,6 +43,7 @@ namespace obnora.Services
             try
             {
                 ResponseType res = await FetchFilterEmails(EmailId, folder, pageNumber, pageSize);
+                res.Data = res.Data?.GetType().GetProperty("Emails")?.GetValue(res.Data) ?? res.Data; // the listings hold the messages under "Emails"
                 if (res.StatusCode == (int)HttpStatusCodes.OK)
                 {
                     List<FilterEmailsDto> emails = new List<FilterEmailsDto>();
@@ -139,4 +131,3 @@ namespace obnora.Services
             }
         }
     }
-}

@@ -1,15 +1,13 @@
 using obnora.Configurations;
-using obnora.Data.Enums;
 using obnora.DTO.Mails;
 using obnora.Models;
 using obnora.Services.Global;
 using obnora.Services.Mail;
-using obnora.Software;
+using IMailService = obnora.Services.Mail.IMailService;
 using obnora.Utils.Enums;
 using obnora.Utils.Helper;
 using obnora.Utils.ResponseTypes;
 using obnora.Utils.TokenClaims;
-using obnora.Utils.UtilTypes;
 using MailKit;
 using MailKit.Net.Imap;
 using MailKit.Net.Smtp;
@@ -20,15 +18,9 @@ using System.Security.Claims;
 using System.Text.Json;
 using System;
 using Microsoft.EntityFrameworkCore;
-using obnora.DTO.CommonUseDtos;
-using Serilog;
 using Google.Apis.Requests;
 using FluentValidation.Results;
-using obnora.Data.DTO;
-using Swashbuckle.AspNetCore.Annotations;
-using QuestPDF.Infrastructure;
 using System.Collections.Generic;
-using obnora.Services.Encryption;
 
 /// <summary>
 /// Provides services for retrieving and processing email data.
