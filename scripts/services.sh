@@ -60,3 +60,85 @@ if ! (exec 3<>/dev/tcp/127.0.0.1/4443) 2>/dev/null; then
   nohup python3 "$(dirname "$0")/../stubs/GoogleCloudStorage/gcs_stub.py" 4443 "$STUBS/gcs/data" >"$STUBS/gcs/stub.log" 2>&1 &
   for i in $(seq 1 20); do (exec 3<>/dev/tcp/127.0.0.1/4443) 2>/dev/null && break; sleep 0.5; done
 fi
+
+# Mail accounts for MailController: dovecot (IMAP) and postfix (SMTP submission) on loopback, for the accounts
+# mail1@, mail2@ and mail3@mail.obnora.local (passwords mail1-secret, mail2-secret, mail3-secret). The code connects
+# with TLS on connect and picks its sending path by the server's name, so the servers answer as "gmail.localhost"
+# (127.0.0.1, in /etc/hosts) with a self-signed certificate that the system trusts: IMAP 143 (plain login allowed)
+# and 993 (TLS), SMTP 465 (TLS, login through dovecot). Postfix delivers these addresses into their dovecot
+# mailboxes (/var/mail/obnora/<domain>/<user>); every other address still goes to ~obnora/Maildir.
+MAILHOST=gmail.localhost MAILDOMAIN=mail.obnora.local
+if ! command -v dovecot >/dev/null; then
+  apt-get update -qq && apt-get install -y -qq dovecot-imapd >/dev/null
+fi
+grep -q " $MAILHOST\$" /etc/hosts || echo "127.0.0.1 $MAILHOST" >> /etc/hosts
+id vmail >/dev/null 2>&1 || useradd -r -m -d /var/mail/obnora -s /usr/sbin/nologin vmail
+mkdir -p /etc/obnora-mail /var/mail/obnora && chown vmail:vmail /var/mail/obnora
+if [ ! -s /etc/obnora-mail/server.crt ]; then
+  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=$MAILHOST" -keyout /etc/obnora-mail/server.key \
+    -out /etc/obnora-mail/server.crt -addext "subjectAltName=DNS:$MAILHOST,DNS:localhost,IP:127.0.0.1" 2>/dev/null
+  cp /etc/obnora-mail/server.crt /usr/local/share/ca-certificates/obnora-mail.crt && update-ca-certificates >/dev/null 2>&1
+fi
+printf '%s\n' "mail1@$MAILDOMAIN:{PLAIN}mail1-secret" "mail2@$MAILDOMAIN:{PLAIN}mail2-secret" "mail3@$MAILDOMAIN:{PLAIN}mail3-secret" > /etc/dovecot/obnora-users
+VUID=$(id -u vmail) VGID=$(id -g vmail)
+cat > /etc/dovecot/obnora.conf <<CONF
+listen = 127.0.0.1
+protocols = imap
+ssl = yes
+ssl_cert = </etc/obnora-mail/server.crt
+ssl_key = </etc/obnora-mail/server.key
+disable_plaintext_auth = no
+auth_mechanisms = plain login
+mail_location = maildir:/var/mail/obnora/%d/%n
+log_path = /var/log/dovecot-obnora.log
+passdb {
+  driver = passwd-file
+  args = /etc/dovecot/obnora-users
+}
+userdb {
+  driver = static
+  args = uid=$VUID gid=$VGID home=/var/mail/obnora/%d/%n
+}
+namespace inbox {
+  inbox = yes
+  mailbox Drafts {
+    auto = subscribe
+    special_use = \Drafts
+  }
+  mailbox Sent {
+    auto = subscribe
+    special_use = \Sent
+  }
+  mailbox Trash {
+    auto = subscribe
+    special_use = \Trash
+  }
+  mailbox Junk {
+    auto = subscribe
+    special_use = \Junk
+  }
+  mailbox Archive {
+    auto = subscribe
+    special_use = \Archive
+  }
+}
+service auth {
+  unix_listener /var/spool/postfix/private/auth {
+    mode = 0660
+    user = postfix
+    group = postfix
+  }
+}
+CONF
+if (exec 3<>/dev/tcp/127.0.0.1/993) 2>/dev/null; then doveadm -c /etc/dovecot/obnora.conf reload; else dovecot -c /etc/dovecot/obnora.conf; fi
+printf '%s\n' "/^(.*@${MAILDOMAIN//./\\.})\$/ \${1}" '/.*/ obnora@localhost' > /etc/postfix/obnora_catchall
+printf '%s\n' "mail1@$MAILDOMAIN $MAILDOMAIN/mail1/" "mail2@$MAILDOMAIN $MAILDOMAIN/mail2/" "mail3@$MAILDOMAIN $MAILDOMAIN/mail3/" > /etc/postfix/obnora_mailboxes
+postconf -e "virtual_mailbox_domains = $MAILDOMAIN" "virtual_mailbox_base = /var/mail/obnora" \
+  "virtual_alias_domains =" "virtual_mailbox_maps = texthash:/etc/postfix/obnora_mailboxes" "virtual_uid_maps = static:$VUID" "virtual_gid_maps = static:$VGID"
+postconf -M "smtps/inet=smtps inet n - n - - smtpd"
+postconf -P "smtps/inet/smtpd_tls_wrappermode=yes" "smtps/inet/smtpd_sasl_auth_enable=yes" "smtps/inet/smtpd_sasl_type=dovecot" \
+  "smtps/inet/smtpd_sasl_path=private/auth" "smtps/inet/smtpd_tls_cert_file=/etc/obnora-mail/server.crt" \
+  "smtps/inet/smtpd_tls_key_file=/etc/obnora-mail/server.key" "smtps/inet/smtpd_tls_security_level=encrypt" \
+  "smtps/inet/smtpd_recipient_restrictions=permit_sasl_authenticated,reject"
+postfix reload >/dev/null 2>&1 || true
+for i in $(seq 1 20); do (exec 3<>/dev/tcp/127.0.0.1/465) 2>/dev/null && (exec 3<>/dev/tcp/127.0.0.1/993) 2>/dev/null && break; sleep 0.5; done
