@@ -66,7 +66,8 @@ fi
 # with TLS on connect and picks its sending path by the server's name, so the servers answer as "gmail.localhost"
 # (127.0.0.1, in /etc/hosts) with a self-signed certificate that the system trusts: IMAP 143 (plain login allowed)
 # and 993 (TLS), SMTP 465 (TLS, login through dovecot). Postfix delivers these addresses into their dovecot
-# mailboxes (/var/mail/obnora/<domain>/<user>); every other address still goes to ~obnora/Maildir.
+# mailboxes (/var/mail/obnora/<domain>/<user>); every other address that comes in on port 25 still goes to ~obnora/Maildir
+# (mail submitted on 465 skips that catch-all).
 MAILHOST=gmail.localhost MAILDOMAIN=mail.obnora.local
 if ! command -v dovecot >/dev/null; then
   apt-get update -qq && apt-get install -y -qq dovecot-imapd >/dev/null
@@ -139,6 +140,6 @@ postconf -M "smtps/inet=smtps inet n - n - - smtpd"
 postconf -P "smtps/inet/smtpd_tls_wrappermode=yes" "smtps/inet/smtpd_sasl_auth_enable=yes" "smtps/inet/smtpd_sasl_type=dovecot" \
   "smtps/inet/smtpd_sasl_path=private/auth" "smtps/inet/smtpd_tls_cert_file=/etc/obnora-mail/server.crt" \
   "smtps/inet/smtpd_tls_key_file=/etc/obnora-mail/server.key" "smtps/inet/smtpd_tls_security_level=encrypt" \
-  "smtps/inet/smtpd_recipient_restrictions=permit_sasl_authenticated,reject"
+  "smtps/inet/smtpd_recipient_restrictions=permit_sasl_authenticated,reject" "smtps/inet/receive_override_options=no_address_mappings"
 postfix reload >/dev/null 2>&1 || true
 for i in $(seq 1 20); do (exec 3<>/dev/tcp/127.0.0.1/465) 2>/dev/null && (exec 3<>/dev/tcp/127.0.0.1/993) 2>/dev/null && break; sleep 0.5; done

@@ -237,6 +237,8 @@ using Task = System.Threading.Tasks.Task;
         }
 
 
+        private static readonly HashSet<Timer> ScheduledTimers = new();
+
         public async Task<ResponseType> SendEmailsLater(SendEmailsLater sendEmailsLater)
         {
             var response = new ResponseType();
@@ -285,6 +287,7 @@ using Task = System.Threading.Tasks.Task;
                     }
 
                 }, null, delay, Timeout.InfiniteTimeSpan);
+                lock (ScheduledTimers) ScheduledTimers.Add(timer); // keeps the timer alive (and so the mail) until it is due
 
 
                 response.StatusCode = 200;

@@ -26,7 +26,7 @@ public static class Mailboxes
         return f.Db(db => db.Emails.OrderByDescending(e => e.CreatedAt).First(e => e.UserEmail == Address(user)).Id);
     }
 
-    // A mail delivered by the SMTP server (port 25) to the account, with an optional text attachment.
+    // A mail from mail2 delivered by the SMTP server (submission on 465) to the account, with an optional text attachment.
     public static async Task Deliver(string to, string subject, string? attachment = null)
     {
         var body = new BodyBuilder { TextBody = "Hello " + subject };
@@ -35,7 +35,8 @@ public static class Mailboxes
         message.From.Add(MailboxAddress.Parse(Address("mail2")));
         message.To.Add(MailboxAddress.Parse(Address(to)));
         using var smtp = new MailKit.Net.Smtp.SmtpClient();
-        await smtp.ConnectAsync("127.0.0.1", 25, MailKit.Security.SecureSocketOptions.None);
+        await smtp.ConnectAsync(Host, 465, true);
+        await smtp.AuthenticateAsync(Address("mail2"), "mail2-secret");
         await smtp.SendAsync(message);
         await smtp.DisconnectAsync(true);
     }
