@@ -97,6 +97,8 @@ public class MailJobTests(ObnoraFactory f) : IClassFixture<ObnoraFactory>
 
         var (_, filtered) = await admin.Client.Send(Post, $"/api/Email/filter?EmailId={id}&folder=inbox&searchQuery={tag}&pageNumber=1&pageSize=20", new { });
         Assert.Equal("Report " + tag, filtered.GetProperty("data").EnumerateArray().Single().GetProperty("subject").GetString());
+        var (_, none) = await admin.Client.Send(Post, $"/api/Email/filter?EmailId={id}&folder=inbox&searchQuery={tag}", new { fromDate = "2020-01-01", toDate = "2020-01-31" });
+        Assert.Equal(JsonValueKind.Null, none.GetProperty("data").ValueKind);
 
         Assert.Equal(200, Code((await admin.Client.Send(Post, $"/api/Email/EmailReadStatus?EmailId={id}&uniqueId={uid}&sourceFolderName=inbox&markAsRead=true")).Body));
         Assert.True(await Seen("mail1", uid));
