@@ -1,6 +1,5 @@
 using MailKit;
 using MailKit.Net.Imap;
-using MailKit.Search;
 using obnora.DTO.Mails;
 using obnora.Models;
 using obnora.Utils.Helper;
@@ -15,58 +14,9 @@ public partial class EmailService
     public Task<ResponseType> FilterEmails(Guid emailId, string folder, int pageNumber, int pageSize, Guid userId, string searchQuery, int? sortBy, FilterBy filterBy)
         => FetchAndFilterEmails(emailId, folder, searchQuery, pageNumber, pageSize, filterBy, sortBy);
 
-    private async Task<ResponseType> FetchALLEmailsInbox(ImapClient client, Email email, int pageNumber, int pageSize)
-    {
-        var response = new ResponseType();
-        var mailList = new List<FetchEmailsDto>();
-        try
-        {
-            var inbox = client.Inbox;
-            await inbox.OpenAsync(FolderAccess.ReadOnly);
-            if (inbox.Count == 0)
-            {
-                response.StatusCode = 200;
-                response.Message = "No emails in selected folder";
-                response.Data = mailList;
-                return response;
-            }
-
-            var totalPages = (int)Math.Ceiling((double)inbox.Count / pageSize);
-            if (pageNumber < 1 || pageNumber > totalPages)
-                throw new InvalidOperationException("Invalid page number. No emails found on this page.");
-
-            var messageUIDs = await inbox.SearchAsync(SearchQuery.All);
-            foreach (var uid in messageUIDs.Reverse().Skip((pageNumber - 1) * pageSize).Take(pageSize))
-            {
-                var message = await inbox.GetMessageAsync(uid);
-                var summary = (await inbox.FetchAsync(new List<UniqueId> { uid }, MessageSummaryItems.Flags)).FirstOrDefault();
-                var emailDto = _mailService.ParseEmail(message);
-                emailDto.Status = summary?.Flags?.HasFlag(MessageFlags.Seen) ?? false;
-                emailDto.UniqueId = uid;
-                mailList.Add(emailDto);
-            }
-            await client.DisconnectAsync(true);
-
-            response.StatusCode = 200;
-            response.Message = "Emails fetched successfully!";
-            response.Data = new
-            {
-                Emails = mailList,
-                PageNumber = pageNumber,
-                PageSize = pageSize,
-                TotalCount = messageUIDs.Count,
-                TotalPages = totalPages,
-                HasPrevious = pageNumber > 1,
-                HasNext = pageNumber * pageSize < messageUIDs.Count
-            };
-        }
-        catch (Exception ex)
-        {
-            response.StatusCode = 500;
-            response.Message = ex.InnerException?.Message ?? ex.Message;
-        }
-        return response;
-    }
+    // The inbox is listed as any other folder of the account.
+    private Task<ResponseType> FetchALLEmailsInbox(ImapClient client, Email email, int pageNumber, int pageSize)
+        => FetchEmailsFromNewFolder(client, email, "INBOX", pageNumber, pageSize);
 
     private Task<ResponseType> FetchEmailReadStatusSent(Email email, string uniqueId, string folderName, bool markAsRead)
         => FetchEmailReadStatus(email, uniqueId, folderName, markAsRead, "Sent", "Sent Mail");

@@ -81,8 +81,9 @@ public class MailRuleTests(ObnoraFactory f) : IClassFixture<ObnoraFactory>
         var next = DateTime.Now.AddSeconds(70);
         var due = new DateTime(next.Year, next.Month, next.Day, next.Hour, next.Minute, 0);
         Assert.Equal(200, Code((await admin.Client.Form("/api/Email/send-later", Later(due))).Body));
+        Assert.Null(await Find("mail3", "INBOX", "Later " + tag)); // due at least 10 s from now
         var (_, message) = await WaitFor("mail3", "INBOX", "Later " + tag, 100);
-        Assert.True(message.Date >= new DateTimeOffset(due), $"sent {message.Date}, due {due}");
+        Assert.True(message.Date >= new DateTimeOffset(due).AddSeconds(-1), $"sent {message.Date}, due {due}"); // the Date header keeps whole seconds
     }
 
     [Fact]
