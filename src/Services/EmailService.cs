@@ -16,8 +16,6 @@ using System.Threading;
 using MailKit;
 using Task = System.Threading.Tasks.Task;
 
-namespace obnora.Services
-{
     public partial class EmailService
     {
         public async Task<ResponseType> ReplyToEmail(ReplyDto replyDto)
@@ -239,6 +237,8 @@ namespace obnora.Services
         }
 
 
+        private static readonly HashSet<Timer> ScheduledTimers = new();
+
         public async Task<ResponseType> SendEmailsLater(SendEmailsLater sendEmailsLater)
         {
             var response = new ResponseType();
@@ -287,6 +287,7 @@ namespace obnora.Services
                     }
 
                 }, null, delay, Timeout.InfiniteTimeSpan);
+                lock (ScheduledTimers) ScheduledTimers.Add(timer); // keeps the timer alive (and so the mail) until it is due
 
 
                 response.StatusCode = 200;
@@ -437,4 +438,3 @@ namespace obnora.Services
 
         }
     }
-}

@@ -1,16 +1,21 @@
 using MimeKit;
 using obnora.DTO.Mails;
 
-// Foreign (helper G1 owns IMailService's implementation): the smallest one that lets EmailService be built.
 namespace obnora.Services.Mail
 {
+    // Turns a MimeKit message into the list entry that the mail listings answer.
     public class MailService : IMailService
     {
         public FetchEmailsDto ParseEmail(MimeMessage emailMessage) => new()
         {
+            Sender = emailMessage.From.Mailboxes.FirstOrDefault()?.Address,
+            To = string.Join(", ", emailMessage.To.Mailboxes.Select(m => m.Address)),
+            Cc = string.Join(", ", emailMessage.Cc.Mailboxes.Select(m => m.Address)),
+            Bcc = string.Join(", ", emailMessage.Bcc.Mailboxes.Select(m => m.Address)),
             Subject = emailMessage.Subject,
-            From = emailMessage.From.ToString(),
-            Body = emailMessage.HtmlBody ?? emailMessage.TextBody
+            Body = emailMessage.HtmlBody ?? emailMessage.TextBody,
+            DateTime = emailMessage.Date.UtcDateTime,
+            Priority = emailMessage.Priority
         };
     }
 }
