@@ -3,10 +3,8 @@ using AutoMapper;
 using obnora.Configurations;
 using obnora.Models;
 using obnora.Responses.emails;
-using obnora.Responses.reports;
 using obnora.Utils.Config;
 using obnora.Utils.Helper;
-using obnora.Utils.Helper.EmailHtmlTemplate;
 using obnora.Utils.Helper.TimezoneHelpers;
 using MailKit.Net.Smtp;
 using MailKit.Security;
@@ -22,7 +20,6 @@ using System.IdentityModel.Tokens.Jwt;
 using Microsoft.IdentityModel.Tokens;
 using System.Security.Claims;
 using Microsoft.AspNetCore.SignalR;
-using obnora.Hub;
 using Microsoft.Kiota.Abstractions;
 using Microsoft.AspNetCore.Http.HttpResults;
 

@@ -16,6 +16,7 @@ using obnora.Utils.TokenClaims;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using VisibilityLevel = obnora.Utils.Enums.RoleEnums.VisibilityLevel;
+using TimezoneHelpers = obnora.Utils.Helper.TimezoneHelpers;
 
 namespace obnora.Repositories.Analytics
 {
@@ -619,7 +620,7 @@ namespace obnora.Repositories.Analytics
                     responseData.Data = teams;
                     return responseData;
                 }
-                else if (visibility == VisibilityLevel.Team || visibility == VisibilityLevel.User)
+                else if (visibility == VisibilityLevel.Team || visibility == VisibilityLevel.Self)
                 {
                     var teams = await _dbContext.UserTeams.Include(u => u.Team)
                         .Where(u => u.UserId == authUserId)

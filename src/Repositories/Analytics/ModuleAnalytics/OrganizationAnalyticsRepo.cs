@@ -113,7 +113,7 @@ public class OrganizationAnalyticsRepo: IOrganizationAnalyticsRepo
                     )
                 );
             }
-            else if(visibilityLevel == RoleEnums.VisibilityLevel.Individual)
+            else if(visibilityLevel == RoleEnums.VisibilityLevel.Self)
             {
                 query = query.Where(d => d.DealUsers.Any(du => du.UserId == authUserId) && d.Organization.OrganizationUsers.Any(ou => ou.UserId == authUserId));
             }

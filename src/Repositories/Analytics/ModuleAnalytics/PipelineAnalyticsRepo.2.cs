@@ -10,7 +10,7 @@ using obnora.Utils.ResponseTypes;
 using obnora.Utils.TokenClaims;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
-using static obnora.Utils.Enums.RoleEnums;
+using obnora.Utils.Enums.RoleEnums;
 
 namespace obnora.Repositories.Analytics.ModuleAnalytics
 {

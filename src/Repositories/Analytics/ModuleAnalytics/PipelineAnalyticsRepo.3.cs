@@ -2,13 +2,7 @@ using obnora.Configurations;
 using obnora.DTO.Analytics.ModuleAnalytics;
 using obnora.DTO.Analytics.ModuleAnalytics.Deal;
 using obnora.DTO.Analytics.ModuleAnalytics.Pipeline;
-using obnora.DTO.Analytics.ModuleAnalytics.Sales;
-using obnora.DTO.Analytics.ModuleAnalytics.Ticket;
-using obnora.DTO.Analytics.Products;
-using obnora.DTO.Reports;
 using obnora.Models;
-using obnora.Models.Dynamic;
-using obnora.Services.Modules;
 using obnora.Utils;
 using obnora.Utils.Enums;
 using obnora.Utils.Enums.Analytics;
@@ -26,7 +20,7 @@ namespace obnora.Repositories.Analytics.ModuleAnalytics
 {
     public partial class PipelineAnalyticsRepo : IPipelineAnalyticsRepo
     {
-        private List<PipelineValueDto> TopPipelinesValue(List<Pipeline> pipelines, DateTime startDate, DateTime endDate, Guid? authUserId, List<Guid> teamIds)
+        private List<PipelineValueDto> TopPipelinesValue(List<Pipeline> pipelines, DateTime startDate, DateTime endDate, Guid? authUserId = null, List<Guid>? teamIds = null)
         {
             return pipelines.SelectMany(pipeline =>
             {

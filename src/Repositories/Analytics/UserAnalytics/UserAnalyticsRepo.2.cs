@@ -1,5 +1,4 @@
 using Microsoft.EntityFrameworkCore;
-using obnora.Data;
 using obnora.DTO.Analytics.UserAnalytics;
 using obnora.Models;
 using obnora.Utils.Enums.Analytics;

@@ -1,5 +1,4 @@
 using obnora.Configurations;
-using obnora.DTO.Analytics.ModuleAnalytics.Activity;
 using obnora.DTO.Analytics.ModuleAnalytics.Deal;
 using obnora.DTO.Analytics.ModuleAnalytics.Pipeline;
 using obnora.DTO.Analytics.UserAnalytics;

@@ -5,8 +5,6 @@ using Microsoft.EntityFrameworkCore;
 using obnora.Utils;
 using obnora.Utils.Helper;
 using obnora.Models;
-using obnora.datacontext;
-using obnora.DTO.Common;
 using obnora.DTO.Analytics.Module.Deal;
 
 namespace obnora.Repositories.Analytics.ModuleAnalytics
@@ -30,6 +28,7 @@ namespace obnora.Repositories.Analytics.ModuleAnalytics
                             .Include(d => d.Board)
                             .Include(d => d.Activities)
                                 .ThenInclude(a => a.ActivityStatus)
+                            .Where(d => (d.CreatedAt.Date >= startDate.Date && d.CreatedAt.Date <= endDate.Date) || (d.UpdatedAt.Date >= startDate.Date && d.UpdatedAt.Date <= endDate.Date))
                             .Where(d => d.UserId == parentId);
 
             List<Deal> deals = await query.ToListAsync();
@@ -84,105 +83,6 @@ namespace obnora.Repositories.Analytics.ModuleAnalytics
             };
 
             return dealsData;
-        }
-
-        public async Task<RevenueDataDto> GetRevenueAsync(DateTime startDate, DateTime endDate, string revenueFor)
-        {
-            string userTimezone = _claimsService.ExtractTimezone();
-            Guid authUserId = _claimsService.ExtractUserId();
-            Guid parentId = await new ExtractParentId(_context).GetParentIdAsync(authUserId);
-            VisibilityLevel visibilityLevel = await new GetVisibilityLevel(_context).GetVisibilityAsync(authUserId, "Module Based Analytics");
-
-            startDate = _helperRepo.ConvertToUtc(startDate, userTimezone);
-            endDate = _helperRepo.ConvertToUtc(endDate, userTimezone);
-
-            var query = _context.Deals.AsNoTracking()
-                    .Include(d => d.DealTeams)
-                    .Include(d => d.DealUsers)
-                    .Include(d => d.Board)
-                    .Where(d => d.UserId == parentId);
-
-            List<Deal> deals = await query.ToListAsync();
-
-            if (parentId == authUserId || visibilityLevel == VisibilityLevel.All)
-            {
-                deals = deals.Where(d => d.UserId == authUserId).ToList();
-            }
-            else if (visibilityLevel == VisibilityLevel.Team)
-            {
-                var userTeamIds = await _context.UserTeams
-                    .Where(ut => ut.UserId == authUserId)
-                    .Select(ut => ut.TeamId)
-                    .ToListAsync();
-                    
-                deals = deals.Where(d => d.UserId == authUserId || d.DealTeams.Any(dt => userTeamIds.Contains(dt.TeamId))).ToList();
-            }
-            else
-            {
-                deals = deals.Where(d => d.DealUsers.Any(du => du.UserId == authUserId)).ToList();
-            }
-
-            if (!deals.Any())
-            {
-                return new RevenueDataDto
-                {
-                    TotalDeals = 0,
-                    Revenue = 0,
-                    TargetReveanue = 0,
-                    RevenueVsTarget = 0,
-                    AverageDealSize = 0,
-                    WinRate = 0,
-                    PipelineValue = 0,
-                    WeightedPipelineValue = 0,
-                    RevenueForPeriod = new Dictionary<string, double>()
-                };
-            }
-
-            double totalRevenue = deals.Where(d => d.Board.Name == "Won" && d.BoardLastUpdateAt >= startDate && d.BoardLastUpdateAt <= endDate).Sum(d => (double)d.Amount!);
-
-            Dictionary<string, double> revenueForPeriod;
-
-            if (revenueFor == "month of date in start date and end date")
-            {
-                revenueForPeriod = new Dictionary<string, double>();
-
-                startDate = startDate.Date;
-                endDate = endDate.Date;
-
-                for (var date = startDate; date <= endDate; date = date.AddDays(1))
-                {
-                    string key = date.ToString("yyyy-MM-dd");
-                    revenueForPeriod[key] = 0;
-                }
-
-                foreach (var deal in deals)
-                {
-                    string revenueKey = deal.BoardLastUpdateAt.Date.ToString("yyyy-MM-dd");
-                    if (revenueForPeriod.ContainsKey(revenueKey))
-                    {
-                        revenueForPeriod[revenueKey] += (double)deal.Amount!;
-                    }
-                }
-            }
-            else
-            {
-                revenueForPeriod = new Dictionary<string, double>();
-            }
-
-            var data = new RevenueDataDto
-            {
-                TotalDeals = deals.Where(d => d.Board.Name == "Won" && d.BoardLastUpdateAt >= startDate && d.BoardLastUpdateAt <= endDate).Count(),
-                Revenue = totalRevenue,
-                TargetReveanue = visibilityLevel != VisibilityLevel.Individual ? await GetTargetRevenueAsync(authUserId, parentId, startDate, endDate) : 0,
-                RevenueVsTarget = visibilityLevel != VisibilityLevel.Individual ? (await GetTargetRevenueAsync(authUserId, parentId, startDate, endDate)) == 0 ? 0 : totalRevenue / await GetTargetRevenueAsync(authUserId, parentId, startDate, endDate) * 100 : 0,
-                AverageDealSize = deals.Where(d => d.Board.Name == "Won").Count() == 0 ? 0 : totalRevenue / deals.Where(d => d.Board.Name == "Won").Count(),
-                WinRate = deals.Where(d => (d.Board.Name == "Won" || d.Board.Name == "Loss") && d.BoardLastUpdateAt >= startDate && d.BoardLastUpdateAt <= endDate).Count() == 0 ? 0 : (double)deals.Where(d => d.Board.Name == "Won").Count() / deals.Where(d => (d.Board.Name == "Won" || d.Board.Name == "Loss") && d.BoardLastUpdateAt >= startDate && d.BoardLastUpdateAt <= endDate).Count() * 100,
-                PipelineValue = deals.Where(d => d.Board.Name != "Won" && d.Board.Name != "Loss" && d.BoardLastUpdateAt >= startDate && d.BoardLastUpdateAt <= endDate).Sum(d => (double)d.Amount!),
-                WeightedPipelineValue = deals.Where(d => d.Board.Name != "Won" && d.Board.Name != "Loss" && d.BoardLastUpdateAt >= startDate && d.BoardLastUpdateAt <= endDate).Sum(d => (d.Amount ?? 0) * ((d.Probability ?? 0) / 100.0)),
-                RevenueForPeriod = revenueForPeriod
-            };
-
-            return data;
         }
     }
 }

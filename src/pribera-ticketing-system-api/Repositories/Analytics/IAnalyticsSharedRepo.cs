@@ -7,7 +7,7 @@ namespace obnora.Repositories.Analytics;
 public interface IAnalyticsSharedRepo
 {
     (DateTime, DateTime, DateTime, DateTime) GetFilteredDates(AnalyticsFilterBy? filterBy);
-    (DateTime, DateTime) GetPreviousPeriod(DateTime currentStartDate, DateTime currentEndDate);
+    (DateTime previousStartDate, DateTime previousEndDate) GetPreviousPeriod(DateTime currentStartDate, DateTime currentEndDate);
     List<string> GenerateCategoriesByFilter(AnalyticsFilterBy filterBy, DateTime startDate, DateTime endDate);
     List<string> GenerateCategoriesByDateRange(DateTime startDate, DateTime endDate);
     string FormatDateForGrouping(DateTime date, AnalyticsFilterBy? filterBy,double? duration);

@@ -89,54 +89,5 @@ namespace obnora.Repositories.Analytics.UserAnalytics
 
             return (labels, revenues, totalRevenue);
         }
-
-        public async Task<ResponseType> GetWonDeals(UserAnalyticsFilter dto)
-        {
-            try
-            {
-                DateTime startDate = new DateTime();
-                DateTime endDate = new DateTime();
-                switch (dto.DateFilter?.ToLower())
-                {
-                    case "yearly":
-                        startDate = new DateTime(DateTime.Now.Year, 1, 1);
-                        endDate = new DateTime(DateTime.Now.Year, 12, 31);
-                        break;
-                    case "monthly":
-                        startDate = new DateTime(DateTime.Now.Year, DateTime.Now.Month, 1);
-                        endDate = new DateTime(DateTime.Now.Year, DateTime.Now.Month, DateTime.DaysInMonth(DateTime.Now.Year, DateTime.Now.Month));
-                        break;
-                    case "weekly":
-                        startDate = DateTime.Now.Date;
-                        endDate = DateTime.Now.AddDays(7).Date;
-                        break;
-                    case "today":
-                        startDate = DateTime.Now.Date;
-                        endDate = DateTime.Now.Date;
-                        break;
-                    default:
-                        startDate = dto.StartDate.Date;
-                        endDate = dto.EndDate.Date;
-                        break;
-                }
-                var pipelineTeamUserData = await fgc.Pipelines.Select(x => new { Id = x.Id, PipelineUsersIds = x.PipelineUsers.Select(user => user.UserId).ToList(), PipelineTeamsIds = x.PipelineTeams.Select(team => team.TeamId).ToList() }).ToListAsync();
-                var results = await PipelinesRevenue(startDate, endDate, dto.TeamId);
-                return new ResponseType()
-                {
-                    Success = true,
-                    Message = $"Revenue records generated.",
-                    ResponseData = results
-                };
-            }
-            catch (Exception ex)
-            {
-                return new ResponseType()
-                {
-                    Success = false,
-                    Message = "Some error occured",
-                    ResponseError = ex.Message
-                };
-            }
-        }
     }
 }

@@ -1,7 +1,6 @@
 using obnora.Configurations;
 using obnora.DTO;
 using obnora.DTO.Analytics;
-using obnora.DTO.Analytics.ModuleAnalytics.Comparison;
 using obnora.DTO.Analytics.ModuleAnalytics.Pipeline;
 using obnora.Models;
 using Microsoft.EntityFrameworkCore;

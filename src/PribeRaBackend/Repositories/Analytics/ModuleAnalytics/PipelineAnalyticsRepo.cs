@@ -3,7 +3,6 @@ using obnora.Configurations;
 using obnora.DTO.Analytics.ModuleAnalytics;
 using obnora.DTO.Analytics.ModuleAnalytics.Pipeline;
 using obnora.Models;
-using obnora.Models.Enums;
 using obnora.Utils.Enums;
 using obnora.Utils.Enums.Analytics;
 using obnora.Utils.Helper;

@@ -1,9 +1,6 @@
-using obnora.Data;
 using obnora.DTO.Analytics.Module.Deal;
 using obnora.DTO.Analytics.UserAnalytics;
 using obnora.Models;
-using obnora.Repositories.Leads;
-using obnora.Services.Repository;
 using obnora.Utils.Enums;
 using obnora.Utils.Enums.Analytics;
 using obnora.Utils.ResponseTypes;
@@ -12,11 +9,7 @@ using Microsoft.AspNetCore.DataProtection.KeyManagement.Internal;
 using Microsoft.AspNetCore.Http.HttpResults;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Graph;
-using obnora.Repositories.Logout;
-using obnora.Services.Repository.Lead;
-using obnora.Utils.Security;
 using Microsoft.EntityFrameworkCore.Migrations;
-using obnora.Interface.Lead;
 
 namespace obnora.Repositories.Analytics.UserAnalytics
 {

@@ -1,4 +1,3 @@
-using obnora.Context;
 using obnora.DTO.Analytics.UserAnalytics;
 using obnora.Utils.Enums.Analytics;
 using obnora.Utils.Enums.RoleEnums;

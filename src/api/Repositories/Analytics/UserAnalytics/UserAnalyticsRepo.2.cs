@@ -1,4 +1,3 @@
-using obnora.Data;
 using obnora.DTO.Analytics.UserAnalytics;
 using obnora.Models;
 using obnora.Utils.Enums.Analytics;
@@ -12,7 +11,7 @@ namespace obnora.Repositories.Analytics.UserAnalytics
 {
     public partial class UserAnalyticsRepo : IUserAnalyticsRepo
     {
-        public async Task<ResponseType> GetWonDealsAnalyticsAsync(UserAnalyticsFilter dto)
+        public async Task<ResponseType> GetWonDeals(UserAnalyticsFilter dto)
         {
             try
             {

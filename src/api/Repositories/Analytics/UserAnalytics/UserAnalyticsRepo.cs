@@ -2,25 +2,42 @@ using System.ComponentModel.DataAnnotations;
 using obnora.Configurations;
 using obnora.DTO.Analytics.UserAnalytics;
 using obnora.Models;
-using obnora.Repositories.Deals;
 using obnora.Utils.Enums;
 using obnora.Utils.Enums.Analytics;
 using obnora.Utils.Helper;
-using obnora.Utils.Helper.DealHelper;
 using obnora.Utils.Helper.TimezoneHelpers;
 using obnora.Utils.ResponseTypes;
 using obnora.Utils.TokenClaims;
 using Microsoft.EntityFrameworkCore;
-using static obnora.Repositories.Analytics.TrafraticAnalytics.TraffickRepo;
 
 namespace obnora.Repositories.Analytics.UserAnalytics;
 
-public class UserAnalyticsRepo : IUserAnalyticsRepo
+public partial class UserAnalyticsRepo : IUserAnalyticsRepo
 {
     private readonly DatabaseContext _dbContext;
     private readonly IJwtToken _jwtToken;
     private readonly ITimezoneHelper _timezoneHelper;
     private readonly IAnalyticsSharedRepo _analyticsSharedRepo;
+    // The pieces of this class name the same services under other names.
+    private DatabaseContext _context => _dbContext;
+    private DatabaseContext fgc => _dbContext;
+    private IJwtToken _clientDb => _jwtToken;
+    private IJwtToken _http => _jwtToken;
+    private IJwtToken _token => _jwtToken;
+    private IJwtToken _headerCtx => _jwtToken;
+    private IJwtToken _sessionWrapper => _jwtToken;
+    private IJwtToken HttpContext => _jwtToken;
+    private IJwtToken fgd => _jwtToken;
+    private ITimezoneHelper _utils => _timezoneHelper;
+    private ITimezoneHelper _timeZoneConverter => _timezoneHelper;
+    private ITimezoneHelper _timeZoneHelper => _timezoneHelper;
+    private ITimezoneHelper _converTimeZone => _timezoneHelper;
+    private ITimezoneHelper _converter => _timezoneHelper;
+    private ITimezoneHelper fge => _timezoneHelper;
+    private IAnalyticsSharedRepo _sharedRepo => _analyticsSharedRepo;
+    private IAnalyticsSharedRepo _analyticsSharedService => _analyticsSharedRepo;
+    private IAnalyticsSharedRepo _analyticsShared => _analyticsSharedRepo;
+    private IAnalyticsSharedRepo fgf => _analyticsSharedRepo;
 
     public UserAnalyticsRepo(DatabaseContext _dbContext, IJwtToken _jwtToken,
         ITimezoneHelper _timezoneHelper,IAnalyticsSharedRepo _analyticsSharedRepo)
@@ -86,7 +103,7 @@ public class UserAnalyticsRepo : IUserAnalyticsRepo
             var data = activities.Select(a =>
             {
                 var formattedCreatedAt = _timezoneHelper.ConvertToLocalTime(a.CreatedAt, userTimezone);
-                var formattedScheduledFor = _timezoneHelper.ConvertToLocalTime(a.ScheduledFor, userTimezone);
+                var formattedScheduledFor = _timezoneHelper.ConvertToLocalTime(a.Date, userTimezone);
                 var formattedUpdatedAt = _timezoneHelper.ConvertToLocalTime(a.UpdatedAt, userTimezone);
 
                 return new
@@ -94,7 +111,6 @@ public class UserAnalyticsRepo : IUserAnalyticsRepo
                     a.Id,
                     a.Name,
                     a.Date,
-                    a.OldDate,
                     FormattedCreatedAt = formattedCreatedAt,
                     FormattedScheduledFor = formattedScheduledFor,
                     FormattedUpdatedAt = formattedUpdatedAt
@@ -410,8 +426,8 @@ public class UserAnalyticsRepo : IUserAnalyticsRepo
                         .Select(dp => new SimplifiedBoard
                         {
                             Id = dp.Id,
-                            Stage = dp.Stage,
-                            Order = dp.Order,
+                            Stage = dp.Name,
+                            Order = dp.Index,
                             Count = dp.Deals.Count(d =>
                             (d.CreatedAt.Date >= startDate.Value.Date && d.CreatedAt.Date <= endDate.Value.Date
                              || d.UpdatedAt.Date >= startDate.Value.Date && d.UpdatedAt.Date <= endDate.Value.Date) &&
@@ -510,17 +526,17 @@ public class UserAnalyticsRepo : IUserAnalyticsRepo
             var isDealStageAdded = false;
             foreach (var deal in deals)
             {
-                if (deal.Board.Stage.Equals("won", StringComparison.OrdinalIgnoreCase))
+                if (deal.Board.Name.Equals("won", StringComparison.OrdinalIgnoreCase))
                 {
                     isDealStageAdded = true;
                     wonDealsCount += 1;
                 }
-                if (deal.Board.Stage.Equals("lost", StringComparison.OrdinalIgnoreCase))
+                if (deal.Board.Name.Equals("lost", StringComparison.OrdinalIgnoreCase))
                 {
                     isDealStageAdded = true;
                     lostDealsCount += 1;
                 }
-                if (!deal.Board.Stage.Equals("won", StringComparison.OrdinalIgnoreCase) && !deal.Board.Stage.Equals("lost", StringComparison.OrdinalIgnoreCase)) activeDealsCount += 1;
+                if (!deal.Board.Name.Equals("won", StringComparison.OrdinalIgnoreCase) && !deal.Board.Name.Equals("lost", StringComparison.OrdinalIgnoreCase)) activeDealsCount += 1;
             }
 
             inActiveDealsCount = inActiveDealsCount - (isDealStageAdded ? (activeDealsCount + wonDealsCount + lostDealsCount) : activeDealsCount);

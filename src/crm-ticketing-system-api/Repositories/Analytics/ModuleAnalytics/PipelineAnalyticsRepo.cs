@@ -1,11 +1,4 @@
-using obnora.Abstracts.Analytics.ModuleAnalytics;
-using obnora.Data;
-using obnora.DTOs.Response.Analytics.ModuleAnalytics.PipelineAnalytics;
-using obnora.DTOs.Response.Global;
 using obnora.Models;
-using obnora.Utils.Constants;
-using obnora.Utils.GlobalErrorHandler.Exceptions.Http;
-using obnora.Utils.GlobalErrorHandler.ExceptionTypes.Http;
 using obnora.Utils.Helper;
 using Microsoft.EntityFrameworkCore;
 using System.Collections.Generic;

@@ -5,7 +5,6 @@ using obnora.Configurations;
 using obnora.DTO.Analytics.ModuleAnalytics;
 using obnora.DTO.Analytics.ModuleAnalytics.Contact;
 using obnora.DTO.Analytics.ModuleAnalytics.Product;
-using obnora.DTO.Analytics.ModuleAnalytics.Ticket;
 using obnora.Models;
 using obnora.Utils.Enums;
 using obnora.Utils.Enums.Analytics;
@@ -13,7 +12,7 @@ using obnora.Utils.Helper;
 using obnora.Utils.Helper.TimezoneHelpers;
 using obnora.Utils.ResponseTypes;
 using obnora.Utils.TokenClaims;
-using static obnora.Utils.Enums.RoleEnums;
+using obnora.Utils.Enums.RoleEnums;
 
 namespace obnora.Repositories.Analytics.ModuleAnalytics
 {
@@ -249,11 +248,11 @@ namespace obnora.Repositories.Analytics.ModuleAnalytics
 
                     // Products created by users in the same team (including the user themselves)
                     activeProducts = await _dbContext.Products
-                        .Where(p => (userIdsFromTeam.Contains(p.CreatedById) && p.Status == ProductStatus.Active && p.IsDeleted == false) && ((p.CreatedAt.Date >= startDate.Date && p.CreatedAt.Date <= endDate.Date) || (p.UpdatedAt.Date >= startDate.Date && p.UpdatedAt.Date <= endDate.Date)))
+                        .Where(p => (userIdsFromTeam.Contains(p.CreatedById.Value) && p.Status == ProductStatus.Active && p.IsDeleted == false) && ((p.CreatedAt.Date >= startDate.Date && p.CreatedAt.Date <= endDate.Date) || (p.UpdatedAt.Date >= startDate.Date && p.UpdatedAt.Date <= endDate.Date)))
                         .CountAsync();
 
                     var inactive = await _dbContext.Products
-                        .Where(p => (userIdsFromTeam.Contains(p.CreatedById) && p.Status == ProductStatus.InActive && p.IsDeleted == false) && ((p.CreatedAt.Date >= startDate.Date && p.CreatedAt.Date <= endDate.Date) || (p.UpdatedAt.Date >= startDate.Date && p.UpdatedAt.Date <= endDate.Date)))
+                        .Where(p => (userIdsFromTeam.Contains(p.CreatedById.Value) && p.Status == ProductStatus.InActive && p.IsDeleted == false) && ((p.CreatedAt.Date >= startDate.Date && p.CreatedAt.Date <= endDate.Date) || (p.UpdatedAt.Date >= startDate.Date && p.UpdatedAt.Date <= endDate.Date)))
                         .CountAsync();
 
                     inActiveProducts = inactive;
@@ -363,7 +362,7 @@ namespace obnora.Repositories.Analytics.ModuleAnalytics
 
                     // Products created by users in the same team (including the user themselves)
                     allProducts = await _dbContext.Products.Include(p => p.CreatedBy)
-                        .Where(p => (userIdsFromTeam.Contains(p.CreatedById) && p.IsDeleted == false) && ((p.CreatedAt.Date >= startDate.Date && p.CreatedAt.Date <= endDate.Date) || (p.UpdatedAt.Date >= startDate.Date && p.UpdatedAt.Date <= endDate.Date)))
+                        .Where(p => (userIdsFromTeam.Contains(p.CreatedById.Value) && p.IsDeleted == false) && ((p.CreatedAt.Date >= startDate.Date && p.CreatedAt.Date <= endDate.Date) || (p.UpdatedAt.Date >= startDate.Date && p.UpdatedAt.Date <= endDate.Date)))
                         .ToListAsync();
                 }
                 else
@@ -475,7 +474,7 @@ namespace obnora.Repositories.Analytics.ModuleAnalytics
 
                     // Products created by users in the same team (including the user themselves)
                     allProducts = await _dbContext.Products
-                        .Where(p => (userIdsFromTeam.Contains(p.CreatedById) && p.IsDeleted == false) && ((p.CreatedAt.Date >= startDate.Date && p.CreatedAt.Date <= endDate.Date) || (p.UpdatedAt.Date >= startDate.Date && p.UpdatedAt.Date <= endDate.Date)))
+                        .Where(p => (userIdsFromTeam.Contains(p.CreatedById.Value) && p.IsDeleted == false) && ((p.CreatedAt.Date >= startDate.Date && p.CreatedAt.Date <= endDate.Date) || (p.UpdatedAt.Date >= startDate.Date && p.UpdatedAt.Date <= endDate.Date)))
                         .ToListAsync();
                 }
                 else

@@ -9,8 +9,6 @@ using Microsoft.EntityFrameworkCore;
 using obnora.Utils.Enums;
 using obnora.Utils.Helper;
 using obnora.Models;
-using obnora.Data;
-using obnora.Utils.helper;
 using VisibilityLevel = obnora.Utils.Enums.RoleEnums.VisibilityLevel;
 
 namespace obnora.Repositories.Analytics.ModuleAnalytics

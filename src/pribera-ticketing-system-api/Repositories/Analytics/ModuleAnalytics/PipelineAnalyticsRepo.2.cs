@@ -4,14 +4,13 @@ using obnora.DTO.Analytics.ModuleAnalytics.Pipeline;
 using obnora.Models;
 using obnora.Utils.Enums;
 using obnora.Utils.Enums.Analytics;
-using obnora.Utils.Enums.CRM;
 using obnora.Utils.Helper;
 using obnora.Utils.Helper.TimezoneHelpers;
 using obnora.Utils.ResponseTypes;
 using obnora.Utils.TokenClaims;
 using Microsoft.EntityFrameworkCore;
 using System.Linq.Expressions;
-using static obnora.Utils.Enums.RoleEnums;
+using obnora.Utils.Enums.RoleEnums;
 
 namespace obnora.Repositories.Analytics.ModuleAnalytics
 {

@@ -4,30 +4,16 @@ using Microsoft.EntityFrameworkCore;
 
 #region Internal Imports
 using obnora.Configurations;
-using obnora.Repositories.Analytics.ModuleAnalytics.Interfaces;
 using obnora.DTO.Analytics.ModuleAnalytics.Pipeline;
 using obnora.Models;
-using obnora.Utils.EmailConfigurations;
 using obnora.Utils.ResponseTypes;
-using obnora.Utils.ResponseMessages;
-using obnora.Utils.Pagination;
-using obnora.Utils.Search;
-using obnora.DTO.Tables;
-using obnora.Utils.StorageOperations;
-using obnora.Utils.Enums.Table;
 using obnora.DTO.Analytics.ModuleAnalytics;
 using obnora.Utils.Enums.Analytics;
 using obnora.DTO.Analytics;
-using obnora.Repositories.Analytics.Interfaces;
-using obnora.Utils.Token.Interfaces;
 using obnora.Utils.Helper;
 using obnora.Utils.Helper.TimezoneHelpers;
-using static obnora.Utils.Helper.HelperEnums;
 using obnora.Middlewares;
-using static obnora.Utils.Helper.HelperEnums;
-using static obnora.Utils.Helper.FilterMethod;
 using obnora.Utils.TokenClaims;
-using obnora.Utils.Enums.ModuleFilter;
 using obnora.Utils.Enums.RoleEnums;
 
 #endregion

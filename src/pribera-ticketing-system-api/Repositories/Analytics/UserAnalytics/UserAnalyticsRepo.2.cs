@@ -15,7 +15,7 @@ namespace obnora.Repositories.Analytics.UserAnalytics;
 public partial class UserAnalyticsRepo : IUserAnalyticsRepo
 {
 
-    public async Task<ResponseType> GetUserWonAnalytics(UserAnalyticsFilter dto)
+    public async Task<ResponseType> GetOpenDeals(UserAnalyticsFilter dto)
     {
         try
         {

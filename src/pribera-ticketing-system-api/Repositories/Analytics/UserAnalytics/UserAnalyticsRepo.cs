@@ -27,8 +27,8 @@ namespace obnora.Repositories.Analytics.UserAnalytics
                 if (dto.FilterBy != null)
                 {
                     (startDate, endDate, DateTime dc, DateTime df) = _analyticsSharedRepo.GetFilteredDates(dto.FilterBy);
-                    startDate = _sharedRepo.ConvertToUtc(startDate, timezone);
-                    endDate = _sharedRepo.ConvertToUtc(endDate, timezone);
+                    startDate = _timezoneHelper.ConvertToUtc(startDate, timezone);
+                    endDate = _timezoneHelper.ConvertToUtc(endDate, timezone);
                 }
 
                 if (dto.StartDate != null && dto.EndDate != null)
@@ -36,8 +36,8 @@ namespace obnora.Repositories.Analytics.UserAnalytics
                     DateTime time = DateTime.Now;
                     startDate = new DateTime(dto.StartDate.Value.Year, dto.StartDate.Value.Month, dto.StartDate.Value.Day, time.Hour, time.Minute, time.Second);
                     endDate = dto.EndDate.Value.Date.AddDays(1).AddTicks(-1);
-                    startDate = _sharedRepo.ConvertToUtc(startDate, timezone);
-                    endDate = _sharedRepo.ConvertToUtc(endDate, timezone);
+                    startDate = _timezoneHelper.ConvertToUtc(startDate, timezone);
+                    endDate = _timezoneHelper.ConvertToUtc(endDate, timezone);
                 }
 
                 if (!string.IsNullOrEmpty(dto.userTeamId))

@@ -1,5 +1,4 @@
 using obnora.DTO.Analytics.ModuleAnalytics.Pipeline;
-using obnora.Repositories.Analytics.ModuleAnalytics.Interface;
 using obnora.Utils.Enums;
 using obnora.Utils.Helper;
 using Microsoft.EntityFrameworkCore;

@@ -1,7 +1,5 @@
-using obnora.DbContext;
 using obnora.DTO.Analytics.ModuleAnalytics.Pipeline;
 using obnora.Models;
-using obnora.Utils.CommonServices;
 using obnora.Utils.Helper;
 using Microsoft.EntityFrameworkCore;
 using System;
