@@ -51,15 +51,20 @@ public class EmailAnalyticReportWorker : IHostedService
         _clientSecret = _configuration.GetValue<string>("AzureAd:CLIENT_SECRET");
     }
 
+    private readonly CancellationTokenSource _stopping = new();
+
+    // The loop runs beside the host (StartAsync must return for the host to start) until StopAsync.
+    public Task StartAsync(CancellationToken cancellationToken) { _ = RunAsync(_stopping.Token); return Task.CompletedTask; }
+
     // Start work flow
-    public async Task StartAsync(CancellationToken stoppingToken)
+    private async Task RunAsync(CancellationToken stoppingToken)
     {
         try
         {
             while (!stoppingToken.IsCancellationRequested)
             {
                 await DoTheReportGenerationThing(stoppingToken);
-                await Task.Delay(TimeSpan.FromMinutes(5), stoppingToken); // Runs every 5 minutes
+                await Task.Delay(TimeSpan.FromMinutes(_configuration.GetValue("EmailAnalyticReportWorker:IntervalMinutes", 5.0)), stoppingToken); // Runs every 5 minutes
             }
         }
         catch (OperationCanceledException)
@@ -70,6 +75,7 @@ public class EmailAnalyticReportWorker : IHostedService
 
     public async Task StopAsync(CancellationToken cancellationToken)
     {
+        _stopping.Cancel();
 
     }
 
@@ -119,7 +125,7 @@ public class EmailAnalyticReportWorker : IHostedService
                         if (emailAccount is not null)
                         {
                             var credential = new SimpleTokenCredential(emailAccount.AccessToken);
-                            var graphClient = new GraphServiceClient(credential, emailScopes);
+                            var graphClient = new GraphServiceClient(credential, emailScopes, Settings.GraphBaseUrl);
 
                             var me = await graphClient.Me.GetAsync();
 
