@@ -395,6 +395,7 @@ public partial class UserAnalyticsRepo : IUserAnalyticsRepo
                 .ThenInclude(p => p.Children)
                 .Include(p => p.PipelineUsers)
                 .Include(p => p.PipelineTeams)
+                .Include(p => p.Children).ThenInclude(c => c.PipelineTeams).Include(p => p.Children).ThenInclude(c => c.PipelineUsers)
                 .Where(p => p.UserId == parentId && p.ParentId == null && engagedPipelineIds.Contains(p.Id))
                 .ToListAsync();
 
