@@ -1,0 +1,95 @@
+using System.Text.Json;
+using static obnora.Tests.Http;
+using static obnora.Tests.Analytics.UserAnalyticsTests;
+
+namespace obnora.Tests.Analytics;
+
+// api/module-analytics/*: each controller's routes against the seeded account (one flow a controller).
+public class ModuleAnalyticsTests(ObnoraFactory f) : IClassFixture<ObnoraFactory>
+{
+    static async Task<JsonElement> Data(AnalyticsSeed s, string route, object? body = null)
+    {
+        var (status, json) = await s.Admin.Client.Send(Post, "/api/module-analytics/" + route, body ?? new { filterBy = "Month" });
+        Assert.True(status == 200, $"{route}: {status} {json}");
+        return json.GetProperty("data");
+    }
+
+    [Fact]
+    public async Task Pipeline_routes_count_the_deals_and_revenue_of_each_pipeline()
+    {
+        var s = await AnalyticsSeed.CreateAsync(f);
+        var sales = new { filterBy = "Month", pipelineValueId = s.Sales.ToString(), pipelineOverviewId = s.Sales.ToString(), pipelinesConnectedWith = "Users" };
+        var withDeals = await Data(s, "pipeline/pipelines-with-dealscount");
+        Assert.Equal(["Sales"], Names(withDeals));
+        Assert.Equal(4, withDeals[0].GetProperty("totalDeals").GetInt32());
+        Assert.Equal(["Partners EU", "Support"], Names(await Data(s, "pipeline/pipelines-without-deals")).Order().ToArray());
+        var won = (await Data(s, "pipeline/top5-pipelines-by-won-deals"))[0];
+        Assert.Equal(("Sales", 2, 1500.0), (won.GetProperty("name").GetString(), won.GetProperty("dealsCount").GetInt32(), won.GetProperty("totalAmount").GetDouble()));
+        var lost = (await Data(s, "pipeline/top5-pipelines-by-lost-deals"))[0];
+        Assert.Equal(("Sales", 1, 300.0), (lost.GetProperty("name").GetString(), lost.GetProperty("dealsCount").GetInt32(), lost.GetProperty("totalAmount").GetDouble()));
+        var highest = await Data(s, "pipeline/top5-pipelines-with-highest-reveue");
+        Assert.Equal(["Sales"], Strings(highest.GetProperty("labels")));
+        Assert.Equal(new[] { 1500.0 }, Numbers(highest.GetProperty("values")));
+        var connected = await Data(s, "pipeline/pipelines-connected-with-users-teams", sales);
+        Assert.Equal(2.0, Numbers(connected.GetProperty("count"))[Array.IndexOf(Strings(connected.GetProperty("pipelines")), "Uma Seller")]);
+        var values = await Data(s, "pipeline/pipeline-values", sales);
+        Assert.Equal(["Sales"], Strings(values.GetProperty("pipelinesNames")));
+        Assert.Equal(new[] { 1500.0 }, Numbers(values.GetProperty("reveue")));
+        Assert.Equal(new[] { 3.0, 2.0 }, Numbers((await Data(s, "pipeline/pipeline-overview", sales)).GetProperty("series"))[..2]);
+    }
+
+    [Fact]
+    public async Task Deal_routes_count_deals_activities_and_revenue()
+    {
+        var s = await AnalyticsSeed.CreateAsync(f);
+        var counts = await Data(s, "deal/deals-activities-count");
+        Assert.Equal((5, 2, 1, 1500.0, 2, 1), (counts.GetProperty("totalDeals").GetInt32(), counts.GetProperty("wonDeals").GetInt32(), counts.GetProperty("lostDeals").GetInt32(),
+            counts.GetProperty("revenue").GetDouble(), counts.GetProperty("totalActivities").GetInt32(), counts.GetProperty("completedActivities").GetInt32()));
+        var revenue = await Data(s, "deal/revenue-by-users");
+        var uma = revenue.GetProperty("usersRevenue").EnumerateArray().Single(u => u.GetProperty("name").GetString() == "Uma Seller");
+        Assert.Equal((2, "U 1,500.00"), (uma.GetProperty("dealsCount").GetInt32(), uma.GetProperty("revenue").GetString()));
+        Assert.Equal("U 1,000.00", revenue.GetProperty("teamsRevenue")[0].GetProperty("revenue").GetString());
+        Assert.Equal(["Call Alpha", "Demo Gamma"], Names(await Data(s, "deal/recent-activities"), "activityName").Order().ToArray());
+        var stages = await Data(s, "deal/deals-by-stages");
+        Assert.Equal(("Won", 2.0), (Strings(stages.GetProperty("stages"))[0], Numbers(stages.GetProperty("deals"))[0]));
+        Assert.Equal(["Alpha", "Gamma"], Names((await Data(s, "deal/engaged-users")).GetProperty("usersDeals").EnumerateArray()
+            .Single(u => u.GetProperty("name").GetString() == "Uma Seller").GetProperty("deals")).Order().ToArray());
+        var value = await Data(s, "deal/stages-wise-value", new { filterBy = "Month", pipelineValueId = s.Sales.ToString() });
+        Assert.Equal(2000.0, value.GetProperty("totalAmount").GetDouble());
+        Assert.Equal(["Won", "Loss", "Lead"], Strings(value.GetProperty("stages")));
+        var byPipeline = (await Data(s, "deal/deals-by-pipelines")).EnumerateArray().ToDictionary(p => p.GetProperty("pipelineName").GetString()!, p => p.GetProperty("dealsCount").GetInt32());
+        Assert.Equal((4, 1, 0), (byPipeline["Sales"], byPipeline["Partners"], byPipeline["Support"]));
+    }
+
+    [Fact]
+    public async Task Organization_product_contact_and_activity_routes_count_what_was_made()
+    {
+        var s = await AnalyticsSeed.CreateAsync(f);
+        Assert.Equal(1, (await Data(s, "organization/organizations-count")).GetInt32());
+        Assert.Equal(["Acme"], Names(await Data(s, "organization/recent-organizations")));
+        var analysis = (await Data(s, "organization/organization-analysis")).GetProperty("organizationAnalysis")[0];
+        Assert.Equal(("Acme", 5), (analysis.GetProperty("name").GetString(), analysis.GetProperty("noOfDeals").GetInt32()));
+
+        Assert.Equal(3, (await Data(s, "product/products-count")).GetProperty("totalProducts").GetProperty("current").GetInt32());
+        var active = await Data(s, "product/active-Inactive-count");
+        Assert.Equal((2, 1), (active.GetProperty("activeProducts").GetInt32(), active.GetProperty("inActiveProducts").GetInt32()));
+        var byUsers = await Data(s, "product/most-products-by-users");
+        Assert.Equal(1.0, Numbers(byUsers.GetProperty("productCounts"))[Array.IndexOf(Strings(byUsers.GetProperty("usernames")), "Uma Seller")]);
+        Assert.Equal(["Relic", "Gadget", "Widget"], Names(await Data(s, "product/recent-products")));
+
+        var contacts = await Data(s, "contact/contacts-count");
+        Assert.Equal((1, 1), (contacts.GetProperty("totalContacts").GetInt32(), contacts.GetProperty("activeContacts").GetInt32()));
+        var contactDeals = (await Data(s, "contact/contact-analysis")).GetProperty("analysis")[0];
+        Assert.Equal(("Cara Buyer", 2), (contactDeals.GetProperty("name").GetString(), contactDeals.GetProperty("deals").GetInt32()));
+
+        var activities = await Data(s, "activity/activities-count");
+        Assert.Equal((4, 2, 1), (activities.GetProperty("totalActivities").GetProperty("current").GetInt32(),
+            activities.GetProperty("activitiesWithoutDeals").GetProperty("current").GetInt32(), activities.GetProperty("completedActivities").GetProperty("current").GetInt32()));
+        Assert.Equal(1, (await Data(s, "activity/activities-without-status")).GetInt32());
+        Assert.Equal(["Call Alpha", "Demo Gamma", "Plan"], Names(await Data(s, "activity/recent-activities"), "activityName").Order().ToArray());
+        Assert.Equal(["Demo Gamma"], Names(await Data(s, "activity/recent-activities", new { filterBy = "Month", statusId = s.ClosedStatus.ToString() }), "activityName"));
+        var most = await Data(s, "activity/most-activities-by-users");
+        Assert.Equal(["Uma Seller"], Strings(most.GetProperty("sublabel")));
+        Assert.Equal(new[] { 3.0 }, Numbers(most.GetProperty("data")));
+    }
+}
