@@ -125,7 +125,7 @@ public class EmailAnalyticReportWorker : IHostedService
                         if (emailAccount is not null)
                         {
                             var credential = new SimpleTokenCredential(emailAccount.AccessToken);
-                            var graphClient = new GraphServiceClient(credential, emailScopes, Settings.GraphBaseUrl);
+                            var graphClient = new GraphServiceClient(Settings.GraphAuthentication(credential, emailScopes), Settings.GraphBaseUrl);
 
                             var me = await graphClient.Me.GetAsync();
 

@@ -76,13 +76,13 @@ public class EmailAnalyticRepo : IEmailAnalyticRepo
 
     private async Task<List<Mail>> GraphMails(Email account, DateTime start, DateTime end)
     {
-        var graph = new GraphServiceClient(new SimpleTokenCredential(account.AccessToken!), null, Settings.GraphBaseUrl);
+        var graph = new GraphServiceClient(Settings.GraphAuthentication(new SimpleTokenCredential(account.AccessToken!), new[] { "Mail.Read" }), Settings.GraphBaseUrl);
         var mails = new List<Mail>();
         foreach (var folder in new[] { "inbox", "sentItems" })
         {
             var page = await graph.Me.MailFolders[folder].Messages.GetAsync(rc =>
             {
-                rc.QueryParameters.Filter = $"receivedDateTime ge {new DateTimeOffset(start, TimeSpan.Zero):o} and receivedDateTime le {new DateTimeOffset(end, TimeSpan.Zero):o}";
+                rc.QueryParameters.Filter = $"receivedDateTime ge {start:yyyy-MM-ddTHH:mm:ssZ} and receivedDateTime le {end:yyyy-MM-ddTHH:mm:ssZ}";
                 rc.QueryParameters.Expand = new[] { $"singleValueExtendedProperties($filter=id eq '{OpenedClosedMessage}')" };
                 rc.QueryParameters.Top = 1000;
             });
