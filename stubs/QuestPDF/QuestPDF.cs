@@ -1,274 +1,232 @@
-// Stand-in for QuestPDF, which no registry here serves: the fluent members that the code calls. The document is
-// described with the same calls, laid out in a simple top-down flow (text, columns, tables; header and footer on
-// every page; page breaks between table rows) and drawn as a real PDF with PdfSharpCore.
+// Stand-in for the QuestPDF package, which no registry here serves: only the fluent members that
+// DashboardRepo (PDF export of the dashboard) and ExportRepo call. It keeps the document as a tree of
+// texts, columns and tables and writes it with PdfSharpCore, top to bottom, breaking pages as they fill.
 using PdfSharpCore.Drawing;
 using PdfSharpCore.Pdf;
 using QuestPDF.Infrastructure;
 
 namespace QuestPDF.Infrastructure
 {
-    public enum Unit { Point, Centimetre, Millimetre, Inch }
-
-    public interface IContainer { }
-    public interface IDocumentContainer { }
+    public enum Unit { Point, Centimetre }
 
     public class TextStyle
     {
-        internal float? Size; internal bool? IsBold; internal string? Color;
-        public TextStyle SemiBold() { IsBold = true; return this; }
-        public TextStyle Bold() { IsBold = true; return this; }
+        internal float? Size; internal bool? IsBold;
         public TextStyle FontSize(float size) { Size = size; return this; }
+        public TextStyle SemiBold() { IsBold = true; return this; }
     }
 
-    public readonly record struct PageSize(float Width, float Height);
+    // A box of the page: decorations, then one child (text, column, table or a nested box).
+    public class IContainer
+    {
+        internal float PadTop, PadBottom, Border; internal string? Fill, Line; internal TextStyle? Style;
+        internal bool Center; internal object? Child;
+        internal T Set<T>(T child) where T : class { Child = child; return child; }
+    }
 }
 
 namespace QuestPDF.Helpers
 {
-    public static class PageSizes { public static readonly PageSize A4 = new(595.4f, 842f); }
+    public static class PageSizes { public static readonly XSize A4 = new(595, 842); }
 
     public static class Colors
     {
-        public static class Grey { public const string Lighten1 = "#BDBDBD", Lighten2 = "#E0E0E0"; }
+        public const string White = "#FFFFFF", Black = "#000000";
+        public static class Grey { public const string Lighten1 = "#BDBDBD", Lighten2 = "#E0E0E0", Lighten3 = "#EEEEEE", Medium = "#9E9E9E"; }
         public static class Green { public const string Lighten1 = "#66BB6A"; }
     }
 }
 
 namespace QuestPDF.Fluent
 {
-    // A place in the layout: its modifiers (padding, border, alignment, text style) and at most one content.
-    internal class Slot : IContainer
-    {
-        internal float PadTop, PadBottom, BorderBottom; internal string BorderColor = "#000000";
-        internal bool Center; internal TextStyle? Style; internal object? Content;
-    }
-
     public class TextSpanDescriptor
     {
-        internal string? Text; internal int Kind; // 0 text, 1 current page, 2 total pages
-        internal readonly TextStyle Style = new(); internal TextDescriptor? Block;
-        public TextSpanDescriptor FontSize(float size) { Style.Size = size; return this; }
-        public TextSpanDescriptor Bold() { Style.IsBold = true; return this; }
-        public TextSpanDescriptor FontColor(string color) { Style.Color = color; return this; }
-        public TextSpanDescriptor AlignCenter() { if (Block != null) Block.Center = true; return this; }
+        internal string Text = ""; internal float? Size; internal bool Bold_; internal string Color = "#000000";
+        internal Func<int, int, string>? Page; internal XStringFormat Align = XStringFormats.TopLeft;
+        public TextSpanDescriptor FontSize(float size) { Size = size; return this; }
+        public TextSpanDescriptor Bold() { Bold_ = true; return this; }
+        public TextSpanDescriptor FontColor(string color) { Color = color; return this; }
+        public TextSpanDescriptor AlignRight() { Align = XStringFormats.TopRight; return this; }
+        public TextSpanDescriptor AlignCenter() { Align = XStringFormats.TopCenter; return this; }
     }
 
     public class TextDescriptor
     {
-        internal readonly List<TextSpanDescriptor> Spans = new(); internal bool Center;
-        TextSpanDescriptor Add(string? text, int kind) { var s = new TextSpanDescriptor { Text = text, Kind = kind, Block = this }; Spans.Add(s); return s; }
-        public TextSpanDescriptor Span(string text) => Add(text, 0);
-        public TextSpanDescriptor CurrentPageNumber() => Add(null, 1);
-        public TextSpanDescriptor TotalPages() => Add(null, 2);
+        internal readonly List<TextSpanDescriptor> Spans = [];
+        public TextSpanDescriptor Span(string text) { var s = new TextSpanDescriptor { Text = text }; Spans.Add(s); return s; }
+        public TextSpanDescriptor CurrentPageNumber() { var s = Span(""); s.Page = (p, _) => p.ToString(); return s; }
+        public TextSpanDescriptor TotalPages() { var s = Span(""); s.Page = (_, n) => n.ToString(); return s; }
     }
 
     public class ColumnDescriptor
     {
-        internal readonly List<Slot> Items = new();
-        public IContainer Item() { var s = new Slot(); Items.Add(s); return s; }
+        internal readonly List<IContainer> Items = [];
+        public IContainer Item() { var c = new IContainer(); Items.Add(c); return c; }
     }
 
     public class TableColumnsDefinitionDescriptor
     {
-        internal readonly List<float> Weights = new();
-        public void RelativeColumn(float size = 1) => Weights.Add(size);
+        internal readonly List<float> Widths = [];
+        public void RelativeColumn(float width = 1) => Widths.Add(width);
     }
 
     public class TableCellDescriptor
     {
-        internal readonly List<Slot> Cells = new();
-        public IContainer Cell() { var s = new Slot(); Cells.Add(s); return s; }
+        internal readonly List<IContainer> Cells = [];
+        public IContainer Cell() { var c = new IContainer(); Cells.Add(c); return c; }
     }
 
     public class TableDescriptor : TableCellDescriptor
     {
-        internal readonly TableColumnsDefinitionDescriptor Columns = new(); internal readonly TableCellDescriptor HeaderCells = new();
+        internal readonly TableColumnsDefinitionDescriptor Columns = new();
+        internal readonly TableCellDescriptor HeaderCells = new();
         public void ColumnsDefinition(Action<TableColumnsDefinitionDescriptor> handler) => handler(Columns);
         public void Header(Action<TableCellDescriptor> handler) => handler(HeaderCells);
     }
 
-    public class PageDescriptor
-    {
-        internal PageSize PageSize = QuestPDF.Helpers.PageSizes.A4; internal float MarginPoints;
-        internal readonly Slot HeaderSlot = new(), ContentSlot = new(), FooterSlot = new();
-        public void Size(PageSize size) => PageSize = size;
-        public void Margin(float value, Unit unit = Unit.Point) => MarginPoints = value * unit switch
-        { Unit.Centimetre => 28.3465f, Unit.Millimetre => 2.83465f, Unit.Inch => 72f, _ => 1f };
-        public IContainer Header() => HeaderSlot;
-        public IContainer Content() => ContentSlot;
-        public IContainer Footer() => FooterSlot;
-    }
-
-    public class DocumentContainer : IDocumentContainer
-    {
-        internal readonly List<PageDescriptor> Pages = new();
-    }
-
     public static class ContainerExtensions
     {
-        static Slot S(IContainer c) => (Slot)c;
-        public static void Page(this IDocumentContainer c, Action<PageDescriptor> handler) { var page = new PageDescriptor(); handler(page); ((DocumentContainer)c).Pages.Add(page); }
-        public static void Element(this IContainer c, Action<IContainer> handler) => handler(c);
-        public static IContainer Element(this IContainer c, Func<IContainer, IContainer> handler) => handler(c);
-        public static IContainer PaddingVertical(this IContainer c, float value) { S(c).PadTop += value; S(c).PadBottom += value; return c; }
-        public static IContainer PaddingBottom(this IContainer c, float value) { S(c).PadBottom += value; return c; }
-        public static IContainer BorderBottom(this IContainer c, float value) { S(c).BorderBottom = value; return c; }
-        public static IContainer BorderColor(this IContainer c, string color) { S(c).BorderColor = color; return c; }
-        public static IContainer AlignCenter(this IContainer c) { S(c).Center = true; return c; }
-        public static IContainer DefaultTextStyle(this IContainer c, Func<TextStyle, TextStyle> style) { S(c).Style = style(new TextStyle()); return c; }
-        public static void Column(this IContainer c, Action<ColumnDescriptor> handler) { var d = new ColumnDescriptor(); handler(d); S(c).Content = d; }
-        public static void Table(this IContainer c, Action<TableDescriptor> handler) { var d = new TableDescriptor(); handler(d); S(c).Content = d; }
-        public static void Text(this IContainer c, Action<TextDescriptor> handler) { var d = new TextDescriptor(); handler(d); S(c).Content = d; }
-        public static TextSpanDescriptor Text(this IContainer c, string text) { var d = new TextDescriptor(); S(c).Content = d; return d.Span(text); }
+        public static TextSpanDescriptor Text(this IContainer c, string? text) { var t = c.Set(new TextDescriptor()); return t.Span(text ?? ""); }
+        public static void Text(this IContainer c, Action<TextDescriptor> handler) => handler(c.Set(new TextDescriptor()));
+        public static IContainer Element(this IContainer c, Func<IContainer, IContainer> style) => style(c.Set(new IContainer()));
+        public static void Element(this IContainer c, Action<IContainer> handler) => handler(c.Set(new IContainer()));
+        public static void Column(this IContainer c, Action<ColumnDescriptor> handler) => handler(c.Set(new ColumnDescriptor()));
+        public static void Table(this IContainer c, Action<TableDescriptor> handler) => handler(c.Set(new TableDescriptor()));
+        public static IContainer PaddingTop(this IContainer c, float value) { c.PadTop += value; return c; }
+        public static IContainer PaddingBottom(this IContainer c, float value) { c.PadBottom += value; return c; }
+        public static IContainer PaddingVertical(this IContainer c, float value) => c.PaddingTop(value).PaddingBottom(value);
+        public static IContainer Background(this IContainer c, string color) { c.Fill = color; return c; }
+        public static IContainer BorderBottom(this IContainer c, float width) { c.Border = width; return c; }
+        public static IContainer BorderColor(this IContainer c, string color) { c.Line = color; return c; }
+        public static IContainer AlignCenter(this IContainer c) { c.Center = true; return c; }
+        public static IContainer DefaultTextStyle(this IContainer c, Func<TextStyle, TextStyle> style) { c.Style = style(new TextStyle()); return c; }
     }
 
-    public class Document
+    public class PageDescriptor
     {
-        readonly DocumentContainer _container = new();
-        public static Document Create(Action<IDocumentContainer> handler) { var d = new Document(); handler(d._container); return d; }
+        internal XSize PageSize = Helpers.PageSizes.A4; internal float MarginPt = 40; internal string Fill = "#FFFFFF";
+        internal TextStyle Style = new(); internal readonly IContainer HeaderBox = new(), ContentBox = new(), FooterBox = new();
+        public void Size(XSize size) => PageSize = size;
+        public void Margin(float value, Unit unit = Unit.Point) => MarginPt = unit == Unit.Centimetre ? value * 28.35f : value;
+        public void PageColor(string color) => Fill = color;
+        public void DefaultTextStyle(Func<TextStyle, TextStyle> style) => Style = style(new TextStyle());
+        public IContainer Header() => HeaderBox;
+        public IContainer Content() => ContentBox;
+        public IContainer Footer() => FooterBox;
+    }
+
+    public interface IDocumentContainer { void Page(Action<PageDescriptor> handler); }
+
+    public class Document : IDocumentContainer
+    {
+        private readonly List<PageDescriptor> _pages = [];
+        public static Document Create(Action<IDocumentContainer> handler) { var d = new Document(); handler(d); return d; }
+        public void Page(Action<PageDescriptor> handler) { var p = new PageDescriptor(); handler(p); _pages.Add(p); }
 
         public void GeneratePdf(Stream stream)
         {
             var pdf = new PdfDocument();
-            foreach (var page in _container.Pages) new Renderer(pdf, page).Run();
+            foreach (var page in _pages) new Writer(pdf, page).Write();
             pdf.Save(stream, false);
         }
-    }
 
-    // Draws one page description, breaking onto new pages as the content needs.
-    internal class Renderer
-    {
-        const string Family = "DejaVu Sans";
-        readonly PdfDocument _pdf; readonly PageDescriptor _page;
-        readonly List<(PdfPage Page, XGraphics Gfx)> _pages = new();
-        XGraphics _gfx = null!; float _y, _bottom;
-        int _current, _total;
-
-        public Renderer(PdfDocument pdf, PageDescriptor page) { _pdf = pdf; _page = page; }
-        float Left => _page.MarginPoints;
-        float Width => _page.PageSize.Width - 2 * _page.MarginPoints;
-
-        public void Run()
+        // Lays the boxes out top to bottom; the footer is drawn on every page once the page count is known.
+        private class Writer(PdfDocument pdf, PageDescriptor page)
         {
-            NewPage();
-            Draw(_page.ContentSlot, Left, Width, new TextStyle());
-            _total = _pages.Count;
-            for (var i = 0; i < _pages.Count; i++)
+            private readonly List<PdfPage> _made = [];
+            private XGraphics _g = null!; private double _y;
+            private double Left => page.MarginPt; private double Width => page.PageSize.Width - 2 * page.MarginPt;
+            private double Bottom => page.PageSize.Height - page.MarginPt - 30;
+
+            public void Write()
             {
-                (_gfx, _current) = (_pages[i].Gfx, i + 1);
-                _y = _page.PageSize.Height - _page.MarginPoints - Measure(_page.FooterSlot, Width, new TextStyle());
-                Draw(_page.FooterSlot, Left, Width, new TextStyle());
-                _gfx.Dispose();
-            }
-        }
-
-        void NewPage()
-        {
-            var p = _pdf.AddPage();
-            p.Width = XUnit.FromPoint(_page.PageSize.Width); p.Height = XUnit.FromPoint(_page.PageSize.Height);
-            _gfx = XGraphics.FromPdfPage(p); _pages.Add((p, _gfx)); _current = _pages.Count;
-            _y = _page.MarginPoints;
-            Draw(_page.HeaderSlot, Left, Width, new TextStyle());
-            _bottom = _page.PageSize.Height - _page.MarginPoints - Measure(_page.FooterSlot, Width, new TextStyle()) - 5;
-        }
-
-        static TextStyle Merge(TextStyle outer, TextStyle? inner) => inner == null ? outer :
-            new TextStyle { Size = inner.Size ?? outer.Size, IsBold = inner.IsBold ?? outer.IsBold, Color = inner.Color ?? outer.Color };
-
-        static XFont Font(TextStyle s) => new(Family, s.Size ?? 12, s.IsBold == true ? XFontStyle.Bold : XFontStyle.Regular);
-
-        // The lines of a text block: words with their fonts, wrapped to the width.
-        List<List<(string Word, XFont Font, string Color)>> Lines(TextDescriptor text, float width, TextStyle style)
-        {
-            var lines = new List<List<(string, XFont, string)>> { new() }; float x = 0;
-            foreach (var span in text.Spans)
-            {
-                var s = Merge(style, span.Style); var font = Font(s);
-                var value = span.Kind switch { 1 => _current.ToString(), 2 => _total.ToString(), _ => span.Text ?? "" };
-                foreach (var word in System.Text.RegularExpressions.Regex.Split(value, @"(?<= )"))
+                NewPage();
+                Draw(page.HeaderBox, Left, Width, 11, false);
+                Draw(page.ContentBox, Left, Width, 11, false);
+                _g.Dispose();
+                for (int i = 0; i < _made.Count; i++)
                 {
-                    if (word.Length == 0) continue;
-                    var w = (float)_gfx.MeasureString(word, font).Width;
-                    if (x + w > width && x > 0) { lines.Add(new()); x = 0; }
-                    lines[^1].Add((word, font, s.Color ?? "#000000")); x += w;
+                    using var g = XGraphics.FromPdfPage(_made[i]);
+                    (_g, _y) = (g, page.PageSize.Height - page.MarginPt - 20);
+                    Draw(page.FooterBox, Left, Width, 11, false, i + 1, _made.Count);
                 }
             }
-            return lines;
-        }
 
-        static float LineHeight(List<(string Word, XFont Font, string Color)> line) => line.Count == 0 ? 0 : (float)line.Max(w => w.Font.Size) * 1.25f;
-
-        float Measure(Slot slot, float width, TextStyle style)
-        {
-            style = Merge(style, slot.Style);
-            var inner = slot.Content switch
+            private void NewPage()
             {
-                TextDescriptor t => Lines(t, width, style).Sum(LineHeight),
-                ColumnDescriptor c => c.Items.Sum(i => Measure(i, width, style)),
-                TableDescriptor t => RowHeight(t.HeaderCells.Cells, t, width, style) + Rows(t).Sum(r => RowHeight(r, t, width, style)),
-                _ => 0f
-            };
-            return slot.PadTop + inner + slot.PadBottom + slot.BorderBottom;
-        }
+                _g?.Dispose();
+                var p = pdf.AddPage(); p.Width = page.PageSize.Width; p.Height = page.PageSize.Height; _made.Add(p);
+                _g = XGraphics.FromPdfPage(p);
+                _g.DrawRectangle(new XSolidBrush(XColor.FromArgb(Argb(page.Fill))), 0, 0, p.Width, p.Height);
+                _y = page.MarginPt;
+            }
 
-        void Draw(Slot slot, float x, float width, TextStyle style)
-        {
-            style = Merge(style, slot.Style);
-            var top = _y; _y += slot.PadTop;
-            switch (slot.Content)
+            private static int Argb(string hex) => unchecked((int)(0xFF000000 | Convert.ToUInt32(hex.TrimStart('#'), 16)));
+            private static XFont Font(double size, bool bold) => new("DejaVu Sans", size, bold ? XFontStyle.Bold : XFontStyle.Regular);
+
+            private double Draw(IContainer c, double x, double w, double size, bool bold, int pageNo = 0, int pages = 0)
             {
-                case TextDescriptor t:
-                    foreach (var line in Lines(t, width, style))
+                if (c.Style?.Size != null) size = c.Style.Size.Value;
+                bold |= c.Style?.IsBold == true;
+                double top = _y += c.PadTop;
+                switch (c.Child)
+                {
+                    case IContainer inner: Draw(inner, x, w, size, bold, pageNo, pages); break;
+                    case TextDescriptor t: DrawText(t, x, w, size, bold, c.Center, pageNo, pages); break;
+                    case ColumnDescriptor col: foreach (var item in col.Items) Draw(item, x, w, size, bold, pageNo, pages); break;
+                    case TableDescriptor table: DrawTable(table, x, w, size, bold); break;
+                }
+                _y += c.PadBottom;
+                if (c.Border > 0) _g.DrawLine(new XPen(XColor.FromArgb(Argb(c.Line ?? "#000000")), c.Border), x, _y, x + w, _y);
+                return _y - top;
+            }
+
+            private void DrawText(TextDescriptor t, double x, double w, double size, bool bold, bool center, int pageNo, int pages)
+            {
+                var height = t.Spans.Select(s => s.Size ?? size).DefaultIfEmpty(size).Max() * 1.4;
+                if (_y + height > Bottom && pageNo == 0) NewPage();
+                var texts = t.Spans.Select(s => s.Page != null ? s.Page(pageNo, pages) : s.Text).ToList();
+                var fonts = t.Spans.Select(s => Font(s.Size ?? size, s.Bold_ || bold)).ToList();
+                double total = texts.Select((s, i) => _g.MeasureString(s, fonts[i]).Width).Sum(), cx = center ? x + (w - total) / 2 : x;
+                for (int i = 0; i < t.Spans.Count; i++)
+                {
+                    var brush = new XSolidBrush(XColor.FromArgb(Argb(t.Spans[i].Color)));
+                    if (t.Spans.Count == 1 && !center) _g.DrawString(texts[i], fonts[i], brush, new XRect(x, _y, w, height), t.Spans[i].Align);
+                    else _g.DrawString(texts[i], fonts[i], brush, new XRect(cx, _y, w, height), XStringFormats.TopLeft);
+                    cx += _g.MeasureString(texts[i], fonts[i]).Width;
+                }
+                _y += height;
+            }
+
+            private void DrawTable(TableDescriptor table, double x, double w, double size, bool bold)
+            {
+                var widths = table.Columns.Widths.Count > 0 ? table.Columns.Widths : [1f];
+                var sum = widths.Sum();
+                void Rows(List<IContainer> cells, bool isHeader)
+                {
+                    for (int r = 0; r < cells.Count; r += widths.Count)
                     {
-                        var lineWidth = line.Sum(w => (float)_gfx.MeasureString(w.Word, w.Font).Width);
-                        var cx = x + (slot.Center || t.Center ? (width - lineWidth) / 2 : 0);
-                        foreach (var (word, font, color) in line)
+                        var row = cells.Skip(r).Take(widths.Count).ToList();
+                        if (_y + size * 2 > Bottom) { NewPage(); if (!isHeader) Rows(table.HeaderCells.Cells, true); }
+                        double start = _y, cx = x, end = start;
+                        for (int i = 0; i < row.Count; i++)
                         {
-                            _gfx.DrawString(word, font, new XSolidBrush(XColor.FromArgb(Convert.ToInt32(color.TrimStart('#'), 16) | unchecked((int)0xFF000000))), cx, _y + font.Size, XStringFormats.BaseLineLeft);
-                            cx += (float)_gfx.MeasureString(word, font).Width;
+                            var cw = w * widths[i] / sum;
+                            var fill = Fill(row[i]);
+                            if (fill != null) _g.DrawRectangle(new XSolidBrush(XColor.FromArgb(Argb(fill))), cx, start, cw, size * 1.4 + 8);
+                            _y = start;
+                            Draw(row[i], cx + 4, cw - 8, size, bold);
+                            end = Math.Max(end, _y);
+                            cx += cw;
                         }
-                        _y += LineHeight(line);
+                        _y = end + 2;
                     }
-                    break;
-                case ColumnDescriptor c:
-                    foreach (var item in c.Items) Draw(item, x, width, style);
-                    break;
-                case TableDescriptor t:
-                    DrawRow(t.HeaderCells.Cells, t, x, width, style);
-                    foreach (var row in Rows(t))
-                    {
-                        if (_y + RowHeight(row, t, width, style) > _bottom) { NewPage(); DrawRow(t.HeaderCells.Cells, t, x, width, style); }
-                        DrawRow(row, t, x, width, style);
-                    }
-                    break;
+                }
+                Rows(table.HeaderCells.Cells, true);
+                Rows(table.Cells, false);
             }
-            _y += slot.PadBottom;
-            if (slot.BorderBottom > 0)
-            {
-                _gfx.DrawLine(new XPen(XColor.FromArgb(Convert.ToInt32(slot.BorderColor.TrimStart('#'), 16) | unchecked((int)0xFF000000)), slot.BorderBottom), x, _y, x + width, _y);
-                _y += slot.BorderBottom;
-            }
-            if (_y < top) _y = top;
-        }
 
-        static List<List<Slot>> Rows(TableDescriptor t) => t.Cells.Chunk(Math.Max(1, t.Columns.Weights.Count)).Select(r => r.ToList()).ToList();
-
-        float[] Widths(TableDescriptor t, float width) => t.Columns.Weights.Select(w => width * w / t.Columns.Weights.Sum()).ToArray();
-
-        float RowHeight(List<Slot> row, TableDescriptor t, float width, TextStyle style)
-        {
-            var widths = Widths(t, width);
-            return row.Select((cell, i) => Measure(cell, widths[i], style)).DefaultIfEmpty(0).Max();
-        }
-
-        void DrawRow(List<Slot> row, TableDescriptor t, float x, float width, TextStyle style)
-        {
-            var widths = Widths(t, width); var top = _y; var height = RowHeight(row, t, width, style);
-            for (var i = 0; i < row.Count; i++)
-            {
-                _y = top; Draw(row[i], x, widths[i] - 4, style); x += widths[i];
-            }
-            _y = top + height;
+            private static string? Fill(IContainer c) => c.Fill ?? (c.Child is IContainer inner ? Fill(inner) : null);
         }
     }
 }
