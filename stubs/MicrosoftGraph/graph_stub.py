@@ -118,7 +118,7 @@ def authorize_route(query):
 
 # ---------- OData $filter / $orderby ----------
 
-TOKEN = re.compile(r"\s*(?:(\d{4}-\d\d-\d\dT[\d:.]+Z?)|'((?:[^']|'')*)'|(\(|\)|,)|([A-Za-z_][\w/.]*|-?\d+(?:\.\d+)?))")
+TOKEN = re.compile(r"\s*(?:(\d{4}-\d\d-\d\dT[\d:.]+(?:Z|[+-]\d\d:\d\d)?)|'((?:[^']|'')*)'|(\(|\)|,)|([A-Za-z_][\w/.]*|-?\d+(?:\.\d+)?))")
 
 
 def tokenize(text):
@@ -476,6 +476,8 @@ def page(items, query, base, default_top=10):
     skip = int(query.get("$skip", 0))
     chunk = items[skip:skip + top]
     result = {"@odata.context": base, "value": chunk}
+    if query.get("$count") == "true":
+        result["@odata.count"] = len(items)
     if skip + top < len(items):
         rest = dict(query)
         rest["$skip"] = str(skip + top)

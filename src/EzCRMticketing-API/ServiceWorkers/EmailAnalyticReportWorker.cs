@@ -3,10 +3,8 @@ using AutoMapper;
 using obnora.Configurations;
 using obnora.Models;
 using obnora.Responses.emails;
-using obnora.Responses.reports;
 using obnora.Utils.Config;
 using obnora.Utils.Helper;
-using obnora.Utils.Helper.EmailHtmlTemplate;
 using obnora.Utils.Helper.TimezoneHelpers;
 using MailKit.Net.Smtp;
 using MailKit.Security;
@@ -22,7 +20,6 @@ using System.IdentityModel.Tokens.Jwt;
 using Microsoft.IdentityModel.Tokens;
 using System.Security.Claims;
 using Microsoft.AspNetCore.SignalR;
-using obnora.Hub;
 using Microsoft.Kiota.Abstractions;
 using Microsoft.AspNetCore.Http.HttpResults;
 
@@ -54,15 +51,20 @@ public class EmailAnalyticReportWorker : IHostedService
         _clientSecret = _configuration.GetValue<string>("AzureAd:CLIENT_SECRET");
     }
 
+    private readonly CancellationTokenSource _stopping = new();
+
+    // The loop runs beside the host (StartAsync must return for the host to start) until StopAsync.
+    public Task StartAsync(CancellationToken cancellationToken) { _ = RunAsync(_stopping.Token); return Task.CompletedTask; }
+
     // Start work flow
-    public async Task StartAsync(CancellationToken stoppingToken)
+    private async Task RunAsync(CancellationToken stoppingToken)
     {
         try
         {
             while (!stoppingToken.IsCancellationRequested)
             {
                 await DoTheReportGenerationThing(stoppingToken);
-                await Task.Delay(TimeSpan.FromMinutes(5), stoppingToken); // Runs every 5 minutes
+                await Task.Delay(TimeSpan.FromMinutes(_configuration.GetValue("EmailAnalyticReportWorker:IntervalMinutes", 5.0)), stoppingToken); // Runs every 5 minutes
             }
         }
         catch (OperationCanceledException)
@@ -73,6 +75,7 @@ public class EmailAnalyticReportWorker : IHostedService
 
     public async Task StopAsync(CancellationToken cancellationToken)
     {
+        _stopping.Cancel();
 
     }
 
@@ -122,7 +125,7 @@ public class EmailAnalyticReportWorker : IHostedService
                         if (emailAccount is not null)
                         {
                             var credential = new SimpleTokenCredential(emailAccount.AccessToken);
-                            var graphClient = new GraphServiceClient(credential, emailScopes);
+                            var graphClient = new GraphServiceClient(Settings.GraphAuthentication(credential, emailScopes), Settings.GraphBaseUrl);
 
                             var me = await graphClient.Me.GetAsync();
 
