@@ -1,4 +1,3 @@
-using obnora.Data.Models;
 using obnora.Utils.Enums;
 using System.ComponentModel.DataAnnotations;
 

@@ -12,4 +12,5 @@ public enum PipelineDealFilterBy
     WithoutActivities,
     OverdueActivities,
     AfterClosureReply
+    , BOARD // DealController's default
 }

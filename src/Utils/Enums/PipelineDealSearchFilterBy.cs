@@ -14,4 +14,5 @@ public enum PipelineDealSearchFilterBy
     AssignTo,
     Type,
     Remark
+    , NONE, All // defaults of DealController and DealRepo
 }

@@ -14,4 +14,5 @@ namespace obnora.Utils.Enums;
         
         [Display(Name="Low")]
         Low
+        , NONE, All // defaults of DealController and DealRepo
     }

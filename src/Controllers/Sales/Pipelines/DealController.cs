@@ -1,14 +1,14 @@
+using obnora.DTO.Sales.PipelineDto.BoardsDto.Request;
 using syreren.DTO;
 using obnora.DTO;
 using obnora.DTO.Pagination;
 using obnora.DTO.Sales.PipelineDto;
-using obnora.DTO.Sales.PipelineDto.BoardsDto.Request;
 using obnora.DTO.Sales.PipelineDto.DealDto.Request;
 using obnora.DTO.Sales.PipelineDto.DealDto.Response;
 using obnora.DTO.Sales.PipelineDto.DealTag;
 using obnora.Repositories.SalesRepo.PipelinesRepo;
 using obnora.Utils.Enums;
-using obnora.Utils.Enums.Pipelines;
+using static obnora.Utils.Enums.Pipelines;
 using obnora.Utils.Extensions;
 using obnora.Utils.ResponseTypes;
 using Microsoft.AspNetCore.Authorization;

@@ -1,6 +1,4 @@
 using obnora.DTO.Sales.PipelineDto.DealDto.Request;
-using obnora.Utils.Validations;
-using Microsoft.Build.Framework;
 
 namespace obnora.DTO.Sales
 {

@@ -1,4 +1,3 @@
-using obnora.Utils.Validations;
 using System.ComponentModel.DataAnnotations;
 
 namespace obnora.DTO.Sales.PipelineDto.DealEmail

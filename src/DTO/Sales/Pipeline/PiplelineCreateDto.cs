@@ -1,7 +1,6 @@
 using obnora.DTO.Sales.PipelineDto.DealDto.Request;
 using obnora.Filters;
 using obnora.Utils.Enums;
-using obnora.Utils.Validations;
 using System.ComponentModel;
 using System.ComponentModel.DataAnnotations;
 using System.Xml.Schema;
@@ -23,6 +22,11 @@ namespace obnora.DTO.Sales.PipelineDto
 
         [Required]
         public BoardType BoardType { get; set; } = BoardType.OtherType;
+    }
+
+    public class UpdateBoradList : BoradList // a board of UpdatePipelineDto: Id empty for a new board
+    {
+        public Guid Id { get; set; }
     }
 
     public class TeamList

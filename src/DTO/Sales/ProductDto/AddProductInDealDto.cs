@@ -1,5 +1,4 @@
 using obnora.Filters;
-using obnora.Utils.Validations;
 using obnora.DTO.Sales.PipelineDto.DealDto.Request;
 using System.ComponentModel.DataAnnotations;
 

@@ -1,6 +1,4 @@
 using obnora.DTO.Pagination;
-using obnora.DTO.Sales.ConfigDto.ReasonDto;
-using obnora.DTO.Sales.ConfigDto.WinReasonDto;
 using obnora.Utils.Enums;
 using obnora.Utils.ResponseTypes;
 

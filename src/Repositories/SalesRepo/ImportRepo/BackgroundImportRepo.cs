@@ -17,7 +17,6 @@ using obnora.Utils.Helper.TimezoneHelpers;
 using obnora.Services.Global;
 using System.IO;
 using Microsoft.Extensions.Configuration;
-using obnora.DTO.Sales.ImportDto;
 using VisibilityLevel = obnora.Utils.Enums.RoleEnums.VisibilityLevel;
 
 namespace obnora.Repositories.SalesRepo.ImportRepo

@@ -9,7 +9,6 @@ using obnora.Services.Global;
 using obnora.Utils.Enums;
 using obnora.Utils.Helper;
 using obnora.DTO.Sales;
-using obnora.DTO.Sales.ImportDto;
 using obnora.DTO.Sales.PipelineDto;
 using NPOI.HSSF.UserModel;
 using VisibilityLevel = obnora.Utils.Enums.RoleEnums.VisibilityLevel;

@@ -1,5 +1,4 @@
 using obnora.DTO.Sales;
-using obnora.DTO.Sales.ImportDto;
 using obnora.Utils.ResponseTypes;
 
 namespace obnora.Repositories.SalesRepo.ImportRepo

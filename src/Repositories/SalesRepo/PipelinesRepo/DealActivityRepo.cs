@@ -1,11 +1,7 @@
 using obnora.Configurations;
 using obnora.DTO.Pagination;
 using obnora.Models;
-using obnora.Utils.AppStatusCodes;
-using obnora.Utils.Constants;
-using obnora.Utils.Helper.SlugGenerator;
 using obnora.Utils.Helper.TimezoneHelpers;
-using obnora.Utils.Helper.Validator;
 using obnora.Utils.ResponseTypes;
 using obnora.Utils.TokenClaims;
 using Microsoft.AspNetCore.Http;

@@ -1,10 +1,8 @@
 using obnora.DTO.Global.ListDto.ContactDtos;
-using obnora.DTO.Global.ListDto.OrganizationDto;
 using obnora.DTO.Pagination;
 using obnora.DTO.Sales.PipelineDto;
 using obnora.DTO.Sales.PipelineDto.DealDto.Request;
 using obnora.DTO.Sales.PipelineDto.DealDto.Response;
-using obnora.DTO.Sales.PipelineDto.DealDto.Response.CloseDealResponse;
 using obnora.DTO.Sales.PipelineDto.DealTag;
 using obnora.Utils.Enums;
 using obnora.Utils.ResponseTypes;

@@ -1,10 +1,9 @@
-using obnora.DTO.Pagination;
-using obnora.DTO.Sales.PipelineDto;
 using obnora.DTO.Sales.PipelineDto.BoardsDto.Request;
 using obnora.DTO.Sales.PipelineDto.BoardsDto.Response;
-using obnora.DTO.Sales.PipelineDto.DealStagesDto.Request;
+using obnora.DTO.Pagination;
+using obnora.DTO.Sales.PipelineDto;
 using obnora.Utils.Enums;
-using obnora.Utils.Enums.Pipelines;
+using static obnora.Utils.Enums.Pipelines;
 using obnora.Utils.ResponseTypes;
 
 namespace obnora.Repositories.SalesRepo.PipelinesRepo

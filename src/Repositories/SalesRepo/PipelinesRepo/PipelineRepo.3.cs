@@ -1,14 +1,12 @@
 using obnora.DTO.Sales.PipelineDto;
-using obnora.Utils.Constants;
 using obnora.Utils.Enums;
-using obnora.Utils.Enums.Pipelines;
+using static obnora.Utils.Enums.Pipelines;
 using obnora.Utils.Helper;
 using MailKit.Search;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Routing.Template;
 using Microsoft.EntityFrameworkCore;
 using System.Linq.Expressions;
-using DataContext = obnora.Context.DataContext;
 
 namespace obnora.Repositories.SalesRepo.PipelinesRepo;
 

@@ -1,7 +1,4 @@
 using AutoMapper;
-using obnora.Data;
-using obnora.Interfaces.SalesInterface.PipelinesInterface;
-using obnora.Interfaces.UtilsInterface;
 using obnora.Models;
 using obnora.Utils.Helper;
 using obnora.Utils.ResponseTypes;

@@ -1,11 +1,5 @@
 using obnora.Configurations;
-using obnora.Constants;
-using obnora.DTO.Sales.DealDTO;
-using obnora.DTO.Sales.PipelineBoardDTO;
-using obnora.DTO.Ui_UxDTO;
-using obnora.Helpers;
 
-using obnora.Interfaces.Sales;
 using obnora.Models;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
@@ -13,7 +7,6 @@ using Newtonsoft.Json;
 using System;
 using System.Linq;
 using System.Threading.Tasks;
-using obnora.DTO.UtilsDTO;
 
 namespace obnora.Repositories.SalesRepo.PipelinesRepo
 {

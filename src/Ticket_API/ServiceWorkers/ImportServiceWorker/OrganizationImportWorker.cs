@@ -1,7 +1,6 @@
 using CsvHelper;
 using Microsoft.EntityFrameworkCore;
 using obnora.Configurations;
-using obnora.DTO.Imports;
 using obnora.Models;
 using obnora.Services.Global;
 using ExcelDataReader;

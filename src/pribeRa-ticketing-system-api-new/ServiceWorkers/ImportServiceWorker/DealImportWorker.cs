@@ -1,5 +1,4 @@
 using obnora.Configurations;
-using obnora.DTO.Imports;
 using obnora.Services.Global;
 using obnora.Utils.Helper;
 using ExcelDataReader;

@@ -13,6 +13,7 @@ namespace obnora.Utils.Enums
             Priority,
             StatusTimeout,
             MeMode
+            , Default, All, FollowedPeople, Assigned, None, OPEN // named by the deal and pipeline repositories
         }
     }
 }

@@ -1,8 +1,7 @@
 using obnora.Utils.Enums;
-using obnora.Utils.Enums.Pipelines;
+using static obnora.Utils.Enums.Pipelines;
 using Microsoft.AspNetCore.Authorization;
 using obnora.Repositories.SalesRepo.PipelinesRepo;
-using obnora.DTO.Sales.PipelineDto.ActivityDto;
 using obnora.DTO.Pagination;
 using obnora.Utils.ResponseTypes;
 using Microsoft.AspNetCore.Mvc;

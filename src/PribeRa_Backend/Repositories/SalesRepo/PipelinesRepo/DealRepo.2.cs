@@ -3,17 +3,12 @@ using System.Text.RegularExpressions;
 using Microsoft.EntityFrameworkCore;
 using obnora.Configurations;
 using obnora.DTO;
-using obnora.dto.ticketing_system.Ticket;
-using obnora.DTO.Sales.DealsDto.Request;
 using obnora.DTO.Sales.PipelineDto.DealDto.Request;
 using obnora.Models;
-using obnora.Models.Sales.Invoices.TaxInvoice;
 using obnora.Repositories.AuthRepo;
 using obnora.Repositories.GlobalModulesRepo;
 using obnora.Utils.Enums;
-using obnora.Utils.JwtType;
 using obnora.Utils.ResponseTypes;
-using obnora.Utils.Roles;
 using obnora.Utils.TokenClaims;
 
 namespace obnora.Repositories.SalesRepo.PipelinesRepo;

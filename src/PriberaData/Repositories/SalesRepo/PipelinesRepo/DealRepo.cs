@@ -3,17 +3,11 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
-using obnora.Exceptions;
 using obnora.Models;
-using obnora.RequestParams;
 using Newtonsoft.Json;
 using obnora.Utils.ResponseTypes;
 using obnora.DTO.Sales.PipelineDto.DealDto.Request;
-using obnora.Helpers.FIleHelper;
-using obnora.Helpers.LoggedInHelpers;
 using AutoMapper;
-using obnora.DTO.TicketDto.CustomFieldDto.TicketCustomfieldResponse;
-using obnora.Services.TicketPrioityScoreCalculatorService;
 namespace obnora.Repositories.SalesRepo.PipelinesRepo
 {
     public partial class DealRepo : IDealRepo

@@ -1,25 +1,18 @@
+using obnora.DTO.Sales.PipelineDto.BoardsDto.Request;
+using obnora.DTO.Sales.PipelineDto.BoardsDto.Response;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Threading.Tasks;
-using obnora.Data;
-using obnora.DTO.Sales.DealsDto;
 using obnora.DTO.Sales.PipelineDto;
-using obnora.DTO.Sales.PipelineDto.BoardsDto.Request;
-using obnora.DTO.Sales.PipelineDto.BoardsDto.Response;
-using obnora.Helpers;
 using obnora.Models;
-using obnora.Repositories.SalesRepo.PipelinesRepo.Kanban;
 using obnora.Utils.Enums;
-using obnora.Utils.Enums.Pipelines;
+using static obnora.Utils.Enums.Pipelines;
 using obnora.Utils.ResponseTypes;
-using obnora.Utils.Serilog;
-using obnora.Utils.Templates;
 using Microsoft.AspNetCore.Http.HttpResults;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Storage;
-using Serilog;
 
 namespace obnora.Repositories.SalesRepo.PipelinesRepo;
 
@@ -235,56 +228,4 @@ public partial class PipelineRepo : IPipelineRepo
         };
     }
 
-    public async Task<ResponseType> DeletePipeline(Guid Id)
-    {
-        var pipeline = await _context.Pipelines
-            .Include(p => p.UserPipelineSettings)
-            .FirstOrDefaultAsync(p => p.Id == Id);
-
-        if (pipeline == null)
-        {
-            throw new Exception("PIPELINE_NOT_FOUND");
-        }
-
-        var refreshPipelineOrder = await _context.Pipelines
-             .AsNoTracking()
-            .Where(p => p.Index > pipeline.Index)
-             .ToListAsync();
-
-        foreach (var p in refreshPipelineOrder) p.Index--;
-
-        _context.Boards.RemoveRange(pipeline.Boards);
-        _context.UserPipelineSettings.RemoveRange(pipeline.UserPipelineSettings);
-        _context.Pipelines.Remove(pipeline);
-        _context.Pipelines.UpdateRange(refreshPipelineOrder);
-
-        var boardIds = await _context.Boards
-            .Where(b => b.PipelineId == pipeline.Id)
-            .Select(b => b.Id)
-            .ToListAsync();
-
-        try
-        {
-            await _context.Deals
-                .Where(d => boardIds.Contains(d.BoardId))
-                .ExecuteUpdateAsync(deal => deal
-                    .SetProperty(d => d.IsDeleted, true)
-                    .SetProperty(d => d.BoardId, Guid.Empty)
-                    .SetProperty(d => d.PipelineId, Guid.Empty)
-                    .SetProperty(d => d.Date, DateTime.UtcNow));
-
-            await _context.SaveChangesAsync();
-
-            return new ResponseType
-            {
-                Success = true
-            };
-        }
-        catch (Exception ex)
-        {
-            Log.Error(ex, "Failed to delete pipeline with ID: {Id}", Id);
-
-            return new ResponseType { Success = false, Message = ex.Message };
-        }
-    }
 }

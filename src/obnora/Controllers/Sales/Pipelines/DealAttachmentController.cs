@@ -3,7 +3,6 @@ using obnora.DTO.Pagination;
 using obnora.DTO.Sales.PipelineDto.DealNoteDto;
 using obnora.Filters;
 using obnora.Services.Sales.Pipelines;
-using obnora.Services.Tickets;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 

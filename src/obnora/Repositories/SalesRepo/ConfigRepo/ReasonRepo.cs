@@ -1,7 +1,5 @@
 using obnora.Configurations;
 using obnora.DTO.Pagination;
-using obnora.DTO.Sales.ConfigDto.ReasonDto;
-using obnora.DTO.Sales.ConfigDto.WinReasonDto;
 using obnora.Models;
 using obnora.Utils.Enums;
 using obnora.Utils.Helper;

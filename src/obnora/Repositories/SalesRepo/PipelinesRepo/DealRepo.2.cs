@@ -1,23 +1,13 @@
-using obnora.Database;
 using obnora.Models;
 using obnora.Repositories.SalesRepo.ActivitiesRepo;
-using obnora.DTO.Global.PaginationDto;
-using obnora.DTO.Sales.PipelineDto.BoardDto.Response;
 using obnora.DTO.Sales.PipelineDto.DealDto.Request;
 using obnora.DTO.Sales.PipelineDto.DealDto.Response;
-using obnora.DTO.Sales.QuotationDto.Request;
 using obnora.Utils;
 using obnora.Utils.Helper;
-using obnora.Utils.Helper.HelperUtils;
 using obnora.Utils.ResponseTypes;
 using Microsoft.EntityFrameworkCore;
 using System.Net;
-using obnora.DTO.Sales.PipelineDto.DealUserDto.Response;
-using obnora.DTO.Sales.PipelineDto.DealTeamDto.Response;
 using obnora.Utils.Enums;
-using obnora.Utils.ResponseTypes.CustomException;
-using obnora.Utils.Attributes;
-using obnora.DTO.Global.PaginationDto.Response;
 using obnora.Utils.Enums.CustomFields;
 
 

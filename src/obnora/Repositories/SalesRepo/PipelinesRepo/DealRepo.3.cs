@@ -3,15 +3,11 @@ using obnora.DTO.Sales.PipelineDto;
 using obnora.Models;
 using obnora.Utils.Extensions;
 using obnora.Utils.ResponseTypes;
-using obnora.Utils.Services;
 using Hangfire;
 using obnora.DTO;
-using obnora.Utils.Exceptions;
-using obnora.Utils.Constants;
 using Microsoft.Graph;
 using Microsoft.Graph.Models;
 using obnora.Utils.Config;
-using obnora.Utils.Interfaces;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Hosting;
 

@@ -1,10 +1,6 @@
-using AutoMapper;
-using obnora.Context;
-using obnora.DTO.EmailDto.Request;
-using obnora.DTO.EmailDto.Response;
-using obnora.DTO.Sales.Activity;
 using obnora.DTO.Sales.PipelineDto.BoardsDto.Request;
 using obnora.DTO.Sales.PipelineDto.BoardsDto.Response;
+using AutoMapper;
 using obnora.DTO.Sales.PipelineDto.DealDto.Request;
 using obnora.DTO.Sales.PipelineDto.DealDto.Response;
 using obnora.Models;

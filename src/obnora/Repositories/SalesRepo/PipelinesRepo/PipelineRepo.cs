@@ -1,11 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using obnora.Configurations;
 using obnora.Models;
-using obnora.Dto.PipelineDto;
-using obnora.Pagination;
-using static obnora.GlobalExceptionHandler.GlobalExceptionHandler;
-using obnora.ExceptionHandlings.SharedExceptions;
-using obnora.ExceptionHandlings.SalesExceptions.ContactsExceptions;
 using Newtonsoft.Json.Linq;
 using Microsoft.Graph;
 using Microsoft.Extensions.Hosting;

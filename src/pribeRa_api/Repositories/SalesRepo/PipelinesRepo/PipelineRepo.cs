@@ -1,17 +1,14 @@
+using Helper = obnora.Utils.Helper;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Graph;
-using obnora.Context;
-using obnora.DTO.Sales.BoardDto;
 using obnora.DTO.Sales.PipelineDto;
 using obnora.Models;
-using obnora.Models.Auth;
 using obnora.Services;
 using obnora.Utils;
-using obnora.Utils.Auth;
 using obnora.Utils.ResponseTypes;
 
 namespace obnora.Repositories.SalesRepo.PipelinesRepo;

@@ -1,5 +1,4 @@
 using obnora.DTO.Sales;
-using obnora.DTO.Sales.ImportDto;
 using obnora.Middlewares;
 using obnora.Repositories.SalesRepo.ImportRepo;
 using Microsoft.AspNetCore.Authorization;

@@ -3,8 +3,6 @@ using obnora.DTO.Pagination;
 using obnora.DTO.Sales.PipelineDto;
 using obnora.DTO.Sales.PipelineDto.DealDto.Response;
 using obnora.Models;
-using obnora.Repositories.HrmRepo.RoleRepo.RoleEntity;
-using obnora.Repositories.SalesRepo.ActivityRepo;
 using obnora.Utils;
 using obnora.Utils.Enums;
 using obnora.Utils.Helper;

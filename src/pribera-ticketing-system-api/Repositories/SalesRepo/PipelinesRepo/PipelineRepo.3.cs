@@ -1,8 +1,7 @@
-using System.Linq.Expressions;
-using obnora.Database;
-using obnora.DTO.Sales.PipelineDto;
 using obnora.DTO.Sales.PipelineDto.BoardsDto.Request;
 using obnora.DTO.Sales.PipelineDto.BoardsDto.Response;
+using System.Linq.Expressions;
+using obnora.DTO.Sales.PipelineDto;
 using obnora.Models;
 using obnora.Utils;
 using obnora.Utils.Helper;
@@ -67,82 +66,4 @@ public partial class PipelineRepo : IPipelineRepo
         return _response;
     }
 
-    public async Task<DynamicResponseType<UpdatePipelineBoardPositionResponse>>
-        UpdatePipelineBoardPositionAsync(UpdatePipelineBoardPositionRequestDto updatePipelineBoardPositionRequestDto,
-            Guid pipelineId)
-    {
-        var _response = new DynamicResponseType<UpdatePipelineBoardPositionResponse>();
-
-        await using var transaction = await _context.Database.BeginTransactionAsync();
-        try
-        {
-            // get users creds
-            Guid userId = _jwt.ExtractUserId();
-            Guid subUserId = Guid.Parse(userId.ToString());
-
-            //Extract company Id through a helper methods..
-            var helper = new ExtractParentId(_context); // take note of custom helper method
-            Guid parentId = await helper.GetParentIdAsync(subUserId);
-
-            var pipelineExists = await _context.Pipelines
-                .AnyAsync(p => (p.Id == pipelineId && p.UserId == parentId) ||
-                               (p.UserId == parentId && p.Children.Any(c => c.Id == pipelineId)));
-
-            if (!pipelineExists)
-            {
-                _response.StatusCode = 404;
-                _response.Message = "Pipeline not found.";
-                return _response;
-            }
-
-            // Load current boards for the pipeline
-            var existing = await _context.Boards
-                .Where(b => b.PipelineId == pipelineId)
-                .ToListAsync();
-
-            // Clear any invalid pipeline positions (e.g. 0 or conflicts)
-            foreach (var board in existing)
-            {
-                board.PipelinePosition = 0;
-            }
-
-            await _context.SaveChangesAsync();
-
-            // Step 2 — apply provided positions safely one by one
-            foreach (var request in updatePipelineBoardPositionRequestDto.Boards)
-            {
-                var board = await _context.Boards
-                    .FirstOrDefaultAsync(b => b.Id == request.BoardId && b.PipelineId == pipelineId);
-
-                if (board is null) continue;
-
-                board.PipelinePosition = request.PipelinePosition;
-
-                // Small save per step → avoids unique constraint conflicts
-                await _context.SaveChangesAsync();
-            }
-
-            // Commit everything
-            await transaction.CommitAsync();
-
-            // Preload boards to return
-            var boards = await _context.Boards
-                .Where(x => x.PipelineId == pipelineId)
-                .OrderBy(x => x.PipelinePosition)
-                .Select(x => new PipelineBoardResult(x.Id, x.Name))
-                .ToListAsync();
-
-            _response.Data = new UpdatePipelineBoardPositionResponse(pipelineId, boards);
-            _response.StatusCode = 200;
-            _response.Message = "Board positions updated.";
-        }
-        catch (Exception ex)
-        {
-            await transaction.RollbackAsync();
-            _response.StatusCode = 500;
-            _response.Message = ex.InnerException?.Message ?? ex.Message;
-        }
-
-        return _response;
-    }
 }

@@ -1,30 +1,19 @@
 #region
 
-using AutoMapper;
-using obnora.DataContext;
-using obnora.DTO;
-using obnora.DTO.Admin.UserDto.Response;
-using obnora.DTO.ItsmDto.Analysis.Request;
-using obnora.DTO.Sales.PipelineDto;
 using obnora.DTO.Sales.PipelineDto.BoardsDto.Request;
 using obnora.DTO.Sales.PipelineDto.BoardsDto.Response;
+using AutoMapper;
+using obnora.DTO;
+using obnora.DTO.Sales.PipelineDto;
 using obnora.Migrations;
 using obnora.Models;
 using obnora.Utils.Enums;
-using obnora.Utils.PriberaServices.AnalysisReportService;
-using obnora.Utils.PriberaServices.EmailService;
 using obnora.Utils.Helper;
 using obnora.Utils.ResponseTypes;
-using obnora.Utils.Validator;
 using FluentValidation;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
-using Microsoft.VisualStudio.TextTemplating;
 using Newtonsoft.Json;
-using Swashbuckle.AspNetCore.SwaggerUI;
-using WBot.BaseWhatsAppServices.DTO.Common.Enums;
-using WBot.BaseWhatsAppServices.HttpRepo.HttpBaseWhatsAppRepo;
-using static obnora.Utils.Validator.DealValidator;
 
 #endregion
 

@@ -9,7 +9,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using ClosedXML.Excel;
 using obnora.Configurations;
-using obnora.DTO.Imports;
 using obnora.Models;
 using obnora.Services.Global;
 using obnora.Utils.Enums;

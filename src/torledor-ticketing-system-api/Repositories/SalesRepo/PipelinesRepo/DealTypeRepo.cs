@@ -5,8 +5,6 @@ using System.Threading.Tasks;
 using obnora.Configurations;
 using obnora.DTO.Pagination;
 using obnora.DTO.Sales.PipelineDto.DealType;
-using obnora.DTO.Sales.PipelineDto.DealType.Response;
-using obnora.Events.Sales.PipelinesEvent.DealTypeEvents.EventArgs;
 using obnora.Models;
 using obnora.Utils.Helper;
 using obnora.Utils.Helper.TimezoneHelpers;

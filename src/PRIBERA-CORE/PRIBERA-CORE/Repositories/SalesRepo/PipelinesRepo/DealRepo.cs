@@ -1,5 +1,3 @@
-using obnora.Data;
-using obnora.DTO.Inbox.Response.MailEmailAccount;
 using obnora.DTO.Sales.PipelineDto.DealDto.Request;
 using obnora.DTO.Sales.PipelineDto.DealDto.Response;
 using obnora.DTO.Survey;
@@ -7,9 +5,6 @@ using obnora.Models;
 using obnora.Utils.Config;
 using obnora.Utils.Enums;
 using obnora.Utils.Helper;
-using obnora.Utils.Helper.HtmlSanitizerHelper;
-using obnora.Utils.HtmlSanitizerHelper;
-using obnora.Utils.MailHelper;
 using obnora.Utils.ResponseTypes;
 using Hangfire;
 using Microsoft.EntityFrameworkCore;

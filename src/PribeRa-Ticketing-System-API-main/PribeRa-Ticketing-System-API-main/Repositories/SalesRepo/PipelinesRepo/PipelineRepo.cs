@@ -1,25 +1,17 @@
 using Microsoft.EntityFrameworkCore;
-using obnora.Data;
 using obnora.DTO.Pagination;
-using obnora.DTO.Sales.ActivitiesDto.Response;
-using obnora.DTO.Sales.DealDto.Response;
 using obnora.DTO.Sales.PipelineDto;
 using obnora.DTO.Sales.PipelineDto.DealDto.Request;
 using obnora.DTO.Sales.PipelineDto.DealDto.Response;
 using obnora.Models;
-using obnora.Repositories.SalesRepo.PipelinesRepo.Validations;
-using obnora.Services.Sales.ActivitiesServices;
-using obnora.Utils.DateUtils;
 using obnora.Utils.Enums;
 using obnora.Utils.Enums.RoleEnums;
 using obnora.Utils.Helper;
-using obnora.Utils.JWT;
 using obnora.Utils.ResponseTypes;
 using AutoMapper;
 using System.Collections;
 using ClosedXML.Excel;
 using Azure;
-using obnora.Utils.Constants;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using static obnora.Utils.Enums.Pipelines;
 

@@ -1,4 +1,3 @@
-using Microsoft.Build.Framework;
 using Microsoft.Graph.Models;
 
 namespace obnora.DTO.Emails

@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
 using obnora.DTO.Global.ListDto.OrganizationDtos;
-using obnora.Enum.DynamicResponse;
 using obnora.Filters;
 using obnora.Migrations;
 using Microsoft.EntityFrameworkCore.ValueGeneration;

@@ -2,7 +2,6 @@
 using System;
 using System.ComponentModel.DataAnnotations;
 using System.Threading.Tasks;
-using obnora.Utils.Validations;
 using FluentValidation;
 
 namespace obnora.DTO.Sales.PipelineDto.DealDto.Request;
