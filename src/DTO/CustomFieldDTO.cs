@@ -12,6 +12,7 @@ namespace obnora.DTO
         public string? CustomFieldType { get; set; }
         public string? SubType { get; set; }
         public string FieldName { get; set; } = string.Empty;
+        public Dictionary<string, string>? CustomFieldOrganizationPairs { get; set; } // DealRepo.GetById: field name to value
         public bool IsEncrypted { get; set; }
         public string[]? FieldMultiValue { get; set; }
         public string? DefaultValue { get; set; }

@@ -1,3 +1,4 @@
+using obnora.DTO.Sales.ConfigDto;
 using obnora.DTO.Pagination;
 using obnora.Utils.Enums;
 using obnora.Utils.ResponseTypes;

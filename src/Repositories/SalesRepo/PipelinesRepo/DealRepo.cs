@@ -15,6 +15,7 @@ namespace obnora.Repositories.SalesRepo.PipelinesRepo;
 
 public partial class DealRepo : IDealRepo
 {
+        private IDealLogRepo _dealLogHelper => _dealLogRepo; private obnora.Utils.Helper.TimezoneHelpers.ITimezoneHelper _arrayFilter => _timezoneHelper;
     public async Task<ResponseType> CloseDeal(CloseDealRequestDto dto)
     {
         await using var tx = await _context.Database.BeginTransactionAsync();
@@ -22,9 +23,9 @@ public partial class DealRepo : IDealRepo
 
         try
         {
-            var userId = User.ExtractUserId();
+            var userId = _jwt.ExtractUserId();
             var currentUserId = await new ExtractParentId(_context).GetParentIdAsync(userId);
-            var timezone = User.ExtractTimezone();
+            var timezone = _jwt.ExtractTimezone();
             var deal = await _context.Deals
                 .Include(d => d.Board)
                     .ThenInclude(b => b.Pipeline)

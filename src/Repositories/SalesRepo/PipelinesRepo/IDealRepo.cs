@@ -36,5 +36,6 @@ namespace obnora.Repositories.SalesRepo.PipelinesRepo
         Task<ResponseType> UpdateDealDisplayFields(List<UpdateDisplayFields> dto);
         Task<ResponseType> UpdateDealTakeOwnership(TakeDealOwnershipDto dto);
         Task<ResponseType> CloseDealAsync(CloseDealRequestDto dto);
+        Task<ResponseType> CloseDeal(CloseDealRequestDto dto); // CloseDealController
     }
 }

@@ -39,3 +39,19 @@ namespace obnora.DTO.Sales.PipelineDto.BoardsDto.Response
     {
     }
 }
+
+namespace obnora.DTO.Sales.PipelineDto.BoardsDto.Request
+{
+    // A deal moved to another board (DealController move-to-board, DealRepo.MoveToBoard).
+    public class MoveToBoardDto
+    {
+        public Guid DealId { get; set; }
+        public Guid BoardId { get; set; }
+        public Guid PipelineId { get; set; }
+        public string? Remarks { get; set; }
+        public bool AutoReply { get; set; }
+        public bool AutoReplyTemplate { get; set; }
+        public string? TemplateBody { get; set; }
+        public int Delay { get; set; }
+    }
+}

@@ -11,6 +11,7 @@ namespace obnora.Repositories.SalesRepo.PipelinesRepo;
 
 public partial class DealRepo : IDealRepo
 {
+        private obnora.Configurations.DatabaseContext _applicationDbContext => _context;
     
     public async Task<ResponseType> AddDealTag(AddDealTagDto tagDto)
 {

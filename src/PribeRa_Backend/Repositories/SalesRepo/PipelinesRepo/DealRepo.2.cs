@@ -5,7 +5,6 @@ using obnora.Configurations;
 using obnora.DTO;
 using obnora.DTO.Sales.PipelineDto.DealDto.Request;
 using obnora.Models;
-using obnora.Repositories.AuthRepo;
 using obnora.Repositories.GlobalModulesRepo;
 using obnora.Utils.Enums;
 using obnora.Utils.ResponseTypes;
@@ -15,6 +14,7 @@ namespace obnora.Repositories.SalesRepo.PipelinesRepo;
 
 public partial class DealRepo : IDealRepo
 {
+        private IDealLogRepo fdj => _dealLogRepo; private obnora.Repositories.GlobalModulesRepo.IAuditLogRepo fdp => _auditLogRepo;
     public async Task<object> UpdateTicketContact(Guid ticketId, UpdateTicketContactDto dto)
     {
         var response = new ResponseType();

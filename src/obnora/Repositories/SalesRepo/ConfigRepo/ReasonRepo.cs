@@ -1,3 +1,4 @@
+using obnora.DTO.Sales.ConfigDto;
 using obnora.Configurations;
 using obnora.DTO.Pagination;
 using obnora.Models;

@@ -1,5 +1,4 @@
 using obnora.Models;
-using obnora.Repositories.SalesRepo.ActivitiesRepo;
 using obnora.DTO.Sales.PipelineDto.DealDto.Request;
 using obnora.DTO.Sales.PipelineDto.DealDto.Response;
 using obnora.Utils;
@@ -15,8 +14,9 @@ namespace obnora.Repositories.SalesRepo.PipelinesRepo
 {
     public partial class DealRepo : IDealRepo
     {
+        private obnora.Utils.TokenClaims.IJwtToken _userClaims => _jwt;
 
-        public async Task<ResponseType> AddDeal(CreateDealRequestDto dealDto)
+        public async Task<object> AddDeal(CreateDealRequestDto dealDto) // a ResponseType, or the ValidationErrorResponse of the custom fields
         {
               if (dealDto.teamIds != null && dealDto.teamIds.Any() && dealDto.userIds != null && dealDto.userIds.Any())
                 {

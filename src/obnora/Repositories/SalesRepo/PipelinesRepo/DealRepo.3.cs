@@ -1,3 +1,4 @@
+using ResponseType = obnora.Utils.ResponseTypes.ResponseType;
 using Microsoft.EntityFrameworkCore;
 using obnora.DTO.Sales.PipelineDto;
 using obnora.Models;
@@ -15,6 +16,7 @@ namespace obnora.Repositories.SalesRepo.PipelinesRepo
 {
     public partial class DealRepo : IDealRepo
     {
+        private obnora.Utils.TokenClaims.IJwtToken _jwtService => _jwt;
         async public Task<Object> KeepInClosed(KeepInClosedRequest request)
         {
             var res = new ResponseType();
@@ -55,7 +57,7 @@ namespace obnora.Repositories.SalesRepo.PipelinesRepo
                 var secret = email.AccessToken;
                 var token = new SimpleTokenCredential(secret);
                 string[] scopes = new[] { "Mail.Read" };
-                var graphClient = new GraphServiceClient(token!, scopes);
+                var graphClient = new GraphServiceClient(obnora.Utils.Config.Settings.GraphAuthentication(token!, scopes), obnora.Utils.Config.Settings.GraphBaseUrl);
 
                 var environment = _environment.IsProduction() ? Environments.Production : Environments.Development;
 
@@ -65,7 +67,7 @@ namespace obnora.Repositories.SalesRepo.PipelinesRepo
                 var result = await graphClient.Me.Messages.GetAsync((requestConfiguration) =>
                 {
                     requestConfiguration.QueryParameters.Filter
-                        = $"conversationId eq '{ticket.ConversationId}' " +
+                        = $"conversationId eq '{ticket.LinkedConversationId}' " +
                         $"and (not singleValueExtendedProperties/any(ep: ep/id eq '{linkedId}'))";
                 });
 

@@ -7,11 +7,9 @@ using obnora.DTO.Sales.PipelineDto.DealDto.Request;
 using obnora.DTO.Sales.PipelineDto.DealDto.Response;
 using obnora.DTO.Survey;
 using obnora.Models;
-using obnora.Services.Email;
 using obnora.Utils.Config;
 using obnora.Utils.Helper;
 using obnora.Utils.ResponseTypes;
-using HtmlAgilityPack;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Graph;
 using Microsoft.Graph.Me.Messages.Item.CreateReplyAll;
@@ -22,6 +20,7 @@ namespace obnora.Repositories.SalesRepo.PipelinesRepo;
 
 public partial class DealRepo : IDealRepo
 {
+        private obnora.Utils.TokenClaims.IJwtToken _httpContextAccessor => _jwt; private obnora.Utils.Helper.TimezoneHelpers.ITimezoneHelper _datetime => _timezoneHelper; private IDealLogRepo _dealLog => _dealLogRepo;
     public async Task<DynamicResponseType<DeleteDealResponseType>> MoveToBoards(MoveToBoardDto dto)
     {
         // Transaction to ensure that the deal is only moved if the email is sent successfully.
@@ -147,7 +146,7 @@ public partial class DealRepo : IDealRepo
 
                         var tokenCredentialz = new SimpleTokenCredential(mail.AccessToken);
 
-                        var graphServiceClientz = new GraphServiceClient(tokenCredentialz, scopez);
+                        var graphServiceClientz = new GraphServiceClient(obnora.Utils.Config.Settings.GraphAuthentication(tokenCredentialz, scopez), obnora.Utils.Config.Settings.GraphBaseUrl);
 
                         var replyPostz = new CreateReplyAllPostRequestBody();
 
@@ -209,7 +208,7 @@ public partial class DealRepo : IDealRepo
 
                         var tokenCredentialzz = new SimpleTokenCredential(maill.AccessToken);
 
-                        var graphServiceClientzz = new GraphServiceClient(tokenCredentialzz, scopezz);
+                        var graphServiceClientzz = new GraphServiceClient(obnora.Utils.Config.Settings.GraphAuthentication(tokenCredentialzz, scopezz), obnora.Utils.Config.Settings.GraphBaseUrl);
 
                         var replyPostzz = new CreateReplyAllPostRequestBody();
 

@@ -28,7 +28,7 @@ namespace obnora.Repositories.SalesRepo.PipelinesRepo
 
                 string[] scopes = new[] { "Mail.Read" };
                 var credential = new SimpleTokenCredential(email.AccessToken);
-                var graphClient = new GraphServiceClient(credential, scopes, null);
+                var graphClient = new GraphServiceClient(obnora.Utils.Config.Settings.GraphAuthentication(credential, scopes), obnora.Utils.Config.Settings.GraphBaseUrl);
 
                 var messagesResponse = await graphClient.Me.Messages.GetAsync(requestConfiguration =>
                 {

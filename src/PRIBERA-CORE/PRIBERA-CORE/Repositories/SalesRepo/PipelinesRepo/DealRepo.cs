@@ -15,6 +15,7 @@ namespace obnora.Repositories.SalesRepo.PipelinesRepo
 {
     public partial class DealRepo : IDealRepo
     {
+        private obnora.Utils.TokenClaims.IJwtToken _iHttpContextAccessor => _jwt; private obnora.Utils.Helper.TimezoneHelpers.ITimezoneHelper _timeZoneConverter => _timezoneHelper;
         public async Task<DynamicResponseType<UpdateDealPositionResponse>> UpdateDealPositionAsync(Guid pipelineId, UpdateDealPositionRequestDto updateDealPositionRequestDto)
         {
             var response = new DynamicResponseType<UpdateDealPositionResponse>();
@@ -104,7 +105,7 @@ namespace obnora.Repositories.SalesRepo.PipelinesRepo
                                             var scopes = new[] { "Mail.Read" };
                                             var tokenCredential = new SimpleTokenCredential(emailAccount.AccessToken);
 
-                                            var _graphClient = new GraphServiceClient(tokenCredential: tokenCredential, scopes: scopes);
+                                            var _graphClient = new GraphServiceClient(obnora.Utils.Config.Settings.GraphAuthentication(tokenCredential, scopes), obnora.Utils.Config.Settings.GraphBaseUrl);
 
                                             // getting the notification settings.
                                             var ARTemplates = await _context.ArTemplates.Include(query => query.ArTemplateConditions).Where(query => query.PipelineId == currentBoard.PipelineId && (int)query.TriggerPoint == 1 && query.ArTemplateConditions.Any(query => query.StatusValue == currentBoard.Id)).FirstOrDefaultAsync();
@@ -140,7 +141,7 @@ namespace obnora.Repositories.SalesRepo.PipelinesRepo
                                                     body = body.Replace("{{ticket_id}}", currentDeal.TicketId);
                                                     body = body.Replace("{{ticket_name}}", currentDeal.Name);
                                                     body = body.Replace("{{ticket_status}}", currentBoard.Name);
-                                                    body = body.Replace("{{created_at}}", _timeZoneConverter.ConvertToLocalTime(DateTime.UtcNow, timezone: timezone).ToString());
+                                                    body = body.Replace("{{created_at}}", _timeZoneConverter.ConvertToLocalTime(DateTime.UtcNow, userTimezone: timezone).ToString());
                                                     body = body.Replace("{{organization_name}}", currentDeal?.Organization?.Name ?? "");
 
                                                     try
@@ -194,7 +195,7 @@ namespace obnora.Repositories.SalesRepo.PipelinesRepo
                                                     body = body.Replace("{{ticket_id}}", currentDeal.TicketId);
                                                     body = body.Replace("{{ticket_name}}", currentDeal.Name);
                                                     body = body.Replace("{{ticket_status}}", currentBoard.Name);
-                                                    body = body.Replace("{{created_at}}", _timeZoneConverter.ConvertToLocalTime(DateTime.UtcNow, timezone: timezone).ToString());
+                                                    body = body.Replace("{{created_at}}", _timeZoneConverter.ConvertToLocalTime(DateTime.UtcNow, userTimezone: timezone).ToString());
                                                     body = body.Replace("{{organization_name}}", currentDeal?.Organization?.Name ?? "");
                                                     body = body.Replace("{{survey_link}}", publicLink);
 

@@ -1,3 +1,4 @@
+using ResponseType = obnora.Utils.ResponseTypes.ResponseType;
 using obnora.DTO.Global;
 using obnora.DTO.Global.ListDto;
 using obnora.DTO.Global.ListDto.OrganizationDtos;
@@ -26,8 +27,9 @@ namespace obnora.Repositories.SalesRepo.PipelinesRepo
 {
     public partial class DealRepo : IDealRepo
     {
+        private obnora.Configurations.DatabaseContext dealContext => _context; private obnora.Utils.Helper.TimezoneHelpers.ITimezoneHelper helperFunctionRepo => _timezoneHelper; private obnora.Utils.TokenClaims.IJwtToken claimsHelper => _jwt; private IDealLogRepo logContext => _dealLogRepo; private IConfiguration config => _configuration; private obnora.Repositories.GlobalModulesRepo.IAuditLogRepo AuditLogger => _auditLogRepo;
 
-        public async Task<ResponseType> UpdateDeal(
+        public async Task<object> UpdateDeal( // a ResponseType, or the ValidationErrorResponse of the custom fields
             UpdateDealRequestDto dealDto,
             Guid dealId)
         {
@@ -55,7 +57,7 @@ namespace obnora.Repositories.SalesRepo.PipelinesRepo
             if (IsEditable &&
             string.IsNullOrWhiteSpace(dealDto.Remarks))
             {
-                return new()
+                return new ResponseType()
                 {
                     StatusCode = 400,
                     Message = "Please provide remarks for this stage",
@@ -442,7 +444,7 @@ namespace obnora.Repositories.SalesRepo.PipelinesRepo
                         validationErrorResponse.title = "One or more validation errors occurred";
                         validationErrorResponse.Errors = kws;
 
-                        responseType = validationErrorResponse;
+                        return validationErrorResponse;
                         return responseType;
                     }
 
@@ -542,7 +544,7 @@ namespace obnora.Repositories.SalesRepo.PipelinesRepo
 
                             string[] userScopes = { "Mail.Read" };
                             var credential = new SimpleTokenCredential(email.AccessToken);
-                            var graphClient = new GraphServiceClient(credential, userScopes);
+                            var graphClient = new GraphServiceClient(obnora.Utils.Config.Settings.GraphAuthentication(credential, userScopes), obnora.Utils.Config.Settings.GraphBaseUrl);
 
                             var deal = await this.dealContext.Deals.FirstOrDefaultAsync(query => query.Id == Guid.Parse(currentDealId));
                             var messageBodyConetent = new Message
@@ -574,7 +576,7 @@ namespace obnora.Repositories.SalesRepo.PipelinesRepo
                             var email = await this.dealContext.Emails.FirstOrDefaultAsync(qurey => qurey.PipelineId == Guid.Parse(pipelineId));
                             string[] userScopes = { "Mail.Read" };
                             var credential = new SimpleTokenCredential(email.AccessToken);
-                            var graphClient = new GraphServiceClient(credential, userScopes);
+                            var graphClient = new GraphServiceClient(obnora.Utils.Config.Settings.GraphAuthentication(credential, userScopes), obnora.Utils.Config.Settings.GraphBaseUrl);
 
                             var deal = await this.dealContext.Deals.FirstOrDefaultAsync(query => query.Id == Guid.Parse(currentDealId));
                             var messageBodyConetent = new Message
@@ -606,7 +608,7 @@ namespace obnora.Repositories.SalesRepo.PipelinesRepo
                             var email = await this.dealContext.Emails.FirstOrDefaultAsync(qurey => qurey.PipelineId == Guid.Parse(pipelineId));
                             string[] userScopes = { "Mail.Read" };
                             var credential = new SimpleTokenCredential(email.AccessToken);
-                            var graphClient = new GraphServiceClient(credential, userScopes);
+                            var graphClient = new GraphServiceClient(obnora.Utils.Config.Settings.GraphAuthentication(credential, userScopes), obnora.Utils.Config.Settings.GraphBaseUrl);
 
                             var deal = await this.dealContext.Deals.FirstOrDefaultAsync(query => query.Id == Guid.Parse(currentDealId));
                             var messageBodyConetent = new Message
@@ -640,7 +642,7 @@ namespace obnora.Repositories.SalesRepo.PipelinesRepo
                             var email = await this.dealContext.Emails.FirstOrDefaultAsync(qurey => qurey.PipelineId == Guid.Parse(pipelineId));
                             string[] userScopes = { "Mail.Read" };
                             var credential = new SimpleTokenCredential(email.AccessToken);
-                            var graphClient = new GraphServiceClient(credential, userScopes);
+                            var graphClient = new GraphServiceClient(obnora.Utils.Config.Settings.GraphAuthentication(credential, userScopes), obnora.Utils.Config.Settings.GraphBaseUrl);
 
                             var deal = await this.dealContext.Deals.FirstOrDefaultAsync(query => query.Id == Guid.Parse(currentDealId));
                             var messageBodyConetent = new Message
@@ -696,7 +698,7 @@ namespace obnora.Repositories.SalesRepo.PipelinesRepo
                             string[] userScopes = { "Mail.Read" };
 
                             var credential = new SimpleTokenCredential(email.AccessToken);
-                            var graphClient = new GraphServiceClient(credential, userScopes);
+                            var graphClient = new GraphServiceClient(obnora.Utils.Config.Settings.GraphAuthentication(credential, userScopes), obnora.Utils.Config.Settings.GraphBaseUrl);
 
                             var deal = await this.dealContext.Deals.FirstOrDefaultAsync(query => query.Id == Guid.Parse(currentDealId));
                             var messageBodyConetent = new Message

@@ -3,8 +3,6 @@ using System.Data;
 using System.Text.Json;
 using Azure.Core;
 using CsvHelper;
-using CsvHelper.Configuration;
-using obnora.DTO.Dashboard;
 using obnora.DTO.Sales.PipelineDto.DealDto;
 using obnora.DTO.Sales.PipelineDto.DealDto.Response;
 using obnora.DTO.Survey;
@@ -16,8 +14,6 @@ using FluentValidation;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Graph;
-using NPOI.XSSF.Streaming.Values;
-using Serilog;
 using Message = Microsoft.Graph.Models.Message;
 using ItemBody = Microsoft.Graph.Models.ItemBody;
 using BodyType = Microsoft.Graph.Models.BodyType;
@@ -26,6 +22,7 @@ namespace obnora.Repositories.SalesRepo.PipelinesRepo
 {
     public partial class DealRepo : IDealRepo
     {
+        private obnora.Utils.Helper.TimezoneHelpers.ITimezoneHelper _dateTimeHelper => _timezoneHelper; private obnora.Utils.TokenClaims.IJwtToken _helper => _jwt; private IConfiguration _config => _configuration; private obnora.Repositories.GlobalModulesRepo.IAuditLogRepo _auditlogRepo => _auditLogRepo;
         public async Task<DynamicResponseType<DeleteDealResponseType>> MoveToBoard(MoveToBoardDto dto)
         {
             using var transaction = await _dbContext.Database.BeginTransactionAsync();
@@ -191,7 +188,7 @@ namespace obnora.Repositories.SalesRepo.PipelinesRepo
                             string[] scopes = new[] { "Mail.Read" };
                             var tokenCredential = new Utils.Config.SimpleTokenCredential(email.AccessToken);
 
-                            var graphClient = new GraphServiceClient(tokenCredential, scopes);
+                            var graphClient = new GraphServiceClient(obnora.Utils.Config.Settings.GraphAuthentication(tokenCredential, scopes), obnora.Utils.Config.Settings.GraphBaseUrl);
 
                             var requestBody = new Microsoft.Graph.Me.Messages.Item.CreateReplyAll.CreateReplyAllPostRequestBody();
 
@@ -244,7 +241,7 @@ namespace obnora.Repositories.SalesRepo.PipelinesRepo
                             string[] scopes = new[] { "Mail.Read" };
                             var tokenCredential = new Utils.Config.SimpleTokenCredential(email.AccessToken);
 
-                            var graphClient = new GraphServiceClient(tokenCredential, scopes);
+                            var graphClient = new GraphServiceClient(obnora.Utils.Config.Settings.GraphAuthentication(tokenCredential, scopes), obnora.Utils.Config.Settings.GraphBaseUrl);
 
                             var requestBody = new Microsoft.Graph.Me.Messages.Item.CreateReplyAll.CreateReplyAllPostRequestBody();
 
@@ -296,7 +293,7 @@ namespace obnora.Repositories.SalesRepo.PipelinesRepo
                             string[] scopes = new[] { "Mail.Read" };
                             var tokenCredential = new Utils.Config.SimpleTokenCredential(email.AccessToken);
 
-                            var graphClient = new GraphServiceClient(tokenCredential, scopes);
+                            var graphClient = new GraphServiceClient(obnora.Utils.Config.Settings.GraphAuthentication(tokenCredential, scopes), obnora.Utils.Config.Settings.GraphBaseUrl);
 
                             var requestBody = new Microsoft.Graph.Me.Messages.Item.CreateReplyAll.CreateReplyAllPostRequestBody();
 
@@ -348,7 +345,7 @@ namespace obnora.Repositories.SalesRepo.PipelinesRepo
                             string[] scopes = new[] { "Mail.Read" };
                             var tokenCredential = new Utils.Config.SimpleTokenCredential(email.AccessToken);
 
-                            var graphClient = new GraphServiceClient(tokenCredential, scopes);
+                            var graphClient = new GraphServiceClient(obnora.Utils.Config.Settings.GraphAuthentication(tokenCredential, scopes), obnora.Utils.Config.Settings.GraphBaseUrl);
 
                             var requestBody = new Microsoft.Graph.Me.Messages.Item.CreateReplyAll.CreateReplyAllPostRequestBody();
 
@@ -419,7 +416,7 @@ namespace obnora.Repositories.SalesRepo.PipelinesRepo
                             string[] scopes = new[] { "Mail.Read" };
                             var tokenCredential = new Utils.Config.SimpleTokenCredential(email.AccessToken);
 
-                            var graphClient = new GraphServiceClient(tokenCredential, scopes);
+                            var graphClient = new GraphServiceClient(obnora.Utils.Config.Settings.GraphAuthentication(tokenCredential, scopes), obnora.Utils.Config.Settings.GraphBaseUrl);
 
                             var requestBody = new Microsoft.Graph.Me.Messages.Item.CreateReplyAll.CreateReplyAllPostRequestBody();
 
