@@ -18,7 +18,7 @@ public class DealTests(ObnoraFactory f) : IClassFixture<ObnoraFactory>
 
     public static async Task<Guid> NewDeal(ObnoraFactory f, Desk desk, string name, Guid? board = null)
     {
-        var (status, body) = await desk.Admin.Client.Send(Post, "/api/deals", new { name, boardId = board ?? desk.Open, description = "d", amount = 10.5, priority = 1 });
+        var (status, body) = await desk.Admin.Client.Send(Post, "/api/deals", new { name, boardId = board ?? desk.Open, description = "d", amount = 10.5, priority = 1, teamIds = new Guid[0], userIds = new Guid[0], contactIds = new Guid[0], tags = new object[0] });
         Assert.True(status == 200, body.ToString());
         return f.Db(db => db.Deals.Single(d => d.Name == name && d.UserId == desk.Admin.UserId).Id);
     }
@@ -45,7 +45,7 @@ public class DealTests(ObnoraFactory f) : IClassFixture<ObnoraFactory>
 
         Assert.Equal(200, (await c.Send(Put, "/api/deals/move-to-board", new { dealId = b, boardId = desk.Doing, pipelineId = desk.Pipeline })).Status);
         Assert.Equal(desk.Doing, f.Db(db => db.Deals.Single(x => x.Id == b).BoardId));
-        Assert.Contains("moved", f.Db(db => string.Join(" ", db.DealLogs.Where(l => l.DealId == b).Select(l => l.Text))));
+        Assert.Contains("Status changed from", f.Db(db => string.Join(" ", db.DealLogs.Where(l => l.DealId == b).Select(l => l.Text))));
 
         Assert.Equal(204, (await c.Send(Put, $"/api/deals/{desk.Pipeline}/position", new
         {
@@ -70,7 +70,7 @@ public class DealTests(ObnoraFactory f) : IClassFixture<ObnoraFactory>
         Assert.Equal(200, (await c.Send(Put, "/api/deals/update-deal-take-ownership", new { dealId = a, userId = desk.Admin.UserId, ownershipTakenAt = 0 })).Status);
         Assert.True(f.Db(db => db.DealUsers.Any(u => u.DealId == a && u.UserId == desk.Admin.UserId)));
 
-        Assert.Equal(204, (await c.Send(Delete, $"/api/deals/{d}")).Status);
+        Assert.Equal(200, (await c.Send(Delete, $"/api/deals/{d}")).Status);
         Assert.True(f.Db(db => db.Deals.Single(x => x.Id == d).IsDeleted));
     }
 
