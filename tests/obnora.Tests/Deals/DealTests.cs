@@ -71,7 +71,8 @@ public class DealTests(ObnoraFactory f) : IClassFixture<ObnoraFactory>
         Assert.True(f.Db(db => db.DealUsers.Any(u => u.DealId == a && u.UserId == desk.Admin.UserId)));
 
         Assert.Equal(200, (await c.Send(Delete, $"/api/deals/{d}")).Status);
-        Assert.True(f.Db(db => db.Deals.Single(x => x.Id == d).IsDeleted));
+        Assert.False(f.Db(db => db.Deals.Any(x => x.Id == d)));
+        Assert.Equal(404, (await c.Send(Delete, $"/api/deals/{d}")).Status);
     }
 
     [Fact]
