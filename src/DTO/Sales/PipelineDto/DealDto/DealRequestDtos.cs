@@ -42,3 +42,24 @@ namespace obnora.DTO.Sales.ConfigDto
         public string Remark { get; set; } = string.Empty;
     }
 }
+
+namespace obnora.DTO.Sales.PipelineDto.DealNoteDto
+{
+    // A file attached to a deal (DealAttachmentController POST, form data).
+    public class AddDealAttachmentDto
+    {
+        public string DealId { get; set; } = string.Empty;
+        public string? Description { get; set; }
+        public IFormFile File { get; set; } = null!;
+        public bool TakeOwnership { get; set; }
+    }
+
+    // A deal's attachment replaced or described anew (DealAttachmentController PUT, form data).
+    public class UpdateDealAttachment
+    {
+        public string Id { get; set; } = string.Empty;
+        public string DealId { get; set; } = string.Empty;
+        public string? Description { get; set; }
+        public IFormFile File { get; set; } = null!;
+    }
+}
