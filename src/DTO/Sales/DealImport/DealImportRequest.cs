@@ -1,4 +1,6 @@
 using obnora.DTO.Sales.PipelineDto.DealDto.Request;
+using obnora.Utils.Validations;
+using System.ComponentModel.DataAnnotations; // [Required] of the model checks (the first commit named Microsoft.Build.Framework's, which checks nothing)
 
 namespace obnora.DTO.Sales
 {
@@ -44,4 +46,46 @@ namespace obnora.DTO.Sales
         public List<Guid>? TeamIds { get; set; }
     }
 
+    // The other uploads of ImportDealController, written from BackgroundImportRepo/DirectImportRepo.
+    public class UploadOrganizationFileRequest
+    {
+        [Required]
+        [FileFormat(".xls", ".xlsx", ".csv")]
+        public IFormFile? OrganizationFile { get; set; }
+        public List<Guid>? UserIds { get; set; }
+        public List<Guid>? TeamIds { get; set; }
+    }
+
+    public class UploadContactFileRequest
+    {
+        [Required]
+        [FileFormat(".xls", ".xlsx", ".csv", ".vcf")]
+        public IFormFile? ContactFile { get; set; }
+        public string? OrganizationId { get; set; }
+        public List<Guid>? UserIds { get; set; }
+        public List<Guid>? TeamIds { get; set; }
+    }
+
+    public class UploadActivityFileRequest
+    {
+        [Required]
+        [FileFormat(".xls", ".xlsx", ".csv")]
+        public IFormFile? ActivityFile { get; set; }
+        public string? PipelineId { get; set; }
+        public string? DealId { get; set; }
+        [Required]
+        public Guid ActivityTypeId { get; set; }
+        public Guid? ActivityStatusId { get; set; }
+        public List<Guid>? UserIds { get; set; }
+        public List<Guid>? TeamIds { get; set; }
+    }
+
+    public class UploadPipelineFileRequest
+    {
+        [Required]
+        [FileFormat(".xls", ".xlsx", ".csv")]
+        public IFormFile? PipelineFile { get; set; }
+        public List<Guid>? UserIds { get; set; }
+        public List<Guid>? TeamIds { get; set; }
+    }
 }

@@ -11,7 +11,7 @@ using System.Globalization;
 
 namespace obnora.ServiceWorkers.ImportServiceWorker
 {
-    public class OrganizationImportWorker : IHostedService
+    public class OrganizationImportWorker : BackgroundService // its loop runs beside the host (as an IHostedService the start never ended)
     {
         private readonly ILogger<OrganizationImportWorker> _logger;
         private readonly IServiceProvider _serviceProvider;
@@ -30,12 +30,12 @@ namespace obnora.ServiceWorkers.ImportServiceWorker
             _storageService = storageService;
         }
 
-        public async Task StartAsync(CancellationToken stoppingToken)
+        protected override async Task ExecuteAsync(CancellationToken stoppingToken)
         {
             while (!stoppingToken.IsCancellationRequested)
             {
                 await DoTheOrganizationImport(stoppingToken);
-                await Task.Delay(600000, stoppingToken);
+                await Task.Delay(TimeSpan.FromSeconds(_configuration.GetValue("Imports:PollSeconds", 600)), stoppingToken);
             }
         }
 

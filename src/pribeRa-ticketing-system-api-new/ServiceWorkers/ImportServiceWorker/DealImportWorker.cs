@@ -10,7 +10,7 @@ using System.Text;
 
 namespace obnora.ServiceWorkers.ImportServiceWorker;
 
-public class DealImportWorker: IHostedService
+public class DealImportWorker: BackgroundService // its loop runs beside the host (as an IHostedService the start never ended)
 {
     private readonly ILogger<DealImportWorker> _logger;
     private readonly IServiceProvider _serviceProvider;
@@ -27,12 +27,12 @@ public class DealImportWorker: IHostedService
         _storageService = storageService;
     }
     
-    public async Task StartAsync(CancellationToken stoppingToken)
+    protected override async Task ExecuteAsync(CancellationToken stoppingToken)
     {
         while (!stoppingToken.IsCancellationRequested)
         {
             await DoTheDealImport(stoppingToken);
-            await Task.Delay(600000, stoppingToken);
+            await Task.Delay(TimeSpan.FromSeconds(_configuration.GetValue("Imports:PollSeconds", 600)), stoppingToken);
         }
     }
 

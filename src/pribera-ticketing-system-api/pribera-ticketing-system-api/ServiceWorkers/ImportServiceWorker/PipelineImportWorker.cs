@@ -26,7 +26,7 @@ using Newtonsoft.Json;
 
 namespace obnora.ServiceWorkers.ImportServiceWorker;
 
-public class PipelineImportWorker : IHostedService
+public class PipelineImportWorker : BackgroundService // its loop runs beside the host (as an IHostedService the start never ended)
 {
     private readonly ILogger<PipelineImportWorker> _logger;
     private readonly IServiceProvider _serviceProvider;
@@ -41,12 +41,12 @@ public class PipelineImportWorker : IHostedService
         _storageService = storageService;
     }
 
-    public async Task StartAsync(CancellationToken stoppingToken)
+    protected override async Task ExecuteAsync(CancellationToken stoppingToken)
     {
         while (!stoppingToken.IsCancellationRequested)
         {
             await DoThePipelineImport(stoppingToken);
-            await Task.Delay(600000, stoppingToken);
+            await Task.Delay(TimeSpan.FromSeconds(_configuration.GetValue("Imports:PollSeconds", 600)), stoppingToken);
         }
     }
 
@@ -254,71 +254,19 @@ public class PipelineImportWorker : IHostedService
         try
         {
 
-            Stage stage = new Stage
+            // A stage of the file is a board of the pipeline in this product ("closed won"/"closed lost": its Closed-type board);
+            // the first commit wrote it against another product's Stage/StageBoard tables.
+            bool isClosed = new[] { "closed won", "closed lost" }.Contains(record.PipelineStageName!.ToLower());
+            Board stageBoard = new Board
             {
                 Name = record.PipelineStageName,
-                PipelineId = pipelineId,
                 Color = record.PipelineStageColor,
-                Position = index
-            };
-            
-            dbContext.Stages.Add(stage);
-            await dbContext.SaveChangesAsync(stoppingToken);
-
-            // Resolve Closed Board
-            string[] closedBoardNames = new[] { "closed won", "closed lost" };
-            if (closedBoardNames.Contains(stage.Name!.ToLower()))
-            {
-                var existingClosedBoard = await dbContext.Boards
-                    .Where(b => b.IsClosed == true && b.PipelineId == pipelineId)
-                    .FirstOrDefaultAsync(stoppingToken);
-
-                if (existingClosedBoard == null)
-                {
-                    Board closedBoard = new Board
-                    {
-                        Name = stage.Name,
-                        IsClosed = true,
-                        PipelineId = pipelineId,
-                        BoardCode = "BP-" + Guid.NewGuid().ToString().Substring(0,7)
-                    };
-                    dbContext.Boards.Add(closedBoard);
-                    await dbContext.SaveChangesAsync(stoppingToken);
-                    existingClosedBoard = closedBoard;
-                }
-
-                StageBoard closedStageBoard = new StageBoard
-                {
-                    StageId = stage.Id,
-                    BoardId = existingClosedBoard.Id
-                };
-                dbContext.StageBoards.Add(closedStageBoard);
-
-                response.Status = 200;
-                response.StageBoardId = closedStageBoard.Id;
-                response.Message = "Stage board added successfully";
-                return response;
-            }
-
-            Board newBoard = new Board
-            {
-                Name = $"{stage.Name} Stage 1", 
-                IsClosed = false,
                 PipelineId = pipelineId,
-                BoardCode = "BP-" + Guid.NewGuid().ToString().Substring(0,7)
+                Index = index,
+                BoardType = isClosed ? BoardType.Closed : BoardType.OtherType
             };
-            
-            dbContext.Boards.Add(newBoard);
+            dbContext.Boards.Add(stageBoard);
             await dbContext.SaveChangesAsync(stoppingToken);
-            
-            StageBoard stageBoard = new StageBoard
-            {
-                StageId = stage.Id,
-                BoardId = newBoard.Id
-            };
-            
-            dbContext.StageBoards.Add(stageBoard);
-
             response.Status = 200;
             response.StageBoardId = stageBoard.Id;
             response.Message = "Stage board added successfully";
