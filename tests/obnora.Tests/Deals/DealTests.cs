@@ -99,6 +99,30 @@ public class DealTests(ObnoraFactory f) : IClassFixture<ObnoraFactory>
         Assert.Equal("5551234", f.Db(db => db.Deals.Single(x => x.Id == a).PhoneNumber));
     }
 
+    // the group C routes that read or attach deals answer with the deals made here
+    [Fact]
+    public async Task Contact_and_organization_routes_attach_and_list_the_deals()
+    {
+        var desk = await NewDesk(f);
+        var c = desk.Admin.Client;
+        var a = await NewDeal(f, desk, "Ticket for Ada");
+        var org = new obnora.Models.Organization { Name = "Lovelace Ltd", UserId = desk.Admin.UserId };
+        var contact = new obnora.Models.Contact { FirstName = "Ada", Email = "ada@lovelace.test", UserId = desk.Admin.UserId };
+        f.Db(db => { db.Organizations.Add(org); db.Contacts.Add(contact); return db.SaveChanges(); });
+
+        Assert.Equal(200, (await c.Send(Get, $"/api/contacts/attach-ticket-to-contact?contactId={contact.Id}&ticketId={a}")).Status);
+        var (status, body) = await c.Send(Get, $"/api/contacts/get-deals/{contact.Id}?pageNumber=1&pageSize=10");
+        Assert.Equal(200, status);
+        Assert.Contains("Ticket for Ada", body.ToString());
+        Assert.Equal(200, (await c.Send(Get, $"/api/organizations/attach-ticket-to-organization?organizationId={org.Id}&ticketId={a}")).Status);
+        Assert.Equal(org.Id, f.Db(db => db.Deals.Single(d => d.Id == a).OrganizationId));
+        (status, body) = await c.Send(Get, $"/api/organizations/get-deals?organizationId={org.Id}&pageNumber=1&pageSize=10");
+        Assert.Equal(200, status);
+        Assert.Contains("Ticket for Ada", body.ToString());
+        Assert.Equal(200, (await c.Send(Post, "/api/contacts/add-deal-contact", new { firstName = "Bob", email = "bob@lovelace.test", dealId = a.ToString(), teamIds = new Guid[0], userIds = new Guid[0] })).Status);
+        Assert.True(f.Db(db => db.ContactDeals.Any(cd => cd.DealId == a && cd.Contact!.Email == "bob@lovelace.test")));
+    }
+
     [Fact]
     public async Task Deals_are_closed_with_remarks_and_reopened()
     {
