@@ -55,7 +55,8 @@ public class ImportTests(ImportFactory f) : IClassFixture<ImportFactory>
         Assert.Equal(200, (int)res.StatusCode);
         var workbook = new HSSFWorkbook(new MemoryStream(await res.Content.ReadAsByteArrayAsync()));
         var sheet = workbook.GetSheetAt(0);
-        Assert.Equal(("DealName", "Open"), (sheet.GetRow(0).GetCell(1).StringCellValue, sheet.GetRow(1).GetCell(0).StringCellValue));
+        Assert.Equal("DealName", sheet.GetRow(0).GetCell(1).StringCellValue);
+        Assert.Equal(new[] { "Closed", "Doing", "Open" }, Enumerable.Range(1, 3).Select(i => sheet.GetRow(i).GetCell(0).StringCellValue).Order().ToArray());
         Assert.Equal(404, (int)(await c.GetAsync($"/api/import-deals/download-deals-sample-file/{Guid.NewGuid()}")).StatusCode);
 
         // deals: fill the sample's rows and upload it
