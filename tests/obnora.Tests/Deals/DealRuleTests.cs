@@ -44,14 +44,14 @@ public class DealRuleTests(ObnoraFactory f) : IClassFixture<ObnoraFactory>
         Assert.Equal(404, (await stranger.Client.Send(Get, $"/api/pipelines/{desk.Pipeline}?searchQuery=a&workMode=Status&pipelineDealSearchFilterBy=None")).Body.GetProperty("statusCode").GetInt32());
         Assert.Equal(desk.Open, f.Db(db => db.Deals.Single(d => d.Id == deal).BoardId));
 
-        // sub-users: Self sees the pipelines assigned to them, Team also those of their teams
+        // sub-users (Pipelines and Tickets visibility): Self sees the pipelines assigned to them, Team also those of their teams
         async Task<Guid> Role(string visibility)
         {
             var modules = f.Db(db => db.AppModules.Select(m => new { m.Id, m.Name }).ToList());
             var name = "R " + Guid.NewGuid().ToString("N")[..6];
             Assert.Equal(200, (await desk.Admin.Client.Send(Post, "/api/roles", new
             {
-                name, appmodulelists = modules.Select(m => new { appModuleId = m.Id, isView = true, isCreate = true, isUpdate = true, isDelete = true, visibilityLevel = m.Name == "Pipelines" ? visibility : "All" })
+                name, appmodulelists = modules.Select(m => new { appModuleId = m.Id, isView = true, isCreate = true, isUpdate = true, isDelete = true, visibilityLevel = m.Name is "Pipelines" or "Tickets" ? visibility : "All" })
             })).Status);
             return f.Db(db => db.Roles.Single(r => r.Name == name).Id);
         }
@@ -71,6 +71,14 @@ public class DealRuleTests(ObnoraFactory f) : IClassFixture<ObnoraFactory>
         Assert.Equal(new[] { "Ours" }, Names(body));
         (status, body) = await desk.Admin.Client.Send(Get, "/api/import-deals/get-pipelines-list");
         Assert.Equal(3, body.GetProperty("data").GetArrayLength());
+
+        // in the board view a Self sub-user counts only the deals assigned to them
+        var view = $"/api/pipelines/{desk.Pipeline}?displayType=grid&searchQuery=a&workMode=Default&pipelineDealSearchFilterBy=None";
+        int Count(System.Text.Json.JsonElement b) => b.GetProperty("data").GetProperty("responseGrid").GetProperty("boards").EnumerateArray().Sum(x => x.GetProperty("dealCount").GetInt32());
+        Assert.Equal(1, Count((await desk.Admin.Client.Send(Get, view)).Body));
+        Assert.Equal(0, Count((await self.Client.Send(Get, view)).Body));
+        f.Db(db => { db.DealUsers.Add(new DealUser { DealId = deal, UserId = self.UserId }); return db.SaveChanges(); });
+        Assert.Equal(1, Count((await self.Client.Send(Get, view)).Body));
     }
 }
 

@@ -43,6 +43,15 @@ public class DealTests(ObnoraFactory f) : IClassFixture<ObnoraFactory>
         Assert.Equal(200, status);
         Assert.Equal((3, 2), (body.GetProperty("data").GetProperty("count").GetInt32(), body.GetProperty("data").GetProperty("data").GetArrayLength()));
 
+        // the pipeline's board view: boards with their deal counts (grid) or a page of deals (table)
+        var view = $"/api/pipelines/{desk.Pipeline}?searchQuery=a&workMode=Default&pipelineDealSearchFilterBy=None&pageNumber=1&pageSize=2";
+        (status, body) = await c.Send(Get, view + "&displayType=grid");
+        var grid = body.GetProperty("data").GetProperty("responseGrid").GetProperty("boards");
+        Assert.Equal((200, 3, 3), (status, grid.GetArrayLength(), grid[0].GetProperty("dealCount").GetInt32()));
+        (status, body) = await c.Send(Get, view + "&displayType=table");
+        Assert.Equal((200, 2, 3), (status, body.GetProperty("data").GetProperty("responseTable").GetArrayLength(), body.GetProperty("data").GetProperty("paginationData").GetProperty("totalCount").GetInt32()));
+        Assert.Equal(409, (await c.Send(Get, view + "&displayType=list")).Body.GetProperty("statusCode").GetInt32());
+
         Assert.Equal(200, (await c.Send(Put, "/api/deals/move-to-board", new { dealId = b, boardId = desk.Doing, pipelineId = desk.Pipeline })).Status);
         Assert.Equal(desk.Doing, f.Db(db => db.Deals.Single(x => x.Id == b).BoardId));
         Assert.Contains("Status changed from", f.Db(db => string.Join(" ", db.DealLogs.Where(l => l.DealId == b).Select(l => l.Text))));

@@ -8,6 +8,8 @@ using obnora.DTO.Sales.PipelineDto.BoardsDto.Response;
 using obnora.Models;
 using obnora.Repositories.GlobalModulesRepo;
 using obnora.Utils.Enums;
+using obnora.Utils.Enums.RoleEnums;
+using obnora.DTO.Sales.PipelineDto.DealDto.Response;
 using obnora.Utils.Helper;
 using obnora.Utils.Helper.TimezoneHelpers;
 using obnora.Utils.ResponseTypes;
@@ -32,18 +34,90 @@ namespace obnora.Repositories.SalesRepo.PipelinesRepo
 
         // IPipelineRepo names the jobs; the pieces hold them under these names.
         public Task<ResponseType> GetPipelines() => GetAllPipelinesAsync();
-        // The pieces that list a pipeline's deals by display type (grid/table) are not in the build yet: this answers the pipeline itself.
         public async Task<DynamicResponseType<PiplelineDisplayTypeResponse>> GetPipeline(PaginationFilter paginationFilter, Guid Id, WorkModes workMode, string displayType,
             string activityType, DealFilterBy? filter, string searchQuery, PipelineDealSearchFilterBy pipelineDealSearchFilterBy)
         {
-            try
+            var r = await FetchPiplelineById(Id, paginationFilter, displayType, activityType, filter, workMode, searchQuery, pipelineDealSearchFilterBy);
+            return new DynamicResponseType<PiplelineDisplayTypeResponse> { StatusCode = r.StatusCode, Message = r.Message, Data = r.Data };
+        }
+
+        // The grid of FetchPiplelineById is GetPipelineDetails (PipelineRepo.3.cs) with its arguments in another order.
+        private Task<PipelineDetailResponse> GetGridDeals(Guid pipelineId, Guid parentId, string? activityType, DealFilterBy? filter, WorkModes workMode,
+            string? searchQuery, PipelineDealSearchFilterBy pipelineDealSearchFilterBy) =>
+            GetPipelineDetails(searchQuery, pipelineDealSearchFilterBy, workMode, parentId, pipelineId, activityType, filter);
+
+        // The account's pipeline with its boards and their deals.
+        private Task<Pipeline?> GetPipeline(Guid pipelineId, Guid parentId, string? activityType) =>
+            _context.Pipelines.Include(p => p.Boards).ThenInclude(b => b.Deals).AsSplitQuery()
+                .FirstOrDefaultAsync(p => p.Id == pipelineId && p.UserId == parentId && !p.IsDeleted);
+
+        // The deals of the pipeline that the user may see: all (owner, All), those of the user's teams or the user's own (Team),
+        // the user's own (Self); narrowed by the "my deals" and closing-month filters.
+        private async Task<List<Guid>> GetDealIds(Pipeline pipeline, Guid authUserId, Guid parentId, VisibilityLevel visibility, DealFilterBy? filter)
+        {
+            var boardIds = pipeline.Boards.Select(b => b.Id).ToList();
+            var deals = _context.Deals.Where(d => boardIds.Contains(d.BoardId) && d.UserId == parentId && !d.IsDeleted);
+            var teamIds = await _context.UserTeams.Where(ut => ut.UserId == authUserId).Select(ut => ut.TeamId).ToListAsync();
+            if (authUserId != parentId && visibility == VisibilityLevel.Team)
+                deals = deals.Where(d => d.DealUsers!.Any(u => u.UserId == authUserId) || d.DealTeams!.Any(t => teamIds.Contains(t.TeamId)));
+            else if (authUserId != parentId && visibility != VisibilityLevel.All)
+                deals = deals.Where(d => d.DealUsers!.Any(u => u.UserId == authUserId));
+            var month = new DateTime(DateTime.UtcNow.Year, DateTime.UtcNow.Month, 1);
+            deals = filter switch
             {
-                var parentId = await ParentIdAsync();
-                var p = await _context.Pipelines.Include(x => x.Children).FirstOrDefaultAsync(x => x.Id == Id && x.UserId == parentId && !x.IsDeleted);
-                if (p == null) return new() { StatusCode = 404, Message = "Pipeline not found." };
-                return new() { StatusCode = 200, Message = "pipeline.", Data = new PiplelineDisplayTypeResponse { Id = p.Id, Name = p.Name, HasChildren = p.Children.Any() } };
-            }
-            catch (Exception ex) { return new() { StatusCode = 500, Message = ex.InnerException?.Message ?? ex.Message }; }
+                DealFilterBy.MyDeals => deals.Where(d => d.DealUsers!.Any(u => u.UserId == authUserId)),
+                DealFilterBy.ClosingThisMonth => deals.Where(d => d.ClosingDate >= month && d.ClosingDate < month.AddMonths(1)),
+                DealFilterBy.ClosingNextMonth => deals.Where(d => d.ClosingDate >= month.AddMonths(1) && d.ClosingDate < month.AddMonths(2)),
+                DealFilterBy.MyDealsClosingNextMonth => deals.Where(d => d.DealUsers!.Any(u => u.UserId == authUserId) && d.ClosingDate >= month.AddMonths(1) && d.ClosingDate < month.AddMonths(2)),
+                _ => deals
+            };
+            return await deals.Select(d => d.Id).ToListAsync();
+        }
+
+        // Each board keeps only the deals the user may see, in their order.
+        private static List<Board> AttachBoardDataToDeals(List<Guid> dealIds, ICollection<Board> boards, WorkModes workMode)
+        {
+            foreach (var board in boards) board.Deals = (board.Deals ?? new()).Where(d => dealIds.Contains(d.Id)).OrderBy(d => d.Index).ToList();
+            return boards.ToList();
+        }
+
+        // The deal search of the board views: by ticket id, name, contact, organization, tag, assignee, type or remark (all of them for None).
+        private static IQueryable<Deal> ApplyPipelineSearch(string? searchQuery, PipelineDealSearchFilterBy by, IQueryable<Deal> query)
+        {
+            if (string.IsNullOrWhiteSpace(searchQuery)) return query;
+            var q = searchQuery.ToLower();
+            return by switch
+            {
+                PipelineDealSearchFilterBy.TicketId => query.Where(d => d.TicketId!.ToLower().Contains(q)),
+                PipelineDealSearchFilterBy.TicketName => query.Where(d => d.Name.ToLower().Contains(q)),
+                PipelineDealSearchFilterBy.Contact => query.Where(d => d.ContactDeals!.Any(c => (c.Contact!.FirstName + " " + c.Contact.LastName + " " + c.Contact.Email).ToLower().Contains(q))),
+                PipelineDealSearchFilterBy.Organization => query.Where(d => d.Organization != null && d.Organization.Name.ToLower().Contains(q)),
+                PipelineDealSearchFilterBy.Tag => query.Where(d => d.DealTags!.Any(t => t.Tag!.Name.ToLower().Contains(q))),
+                PipelineDealSearchFilterBy.AssignTo => query.Where(d => d.DealUsers!.Any(u => u.User!.Name.ToLower().Contains(q))),
+                PipelineDealSearchFilterBy.Type => query.Where(d => d.DealType != null && d.DealType.Name!.ToLower().Contains(q)),
+                PipelineDealSearchFilterBy.Remark => query.Where(d => d.Remarks != null && d.Remarks.ToLower().Contains(q)),
+                _ => query.Where(d => d.Name.ToLower().Contains(q) || d.TicketId!.ToLower().Contains(q))
+            };
+        }
+
+        // The table of FetchPiplelineById: a page of the pipeline's deals.
+        private async Task<IEnumerable<GetDealTableResponseDto>> GetTableDeals(Guid pipelineId, Guid parentId, string? activityType, PaginationFilter paginationFilter, DealFilterBy? filter)
+        {
+            var timezone = _jwt.ExtractTimezone();
+            var deals = await _context.Deals.Include(d => d.Board).Include(d => d.DealType).Include(d => d.DealTags)!.ThenInclude(t => t.Tag).Include(d => d.Organization)
+                .Where(d => d.UserId == parentId && d.Board.PipelineId == pipelineId && !d.IsDeleted)
+                .OrderBy(d => d.Board.Index).ThenBy(d => d.Index)
+                .Skip((paginationFilter.PageNumber - 1) * paginationFilter.PageSize).Take(paginationFilter.PageSize).AsSplitQuery().ToListAsync();
+            return deals.Select(d => new GetDealTableResponseDto
+            {
+                Id = d.Id, Name = d.Name, BoardId = d.BoardId, Amount = d.Amount?.ToString(), Description = d.Description, Index = d.Index,
+                ClosingDate = d.ClosingDate?.ToString(), CreatedAt = d.CreatedAt, UpdatedAt = d.UpdatedAt,
+                FormattedCreatedAt = _timezoneHelper.ConvertToLocalTime(d.CreatedAt, timezone).ToString("g"), Organization = d.Organization?.Name,
+                Board = new BoardDealViewResponseDto { Id = d.Board.Id, Name = d.Board.Name, Color = d.Board.Color },
+                DealType = d.DealType == null ? null : new DealTypeViewResponseDto { Id = d.DealType.Id, Name = d.DealType.Name },
+                DealTags = d.DealTags!.Select(t => new ViewDealTag { Id = t.TagId ?? Guid.Empty, Name = t.Tag?.Name }).ToList(),
+                TeamsList = new(), UsersList = new(), ContactsList = new()
+            }).ToList();
         }
         private Task CreatePipeline(Guid pipelineId) => CreateChildPipeline(pipelineId);
         public Task<ResponseType> EditpinPipeline(pinDto pinDto) => PinPipeline(pinDto);
