@@ -1,6 +1,5 @@
+using obnora.DTO.Sales.ConfigDto;
 using obnora.DTO.Pagination;
-using obnora.DTO.Sales.ConfigDto.ReasonDto;
-using obnora.DTO.Sales.ConfigDto.WinReasonDto;
 using obnora.Utils.Enums;
 using obnora.Utils.ResponseTypes;
 

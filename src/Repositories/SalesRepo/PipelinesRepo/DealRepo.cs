@@ -1,19 +1,11 @@
 using System.Linq.Expressions;
 using System.Net;
-using obnora.Data;
 using obnora.DTO;
-using obnora.DTO.Sales.PipelineDto.DealDto.RecordRoom.Response;
 using obnora.DTO.Sales.PipelineDto.DealDto.Request;
 using obnora.DTO.Sales.PipelineDto.DealDto.Response;
-using obnora.DTO.Sales.TicketDto.Response;
 using obnora.Models;
-using obnora.Models.Sales.PipelineModels.Legs;
 using obnora.Utils.Config;
-using obnora.Utils.CustomFunctions.Sales.Pipeline.CreateDeal;
 using obnora.Utils.Enums;
-using obnora.Utils.Enums.AR;
-using obnora.Utils.Enums.Timeline;
-using obnora.Utils.Filters;
 using obnora.Utils.Helper;
 using obnora.Utils.ResponseTypes;
 using Microsoft.EntityFrameworkCore;
@@ -23,6 +15,7 @@ namespace obnora.Repositories.SalesRepo.PipelinesRepo;
 
 public partial class DealRepo : IDealRepo
 {
+        private IDealLogRepo _dealLogHelper => _dealLogRepo; private obnora.Utils.Helper.TimezoneHelpers.ITimezoneHelper _arrayFilter => _timezoneHelper;
     public async Task<ResponseType> CloseDeal(CloseDealRequestDto dto)
     {
         await using var tx = await _context.Database.BeginTransactionAsync();
@@ -30,9 +23,9 @@ public partial class DealRepo : IDealRepo
 
         try
         {
-            var userId = User.ExtractUserId();
+            var userId = _jwt.ExtractUserId();
             var currentUserId = await new ExtractParentId(_context).GetParentIdAsync(userId);
-            var timezone = User.ExtractTimezone();
+            var timezone = _jwt.ExtractTimezone();
             var deal = await _context.Deals
                 .Include(d => d.Board)
                     .ThenInclude(b => b.Pipeline)

@@ -1,10 +1,8 @@
 using obnora.DTO.Global.ListDto.ContactDtos;
-using obnora.DTO.Global.ListDto.OrganizationDto;
 using obnora.DTO.Pagination;
 using obnora.DTO.Sales.PipelineDto;
 using obnora.DTO.Sales.PipelineDto.DealDto.Request;
 using obnora.DTO.Sales.PipelineDto.DealDto.Response;
-using obnora.DTO.Sales.PipelineDto.DealDto.Response.CloseDealResponse;
 using obnora.DTO.Sales.PipelineDto.DealTag;
 using obnora.Utils.Enums;
 using obnora.Utils.ResponseTypes;
@@ -38,5 +36,6 @@ namespace obnora.Repositories.SalesRepo.PipelinesRepo
         Task<ResponseType> UpdateDealDisplayFields(List<UpdateDisplayFields> dto);
         Task<ResponseType> UpdateDealTakeOwnership(TakeDealOwnershipDto dto);
         Task<ResponseType> CloseDealAsync(CloseDealRequestDto dto);
+        Task<ResponseType> CloseDeal(CloseDealRequestDto dto); // CloseDealController
     }
 }

@@ -1,25 +1,10 @@
-using obnora.Configurations.HttpClientConfig.Abstraction;
-using obnora.Configurations.Interfaces;
-using obnora.Configurations.TokenService.Abstractions;
-using obnora.Data;
 using obnora.DTO;
-using obnora.DTO.Admin.Request;
-using obnora.DTO.Admin.Response;
 using obnora.DTO.Sales.PipelineDto.DealDto.Request;
 using obnora.DTO.Sales.PipelineDto.DealDto.Response;
-using obnora.DTO.Sales.PipelineDto.DealTypeDto.Response;
-using obnora.DTO.Sales.PipelineDto.PipelineDto.Response;
-using obnora.DTO.Sales.TeamDto.Response;
 using obnora.Models;
-using obnora.Models.NoSqlModels;
-using obnora.Repositories.AdminRepo;
-using obnora.Repositories.SalesRepo.TeamsRepo;
 using obnora.Services;
-using obnora.Services.CacheService;
-using obnora.Services.RedisLockService;
 using obnora.Utils.Enums;
 using obnora.Utils.Helper;
-using obnora.Utils.Response;
 using obnora.Utils.ResponseTypes;
 using FluentValidation;
 using FluentValidation.Results;
@@ -36,6 +21,7 @@ namespace obnora.Repositories.SalesRepo.PipelinesRepo
 {
     public partial class DealRepo : IDealRepo
     {
+        private obnora.Configurations.DatabaseContext _dbContext => _context; private obnora.Utils.TokenClaims.IJwtToken _userIdFromJwtClaimService => _jwt;
 
 
         public async Task<DynamicResponseType<GetDealResponseDto>> GetById(Guid dealId, Guid pipelineId)

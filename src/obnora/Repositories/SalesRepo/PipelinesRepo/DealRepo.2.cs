@@ -1,23 +1,12 @@
-using obnora.Database;
 using obnora.Models;
-using obnora.Repositories.SalesRepo.ActivitiesRepo;
-using obnora.DTO.Global.PaginationDto;
-using obnora.DTO.Sales.PipelineDto.BoardDto.Response;
 using obnora.DTO.Sales.PipelineDto.DealDto.Request;
 using obnora.DTO.Sales.PipelineDto.DealDto.Response;
-using obnora.DTO.Sales.QuotationDto.Request;
 using obnora.Utils;
 using obnora.Utils.Helper;
-using obnora.Utils.Helper.HelperUtils;
 using obnora.Utils.ResponseTypes;
 using Microsoft.EntityFrameworkCore;
 using System.Net;
-using obnora.DTO.Sales.PipelineDto.DealUserDto.Response;
-using obnora.DTO.Sales.PipelineDto.DealTeamDto.Response;
 using obnora.Utils.Enums;
-using obnora.Utils.ResponseTypes.CustomException;
-using obnora.Utils.Attributes;
-using obnora.DTO.Global.PaginationDto.Response;
 using obnora.Utils.Enums.CustomFields;
 
 
@@ -25,8 +14,9 @@ namespace obnora.Repositories.SalesRepo.PipelinesRepo
 {
     public partial class DealRepo : IDealRepo
     {
+        private obnora.Utils.TokenClaims.IJwtToken _userClaims => _jwt;
 
-        public async Task<ResponseType> AddDeal(CreateDealRequestDto dealDto)
+        public async Task<object> AddDeal(CreateDealRequestDto dealDto) // a ResponseType, or the ValidationErrorResponse of the custom fields
         {
               if (dealDto.teamIds != null && dealDto.teamIds.Any() && dealDto.userIds != null && dealDto.userIds.Any())
                 {

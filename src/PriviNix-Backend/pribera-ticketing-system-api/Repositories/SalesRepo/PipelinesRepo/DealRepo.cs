@@ -1,22 +1,12 @@
+using obnora.DTO.Sales.PipelineDto.BoardsDto.Request;
 using System.Data;
 using System.Text.Json;
 using Azure.Core;
 using CsvHelper;
-using CsvHelper.Configuration;
-using obnora.DTO.Common;
-using obnora.DTO.Dashboard;
-using obnora.DTO.Sales.PipelineDto.BoardsDto.Request;
 using obnora.DTO.Sales.PipelineDto.DealDto;
-using obnora.DTO.Sales.PipelineDto.DealDto.CustomerWorkflowDto;
-using obnora.DTO.Sales.PipelineDto.DealDto.DetailDto;
 using obnora.DTO.Sales.PipelineDto.DealDto.Response;
-using obnora.DTO.Sales.SalesReportsDto;
-using obnora.DTO.Sales.SalesReportsDto.DealLogDto;
-using obnora.DTO.Sales.SalesReportsDto.Request;
 using obnora.DTO.Survey;
-using obnora.Mappings.SalesMapper.PipelinesMapper.WorkFlowMapper;
 using obnora.Models;
-using obnora.Repositories.CommonRepo;
 using obnora.Utils.Helper;
 using obnora.Utils.ResponseTypes;
 using obnora.Validations;
@@ -24,9 +14,6 @@ using FluentValidation;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Graph;
-using NPOI.XSSF.Streaming.Values;
-using Serilog;
-using static DateTimeHelper;
 using Message = Microsoft.Graph.Models.Message;
 using ItemBody = Microsoft.Graph.Models.ItemBody;
 using BodyType = Microsoft.Graph.Models.BodyType;
@@ -35,6 +22,7 @@ namespace obnora.Repositories.SalesRepo.PipelinesRepo
 {
     public partial class DealRepo : IDealRepo
     {
+        private obnora.Utils.Helper.TimezoneHelpers.ITimezoneHelper _dateTimeHelper => _timezoneHelper; private obnora.Utils.TokenClaims.IJwtToken _helper => _jwt; private IConfiguration _config => _configuration; private obnora.Repositories.GlobalModulesRepo.IAuditLogRepo _auditlogRepo => _auditLogRepo;
         public async Task<DynamicResponseType<DeleteDealResponseType>> MoveToBoard(MoveToBoardDto dto)
         {
             using var transaction = await _dbContext.Database.BeginTransactionAsync();
@@ -200,7 +188,7 @@ namespace obnora.Repositories.SalesRepo.PipelinesRepo
                             string[] scopes = new[] { "Mail.Read" };
                             var tokenCredential = new Utils.Config.SimpleTokenCredential(email.AccessToken);
 
-                            var graphClient = new GraphServiceClient(tokenCredential, scopes);
+                            var graphClient = new GraphServiceClient(obnora.Utils.Config.Settings.GraphAuthentication(tokenCredential, scopes), obnora.Utils.Config.Settings.GraphBaseUrl);
 
                             var requestBody = new Microsoft.Graph.Me.Messages.Item.CreateReplyAll.CreateReplyAllPostRequestBody();
 
@@ -253,7 +241,7 @@ namespace obnora.Repositories.SalesRepo.PipelinesRepo
                             string[] scopes = new[] { "Mail.Read" };
                             var tokenCredential = new Utils.Config.SimpleTokenCredential(email.AccessToken);
 
-                            var graphClient = new GraphServiceClient(tokenCredential, scopes);
+                            var graphClient = new GraphServiceClient(obnora.Utils.Config.Settings.GraphAuthentication(tokenCredential, scopes), obnora.Utils.Config.Settings.GraphBaseUrl);
 
                             var requestBody = new Microsoft.Graph.Me.Messages.Item.CreateReplyAll.CreateReplyAllPostRequestBody();
 
@@ -305,7 +293,7 @@ namespace obnora.Repositories.SalesRepo.PipelinesRepo
                             string[] scopes = new[] { "Mail.Read" };
                             var tokenCredential = new Utils.Config.SimpleTokenCredential(email.AccessToken);
 
-                            var graphClient = new GraphServiceClient(tokenCredential, scopes);
+                            var graphClient = new GraphServiceClient(obnora.Utils.Config.Settings.GraphAuthentication(tokenCredential, scopes), obnora.Utils.Config.Settings.GraphBaseUrl);
 
                             var requestBody = new Microsoft.Graph.Me.Messages.Item.CreateReplyAll.CreateReplyAllPostRequestBody();
 
@@ -357,7 +345,7 @@ namespace obnora.Repositories.SalesRepo.PipelinesRepo
                             string[] scopes = new[] { "Mail.Read" };
                             var tokenCredential = new Utils.Config.SimpleTokenCredential(email.AccessToken);
 
-                            var graphClient = new GraphServiceClient(tokenCredential, scopes);
+                            var graphClient = new GraphServiceClient(obnora.Utils.Config.Settings.GraphAuthentication(tokenCredential, scopes), obnora.Utils.Config.Settings.GraphBaseUrl);
 
                             var requestBody = new Microsoft.Graph.Me.Messages.Item.CreateReplyAll.CreateReplyAllPostRequestBody();
 
@@ -428,7 +416,7 @@ namespace obnora.Repositories.SalesRepo.PipelinesRepo
                             string[] scopes = new[] { "Mail.Read" };
                             var tokenCredential = new Utils.Config.SimpleTokenCredential(email.AccessToken);
 
-                            var graphClient = new GraphServiceClient(tokenCredential, scopes);
+                            var graphClient = new GraphServiceClient(obnora.Utils.Config.Settings.GraphAuthentication(tokenCredential, scopes), obnora.Utils.Config.Settings.GraphBaseUrl);
 
                             var requestBody = new Microsoft.Graph.Me.Messages.Item.CreateReplyAll.CreateReplyAllPostRequestBody();
 
