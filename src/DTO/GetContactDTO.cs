@@ -1,4 +1,5 @@
 using obnora.DTO.Global.ListDto.ContactDtos;
+using obnora.DTO.Global.ListDto.OrganizationDtos;
 
 namespace obnora.DTO
 {
