@@ -118,7 +118,7 @@ def authorize_route(query):
 
 # ---------- OData $filter / $orderby ----------
 
-TOKEN = re.compile(r"\s*(?:(\d{4}-\d\d-\d\dT[\d:.]+(?:Z|[+-]\d\d:\d\d)?)|'((?:[^']|'')*)'|(\(|\)|,)|([A-Za-z_][\w/.]*|-?\d+(?:\.\d+)?))")
+TOKEN = re.compile(r"\s*(?:(\d{4}-\d\d-\d\dT[\d:.]+(?:Z|[+-]\d\d:\d\d)?)|'((?:[^']|'')*)'|(\(|\)|,|:)|([A-Za-z_][\w/.]*|-?\d+(?:\.\d+)?))")
 
 
 def tokenize(text):
@@ -188,6 +188,12 @@ def parse_filter(text):
         kind, value = take()
         if kind == "lit":
             return lambda item: value
+        if kind == "id" and value.lower().endswith("/any") and peek() == ("p", "("):  # collection/any(x: <expr on x/...>)
+            var = take("p", "(") and take("id")[1]
+            take("p", ":")
+            inner = expr()
+            take("p", ")")
+            return lambda item: any(inner({var: e}) for e in field(item, value[:-4]) or [])
         if kind == "id" and peek() == ("p", "("):
             take("p", "(")
             args = [operand()]
@@ -459,7 +465,7 @@ def reply_draft(box, original, kind, data):
         cc = [r for r in original["ccRecipients"] if (r["emailAddress"]["address"] or "").lower() != me]
     else:
         to = (data.get("message") or {}).get("toRecipients") or data.get("toRecipients") or []
-    quote = (data.get("comment") or "") + "<hr><div>From: " + (original["from"]["emailAddress"]["address"] or "") + "<br>Subject: " \
+    quote = (data.get("comment") or ((data.get("message") or {}).get("body") or {}).get("content") or "") + "<hr><div>From: " + (original["from"]["emailAddress"]["address"] or "") + "<br>Subject: " \
         + original["subject"] + "</div>" + original["body"]["content"]
     draft = new_message(box, {"subject": subject, "body": {"contentType": "html", "content": quote}, "toRecipients": to,
                               "ccRecipients": cc, "conversationId": original["conversationId"],

@@ -134,8 +134,8 @@ public partial class DealRepo : IDealRepo
                         string[] scopes = new[] { "Mail.Read" };
                         var tokenCredential = new SimpleTokenCredential(currentEmail.AccessToken);
                         var client = new Microsoft.Graph.GraphServiceClient(
-                            tokenCredential,
-                            scopes
+                            obnora.Utils.Config.Settings.GraphAuthentication(tokenCredential, scopes),
+                            obnora.Utils.Config.Settings.GraphBaseUrl
                         );
                         var createReplyAllRequestBody = new Microsoft.Graph.Me.Messages.Item.CreateReplyAll.CreateReplyAllPostRequestBody
                         {

@@ -463,6 +463,8 @@ namespace obnora.Repositories.SalesRepo.PipelinesRepo
                 await _dealLogRepo.CreatDealLog(userId, deal.Id, log);
 
                 await transaction.CommitAsync();
+                if (dto.AutoReplyTemplate && dto.TemplateBody != null) // the auto-reply whose body and delay the front end hands on (api/auto-reply template-boards)
+                    Hangfire.BackgroundJob.Schedule(() => SendAutoReplyEmailMessage(deal.Id.ToString(), dto.TemplateBody, board.PipelineId.ToString(), dto.Delay), DateTime.Now);
 
                 await _auditlogRepo.CreateAuditLog(userId, "Update", "Ticket", $"Ticket '{deal.Name}' moved from '{oldBoardName}' to '{boardName}'", null, "Deal", deal.Id);
 
