@@ -157,7 +157,8 @@ public class DashboardTests(ObnoraFactory f) : IClassFixture<ObnoraFactory>
         hub.On<JsonElement>("DashboardDataUpdated", d => pushed.TrySetResult(d));
         await hub.StartAsync();
         await hub.InvokeAsync("SubscribeToDashboard", Range(new[] { s.P1.ToString() }));
-        f.Db(db => { db.Deals.Add(new Deal { Name = "New", BoardId = s.Open, UserId = s.Admin.UserId }); return db.SaveChanges(); });
+        var (status, _) = await s.Admin.Client.Send(Post, "/api/deals", new { name = "New", boardId = s.Open, description = "d", amount = 1, priority = 1, teamIds = new Guid[0], userIds = new Guid[0], contactIds = new Guid[0], tags = new object[0] });
+        Assert.Equal(200, status);
         var data = await pushed.Task.WaitAsync(TimeSpan.FromSeconds(20));
         Assert.Equal(5, data.EnumerateArray().First(m => m.GetProperty("name").GetString() == "Total Tickets").GetProperty("count").GetInt32());
     }
