@@ -82,11 +82,7 @@ public class DealRuleTests(ObnoraFactory f) : IClassFixture<ObnoraFactory>
     }
 }
 
-// Runs alone: Hangfire's job storage is one for the process, the one of the host that started last.
-[CollectionDefinition("Hangfire", DisableParallelization = true)]
-public class HangfireCollection;
-
-[Collection("Hangfire")]
+[Collection("Statics")]
 public class ScheduledCloseTests(ObnoraFactory f) : IClassFixture<ObnoraFactory>
 {
     [Fact]
