@@ -56,7 +56,7 @@ class Handler(BaseHTTPRequestHandler):
     def route(self):
         u = urllib.parse.urlsplit(self.path)
         q = dict(urllib.parse.parse_qsl(u.query))
-        parts = [urllib.parse.unquote(p) for p in u.path.split("/") if p]
+        parts = [urllib.parse.unquote(p) for p in u.path.split("/")[1:]]  # empty segments kept: an object name may begin with "/"
         if parts and parts[0] in ("upload", "download"):
             kind, parts = parts[0], parts[1:]
         else:

@@ -19,7 +19,7 @@ namespace obnora.Controllers.GlobalModules.Settings
         }
 
         [HttpGet]
-        public async Task<IActionResult> GetAuditLogs([FromQuery] PaginationFilter filter, [FromQuery] string Search, [FromQuery] string ActionCategory, [FromQuery] string SortBy, [FromQuery] string SortOrder, [FromQuery] DateTime? StartDate, [FromQuery] DateTime? EndDate)
+        public async Task<IActionResult> GetAuditLogs([FromQuery] PaginationFilter filter, [FromQuery] string? Search, [FromQuery] string? ActionCategory, [FromQuery] string? SortBy, [FromQuery] string? SortOrder, [FromQuery] DateTime? StartDate, [FromQuery] DateTime? EndDate)
         {
             var response = await _auditLogRepo.GetAuditLogs(filter, Search, ActionCategory, SortBy, SortOrder, StartDate, EndDate);
             return StatusCode(response.StatusCode, response);

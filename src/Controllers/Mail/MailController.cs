@@ -52,7 +52,7 @@ namespace obnora.Controllers.Mail
         }
 
         [HttpGet("get-mail-listing")]
-        public async Task<Object> GetUserMailList([FromQuery] PaginationFilter paginationFilter, string search, string order, string sortBy)
+        public async Task<Object> GetUserMailList([FromQuery] PaginationFilter paginationFilter, string? search, string? order, string? sortBy)
         {
             var response = await _emailService.GetUserEmailsForListing(paginationFilter, search, order, sortBy);
             return response;
@@ -87,7 +87,7 @@ namespace obnora.Controllers.Mail
         }
 
         [HttpPost("filter")]
-        public async Task<Object> FilterEmails(Guid EmailId, string folder, string searchQuery, int? sortBy, FilterBy filterBy, int pageNumber = 1, int pageSize = 20)
+        public async Task<Object> FilterEmails(Guid EmailId, string folder, string? searchQuery, int? sortBy, FilterBy filterBy, int pageNumber = 1, int pageSize = 20)
         {
             var currentUserId = _jwtToken.ExtractUserId();
             var results = await _emailService.FilterEmails(EmailId, folder, pageNumber, pageSize, currentUserId, searchQuery, sortBy, filterBy);

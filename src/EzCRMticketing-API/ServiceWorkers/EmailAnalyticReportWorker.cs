@@ -119,7 +119,7 @@ public class EmailAnalyticReportWorker : IHostedService
 
                         // For Each Connected Account
                         var emailAccount = await dbContext.Emails
-                            .Where(query => !string.IsNullOrEmpty(query.AccessToken) && query.IsConnected == true && query.EmailServiceProvider == "Outlook" && query.Id == account)
+                            .Where(query => !string.IsNullOrEmpty(query.AccessToken) && query.IsConnected == true && query.EmailServiceProvider == "outlook" && query.Id == account)
                             .FirstOrDefaultAsync();
 
                         if (emailAccount is not null)

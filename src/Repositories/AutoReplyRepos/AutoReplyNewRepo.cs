@@ -3,6 +3,7 @@ using obnora.DTO.NewAr;
 using obnora.Models;
 using obnora.Utils.Helper;
 using obnora.Utils.ResponseTypes;
+using obnora.Utils.Enums;
 using obnora.Utils.TokenClaims;
 using Microsoft.EntityFrameworkCore;
 
@@ -36,7 +37,7 @@ namespace obnora.Repositories.AutoReplyRepos
                 var parentId = await ParentId();
                 var templates = await _context.ArTemplates
                     .Include(t => t.ArTemplateConditions)
-                    .Where(t => t.PipelineId == pipelineId && t.UserId == parentId)
+                    .Where(t => t.PipelineId == pipelineId && t.UserId == parentId && t.TriggerPoint == TriggerPointEnum.TicketMoving)
                     .ToListAsync();
                 var boards = await _context.Boards
                     .Where(b => b.PipelineId == pipelineId && !b.IsDeleted)

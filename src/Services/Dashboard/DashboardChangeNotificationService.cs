@@ -59,7 +59,7 @@ namespace obnora.Services
                     var firstConnection = group.First();
                     if (firstConnection.Filters != null)
                     {
-                        tasks.Add(SendDashboardUpdateToGroup(group, firstConnection));
+                        await SendDashboardUpdateToGroup(group, firstConnection); // one after another: the groups share the scoped DatabaseContext
                     }
                 }
 

@@ -20,7 +20,7 @@ public class GlobalSearchController : ControllerBase
 
     [Authorize]
     [HttpGet]
-    public async Task<dynamic> Search(string searchTerm, GlobalSearchFilter filter)
+    public async Task<dynamic> Search(string? searchTerm, GlobalSearchFilter filter)
     {
         var resp = await _searchRepo.SearchAsync(searchTerm, filter);
         return StatusCode(resp.StatusCode, resp);

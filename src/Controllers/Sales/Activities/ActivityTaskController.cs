@@ -33,7 +33,7 @@ namespace obnora.Controllers.Sales.Activities
         }
 
         [HttpGet("{activityId}")]
-        public async Task<Object> GetTasks([FromRoute] Guid activityId, [FromQuery] PaginationFilter paginationFilter, string search, int? sortBy)
+        public async Task<Object> GetTasks([FromRoute] Guid activityId, [FromQuery] PaginationFilter paginationFilter, string? search, int? sortBy)
         {
             var response = await _activityTaskRepo.GetTasks(activityId, search, sortBy, paginationFilter);
 

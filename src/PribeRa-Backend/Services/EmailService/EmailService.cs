@@ -43,7 +43,7 @@ using Twilio.Rest.Api.V2010.Account;
             try
             {
                 ResponseType res = await FetchFilterEmails(EmailId, folder, pageNumber, pageSize);
-                res.Data = res.Data?.GetType().GetProperty("Emails")?.GetValue(res.Data) ?? res.Data; // the listings hold the messages under "Emails"
+                res.Data = (res.Data?.GetType().GetProperty("Emails") ?? res.Data?.GetType().GetProperty("mails"))?.GetValue(res.Data) ?? res.Data; // the listings hold the messages under "Emails" or "mails"
                 if (res.StatusCode == (int)HttpStatusCodes.OK)
                 {
                     List<FilterEmailsDto> emails = new List<FilterEmailsDto>();

@@ -60,7 +60,7 @@ public class EmailAnalyticRepo : IEmailAnalyticRepo
         var accounts = (await Accounts()).Where(a => dto.AccountId == null || a.Id == dto.AccountId).ToList();
         var mails = new List<Mail>();
         foreach (var account in accounts)
-            mails.AddRange(account.EmailServiceProvider == "Outlook" && account.IsConnected && !string.IsNullOrEmpty(account.AccessToken)
+            mails.AddRange(account.EmailServiceProvider == "outlook" && account.IsConnected && !string.IsNullOrEmpty(account.AccessToken)
                 ? await GraphMails(account, start, end) : await StoredMails(account, start, end));
         return mails;
     }

@@ -109,7 +109,7 @@ namespace obnora.Repositories.SalesRepo.ActivitiesRepo
             var newActivity = new Activity
             {
                 Name = request.name,
-                Date = request.date.Date,
+                Date = _timezoneHelper.ConvertToUtc(request.date.Date, userTimezone),
                 DealId = request.dealId != null ? Guid.Parse(request.dealId) : null,
                 Description = request.description,
                 CreatedById = authUserId,
@@ -181,7 +181,7 @@ namespace obnora.Repositories.SalesRepo.ActivitiesRepo
             activity.UpdatedAt = DateTime.UtcNow;
             activity.Description = activityUpdate.description;
             activity.DealId = activityUpdate.DealId != null ? Guid.Parse(activityUpdate.DealId) : null;
-            activity.Date = activityUpdate.date.Date;
+            activity.Date = _timezoneHelper.ConvertToUtc(activityUpdate.date.Date, userTimezone);
             activity.DueTime = activityUpdate.dueTime;
             _databaseContext.Activities.Update(activity);
             await _databaseContext.SaveChangesAsync();

@@ -51,6 +51,8 @@ namespace obnora.Repositories.SalesRepo.PipelinesRepo
                                .Include(d => d.DealTags)
                                .Include(d => d.DealLogs)
                                .Include(d => d.EmailMessages)
+                               .Include(d => d.DealReasons)
+                               .Include(d => d.ReasonRemarks)
                                .AsSingleQuery()
                                .FirstOrDefaultAsync(deal => deal.Id == dealId && deal.UserId == parentId);
 
@@ -76,6 +78,8 @@ namespace obnora.Repositories.SalesRepo.PipelinesRepo
                 if (ticket.DealTags.Any()) _ticketingSystemDbContext.DealTags.RemoveRange(ticket.DealTags);
                 if (ticket.DealLogs.Any()) _ticketingSystemDbContext.DealLogs.RemoveRange(ticket.DealLogs);
                 if (ticket.EmailMessages.Any()) _ticketingSystemDbContext.EmailMessages.RemoveRange(ticket.EmailMessages);
+                if (ticket.DealReasons!.Any()) _ticketingSystemDbContext.DealReasons.RemoveRange(ticket.DealReasons!);
+                if (ticket.ReasonRemarks!.Any()) _ticketingSystemDbContext.ReasonRemarks.RemoveRange(ticket.ReasonRemarks!);
 
                 var ticketName = ticket.Name;
 

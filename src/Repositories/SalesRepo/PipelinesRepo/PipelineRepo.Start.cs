@@ -180,6 +180,7 @@ namespace obnora.Repositories.SalesRepo.PipelinesRepo
                         deal.BoardId = moveTo;
                         if (dto.ReasonId != null) _context.DealReasons.Add(new DealReason { DealId = deal.Id, ReasonId = dto.ReasonId.Value });
                     }
+                    await _context.SaveChangesAsync(); // the moved deals are saved before the re-index loads the target board
                 }
                 board.IsDeleted = true;
                 foreach (var b in _context.Boards.Where(b => b.PipelineId == board.PipelineId && b.Index > board.Index)) b.Index--;

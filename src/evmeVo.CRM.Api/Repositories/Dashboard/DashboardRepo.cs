@@ -207,14 +207,14 @@ namespace obnora.Repositories.Dashboard
             new { Date = d.CreatedAt, Deal = d },
             new { Date = d.UpdatedAt, Deal = d }
                 })
-                .DistinctBy(s => (s.Date.Date, s.Deal.Id)); // a deal made and changed on one day counts once
+                .DistinctBy(s => (ffp.ConvertToLocalTime(s.Date, userTimezone).Date, s.Deal.Id)); // a deal made and changed on one day counts once
 
             // 5. Group by date (day level) and calculate revenue per day
             var groupedRevenue = snapshots
-                .GroupBy(d => d.Date.Date)
+                .GroupBy(d => ffp.ConvertToLocalTime(d.Date, userTimezone).Date)
                 .Select(g => new RevenueResponseDto
                 {
-                    Date = ffp.ConvertToLocalTime(g.Key, userTimezone).ToString(userDateformat),
+                    Date = g.Key.ToString(userDateformat),
                     TotalAmount = g.Sum(d => d.Deal.Amount ?? 0)
                 })
                 .ToList();

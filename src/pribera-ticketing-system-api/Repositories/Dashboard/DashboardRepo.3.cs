@@ -120,8 +120,8 @@ namespace obnora.Repositories.Dashboard
                     case DashboardKPI.MediumPriorityClosedTickets:
                     case DashboardKPI.LowPriorityClosedTickets:
                         deals = deals.Where(d =>
-                              (d.CreatedAt.Date >= currentStartDate && d.CreatedAt.Date <= currentEndDate) ||
-                              (d.UpdatedAt.Date >= currentStartDate && d.UpdatedAt.Date <= currentEndDate));
+                              (d.CreatedAt >= currentStartDate && d.CreatedAt <= currentEndDate) ||
+                              (d.UpdatedAt >= currentStartDate && d.UpdatedAt <= currentEndDate));
                         break;
                 }
 
@@ -141,7 +141,7 @@ namespace obnora.Repositories.Dashboard
                 switch (dto.KPI)
                 {
                     case DashboardKPI.TotalTickets:
-                        deals = deals.Where(d => (d.CreatedAt.Date >= currentStartDate && d.CreatedAt.Date <= currentEndDate));
+                        deals = deals.Where(d => (d.CreatedAt >= currentStartDate && d.CreatedAt <= currentEndDate));
                         break;
                     case DashboardKPI.OpenTickets:
                         deals = deals.Where(wd => wd.Board.Name != "Closed");

@@ -198,7 +198,7 @@ namespace obnora.Repositories.Dashboard
                         {
                             StartDate = StartDate.AddDays(-7);
                         }
-                        EndDate = Now;
+                        EndDate = Now.Date.AddDays(1).AddTicks(-1);
                         PreviousPeriodStart = StartDate.AddDays(-7);
                         PreviousPeriodEnd = PreviousPeriodStart.AddDays(7).AddTicks(-1);
                         break;
@@ -210,7 +210,7 @@ namespace obnora.Repositories.Dashboard
                         break;
                     case DashboardFilterBy.Month:
                         StartDate = new DateTime(Now.Year, Now.Month, 1, Now.Hour, Now.Minute, Now.Second);
-                        EndDate = Now;
+                        EndDate = Now.Date.AddDays(1).AddTicks(-1);
                         PreviousPeriodStart = StartDate.AddMonths(-1);
                         PreviousPeriodEnd = PreviousPeriodStart.AddMonths(1).AddTicks(-1);
                         break;
@@ -222,7 +222,7 @@ namespace obnora.Repositories.Dashboard
                         break;
                     case DashboardFilterBy.Quarter:
                         StartDate = GetQuarterStart(Now);
-                        EndDate = Now;
+                        EndDate = Now.Date.AddDays(1).AddTicks(-1);
                         PreviousPeriodStart = StartDate.AddMonths(-3);
                         PreviousPeriodEnd = PreviousPeriodStart.AddMonths(3).AddTicks(-1);
                         break;

@@ -42,7 +42,7 @@ public class PipelineController : ControllerBase
         return StatusCode(response.StatusCode, response);
     }
     [HttpDelete("board-delete")]
-    public async Task<dynamic> DeleteBoard(Guid deleteBoardId, string moveToBoardId, Guid? ReasonId)
+    public async Task<dynamic> DeleteBoard(Guid deleteBoardId, string? moveToBoardId, Guid? ReasonId)
     {
         DTO.Sales.PipelineDto.BoardsDto.Request.DeleteBoardDto dto = new DTO.Sales.PipelineDto.BoardsDto.Request.DeleteBoardDto();
         dto.deleteBoardId = deleteBoardId;
@@ -68,7 +68,7 @@ public class PipelineController : ControllerBase
         ), StatusCodes.Status404NotFound)]
     [ProducesResponseType(typeof(DynamicResponseType<dynamic>), StatusCodes.Status404NotFound)]
     [ProducesResponseType(typeof(DynamicResponseType<dynamic>), StatusCodes.Status404NotFound)]
-    public async Task<obnora.Utils.ResponseTypes.DynamicResponseType<DTO.Sales.PipelineDto.PiplelineDisplayTypeResponse>> GetPipeline([FromQuery] PaginationFilter paginationFilter, [FromRoute] Guid pipelineId, WorkModes workMode, string searchQuery, PipelineDealSearchFilterBy pipelineDealSearchFilterBy, string displayType = "grid", string activityType = "all", DealFilterBy? filter = DealFilterBy.All)
+    public async Task<obnora.Utils.ResponseTypes.DynamicResponseType<DTO.Sales.PipelineDto.PiplelineDisplayTypeResponse>> GetPipeline([FromQuery] PaginationFilter paginationFilter, [FromRoute] Guid pipelineId, WorkModes workMode, string? searchQuery, PipelineDealSearchFilterBy pipelineDealSearchFilterBy, string displayType = "grid", string activityType = "all", DealFilterBy? filter = DealFilterBy.All)
     {
 
         var response = await _repo.GetPipeline(paginationFilter, pipelineId, workMode, displayType, activityType, filter, searchQuery, pipelineDealSearchFilterBy);
@@ -82,7 +82,7 @@ public class PipelineController : ControllerBase
         return StatusCode(response.StatusCode, response);
     }
     [HttpGet("get-pipeline-activities-count/{pipelineId}")]
-    public async Task<IActionResult> GetPipelineActivitiesCountAsync(Guid pipelineId, PipelineDealFilterBy? filter, string searchQuery, PipelineDealSearchFilterBy pipelineDealSearchFilterBy)
+    public async Task<IActionResult> GetPipelineActivitiesCountAsync(Guid pipelineId, PipelineDealFilterBy? filter, string? searchQuery, PipelineDealSearchFilterBy pipelineDealSearchFilterBy)
     {
         var response = await _repo.GetPipelineActivitiesCountAsync(pipelineId, filter, searchQuery, pipelineDealSearchFilterBy);
         return StatusCode(response.StatusCode, response);

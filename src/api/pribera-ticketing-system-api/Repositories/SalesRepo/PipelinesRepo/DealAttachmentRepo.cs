@@ -237,7 +237,7 @@ namespace obnora.Repositories.SalesRepo.PipelinesRepo
                     var filePath = _configuration["FilePaths:DealAttachments"] + "/" + dto.File.FileName;
 
                     // First delete the old file
-                    await _storageService.DeleteAsync(attachment.FileName);
+                    await _storageService.DeleteAsync(attachment.FilePath);
 
                     // Upload the new file
                     dynamic uploadResult = await _storageService.UploadAsync(dto.File, filePath);
@@ -299,7 +299,7 @@ namespace obnora.Repositories.SalesRepo.PipelinesRepo
                 }
 
                 // Delete the file from storage
-                await _storageService.DeleteAsync(attachment.FileName);
+                await _storageService.DeleteAsync(attachment.FilePath);
 
                 cn.Attachments.Remove(attachment);
                 await cn.SaveChangesAsync();
