@@ -1,10 +1,8 @@
-using System.Net.Http.Json;
 using System.Text.Json;
 using Microsoft.AspNetCore.Hosting;
-using Microsoft.Extensions.Configuration;
-using Microsoft.Extensions.DependencyInjection;
 using obnora.Models;
 using static obnora.Tests.Http;
+using static obnora.Tests.Outlook.Outlook;
 using static obnora.Tests.Analytics.UserAnalyticsTests;
 
 namespace obnora.Tests.Analytics;
@@ -19,8 +17,9 @@ public class ReportFactory : ObnoraFactory
     }
 }
 
-// api/email-analytics: figures from the CRM's stored messages (IMAP account) and from Microsoft Graph (Outlook
-// account on the Graph stand-in); reports requested, built by EmailAnalyticReportWorker, listed and downloaded.
+// api/email-analytics: figures from the CRM's stored messages (IMAP account) and from Microsoft Graph (an Outlook
+// account connected through generate-access-token, with mails delivered to its mailbox on the Graph stand-in);
+// reports requested, built by EmailAnalyticReportWorker, listed and downloaded.
 public class EmailAnalyticsTests(ReportFactory f) : IClassFixture<ReportFactory>
 {
     static object Range(Guid? account = null) => new { startDate = DateTime.Today.AddDays(-1), endDate = DateTime.Today.AddDays(1), accountId = account };
@@ -83,22 +82,15 @@ public class EmailAnalyticsTests(ReportFactory f) : IClassFixture<ReportFactory>
     public async Task A_requested_report_is_built_by_the_worker_from_graph_listed_and_downloaded()
     {
         var (s, imap) = await StoredMail(f);
-        var graph = new Uri(f.Services.GetRequiredService<IConfiguration>()["MicrosoftGraph:BaseUrl"]!);
-        using var http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }) { BaseAddress = new Uri(graph, "/") };
-        var address = $"o{Guid.NewGuid():N}"[..12] + "@outlook.test";
-        var code = System.Web.HttpUtility.ParseQueryString((await http.GetAsync($"common/oauth2/v2.0/authorize?login_hint={address}&redirect_uri=http://127.0.0.1/cb")).Headers.Location!.Query)["code"];
-        var token = (await (await http.PostAsync("common/oauth2/v2.0/token", new FormUrlEncodedContent(new Dictionary<string, string> { ["grant_type"] = "authorization_code", ["code"] = code! })))
-            .Content.ReadFromJsonAsync<JsonElement>()).GetProperty("access_token").GetString();
-        foreach (var from in new[] { "cara@acme.test", "bob@acme.test" })
-            Assert.Equal(201, (int)(await http.PostAsJsonAsync("standin/deliver", new { to = address, from, subject = "Hi", body = "Hello" })).StatusCode);
-        var outlook = new Email { UserEmail = address, EmailServiceProvider = "Outlook", IsConnected = true, AccessToken = token, UserId = s.Admin.UserId };
-        f.Db(db => { db.Emails.Add(outlook); return db.SaveChanges(); });
+        var address = NewAddress();
+        var outlook = await f.ConnectAsync(s.Admin, address);
+        foreach (var from in new[] { "cara@acme.test", "bob@acme.test" }) await DeliverAsync(address, "Hi", from: from);
 
-        var counts = await Data(s.Admin, "counts", Range(outlook.Id));
+        var counts = await Data(s.Admin, "counts", Range(outlook));
         Assert.Equal((2, 2), (counts.GetProperty("receivedEmails").GetInt32(), counts.GetProperty("unreadEmails").GetInt32()));
 
         var (status, body) = await s.Admin.Client.Send(Post, "/api/email-analytics/generate-reports",
-            new { accountIds = new[] { outlook.Id, imap.Id }, filtersBy = new[] { "totalEmail", "unread", "replied", "notReplied", "avgResponseTime" }, startDate = DateTime.Today.AddDays(-1), endDate = DateTime.Today.AddDays(1) });
+            new { accountIds = new[] { outlook, imap.Id }, filtersBy = new[] { "totalEmail", "unread", "replied", "notReplied", "avgResponseTime" }, startDate = DateTime.Today.AddDays(-1), endDate = DateTime.Today.AddDays(1) });
         Assert.Equal(200, status);
         var id = body.GetProperty("data").GetProperty("id").GetGuid();
         Assert.Equal(400, (await s.Admin.Client.Send(Get, $"/api/email-analytics/download-generated-reports/{id}")).Status);
