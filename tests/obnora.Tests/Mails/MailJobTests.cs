@@ -25,6 +25,9 @@ public class MailJobTests(ObnoraFactory f) : IClassFixture<ObnoraFactory>
         Assert.Equal(id, ddl.GetProperty("data")[0].GetProperty("emailId").GetGuid());
         var (_, list) = await admin.Client.Send(Get, "/api/Email/get-mail-listing?PageNumber=1&PageSize=10&search=mail2&order=asc&sortBy=email");
         Assert.Equal(Address("mail2"), list.GetProperty("data").GetProperty("data")[0].GetProperty("email").GetString());
+        var (status, all) = await admin.Client.Send(Get, "/api/Email/get-mail-listing?PageNumber=1&PageSize=10"); // search, order and sortBy are optional
+        Assert.Equal(200, status);
+        Assert.Equal(Address("mail2"), all.GetProperty("data").GetProperty("data")[0].GetProperty("email").GetString());
 
         var (_, updated) = await admin.Client.Send(Put, $"/api/Email/update/{id}", new { accessType = 0, isReadReceipt = true, password = "mail2-secret", imapPort = 993 });
         Assert.Equal(200, Code(updated));
@@ -73,6 +76,8 @@ public class MailJobTests(ObnoraFactory f) : IClassFixture<ObnoraFactory>
 
         Assert.Equal(200, Code((await admin.Client.Form("/api/Email/savedraft", new() { ["EmailId"] = id.ToString(), ["from"] = from, ["sendTo"] = to, ["subject"] = "Draft " + tag, ["body"] = "later" })).Body));
         await WaitFor("mail1", "Drafts", "Draft " + tag);
+        var (_, draft) = await admin.Client.Send(Post, $"/api/Email/filter?EmailId={id}&folder=drafts&searchQuery={tag}", new { });
+        Assert.Equal("Draft " + tag, draft.GetProperty("data").EnumerateArray().Single().GetProperty("subject").GetString());
 
         await Deliver("mail1", "Question " + tag);
         var (uid, _) = await WaitFor("mail1", "INBOX", "Question " + tag);
@@ -97,7 +102,8 @@ public class MailJobTests(ObnoraFactory f) : IClassFixture<ObnoraFactory>
 
         var (_, filtered) = await admin.Client.Send(Post, $"/api/Email/filter?EmailId={id}&folder=inbox&searchQuery={tag}&pageNumber=1&pageSize=20", new { });
         Assert.Equal("Report " + tag, filtered.GetProperty("data").EnumerateArray().Single().GetProperty("subject").GetString());
-        var (_, none) = await admin.Client.Send(Post, $"/api/Email/filter?EmailId={id}&folder=inbox&searchQuery={tag}", new { fromDate = "2020-01-01", toDate = "2020-01-31" });
+        var (status, none) = await admin.Client.Send(Post, $"/api/Email/filter?EmailId={id}&folder=inbox", new { fromDate = "2020-01-01", toDate = "2020-01-31" }); // searchQuery is optional
+        Assert.Equal(200, status);
         Assert.Equal(JsonValueKind.Null, none.GetProperty("data").ValueKind);
 
         Assert.Equal(200, Code((await admin.Client.Send(Post, $"/api/Email/EmailReadStatus?EmailId={id}&uniqueId={uid}&sourceFolderName=inbox&markAsRead=true")).Body));
