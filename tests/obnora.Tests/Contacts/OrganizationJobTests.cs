@@ -114,6 +114,8 @@ public class OrganizationJobTests(ObnoraFactory f) : IClassFixture<ObnoraFactory
         Assert.Equal(["organizations:Zyxwa Corp", "contacts:Zyxwanda Smith"], body.GetProperty("data").EnumerateArray().Select(x => x.GetProperty("type").GetString() + ":" + x.GetProperty("name").GetString()).ToArray());
         var (_, contacts) = await admin.Client.Send(Get, "/api/search?searchTerm=wanda&filter=Contact");
         Assert.Equal(["Zyxwanda Smith"], contacts.Texts("name"));
+        var (_, every) = await admin.Client.Send(Get, "/api/search?filter=Contact");
+        Assert.Equal(["Other ", "Zyxwanda Smith"], every.Texts("name").Order());
         Assert.Equal(404, (await admin.Client.Send(Get, "/api/search?searchTerm=nomatch&filter=All")).Status);
     }
 }

@@ -105,6 +105,7 @@ public class ActivityJobsTests(ObnoraFactory f) : IClassFixture<ObnoraFactory>
         Assert.Equal(200, (await admin.Client.Send(Put, $"{T}/{taskId}", new { activityId = id.ToString(), name = "Slides v2", isChecked = true })).Status);
         var tasks = (await admin.Client.Send(Get, $"{T}/{id}?search=v2")).Data();
         Assert.Equal(("Slides v2", true), (tasks.GetProperty("data")[0].GetProperty("name").GetString(), tasks.GetProperty("data")[0].GetProperty("isChecked").GetBoolean()));
+        Assert.Equal(["Slides v2"], Names((await admin.Client.Send(Get, $"{T}/{id}")).Data().GetProperty("data")));
         Assert.Equal(200, (await admin.Client.Send(Delete, $"{T}/{taskId}")).Status);
         Assert.Equal(404, (await admin.Client.Send(Get, $"{T}/{id}?search=x")).Status);
 
@@ -113,6 +114,7 @@ public class ActivityJobsTests(ObnoraFactory f) : IClassFixture<ObnoraFactory>
         var noteId = f.Db(db => db.Notes.First(n => n.ActivityId == id).Id);
         Assert.Equal(200, (await admin.Client.Send(Put, $"{N}/{noteId}", new { note = "Second call too" })).Status);
         Assert.Equal("Second call too", (await admin.Client.Send(Get, $"{N}/{id}?search=second")).Data().GetProperty("data")[0].GetProperty("note").GetString());
+        Assert.Equal(["Second call too"], Names((await admin.Client.Send(Get, $"{N}/{id}")).Data().GetProperty("data"), "note"));
         Assert.Equal(200, (await admin.Client.Send(Delete, $"{N}/{noteId}")).Status);
         Assert.Equal(404, (await admin.Client.Send(Delete, $"{N}/{noteId}")).Status);
 

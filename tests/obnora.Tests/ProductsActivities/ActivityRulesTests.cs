@@ -66,6 +66,22 @@ public class ActivityRulesTests(ObnoraFactory f) : IClassFixture<ObnoraFactory>
     }
 
     [Fact]
+    public async Task An_activity_keeps_its_day_in_the_user_zone_and_is_not_overdue_on_that_day()
+    {
+        var admin = await f.AdminAsync();
+        Assert.Equal(200, (await admin.Client.Send(Post, A, new { name = "Fair", date = "2026-12-20" })).Status);
+        var id = f.Db(db => db.Activities.Single(a => a.UserId == admin.UserId).Id);
+        DateTime Day(System.Text.Json.JsonElement a) => a.GetProperty("date").GetDateTime();
+        Assert.Equal(new DateTime(2026, 12, 20), Day((await admin.Client.Send(Get, $"{A}/{id}")).Data()));
+
+        var today = TimeZoneInfo.ConvertTimeBySystemTimeZoneId(DateTime.UtcNow, "America/Detroit").Date;
+        Assert.Equal(200, (await admin.Client.Send(Put, $"{A}/{id}", new { name = "Fair", date = today.ToString("yyyy-MM-dd") })).Status);
+        Assert.Equal(today, Day((await admin.Client.Send(Get, $"{A}/{id}")).Data()));
+        var stats = (await admin.Client.Send(Get, $"{A}/get-detail-statistics?activityFilterNew={(int)ActivityFilterNew.AllActivities}")).Data();
+        Assert.Equal((0, 1), (stats.GetProperty("overdueCount").GetInt32(), stats.GetProperty("notOverdueCount").GetInt32()));
+    }
+
+    [Fact]
     public async Task A_member_with_self_visibility_sees_only_the_activities_assigned_to_it()
     {
         var admin = await f.AdminAsync();

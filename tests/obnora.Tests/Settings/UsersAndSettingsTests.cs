@@ -136,6 +136,9 @@ public class UsersAndSettingsTests(ObnoraFactory f) : IClassFixture<ObnoraFactor
         var (status, body) = await admin.Client.Send(Get, "/api/audit-logs?Search=Auditors&ActionCategory=Role&SortBy=date&SortOrder=desc");
         Assert.Equal(200, status);
         Assert.Equal("Created role: Auditors", body.GetProperty("data").GetProperty("data")[0].GetProperty("description").GetString());
+        var (plain, all) = await admin.Client.Send(Get, "/api/audit-logs");
+        Assert.Equal(200, plain);
+        Assert.Contains("Created role: Auditors", all.GetProperty("data").GetProperty("data").EnumerateArray().Select(l => l.GetProperty("description").GetString()));
     }
 
     [Fact]
