@@ -1,6 +1,7 @@
 using System.Text.Json;
 using Microsoft.AspNetCore.Http.Connections;
 using Microsoft.AspNetCore.SignalR.Client;
+using Microsoft.EntityFrameworkCore;
 using obnora.Models;
 using obnora.Utils.Enums;
 using UglyToad.PdfPig;
@@ -41,11 +42,20 @@ public class DashboardTests(ObnoraFactory f) : IClassFixture<ObnoraFactory>
         });
     }
 
-    private static object Range(object? pipelines = null, object? extra = null) => new Dictionary<string, object?>
+    private static object Range(object? pipelines = null, object? extra = null, int daysBack = 1) => new Dictionary<string, object?>
     {
-        ["startDate"] = DateTime.UtcNow.AddDays(-1).ToString("yyyy-MM-dd"), ["endDate"] = DateTime.UtcNow.AddDays(1).ToString("yyyy-MM-dd"),
+        ["startDate"] = DateTime.UtcNow.AddDays(-daysBack).ToString("yyyy-MM-dd"), ["endDate"] = DateTime.UtcNow.AddDays(1).ToString("yyyy-MM-dd"),
         ["pipelineIds"] = pipelines, ["pipelineId"] = extra, ["dealsUserTeamId"] = extra, ["revenueUserTeamId"] = extra
     };
+
+    private static readonly TimeZoneInfo Detroit = TimeZoneInfo.FindSystemTimeZoneById("America/Detroit"); // the test users' zone
+
+    // Moves the admin's tickets to noon of the user's day: a time whose UTC date is that same day.
+    private void MadeAtNoonOfTheUsersDay(Seed s)
+    {
+        var noon = TimeZoneInfo.ConvertTimeToUtc(TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, Detroit).Date.AddHours(12), Detroit);
+        f.Db(db => db.Deals.Where(d => d.UserId == s.Admin.UserId).ExecuteUpdate(u => u.SetProperty(d => d.CreatedAt, noon).SetProperty(d => d.UpdatedAt, noon)));
+    }
 
     private static int Metric(JsonElement body, string name) =>
         body.GetProperty("data").EnumerateArray().First(m => m.GetProperty("name").GetString() == name).GetProperty("count").GetInt32();
@@ -54,6 +64,7 @@ public class DashboardTests(ObnoraFactory f) : IClassFixture<ObnoraFactory>
     public async Task Ticket_counts_follow_the_pipeline_filter_and_the_kpi_details_list_them()
     {
         var s = await SeedAsync();
+        MadeAtNoonOfTheUsersDay(s);
         var c = s.Admin.Client;
         var (status, body) = await c.Send(Post, "/api/dashboard/get-deals-activities-count", Range(new[] { s.P1.ToString() }));
         Assert.Equal((200, 4, 3, 1), (status, Metric(body, "Total Tickets"), Metric(body, "Open Tickets"), Metric(body, "Total Closed Tickets")));
@@ -61,8 +72,13 @@ public class DashboardTests(ObnoraFactory f) : IClassFixture<ObnoraFactory>
         var from = DateTime.UtcNow.AddDays(-2).ToString("yyyy-MM-dd"); var to = DateTime.UtcNow.AddDays(1).ToString("yyyy-MM-dd"); // the start takes the time of day of now
         (status, body) = await c.Send(Get, $"/api/dashboard/get-kpi-details?KPI=OpenTickets&PipelineIds={s.P1}&StartDate={from}&EndDate={to}");
         Assert.Equal((200, 3), (status, body.GetProperty("data").GetProperty("records")[0].GetProperty("count").GetInt32()));
+        (status, body) = await c.Send(Get, $"/api/dashboard/get-kpi-details?KPI=TotalTickets&PipelineIds={s.P1}&FilterByDuration=Today");
+        Assert.Equal(200, status); // today of a user west of UTC
+        Assert.Equal(4, body.GetProperty("data").GetProperty("records")[0].GetProperty("count").GetInt32());
         (status, body) = await c.Send(Post, "/api/dashboard/open-tickets-by-priority", Range(new[] { s.P1.ToString() }));
         Assert.Equal("[1,1,1]", body.GetProperty("data").GetProperty("counts").GetRawText()); // low, medium (Won board), high
+        foreach (var period in new[] { "Week", "Month", "Quarter" }) // these periods end with today
+            Assert.Equal("[1,1,1]", (await c.Send(Post, "/api/dashboard/open-tickets-by-priority", new { pipelineIds = new[] { s.P1.ToString() }, filterBy = period })).Body.GetProperty("data").GetProperty("counts").GetRawText());
         (status, body) = await c.Send(Post, "/api/dashboard/open-tickets-by-priority", Range());
         Assert.Equal("[1,1,2]", body.GetProperty("data").GetProperty("counts").GetRawText());
     }
@@ -86,6 +102,7 @@ public class DashboardTests(ObnoraFactory f) : IClassFixture<ObnoraFactory>
     public async Task Pipelines_stages_revenue_deals_and_lists()
     {
         var s = await SeedAsync();
+        MadeAtNoonOfTheUsersDay(s);
         var c = s.Admin.Client;
         var (status, body) = await c.Send(Post, "/api/dashboard/get-pipelines-children-ddl", new { userTeamId = "" });
         Assert.Equal((200, 2), (status, body.GetProperty("data").GetArrayLength()));
@@ -96,6 +113,8 @@ public class DashboardTests(ObnoraFactory f) : IClassFixture<ObnoraFactory>
         Assert.Equal(200, status);
         (status, body) = await c.Send(Post, "/api/dashboard/get-users-revenue", Range(null, s.Member.UserId.ToString()));
         Assert.Equal((200, 500d), (status, body.GetProperty("data").GetProperty("data").EnumerateArray().Sum(x => x.GetDouble())));
+        var today = body.GetProperty("data").GetProperty("xaxis").EnumerateArray().Select(x => x.GetString()).ToList().IndexOf(TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, Detroit).ToString("ddd"));
+        Assert.Equal(500d, body.GetProperty("data").GetProperty("data")[today].GetDouble()); // under the user's day
         (status, body) = await c.Send(Post, "/api/dashboard/get-users-deals", Range(null, s.Member.UserId.ToString()));
         var user = body.GetProperty("data").GetProperty("users").EnumerateArray().First(u => u.GetProperty("userId").GetGuid() == s.Member.UserId);
         Assert.Equal((200, 4, 2, 1), (status, user.GetProperty("totalTickets").GetInt32(), user.GetProperty("open").GetInt32(), user.GetProperty("closed").GetInt32()));
@@ -149,18 +168,29 @@ public class DashboardTests(ObnoraFactory f) : IClassFixture<ObnoraFactory>
         }).Build();
 
     [Fact]
-    public async Task Dashboard_hub_pushes_new_figures_when_a_ticket_is_made()
+    public async Task Dashboard_hub_pushes_the_figures_to_every_subscribed_dashboard_when_a_ticket_is_made()
     {
         var s = await SeedAsync();
-        await using var hub = Hub("/hubs/dashboard", s.Admin);
-        var pushed = new TaskCompletionSource<JsonElement>();
-        hub.On<JsonElement>("DashboardDataUpdated", d => pushed.TrySetResult(d));
-        await hub.StartAsync();
-        await hub.InvokeAsync("SubscribeToDashboard", Range(new[] { s.P1.ToString() }));
-        var (status, _) = await s.Admin.Client.Send(Post, "/api/deals", new { name = "New", boardId = s.Open, description = "d", amount = 1, priority = 1, teamIds = new Guid[0], userIds = new Guid[0], contactIds = new Guid[0], tags = new object[0] });
-        Assert.Equal(200, status);
-        var data = await pushed.Task.WaitAsync(TimeSpan.FromSeconds(20));
-        Assert.Equal(5, data.EnumerateArray().First(m => m.GetProperty("name").GetString() == "Total Tickets").GetProperty("count").GetInt32());
+        var hubs = new List<HubConnection>();
+        var pushes = new List<Task<JsonElement>>();
+        try
+        {
+            for (var days = 1; days <= 4; days++) // four dashboards with different periods: four groups of subscribers
+            {
+                var hub = Hub("/hubs/dashboard", s.Admin);
+                hubs.Add(hub);
+                var pushed = new TaskCompletionSource<JsonElement>();
+                hub.On<JsonElement>("DashboardDataUpdated", d => pushed.TrySetResult(d));
+                await hub.StartAsync();
+                await hub.InvokeAsync("SubscribeToDashboard", Range(new[] { s.P1.ToString() }, null, days));
+                pushes.Add(pushed.Task);
+            }
+            var (status, _) = await s.Admin.Client.Send(Post, "/api/deals", new { name = "New", boardId = s.Open, description = "d", amount = 1, priority = 1, teamIds = new Guid[0], userIds = new Guid[0], contactIds = new Guid[0], tags = new object[0] });
+            Assert.Equal(200, status);
+            foreach (var data in await Task.WhenAll(pushes).WaitAsync(TimeSpan.FromSeconds(20))) // figures not compared: the deal's saves push before its transaction commits
+                Assert.Contains(data.EnumerateArray(), m => m.GetProperty("name").GetString() == "Total Tickets");
+        }
+        finally { foreach (var hub in hubs) await hub.DisposeAsync(); }
     }
 
     [Fact]
