@@ -82,6 +82,8 @@ public class DealPartsTests(ObnoraFactory f) : IClassFixture<ObnoraFactory>
         var res = await c.PostAsync("/api/deal/attachment", form);
         Assert.True((int)res.StatusCode == 200, await res.Content.ReadAsStringAsync());
         var attachment = f.Db(db => db.Attachments.Single(a => a.DealId == deal));
+        static string Stored(string? path) => "/tmp/obnora-stubs/gcs/data/obnora/" + Uri.EscapeDataString(path!);
+        Assert.True(File.Exists(Stored(attachment.FilePath)));
         (status, body) = await c.Send(Get, $"/api/deal/attachment/{deal}?pageNumber=1&pageSize=10");
         Assert.Equal(200, status);
         Assert.Contains("quote", body.ToString());
@@ -95,8 +97,16 @@ public class DealPartsTests(ObnoraFactory f) : IClassFixture<ObnoraFactory>
         form2.Add(file2, "File", $"quote2-{Guid.NewGuid():N}.txt");
         res = await c.PutAsync("/api/deal/attachment", form2);
         Assert.True((int)res.StatusCode == 200, await res.Content.ReadAsStringAsync());
-        Assert.Equal("quote v2", f.Db(db => db.Attachments.Single(a => a.Id == attachment.Id).Description));
+        var replaced = f.Db(db => db.Attachments.Single(a => a.Id == attachment.Id));
+        Assert.Equal("quote v2", replaced.Description);
+        // the replaced object and then the deleted one leave the storage
+        Assert.Equal((false, true), (File.Exists(Stored(attachment.FilePath)), File.Exists(Stored(replaced.FilePath))));
         Assert.Equal(200, (await c.Send(Delete, $"/api/deal/attachment?Id={attachment.Id}&DealId={deal}")).Status);
         Assert.False(f.Db(db => db.Attachments.Any(a => a.Id == attachment.Id)));
+        Assert.False(File.Exists(Stored(replaced.FilePath)));
+
+        // the deal that was given a reason can be deleted, with its reason and remarks
+        Assert.Equal(200, (await c.Send(Delete, $"/api/deals/{deal}")).Status);
+        Assert.False(f.Db(db => db.DealReasons.Any(r => r.DealId == deal) || db.ReasonRemarks.Any(r => r.DealId == deal)));
     }
 }

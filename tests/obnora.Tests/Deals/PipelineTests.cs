@@ -34,7 +34,7 @@ public class PipelineTests(ObnoraFactory f) : IClassFixture<ObnoraFactory>
         var (status, body) = await admin.Client.Send(Get, "/api/pipelines");
         Assert.Equal(200, status);
         Assert.Contains("Sales", body.GetProperty("data").ToString());
-        Assert.Equal(200, (await admin.Client.Send(Get, $"/api/pipelines/{id}?searchQuery=a&workMode=Status&pipelineDealSearchFilterBy=None")).Status);
+        Assert.Equal(200, (await admin.Client.Send(Get, $"/api/pipelines/{id}?workMode=Status&pipelineDealSearchFilterBy=None")).Status);
         (status, body) = await admin.Client.Send(Get, $"/api/pipelines/pipeline-details/{id}");
         Assert.Equal((200, 2), (status, body.GetProperty("data").GetProperty("boards").GetArrayLength()));
         Assert.Equal(200, (await admin.Client.Send(Get, "/api/pipelines/pipeline-DDL")).Status);
@@ -42,6 +42,7 @@ public class PipelineTests(ObnoraFactory f) : IClassFixture<ObnoraFactory>
         Assert.Equal((200, team.Id), (status, body.GetProperty("data")[0].GetProperty("teamId").GetGuid()));
         Assert.Equal(200, (await admin.Client.Send(Get, $"/api/pipelines/get-activities-count/{id}")).Status);
         Assert.Equal(200, (await admin.Client.Send(Get, $"/api/pipelines/get-pipeline-activities-count/{id}?searchQuery=a&pipelineDealSearchFilterBy=None")).Status);
+        Assert.Equal(200, (await admin.Client.Send(Get, $"/api/pipelines/get-pipeline-activities-count/{id}?pipelineDealSearchFilterBy=None")).Status);
 
         Assert.Equal(200, (await admin.Client.Send(Put, "/api/pipelines/edit-pin", new { pipelineId = id, isPin = true })).Status);
         Assert.True(f.Db(db => db.UserPipelineSettings.Single(s => s.PipelineId == id && s.UserId == admin.UserId).IsPin));
@@ -85,15 +86,22 @@ public class PipelineTests(ObnoraFactory f) : IClassFixture<ObnoraFactory>
         var cloned = f.Db(db => db.Boards.Single(x => x.PipelineId == id && x.Name == "Queued (1)"));
         Assert.Equal(2, cloned.Index);
 
+        // its deal goes to the target board, which stands after it; an empty board needs no target
+        var deal = await DealTests.NewDeal(f, new DealTests.Desk(admin, id, b[2], b[0], b[1]), "On the clone", cloned.Id);
         Assert.Equal(200, (await admin.Client.Send(Delete, $"/api/pipelines/board-delete?deleteBoardId={cloned.Id}&moveToBoardId={b[1]}")).Status);
         Assert.Equal(3, Boards(f, id).Length);
+        Assert.Equal(b[1], f.Db(db => db.Deals.Single(x => x.Id == deal).BoardId));
+        var (status, body) = await admin.Client.Send(Get, $"/api/deals/get-deals-by-board/{b[1]}?pageNumber=1&pageSize=5&pipelineId={id}");
+        Assert.Equal((200, 1), (status, body.GetProperty("data").GetProperty("count").GetInt32()));
+        Assert.Equal(200, (await admin.Client.Send(Delete, $"/api/pipelines/board-delete?deleteBoardId={b[2]}")).Status);
+        Assert.Equal(new[] { b[0], b[1] }, Boards(f, id));
 
         // PipelineBoardController
         Assert.Equal(200, (await admin.Client.Send(Get, $"/api/pipeline-boards/{id}")).Status);
         Assert.Equal(200, (await admin.Client.Send(Get, $"/api/pipeline-boards/get-board/{b[1]}")).Status);
         Assert.Equal(200, (await admin.Client.Send(Put, $"/api/pipeline-boards/{b[1]}", new { id = b[1], name = "Working" })).Status);
         Assert.Equal("Working", f.Db(db => db.Boards.Single(x => x.Id == b[1]).Name));
-        Assert.Equal(200, (await admin.Client.Send(Delete, $"/api/pipeline-boards/{b[1]}")).Status);
+        Assert.Equal(200, (await admin.Client.Send(Delete, $"/api/pipeline-boards/{b[0]}")).Status);
     }
 
     [Fact]
