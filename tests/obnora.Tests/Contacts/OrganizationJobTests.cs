@@ -50,6 +50,19 @@ public class OrganizationJobTests(ObnoraFactory f) : IClassFixture<ObnoraFactory
     }
 
     [Fact]
+    public async Task An_organizations_logo_link_serves_the_logo()
+    {
+        var admin = await f.AdminAsync();
+        var id = await f.OrganizationAsync(admin, "Globex");
+        var logo = Encoding.UTF8.GetBytes("logo of " + id);
+        Assert.Equal(200, (await admin.Client.SendForm(Put, $"/api/organizations/{id}", "logo.png", logo, ("organizationName", "Globex"), ("email", "info@globex.test"))).Status);
+        var (_, list) = await admin.Client.Send(Get, "/api/organizations?PageNumber=1&PageSize=10");
+        var link = list.GetProperty("data").GetProperty("organizations")[0].GetProperty("logo").GetString()!;
+        using var plain = new HttpClient();
+        Assert.Equal(logo, await plain.GetByteArrayAsync(link));
+    }
+
+    [Fact]
     public async Task Attachments_and_notes_of_an_organization()
     {
         var admin = await f.AdminAsync();

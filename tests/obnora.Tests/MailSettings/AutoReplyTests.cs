@@ -72,4 +72,18 @@ public class AutoReplyTests(ObnoraFactory f) : IClassFixture<ObnoraFactory>
         Assert.Equal(200, (await admin.Client.Send(Delete, $"/api/auto-reply/categories/{category}")).Status);
         Assert.False(f.Db(db => db.ArCategories.Any(c => c.Id == category)));
     }
+
+    [Fact]
+    public async Task Template_boards_show_only_the_moving_template_never_a_ticket_creation_one()
+    {
+        var admin = await f.AdminAsync();
+        var (pipeline, boards) = Seed.Pipeline(f, admin.UserId, "Open", "Closed");
+        foreach (var (trigger, body, boardIds) in new[] { (0, "Thanks for writing", boards), (1, "Moved on", new[] { boards[1] }) })
+            Assert.Equal(200, (await admin.Client.Send(Post, "/api/auto-reply/templates",
+                new { pipelineId = pipeline, title = "T" + trigger, body, actionDelay = "00:00:01", triggerPoint = trigger, boardIds })).Status);
+
+        var read = (await admin.Client.Send(Get, $"/api/auto-reply/template-boards/{pipeline}")).Body.GetProperty("data");
+        Assert.Equal(System.Text.Json.JsonValueKind.Null, read[0].GetProperty("template").ValueKind);
+        Assert.Equal("Moved on", read[1].GetProperty("template").GetProperty("body").GetString());
+    }
 }
