@@ -80,7 +80,7 @@ namespace obnora.Repositories.SalesRepo.ActivitiesRepo
             Guid tempUserId = userId;
 
             var grandparentPipline = await _context.Pipelines.AsNoTracking().Where(d => d.UserId == tempUserId && d.Id == parentId).FirstOrDefaultAsync();
-            if (grandparentPipline != null)
+            if (grandparentPipline?.ParentId != null)
             {
                 var grandparent = await _context.Pipelines.AsNoTracking().Where(p => p.Id == grandparentPipline.ParentId).Select(p => new
                 {
@@ -118,7 +118,7 @@ namespace obnora.Repositories.SalesRepo.ActivitiesRepo
             string query = $"exec sdb.procedure_activity_filter_and_sort '{effectiveUserId}', '{string.Join(",", visibilityLevel.UserIds)}','{filterBy}',{desc1},{sortBy},'{search?.Replace("'", "''")}','{Convert.ToString(paginationFilter.order)?.Replace("'", "''")}'";
             var activityIds = await DapperService.GetDataDapper<ActivitySortKey>(query);
 
-            var total = activityIds[0].B.Value;
+            var total = activityIds.Any() ? activityIds[0].B.Value : 0;
 
             query = $"exec sdb.procedure_get_activity_for_ids '{_currentUserService.UserId}' ,'{string.Join(",", activityIds.Select(d => d.A.ToString()))}'";
 
@@ -143,9 +143,12 @@ namespace obnora.Repositories.SalesRepo.ActivitiesRepo
 
             for (int i = 0; i < view.Count; i++)
             {
-                activityViews[i].SetPreventiveMaintenance(view[i].preventive_maintenance ?? false);
-                activityViews[i].SetContactPersons(view[i].contactpersons);
-                activityViews[i].SetAssignees(view[i].coworkers);
+                var viewItem = activityViews.FirstOrDefault(av => av.ActivityId == view[i].activity_id);
+                if (viewItem == null)
+                    continue;
+                viewItem.SetPreventiveMaintenance(view[i].preventive_maintenance ?? false);
+                viewItem.SetContactPersons(view[i].contactpersons);
+                viewItem.SetAssignees(view[i].coworkers);
             }
 
             Int64 pageNumber = 0;
