@@ -45,7 +45,7 @@ namespace obnora.Repositories.Analytics.ModuleAnalytics
                 if (dto.StartDate != null && dto.EndDate != null)
                 {
                     TimeSpan currentTime = DateTime.Now.TimeOfDay;
-                    start_date = new DateTime(dto.StartDate.Value.Year, dto.StartDate.Value.Month, dto.StartDate.Value.Day, currentTime.Hours, currentTime.Minutes, currentTime.Seconds);
+                    start_date = new DateTime(dto.StartDate.Value.Year, dto.StartDate.Value.Month, dto.StartDate.Value.Day);
                     endDate = dto.EndDate.Value.Date.AddDays(1).AddTicks(-1);
 
                     // Calculate Previous Period based on Selected Date Range
@@ -135,7 +135,7 @@ namespace obnora.Repositories.Analytics.ModuleAnalytics
                     .Include(a => a.ActivityStatus)
                     .Include(a => a.Deal)
                     .Include(a => a.ActivityUsers)
-                    .Where(a => a.ActivityUsers.Any(au => au.UserId == authUserId) &&
+                    .Where(a => a.ActivityUsers.Any(au => au.UserId == authUserId || _dbContext.UserTeams.Any(ut => ut.UserId == au.UserId && userTeamIds.Contains(ut.TeamId))) &&
                                 ((a.CreatedAt.Date >= startDate.Date && a.CreatedAt.Date <= endDate.Date) ||
                                  (a.UpdatedAt.Date >= startDate.Date && a.UpdatedAt.Date <= endDate.Date)))
                     .ToListAsync();
@@ -194,7 +194,7 @@ namespace obnora.Repositories.Analytics.ModuleAnalytics
                 if (dto.StartDate != null && dto.EndDate != null)
                 {
                     TimeSpan currentTime = DateTime.Now.TimeOfDay;
-                    start_date = new DateTime(dto.StartDate.Value.Year, dto.StartDate.Value.Month, dto.StartDate.Value.Day, currentTime.Hours, currentTime.Minutes, currentTime.Seconds);
+                    start_date = new DateTime(dto.StartDate.Value.Year, dto.StartDate.Value.Month, dto.StartDate.Value.Day);
                     endDate = dto.EndDate.Value.Date.AddDays(1).AddTicks(-1);
                 }
 
@@ -253,7 +253,7 @@ namespace obnora.Repositories.Analytics.ModuleAnalytics
                     .Include(a => a.ActivityStatus)
                     .Include(a => a.Deal)
                     .Include(a => a.ActivityUsers)
-                    .Where(a => a.ActivityUsers.Any(au => au.UserId == authUserId) &&
+                    .Where(a => a.ActivityUsers.Any(au => au.UserId == authUserId || _dbContext.UserTeams.Any(ut => ut.UserId == au.UserId && userTeamIds.Contains(ut.TeamId))) &&
                                 a.ActivityStatus == null &&
                                 ((a.CreatedAt.Date >= startDate.Date && a.CreatedAt.Date <= endDate.Date) ||
                                  (a.UpdatedAt.Date >= startDate.Date && a.UpdatedAt.Date <= endDate.Date)))
@@ -296,7 +296,7 @@ namespace obnora.Repositories.Analytics.ModuleAnalytics
                 if (dto.StartDate != null && dto.EndDate != null)
                 {
                     TimeSpan currentTime = DateTime.Now.TimeOfDay;
-                    start_date = new DateTime(dto.StartDate.Value.Year, dto.StartDate.Value.Month, dto.StartDate.Value.Day, currentTime.Hours, currentTime.Minutes, currentTime.Seconds);
+                    start_date = new DateTime(dto.StartDate.Value.Year, dto.StartDate.Value.Month, dto.StartDate.Value.Day);
                     endDate = dto.EndDate.Value.Date.AddDays(1).AddTicks(-1);
                 }
 
@@ -370,7 +370,7 @@ namespace obnora.Repositories.Analytics.ModuleAnalytics
                 var response = await _dbContext.Activities
                     .Include(a => a.ActivityUsers)
                         .ThenInclude(au => au.User)
-                    .Where(a => a.ActivityUsers.Any(au => au.UserId == authUserId) &&
+                    .Where(a => a.ActivityUsers.Any(au => au.UserId == authUserId || _dbContext.UserTeams.Any(ut => ut.UserId == au.UserId && userTeamIds.Contains(ut.TeamId))) &&
                                 ((a.CreatedAt.Date >= startDate.Date && a.CreatedAt.Date <= endDate.Date) ||
                                  (a.UpdatedAt.Date >= startDate.Date && a.UpdatedAt.Date <= endDate.Date)))
                     .ToListAsync();
@@ -430,7 +430,7 @@ namespace obnora.Repositories.Analytics.ModuleAnalytics
                 if (dto.StartDate != null && dto.EndDate != null)
                 {
                     TimeSpan currentTime = DateTime.Now.TimeOfDay;
-                    start_date = new DateTime(dto.StartDate.Value.Year, dto.StartDate.Value.Month, dto.StartDate.Value.Day, currentTime.Hours, currentTime.Minutes, currentTime.Seconds);
+                    start_date = new DateTime(dto.StartDate.Value.Year, dto.StartDate.Value.Month, dto.StartDate.Value.Day);
                     endDate = dto.EndDate.Value.Date.AddDays(1).AddTicks(-1);
                 }
 
@@ -484,7 +484,7 @@ namespace obnora.Repositories.Analytics.ModuleAnalytics
 
                 query = query
                     .Include(a => a.ActivityUsers)
-                    .Where(a => a.ActivityUsers.Any(au => au.UserId == authUserId) &&
+                    .Where(a => a.ActivityUsers.Any(au => au.UserId == authUserId || _dbContext.UserTeams.Any(ut => ut.UserId == au.UserId && userTeamIds.Contains(ut.TeamId))) &&
                                 a.ActivityStatus != null &&
                                 ((a.CreatedAt.Date >= startDate.Date && a.CreatedAt.Date <= endDate.Date) ||
                                  (a.UpdatedAt.Date >= startDate.Date && a.UpdatedAt.Date <= endDate.Date)))
