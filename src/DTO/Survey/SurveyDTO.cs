@@ -42,8 +42,8 @@ namespace obnora.DTO.Survey
         public string CreatedBy { get; set; } = string.Empty;
         public DateTime Created_at { get; set; }
         public DateTime? Updated_at { get; set; }
-        public string FormattedCreatedAt => Created_at.ToString("dd/MM/yyyy hh:mm:ss");
-        public string? FormattedUpdatedAt => Updated_at?.ToString("dd/MM/yyyy hh:mm:ss");
+        public string FormattedCreatedAt => Created_at.ToString("dd/MM/yyyy HH:mm:ss");
+        public string? FormattedUpdatedAt => Updated_at?.ToString("dd/MM/yyyy HH:mm:ss");
         public PipelineInfo Pipeline { get; set; } = new PipelineInfo();
         public List<SurveyStaticQuestionVM> StaticQuestions { get; set; } = new List<SurveyStaticQuestionVM>();
         public List<SurveyQuestionVM> Questions { get; set; } = new List<SurveyQuestionVM>();
