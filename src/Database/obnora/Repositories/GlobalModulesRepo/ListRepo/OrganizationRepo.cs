@@ -159,7 +159,7 @@ namespace obnora.Repositories.GlobalModulesRepo.ListRepo
 
                             if (customField.CustomFieldType == CustomFieldType.Checkbox)
                             {
-                                if (customField.IsRequired && customFieldDto.value.ToLower() != "true")
+                                if (customField.IsRequired && customFieldDto.value?.ToLower() != "true")
                                 {
                                     if (errorList.ContainsKey(key))
                                     {
@@ -561,7 +561,7 @@ namespace obnora.Repositories.GlobalModulesRepo.ListRepo
                     await _context.SaveChangesAsync();
                 }
 
-                await CreatOrganizationtLog(authUserId, organization.Id, $"<div><div>Organization updated</div><div style='font-weight: 600;'>{organization.Name}</div></div>");
+                await CreatOrganizationtLog(authUserId, organization.Id, $"<div><div>Organization updated</div><div style='font-weight: 600;'>{System.Net.WebUtility.HtmlEncode(organization.Name)}</div></div>");
                 await transaction.CommitAsync();
 
                await _auditLogRepo.CreateAuditLog(
