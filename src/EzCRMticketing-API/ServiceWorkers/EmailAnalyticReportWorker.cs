@@ -36,6 +36,7 @@ public class EmailAnalyticReportWorker : IHostedService
     private readonly string _clientId;
     private readonly string _clientSecret;
     const string OpenedClosedMessage = "id eq 'String {0cc3f229-a48b-4c7f-b5f9-75579741eba0} Name IsOpenedClosed'";
+    const string OpenedClosedPropertyId = "String {0cc3f229-a48b-4c7f-b5f9-75579741eba0} Name IsOpenedClosed";
 
     public EmailAnalyticReportWorker(
         ILogger<EmailAnalyticReportWorker> logger,
@@ -84,14 +85,14 @@ public class EmailAnalyticReportWorker : IHostedService
         using var scope = _serviceProvider.CreateScope();
         var dbContext = scope.ServiceProvider.GetRequiredService<DatabaseContext>();
 
+        try
+        {
         var reports = await dbContext.RequestedReports
             .Where(query => query.IsReportGenerated == false)
             .ToListAsync();
      
         if (reports.Count <= 0) return;
 
-        try
-        {
             var emailScopes = new[] { "Mail.Read" };
 
             foreach (var report in reports)
@@ -100,6 +101,8 @@ public class EmailAnalyticReportWorker : IHostedService
                 {
                     foreach (var account in report.SelectedAccounts)
                     {
+                        try
+                        {
                         var allFilters = new[] {
                             "totalEmail",
                             "replied",
@@ -115,7 +118,7 @@ public class EmailAnalyticReportWorker : IHostedService
 
                         var validFilters = report.SelectedFilters?
                                                .Where(query => allFilters.Contains(query))
-                                               .ToArray();
+                                               .ToArray() ?? Array.Empty<string>();
 
                         // For Each Connected Account
                         var emailAccount = await dbContext.Emails
@@ -210,6 +213,11 @@ public class EmailAnalyticReportWorker : IHostedService
                                 await dbContext.SaveChangesAsync(cancellationToken);
                             }
                         }
+                        }
+                        catch (Exception ex) when (ex is not OperationCanceledException)
+                        {
+                            _logger.LogError(ex, "Failed to generate email report {ReportId} for account {AccountId}", report.Id, account);
+                        }
                     }
                 }
             }
@@ -217,7 +225,7 @@ public class EmailAnalyticReportWorker : IHostedService
         }
         catch (Exception ex)
         {
-            Console.WriteLine(ex);
+            _logger.LogError(ex, "Email analytic report generation failed.");
             return;
         }
     }
@@ -239,10 +247,17 @@ public class EmailAnalyticReportWorker : IHostedService
             {
                 requestConfiguration.QueryParameters.Filter = $"receivedDateTime ge {start} and receivedDateTime le {end}";
                 requestConfiguration.QueryParameters.Expand = new[] { $"singleValueExtendedProperties($filter={OpenedClosedMessage})" };
-                requestConfiguration.QueryParameters.Top = 8000000;
+                requestConfiguration.QueryParameters.Top = 1000;
             });
 
         var messages = response.Value;
+        var nextLink = response.OdataNextLink;
+        while (!string.IsNullOrEmpty(nextLink))
+        {
+            var page = await graphClient.Me.MailFolders["inbox"].Messages.WithUrl(nextLink).GetAsync();
+            messages.AddRange(page?.Value ?? new List<Message>());
+            nextLink = page?.OdataNextLink;
+        }
 
         var groupedByConversationId = messages
             .GroupBy(message => message.ConversationId)
@@ -265,6 +280,7 @@ public class EmailAnalyticReportWorker : IHostedService
 
             var filteredMessage = messagesList
                 .Where(query => query.IsDraft == false)
+                .OrderBy(query => query.ReceivedDateTime)
                 .LastOrDefault();
 
             if (filteredMessage is not null)
@@ -286,9 +302,9 @@ public class EmailAnalyticReportWorker : IHostedService
                                         notRespondedCount++;
                                         break;
                                     }
-                                    else if (filteredMessage.From.EmailAddress.Address != me.Mail && adjust48HourTime > currentTime)
+                                    else if (filteredMessage.From.EmailAddress.Address == me.Mail)
                                     {
-                                        // Increment count if customer message replied to TO_Time AND TO_Time is greater
+                                        // Increment count if the last message in the thread is from the user
                                         respondedCount++;
                                         break;
                                     }
@@ -303,9 +319,9 @@ public class EmailAnalyticReportWorker : IHostedService
                                 notRespondedCount++;
                                 break;
                             }
-                            else if (filteredMessage.From.EmailAddress.Address != me.Mail && adjust48HourTime > currentTime)
+                            else if (filteredMessage.From.EmailAddress.Address == me.Mail)
                             {
-                                // Increment count if customer message replied to TO_Time IS FALSE AND TO_Time is greater
+                                // Increment count if the last message in the thread is from the user
                                 respondedCount++;
                                 break;
                             }
@@ -343,6 +359,7 @@ public class EmailAnalyticReportWorker : IHostedService
         catch (Exception ex)
         {
             Console.WriteLine(ex);
+            throw;
         }
 
         return totalEmails;
@@ -397,10 +414,17 @@ public class EmailAnalyticReportWorker : IHostedService
             {
                 requestConfiguration.QueryParameters.Filter = $"receivedDateTime ge {start} and receivedDateTime le {end}";
                 requestConfiguration.QueryParameters.Expand = new[] { $"singleValueExtendedProperties($filter={OpenedClosedMessage})" };
-                requestConfiguration.QueryParameters.Top = 8000000;
+                requestConfiguration.QueryParameters.Top = 1000;
             });
 
         var messages = response.Value;
+        var nextLink = response.OdataNextLink;
+        while (!string.IsNullOrEmpty(nextLink))
+        {
+            var page = await graphClient.Me.MailFolders["inbox"].Messages.WithUrl(nextLink).GetAsync();
+            messages.AddRange(page?.Value ?? new List<Message>());
+            nextLink = page?.OdataNextLink;
+        }
         var groupedByConversationId = messages
             .GroupBy(message => message.ConversationId)
             .Select(thread => new
@@ -415,12 +439,12 @@ public class EmailAnalyticReportWorker : IHostedService
 
         foreach (var group in groupedByConversationId)
         {
-            var lastMessage = group.Messages.FirstOrDefault();
+            var lastMessage = group.Messages.LastOrDefault();
             if (lastMessage is not null)
             {
                 if (lastMessage.SingleValueExtendedProperties is not null)
                 {
-                    openedCount += lastMessage.SingleValueExtendedProperties.Count(query => query.Id == OpenedClosedMessage && query.Value == "not-closed");
+                    openedCount += lastMessage.SingleValueExtendedProperties.Count(query => query.Id == OpenedClosedPropertyId && query.Value == "not-closed");
                 }
                 else if (lastMessage.SingleValueExtendedProperties is null)
                 {
@@ -429,7 +453,7 @@ public class EmailAnalyticReportWorker : IHostedService
 
                 if (lastMessage.SingleValueExtendedProperties is not null)
                 {
-                    closedCount += lastMessage.SingleValueExtendedProperties.Count(query => query.Id == OpenedClosedMessage);
+                    closedCount += lastMessage.SingleValueExtendedProperties.Count(query => query.Id == OpenedClosedPropertyId && query.Value != "not-closed");
                 }
             }
         }
@@ -458,7 +482,7 @@ public class EmailAnalyticReportWorker : IHostedService
             (requestConfiguration) =>
             {
                 requestConfiguration.QueryParameters.Filter = $"receivedDateTime ge {start} and receivedDateTime le {end}";
-                requestConfiguration.QueryParameters.Top = 50000;
+                requestConfiguration.QueryParameters.Top = 1000;
             });
 
         var sentMessages = await graphClient.Me.MailFolders["sentItems"].Messages.GetAsync((requestConfiguration) =>
@@ -471,6 +495,13 @@ public class EmailAnalyticReportWorker : IHostedService
             });
 
         var receivedMessageList = receivedMessages?.Value;
+        var nextLink = receivedMessages?.OdataNextLink;
+        while (!string.IsNullOrEmpty(nextLink))
+        {
+            var page = await graphClient.Me.MailFolders["inbox"].Messages.WithUrl(nextLink).GetAsync();
+            receivedMessageList.AddRange(page?.Value ?? new List<Message>());
+            nextLink = page?.OdataNextLink;
+        }
 
         var messageGroup = receivedMessageList is not null ? receivedMessageList
             .GroupBy(message => message.ConversationId)
@@ -505,6 +536,7 @@ public class EmailAnalyticReportWorker : IHostedService
             {
                 var lastMessage = messagesList
                     .Where(query => query.IsDraft == false)
+                    .OrderBy(query => query.ReceivedDateTime)
                     .LastOrDefault();
 
                 if (lastMessage is not null)
@@ -540,7 +572,7 @@ public class EmailAnalyticReportWorker : IHostedService
             (requestConfiguration) =>
             {
                 requestConfiguration.QueryParameters.Filter = $"receivedDateTime ge {start} and receivedDateTime le {end}";
-                requestConfiguration.QueryParameters.Top = 50000;
+                requestConfiguration.QueryParameters.Top = 1000;
             });
 
         var sentMessages = await graphClient.Me.MailFolders["sentItems"].Messages.GetAsync((requestConfiguration) =>
@@ -554,6 +586,13 @@ public class EmailAnalyticReportWorker : IHostedService
 
         
         var receivedMessageCount = receivedMessages?.Value;
+        var nextLink = receivedMessages?.OdataNextLink;
+        while (!string.IsNullOrEmpty(nextLink))
+        {
+            var page = await graphClient.Me.MailFolders["inbox"].Messages.WithUrl(nextLink).GetAsync();
+            receivedMessageCount.AddRange(page?.Value ?? new List<Message>());
+            nextLink = page?.OdataNextLink;
+        }
 
         var messageGroup = receivedMessageCount is not null ? receivedMessageCount
             .GroupBy(message => message.ConversationId)
@@ -605,7 +644,7 @@ public class EmailAnalyticReportWorker : IHostedService
             avgResponseTimeInMinutes = TimeSpan.FromTicks(totalResponseTime.Ticks / validResponse);
         }
 
-        result.EmailResponseTime = avgResponseTimeInMinutes.ToString(@"hh\:mm\:ss");
+        result.EmailResponseTime = ((int)avgResponseTimeInMinutes.TotalHours).ToString("00") + avgResponseTimeInMinutes.ToString(@"\:mm\:ss");
 
         var averageString = result.EmailResponseTime;
 
