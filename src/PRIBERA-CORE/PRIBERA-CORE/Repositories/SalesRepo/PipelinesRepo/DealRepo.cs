@@ -83,8 +83,8 @@ namespace obnora.Repositories.SalesRepo.PipelinesRepo
                                         // creating a log for the ticket board transfer.
                                         await _context.DealLogs.CreatDealLog(currentUserId, currentDeal.Id,
                                             $@"<div style='font-family: Arial, sans-serif;font-size: 14px;'>
-                            <div style='font-weight: 500;font-size: 16px;'>{currentUser?.Name} moved the ticket {(updateDealPositionRequestDto.TakeOwnership ? "and took ownership" : "(ownership unchanged)")}</div>
-                            <div><span style='color: #666;'>Status changed from</span><span style='font-weight: 500;'> {currentDeal.Board.Name} </span> <span style='color: #666;'>to</span> &nbsp;<span style='font-weight: 500;'>{currentBoard.Name}</span></div>
+                            <div style='font-weight: 500;font-size: 16px;'>{System.Net.WebUtility.HtmlEncode(currentUser?.Name)} moved the ticket {(updateDealPositionRequestDto.TakeOwnership ? "and took ownership" : "(ownership unchanged)")}</div>
+                            <div><span style='color: #666;'>Status changed from</span><span style='font-weight: 500;'> {System.Net.WebUtility.HtmlEncode(currentDeal.Board.Name)} </span> <span style='color: #666;'>to</span> &nbsp;<span style='font-weight: 500;'>{System.Net.WebUtility.HtmlEncode(currentBoard.Name)}</span></div>
                              ");
                                     }
 
