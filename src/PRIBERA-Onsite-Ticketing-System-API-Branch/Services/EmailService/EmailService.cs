@@ -192,7 +192,7 @@ using Models = obnora.Models;
 
                 // Create the reply email message
                 var replyMessage = new MimeMessage();
-                var From = originalMessage.To.FirstOrDefault() as MailboxAddress;
+                var From = new MailboxAddress(string.Empty, emails.UserEmail);
                 if (From != null)
                 {
                     replyMessage.From.Add(new MailboxAddress(From.Name, From.Address));
@@ -319,7 +319,7 @@ using Models = obnora.Models;
                     From = new MailAddress(email.UserEmail),
                     Subject = "Re: " + originalMessage.Subject,
                     Body = reply.Body,
-                    IsBodyHtml = false,
+                    IsBodyHtml = true,
                     Priority = reply.priority == MessagePriority.Urgent ? MailPriority.High : MailPriority.Normal
                 };
 
