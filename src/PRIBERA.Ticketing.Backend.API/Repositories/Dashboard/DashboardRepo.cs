@@ -44,7 +44,7 @@ namespace obnora.Repositories.Dashboard
                 DealName = deal.Name,
                 Amount = $"{userCurrency[0]}" + deal.Amount?.ToString("N2"),
                 BoardName = deal.Board.Name,
-                ClosingDate = _dateTimeHelper.ConvertToLocalTime(deal.ClosingDate.Value, userTimezone).ToString(userDateFormat),
+                ClosingDate = deal.ClosingDate.HasValue ? _dateTimeHelper.ConvertToLocalTime(deal.ClosingDate.Value, userTimezone).ToString(userDateFormat) : null,
                 CreatedDate = _dateTimeHelper.ConvertToLocalTime(deal.CreatedAt, userTimezone).ToString(userDateFormat),
                 Assignees = deal.DealUsers.Any()
                     ? deal.DealUsers.Select(u => u.User.Name).ToList()
@@ -60,7 +60,7 @@ namespace obnora.Repositories.Dashboard
                     DealName = deal.Name,
                     Amount = $"{userCurrency[0]}" + deal.Amount?.ToString("N2"),
                     BoardName = deal.Board.Name,
-                    ClosingDate = _dateTimeHelper.ConvertToLocalTime(deal.ClosingDate.Value, userTimezone).ToString(userDateFormat),
+                    ClosingDate = deal.ClosingDate.HasValue ? _dateTimeHelper.ConvertToLocalTime(deal.ClosingDate.Value, userTimezone).ToString(userDateFormat) : null,
                     CreatedDate = _dateTimeHelper.ConvertToLocalTime(deal.CreatedAt, userTimezone).ToString(userDateFormat),
                     Assignees = deal.DealUsers.Any()
                         ? deal.DealUsers.Select(u => u.User.Name).ToList()
@@ -95,7 +95,7 @@ namespace obnora.Repositories.Dashboard
                         DealName = deal.Name,
                         Amount = $"{userCurrency[0]}" + deal.Amount?.ToString("N2"),
                         BoardName = deal.Board.Name,
-                        ClosingDate = _dateTimeHelper.ConvertToLocalTime(deal.ClosingDate.Value, userTimezone).ToString(userDateFormat),
+                        ClosingDate = deal.ClosingDate.HasValue ? _dateTimeHelper.ConvertToLocalTime(deal.ClosingDate.Value, userTimezone).ToString(userDateFormat) : null,
                         CreatedDate = _dateTimeHelper.ConvertToLocalTime(deal.CreatedAt, userTimezone).ToString(userDateFormat),
                         Assignees = deal.DealUsers.Any()
                             ? deal.DealUsers.Select(u => u.User.Name).ToList()
@@ -108,7 +108,7 @@ namespace obnora.Repositories.Dashboard
                     DealName = deal.Name,
                     Amount = $"{userCurrency[0]}" + deal.Amount?.ToString("N2"),
                     BoardName = deal.Board.Name,
-                    ClosingDate = _dateTimeHelper.ConvertToLocalTime(deal.ClosingDate.Value, userTimezone).ToString(userDateFormat),
+                    ClosingDate = deal.ClosingDate.HasValue ? _dateTimeHelper.ConvertToLocalTime(deal.ClosingDate.Value, userTimezone).ToString(userDateFormat) : null,
                     CreatedDate = _dateTimeHelper.ConvertToLocalTime(deal.CreatedAt, userTimezone).ToString(userDateFormat),
                     Assignees = deal.DealUsers.Any()
                         ? deal.DealUsers.Select(u => u.User.Name).ToList()
@@ -134,7 +134,7 @@ namespace obnora.Repositories.Dashboard
                     DealName = deal.Name,
                     Amount = $"{userCurrency[0]}" + deal.Amount?.ToString("N2"),
                     BoardName = deal.Board.Name,
-                    ClosingDate = _dateTimeHelper.ConvertToLocalTime(deal.ClosingDate.Value, userTimezone).ToString(userDateFormat),
+                    ClosingDate = deal.ClosingDate.HasValue ? _dateTimeHelper.ConvertToLocalTime(deal.ClosingDate.Value, userTimezone).ToString(userDateFormat) : null,
                     CreatedDate = _dateTimeHelper.ConvertToLocalTime(deal.CreatedAt, userTimezone).ToString(userDateFormat),
                     Assignees = deal.DealUsers.Any()
                         ? deal.DealUsers.Select(u => u.User.Name).ToList()
