@@ -67,7 +67,7 @@ namespace obnora.Repositories.Analytics
                         break;
 
                     case AnalyticsFilterBy.LastWeek:
-                        currentStartDate = now.AddDays(-(int)now.DayOfWeek - 6); // Last week's Monday
+                        currentStartDate = now.AddDays(-(((int)now.DayOfWeek + 6) % 7) - 7); // Last week's Monday
                         currentEndDate = currentStartDate.AddDays(6); // Last week's Sunday
                         previousStartDate = currentStartDate.AddDays(-7); // Previous week's Monday
                         previousEndDate = previousStartDate.AddDays(6); // Previous week's Sunday
@@ -83,9 +83,9 @@ namespace obnora.Repositories.Analytics
 
                     case AnalyticsFilterBy.LastMonth:
                         currentStartDate = new DateTime(now.Year, now.Month, 1, now.Hour, now.Minute, now.Second).AddMonths(-1);
-                        currentEndDate = currentStartDate.AddMonths(1).AddTicks(-1);
+                        currentEndDate = currentStartDate.AddMonths(1).AddDays(-1);
                         previousStartDate = currentStartDate.AddMonths(-1);
-                        previousEndDate = previousStartDate.AddMonths(1).AddTicks(-1);
+                        previousEndDate = previousStartDate.AddMonths(1).AddDays(-1);
                         break;
 
                     case AnalyticsFilterBy.Quarter:
@@ -361,7 +361,7 @@ namespace obnora.Repositories.Analytics
                 if (dto.StartDate.HasValue && dto.EndDate.HasValue)
                 {
                     var now = DateTime.Now;
-                    startDate = new DateTime(dto.StartDate.Value.Year, dto.StartDate.Value.Month, dto.StartDate.Value.Day, now.Hour, now.Minute, now.Second);
+                    startDate = new DateTime(dto.StartDate.Value.Year, dto.StartDate.Value.Month, dto.StartDate.Value.Day);
                     endDate = dto.EndDate.Value.Date.AddDays(1).AddTicks(-1);
                     startDate = _timezoneHelper.ConvertToUtc(startDate, userTimezone);
                     endDate = _timezoneHelper.ConvertToUtc(endDate, userTimezone);
