@@ -146,8 +146,8 @@ namespace obnora.Repositories.SalesRepo.PipelinesRepo
                 catch (DbUpdateConcurrencyException)
                 {
                     await transaction.RollbackAsync();
-                    responseType.StatusCode = 200;
-                    responseType.Message = "Ticket updated successfully!";
+                    responseType.StatusCode = 409;
+                    responseType.Message = "The ticket was modified by someone else. Please reload and try again.";
                     return responseType;
                 }
 
@@ -515,7 +515,7 @@ namespace obnora.Repositories.SalesRepo.PipelinesRepo
                        $"                                            <span style='font-weight:500;'> {existingDeal.Board.Name}</span>\r\n" +
                        $"                                        </div>\r\n" +
                        $"                                    </div>";
-                if (IsEditable) log += $"<div><b>Remarks:</b> {dealDto.Remarks}</div>";
+                if (IsEditable) log += $"<div><b>Remarks:</b> {System.Net.WebUtility.HtmlEncode(dealDto.Remarks)}</div>";
 
                 // ----------Registered Codes for ARTemplate Formation---------
 
