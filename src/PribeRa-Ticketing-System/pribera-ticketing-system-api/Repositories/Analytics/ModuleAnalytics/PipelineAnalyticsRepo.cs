@@ -138,8 +138,8 @@ namespace obnora.Repositories.Analytics.ModuleAnalytics
             // For "Team" option: show pipelines where any of the user's teams is attached, or where they are involved in a deal
             return pipelines
                 .Where(p =>
-                    TimeRange.IsWithinDateRange(p.CreatedAt, startDate, endDate) ||
-                    (TimeRange.IsWithinDateRange(p.UpdatedAt, startDate, endDate) &&
+                    ((TimeRange.IsWithinDateRange(p.CreatedAt, startDate, endDate) ||
+                      TimeRange.IsWithinDateRange(p.UpdatedAt, startDate, endDate)) &&
                      (p.PipelineTeams.Any(pt => userTeamIds.Contains(pt.TeamId)) || p.PipelineUsers.Any(pu => pu.UserId == authUserId))) ||
                     p.Children.Any(child =>
                         (child.PipelineTeams.Any(pt => userTeamIds.Contains(pt.TeamId)) || child.PipelineUsers.Any(pu => pu.UserId == authUserId)) &&
@@ -153,8 +153,8 @@ namespace obnora.Repositories.Analytics.ModuleAnalytics
             // For "Self" option: show pipelines where the user is involved in a deal
             return pipelines
                 .Where(p =>
-                    TimeRange.IsWithinDateRange(p.CreatedAt, startDate, endDate) ||
-                    (TimeRange.IsWithinDateRange(p.UpdatedAt, startDate, endDate) && p.PipelineUsers.Any(pu => pu.UserId == authUserId)) ||
+                    ((TimeRange.IsWithinDateRange(p.CreatedAt, startDate, endDate) ||
+                      TimeRange.IsWithinDateRange(p.UpdatedAt, startDate, endDate)) && p.PipelineUsers.Any(pu => pu.UserId == authUserId)) ||
                     p.Children.Any(child =>
                         child.PipelineUsers.Any(pu => pu.UserId == authUserId) &&
                         HasDealsWithinDateRange(child.Boards, startDate, endDate, null, authUserId)) ||
