@@ -166,7 +166,6 @@ namespace obnora.Repositories
                         DateTime nowDate = DateTime.Now;
                         if (newTime >= nowDate)
                         {
-                            existingUser.IsEmailEnable = false;
                             existingUser.LastAccessAt = DateTime.UtcNow;
                             await _context.SaveChangesAsync();
                         }
@@ -185,7 +184,7 @@ namespace obnora.Repositories
                     }
                 }
                 
-                if (existingUser.IsEmailEnable)
+                if (existingUser.IsEmailEnable && dto.OtpCode == null)
                 {
                     response = await EnableTwoFactorEmailAuthentication(existingUser.Email);
                     response.Data = new { isTwoFactorAuth =  existingUser.IsEmailEnable };
@@ -916,6 +915,19 @@ namespace obnora.Repositories
                     {
                         var existingUser = await _context.Users.Where(x => x.Email == payload.Email).FirstOrDefaultAsync();
 
+                        if (existingUser!.Status == UserStatus.InActive)
+                        {
+                            response.StatusCode = StatusCodes.Status409Conflict;
+                            response.Message = "Your account is " + existingUser.Status + ". Please contact admin.";
+                            return response;
+                        }
+                        else if (existingUser.Status == UserStatus.Invited || existingUser.Status == UserStatus.Pending)
+                        {
+                            response.StatusCode = StatusCodes.Status409Conflict;
+                            response.Message = "Please verify your email and try again.";
+                            return response;
+                        }
+
                         // Generate login token
                         var token = _jwt.GenerateToken(existingUser);
 
@@ -935,7 +947,7 @@ namespace obnora.Repositories
                         var password = PasswordHelper.GenerateRandomPassword(6);
 
                         newUser.Password = password;
-                        newUser.Otp = "123456";
+                        newUser.Otp = null;
                         
                         _context.Users.Add(newUser);
                         await _context.SaveChangesAsync();
