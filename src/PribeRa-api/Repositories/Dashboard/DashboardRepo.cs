@@ -189,7 +189,7 @@ namespace obnora.Repositories.Dashboard
                         .Select(g => new SingleStageStatsDto
                         {
                             DealsCount = g.Count(),
-                            CreatedAt = getTenantDetails.ConvertToLocalTime(g.Key, timeZone).ToString(dateFormat),
+                            CreatedAt = g.Key.ToString(dateFormat),
                             Deals = g.ToList(),
                         })
                         .ToList();
