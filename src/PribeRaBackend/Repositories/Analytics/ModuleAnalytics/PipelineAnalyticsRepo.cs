@@ -64,7 +64,7 @@ namespace obnora.Repositories.Analytics.ModuleAnalytics
                 if (dto.StartDate.HasValue && dto.EndDate.HasValue)
                 {
                     var time = DateTime.Now;
-                    startDate = new DateTime(dto.StartDate.Value.Year, dto.StartDate.Value.Month, dto.StartDate.Value.Day, time.Hour, time.Minute, time.Second);
+                    startDate = dto.StartDate.Value.Date;
                     endDate = dto.EndDate.Value.Date.AddDays(1).AddTicks(-1);
                 }
 
