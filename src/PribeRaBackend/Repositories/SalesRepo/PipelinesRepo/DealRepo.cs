@@ -65,7 +65,7 @@ public partial class DealRepo : IDealRepo
         await _dealLogRepo.CreatDealLog(authUserId, tagDto.DealId,
             $"<div style='font-family: Arial, sans-serif;font-size: 14px;'> " +
             $"  <div><span style='font-weight: 500;font-size: 16px;'>{authUser?.Name ?? ""} has tagged the ticket</span></div>" +
-            $"  <div><span style='color: #666;'>Tags</span> &nbsp;<span style='font-weight: 500;'>{tagDto.TagName}</span></div>" +
+            $"  <div><span style='color: #666;'>Tags</span> &nbsp;<span style='font-weight: 500;'>{System.Net.WebUtility.HtmlEncode(tagDto.TagName)}</span></div>" +
             $"</div>");
 
         // Commit the transaction if everything succeeded
