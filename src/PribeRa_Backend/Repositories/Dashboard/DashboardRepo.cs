@@ -94,7 +94,7 @@ namespace obnora.Repositories.Dashboard
                         DealId = d.Id,
                         DealName = d.Name,
                         Amount = d.Amount,
-                        ClosingDate = _timeZoneService.ConvertToLocalTime(d.ClosingDate.Value, userTimezone),
+                        ClosingDate = d.ClosingDate.HasValue ? _timeZoneService.ConvertToLocalTime(d.ClosingDate.Value, userTimezone) : default,
                         CreatedDate = _timeZoneService.ConvertToLocalTime(d.CreatedAt, userTimezone),
                         PipelineName = d.Board.Pipeline.Name,
                         BoardName = d.Board.Name,
@@ -188,6 +188,7 @@ namespace obnora.Repositories.Dashboard
                                  d.Board.Pipeline.PipelineUsers.Any(pt => pt.UserId == userTeamGuid)
                         );
                     }
+                }
 
                     if (DealStatus == "wondeals")
                     {
@@ -203,7 +204,6 @@ namespace obnora.Repositories.Dashboard
                         query = query.Where(d => d.Board.Name == "Lost");
 
                     }
-                }
                 var deals = await query.ToListAsync();
 
                 return deals
@@ -341,8 +341,8 @@ namespace obnora.Repositories.Dashboard
                             {
                                 PipelineId = child.Id,
                                 PipelineName = child.Name,
-                                Value = $"{userCurrency[0]}{child.Boards.SelectMany(b => b.Deals).Sum(d => d.Amount)?.ToString("N2")}",
-                                NoOfDeals = child.Boards.SelectMany(b => b.Deals).Count(),
+                                Value = $"{userCurrency[0]}{child.Boards.SelectMany(b => b.Deals).Where(d => (d.CreatedAt.Date >= startDate.Date && d.CreatedAt.Date <= endDate.Date) || (d.UpdatedAt.Date >= startDate.Date && d.UpdatedAt.Date <= endDate.Date)).Where(deals => deals.DealUsers.Any(du => du.UserId == userId) || deals.DealTeams.Any(dt => teamIds.Contains(dt.TeamId)) || deals.DealUsers.Any(du => du.UserId == userTeamGuid) || deals.DealTeams.Any(dt => dt.TeamId == userTeamGuid)).Sum(d => d.Amount)?.ToString("N2")}",
+                                NoOfDeals = child.Boards.SelectMany(b => b.Deals).Where(d => (d.CreatedAt.Date >= startDate.Date && d.CreatedAt.Date <= endDate.Date) || (d.UpdatedAt.Date >= startDate.Date && d.UpdatedAt.Date <= endDate.Date)).Where(deals => deals.DealUsers.Any(du => du.UserId == userId) || deals.DealTeams.Any(dt => teamIds.Contains(dt.TeamId)) || deals.DealUsers.Any(du => du.UserId == userTeamGuid) || deals.DealTeams.Any(dt => dt.TeamId == userTeamGuid)).Count(),
                                 CreatedDate = _timeZoneService.ConvertToLocalTime(child.CreatedAt, userTimezone).ToString(userDateFormat),
                                 Deals = child.Boards
                                     .SelectMany(b => b.Deals.Where(d => (d.CreatedAt.Date >= startDate.Date && d.CreatedAt.Date <= endDate.Date) ||
@@ -416,6 +416,7 @@ namespace obnora.Repositories.Dashboard
 
                 var boards = await query
                     .Select(p => p.Pipeline)
+                    .Distinct()
                     .ToListAsync();
 
                 Func<Pipeline, DealsWithPipelinesDto> byPipeline = (Pipeline p) =>
@@ -514,7 +515,7 @@ namespace obnora.Repositories.Dashboard
                                 {
                                     PipelineId = child.Id,
                                     PipelineName = child.Name,
-                                    Deals = filteredPipeline.ChildPipelines.SelectMany(c => c.Deals).Concat(child.Boards.SelectMany(b => b.Deals).Where(d => (d.CreatedAt.Date >= startDate.Date && d.CreatedAt.Date <= endDate.Date) ||
+                                    Deals = filteredPipeline.ChildPipelines.Where(c => c.PipelineId == child.Id).SelectMany(c => c.Deals).Concat(child.Boards.SelectMany(b => b.Deals).Where(d => (d.CreatedAt.Date >= startDate.Date && d.CreatedAt.Date <= endDate.Date) ||
                                        (d.UpdatedAt.Date >= startDate.Date && d.UpdatedAt.Date <= endDate.Date)
                                         ).Where(deals => deals.DealUsers.Any(du => teamIds.Contains(du.UserId)) ||
                                         deals.DealTeams.Any(dt => teamIds.Contains(dt.TeamId))
@@ -529,7 +530,7 @@ namespace obnora.Repositories.Dashboard
                                             CreatedDate = _timeZoneService.ConvertToLocalTime(deal.CreatedAt, userTimezone).ToString(userDateFormat),
                                             Assignees = deal.DealUsers.Any() ? deal.DealUsers.Select(u => u.User.Name).ToList() : deal.DealTeams.Select(t => t.Team.Name).ToList()
                                         })
-                                        .ToList()).ToList()
+                                        .ToList()).GroupBy(x => x.DealId).Select(g => g.First()).ToList()
                                 }).ToList(),
                                 Deals = filteredPipeline.Deals.Concat(p.Boards.SelectMany(b => b.Deals).Where(d => (d.CreatedAt.Date >= startDate.Date && d.CreatedAt.Date <= endDate.Date) ||
                                        (d.UpdatedAt.Date >= startDate.Date && d.UpdatedAt.Date <= endDate.Date)
@@ -546,7 +547,7 @@ namespace obnora.Repositories.Dashboard
                                         CreatedDate = _timeZoneService.ConvertToLocalTime(deal.CreatedAt, userTimezone).ToString(userDateFormat),
                                         Assignees = deal.DealUsers.Any() ? deal.DealUsers.Select(u => u.User.Name).ToList() : deal.DealTeams.Select(t => t.Team.Name).ToList()
                                     })
-                                    .ToList()).ToList()
+                                    .ToList()).GroupBy(x => x.DealId).Select(g => g.First()).ToList()
                             };
 
                             addDealsToPipeline.Value = userCurrency[0].ToString() + (addDealsToPipeline.Deals.Sum(d => decimal.TryParse(d.Amount?.TrimStart(userCurrency[0]), out var amount) ? amount : 0) +
@@ -594,7 +595,7 @@ namespace obnora.Repositories.Dashboard
                             {
                                 PipelineId = child.Id,
                                 PipelineName = child.Name,
-                                Deals = filteredPipeline.ChildPipelines.SelectMany(c => c.Deals).Concat(child.Boards.SelectMany(b => b.Deals).Where(d => (d.CreatedAt.Date >= startDate.Date && d.CreatedAt.Date <= endDate.Date) ||
+                                Deals = filteredPipeline.ChildPipelines.Where(c => c.PipelineId == child.Id).SelectMany(c => c.Deals).Concat(child.Boards.SelectMany(b => b.Deals).Where(d => (d.CreatedAt.Date >= startDate.Date && d.CreatedAt.Date <= endDate.Date) ||
                                        (d.UpdatedAt.Date >= startDate.Date && d.UpdatedAt.Date <= endDate.Date)
                                     ).Where(deals => deals.DealUsers.Any(du => du.UserId == userId))
                                     .Select(deal => new PipelineWithDealsDto
@@ -607,7 +608,7 @@ namespace obnora.Repositories.Dashboard
                                         CreatedDate = _timeZoneService.ConvertToLocalTime(deal.CreatedAt, userTimezone).ToString(userDateFormat),
                                         Assignees = deal.DealUsers.Any() ? deal.DealUsers.Select(u => u.User.Name).ToList() : deal.DealTeams.Select(t => t.Team.Name).ToList()
                                     })
-                                    .ToList()).ToList()
+                                    .ToList()).GroupBy(x => x.DealId).Select(g => g.First()).ToList()
                             }).ToList(),
                             Deals = filteredPipeline.Deals.Concat(p.Boards.SelectMany(b => b.Deals).Where(d => (d.CreatedAt.Date >= startDate.Date && d.CreatedAt.Date <= endDate.Date) ||
                                        (d.UpdatedAt.Date >= startDate.Date && d.UpdatedAt.Date <= endDate.Date)
@@ -622,7 +623,7 @@ namespace obnora.Repositories.Dashboard
                                         CreatedDate = _timeZoneService.ConvertToLocalTime(deal.CreatedAt, userTimezone).ToString(userDateFormat),
                                         Assignees = deal.DealUsers.Any() ? deal.DealUsers.Select(u => u.User.Name).ToList() : deal.DealTeams.Select(t => t.Team.Name).ToList()
                                     })
-                                    .ToList()).ToList()
+                                    .ToList()).GroupBy(x => x.DealId).Select(g => g.First()).ToList()
                         };
 
                         addDealsToPipeline.Value = userCurrency[0].ToString() + (addDealsToPipeline.Deals.Sum(d => decimal.TryParse(d.Amount?.TrimStart(userCurrency[0]), out var amount) ? amount : 0) +
