@@ -91,7 +91,7 @@ namespace obnora.Repositories.GlobalModulesRepo.SettingsRepo
                 // Retrieve updated user
                 var user = await _context.Users
                     .Include(x => x.Setting)
-                    .FirstOrDefaultAsync(x => x.Id == ParentId);
+                    .FirstOrDefaultAsync(x => x.Id == userId);
 
                 response.StatusCode = 200;
                 response.Message = "settings updated successfully.";
