@@ -25,7 +25,8 @@ public partial class DealRepo : IDealRepo
                 .Include(query => query.DealTeams)
                 .FirstOrDefaultAsync();
 
-            var oldTicket = ticket;
+            var oldTicket = ticket == null ? null : (Deal)fdh.Entry(ticket).OriginalValues.ToObject();
+            if (oldTicket != null) oldTicket.DealUsers = ticket.DealUsers.ToList();
 
             var authUserId = fdi.ExtractUserId();
             var userA = await fdh.Users.Where(u => u.Id == authUserId).FirstOrDefaultAsync();
