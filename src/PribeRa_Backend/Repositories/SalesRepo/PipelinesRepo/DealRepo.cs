@@ -53,6 +53,8 @@ namespace obnora.Repositories.SalesRepo.PipelinesRepo
                  .Include(d => d.DealType)
                 .Include(d => d.DealReasons)
                     .ThenInclude(d => d.Reason)
+                .Include(d => d.DealReasons)
+                    .ThenInclude(d => d.ReasonRemark)
                 .Include(d => d.DealCustomFields)
                     .ThenInclude(dcf => dcf.CustomFieldDeal)
                 .Include(d => d.Product)
