@@ -41,7 +41,7 @@ namespace obnora.Repositories.GlobalModulesRepo.ListRepo
                     return response;
                 }
 
-                await CreatContactLog(authUserId, contact.Id, $"<div><div>Contact deleted</div><div style=\"font-weight: 600;\">{contact.FirstName} {contact.LastName}</div></div>");
+                await CreatContactLog(authUserId, contact.Id, $"<div><div>Contact deleted</div><div style=\"font-weight: 600;\">{System.Net.WebUtility.HtmlEncode(contact.FirstName)} {System.Net.WebUtility.HtmlEncode(contact.LastName)}</div></div>");
 
                 contact.IsDeleted = true;
                 _context.Contacts.Update(contact);
@@ -83,7 +83,7 @@ namespace obnora.Repositories.GlobalModulesRepo.ListRepo
                 var authUserId = _jwt.ExtractUserId();
                 var authUser = await _context.Users.FindAsync(authUserId);
 
-                var filePath = _configuration["FilePaths:ContactAttachments"] + "/" + dto.File.FileName;
+                var filePath = _configuration["FilePaths:ContactAttachments"] + "/" + Guid.NewGuid() + "_" + dto.File.FileName;
                 dynamic result = await _storageService.UploadAsync(dto.File, filePath);
                 var extension = Path.GetExtension(dto.File.FileName);
 
@@ -109,7 +109,7 @@ namespace obnora.Repositories.GlobalModulesRepo.ListRepo
                 _context.Attachments.Add(newAttachment);
                 await _context.SaveChangesAsync();
 
-                await CreatContactLog(authUserId, dto.ContactId, "<div><div>Uploaded an attachment</div><div style='font-weight: 600;'>" + dto.File.FileName + "</div></div>");
+                await CreatContactLog(authUserId, dto.ContactId, "<div><div>Uploaded an attachment</div><div style='font-weight: 600;'>" + System.Net.WebUtility.HtmlEncode(dto.File.FileName) + "</div></div>");
 
                 await transaction.CommitAsync();
 
