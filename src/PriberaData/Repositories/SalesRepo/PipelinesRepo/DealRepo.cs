@@ -89,7 +89,7 @@ namespace obnora.Repositories.SalesRepo.PipelinesRepo
                     }
                     if (dealDto.StageId is not null)
                     {
-                        var stage = await _context.Stages.Where(x => x.StageId == dealDto.StageId).FirstOrDefaultAsync();
+                        var stage = await _context.Stages.Where(x => x.StageId == dealDto.StageId && x.Org == LoggedInUser.GetOrganizationId(_httpContextAccessor)).FirstOrDefaultAsync();
                         if (stage == null)
                         {
                             errors = new Dictionary<string, List<string>>
