@@ -53,7 +53,7 @@ namespace obnora.Repositories.SalesRepo.PipelinesRepo
                 }
 
                 var currentBoard = await _dbContext.Boards.FirstOrDefaultAsync(b => b.Id == dto.BoardId);
-                var board = await _dbContext.Boards.Where(b => b.Id == dto.BoardId).FirstOrDefaultAsync();
+                var board = await _dbContext.Boards.Where(b => b.Id == dto.BoardId && b.PipelineId == dto.PipelineId).FirstOrDefaultAsync();
 
                 if (deal.BoardId == dto.BoardId)
                 {
@@ -131,8 +131,8 @@ namespace obnora.Repositories.SalesRepo.PipelinesRepo
                 if (result == 1)
                 {
                     await transaction.RollbackAsync();
-                    res.StatusCode = StatusCodes.Status200OK;
-                    res.Message = $"Ticket moved to {boardName} successfully!";
+                    res.StatusCode = StatusCodes.Status409Conflict;
+                    res.Message = "Ticket was modified by another user. Please refresh and try again.";
                     return res;
                 }
 
@@ -149,7 +149,7 @@ namespace obnora.Repositories.SalesRepo.PipelinesRepo
 
                 if (isRemarkStage && !string.IsNullOrWhiteSpace(dto.Remarks))
                 {
-                    log += $"<div><b>Remarks:</b> {dto.Remarks}</div>";
+                    log += $"<div><b>Remarks:</b> {System.Net.WebUtility.HtmlEncode(dto.Remarks)}</div>";
                 }
 
                 bool closedAutoReplySent = false;
