@@ -36,7 +36,7 @@ public partial class DealAnalyticsRepo : IDealAnalyticsRepo
         if (dto.StartDate != null && dto.EndDate != null)
         {
             var now = DateTime.Now;
-            startDate = new DateTime(dto.StartDate.Value.Year, dto.StartDate.Value.Month, dto.StartDate.Value.Day, now.Hour, now.Minute, now.Second);
+            startDate = new DateTime(dto.StartDate.Value.Year, dto.StartDate.Value.Month, dto.StartDate.Value.Day);
             endDate = dto.EndDate.Value.Date.AddDays(1).AddTicks(-1);
         }
         return (startDate, endDate);
