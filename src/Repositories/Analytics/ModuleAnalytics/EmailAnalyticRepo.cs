@@ -86,10 +86,15 @@ public class EmailAnalyticRepo : IEmailAnalyticRepo
                 rc.QueryParameters.Expand = new[] { $"singleValueExtendedProperties($filter=id eq '{OpenedClosedMessage}')" };
                 rc.QueryParameters.Top = 1000;
             });
+            while (page != null)
+            {
             mails.AddRange((page?.Value ?? new()).Select(m => new Mail(account.Id, m.ConversationId ?? "",
                 m.From?.EmailAddress?.Address ?? account.UserEmail, string.Join(",", m.ToRecipients?.Select(r => r.EmailAddress?.Address) ?? []),
                 (m.ReceivedDateTime ?? m.CreatedDateTime ?? DateTimeOffset.UtcNow).UtcDateTime, folder == "sentItems", m.IsRead,
                 m.SingleValueExtendedProperties?.Any(p => p.Id == OpenedClosedMessage && p.Value != "not-closed") == true)));
+                page = string.IsNullOrEmpty(page.OdataNextLink) ? null
+                    : await graph.Me.MailFolders[folder].Messages.WithUrl(page.OdataNextLink).GetAsync();
+            }
         }
         return mails;
     }
