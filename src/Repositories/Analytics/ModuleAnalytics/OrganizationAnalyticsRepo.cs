@@ -41,7 +41,7 @@ public class OrganizationAnalyticsRepo: IOrganizationAnalyticsRepo
              if(dto.StartDate != null && dto.EndDate != null)
              {
                  var currentTime = DateTime.Now;
-                 timeFrame_startDate = new DateTime(dto.StartDate.Value.Year, dto.StartDate.Value.Month,  dto.StartDate.Value.Day, currentTime.Hour, currentTime.Minute, currentTime.Second);
+                 timeFrame_startDate = new DateTime(dto.StartDate.Value.Year, dto.StartDate.Value.Month,  dto.StartDate.Value.Day);
                  timeFrame_endDate = dto.EndDate.Value.Date.AddDays(1).AddTicks(-1);
                  (previousTimeFrame_startDate, previousTimeFrame_endDate) = _analyticsSharedRepo.GetPreviousPeriod(timeFrame_startDate, timeFrame_endDate);
              }
@@ -148,7 +148,7 @@ public class OrganizationAnalyticsRepo: IOrganizationAnalyticsRepo
                 if(dto.StartDate != null && dto.EndDate != null)
                 {
                     var currentTime = DateTime.Now;
-                    timeFrame_startDate = new DateTime(dto.StartDate.Value.Year, dto.StartDate.Value.Month,  dto.StartDate.Value.Day, currentTime.Hour, currentTime.Minute, currentTime.Second);
+                    timeFrame_startDate = new DateTime(dto.StartDate.Value.Year, dto.StartDate.Value.Month,  dto.StartDate.Value.Day);
                     timeFrame_endDate = dto.EndDate.Value.Date.AddDays(1).AddTicks(-1);
                     (previousTimeFrame_startDate, previousTimeFrame_endDate) = _analyticsSharedRepo.GetPreviousPeriod(timeFrame_startDate, timeFrame_endDate);
                 }
@@ -203,14 +203,14 @@ public class OrganizationAnalyticsRepo: IOrganizationAnalyticsRepo
                 organizationCount = await _dbContext.Organizations.AsNoTracking()
                     .Include(o => o.OrganizationTeams)
                     .Where(o => 
+                                  (
                                   o.OrganizationTeams.Any(ot => userTeamIds.Contains(ot.TeamId))
                                   ||
-                                  (
-                                  o.CreatedById == authUserId && 
+                                  o.CreatedById == authUserId
+                                  ) && 
                                   (
                                       (o.CreatedAt.Date >= startDate.Date && o.CreatedAt.Date <= endDate.Date) ||
                                       (o.UpdatedAt.Date >= startDate.Date && o.UpdatedAt.Date <= endDate.Date)
-                                  )
                                   )
                     )
                     .CountAsync();
@@ -221,15 +221,15 @@ public class OrganizationAnalyticsRepo: IOrganizationAnalyticsRepo
                organizationCount = await _dbContext.Organizations.AsNoTracking()
                    .Include(o => o.OrganizationUsers)
                    .Where(o =>
-                                 o.OrganizationUsers.Any(ot => ot.UserId == authUserId)
-                                 ||
                                  (
-                                     o.CreatedById == authUserId && 
+                                     o.OrganizationUsers.Any(ot => ot.UserId == authUserId)
+                                     ||
+                                     o.CreatedById == authUserId
+                                 ) && 
                                      (
                                          (o.CreatedAt.Date >= startDate.Date && o.CreatedAt.Date <= endDate.Date) ||
                                          (o.UpdatedAt.Date >= startDate.Date && o.UpdatedAt.Date <= endDate.Date)
                                      )
-                                 )
                    )
                    .CountAsync(); 
             }
@@ -250,7 +250,7 @@ public class OrganizationAnalyticsRepo: IOrganizationAnalyticsRepo
                 if(dto.StartDate != null && dto.EndDate != null)
                 {
                     var currentTime = DateTime.Now;
-                    timeFrame_startDate = new DateTime(dto.StartDate.Value.Year, dto.StartDate.Value.Month,  dto.StartDate.Value.Day, currentTime.Hour, currentTime.Minute, currentTime.Second);
+                    timeFrame_startDate = new DateTime(dto.StartDate.Value.Year, dto.StartDate.Value.Month,  dto.StartDate.Value.Day);
                     timeFrame_endDate = dto.EndDate.Value.Date.AddDays(1).AddTicks(-1);
                     (previousTimeFrame_startDate, previousTimeFrame_endDate) = _analyticsSharedRepo.GetPreviousPeriod(timeFrame_startDate, timeFrame_endDate);
                 }
@@ -315,15 +315,15 @@ public class OrganizationAnalyticsRepo: IOrganizationAnalyticsRepo
                  .Include(o => o.CreatedBy)
                  .Include(o => o.OrganizationTeams)
                  .Where(o => 
-                     o.OrganizationTeams.Any(ot => userTeamIds.Contains(ot.TeamId))
-                     ||
                      (
-                         o.CreatedById == authUserId &&
+                         o.OrganizationTeams.Any(ot => userTeamIds.Contains(ot.TeamId))
+                         ||
+                         o.CreatedById == authUserId
+                     ) &&
                          (
                              (o.CreatedAt.Date >= startDate.Date && o.CreatedAt.Date <= endDate.Date) ||
                              (o.UpdatedAt.Date >= startDate.Date && o.UpdatedAt.Date <= endDate.Date)
                          )  
-                     )
                  )
                  .OrderByDescending(o => o.CreatedAt)
                  .Select(o => new RecentOrganizationDto()
@@ -340,15 +340,15 @@ public class OrganizationAnalyticsRepo: IOrganizationAnalyticsRepo
                  .Include(o => o.CreatedBy)
                  .Include(o => o.OrganizationUsers)
                  .Where(o => 
+                      (
                              o.OrganizationUsers.Any(ot => ot.UserId == authUserId)
                              ||
-                      (
-                          o.CreatedById == authUserId &&
+                          o.CreatedById == authUserId
+                      ) &&
                          (
                              (o.CreatedAt.Date >= startDate.Date && o.CreatedAt.Date <= endDate.Date) ||
                              (o.UpdatedAt.Date >= startDate.Date && o.UpdatedAt.Date <= endDate.Date)
                          )  
-                     )
                  )
                  .OrderByDescending(o => o.CreatedAt)
                  .Select(o => new RecentOrganizationDto()
