@@ -33,7 +33,7 @@ namespace obnora.Repositories.Analytics.ModuleAnalytics
                 if (dto.StartDate != null && dto.EndDate != null)
                 {
                     DateTime now = DateTime.Now;
-                    startDate = new DateTime(dto.StartDate.Value.Year, dto.StartDate.Value.Month, dto.StartDate.Value.Day, now.Hour, now.Minute, now.Second);
+                    startDate = dto.StartDate.Value.Date;
                     endDate = dto.EndDate.Value.Date.AddDays(1).AddTicks(-1);
                     (previousStartDate, previousEndDate) = fhe.GetPreviousPeriod(startDate, endDate);
                 }
