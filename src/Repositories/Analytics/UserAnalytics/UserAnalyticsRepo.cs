@@ -43,7 +43,7 @@ namespace obnora.Repositories.Analytics.UserAnalytics
                     {
                         DateTime currentTime = DateTime.Now;
 
-                        startDate = new DateTime(dto.StartDate.Value.Year, dto.StartDate.Value.Month, dto.StartDate.Value.Day, currentTime.Hour, currentTime.Minute, currentTime.Second);
+                        startDate = new DateTime(dto.StartDate.Value.Year, dto.StartDate.Value.Month, dto.StartDate.Value.Day);
                         endDate = dto.EndDate.Value.Date.AddDays(1).AddTicks(-1);
 
                         startDate = _timeZoneHelper.ConvertToUtc(startDate, userTimezone);
@@ -119,7 +119,7 @@ namespace obnora.Repositories.Analytics.UserAnalytics
                     {
                         DateTime currentTime = DateTime.Now;
 
-                        startDate = new DateTime(dto.StartDate.Value.Year, dto.StartDate.Value.Month, dto.StartDate.Value.Day, currentTime.Hour, currentTime.Minute, currentTime.Second);
+                        startDate = new DateTime(dto.StartDate.Value.Year, dto.StartDate.Value.Month, dto.StartDate.Value.Day);
                         endDate = dto.EndDate.Value.Date.AddDays(1).AddTicks(-1);
                         (previousStartDate, previousEndDate) = _analyticsSharedRepo.GetPreviousPeriod(startDate, endDate);
 
