@@ -289,7 +289,7 @@ namespace obnora.Repositories.Dashboard
 
             if (existingPipelineId != Guid.Empty)
             {
-                query = query.Where(x => x.Id == existingPipelineId);
+                query = query.Where(x => x.PipelineTeams.Any(t => t.TeamId == existingPipelineId) || x.PipelineUsers.Any(u => u.UserId == existingPipelineId));
             }
 
             if (visibility.ToString() == "Created")
