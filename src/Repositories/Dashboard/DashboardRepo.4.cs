@@ -52,12 +52,12 @@ namespace obnora.Repositories.Dashboard
 
             var result = query
                 .GroupBy(d => d.CreatedAt.Date)
+                .OrderByDescending(g => g.Key)
                 .Select(g => new DealsWithPipelinesDto
                 {
                     CreatedDate = g.Key.ToString("dddd dd"),
                     NoOfDeals = g.Count()
                 })
-                .OrderByDescending(r => r.CreatedDate)
                 .Skip((PageNumber - 1) * PageSize)
                 .Take(PageSize)
                 .ToList();
@@ -94,12 +94,12 @@ namespace obnora.Repositories.Dashboard
 
             var result = query
                 .GroupBy(d => d.CreatedAt.Date)
+                .OrderByDescending(g => g.Key)
                 .Select(g => new DashboardKpiResponseDto
                 {
                     Label = g.Key.ToString("dddd dd"),
                     Value = g.Count()
                 })
-                .OrderByDescending(r => r.Label)
                 .Skip((PageNumber - 1) * PageSize)
                 .Take(PageSize)
                 .ToList();
@@ -125,13 +125,13 @@ namespace obnora.Repositories.Dashboard
                                 ? child.PipelineTeams.Any(ct => userTeamIds!.Contains(ct.TeamId))
                                 : child.PipelineUsers.Any(cu => cu.UserId == authUserId)))
                         ||
-                        (p.ParentId == null && !p.Children.Any() && visibility == RoleEnums.VisibilityLevel.Team
-                            ? p.PipelineTeams.Any(pt => userTeamIds!.Contains(pt.TeamId))
-                            : p.PipelineUsers.Any(pu => pu.UserId == authUserId))
-                        ||
-                        (p.ParentId != null && visibility == RoleEnums.VisibilityLevel.Team
+                        (p.ParentId == null && !p.Children.Any() && (visibility == RoleEnums.VisibilityLevel.Team
                             ? p.PipelineTeams.Any(pt => userTeamIds!.Contains(pt.TeamId))
                             : p.PipelineUsers.Any(pu => pu.UserId == authUserId)))
+                        ||
+                        (p.ParentId == null && p.Children.Any() && (visibility == RoleEnums.VisibilityLevel.Team
+                            ? p.PipelineTeams.Any(pt => userTeamIds!.Contains(pt.TeamId))
+                            : p.PipelineUsers.Any(pu => pu.UserId == authUserId))))
                     .Include(p => p.Children)
                         .ThenInclude(c => c.PipelineTeams)
                     .Include(p => p.Children)
@@ -145,8 +145,9 @@ namespace obnora.Repositories.Dashboard
             {
                 pipelines = await appDbContext.Pipelines
                     .Where(p =>
-                        p.ParentId == null ||
-                        (p.ParentId != null && p.PipelineTeams.Any(pt => userTeamIds!.Contains(pt.TeamId))))
+                        p.ParentId == null &&
+                        (p.PipelineTeams.Any(pt => userTeamIds!.Contains(pt.TeamId)) ||
+                         p.Children.Any(c => c.PipelineTeams.Any(ct => userTeamIds!.Contains(ct.TeamId)))))
                     .Include(p => p.Children)
                         .ThenInclude(c => c.PipelineTeams)
                     .Include(p => p.PipelineTeams)
@@ -180,7 +181,14 @@ namespace obnora.Repositories.Dashboard
                     PipelineId = b.Pipeline.Id,
                     BoardId = b.Id,
                     Label = b.Name,
-                    Value = b.Deals.Count(d => d.Board.Id == b.Id)
+                    Value = b.Deals.Count(d =>
+                        (TimeRange.IsWithinDateRange(d.CreatedAt, startDate, endDate) ||
+                         TimeRange.IsWithinDateRange(d.UpdatedAt, startDate, endDate)) &&
+                        (visibility == RoleEnums.VisibilityLevel.Global || visibility == RoleEnums.VisibilityLevel.Self
+                                ? d.DealUsers.Any(du => du.UserId == authUserId)
+                                : d.DealTeams.Any(dt => userTeamIds!.Contains(dt.TeamId))
+                                ||
+                                d.DealUsers.Any(du => du.UserId == authUserId)))
                 })
                 .ToList();
 
