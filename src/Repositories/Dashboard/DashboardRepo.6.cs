@@ -42,6 +42,10 @@ public partial class DashboardRepo : IDashboardRepo
             {
                 filteredPipelines = filteredPipelines.Where(p => p.PipelineTeams.Any(pt => pt.TeamId == userteamGuid) || p.Children.Any(c => c.PipelineTeams.Any(pt => pt.TeamId == userteamGuid))).ToList();
             }
+            if (visibility == VisibilityLevel.Team)
+            {
+                filteredPipelines = filteredPipelines.Where(p => p.PipelineTeams.Any(pt => teamIds.Any(t => t == pt.TeamId)) || p.Children.Any(c => c.PipelineTeams.Any(pt => teamIds.Any(t => t == pt.TeamId)))).ToList();
+            }
             var pipelineDtos = filteredPipelines.Select(p => new
                 {
                     Id = p.PipelineId,
