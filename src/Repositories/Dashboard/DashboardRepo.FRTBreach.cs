@@ -60,12 +60,12 @@ namespace obnora.Repositories.Dashboard
               PreviousValue = resolutionBreachedCount
             }];
 
-            return (frtResponseTime, frtResponseBreached);
+            return (frtResponseBreached, frtResponseTime);
         }
 
         static DateTime FirstResponseTimeframeAt(Deal deal) => deal.FirstResponse?.UpdatedAt != null
         ? DateTime.SpecifyKind(deal.FirstResponse.UpdatedAt, DateTimeKind.Utc)
-        : DateTime.SpecifyKind(deal.SupportSlaPolicy?.FirstResponseTimeframeRoGroups != null
+        : DateTime.SpecifyKind(deal.SupportSlaPolicy?.FirstResponseTimeframeRoGroups?.Any() == true
         ? deal.SupportSlaPolicy.FirstResponseTimeframeRoGroups
         .OrderBy(u => u.FixedHours)
         .Select(u => deal.CreatedAt.AddMinutes(u.FixedHours))
