@@ -30,14 +30,14 @@ namespace obnora.Repositories.Dashboard
                 = TimeRange.GetTimeRange(DateTime.Now, rangeType);
 
             var resolutionCount = deals.Count(d =>
+            d.FirstResponse != null && d.FirstResponse.IsResponseBreached == true &&
             PassedFirstResponseAt(d) >= currentStartDate &&
-            PassedFirstResponseAt(d) <= currentEndDate &&
-            d.FirstResponse != null && d.FirstResponse.IsResponseBreached == true);
+            PassedFirstResponseAt(d) <= currentEndDate);
 
             var resolutionBreachedCount = deals.Count(d =>
+            d.FirstResponse != null && d.FirstResponse.IsResponseBreached == true &&
             PassedFirstResponseAt(d) >= previousStartDate &&
-            PassedFirstResponseAt(d) <= previousEndDate &&
-            d.FirstResponse != null && d.FirstResponse.IsResponseBreached == true);
+            PassedFirstResponseAt(d) <= previousEndDate);
 
             return new DashboardKPIDetailDto
             {
