@@ -30,14 +30,14 @@ namespace obnora.Repositories.Dashboard
                 = TimeRange.GetTimeRange(DateTime.Now, rangeType);
 
             var responseCount = deals.Count(d =>
+            d.FirstResponse != null && d.FirstResponse.IsResponseBreached == true &&
             FirstResponseAt(d) >= currentStartDate &&
-            FirstResponseAt(d) <= currentEndDate &&
-            d.FirstResponse != null && d.FirstResponse.IsResponseBreached == true);
+            FirstResponseAt(d) <= currentEndDate);
 
             var responseBreachedCount = deals.Count(d =>
+            d.FirstResponse != null && d.FirstResponse.IsResponseBreached == true &&
             FirstResponseAt(d) >= previousStartDate &&
-            FirstResponseAt(d) <= previousEndDate &&
-            d.FirstResponse != null && d.FirstResponse.IsResponseBreached == true);
+            FirstResponseAt(d) <= previousEndDate);
 
             return new DashboardKPIDetailDto
             {
