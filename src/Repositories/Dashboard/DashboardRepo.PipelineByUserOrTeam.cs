@@ -132,7 +132,7 @@ WHERE 1 = 1
             var totalRows = flatPipelines.Count;
 
             var boardsSql = @"
-        SELECT 
+        SELECT DISTINCT
             b.pipeline_id,
             CAST(b.id AS CHAR(36)) AS id,
             b.name
@@ -208,7 +208,7 @@ WHERE 1 = 1
                 .ToList();
 
             var pipelines = await appDbContext.Pipelines
-                .Where(p => p.Id == authUserId)
+                .Where(p => p.OwnerId == authUserId)
                 .Include(p => p.PipelineUsers)
                 .Include(p => p.PipelineTeams)
                 .Include(p => p.Children)
