@@ -60,7 +60,7 @@ namespace obnora.Repositories.Dashboard
 
             List<UserDashboardResolutionTimeResponse> dashboardResolutionTimes = [];
 
-            foreach (var deal in filteredQuery)
+            foreach (var deal in filteredQuery.OrderByDescending(d => d.TicketCreatedAt))
             {
                 var slaTrackingStatus = "";
 
@@ -74,7 +74,7 @@ namespace obnora.Repositories.Dashboard
                     case 0:
                         slaTrackingStatus = "Due today";
                         break;
-                    case < 1:
+                    case > 0:
                         slaTrackingStatus = "On time";
                         break;
                 }
@@ -123,7 +123,7 @@ namespace obnora.Repositories.Dashboard
                 }
             }
 
-            List<UserDashboardResolutionTimeResponse> userDashboardResolutionTimeResponses = dashboardResolutionTimes.OrderByDescending(d => d.CreatedDate)
+            List<UserDashboardResolutionTimeResponse> userDashboardResolutionTimeResponses = dashboardResolutionTimes
               .Skip((PageNumber - 1) * PageSize)
               .Take(PageSize)
               .ToList() ?? [];
