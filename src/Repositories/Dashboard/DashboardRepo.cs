@@ -61,9 +61,9 @@ namespace obnora.Repositories.Dashboard
                         dto.StartDate.Value.Year,
                         dto.StartDate.Value.Month,
                         dto.StartDate.Value.Day,
-                        time.Hour,
-                        time.Minute,
-                        time.Second
+                        0,
+                        0,
+                        0
                     );
                     var customEndDate = dto.EndDate.Value.Date.AddDays(1).AddTicks(-1);
                     startDate = customStartDate;
@@ -98,12 +98,19 @@ namespace obnora.Repositories.Dashboard
                         .Select(ticket => (ticket.TicketClosedAt!.Value - ticket.TicketCreatedAt!.Value).TotalMinutes)
                         .DefaultIfEmpty(0)
                         .Average();
-                    resolutionTime = TimeSpan.FromMinutes(average).ToString(@"hh\:mm\:ss");
+                    var resolutionSpan = TimeSpan.FromMinutes(average);
+                    resolutionTime = $"{(int)resolutionSpan.TotalHours:00}:{resolutionSpan.Minutes:00}:{resolutionSpan.Seconds:00}";
                 }
 
                 var responded = query
                     .Select(query => query.Deal)
-                    .Where(query => query.IsResponded && query.TicketCreatedAt != null)
+                    .Where(query => query.IsResponded && query.TicketCreatedAt != null &&
+                    TimeRange.IsWithinDateRange(
+                        query.CreatedAt,
+                        startDate,
+                        endDate
+                        )
+                    )
                     .ToList();
                 if (responded.Count > 0)
                 {
