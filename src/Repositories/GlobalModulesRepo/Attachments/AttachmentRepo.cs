@@ -43,8 +43,7 @@ namespace obnora.Repositories.GlobalModulesRepo.Attachments
 
                 if (dto.File.Name != attachment.FileName)
                 {
-                    var filePath = $"{_configuration["FilePaths:DealAttachments"]}/{dto.File.FileName}";
-                    await _storageService.DeleteAsync(attachment.FilePath);
+                    var filePath = $"{_configuration["FilePaths:DealAttachments"]}/{Guid.NewGuid()}_{Path.GetFileName(dto.File.FileName)}";
                     dynamic statusUpload = await _storageService.UploadAsync(dto.File, filePath);
                     if (statusUpload.StatusCode != 200)
                     {
@@ -52,6 +51,7 @@ namespace obnora.Repositories.GlobalModulesRepo.Attachments
                         response.Message = "Unable to upload file, please try again later.";
                         return response;
                     }
+                    await _storageService.DeleteAsync(attachment.FilePath);
                     attachment.FilePath = filePath;
                 }
 
