@@ -71,6 +71,13 @@ namespace obnora.Repositories.GlobalModulesRepo.ListRepo
                 var userTimezone = _jwt.ExtractTimezone();
                 var userDateFormat = _jwt.ExtractDateFormat();
                 var userCurrency = _jwt.ExtractCurrency();
+                var parentId = await new ExtractParentId(_context).GetParentIdAsync(_jwt.ExtractUserId());
+                if (!await _context.Contacts.AnyAsync(c => c.Id == contactId && c.UserId == parentId))
+                {
+                    response.StatusCode = 404;
+                    response.Message = "Contact not found.";
+                    return response;
+                }
                 var deals = await _context.Deals.AsNoTracking()
                     .Include(x => x.Board).ThenInclude(x => x.Pipeline)
                     .Include(x => x.User)
@@ -112,6 +119,13 @@ namespace obnora.Repositories.GlobalModulesRepo.ListRepo
                 var filter = new PaginationFilter(paginationFilter.PageNumber, paginationFilter.PageSize);
                 var userTimezone = _jwt.ExtractTimezone();
                 var userDateFormat = _jwt.ExtractDateFormat();
+                var parentId = await new ExtractParentId(_context).GetParentIdAsync(_jwt.ExtractUserId());
+                if (!await _context.Contacts.AnyAsync(c => c.Id == contactId && c.UserId == parentId))
+                {
+                    response.StatusCode = 404;
+                    response.Message = "Contact not found.";
+                    return response;
+                }
                 var activities = await _context.Activities.AsNoTracking()
                     .Include(x => x.User)
                     .Include(x => x.ActivityStatus)
@@ -205,7 +219,7 @@ namespace obnora.Repositories.GlobalModulesRepo.ListRepo
                     _context.ContactUsers.Add(new ContactUser { ContactId = Id, UserId = userId });
                 await _context.SaveChangesAsync();
 
-                await CreatContactLog(authUserId, Id, $"<div><div>Contact updated</div><div style='font-weight: 600;'>{contact.FirstName} {contact.LastName}</div></div>");
+                await CreatContactLog(authUserId, Id, $"<div><div>Contact updated</div><div style='font-weight: 600;'>{System.Net.WebUtility.HtmlEncode(contact.FirstName)} {System.Net.WebUtility.HtmlEncode(contact.LastName)}</div></div>");
                 await transaction.CommitAsync();
                 await _auditLogRepo.CreateAuditLog(authUserId, "Update", "Contact", $"Updated contact: {contact.FirstName} {contact.LastName}", null, "Contact", Id);
 
