@@ -32,7 +32,7 @@ namespace obnora.Repositories.GlobalModulesRepo.ListRepo
                         .Include(x => x.User)
                         .AsNoTracking()
                         .Where(x => x.ContactId == contactId)
-                        .OrderBy(x => x.Notes)
+                        .OrderByDescending(x => x.CreatedAt)
                         .ToListAsync();
 
                 // Convert dates to local time and apply formatting
@@ -88,7 +88,7 @@ namespace obnora.Repositories.GlobalModulesRepo.ListRepo
                     validFilter.PageSize,
                     totalRecords = totalRecords,
                     totalPages = (int)Math.Ceiling((totalRecords) / (double)validFilter.PageSize),
-                    data = pageData.OrderByDescending(x => x.CreatedAt)
+                    data = pageData
                 };
                 return response;
             }
@@ -228,9 +228,9 @@ namespace obnora.Repositories.GlobalModulesRepo.ListRepo
                 await _context.SaveChangesAsync();
 
                 // Add the creator as a contact user when they're not the parent and no teams were given
-                if (authUserId != parentId && !contactDto.teamIds.Any())
+                if (authUserId != parentId && (contactDto.teamIds == null || !contactDto.teamIds.Any()))
                 {
-                    contactDto.userIds.Add(authUserId);
+                    (contactDto.userIds ??= new List<Guid>()).Add(authUserId);
                 }
 
                 //create new contact teams
@@ -267,7 +267,7 @@ namespace obnora.Repositories.GlobalModulesRepo.ListRepo
                 await CreatContactLog(authUserId, newContact.Id,
                 $"<div>" +
                 $"<div>Created new contact</div>" +
-                $"<div style='font-weight: 600;'>{newContact.FirstName} {newContact.LastName}</div>" +
+                $"<div style='font-weight: 600;'>{System.Net.WebUtility.HtmlEncode(newContact.FirstName)} {System.Net.WebUtility.HtmlEncode(newContact.LastName)}</div>" +
                 $"</div>");
 
                 await transaction.CommitAsync();
