@@ -360,7 +360,7 @@ namespace obnora.Repositories.GlobalModulesRepo.ListRepo
                     await CreatOrganizationtLog(
                         authUserId,
                         organization.Id,
-                        $"<div><div>Created new organization</div><div style='font-weight: 600;'>{organization.Name}</div></div>"
+                        $"<div><div>Created new organization</div><div style='font-weight: 600;'>{System.Net.WebUtility.HtmlEncode(organization.Name)}</div></div>"
                     ); 
 
                     await transaction.CommitAsync();
