@@ -123,7 +123,7 @@ namespace obnora.Repositories.GlobalModulesRepo.ListRepo
                     .ToListAsync();
 
                 var dealDetails = contactDeals;
-                var combined = organizationDeals.Concat(dealDetails).ToList();
+                var combined = organizationDeals.Concat(dealDetails).GroupBy(d => d.Id).Select(g => g.First()).ToList();
 
                 var dealCount = combined.GroupBy(d => d.Board.Pipeline)
                            .Select(g => new PipeLineDto
