@@ -461,7 +461,8 @@ public class NoteTemplateRepo :  INoteTemplateRepo
             var parentId = await helper.GetParentIdAsync(authUserId);
 
             var query =  _context.NoteTemplates
-            .Where(nt => nt.UserId == parentId)
+            .Where(nt => (nt.AccessType == NoteTemplateAccessType.Personal && nt.UserId == authUserId)
+            || (nt.AccessType == NoteTemplateAccessType.Shared && nt.UserId == parentId))
             .Select(nt => new { nt.Id, nt.Name, nt.Note });
 
         var noteTemplates =  await query.OrderBy(n => n.Name).ToArrayAsync();
