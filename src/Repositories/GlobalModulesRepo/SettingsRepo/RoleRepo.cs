@@ -276,7 +276,11 @@ namespace obnora.Repositories.GlobalModulesRepo.SettingsRepo
             var response = new ResponseType();
             try
             {
-                var permissions = await _dbContext.Permissions.Include(p => p.Role).Include(p => p.AppModule).Where(p => p.Role.Id == id)
+                var userId = _jwt.ExtractUserId();
+                var extractParentId = new ExtractParentId(_dbContext);
+                var parentId = await extractParentId.GetParentIdAsync(userId);
+
+                var permissions = await _dbContext.Permissions.Include(p => p.Role).Include(p => p.AppModule).Where(p => p.Role.Id == id && p.Role.UserId == parentId)
                     .Select(p => new
                     {
                         permissionId = p.Id,
@@ -553,7 +557,10 @@ namespace obnora.Repositories.GlobalModulesRepo.SettingsRepo
             {
                 var userId = _jwt.ExtractUserId();
 
-                var role = await _dbContext.Roles.FirstOrDefaultAsync(x => x.Id == roleDto.Id);
+                var extractParentId = new ExtractParentId(_dbContext);
+                var parentId = await extractParentId.GetParentIdAsync(userId);
+
+                var role = await _dbContext.Roles.FirstOrDefaultAsync(x => x.Id == roleDto.Id && x.UserId == parentId);
 
                 if (role == null)
                 {
@@ -622,7 +629,11 @@ namespace obnora.Repositories.GlobalModulesRepo.SettingsRepo
             await using var transaction = await _dbContext.Database.BeginTransactionAsync();
             try
             {
-                var role = await _dbContext.Roles.Include(r => r.Permissions).Include(r => r.Users).FirstOrDefaultAsync(r => r.Id == id);
+                var userId = _jwt.ExtractUserId();
+                var extractParentId = new ExtractParentId(_dbContext);
+                var parentId = await extractParentId.GetParentIdAsync(userId);
+
+                var role = await _dbContext.Roles.Include(r => r.Permissions).Include(r => r.Users).FirstOrDefaultAsync(r => r.Id == id && r.UserId == parentId);
                 if (role == null)
                 {
                     response.StatusCode = 404;
