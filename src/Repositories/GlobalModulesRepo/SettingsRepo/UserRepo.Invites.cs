@@ -264,7 +264,7 @@ public partial class UserRepo
         try
         {
             var link = $"{_configuration["Frontend:URL"]}/verify-user?token={_jwt.GenerateAddUserToken(user)}";
-            var html = $"<p>Hello {user.Name},</p><p>You have been invited to obnora. <a href=\"{link}\">Accept the invitation</a> and choose your password.</p>";
+            var html = $"<p>Hello {System.Net.WebUtility.HtmlEncode(user.Name)},</p><p>You have been invited to obnora. <a href=\"{link}\">Accept the invitation</a> and choose your password.</p>";
             return await _mail.SendEmail(user.Email, "You are invited to obnora", html);
         }
         catch (Exception ex)
