@@ -156,7 +156,7 @@ public partial class UserRepo : IUserRepo
             response.Message = "Users fetched successfully.";
             response.Data = new
             {
-                data = paginatedUsers.OrderBy(x => x.UserName), // Paginated users
+                data = paginatedUsers.ToList(), // Paginated users
                 currentPage = filter.PageNumber,
                 pageSize = filter.PageSize,
                 totalRecords,
