@@ -38,7 +38,7 @@ namespace obnora.Repositories.SalesRepo.ActivitiesRepo
                 var authUserId = _jwt.ExtractUserId();
                 var user = await _context.Users.FindAsync(authUserId);
 
-                string filePath = this._configuration["FilePaths:ActivityAttachments"] + "/" + dto.File.FileName;
+                string filePath = this._configuration["FilePaths:ActivityAttachments"] + "/" + Guid.NewGuid().ToString() + "_" + Path.GetFileName(dto.File.FileName);
                 dynamic result = await this._storageService.UploadAsync(dto.File, filePath);
                 if (result.StatusCode != 200)
                 {
@@ -63,7 +63,7 @@ namespace obnora.Repositories.SalesRepo.ActivitiesRepo
                 this._context.Attachments.Add(newAttachment);
                 await this._context.SaveChangesAsync();
 
-                await this._activityLogsRepo.CreateActivityLog(authUserId, newAttachment.ActivityId.Value, $"<div><div>Uploaded an attachment</div><div style='font-weight: 600;'>{newAttachment.FileName}</div></div>");
+                await this._activityLogsRepo.CreateActivityLog(authUserId, newAttachment.ActivityId.Value, $"<div><div>Uploaded an attachment</div><div style='font-weight: 600;'>{System.Net.WebUtility.HtmlEncode(newAttachment.FileName)}</div></div>");
 
                 response.StatusCode = 200;
                 response.Message = "Attachment uploaded successfully.";
@@ -102,9 +102,7 @@ namespace obnora.Repositories.SalesRepo.ActivitiesRepo
 
                 if (dto.File.Name != attachment.FileName)
                 {
-                    string filePath = this._configuration["FilePaths:DealAttachments"] + "/" + dto.File.FileName;
-
-                    await this._storageService.DeleteAsync(attachment.FilePath);
+                    string filePath = this._configuration["FilePaths:DealAttachments"] + "/" + Guid.NewGuid().ToString() + "_" + Path.GetFileName(dto.File.FileName);
 
                     dynamic result = await this._storageService.UploadAsync(dto.File, filePath);
                     if (result.StatusCode != 200)
@@ -113,6 +111,8 @@ namespace obnora.Repositories.SalesRepo.ActivitiesRepo
                         response.Message = "Unable to upload file, please try again later.";
                         return response;
                     }
+
+                    await this._storageService.DeleteAsync(attachment.FilePath);
 
                     attachment.FilePath = filePath;
                 }
@@ -125,7 +125,7 @@ namespace obnora.Repositories.SalesRepo.ActivitiesRepo
                 this._context.Attachments.Update(attachment);
                 await this._context.SaveChangesAsync();
 
-                await this._activityLogsRepo.CreateActivityLog(authUserId, Guid.Parse(dto.ActivityId), $"<div><div>Updated attachment</div><div style='font-weight: 600;'>{dto.File.FileName}</div></div>");
+                await this._activityLogsRepo.CreateActivityLog(authUserId, Guid.Parse(dto.ActivityId), $"<div><div>Updated attachment</div><div style='font-weight: 600;'>{System.Net.WebUtility.HtmlEncode(dto.File.FileName)}</div></div>");
 
                 await transaction.CommitAsync();
 
