@@ -181,7 +181,7 @@ public class ActivityNotesRepo : IActivityNotesRepo
                 pageSize = filter.PageSize,
                 totalRecords = totalRecords,
                 totalPages = (int)Math.Ceiling(totalRecords / (double)filter.PageSize),
-                data = data.OrderByDescending(x => x.CreatedAt),
+                data = data,
             };
             return response;
         }
