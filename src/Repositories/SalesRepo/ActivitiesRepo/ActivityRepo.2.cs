@@ -10,6 +10,7 @@ using obnora.Utils.ResponseTypes;
 using obnora.Utils.TokenClaims;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Storage;
+using System.Net;
 
 namespace obnora.Repositories.SalesRepo.ActivitiesRepo
 {
@@ -28,18 +29,24 @@ namespace obnora.Repositories.SalesRepo.ActivitiesRepo
             var timeformat = _jwtToken.ExtractTimeFormat();
 
             activitiesQuery.ToList().ForEach(x => x.Date = _timezoneHelper.ConvertToLocalTime(x.Date, userTimezone));
-            var today = DateTime.UtcNow.Date;
+            var today = _timezoneHelper.ConvertToLocalTime(DateTime.UtcNow, userTimezone).Date;
             var yesterday = today.AddDays(-1).Date;
             var tomorrow = today.AddDays(1).Date;
             var startOfWeek = today.AddDays(-(int)today.DayOfWeek);
             var endOfWeek = startOfWeek.AddDays(7).AddSeconds(-1);
+            var yesterdayUtc = _timezoneHelper.ConvertToUtc(yesterday, userTimezone);
+            var todayUtc = _timezoneHelper.ConvertToUtc(today, userTimezone);
+            var tomorrowUtc = _timezoneHelper.ConvertToUtc(tomorrow, userTimezone);
+            var dayAfterTomorrowUtc = _timezoneHelper.ConvertToUtc(tomorrow.AddDays(1), userTimezone);
+            var startOfWeekUtc = _timezoneHelper.ConvertToUtc(startOfWeek, userTimezone);
+            var endOfWeekUtc = _timezoneHelper.ConvertToUtc(startOfWeek.AddDays(7), userTimezone);
             activitiesQuery = filterBy switch
             {
-                ActivityFilter.Yesterday => activitiesQuery.Where(a => a.Date.Date == yesterday),
-                ActivityFilter.Today => activitiesQuery.Where(a => a.Date.Date == today),
-                ActivityFilter.Tomorrow => activitiesQuery.Where(a => a.Date.Date == tomorrow),
-                ActivityFilter.CurrentWeek => activitiesQuery.Where(a => a.Date.Date >= startOfWeek && a.Date.Date <= endOfWeek),
-                ActivityFilter.Overdue => activitiesQuery.Where(a => a.Date.Date < today &&(a.ActivityStatus==null || (a.ActivityStatus.StatusType == ActivityStatusType.Active))),
+                ActivityFilter.Yesterday => activitiesQuery.Where(a => a.Date >= yesterdayUtc && a.Date < todayUtc),
+                ActivityFilter.Today => activitiesQuery.Where(a => a.Date >= todayUtc && a.Date < tomorrowUtc),
+                ActivityFilter.Tomorrow => activitiesQuery.Where(a => a.Date >= tomorrowUtc && a.Date < dayAfterTomorrowUtc),
+                ActivityFilter.CurrentWeek => activitiesQuery.Where(a => a.Date >= startOfWeekUtc && a.Date < endOfWeekUtc),
+                ActivityFilter.Overdue => activitiesQuery.Where(a => a.Date < todayUtc &&(a.ActivityStatus==null || (a.ActivityStatus.StatusType == ActivityStatusType.Active))),
                 _ => activitiesQuery, // No filter
             };
             return activitiesQuery;
@@ -80,13 +87,13 @@ namespace obnora.Repositories.SalesRepo.ActivitiesRepo
                 if (request.userIds?.Any() == true) await AssignActivityToUsers(request.userIds, newActivity.Id);
                 //-----Log----//
                 await _activityLogsRepo.CreateActivityLog(authUserId,newActivity.Id,$"<div style='font-family: Arial, sans-serif;font-size: 14px;'>" +
-                                                                                   $"  <div><span style='font-weight: 500;font-size: 16px;'>{user?.Name} created new activity</span> </div>" +
-                                                                                   $"  <div><span style='color: #666;'>Activity name</span> &nbsp;<span style='font-weight: 500;'>{newActivity.Name}</span></div>" +
+                                                                                   $"  <div><span style='font-weight: 500;font-size: 16px;'>{WebUtility.HtmlEncode(user?.Name)} created new activity</span> </div>" +
+                                                                                   $"  <div><span style='color: #666;'>Activity name</span> &nbsp;<span style='font-weight: 500;'>{WebUtility.HtmlEncode(newActivity.Name)}</span></div>" +
                                                                                    $"</div>");
                 if (request.dealId!=null)
                     await _dealLogRepo.CreatDealLog(authUserId,(Guid)newActivity.DealId, $"<div style='font-family: Arial, sans-serif;font-size: 14px;'>" +
-                                                                                   $"  <div><span style='font-weight: 500;font-size: 16px;'>{user?.Name} created new activity</span></div>" +
-                                                                                   $"  <div><span style='color: #666;'>Activity name</span> &nbsp;<span style='font-weight: 500;'>{newActivity.Name}</span></div>" +
+                                                                                   $"  <div><span style='font-weight: 500;font-size: 16px;'>{WebUtility.HtmlEncode(user?.Name)} created new activity</span></div>" +
+                                                                                   $"  <div><span style='color: #666;'>Activity name</span> &nbsp;<span style='font-weight: 500;'>{WebUtility.HtmlEncode(newActivity.Name)}</span></div>" +
                                                                                    $"</div>");
                 await transaction.CommitAsync();
                 return new ResponseType
@@ -153,11 +160,11 @@ namespace obnora.Repositories.SalesRepo.ActivitiesRepo
                 var updateActivity = await UpdateActivityFields(activityUpdate, activity, userTimezone);
                 if (activityUpdate.userIds != null) await AssignActivityToUsers(activityUpdate.userIds, activity.Id);
                 await _activityLogsRepo.CreateActivityLog(authUserId,activity.Id, $"<div style='font-family: Arial, sans-serif;font-size: 14px;'><span style='font-weight: 500;font-size: 16px;'> " +
-                                                                                $"<div>{authUser?.Name} updated the activity</div></span>&nbsp;<div><span style='color: #666;'>Activity name</span> &nbsp;<span style='font-weight: 500;'>{activity.Name}</span></div>" +
+                                                                                $"<div>{WebUtility.HtmlEncode(authUser?.Name)} updated the activity</div></span>&nbsp;<div><span style='color: #666;'>Activity name</span> &nbsp;<span style='font-weight: 500;'>{WebUtility.HtmlEncode(activity.Name)}</span></div>" +
                                                                                 $" </div>");
                 if (updateActivity.DealId != null)
                     await _dealLogRepo.CreatDealLog(authUserId,(Guid)updateActivity.DealId,$"<div style='font-family: Arial, sans-serif;font-size: 14px;'><span style='font-weight: 500;font-size: 16px;'> " +
-                                                                                $"<div>{authUser?.Name} updated the activity</div></span>&nbsp;<div><span style='color: #666;'>Activity name</span> &nbsp;<span style='font-weight: 500;'>{activity.Name}</span></div>" +
+                                                                                $"<div>{WebUtility.HtmlEncode(authUser?.Name)} updated the activity</div></span>&nbsp;<div><span style='color: #666;'>Activity name</span> &nbsp;<span style='font-weight: 500;'>{WebUtility.HtmlEncode(activity.Name)}</span></div>" +
                                                                                 $" </div>");
             await transaction.CommitAsync();
             response.StatusCode = 200;
