@@ -36,13 +36,10 @@ namespace obnora.Repositories.SalesRepo.ConfigRepo
             Models.User user = await _httpHelpers.GetUser().ConfigureAwait(false);
             IQueryable<GetSaleCustomFieldResponseDto> schools = _context.SalesCustomFields.AsNoTracking().Where(a => a.OrganizationId == user.OrganizationId && a.IsActive == true && !a.IsDeleted
             
+            && (!startDate.HasValue || !endDate.HasValue || (a.CreatedOn >= startDate && a.CreatedOn <= endDate))
             && CommonConstants.SalesModules.Contains(a.Module)).Select(a => new GetSaleCustomFieldResponseDto(a.Id, a.DisplayName, a.FieldDataType, a.TableColumn, a.Module, a.FixedField, a.Required, a.SortPosition, a.Searchable, a.ShowListing,
                 Options: _context.SalesCustomFieldOptions.AsNoTracking().Where(b => b.FieldId == a.Id).Select(b => new GetSalesCustomFieldOptionResDto(b.SortOrder, b.Value, b.IsActive)).OrderBy(b => b.SortOrder).ToList()
                 ));
-            if (startDate.HasValue && endDate.HasValue)
-            {
-                schools = schools.Where(a => a.CreatedOn >= startDate && a.CreatedOn <= endDate);
-            }
             int count = await schools.CountAsync();
             IQueryable<GetSaleCustomFieldResponseDto>? paginatedPost = schools.Skip((pageNumber - 1) * pageSize)
                                                   .Take(pageSize);
