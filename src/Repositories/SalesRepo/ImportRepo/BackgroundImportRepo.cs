@@ -279,7 +279,7 @@ namespace obnora.Repositories.SalesRepo.ImportRepo
                 var parentId = await c.GetParentIdAsync(authUserId);
 
                 var newRequestedFile = new DealRecord();
-                var filePath = $"{_configuration["FilePaths:DealFilesPath"]}/{request.DealFile.FileName}";
+                var filePath = $"{_configuration["FilePaths:DealFilesPath"]}/{Guid.NewGuid()}_{request.DealFile.FileName}";
                 dynamic storageResult = await _storageService.UploadAsync(request.DealFile, filePath);
 
                 var extension = Path.GetExtension(request.DealFile.FileName);
@@ -399,7 +399,7 @@ namespace obnora.Repositories.SalesRepo.ImportRepo
                 var parentId = await c.GetParentIdAsync(authUserId);
 
                 var newOrgRecord = new OrganizationRecord();
-                var filePath = $"{_configuration["FilePaths:OrganizationFilesPath"]}/{request.OrganizationFile.FileName}";
+                var filePath = $"{_configuration["FilePaths:OrganizationFilesPath"]}/{Guid.NewGuid()}_{request.OrganizationFile.FileName}";
                 dynamic storageResult = await _storageService.UploadAsync(request.OrganizationFile, filePath);
 
                 var extension = Path.GetExtension(request.OrganizationFile.FileName);
@@ -470,7 +470,7 @@ namespace obnora.Repositories.SalesRepo.ImportRepo
                 var parentId = await c.GetParentIdAsync(authUserId);
 
                 var newContactRecord = new ContactRecord();
-                var filePath = $"{_configuration["FilePaths:ContactFilesPath"]}/{request.ContactFile.FileName}";
+                var filePath = $"{_configuration["FilePaths:ContactFilesPath"]}/{Guid.NewGuid()}_{request.ContactFile.FileName}";
                 dynamic storageResult = await _storageService.UploadAsync(request.ContactFile, filePath);
 
                 var extension = Path.GetExtension(request.ContactFile.FileName);
@@ -545,7 +545,7 @@ namespace obnora.Repositories.SalesRepo.ImportRepo
                 var parentId = await c.GetParentIdAsync(authUserId);
 
                 var newActivityRecord = new ActivityRecord();
-                var filePath = $"{_configuration["FilePaths:ActivityFilesPath"]}/{request.ActivityFile.FileName}";
+                var filePath = $"{_configuration["FilePaths:ActivityFilesPath"]}/{Guid.NewGuid()}_{request.ActivityFile.FileName}";
                 dynamic storageResult = await _storageService.UploadAsync(request.ActivityFile, filePath);
 
                 var extension = Path.GetExtension(request.ActivityFile.FileName);
@@ -627,7 +627,7 @@ namespace obnora.Repositories.SalesRepo.ImportRepo
                 var parentId = await c.GetParentIdAsync(authUserId);
 
                 var newPipelineRecord = new PipelineRecord();
-                var filePath = $"{_configuration["FilePaths:PipelineFilesPath"]}/{request.PipelineFile.FileName}";
+                var filePath = $"{_configuration["FilePaths:PipelineFilesPath"]}/{Guid.NewGuid()}_{request.PipelineFile.FileName}";
                 dynamic storageResult = await _storageService.UploadAsync(request.PipelineFile, filePath);
 
                 var extension = Path.GetExtension(request.PipelineFile.FileName);
