@@ -260,7 +260,7 @@ public class DirectImportRepo : IImportPipelineRepo
             var parentId = await new ExtractParentId(_dbContext).GetParentIdAsync(authUserId);
 
             DealRecord newRequestedFile = new DealRecord();
-            var filePath = _configuration["FilePaths:DealFilesPath"] + "/" + request.DealFile.FileName;
+            var filePath = _configuration["FilePaths:DealFilesPath"] + "/" + Guid.NewGuid() + Path.GetExtension(request.DealFile.FileName);
             var storedFile = await _storageService.UploadAsync(request.DealFile, filePath);
             dynamic data = storedFile;
             var ext = Path.GetExtension(request.DealFile.FileName);
@@ -371,7 +371,7 @@ public class DirectImportRepo : IImportPipelineRepo
             var parentId = await new ExtractParentId(_dbContext).GetParentIdAsync(authUserId);
 
             OrganizationRecord newOrgRecord = new OrganizationRecord();
-            var filePath = _configuration["FilePaths:OrganizationFilesPath"] + "/" + request.OrganizationFile.FileName;
+            var filePath = _configuration["FilePaths:OrganizationFilesPath"] + "/" + Guid.NewGuid() + Path.GetExtension(request.OrganizationFile.FileName);
             var storedFile = await _storageService.UploadAsync(request.OrganizationFile, filePath);
             dynamic data = storedFile;
 
@@ -438,7 +438,7 @@ public class DirectImportRepo : IImportPipelineRepo
             var parentId = await new ExtractParentId(_dbContext).GetParentIdAsync(authUserId);
 
             ContactRecord newContactRecord = new ContactRecord();
-            var filePath = _configuration["FilePaths:ContactFilesPath"] + "/" + request.ContactFile.FileName;
+            var filePath = _configuration["FilePaths:ContactFilesPath"] + "/" + Guid.NewGuid() + Path.GetExtension(request.ContactFile.FileName);
             var storedFile = await _storageService.UploadAsync(request.ContactFile, filePath);
             dynamic data = storedFile;
 
@@ -510,7 +510,7 @@ public class DirectImportRepo : IImportPipelineRepo
             var parentId = await new ExtractParentId(_dbContext).GetParentIdAsync(authUserId);
 
             ActivityRecord newActivityRecord = new ActivityRecord();
-            var filePath = _configuration["FilePaths:ActivityFilesPath"] + "/" + request.ActivityFile.FileName;
+            var filePath = _configuration["FilePaths:ActivityFilesPath"] + "/" + Guid.NewGuid() + Path.GetExtension(request.ActivityFile.FileName);
             var storedFile = await _storageService.UploadAsync(request.ActivityFile, filePath);
             dynamic data = storedFile;
 
@@ -590,7 +590,7 @@ public class DirectImportRepo : IImportPipelineRepo
             var parentId = await new ExtractParentId(_dbContext).GetParentIdAsync(authUserId);
 
             PipelineRecord newPipelineRecord = new PipelineRecord();
-            var filePath = _configuration["FilePaths:PipelineFilesPath"] + "/" + request.PipelineFile.FileName;
+            var filePath = _configuration["FilePaths:PipelineFilesPath"] + "/" + Guid.NewGuid() + Path.GetExtension(request.PipelineFile.FileName);
             var storedFile = await _storageService.UploadAsync(request.PipelineFile, filePath);
             dynamic data = storedFile;
 
