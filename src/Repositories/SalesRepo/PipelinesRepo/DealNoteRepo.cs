@@ -48,7 +48,8 @@ namespace obnora.Repositories.SalesRepo.PipelinesRepo
         {
             try
             {
-                var note = await context.Notes.FirstOrDefaultAsync(n => n.Id == Id && n.DealId != null);
+                var userId = jwt.ExtractUserId();
+                var note = await context.Notes.FirstOrDefaultAsync(n => n.Id == Id && n.DealId != null && n.UserId == userId);
                 if (note == null) return new ResponseType { StatusCode = 404, Message = "Note not found." };
                 note.Notes = dto.Note;
                 note.UpdatedAt = DateTime.UtcNow;
@@ -63,7 +64,8 @@ namespace obnora.Repositories.SalesRepo.PipelinesRepo
         {
             try
             {
-                var note = await context.Notes.FirstOrDefaultAsync(n => n.Id == Id && n.DealId != null);
+                var userId = jwt.ExtractUserId();
+                var note = await context.Notes.FirstOrDefaultAsync(n => n.Id == Id && n.DealId != null && n.UserId == userId);
                 if (note == null) return new ResponseType { StatusCode = 404, Message = "Note not found." };
                 context.Notes.Remove(note);
                 await context.SaveChangesAsync();
