@@ -85,7 +85,8 @@ namespace obnora.Repositories.SalesRepo.PipelinesRepo
         {
             try
             {
-                var deals = await context.Deals.Where(x => x.Id == productId || x.ProductId == productId).Where(x => x.ProductId != null).ToListAsync();
+                var parentId = await ParentId();
+                var deals = await context.Deals.Where(x => x.Id == productId || x.ProductId == productId).Where(x => x.ProductId != null && x.Product!.UserId == parentId).ToListAsync();
                 if (!deals.Any()) return new ResponseType { StatusCode = 404, Message = "Product not found in a deal." };
                 foreach (var deal in deals) deal.ProductId = null;
                 await context.SaveChangesAsync();
@@ -98,7 +99,8 @@ namespace obnora.Repositories.SalesRepo.PipelinesRepo
         {
             try
             {
-                var page = await context.Deals.Where(x => x.Id == dealId && x.ProductId != null && (string.IsNullOrEmpty(search) || x.Product!.Name!.ToLower().Contains(search.ToLower())))
+                var parentId = await ParentId();
+                var page = await context.Deals.Where(x => x.Id == dealId && x.ProductId != null && x.Product!.UserId == parentId && (string.IsNullOrEmpty(search) || x.Product!.Name!.ToLower().Contains(search.ToLower())))
                     .Select(x => new { x.Product!.Id, x.Product.Name, x.Product.Code, x.Product.Price, dealAmount = x.Amount })
                     .ToPageAsync(paginationFilter.PageSize, paginationFilter.PageNumber);
                 return new ResponseType { StatusCode = 200, Message = "Products fetched successfully!", Data = page };
