@@ -78,8 +78,11 @@ namespace obnora.Repositories.SalesRepo.PipelinesRepo
         }
 
         private async Task<Guid> ParentIdAsync() => await new ExtractParentId(_context).GetParentIdAsync(_jwt.ExtractUserId());
-        private Task<Deal?> TicketAsync(string? ticketId) =>
-            _context.Deals.FirstOrDefaultAsync(d => (d.Id.ToString() == ticketId || d.TicketId == ticketId) && !d.IsDeleted);
+        private async Task<Deal?> TicketAsync(string? ticketId)
+        {
+            var parentId = await ParentIdAsync();
+            return await _context.Deals.FirstOrDefaultAsync(d => (d.Id.ToString() == ticketId || d.TicketId == ticketId) && !d.IsDeleted && d.Board.Pipeline!.UserId == parentId);
+        }
         private static ResponseType Fail500(Exception ex) => new() { StatusCode = 500, Message = ex.InnerException?.Message ?? ex.Message };
 
         // The account's contacts (of the given organization, when one is named) to pick for a ticket.
@@ -116,7 +119,8 @@ namespace obnora.Repositories.SalesRepo.PipelinesRepo
             {
                 var deal = await TicketAsync(dto.TicketId.ToString());
                 if (deal == null) return new ResponseType { StatusCode = 404, Message = "Ticket not found." };
-                if (!Guid.TryParse(dto.ContactId, out var contactId) || !await _context.Contacts.AnyAsync(c => c.Id == contactId && !c.IsDeleted))
+                var parentId = await ParentIdAsync();
+                if (!Guid.TryParse(dto.ContactId, out var contactId) || !await _context.Contacts.AnyAsync(c => c.Id == contactId && !c.IsDeleted && c.UserId == parentId))
                     return new ResponseType { StatusCode = 404, Message = "Contact not found." };
                 deal.ContactId = contactId;
                 if (!await _context.ContactDeals.AnyAsync(cd => cd.DealId == deal.Id && cd.ContactId == contactId))
@@ -134,7 +138,8 @@ namespace obnora.Repositories.SalesRepo.PipelinesRepo
             {
                 var deal = await TicketAsync(dto.TicketId.ToString());
                 if (deal == null) return new ResponseType { StatusCode = 404, Message = "Ticket not found." };
-                if (!Guid.TryParse(dto.OrganizationId, out var orgId) || !await _context.Organizations.AnyAsync(o => o.Id == orgId && !o.IsDeleted))
+                var parentId = await ParentIdAsync();
+                if (!Guid.TryParse(dto.OrganizationId, out var orgId) || !await _context.Organizations.AnyAsync(o => o.Id == orgId && !o.IsDeleted && o.UserId == parentId))
                     return new ResponseType { StatusCode = 404, Message = "Organization not found." };
                 deal.OrganizationId = orgId;
                 await _context.SaveChangesAsync();
@@ -148,8 +153,9 @@ namespace obnora.Repositories.SalesRepo.PipelinesRepo
         {
             try
             {
+                var parentId = await ParentIdAsync();
                 var deals = await _context.Deals.Include(d => d.Board).ThenInclude(b => b.Pipeline)
-                    .Where(d => d.Board.PipelineId == pipelineId && !d.IsDeleted).OrderBy(d => d.Board.Index).ThenBy(d => d.Index).ToListAsync();
+                    .Where(d => d.Board.PipelineId == pipelineId && !d.IsDeleted && d.Board.Pipeline!.UserId == parentId).OrderBy(d => d.Board.Index).ThenBy(d => d.Index).ToListAsync();
                 var data = deals.Select(d => new GetDealResponseDto
                 {
                     Id = d.Id, TicketId = d.TicketId, Name = d.Name, PipelineName = d.Board.Pipeline?.Name, BoardId = d.BoardId, Status = d.Board.Name,
