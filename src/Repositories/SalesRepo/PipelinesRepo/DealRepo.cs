@@ -141,6 +141,8 @@ public partial class DealRepo : IDealRepo
                         {
                         };
 
+                        try
+                        {
                         var replyDraftMessage = await client.Me.Messages[deal.LinkedMessageId].CreateReplyAll.PostAsync(createReplyAllRequestBody);
                         var draft = await client.Me.Messages[replyDraftMessage?.Id].GetAsync();
                         if (draft is not null && draft.IsDraft == true)
@@ -159,6 +161,12 @@ public partial class DealRepo : IDealRepo
                         else
                         {
                             _logger.LogWarning("Draft message was already sent after CreateReplyAll - skipping Send.PostAsync to avoid duplicate");
+                        }
+                        }
+                        catch (Exception mailEx)
+                        {
+                            autoReplySent = false;
+                            _logger.LogWarning(mailEx, "Closed auto reply could not be sent");
                         }
                     }
                 }
