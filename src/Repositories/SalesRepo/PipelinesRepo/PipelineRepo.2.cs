@@ -112,7 +112,7 @@ namespace obnora.Repositories.SalesRepo.PipelinesRepo
 
                 Guid pipelineId = pipeline.Id;
 
-                if (pipelineDto.ParentPipelineId != null && getAllDeals.Count > 0)
+                if (pipelineDto.ParentPipelineId != null && msg != null)
                 {
                     foreach (var board in msg!.Boards)
                     {
@@ -177,16 +177,16 @@ namespace obnora.Repositories.SalesRepo.PipelinesRepo
                 if (userId != parentId)
                 {
                     // only add the current user if there are no teams attached
-                    if (pipelineDto.TeamIds!.Any() == false)
-                        pipelineDto.UserIds!.Add(userId);
+                    if (pipelineDto.TeamIds == null || pipelineDto.TeamIds.Any() == false)
+                        (pipelineDto.UserIds ??= new List<Guid>()).Add(userId);
                 }
 
 
                 // Assign the pipeline to the team
-                if (pipelineDto.TeamIds!.Any())
+                if (pipelineDto.TeamIds?.Any() == true)
                     await AssignPipelineToTeams(pipelineDto.TeamIds!, pipeline);
 
-                if (pipelineDto.UserIds!.Any())
+                if (pipelineDto.UserIds?.Any() == true)
                     await AssignPipelineToUsers(pipelineDto.UserIds!, pipeline);
 
                 response.StatusCode = 200;
