@@ -168,7 +168,9 @@ namespace obnora.Repositories.SalesRepo.PipelinesRepo
         {
             try
             {
-                var board = await _context.Boards.Include(b => b.Deals).FirstOrDefaultAsync(b => b.Id == dto.deleteBoardId && !b.IsDeleted);
+                var parentId = await ParentIdAsync();
+                var board = await _context.Boards.Include(b => b.Deals).FirstOrDefaultAsync(b => b.Id == dto.deleteBoardId && !b.IsDeleted &&
+                    _context.Pipelines.Any(p => p.Id == b.PipelineId && p.UserId == parentId));
                 if (board == null) return new ResponseType { StatusCode = 404, Message = "board not found." };
                 if (board.Deals!.Any(d => !d.IsDeleted))
                 {
