@@ -8,6 +8,7 @@ using obnora.Utils.Helper;
 using obnora.Utils.Helper.TimezoneHelpers;
 using obnora.Utils.ResponseTypes;
 using Microsoft.EntityFrameworkCore;
+using System.Net;
 
 namespace obnora.Repositories.SalesRepo.ProductsRepo
 {
@@ -37,7 +38,7 @@ namespace obnora.Repositories.SalesRepo.ProductsRepo
         {
             var (userId, _) = await Account();
             var user = await context.Users.FindAsync(userId);
-            await productLogsRepo.CreateProductLog(userId, productId, $"<div><div>{user?.Name} {text}</div></div>");
+            await productLogsRepo.CreateProductLog(userId, productId, $"<div><div>{WebUtility.HtmlEncode(user?.Name)} {WebUtility.HtmlEncode(text)}</div></div>");
         }
 
         // The account's custom product fields: required ones must have a value.
@@ -294,7 +295,7 @@ namespace obnora.Repositories.SalesRepo.ProductsRepo
                 var product = await FindProduct(Guid.Parse(dto.ProductId!));
                 if (product == null) return new ResponseType { StatusCode = 404, Message = "No product found!" };
                 var (userId, _) = await Account();
-                string filePath = configuration["FilePaths:ProductAttachments"] + "/" + product.Id + "/" + dto.File!.FileName;
+                string filePath = configuration["FilePaths:ProductAttachments"] + "/" + product.Id + "/" + Guid.NewGuid() + "_" + Path.GetFileName(dto.File!.FileName);
                 dynamic result = await storageService.UploadAsync(dto.File, filePath);
                 if (result.StatusCode != 200) return new ResponseType { StatusCode = 409, Message = "Unable to upload file, please try again later." };
                 context.Attachments.Add(new Attachment
@@ -316,6 +317,7 @@ namespace obnora.Repositories.SalesRepo.ProductsRepo
         {
             try
             {
+                if (await FindProduct(productId) == null) return new ResponseType { StatusCode = 404, Message = "No product found!" };
                 var data = await context.Attachments.Include(x => x.User).Where(x => x.ProductId == productId).AsNoTracking().ToListAsync();
                 data.ConvertDatesToLocalTime(timezoneHelper, httpContextAccessor.ExtractTimezone(), httpContextAccessor.ExtractDateFormat(), httpContextAccessor.ExtractTimeFormat());
                 var result = data.Where(c => string.IsNullOrEmpty(search) || (c.FileName ?? "").Contains(search, StringComparison.OrdinalIgnoreCase) || (c.Description ?? "").Contains(search, StringComparison.OrdinalIgnoreCase))
