@@ -48,7 +48,7 @@ namespace obnora.Repositories.SalesRepo.ActivitiesRepo
 
                 dbContext.ActivityTasks.Add(newTask);
                 await dbContext.SaveChangesAsync();
-                await _activityLogsRepo.CreateActivityLog(authUserId, newTask.ActivityId.Value, $"<div><div>Created new task</div><div style='font-weight: 600;'>{newTask.Name}</div></div>");
+                await _activityLogsRepo.CreateActivityLog(authUserId, newTask.ActivityId.Value, $"<div><div>Created new task</div><div style='font-weight: 600;'>{System.Net.WebUtility.HtmlEncode(newTask.Name)}</div></div>");
                 return new ResponseType { StatusCode = StatusCodes.Status200OK, Message = $"Activity Task created successfully" };
             }
             catch (Exception ex)
@@ -70,7 +70,7 @@ namespace obnora.Repositories.SalesRepo.ActivitiesRepo
                 }
                 dbContext.ActivityTasks.Remove(task);
                 await dbContext.SaveChangesAsync();
-                await _activityLogsRepo.CreateActivityLog(authUserId, task.ActivityId.Value, $"<div><div>Deleted task</div><div style='font-weight: 600;'>{task.Name}</div></div>");
+                await _activityLogsRepo.CreateActivityLog(authUserId, task.ActivityId.Value, $"<div><div>Deleted task</div><div style='font-weight: 600;'>{System.Net.WebUtility.HtmlEncode(task.Name)}</div></div>");
                 return new ResponseType { StatusCode = StatusCodes.Status200OK, Message = $"Activity Task deleted successfully" };
             }
             catch (Exception ex)
@@ -160,7 +160,7 @@ namespace obnora.Repositories.SalesRepo.ActivitiesRepo
                 task.UpdatedAt = DateTime.UtcNow;
                 dbContext.ActivityTasks.Update(task);
                 await dbContext.SaveChangesAsync();
-                await _activityLogsRepo.CreateActivityLog(authUserId, task.ActivityId.Value, $"<div><div>Updated task </div><div style='font-weight: 600;'>{task.Name}</div></div>");
+                await _activityLogsRepo.CreateActivityLog(authUserId, task.ActivityId.Value, $"<div><div>Updated task </div><div style='font-weight: 600;'>{System.Net.WebUtility.HtmlEncode(task.Name)}</div></div>");
                 return new ResponseType
                 {
                     StatusCode = StatusCodes.Status200OK,
