@@ -35,7 +35,7 @@ namespace obnora.Repositories.Analytics.ModuleAnalytics
 
             if (parentId == authUserId || visibilityLevel == VisibilityLevel.All)
             {
-                deals = deals.Where(d => d.UserId == authUserId).ToList();
+                deals = deals.Where(d => d.UserId == parentId).ToList();
             }
             else if (visibilityLevel == VisibilityLevel.Team)
             {
@@ -71,7 +71,7 @@ namespace obnora.Repositories.Analytics.ModuleAnalytics
             var dealsData = new DealsActivitesCountDto
             {
                 TotalDeals = deals.Count(),
-                Revenue = deals.Where(od => od.Board.Name == "Won").Sum(d => (double)d.Amount!),
+                Revenue = deals.Where(od => od.Board.Name == "Won").Sum(d => (double)(d.Amount ?? 0)),
                 WonDeals = deals.Count(wd => wd.Board.Name == "Won"),
                 LostDeals = deals.Count(ld => ld.Board.Name == "Loss"),
                 TotalActivities = deals.Sum(d => d.Activities.Count()),
