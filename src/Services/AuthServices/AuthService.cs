@@ -50,7 +50,12 @@ namespace obnora.Services.AuthServices
                     .Replace("{{name}}", user.Name)
                     .Replace("{{URL}}", $"{_configuration["Frontend:URL"]}/verify-account?token={token}");
 
-                await _mail.SendEmail(user.Email, "Verify your email for CRM", html);
+                if (!await _mail.SendEmail(user.Email, "Verify your email for CRM", html))
+                {
+                    response.StatusCode = StatusCodes.Status500InternalServerError;
+                    response.Message = "Your account was created, but the verification email could not be sent.";
+                    return response;
+                }
 
                 response.Message = "User registered successfully! Please check your email to verify your account.";
                 return response;
