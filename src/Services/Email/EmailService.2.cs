@@ -331,10 +331,18 @@ public partial class EmailService
                             }
                             else
                             {
+                                response.StatusCode = 400;
                                 response.Message = "Folder not recognized.";
+                                return response;
                             }
                             break;
                     }
+                }
+                else
+                {
+                    response.StatusCode = 400;
+                    response.Message = "Email server not supported.";
+                    return response;
                 }
 
                 if (responseObj == null)
@@ -342,6 +350,11 @@ public partial class EmailService
                     response.StatusCode = 200;
                     response.Message = "No Emails found.";
                     return response;
+                }
+
+                if (responseObj.StatusCode != 200)
+                {
+                    return responseObj;
                 }
 
                 response.StatusCode = 200;
