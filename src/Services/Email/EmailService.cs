@@ -145,7 +145,7 @@ public partial class EmailService
         try
         {
             var email = await _context.Emails.Where(e => e.Id == EmailId).FirstOrDefaultAsync();
-            if (email == null)
+            if (email == null || !await CanAccessEmail(email.Id))
             {
                 response.StatusCode = 200;
                 response.Message = "No email configurations found for the user.";
@@ -264,7 +264,7 @@ public partial class EmailService
         {
             var userId = _jwtToken.ExtractUserId();
             var email = await _context.Emails.FirstOrDefaultAsync(e => e.Id == sendEmails.EmailId);
-            if (email == null)
+            if (email == null || !await CanAccessEmail(email.Id))
             {
                 _logger.LogError("No email configurations found for the user.");
                 throw new InvalidOperationException("No email configurations found for the user");
@@ -301,5 +301,33 @@ public partial class EmailService
             response.Message = ex.InnerException?.Message ?? ex.Message;
             return response;
         }
+    }
+
+    private async Task<bool> CanAccessEmail(Guid emailId)
+    {
+        var authUserId = _jwtToken.ExtractUserId();
+        var parentId = await new ExtractParentId(_context).GetParentIdAsync(authUserId);
+        var visibilityLevel = await new GetVisibilityLevel(_context).GetVisibilityAsync(authUserId, "EmailAccounts");
+        var query = _context.Emails.Where(e => e.Id == emailId);
+
+        if (authUserId == parentId || visibilityLevel == VisibilityLevel.All)
+        {
+            return await query.AnyAsync(e =>
+                (e.UserId == parentId && e.AccessType == EmailAccessType.Shared) || (e.UserId == parentId && e.AccessType == EmailAccessType.Personal) || (e.UserId == authUserId && e.AccessType == EmailAccessType.Personal));
+        }
+        if (visibilityLevel == VisibilityLevel.Team)
+        {
+            var userTeamIds = await _context.UserTeams
+                    .Where(ut => ut.UserId == authUserId)
+                    .Select(ut => ut.TeamId)
+                    .ToListAsync();
+            return await query.AnyAsync(e =>
+                (e.EmailTeams.Any(et => userTeamIds.Contains(et.TeamId)) && e.AccessType == EmailAccessType.Shared) ||
+                (e.UserId == authUserId && e.AccessType == EmailAccessType.Personal) ||
+                (e.UserId == parentId && e.AccessType == EmailAccessType.Personal));
+        }
+        return await query.AnyAsync(e =>
+            (e.UserId == authUserId && e.AccessType == EmailAccessType.Personal) ||
+            (e.UserId == parentId && e.AccessType == EmailAccessType.Personal));
     }
 }
