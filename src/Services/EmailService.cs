@@ -30,7 +30,7 @@ using Task = System.Threading.Tasks.Task;
                     .FirstOrDefaultAsync(e => e.Id == replyDto.EmailId);
 
                 
-                if (email == null)
+                if (email == null || !await CanAccessEmail(email.Id))
                 {
                     _logger.LogError("No email configurations found for the user.");
                     throw new InvalidOperationException("No email configurations found for the user");
@@ -89,7 +89,7 @@ using Task = System.Threading.Tasks.Task;
                     .FirstOrDefaultAsync(e => e.Id == forwardDto.EmailId);
 
 
-                if (email == null)
+                if (email == null || !await CanAccessEmail(email.Id))
                 {
                     _logger.LogError("No email configurations found for the user.");
                     throw new InvalidOperationException("No email configurations found for the user");
@@ -249,7 +249,7 @@ using Task = System.Threading.Tasks.Task;
                 var email = await _context.Emails
                     .FirstOrDefaultAsync(e => e.Id == sendEmailsLater.EmailId);
 
-                if (email == null)
+                if (email == null || !await CanAccessEmail(email.Id))
                 {
                     throw new InvalidOperationException("No email configurations found for the user");
                 }
@@ -282,8 +282,7 @@ using Task = System.Threading.Tasks.Task;
                     }
                     catch (Exception ex)
                     {
-                        response.StatusCode = 500;
-                        response.Message = ex.InnerException?.Message ?? ex.Message;
+                        _logger.LogError(ex, "An error occurred while sending scheduled email");
                     }
 
                 }, null, delay, Timeout.InfiniteTimeSpan);
@@ -320,8 +319,10 @@ using Task = System.Threading.Tasks.Task;
                     await SendOutlookEmailsLater(email, sendEmailsLater);
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                _logger.LogError(ex, "An error occurred while sending scheduled email");
+                throw;
             }
         }
 
