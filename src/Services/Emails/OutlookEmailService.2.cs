@@ -40,7 +40,6 @@ namespace obnora.Services.Emails
                      var inferenceClassification = new Message
                     {
                         Importance =markAsImportantDto.Importance,
-                        InferenceClassification = InferenceClassificationType.Other
                     };
                     
                     await graphClient.Me.Messages[messageId]
