@@ -98,7 +98,6 @@ namespace obnora.Services.Emails
 
                     Message newMessage = new Message
                     {
-                        InferenceClassification = InferenceClassificationType.Other,
                         SingleValueExtendedProperties = new List<SingleValueLegacyExtendedProperty?>
                         {
                             new SingleValueLegacyExtendedProperty
