@@ -149,7 +149,7 @@ public partial class OutlookEmailService : IEmailService
                 if (!string.IsNullOrEmpty(searchQuery))
                 {
                     var escapedQuery = Uri.EscapeDataString(searchQuery.Replace("'", "''"));
-                    defaultQuery = $"?$filter=contains(subject, '{escapedQuery}') or contains(body/content, '{escapedQuery}')";
+                    defaultQuery = $"?$filter=(contains(subject, '{escapedQuery}') or contains(body/content, '{escapedQuery}'))";
                 }
 
                 if (messageDto.FilterOn == EmailFilterByEnum.Unread)
