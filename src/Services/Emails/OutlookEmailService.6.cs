@@ -58,7 +58,10 @@ namespace obnora.Services.Emails
         private async Task<dynamic> CheckEmailAccount(Guid accountId)
         {
             var response = new ResponseType();
-            var account = await _context.Emails.FirstOrDefaultAsync(query => query.Id == accountId);
+            var userId = _jwtToken.ExtractUserId();
+            var parentId = await new obnora.Utils.Helper.ExtractParentId(_context).GetParentIdAsync(userId);
+            var account = await _context.Emails.FirstOrDefaultAsync(query => query.Id == accountId && (query.UserId == userId
+                || (query.AccessType == EmailAccessType.Shared && (query.UserId == parentId || query.EmailTeams!.Any(et => _context.UserTeams.Any(ut => ut.TeamId == et.TeamId && ut.UserId == userId))))));
             if (account == null)
             {
                 response.StatusCode = 404;
