@@ -62,6 +62,8 @@ namespace obnora.ServiceWorkers.ImportServiceWorker
                 {
                     foreach (var record in unCompletedDealsRecords)
                     {
+                        try
+                        {
                         var temporaryDownloadUrl = await _storageService.GetAsync(record.FileUrl, 30);
                         var fileContent = await httpClient.GetStringAsync(temporaryDownloadUrl, stoppingToken);
 
@@ -77,6 +79,7 @@ namespace obnora.ServiceWorkers.ImportServiceWorker
                             catch (Exception ex)
                             {
                                 _logger.LogInformation("############################################# ---- [Organization Import]: Failed to process the uploaded deals file.");
+                                continue;
                             }
                         }
 
@@ -118,6 +121,7 @@ namespace obnora.ServiceWorkers.ImportServiceWorker
                             catch (Exception e)
                             {
                                 Console.WriteLine(e);
+                                continue;
 
                             }
                         }
@@ -125,6 +129,11 @@ namespace obnora.ServiceWorkers.ImportServiceWorker
                         record.IsCompleted = true;
                         dbContext.OrganizationRecords.Update(record);
                         await dbContext.SaveChangesAsync(stoppingToken);
+                        }
+                        catch (Exception ex)
+                        {
+                            _logger.LogError(ex, "[Organization Import]: Failed to import record {RecordId}.", record.Id);
+                        }
                     }
                 }
             }
@@ -187,6 +196,7 @@ namespace obnora.ServiceWorkers.ImportServiceWorker
             catch (Exception e)
             {
                 Console.WriteLine(e); 
+                throw;
             }
         }
 
