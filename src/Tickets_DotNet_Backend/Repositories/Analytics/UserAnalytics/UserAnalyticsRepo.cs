@@ -9,6 +9,7 @@ using Microsoft.EntityFrameworkCore;
 using obnora.Utils.Enums.Analytics;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 
@@ -45,7 +46,7 @@ namespace obnora.Repositories.Analytics.UserAnalytics
                 if (dto.StartDate.HasValue && dto.EndDate.HasValue)
                 {
                     var currentTime = DateTime.Now;
-                    startDate = new DateTime(dto.StartDate.Value.Year, dto.StartDate.Value.Month, dto.StartDate.Value.Day, currentTime.Hour, currentTime.Minute, currentTime.Second);
+                    startDate = new DateTime(dto.StartDate.Value.Year, dto.StartDate.Value.Month, dto.StartDate.Value.Day);
                     endDate = dto.EndDate.Value.Date.AddDays(1).AddTicks(-1);
 
                     // Convert dates to UTC using the user's timezone before proceeding
@@ -77,7 +78,7 @@ namespace obnora.Repositories.Analytics.UserAnalytics
                     duration = (startDate - endDate).TotalDays;
 
                     var DateGroupedData = cat
-                        .GroupBy(p => fgf.FormatDateForGrouping(DateTime.Parse(p.CreatedAt).CompareTo(DateTime.Parse(p.UpdatedAt)) >= 0 ? DateTime.Parse(p.CreatedAt) : DateTime.Parse(p.UpdatedAt), dto.FilterBy, duration))
+                        .GroupBy(p => fgf.FormatDateForGrouping(DateTime.ParseExact(p.CreatedAt, userDateformat, CultureInfo.CurrentCulture).CompareTo(DateTime.ParseExact(p.UpdatedAt, userDateformat, CultureInfo.CurrentCulture)) >= 0 ? DateTime.ParseExact(p.CreatedAt, userDateformat, CultureInfo.CurrentCulture) : DateTime.ParseExact(p.UpdatedAt, userDateformat, CultureInfo.CurrentCulture), dto.FilterBy, duration))
                         .ToDictionary(g => g.Key, g => g.ToList());
 
                     List<int> counts = new();
@@ -139,7 +140,7 @@ namespace obnora.Repositories.Analytics.UserAnalytics
                 if (dto.StartDate.HasValue && dto.EndDate.HasValue)
                 {
                     var currentTime = DateTime.Now;
-                    startDate = new DateTime(dto.StartDate.Value.Year, dto.StartDate.Value.Month, dto.StartDate.Value.Day, currentTime.Hour, currentTime.Minute, currentTime.Second);
+                    startDate = new DateTime(dto.StartDate.Value.Year, dto.StartDate.Value.Month, dto.StartDate.Value.Day);
                     endDate = dto.EndDate.Value.Date.AddDays(1).AddTicks(-1);
 
                     // Convert dates to UTC using the user's timezone before proceeding
@@ -170,7 +171,7 @@ namespace obnora.Repositories.Analytics.UserAnalytics
                     duration = (startDate - endDate).TotalDays;
 
                     var DateGroupedData = cat
-                        .GroupBy(d => fgf.FormatDateForGrouping(DateTime.Parse(d.ClosedDate), dto.FilterBy, duration))
+                        .GroupBy(d => fgf.FormatDateForGrouping(DateTime.ParseExact(d.ClosedDate, userDateformat, CultureInfo.CurrentCulture), dto.FilterBy, duration))
                         .ToDictionary(g => g.Key, g => g.ToList());
 
                     List<int> counts = new();
