@@ -27,7 +27,11 @@ public class MailSender : IMailSender
             message.Body = new BodyBuilder { HtmlBody = html }.ToMessageBody();
 
             using var client = new SmtpClient();
-            await client.ConnectAsync(_configuration["Smtp:Host"], _configuration.GetValue("Smtp:Port", 25), SecureSocketOptions.None);
+            var port = _configuration.GetValue("Smtp:Port", 25);
+            var socketOptions = string.IsNullOrEmpty(_configuration["Smtp:UserName"])
+                ? SecureSocketOptions.None
+                : port == 465 ? SecureSocketOptions.SslOnConnect : SecureSocketOptions.StartTls;
+            await client.ConnectAsync(_configuration["Smtp:Host"], port, socketOptions);
             if (!string.IsNullOrEmpty(_configuration["Smtp:UserName"]))
                 await client.AuthenticateAsync(_configuration["Smtp:UserName"], _configuration["Smtp:Password"]);
             await client.SendAsync(message);
