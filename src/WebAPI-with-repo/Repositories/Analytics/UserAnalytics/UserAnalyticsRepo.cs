@@ -41,7 +41,7 @@ namespace obnora.Repositories.Analytics.UserAnalytics
                 if (dto.StartDate != null && dto.EndDate != null)
                 {
                     startDate = new DateTime(dto.StartDate.Value.Year, dto.StartDate.Value.Month,
-                        dto.StartDate.Value.Day, DateTime.Now.Hour, DateTime.Now.Minute, DateTime.Now.Second);
+                        dto.StartDate.Value.Day, 0, 0, 0);
 
 
                     endDate = dto.EndDate.Value.Date.AddDays(1).AddTicks(-1);
