@@ -38,9 +38,9 @@ namespace obnora.Repositories.Analytics.UserAnalytics
                     startDate = new DateTime(dto.StartDate.Value.Year,
                         dto.StartDate.Value.Month,
                         dto.StartDate.Value.Day,
-                        currentTime.Hour,
-                        currentTime.Minute,
-                        currentTime.Second);
+                        0,
+                        0,
+                        0);
 
                     endDate = dto.EndDate.Value.Date.AddDays(1).AddTicks(-1);
 
