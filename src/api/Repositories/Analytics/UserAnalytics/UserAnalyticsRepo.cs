@@ -75,7 +75,7 @@ public partial class UserAnalyticsRepo : IUserAnalyticsRepo
                 if (dto.EndDate != null)
                 {
                     var timeNow = DateTime.Now;
-                    startDate = new DateTime(dto.StartDate.Value.Year, dto.StartDate.Value.Month, dto.StartDate.Value.Day, timeNow.Hour, timeNow.Minute, timeNow.Second);
+                    startDate = new DateTime(dto.StartDate.Value.Year, dto.StartDate.Value.Month, dto.StartDate.Value.Day);
                     endDate = dto.EndDate.Value.Date.AddDays(1).AddTicks(-1);
 
                     startDate = _timezoneHelper.ConvertToUtc(startDate.Value, userTimezone);
@@ -161,7 +161,7 @@ public partial class UserAnalyticsRepo : IUserAnalyticsRepo
                 if (dto.EndDate != null)
                 {
                     var timeNow = DateTime.Now;
-                    startDate = new DateTime(dto.StartDate.Value.Year, dto.StartDate.Value.Month, dto.StartDate.Value.Day, timeNow.Hour, timeNow.Minute, timeNow.Second);
+                    startDate = new DateTime(dto.StartDate.Value.Year, dto.StartDate.Value.Month, dto.StartDate.Value.Day);
                     endDate = dto.EndDate.Value.Date.AddDays(1).AddTicks(-1);
 
                     startDate = _timezoneHelper.ConvertToUtc(startDate.Value, userTimezone);
@@ -250,7 +250,7 @@ public partial class UserAnalyticsRepo : IUserAnalyticsRepo
                 if (dto.EndDate != null)
                 {
                     var timeNow = DateTime.Now;
-                    startDate = new DateTime(dto.StartDate.Value.Year, dto.StartDate.Value.Month, dto.StartDate.Value.Day, timeNow.Hour, timeNow.Minute, timeNow.Second);
+                    startDate = new DateTime(dto.StartDate.Value.Year, dto.StartDate.Value.Month, dto.StartDate.Value.Day);
                     endDate = dto.EndDate.Value.Date.AddDays(1).AddTicks(-1);
 
                     startDate = _timezoneHelper.ConvertToUtc(startDate.Value, userTimezone);
@@ -343,7 +343,7 @@ public partial class UserAnalyticsRepo : IUserAnalyticsRepo
                 {
                     var timeNow = DateTime.Now;
 
-                    startDate = new DateTime(dto.StartDate.Value.Year, dto.StartDate.Value.Month, dto.StartDate.Value.Day, timeNow.Hour, timeNow.Minute, timeNow.Second);
+                    startDate = new DateTime(dto.StartDate.Value.Year, dto.StartDate.Value.Month, dto.StartDate.Value.Day);
 
                     endDate = dto.EndDate.Value.Date.AddDays(1).AddTicks(-1); // Include entire EndDate
 
@@ -420,7 +420,7 @@ public partial class UserAnalyticsRepo : IUserAnalyticsRepo
                             .CountAsync(d => d.Board.PipelineId == pipeline.Id &&
                             (d.CreatedAt.Date >= startDate.Value.Date && d.CreatedAt.Date <= endDate.Value.Date
                              || d.UpdatedAt.Date >= startDate.Value.Date && d.UpdatedAt.Date <= endDate.Value.Date) &&
-                            (d.UserId == Guid.Parse(dto.userTeamId) || d.DealTeams.Any(dt => dt.TeamId == Guid.Parse(dto.userTeamId))))
+                            (d.DealUsers.Any(du => du.UserId == Guid.Parse(dto.userTeamId)) || d.DealTeams.Any(dt => dt.TeamId == Guid.Parse(dto.userTeamId))))
                     },
                     Boards = await _dbContext.Boards.AsNoTracking()
                         .Where(b => b.PipelineId == pipeline.Id)
@@ -432,7 +432,7 @@ public partial class UserAnalyticsRepo : IUserAnalyticsRepo
                             Count = dp.Deals.Count(d =>
                             (d.CreatedAt.Date >= startDate.Value.Date && d.CreatedAt.Date <= endDate.Value.Date
                              || d.UpdatedAt.Date >= startDate.Value.Date && d.UpdatedAt.Date <= endDate.Value.Date) &&
-                             (d.UserId == Guid.Parse(dto.userTeamId) || d.DealTeams.Any(dt => dt.TeamId == Guid.Parse(dto.userTeamId))))
+                             (d.DealUsers.Any(du => du.UserId == Guid.Parse(dto.userTeamId)) || d.DealTeams.Any(dt => dt.TeamId == Guid.Parse(dto.userTeamId))))
                         })
                         .ToListAsync(),
                     Children = new List<SimplifiedPipelineResponse>()
@@ -454,7 +454,7 @@ public partial class UserAnalyticsRepo : IUserAnalyticsRepo
             {
                 StatusCode = 200,
                 Message = "Deals fetched successfully.",
-                Data = hierarchy.First()
+                Data = hierarchy.Count > 0 ? hierarchy.First() : null
             };
         }
         catch (Exception e)
@@ -499,7 +499,7 @@ public partial class UserAnalyticsRepo : IUserAnalyticsRepo
                 {
                     var timeNow = DateTime.Now;
 
-                    startDate = new DateTime(dto.StartDate.Value.Year, dto.StartDate.Value.Month, dto.StartDate.Value.Day, timeNow.Hour, timeNow.Minute, timeNow.Second);
+                    startDate = new DateTime(dto.StartDate.Value.Year, dto.StartDate.Value.Month, dto.StartDate.Value.Day);
 
                     endDate = dto.EndDate.Value.Date.AddDays(1).AddTicks(-1); 
 
@@ -517,7 +517,7 @@ public partial class UserAnalyticsRepo : IUserAnalyticsRepo
                     .Where(p => p.UserId == parentId &&
                                (p.CreatedAt.Date >= startDate.Value.Date && p.CreatedAt.Date <= endDate.Value.Date ||
                                p.UpdatedAt.Date >= startDate.Value.Date && p.UpdatedAt.Date <= endDate.Value.Date) &&
-                               (p.UserId == Guid.Parse(dto.userTeamId) || p.DealTeams.Any(dt => dt.TeamId == Guid.Parse(dto.userTeamId)))).ToListAsync();
+                               (p.DealUsers.Any(du => du.UserId == Guid.Parse(dto.userTeamId)) || p.DealTeams.Any(dt => dt.TeamId == Guid.Parse(dto.userTeamId)))).ToListAsync();
             }
 
             var inActiveDealsCount = deals.Count;
@@ -606,7 +606,7 @@ public partial class UserAnalyticsRepo : IUserAnalyticsRepo
                 {
                     var timeNow = DateTime.Now;
 
-                    startDate = new DateTime(dto.StartDate.Value.Year, dto.StartDate.Value.Month, dto.StartDate.Value.Day, timeNow.Hour, timeNow.Minute, timeNow.Second);
+                    startDate = new DateTime(dto.StartDate.Value.Year, dto.StartDate.Value.Month, dto.StartDate.Value.Day);
 
                     endDate = dto.EndDate.Value.Date.AddDays(1).AddTicks(-1);
 
