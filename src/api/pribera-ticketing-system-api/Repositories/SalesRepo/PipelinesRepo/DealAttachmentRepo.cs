@@ -47,7 +47,7 @@ namespace obnora.Repositories.SalesRepo.PipelinesRepo
                 var authUser = await cn.Users.FindAsync(authUserId);
 
                 // File path
-                var filePath = _configuration["FilePaths:DealAttachments"] + "/" + dto.File.FileName;
+                var filePath = _configuration["FilePaths:DealAttachments"] + "/" + Guid.NewGuid().ToString("N") + "_" + Path.GetFileName(dto.File.FileName);
 
                 dynamic uploadResult = await _storageService.UploadAsync(dto.File, filePath);
                 if (uploadResult.StatusCode != 200)
@@ -66,7 +66,7 @@ namespace obnora.Repositories.SalesRepo.PipelinesRepo
 
                 await _dealLogRepo.CreatDealLog(authUserId, Guid.Parse(dto.DealId), $"<div style='font-family: Arial, sans-serif;font-size: 14px;'>" +
                                                                                     $"  <div><span style='font-weight: 500;font-size: 16px;'>File attached {(dto.TakeOwnership ? "and took ownership" : "(ownership unchanged)")}</span></div>" +
-                                                                                    $"  <div><span style='color: #666;'>File name</span> &nbsp;<span style='font-weight: 500;'>{dto.File.FileName}</span></div>" +
+                                                                                    $"  <div><span style='color: #666;'>File name</span> &nbsp;<span style='font-weight: 500;'>{System.Net.WebUtility.HtmlEncode(dto.File.FileName)}</span></div>" +
                                                                                     $"  <div><span style='color: #666;'>Attached by</span> &nbsp;<span style='font-weight: 500;'>{authUser?.Name}</span></div>" +
                                                                                     $"</div>");
 
@@ -230,14 +230,16 @@ namespace obnora.Repositories.SalesRepo.PipelinesRepo
                     return new ResponseType { StatusCode = 404, Message = "No attachment found" };
                 }
 
+                string? oldFilePath = null;
+
                 // Check if the file name has changed
                 if (dto.File.Name != attachment.FileName)
                 {
                     // Define the new file path
-                    var filePath = _configuration["FilePaths:DealAttachments"] + "/" + dto.File.FileName;
+                    var filePath = _configuration["FilePaths:DealAttachments"] + "/" + Guid.NewGuid().ToString("N") + "_" + Path.GetFileName(dto.File.FileName);
 
-                    // First delete the old file
-                    await _storageService.DeleteAsync(attachment.FilePath);
+                    // Keep the old file until the database has been updated
+                    oldFilePath = attachment.FilePath;
 
                     // Upload the new file
                     dynamic uploadResult = await _storageService.UploadAsync(dto.File, filePath);
@@ -264,8 +266,11 @@ namespace obnora.Repositories.SalesRepo.PipelinesRepo
 
                 await _dealLogRepo.CreatDealLog(authUserId, Guid.Parse(dto.DealId), $"<div style='font-family: Arial, sans-serif;font-size: 14px;font-weight: 500;'>" +
                                                                                     $"<div><span style='font-weight: 500;font-size: 16px;'>Attachment updated.</span></div>" +
-                                                                                    $"<div><span style='color: #666;'>File name</span> &nbsp;<span style='font-weight: 500;'>{attachment?.FileName}</span></div>" +
+                                                                                    $"<div><span style='color: #666;'>File name</span> &nbsp;<span style='font-weight: 500;'>{System.Net.WebUtility.HtmlEncode(attachment?.FileName)}</span></div>" +
                                                                                     $"<div><span style='color: #666;'>Attached by</span> &nbsp;<span style='font-weight: 500;'>{authUser?.Name}</span></div> </div>");
+
+                // Delete the old file now that the new one is stored and referenced
+                if (oldFilePath != null) await _storageService.DeleteAsync(oldFilePath);
 
                 await transaction.CommitAsync();
 
