@@ -31,6 +31,13 @@ public partial class PipelineRepo : IPipelineRepo
             .ThenInclude(pt => pt.Team)
             .Include(p => p.PipelineUsers!)
             .ThenInclude(pu => pu.User)
+            .Include(p => p.UserPipelineSettings!)
+            .Include(p => p.Children!)
+            .ThenInclude(c => c.PipelineTeams!)
+            .Include(p => p.Children!)
+            .ThenInclude(c => c.PipelineUsers!)
+            .Include(p => p.Children!)
+            .ThenInclude(c => c.UserPipelineSettings!)
             .ToListAsync();
 
         var TeamIds = await _context.UsersTeams
@@ -83,8 +90,8 @@ public partial class PipelineRepo : IPipelineRepo
                 {
                     Id = child.Id,
                     Name = child.Name,
-                    IsPin = pipeline.UserPipelineSettings
-                        .Where(p => p.UserId == authUserId && p.PipelineId == pipeline.Id)
+                    IsPin = child.UserPipelineSettings
+                        .Where(p => p.UserId == authUserId && p.PipelineId == child.Id)
                         .Select(p => p.IsPin)
                         .FirstOrDefault(),
                     ParentId = child.ParentId,
