@@ -58,7 +58,7 @@ namespace obnora.Repositories.SalesRepo.ActivitiesRepo
 
             var allActivities = await leadsQuery.ToListAsync();
 
-            var orderedQuery = leadsQuery.OrderBy(a => a.CreatedAt);
+            var orderedQuery = leadsQuery;
 
             var activitesStatusQuery = orderedQuery
             .Select(a => new ActivitiesStatusDto
