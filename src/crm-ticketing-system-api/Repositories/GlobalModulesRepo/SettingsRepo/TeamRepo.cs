@@ -176,7 +176,7 @@ namespace obnora.Repositories.GlobalModulesRepo.SettingsRepo
                 response.Message = "Team list fetched successfully!";
                 response.Data = new
                 {
-                    Data = paginatedData.OrderBy(x => x.TeamName),
+                    Data = paginatedData,
                     PageNumber = filter.PageNumber,
                     Pagesize = filter.PageSize,
                     TotalCount = totalCount,
@@ -275,8 +275,9 @@ namespace obnora.Repositories.GlobalModulesRepo.SettingsRepo
                                .Include(dt => dt.Team)
                                .ThenInclude(dt => dt.UserTeams)
                                .ThenInclude(ut => ut.User)
-                               .Where(dt => dt.DealId == dealId)
+                               .Where(dt => dt.DealId == dealId && dt.Team.UserId == parentId)
                                 .SelectMany(x => x.Team.UserTeams)
+                                .Include(ut => ut.User)
                                 .ToArrayAsync();
 
                 var result = team_List
@@ -409,8 +410,12 @@ namespace obnora.Repositories.GlobalModulesRepo.SettingsRepo
             ResponseType response = new ResponseType();
             try
             {
+                var userId = _jwt.ExtractUserId();
+                var data_access_Service = new ExtractParentId(_dbContext);
+                var parentId = await data_access_Service.GetParentIdAsync(userId);
+
                 Team? team = await _dbContext.Teams.FindAsync(id);
-                if (team == null)
+                if (team == null || team.UserId != parentId)
                 {
                     response.StatusCode = 404;
                     response.Message = "No such Team found!";
@@ -436,9 +441,13 @@ namespace obnora.Repositories.GlobalModulesRepo.SettingsRepo
             ResponseType response = new ResponseType();
             try
             {
+                var userId = _jwt.ExtractUserId();
+                var data_access_Service = new ExtractParentId(_dbContext);
+                var parentId = await data_access_Service.GetParentIdAsync(userId);
+
                 Team? result = await _dbContext.Teams.FindAsync( id);
 
-                if (result == null)
+                if (result == null || result.UserId != parentId)
                 {
                     response.StatusCode = 404;
                     response.Message = "No such Team found!";
@@ -512,6 +521,13 @@ namespace obnora.Repositories.GlobalModulesRepo.SettingsRepo
             {
                 Team result = await _dbContext.Teams.FindAsync(id);
                  
+                var parentId = await new ExtractParentId(_dbContext).GetParentIdAsync(_jwt.ExtractUserId());
+                if (result == null || result.UserId != parentId)
+                {
+                    response.StatusCode = 404;
+                    response.Message = "No such Team found!";
+                    return response;
+                }
 
                 var PipelineTeams = await _dbContext.PipelineTeams.Where(t => t.TeamId == id).ToListAsync();
                 foreach (PipelineTeam team in PipelineTeams)
@@ -627,7 +643,8 @@ namespace obnora.Repositories.GlobalModulesRepo.SettingsRepo
 
             try
             {
-                var team = await _dbContext.Teams.Include(t => t.UserTeams).FirstOrDefaultAsync(x => x.Id == id);
+                var parentId = await new ExtractParentId(_dbContext).GetParentIdAsync(_jwt.ExtractUserId());
+                var team = await _dbContext.Teams.Include(t => t.UserTeams).FirstOrDefaultAsync(x => x.Id == id && x.UserId == parentId);
 
                 if (team != null)
                 {
@@ -692,9 +709,13 @@ namespace obnora.Repositories.GlobalModulesRepo.SettingsRepo
             ResponseType response = new ResponseType();
             try
             {  
+                var userId = _jwt.ExtractUserId();
+                var data_access_Service = new ExtractParentId(_dbContext);
+                var parentId = await data_access_Service.GetParentIdAsync(userId);
+
                 Team? result = await _dbContext.Teams.FindAsync(updateTeamDto.Id);
 
-                if (result == null)
+                if (result == null || result.UserId != parentId)
                 {
                     response.StatusCode = 404;
                     response.Message = "No such Team found!";
@@ -739,8 +760,9 @@ namespace obnora.Repositories.GlobalModulesRepo.SettingsRepo
                                .Include(dt => dt.Team)
                                .ThenInclude(dt => dt.UserTeams)
                                .ThenInclude(ut => ut.User)
-                               .Where(dt => dt.DealId == dealId)
+                               .Where(dt => dt.DealId == dealId && dt.Team.UserId == parentId)
                                 .SelectMany(x => x.Team.UserTeams)
+                                .Include(ut => ut.User)
                                 .ToArrayAsync();
 
                 var result = team_List
