@@ -42,7 +42,9 @@ namespace obnora.Repositories.Dashboard
                 // === 3. Apply filter logic ===
                 if (dto.FilterBy.HasValue)
                 {
-                    (currentStartDate, currentEndDate, _, _) = GetFilteredDates(dto.FilterBy.Value, isExportingReportData);
+                    (currentStartDate, currentEndDate, previousStartDate, previousEndDate) = GetFilteredDates(dto.FilterBy.Value, isExportingReportData);
+                    previousStartDate = ffp.ConvertToUtc(previousStartDate, userTimezone);
+                    previousEndDate = ffp.ConvertToUtc(previousEndDate, userTimezone);
                     currentStartDate = ffp.ConvertToUtc(currentStartDate, userTimezone);
                     currentEndDate = ffp.ConvertToUtc(currentEndDate, userTimezone);
                 }
@@ -53,7 +55,7 @@ namespace obnora.Repositories.Dashboard
                     if (dto.EndDate.HasValue)
                     {
                         var now = DateTime.Now;
-                        var parsedStart = new DateTime(dto.StartDate.Value.Year, dto.StartDate.Value.Month, dto.StartDate.Value.Day, now.Hour, now.Minute, now.Second);
+                        var parsedStart = new DateTime(dto.StartDate.Value.Year, dto.StartDate.Value.Month, dto.StartDate.Value.Day, 0, 0, 0);
                         var parsedEnd = dto.EndDate.Value.Date.AddDays(1).AddTicks(-1);
 
                         currentStartDate = ffp.ConvertToUtc(parsedStart, userTimezone);
@@ -96,8 +98,8 @@ namespace obnora.Repositories.Dashboard
 
                 foreach (var category in categories)
                 {
-                    var totalAmount = currentRevenue.FirstOrDefault(rev =>
-                        FormatDateForGrouping(DateTime.Parse(rev.Date), dto.FilterBy, duration) == category)?.TotalAmount ?? 0;
+                    var totalAmount = currentRevenue.Where(rev =>
+                        FormatDateForGrouping(DateTime.Parse(rev.Date), dto.FilterBy, duration) == category).Sum(rev => (double)rev.TotalAmount);
                     revenues.Add(totalAmount);
                 }
 
@@ -166,6 +168,7 @@ namespace obnora.Repositories.Dashboard
                     filteredDeals = await ffn.Deals
                     .AsNoTracking()
                     .Include(d => d.DealTeams)
+                    .Include(d => d.DealUsers)
                     .Include(d => d.Board)
                     .Where(d => d.Board.Name == "Won" &&
                         (d.DealTeams.Any(dt => TeamIds.Contains(dt.TeamId)) ||
@@ -178,6 +181,7 @@ namespace obnora.Repositories.Dashboard
                     filteredDeals = await ffn.Deals
                         .AsNoTracking()
                         .Include(d => d.DealUsers)
+                        .Include(d => d.DealTeams)
                         .Include(d => d.Board)
                         .Where(d => d.Board.Name == "Won" &&
                             d.DealUsers.Any(dt => dt.UserId == authUserId))
@@ -271,7 +275,7 @@ namespace obnora.Repositories.Dashboard
                     if (dto.EndDate.HasValue)
                     {
                         var now = DateTime.Now;
-                        var parsedStart = new DateTime(dto.StartDate.Value.Year, dto.StartDate.Value.Month, dto.StartDate.Value.Day, now.Hour, now.Minute, now.Second);
+                        var parsedStart = new DateTime(dto.StartDate.Value.Year, dto.StartDate.Value.Month, dto.StartDate.Value.Day, 0, 0, 0);
                         var parsedEnd = dto.EndDate.Value.Date.AddDays(1).AddTicks(-1);
 
                         currentStartDate = ffp.ConvertToUtc(parsedStart, userTimezone);
