@@ -92,7 +92,10 @@ public partial class ActivityRepo : IActivitiesRepo
 
             Guid authUserId = fej.ExtractUserId();
 
-            var activity = await fei.Activities.FindAsync(Id);
+            var ep = new ExtractParentId(fei);
+            Guid parentId = await ep.GetParentIdAsync(authUserId);
+
+            var activity = await fei.Activities.FirstOrDefaultAsync(a => a.Id == Id && a.UserId == parentId);
             if (activity is null)
             {
                 return new ResponseType
@@ -108,7 +111,7 @@ public partial class ActivityRepo : IActivitiesRepo
             await fei.SaveChangesAsync();
 
             // Create Activity Log
-            await fek.CreateActivityLog(authUserId, activity.Id, $"<div><div>Activity status updated</div>" + $"<div style='font-weight: 600;'>{activity.Name}</div></div>");
+            await fek.CreateActivityLog(authUserId, activity.Id, $"<div><div>Activity status updated</div>" + $"<div style='font-weight: 600;'>{System.Net.WebUtility.HtmlEncode(activity.Name)}</div></div>");
 
             return new ResponseType
             {
@@ -170,7 +173,7 @@ public partial class ActivityRepo : IActivitiesRepo
             await fei.SaveChangesAsync();
 
             // Create Activity Log
-            await fek.CreateActivityLog(authUserId, activity.Id, $"<div><div>Activity status updated from {previousStatusName} to {closedStatus.Name}</div>" + $"<div style='font-weight: 600;'>{activity.Name}</div></div>");
+            await fek.CreateActivityLog(authUserId, activity.Id, $"<div><div>Activity status updated from {previousStatusName} to {closedStatus.Name}</div>" + $"<div style='font-weight: 600;'>{System.Net.WebUtility.HtmlEncode(activity.Name)}</div></div>");
 
             return new ResponseType
             {
@@ -232,7 +235,7 @@ public partial class ActivityRepo : IActivitiesRepo
             await fei.SaveChangesAsync();
 
             // Create Activity Log
-            await fek.CreateActivityLog(authUserId, activity.Id, $"<div><div>Activity status updated from {previousStatusName} to {openStatus.Name}</div>" + $"<div style='font-weight: 600;'>{activity.Name}</div></div>");
+            await fek.CreateActivityLog(authUserId, activity.Id, $"<div><div>Activity status updated from {previousStatusName} to {openStatus.Name}</div>" + $"<div style='font-weight: 600;'>{System.Net.WebUtility.HtmlEncode(activity.Name)}</div></div>");
 
             return new ResponseType
             {
@@ -257,9 +260,13 @@ public partial class ActivityRepo : IActivitiesRepo
         try
         {
 
+            Guid authUserId = fej.ExtractUserId();
+            var ep = new ExtractParentId(fei);
+            Guid parentId = await ep.GetParentIdAsync(authUserId);
+
             var activity = await fei.Activities
                 .Include(x => x.ActivityUsers)
-                .Where(a => a.Id == Id)
+                .Where(a => a.Id == Id && a.UserId == parentId)
                 .FirstOrDefaultAsync();
             if (activity is null)
             {
@@ -330,9 +337,13 @@ public partial class ActivityRepo : IActivitiesRepo
     {
         try
         {
+            Guid authUserId = fej.ExtractUserId();
+            var ep = new ExtractParentId(fei);
+            Guid parentId = await ep.GetParentIdAsync(authUserId);
+
             var activityStatus = await fei.ActivityStatuses
                 .Include(a => a.Activities)
-                .Where(a => a.Id == Id)
+                .Where(a => a.Id == Id && a.UserId == parentId)
                 .FirstOrDefaultAsync();
 
             if (activityStatus is null)
