@@ -422,8 +422,8 @@ public partial class EmailConfigurationService : IEmailConfigurationService
             {
                 Id = message.Id,
                 To = message.ToRecipients?.Select(query => query?.EmailAddress?.Address),
-                From = message.From.EmailAddress.Name,
-                FromEmailAddress = message.From.EmailAddress.Address,
+                From = message.From?.EmailAddress?.Name,
+                FromEmailAddress = message.From?.EmailAddress?.Address,
                 Subject = message.Subject,
                 ReceivedDate = message.ReceivedDateTime,
                 BodyPreview = message.BodyPreview,
