@@ -62,9 +62,9 @@ namespace obnora.Repositories.Analytics.ModuleAnalytics
                 if (dto.StartDate.HasValue && dto.EndDate.HasValue)
                 {
                     DateTime now = DateTime.Now;
-                    // Combine the custom startDate date with the current time
+                    // Combine the custom startDate date with midnight
                     startDate = new DateTime(dto.StartDate.Value.Year, dto.StartDate.Value.Month, dto.StartDate.Value.Day,
-                                                      now.Hour, now.Minute, now.Second);
+                                                      0, 0, 0);
                     // Set endDate to the last moment of the custom end day
                     endDate = dto.EndDate.Value.Date.AddDays(1).AddTicks(-1);
 
@@ -127,13 +127,13 @@ namespace obnora.Repositories.Analytics.ModuleAnalytics
                 {
                     // to get the list of users created under the team
                     var userIdsFromTeam = await _dbContext.UserTeams
-                        .Where(ut => ut.UserId == authUserId)
+                        .Where(ut => _dbContext.UserTeams.Any(mine => mine.UserId == authUserId && mine.TeamId == ut.TeamId))
                         .Select(ut => ut.UserId)
                         .ToListAsync();
 
                     // Products created by users in the same team (including the user themselves)
                     allProducts = await _dbContext.Products
-                        .Where(p => (userIdsFromTeam.Contains(p.UserId.Value) && p.IsDeleted == false) && ((p.CreatedAt.Date >= startDate.Date && p.CreatedAt.Date <= endDate.Date) || (p.UpdatedAt.Date >= startDate.Date && p.UpdatedAt.Date <= endDate.Date)))
+                        .Where(p => (userIdsFromTeam.Contains(p.CreatedById.Value) && p.IsDeleted == false) && ((p.CreatedAt.Date >= startDate.Date && p.CreatedAt.Date <= endDate.Date) || (p.UpdatedAt.Date >= startDate.Date && p.UpdatedAt.Date <= endDate.Date)))
                         .ToListAsync();
                 }
                 else
@@ -175,9 +175,9 @@ namespace obnora.Repositories.Analytics.ModuleAnalytics
                 if (dto.StartDate.HasValue && dto.EndDate.HasValue)
                 {
                     DateTime now = DateTime.Now;
-                    // Combine the custom startDate date with the current time
+                    // Combine the custom startDate date with midnight
                     startDate = new DateTime(dto.StartDate.Value.Year, dto.StartDate.Value.Month, dto.StartDate.Value.Day,
-                                                      now.Hour, now.Minute, now.Second);
+                                                      0, 0, 0);
                     // Set endDate to the last moment of the custom end day
                     endDate = dto.EndDate.Value.Date.AddDays(1).AddTicks(-1);
 
@@ -242,7 +242,7 @@ namespace obnora.Repositories.Analytics.ModuleAnalytics
                 {
                     // to get the list of users created under the team
                     var userIdsFromTeam = await _dbContext.UserTeams
-                        .Where(ut => ut.UserId == authUserId)
+                        .Where(ut => _dbContext.UserTeams.Any(mine => mine.UserId == authUserId && mine.TeamId == ut.TeamId))
                         .Select(ut => ut.UserId)
                         .ToListAsync();
 
@@ -297,9 +297,9 @@ namespace obnora.Repositories.Analytics.ModuleAnalytics
                 if (dto.StartDate.HasValue && dto.EndDate.HasValue)
                 {
                     DateTime now = DateTime.Now;
-                    // Combine the custom startDate date with the current time
+                    // Combine the custom startDate date with midnight
                     startDate = new DateTime(dto.StartDate.Value.Year, dto.StartDate.Value.Month, dto.StartDate.Value.Day,
-                                                      now.Hour, now.Minute, now.Second);
+                                                      0, 0, 0);
                     // Set endDate to the last moment of the custom end day
                     endDate = dto.EndDate.Value.Date.AddDays(1).AddTicks(-1);
 
@@ -356,7 +356,7 @@ namespace obnora.Repositories.Analytics.ModuleAnalytics
                 {
                     // to get the list of users created under the team
                     var userIdsFromTeam = await _dbContext.UserTeams
-                        .Where(ut => ut.UserId == authUserId)
+                        .Where(ut => _dbContext.UserTeams.Any(mine => mine.UserId == authUserId && mine.TeamId == ut.TeamId))
                         .Select(ut => ut.UserId)
                         .ToListAsync();
 
@@ -412,9 +412,9 @@ namespace obnora.Repositories.Analytics.ModuleAnalytics
                 if (dto.StartDate.HasValue && dto.EndDate.HasValue)
                 {
                     DateTime now = DateTime.Now;
-                    // Combine the custom startDate date with the current time
+                    // Combine the custom startDate date with midnight
                     startDate = new DateTime(dto.StartDate.Value.Year, dto.StartDate.Value.Month, dto.StartDate.Value.Day,
-                                                      now.Hour, now.Minute, now.Second);
+                                                      0, 0, 0);
                     // Set endDate to the last moment of the custom end day
                     endDate = dto.EndDate.Value.Date.AddDays(1).AddTicks(-1);
 
@@ -468,7 +468,7 @@ namespace obnora.Repositories.Analytics.ModuleAnalytics
                 {
                     // to get the list of users created under the team
                     var userIdsFromTeam = await _dbContext.UserTeams
-                        .Where(ut => ut.UserId == authUserId)
+                        .Where(ut => _dbContext.UserTeams.Any(mine => mine.UserId == authUserId && mine.TeamId == ut.TeamId))
                         .Select(ut => ut.UserId)
                         .ToListAsync();
 
