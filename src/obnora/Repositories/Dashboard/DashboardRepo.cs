@@ -58,7 +58,7 @@ namespace obnora.Repositories.Dashboard
                 if (dto.StartDate != null && dto.EndDate != null)
                 {
                     DateTime currentDate = DateTime.Now;
-                    startDate = new DateTime(dto.StartDate.Value.Year, dto.StartDate.Value.Month, dto.StartDate.Value.Day, currentDate.Hour, currentDate.Minute, currentDate.Second);
+                    startDate = dto.StartDate.Value.Date;
                     endDate = dto.EndDate.Value.Date.AddDays(1).AddTicks(-1);
 
                     // Fetch previous period dates
@@ -100,7 +100,7 @@ namespace obnora.Repositories.Dashboard
                                 .DefaultIfEmpty(0)
                                 .Average();
                             TimeSpan averageResolutionTime = TimeSpan.FromMinutes(avgMinutes);
-                            res = averageResolutionTime.ToString(@"hh\:mm");
+                            res = $"{(int)averageResolutionTime.TotalHours:00}:{averageResolutionTime.Minutes:00}";
                         }
 
                         // Calculate Average First Response Time only if tickets exist
@@ -159,7 +159,7 @@ namespace obnora.Repositories.Dashboard
                                     .DefaultIfEmpty(0)
                                     .Average();
                                 TimeSpan averageResolutionTime = TimeSpan.FromMinutes(avgMinutes);
-                                res = averageResolutionTime.ToString(@"hh\:mm");
+                                res = $"{(int)averageResolutionTime.TotalHours:00}:{averageResolutionTime.Minutes:00}";
                             }
                         }
 
