@@ -162,12 +162,12 @@ namespace obnora.Repositories.SalesRepo.ConfigRepo
                     Message = "Data retrived successfully",
                     Data = new
                     {
-                        HasNextPage = filter.PageNumber * filter.PageSize < activityStatusLists.Count(),
+                        HasNextPage = filter.PageNumber * filter.PageSize < activityStatusesDto.Count(),
                         HasPreviousPage = filter.PageNumber > 1,
                         CurrentPage = filter.PageNumber,
                         PageSize = filter.PageSize,
                         FilteredCount = activityStatusesDto.Count(),
-                        TotalPages = (int)Math.Ceiling((double)activityStatusLists.Count() / filter.PageSize),
+                        TotalPages = (int)Math.Ceiling((double)activityStatusesDto.Count() / filter.PageSize),
                         Data = new
                         {
                             datas = paginatedData,
@@ -270,10 +270,12 @@ namespace obnora.Repositories.SalesRepo.ConfigRepo
                 activityStatus.Name = dto.Name;
                 activityStatus.UpdatedAt = DateTime.UtcNow;
 
-                if (activityStatus.StatusType == ActivityStatusType.Active)
+                if (activityStatus.StatusType != ActivityStatusType.Closed)
                 {
                     activityStatus.Color = dto.Color;
                 }
+
+                activityStatus.StatusType = dto.StatusType;
 
                 _dbContext.ActivityStatuses.Update(activityStatus);
                 await _dbContext.SaveChangesAsync();
