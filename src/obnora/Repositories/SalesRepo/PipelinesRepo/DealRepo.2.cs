@@ -435,8 +435,8 @@ namespace obnora.Repositories.SalesRepo.PipelinesRepo
                userId,
                newDeal.Id,
                $"<div style='font-family: Arial, sans-serif;font-size: 14px;'>" +
-               $"  <div><span style='font-weight: 500;font-size: 16px;'>{user?.Name ?? ""} created new ticket</span></div>" +
-               $"  <div><span style='color: #666;'>Ticket name</span> &nbsp;<span style='font-weight: 500;'>{newDeal.Name}</span></div>" +
+               $"  <div><span style='font-weight: 500;font-size: 16px;'>{WebUtility.HtmlEncode(user?.Name ?? "")} created new ticket</span></div>" +
+               $"  <div><span style='color: #666;'>Ticket name</span> &nbsp;<span style='font-weight: 500;'>{WebUtility.HtmlEncode(newDeal.Name)}</span></div>" +
                $"</div>"
            );
 
