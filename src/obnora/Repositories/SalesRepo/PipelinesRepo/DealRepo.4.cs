@@ -115,7 +115,7 @@ namespace obnora.Repositories.SalesRepo.PipelinesRepo
 
                 await con.CommitAsync();
 
-                response.NewEmailId = str;
+                response.NewEmailId = loggedEmail.Entity.Id.ToString();
                 response.Deal = _mapper.Map<GetAllDealsResponseType>(deal);
 
                 return Drt.Success("Successfully deleted deal.", response);
