@@ -111,6 +111,13 @@ namespace obnora.Repositories.SalesRepo.PipelinesRepo
                             TeamId = pt.TeamId,
                             PipelineId = clonedChildPipeline.Id
                         }).ToList();
+
+                        // Clone related pipeline users
+                        clonedChildPipeline.PipelineUsers = singlePipeline.PipelineUsers.Select(pu => new PipelineUser
+                        {
+                            UserId = pu.UserId,
+                            PipelineId = clonedChildPipeline.Id
+                        }).ToList();
                     }
                 }
             }
