@@ -85,8 +85,8 @@ public partial class EmailService
                              $"{((MailboxAddress)originalMessage.From.First()).Address}</a>&gt;</span><br>" +
                              $"Date: {originalMessage.Date.ToString("ddd, MMM dd, yyyy 'at' h:mm tt")}<br>" +
                              $"Subject: {originalMessage.Subject}<br>" +
-                             $"To: &lt;<a href=\"mailto:{((MailboxAddress)originalMessage.To.First()).Address}\" target=\"_blank\">" +
-                             $"{((MailboxAddress)originalMessage.To.First()).Address}</a>&gt;<br></div><br>" +
+                             $"To: &lt;<a href=\"mailto:{originalMessage.To.Mailboxes.FirstOrDefault()?.Address}\" target=\"_blank\">" +
+                             $"{originalMessage.To.Mailboxes.FirstOrDefault()?.Address}</a>&gt;<br></div><br>" +
                              $"{originalHtmlBody}";
 
             if (!string.IsNullOrEmpty(forwardRequest.Body))
@@ -174,7 +174,7 @@ public partial class EmailService
             forwardContent.AppendLine(@"<div id=""m_3096490127805383037divRplyFwdMsg"" dir=""ltr"">");
             forwardContent.AppendLine(@"<font face=""Calibri, sans-serif"" style=""font-size:11pt"" color=""#000000"">");
 
-            forwardContent.AppendLine($"<b>From:</b> {originalMessage.From.FirstOrDefault().Name} &lt;<a href=\"mailto:{email.UserEmail}\" target=\"_blank\">{email.UserEmail}</a>&gt;<br>");
+            forwardContent.AppendLine($"<b>From:</b> {originalMessage.From.FirstOrDefault().Name} &lt;<a href=\"mailto:{originalMessage.From.Mailboxes.FirstOrDefault()?.Address}\" target=\"_blank\">{originalMessage.From.Mailboxes.FirstOrDefault()?.Address}</a>&gt;<br>");
             forwardContent.AppendLine($"<b>Sent:</b> {originalMessage.Date.ToString("dd MMMM yyyy HH:mm")}<br>");
             forwardContent.AppendLine($"<b>To:</b> {forwardRequest.To} &lt;<a href=\"mailto:{forwardRequest.To}\"  target=\"_blank\">{forwardRequest.To}</a>&gt;<br>");
             forwardContent.AppendLine($"<b>Subject:</b> {message.Subject}</font>");
@@ -208,13 +208,14 @@ public partial class EmailService
                     {
                         attachment.CopyTo(stream);
                         bodyBuilder.Attachments.Add(attachment.FileName, stream.ToArray(), ContentType.Parse(attachment.ContentType));
+                        message.Attachments.Add(new System.Net.Mail.Attachment(new MemoryStream(stream.ToArray()), attachment.FileName, attachment.ContentType));
                     }
                 }
             }
 
             var mimeMessage = new MimeMessage();
             mimeMessage.Body = bodyBuilder.ToMessageBody();
-            var bodycontent = mimeMessage.BodyParts.OfType<TextPart>().FirstOrDefault()?.ToString() ?? string.Empty;
+            var bodycontent = mimeMessage.BodyParts.OfType<TextPart>().FirstOrDefault()?.Text ?? string.Empty;
             message.Body = bodycontent;
 
             _logger.LogInformation("Initializing SmtpClient with server: {SMTPServer} and port: {SMTPPort}", email.SMTPServer, email.SMTPPort);
