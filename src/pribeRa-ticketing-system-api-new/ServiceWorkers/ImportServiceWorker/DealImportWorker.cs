@@ -51,11 +51,11 @@ public class DealImportWorker: BackgroundService // its loop runs beside the hos
         using var httpClient = new HttpClient();
         foreach (var record in records)
         {
-            var xlsDownloadUrl = await _storageService.GetAsync(record.FileUrl, 30);
             if (record.FileExtension == Utils.Enums.DocTypeEnum.Xls || record.FileExtension == Utils.Enums.DocTypeEnum.Xlsx)
             {
                 try
                 {
+                    var xlsDownloadUrl = await _storageService.GetAsync(record.FileUrl, 30);
                     byte[] fileBytes = await httpClient.GetByteArrayAsync(xlsDownloadUrl, stoppingToken);
                     using var stream = new MemoryStream(fileBytes);
                     // Ensure encoding support is registered
@@ -107,6 +107,7 @@ public class DealImportWorker: BackgroundService // its loop runs beside the hos
                 catch (Exception e)
                 {
                     Console.WriteLine(e);
+                    continue;
                 }
             }
 
@@ -124,7 +125,7 @@ public class DealImportWorker: BackgroundService // its loop runs beside the hos
             {
                 var checkBoard = await dbContext.Boards.Where(query => query.PipelineId == record.PipelineId && query.Name == item.DealStage).FirstOrDefaultAsync(stoppingToken);
                 if (checkBoard == null)
-                    return;
+                    continue;
                 var ticketObject = await dbContext.Deals.OrderByDescending(query=>query.TicketId).FirstOrDefaultAsync();
                 var lastTicketId = ticketObject;
                 var newDeal = new Models.Deal
@@ -212,6 +213,7 @@ public class DealImportWorker: BackgroundService // its loop runs beside the hos
         catch (Exception e)
         {
             Console.WriteLine(e);
+            throw;
         }
     }
     
