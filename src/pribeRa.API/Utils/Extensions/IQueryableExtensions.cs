@@ -7,6 +7,10 @@ namespace obnora.Utils.Extensions
         public static async Task<PaginatedResult<T>> ToPageAsync<T>(this IQueryable<T> source, int pageSize = 0, int currentPage = 1)
         {
             var totalCount = await source.CountAsync();
+            if (pageSize == 0)
+            {
+                pageSize = Math.Max(totalCount, 1);
+            }
             var totalPages = (int)Math.Ceiling(totalCount / (double)pageSize);
 
             if (currentPage > totalPages)
