@@ -36,7 +36,7 @@ namespace obnora.Utils.Helper
                 .Where(per => per.AppModule.Name == visibilityFor)
                 .FirstOrDefault();
 
-            return permission.VisibilityLevel;
+            return permission?.VisibilityLevel ?? RoleEnums.VisibilityLevel.Self;
         }
 
     }
