@@ -36,7 +36,7 @@ namespace obnora.Utils.Helper.TimezoneHelpers
 
         public DateTime ConvertStringToUtcNow(string timeString, string userTimezone = "America/Los_Angeles")
         {
-            var today = DateTime.Now.Date;
+            var today = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, TimeZoneInfo.FindSystemTimeZoneById(userTimezone)).Date;
             var dateTimeString = today.ToString("yyyy-MM-dd") + " " + timeString;
             
             if (DateTime.TryParseExact(dateTimeString, "yyyy-MM-dd HH:mm", 
