@@ -171,7 +171,7 @@ namespace obnora.Repositories.GlobalModulesRepo.ListRepo
                                     case CustomFieldType.Checkbox:
                                         if (customFieldContact.IsRequired)
                                         {
-                                            if (customFieldDto.value.ToLower() == "true")
+                                            if (customFieldDto.value != null && customFieldDto.value.ToLower() == "true")
                                                 break;
 
                                             if (errorList.ContainsKey(label))
@@ -439,7 +439,7 @@ namespace obnora.Repositories.GlobalModulesRepo.ListRepo
                 if (authUserId != parentId && (contactDto.teamIds == null || !contactDto.teamIds.Any()))
                 {
                     // If the user is not the parent and no teams are specified, assign the contact to the user
-                    contactDto.userIds.Add(authUserId);
+                    (contactDto.userIds ??= new List<Guid>()).Add(authUserId);
                 }
 
                 // Handle team assignments
@@ -472,7 +472,7 @@ namespace obnora.Repositories.GlobalModulesRepo.ListRepo
                     await _context.SaveChangesAsync();
                 }
 
-                await CreatContactLog(authUserId, newContact.Id, $"<div><div>Created new contact</div><div style='font-weight: 600;'>{newContact.FirstName} {newContact.LastName}</div></div>");
+                await CreatContactLog(authUserId, newContact.Id, $"<div><div>Created new contact</div><div style='font-weight: 600;'>{System.Net.WebUtility.HtmlEncode(newContact.FirstName)} {System.Net.WebUtility.HtmlEncode(newContact.LastName)}</div></div>");
                 await transaction.CommitAsync();
 
                 // Log contact creation
