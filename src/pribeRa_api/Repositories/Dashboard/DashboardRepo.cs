@@ -235,7 +235,7 @@ namespace obnora.Repositories.Dashboard
                           d.Status,
                     concat(FORMAT(p.CreatedAt AT TIME ZONE 'UTC' AT TIME ZONE '{userTimezone}', '{GetPostgresFormart(userDateFormat)}'), ' ', FORMAT(p.CreatedAt AT TIME ZONE 'UTC' AT TIME ZONE '{userTimezone}', '{GetPostgresFormart(userTimeFormat)}')) as CreatedDate,
                           FORMAT(d.[StatusDate] AT TIME ZONE 'UTC' AT TIME ZONE '{userTimezone}', '{GetPostgresFormart(userDateFormat)}') as StatusDate,
-                          (SELECT STRING_AGG(p2.Name, ' → ' ORDER BY p2.CreatedAt DESC) 
+                          (SELECT STRING_AGG(p2.Name, ' → ') WITHIN GROUP (ORDER BY p2.CreatedAt DESC) 
                     FROM TR_Pipeline p2 
                     WHERE p2.Id = p.ParentId) as ParentPipeline
                 from TR_Deal d 
