@@ -61,7 +61,7 @@ namespace obnora.Repositories.Dashboard
                 {
                     if (dto.EndDate != null)
                     {
-                        startDate = DateTime.Now;
+                        startDate = DateTime.Today;
                         startDateTime = new DateTime(dto.StartDate.Value.Year, dto.StartDate.Value.Month, dto.StartDate.Value.Day,
                             startDate.Hour, startDate.Minute, startDate.Second);
                         endDateTime = (dto.EndDate.Value).Date.AddDays(1).AddTicks(-1);
@@ -350,7 +350,7 @@ namespace obnora.Repositories.Dashboard
                 {
                     if(dto.EndDate != null)
                     {
-                        startDate = DateTime.Now;
+                        startDate = DateTime.Today;
                         startDateTime = new DateTime(dto.StartDate.Value.Year, dto.StartDate.Value.Month, dto.StartDate.Value.Day,
                                           startDate.Hour, startDate.Minute, startDate.Second);
                         endDateTime = (dto.EndDate.Value).Date.AddDays(1).AddTicks(-1);
