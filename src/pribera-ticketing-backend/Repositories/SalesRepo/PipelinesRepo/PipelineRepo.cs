@@ -89,6 +89,7 @@ namespace obnora.Repositories.SalesRepo.PipelinesRepo
                 }
                 else if (updatePipelineDto.TeamIds.Count > 0)
                 {
+                    await RemoveAssignPipelineToTeams(childPipeline);
                     await AssignPipelineToTeams(updatePipelineDto.TeamIds, childPipeline);
                 }
 
@@ -98,6 +99,7 @@ namespace obnora.Repositories.SalesRepo.PipelinesRepo
                 }
                 else if (updatePipelineDto.UserIds.Count > 0)
                 {
+                    await RemoveAssignPipelineToUsers(childPipeline);
                     await AssignPipelineToUsers(updatePipelineDto.UserIds, childPipeline);
                 }
                 _context.Pipelines.Update(childPipeline);
