@@ -43,10 +43,8 @@ namespace obnora.Repositories.Analytics.ModuleAnalytics
 
             if (parentId == authUserId || visebilityLevel == VisibilityLevel.All)
             {
-                deals = deals.Where(d =>
-                     d.DealUsers.Any(du => du.UserId == authUserId) ||
-                     d.DealTeams.Any(dt => dt.Team.UserTeams.Any(ut => ut.UserId == authUserId))
-                 ).ToList();
+                // Full visibility: keep every deal of the account in the date range
+                deals = deals.Where(d => d.UserId == parentId).ToList();
             }
             else if (visebilityLevel == VisibilityLevel.Team)
             {
