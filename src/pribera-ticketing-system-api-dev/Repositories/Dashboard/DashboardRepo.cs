@@ -94,12 +94,20 @@ namespace obnora.Repositories.Dashboard
                         option.QueryParameters.Expand = ["SingleValueExtendedProperties($filter=Id eq 'String {0cc3f229-a48b-4c7f-b5f9-75579741eba0} Name IsOpenedClosed')"];
                     });
 
-                    var groupedThreads = inbox?.Value?
+                    var allMessages = new List<Microsoft.Graph.Models.Message>();
+                    while (inbox?.Value != null)
+                    {
+                        allMessages.AddRange(inbox.Value);
+                        if (string.IsNullOrEmpty(inbox.OdataNextLink)) break;
+                        inbox = await graphClient.Me.MailFolders["inbox"].Messages.WithUrl(inbox.OdataNextLink).GetAsync();
+                    }
+
+                    var groupedThreads = allMessages
                         .GroupBy(message => message.ConversationId)
                         .Select(thread => new
                         {
                             ConversationId = thread.Key,
-                            Messages = thread.OrderBy(msg => msg.ReceivedDateTime).ToList(),
+                            Messages = thread.OrderByDescending(msg => msg.ReceivedDateTime).ToList(),
                         }).ToList();
 
                     foreach (var thread in groupedThreads)
@@ -115,6 +123,7 @@ namespace obnora.Repositories.Dashboard
                             else if (latestMessage.SingleValueExtendedProperties == null)
                             {
                                 unopenedCount += 1;
+                                totalCount += 1;
                             }
 
                             if (latestMessage.SingleValueExtendedProperties != null)
