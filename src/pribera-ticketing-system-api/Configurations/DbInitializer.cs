@@ -22,7 +22,7 @@ public static class DbInitializer
             context.SaveChanges();
         }
 
-        if (existingService == 1)
+        if (existingService <= 1)
         {
             var service = new ServiceLock
             {
