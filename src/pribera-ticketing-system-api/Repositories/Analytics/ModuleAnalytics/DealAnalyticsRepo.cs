@@ -328,7 +328,7 @@ namespace obnora.Repositories.Analytics.ModuleAnalytics
                         DealsCount = g.Count()
                     };
 
-                    if (parentId.HasValue && team.DealsCount > 0)
+                    if (team.DealsCount > 0)
                     {
                         team.Revenue = $"{GetUserCurrency()[0]} {dealsRevenueByTeams
                             .Where(d => d.Team.Name == g.Key)
@@ -403,7 +403,7 @@ namespace obnora.Repositories.Analytics.ModuleAnalytics
                         DealsCount = g.Count()
                     };
 
-                    if (parentId.HasValue && user.DealsCount > 0)
+                    if (user.DealsCount > 0)
                     {
                         user.Revenue = $"{GetUserCurrency()[0]} {dealsRevenueByUsers
                             .Where(du => du.User.Name == g.Key)
