@@ -34,7 +34,7 @@ namespace obnora.Repositories.Analytics.ModuleAnalytics
                     if (dto.EndDate.HasValue)
                     {
                         DateTime now = DateTime.Now;
-                        startDate = new DateTime(dto.StartDate.Value.Year, dto.StartDate.Value.Month, dto.StartDate.Value.Day, now.Hour, now.Minute, now.Second);
+                        startDate = dto.StartDate.Value.Date;
                         endDate = dto.EndDate.Value.Date.AddDays(1).AddTicks(-1);
                     }
                 }
@@ -191,7 +191,7 @@ namespace obnora.Repositories.Analytics.ModuleAnalytics
                     if (dto.EndDate.HasValue)
                     {
                         DateTime now = DateTime.Now;
-                        startDate = new DateTime(dto.StartDate.Value.Year, dto.StartDate.Value.Month, dto.StartDate.Value.Day, now.Hour, now.Minute, now.Second);
+                        startDate = dto.StartDate.Value.Date;
                         endDate = dto.EndDate.Value.Date.AddDays(1).AddTicks(-1);
                     }
                 }
