@@ -168,7 +168,7 @@ namespace obnora.Repositories.Analytics.ModuleAnalytics
                 if (dto.StartDate.HasValue && dto.EndDate.HasValue)
                 {
                     var day = DateTime.Now;
-                    startDate_1 = new DateTime(dto.StartDate.Value.Year, dto.StartDate.Value.Month, dto.StartDate.Value.Day, day.Hour, day.Minute, day.Second);
+                    startDate_1 = new DateTime(dto.StartDate.Value.Year, dto.StartDate.Value.Month, dto.StartDate.Value.Day);
                     endDate_1 = dto.EndDate.Value.Date.AddDays(1).AddTicks(-1);
                 }
 
