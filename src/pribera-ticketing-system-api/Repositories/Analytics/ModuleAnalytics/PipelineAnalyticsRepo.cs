@@ -69,7 +69,7 @@ namespace obnora.Repositories.Analytics.ModuleAnalytics
 
                 if (dto.StartDate != null && dto.EndDate != null)
                 {
-                    startDate = new DateTime(dto.StartDate.Value.Year, dto.StartDate.Value.Month, dto.StartDate.Value.Day, DateTime.Now.Hour, DateTime.Now.Minute, DateTime.Now.Second);
+                    startDate = dto.StartDate.Value.Date;
                     endDate = dto.EndDate.Value.Date.AddDays(1).AddTicks(-1);
                 }
 
