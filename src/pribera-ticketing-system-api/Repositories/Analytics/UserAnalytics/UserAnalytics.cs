@@ -9,6 +9,7 @@ using obnora.Utils.Helper.TimezoneHelpers;
 using obnora.Utils.ResponseTypes;
 using obnora.Utils.TokenClaims;
 using Microsoft.EntityFrameworkCore;
+using System.Globalization;
 
 namespace obnora.Repositories.Analytics.UserAnalytics
 {
@@ -48,7 +49,7 @@ namespace obnora.Repositories.Analytics.UserAnalytics
                     if (dto.EndDate.HasValue)
                     {
                         DateTime currentTime = DateTime.Now;
-                        startDate = new DateTime(dto.StartDate.Value.Year, dto.StartDate.Value.Month, dto.StartDate.Value.Day, currentTime.Hour, currentTime.Minute, currentTime.Second);
+                        startDate = new DateTime(dto.StartDate.Value.Year, dto.StartDate.Value.Month, dto.StartDate.Value.Day);
                         endDate = dto.EndDate.Value.Date.AddDays(1).AddTicks(-1);
 
                         startDate = fge.ConvertToUtc(startDate, userTimezone);
@@ -104,13 +105,13 @@ namespace obnora.Repositories.Analytics.UserAnalytics
                     duration = (startDate - endDate).TotalDays;
 
                     var groupedContacts = projectedContacts
-                              .GroupBy(p => fgf.FormatDateForGrouping(DateTime.Parse(p.CreatedAt).CompareTo(DateTime.Parse(p.UpdatedAt)) >= 0 ? DateTime.Parse(p.CreatedAt) : DateTime.Parse(p.UpdatedAt), dto.FilterBy, duration))
+                              .GroupBy(p => fgf.FormatDateForGrouping(DateTime.ParseExact(p.CreatedAt, userDateformat, CultureInfo.CurrentCulture).CompareTo(DateTime.ParseExact(p.UpdatedAt, userDateformat, CultureInfo.CurrentCulture)) >= 0 ? DateTime.ParseExact(p.CreatedAt, userDateformat, CultureInfo.CurrentCulture) : DateTime.ParseExact(p.UpdatedAt, userDateformat, CultureInfo.CurrentCulture), dto.FilterBy, duration))
                               .ToDictionary(g => g.Key, g => g.ToList());
 
 
 
                     var groupedOrganizations = projectedOrganizations
-                              .GroupBy(p => fgf.FormatDateForGrouping(DateTime.Parse(p.CreatedAt).CompareTo(DateTime.Parse(p.UpdatedAt)) >= 0 ? DateTime.Parse(p.CreatedAt) : DateTime.Parse(p.UpdatedAt), dto.FilterBy, duration))
+                              .GroupBy(p => fgf.FormatDateForGrouping(DateTime.ParseExact(p.CreatedAt, userDateformat, CultureInfo.CurrentCulture).CompareTo(DateTime.ParseExact(p.UpdatedAt, userDateformat, CultureInfo.CurrentCulture)) >= 0 ? DateTime.ParseExact(p.CreatedAt, userDateformat, CultureInfo.CurrentCulture) : DateTime.ParseExact(p.UpdatedAt, userDateformat, CultureInfo.CurrentCulture), dto.FilterBy, duration))
                               .ToDictionary(g => g.Key, g => g.ToList());
 
                     // Initialize lists for chart data
@@ -216,7 +217,7 @@ namespace obnora.Repositories.Analytics.UserAnalytics
                     if (dto.EndDate.HasValue)
                     {
                         DateTime currentTime = DateTime.Now;
-                        startDate = new DateTime(dto.StartDate.Value.Year, dto.StartDate.Value.Month, dto.StartDate.Value.Day, currentTime.Hour, currentTime.Minute, currentTime.Second);
+                        startDate = new DateTime(dto.StartDate.Value.Year, dto.StartDate.Value.Month, dto.StartDate.Value.Day);
                         endDate = dto.EndDate.Value.Date.AddDays(1).AddTicks(-1);
 
                         startDate = fge.ConvertToUtc(startDate, userTimezone);
@@ -293,7 +294,7 @@ namespace obnora.Repositories.Analytics.UserAnalytics
                           {
                               label = d.MovedFrom + "-to-" + d.MovedTo, // Trigger
                               status = d.Index.ToString(), // Deal count
-                              date = fgf.FormatDateForGrouping(DateTime.Parse(d.Date), dto.FilterBy, duration) // Grouping key
+                              date = fgf.FormatDateForGrouping(DateTime.ParseExact(d.Date, userDateformat, CultureInfo.CurrentCulture), dto.FilterBy, duration) // Grouping key
                           })
                           .GroupBy(p => new { p.date, p.label }) // Group by the processed date
                           .Select(group => new
@@ -314,13 +315,13 @@ namespace obnora.Repositories.Analytics.UserAnalytics
 
                 // Group data by unique keys (Date and Index)
                 var pivotedDataOfAgentsDealsSummary = groupedDataOfAgentsDeals
-                    .GroupBy(d => new { d.Date, d.Label }) // Group by Date and Label
+                    .GroupBy(d => d.Date) // Group by Date
                     .Select(group => new
                     {
-                        Date = group.Key.Date,
-                        Label = group.Key.Label,
+                        Date = group.Key,
+                        Label = group.First().Label,
                         Counts = groupedDataOfAgentsDeals
-                            .Where(d => d.Date == group.Key.Date)
+                            .Where(d => d.Date == group.Key)
                             .ToDictionary(d => d.Label, d => (double?)d.Count) // Convert quantity to Double
                     })
                     .ToList();
@@ -342,7 +343,7 @@ namespace obnora.Repositories.Analytics.UserAnalytics
                 }
 
                 var groupedDeals = projectedDeals
-                          .GroupBy(p => fgf.FormatDateForGrouping(DateTime.Parse(p.Date), dto.FilterBy, duration))
+                          .GroupBy(p => fgf.FormatDateForGrouping(DateTime.ParseExact(p.Date, userDateformat, CultureInfo.CurrentCulture), dto.FilterBy, duration))
                           .ToDictionary(g => g.Key, g => g.ToList());
 
                 // Initialize lists for chart data
@@ -365,7 +366,7 @@ namespace obnora.Repositories.Analytics.UserAnalytics
                             MovedTo = p.MovedTo,
                             Index = p.Index,
                             Date = p.Date,
-                            Month = fgf.FormatDateForGrouping(DateTime.Parse(p.Date), dto.FilterBy, duration)
+                            Month = fgf.FormatDateForGrouping(DateTime.ParseExact(p.Date, userDateformat, CultureInfo.CurrentCulture), dto.FilterBy, duration)
 
                         }).Cast<object>().ToList() ?? new List<object>()
                     });
