@@ -43,7 +43,7 @@ public partial class UserAnalyticsRepo : IUserAnalyticsRepo
             if (dto.StartDate != null && dto.EndDate != null)
             {
                 var now = DateTime.Now;
-                startDate = new DateTime(dto.StartDate.Value.Year, dto.StartDate.Value.Month, dto.StartDate.Value.Day, now.Hour, now.Minute, now.Second);
+                startDate = new DateTime(dto.StartDate.Value.Year, dto.StartDate.Value.Month, dto.StartDate.Value.Day, 0, 0, 0);
                 endDate = dto.EndDate.Value.Date.AddDays(1).AddTicks(-1); // end of day
 
                 // convert to utc
