@@ -34,7 +34,7 @@ namespace obnora.Repositories.Analytics.UserAnalytics
                 if (dto.StartDate != null && dto.EndDate != null)
                 {
                     DateTime time = DateTime.Now;
-                    startDate = new DateTime(dto.StartDate.Value.Year, dto.StartDate.Value.Month, dto.StartDate.Value.Day, time.Hour, time.Minute, time.Second);
+                    startDate = dto.StartDate.Value.Date;
                     endDate = dto.EndDate.Value.Date.AddDays(1).AddTicks(-1);
                     startDate = _timezoneHelper.ConvertToUtc(startDate, timezone);
                     endDate = _timezoneHelper.ConvertToUtc(endDate, timezone);
@@ -93,7 +93,9 @@ namespace obnora.Repositories.Analytics.UserAnalytics
                     foreach (var pipeline in pipelines)
                     {
                         var allDealsInPipeline = pipeline.Boards.Select(b => b.Deals).ToList();
-                        var allDeals = allDealsInPipeline.SelectMany(d => d).Where(d => d.MovedFrom != null).OrderBy(d => d.Board.Index).ToList();
+                        var allDeals = allDealsInPipeline.SelectMany(d => d).Where(d => d.MovedFrom != null &&
+                            ((d.CreatedAt.Date >= startDate.Date && d.CreatedAt.Date <= endDate.Date) ||
+                             (d.UpdatedAt.Date >= startDate.Date && d.UpdatedAt.Date <= endDate.Date))).OrderBy(d => d.Board.Index).ToList();
                         if (allDeals.Count > 0)
                         {
 
