@@ -28,7 +28,8 @@ namespace obnora.Repositories.Dashboard
                               TicketClosedAt = d.TicketClosedAt,
                               FirstResponseTime = d.FirstResponseTime,
                               IsResponded = d.IsResponded,
-                              DealName = d.Name
+                              DealName = d.Name,
+                              IsWin = d.IsWin
                           };
 
             // Optional filter: pipelines
@@ -65,15 +66,15 @@ namespace obnora.Repositories.Dashboard
             {
                 pipelineName = group.Key.PipelineName,
                 Deals = group
-                .Where(d => d.DealName == "Won")
+                .Where(d => d.IsWin == true)
                 .Select(d => new DealStatsDto
                 {
                     Id = d.Id,
                     Name = d.DealName
                 }).GroupBy(query => query.Id).Select(x => x.First()).ToList(),
-                Amount = group.Sum(x => x.Amount) ?? 0,
+                Amount = group.Select(x => new { x.Id, x.Amount }).Distinct().Sum(x => x.Amount) ?? 0,
                 totalDealCount = group
-                .Where(d => d.DealName == "Won").Count()
+                .Where(d => d.IsWin == true).Count()
             }
             ).AsNoTracking().ToListAsync();
 
@@ -141,14 +142,14 @@ namespace obnora.Repositories.Dashboard
 
             var finalRes = mergedGroups.GroupBy(x => new
             {
-                x.Id,
+                x.Name,
             })
                 .Select(g => new PipelineStatsDto
                 {
-                    Id = g.Key.Id,
-                    Name = g.First().Name,
+                    Id = g.First().Id,
+                    Name = g.Key.Name,
                     Stages = g.SelectMany(x => x.Stages)   // combine all stages
-                .GroupBy(x => new { x.Id })      // distinct per Id only
+                .GroupBy(x => new { x.Name })      // distinct per Name only
                 .Select(x => x.First())          // take only 1 (or change logic)
                 .ToList()
                 })
@@ -249,7 +250,7 @@ namespace obnora.Repositories.Dashboard
 
             // Group by stage name
             var userGroups = query2
-                .GroupBy(d => d.DealTeams.First().Team.Name,
+                .GroupBy(d => d.DealTeams.FirstOrDefault()?.Team?.Name,
                     d => d)
                 .Select(group => new
                 {
@@ -343,13 +344,13 @@ namespace obnora.Repositories.Dashboard
                 .Select(group => new
                 {
                     Stage = group.Key,
-                    id = group.OrderByDescending(x => x.TicketClosedAt ?? DateTime.MinValue)
+                    id = group.OrderByDescending(x => (x.TicketClosedAt - x.TicketCreatedAt) ?? TimeSpan.MinValue)
                                .Select(x => x.Id)
                                .FirstOrDefault()
                 })
                 .ToList();
 
-            var totalMinutes = TeamId
+            var totalMinutes = UserId
             .Select(query => query.Deal)
             .Where(query => query.TicketCreatedAt.HasValue && query.TicketClosedAt.HasValue)
             .ToList()
@@ -357,7 +358,7 @@ namespace obnora.Repositories.Dashboard
                 .Select(group => new
                 {
                     Stage = group.Key,
-                    id = group.OrderByDescending(x => x.TicketClosedAt ?? DateTime.MinValue)
+                    id = group.OrderByDescending(x => (x.TicketClosedAt - x.TicketCreatedAt) ?? TimeSpan.MinValue)
                 .Select(x => x.Id)
                 .FirstOrDefault()
                 }).ToList();
@@ -365,9 +366,9 @@ namespace obnora.Repositories.Dashboard
             var concatRes = totalMinutes.Concat(results).ToList();
 
             var finalRes = concatRes.Select(d =>
-                TeamId.Select(query => query.Deal)
+                TeamId.Select(query => query.Deal).Concat(UserId.Select(query => query.Deal))
                 .Where(query => query.TicketClosedAt.HasValue)
-                      .OrderByDescending(x => (x.TicketClosedAt - x.TicketCreatedAt).Value.TotalMinutes)
+                      .OrderByDescending(x => ((x.TicketClosedAt - x.TicketCreatedAt) ?? TimeSpan.Zero).TotalMinutes)
                       .Where(x => x.Id == d.id) // filter only deals from that stage
                       .Select(x => new DealStatsDto
                       {
@@ -460,7 +461,7 @@ namespace obnora.Repositories.Dashboard
         {
             var calculateTeam = TeamId
             .Select(query => query.Deal)
-            .Where(ticket => ticket.IsResponded && ticket.FirstResponseTime.HasValue)
+            .Where(ticket => ticket.IsResponded && ticket.FirstResponseTime.HasValue && ticket.TicketCreatedAt.HasValue)
             .Select(ticket => (ticket.FirstResponseTime!.Value - ticket.TicketCreatedAt!.Value).TotalMinutes)
             .DefaultIfEmpty(0)
             .ToList();
@@ -468,7 +469,7 @@ namespace obnora.Repositories.Dashboard
             // Case 2: UserId is not null
             var calcualteUser = UserId
                 .Select(query => query.Deal)
-                .Where(ticket => ticket.IsResponded && ticket.FirstResponseTime.HasValue)
+                .Where(ticket => ticket.IsResponded && ticket.FirstResponseTime.HasValue && ticket.TicketCreatedAt.HasValue)
                 .Select(ticket => (ticket.FirstResponseTime!.Value - ticket.TicketCreatedAt!.Value).TotalMinutes)
                 .DefaultIfEmpty(0)
                 .ToList();
@@ -492,7 +493,6 @@ namespace obnora.Repositories.Dashboard
             var teamDurations = teamDeals
                 .Where(ticket => ticket.TicketCreatedAt.HasValue && ticket.TicketClosedAt.HasValue)
                 .Select(ticket => (ticket.TicketClosedAt!.Value - ticket.TicketCreatedAt!.Value).TotalMinutes)
-                .DefaultIfEmpty(0) // keeps a 0 when no rows
                 .ToList();
 
             // UserId: existing query, project whole user deals
@@ -505,11 +505,10 @@ namespace obnora.Repositories.Dashboard
             var userDurations = userDeals
                 .Where(ticket => ticket.TicketCreatedAt.HasValue && ticket.TicketClosedAt.HasValue)
                 .Select(ticket => (ticket.TicketClosedAt!.Value - ticket.TicketCreatedAt!.Value).TotalMinutes)
-                .DefaultIfEmpty(0)
                 .ToList();
 
             // Combine both
-            var allDurations = teamDurations.Concat(userDurations).ToList();
+            var allDurations = teamDurations.Concat(userDurations).DefaultIfEmpty(0).ToList();
 
             // Average in minutes
             var averageMinutes = allDurations.Average();
@@ -528,12 +527,12 @@ namespace obnora.Repositories.Dashboard
                 .Select(query => query.Deal);
 
             var res1 = query2
-            .Where(d => d.IsWin.HasValue && d.IsWin.Value)
+            .Where(d => !(d.IsWin.HasValue && d.IsWin.Value))
             .Select(d => d.Name)
             .Distinct();
 
             var res2 = query
-            .Where(d => d.IsWin.HasValue && d.IsWin.Value)
+            .Where(d => !(d.IsWin.HasValue && d.IsWin.Value))
             .Select(d => d.Name)
             .Distinct();
 
@@ -682,7 +681,7 @@ namespace obnora.Repositories.Dashboard
                 new DealUserStatsDto
                 {
                     Name = $"Average resolve time - {resolveTimeGroup}",
-                    Count = concatRes1.Sum(r => r.Count)
+                    Count = (int)await CalculateTeamAverageResolveTimeInMinutes(UserId, TeamId)
                 }
             };
 
@@ -764,7 +763,7 @@ namespace obnora.Repositories.Dashboard
                     Name = group.Key!,
                     Id = Guid.NewGuid(),
                     Deals = group
-                    .GroupBy(g => g.DealPrediction.FirstOrDefault().Sentiment)
+                    .GroupBy(g => g.DealPrediction.FirstOrDefault()?.Sentiment)
                     .Select(sentimentGroup => new DealStatsDto
                     {
                         Id = Guid.NewGuid(),
@@ -788,7 +787,7 @@ namespace obnora.Repositories.Dashboard
                     Name = group.Key!,
                     Id = Guid.NewGuid(),
                     Deals = group
-                    .GroupBy(g => g.DealPrediction.FirstOrDefault().Sentiment)
+                    .GroupBy(g => g.DealPrediction.FirstOrDefault()?.Sentiment)
                     .Select(sentimentGroup => new DealStatsDto
                     {
                         Id = Guid.NewGuid(),
@@ -941,13 +940,13 @@ namespace obnora.Repositories.Dashboard
 
             // 2. Build final grouped result
             var result = mergedGroups
-                .GroupBy(p => new { p.Name, p.Id})
+                .GroupBy(p => new { p.Name })
                 .Select(g => new RootCauseDto
                 {
                     Name = g.Key.Name,
-                    Id = g.Key.Id,
+                    Id = g.First().Id,
                     Deals = g.SelectMany(x => x.Deals) // combine all deals
-                        .GroupBy(d => new { d.Name, d.Id})
+                        .GroupBy(d => new { d.Name })
                         .Select(d => d.First())        // take first occurrence
                         .ToList()
                 })
