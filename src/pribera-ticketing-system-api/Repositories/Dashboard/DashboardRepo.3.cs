@@ -34,8 +34,7 @@ namespace obnora.Repositories.Dashboard
 
 
 
-                    var startWithCurrentTime = new DateTime(dto.StartDate.Value.Year, dto.StartDate.Value.Month, dto.StartDate.Value.Day,
-                                           now.Hour, now.Minute, now.Second);
+                    var startWithCurrentTime = dto.StartDate.Value.Date;
 
                     var endOfDay = dto.EndDate.Value.Date.AddDays(1).AddTicks(-1);
 
@@ -191,8 +190,8 @@ namespace obnora.Repositories.Dashboard
                                                     && (wd.Board.ExpectedTime == 0
                                                         || (wd.Board.ExpectedTime > 0
                                                             && (DateTime.UtcNow - wd.CreatedAt).TotalHours < wd.Board.ExpectedTime
-                                                            && wd.CreatedAt.AddHours(Convert.ToDouble(wd.Board.ExpectedTime)) >= currentStartDate.Date
-                                                            && wd.CreatedAt.AddHours(Convert.ToDouble(wd.Board.ExpectedTime)) <= currentEndDate.Date)));
+                                                            && wd.CreatedAt.AddHours(Convert.ToDouble(wd.Board.ExpectedTime)) >= currentStartDate
+                                                            && wd.CreatedAt.AddHours(Convert.ToDouble(wd.Board.ExpectedTime)) <= currentEndDate)));
                         break;
                     case DashboardKPI.HighPriorityNotOverdueTickets:
                         deals = deals.Where(wd => wd.Board.Name != "Closed"
