@@ -61,6 +61,7 @@ namespace obnora.Repositories.Dashboard
                         .Include(d => d.DealTeams)
                             .ThenInclude(d => d.Team)
                                 .ThenInclude(d => d.UserTeams)
+                        .Include(d => d.DealUsers)
                         .Include(d => d.Board)
                         .Where(d => d.DealTeams.Any(dt => TeamIds.Contains(dt.TeamId)) || d.DealUsers.Any(du => du.UserId == authUserId))
                         .ToListAsync();
@@ -203,10 +204,10 @@ namespace obnora.Repositories.Dashboard
                         PreviousPeriodEnd = PreviousPeriodStart.AddDays(7).AddTicks(-1);
                         break;
                     case DashboardFilterBy.LastWeek:
-                        StartDate = Now.AddDays(-(int)Now.DayOfWeek - 6);
-                        EndDate = StartDate.AddDays(6);
+                        StartDate = Now.AddDays(-(((int)Now.DayOfWeek + 6) % 7) - 7);
+                        EndDate = StartDate.AddDays(7).AddTicks(-1);
                         PreviousPeriodStart = StartDate.AddDays(-7);
-                        PreviousPeriodEnd = PreviousPeriodStart.AddDays(-1).AddTicks(-1);
+                        PreviousPeriodEnd = PreviousPeriodStart.AddDays(7).AddTicks(-1);
                         break;
                     case DashboardFilterBy.Month:
                         StartDate = new DateTime(Now.Year, Now.Month, 1, Now.Hour, Now.Minute, Now.Second);
@@ -216,9 +217,9 @@ namespace obnora.Repositories.Dashboard
                         break;
                     case DashboardFilterBy.LastMonth:
                         StartDate = new DateTime(Now.Year, Now.Month, 1, Now.Hour, Now.Minute, Now.Second).AddMonths(-1);
-                        EndDate = StartDate.AddMonths(1).AddDays(-1);
+                        EndDate = StartDate.AddMonths(1).AddTicks(-1);
                         PreviousPeriodStart = StartDate.AddMonths(-1);
-                        PreviousPeriodEnd = PreviousPeriodStart.AddMonths(1).AddDays(-1);
+                        PreviousPeriodEnd = PreviousPeriodStart.AddMonths(1).AddTicks(-1);
                         break;
                     case DashboardFilterBy.Quarter:
                         StartDate = GetQuarterStart(Now);
