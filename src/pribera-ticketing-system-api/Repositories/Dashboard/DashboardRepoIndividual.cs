@@ -291,19 +291,17 @@ namespace obnora.Repositories.Dashboard
             .Select(query => query.Deal)
             .Where(ticket => ticket.TicketCreatedAt.HasValue && ticket.TicketClosedAt.HasValue)
             .Select(ticket => (ticket.TicketClosedAt.Value - ticket.TicketCreatedAt!.Value).TotalMinutes)
-            .DefaultIfEmpty(0)
             .ToList();
 
             var calculateUser = UserId
                 .Select(query => query.Deal)
                 .Where(query => query.TicketClosedAt.HasValue) // ✅ only include tickets that are closed
                 .Select(ticket => (ticket.TicketClosedAt.Value - ticket.TicketCreatedAt!.Value).TotalMinutes)
-                .DefaultIfEmpty(0)
                 .ToList();
 
             var claculate = claculateTeam.Concat(calculateUser).ToList();
 
-            var avg = claculate.Average();
+            var avg = claculate.DefaultIfEmpty(0).Average();
 
             return avg;
         }
@@ -314,7 +312,6 @@ namespace obnora.Repositories.Dashboard
             .Select(query => query.Deal)
             .Where(ticket => ticket.IsResponded && ticket.FirstResponseTime.HasValue)
             .Select(ticket => (ticket.FirstResponseTime!.Value - ticket.TicketCreatedAt!.Value).TotalMinutes)
-            .DefaultIfEmpty(0)
             .ToList();
 
             // Case 2: UserId is not null
@@ -322,12 +319,11 @@ namespace obnora.Repositories.Dashboard
                 .Select(query => query.Deal)
                 .Where(ticket => ticket.FirstResponseTime.HasValue)
                 .Select(ticket => (ticket.FirstResponseTime!.Value - ticket.TicketCreatedAt!.Value).TotalMinutes)
-                .DefaultIfEmpty(0)
                 .ToList();
 
             var calculate = calculateTeam.Concat(calcualteUser).ToList();
 
-            var avg = calculate.Average();
+            var avg = calculate.DefaultIfEmpty(0).Average();
 
             return avg;
         }
@@ -385,7 +381,13 @@ namespace obnora.Repositories.Dashboard
                 })
                 .ToList();
 
-            var combined = claculateUserRes.Concat(calculateUserRes).ToList();
+            var combined = claculateUserRes
+                .Select((t, i) => new RevenueResult
+                {
+                    Month = t.Month,
+                    Amount = t.Amount + calculateUserRes[i].Amount
+                })
+                .ToList();
 
             var totalAmount = combined.Sum(x => x.Amount);
             var averageAmount = totalAmount / 12.0;
