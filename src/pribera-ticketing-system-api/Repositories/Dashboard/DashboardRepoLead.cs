@@ -107,7 +107,7 @@ namespace obnora.Repositories.Dashboard
                 DealName = d.Name,
                 DealAmount = d.Amount ?? 0,
                 DealCreatedAt = d.CreatedAt
-            }).Where(x => (year == null || x.DealCreatedAt!.Value.Year == year))
+            }).Where(x => (year == null || x.DealCreatedAt?.Year == year))
               .ToList();
 
             // Materialize deals and compute month in-memory (user)
@@ -119,7 +119,7 @@ namespace obnora.Repositories.Dashboard
                 DealName = d.Name,
                 DealAmount = d.Amount ?? 0,
                 DealCreatedAt = d.CreatedAt
-            }).Where(x => (year == null || x.DealCreatedAt!.Value.Year == year))
+            }).Where(x => (year == null || x.DealCreatedAt?.Year == year))
                .ToList();
 
             // Combine
