@@ -109,7 +109,7 @@ namespace obnora.Repositories.Emails
                 ExtractParentId obj = new(_context);
                 Guid parentId = await obj.GetParentIdAsync(authUserId);
 
-                Email? account = await _context.Emails.Where(query => query.PipelineId == pipelineId)
+                Email? account = await _context.Emails.Where(query => query.PipelineId == pipelineId && query.Pipeline!.UserId == parentId)
                     .FirstOrDefaultAsync();
 
                 if (account == null)
@@ -305,7 +305,11 @@ namespace obnora.Repositories.Emails
             var response = new ResponseType();
             try
             {
-                Email? account = await _context.Emails.Where(query => query.Id == createLabelDto.AccountId).FirstOrDefaultAsync();
+                var authUserId = Guid.Parse(_jwt.ExtractUserId().ToString());
+                ExtractParentId obj = new(_context);
+                Guid parentId = await obj.GetParentIdAsync(authUserId);
+
+                Email? account = await _context.Emails.Where(query => query.Id == createLabelDto.AccountId && (query.UserId == authUserId || query.UserId == parentId)).FirstOrDefaultAsync();
                 if (account == null)
                 {
                     response.StatusCode = 404;
@@ -343,7 +347,12 @@ namespace obnora.Repositories.Emails
             var response = new ResponseType();
             try
             {
-                List<Label> labels = await _context.Labels.Where(query => query.EmailId == fetchLabelDto.AccountId).ToListAsync();
+                var authUserId = Guid.Parse(_jwt.ExtractUserId().ToString());
+                ExtractParentId obj = new(_context);
+                Guid parentId = await obj.GetParentIdAsync(authUserId);
+
+                List<Label> labels = await _context.Labels.Where(query => query.EmailId == fetchLabelDto.AccountId
+                    && _context.Emails.Any(e => e.Id == query.EmailId && (e.UserId == authUserId || e.UserId == parentId))).ToListAsync();
                 if (labels.Count == 0)
                 {
                     response.StatusCode = 404;
