@@ -88,7 +88,7 @@ namespace obnora.Repositories.GlobalModulesRepo.ListRepo
                     PageSize = filter.PageSize,
                     TotalRecords = totalRecords,
                     TotalPages = (int)Math.Ceiling((double)totalRecords / filter.PageSize),
-                    Data = pagedData.OrderByDescending(x => x.CreatedAt)
+                    Data = pagedData
                 };
 
                 return response;
