@@ -57,7 +57,7 @@ namespace obnora.Repositories.GlobalModulesRepo.ListRepo
                 _context.Organizations.Update(organization);
                 await _context.SaveChangesAsync();
 
-                await CreatOrganizationtLog(authUserId, organization.Id, "<div><div>Organization deleted</div><div style='font-weight: 600;'>" + organization.Name + "</div></div>");
+                await CreatOrganizationtLog(authUserId, organization.Id, "<div><div>Organization deleted</div><div style='font-weight: 600;'>" + System.Net.WebUtility.HtmlEncode(organization.Name) + "</div></div>");
                 await transaction.CommitAsync();
 
                 // Audit log handled
@@ -86,7 +86,7 @@ namespace obnora.Repositories.GlobalModulesRepo.ListRepo
                 var authUser = await _context.Users.FindAsync(authUserId);
 
                 string config = _configuration["FilePaths:OrganizationAttachments"];
-                string filePath = config + "/" + dto.File.FileName;
+                string filePath = config + "/" + Guid.NewGuid().ToString("N") + "_" + Path.GetFileName(dto.File.FileName);
 
                 dynamic uploadStatus = await _storageService.UploadAsync(dto.File, filePath);
                 if (uploadStatus.StatusCode != 200)
@@ -110,7 +110,7 @@ namespace obnora.Repositories.GlobalModulesRepo.ListRepo
                 }
                 _context.Attachments.Add(attachment);
                 await _context.SaveChangesAsync();
-                await CreatOrganizationtLog(authUserId, dto.OrganizationId, "<div><div>Uploaded an attachment</div><div style='font-weight: 600;'>" + dto.File.FileName + "</div></div>");
+                await CreatOrganizationtLog(authUserId, dto.OrganizationId, "<div><div>Uploaded an attachment</div><div style='font-weight: 600;'>" + System.Net.WebUtility.HtmlEncode(dto.File.FileName) + "</div></div>");
                 await transaction.CommitAsync();
                 response.StatusCode = 200;
                 response.Message = "Attachment uploaded successfully.";
