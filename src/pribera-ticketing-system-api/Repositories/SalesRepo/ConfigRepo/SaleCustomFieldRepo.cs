@@ -41,6 +41,7 @@ namespace obnora.Repositories.SalesRepo.ConfigRepo
                 {
                     customField.Id,
                     customField.FieldName,
+                    customField.FieldType,
                     customField.IsRequired
                 })
                 .FirstOrDefaultAsync();
@@ -51,6 +52,7 @@ namespace obnora.Repositories.SalesRepo.ConfigRepo
                         {
                             customField.Id,
                             customField.FieldName,
+                            customField.FieldType,
                             customField.IsRequired
                         })
                         .FirstOrDefaultAsync();
@@ -61,6 +63,7 @@ namespace obnora.Repositories.SalesRepo.ConfigRepo
                             {
                                 customField.Id,
                                 customField.FieldName,
+                                customField.FieldType,
                                 customField.IsRequired
                             })
                             .FirstOrDefaultAsync();
@@ -71,6 +74,7 @@ namespace obnora.Repositories.SalesRepo.ConfigRepo
                                 {
                                     customField.Id,
                                     customField.FieldName,
+                                    customField.FieldType,
                                     customField.IsRequired
                                 })
                                 .FirstOrDefaultAsync();
