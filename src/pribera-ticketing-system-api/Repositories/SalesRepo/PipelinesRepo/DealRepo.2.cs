@@ -55,8 +55,18 @@ public partial class DealRepo : IDealRepo
             }
 
             // Fetching the current board
-            var currentBoardName = await _context.Boards.Where(b => b.Id == dto.BoardId).Select(b => b.Name).FirstOrDefaultAsync();
-            var currentBoard = await _context.Boards.FirstOrDefaultAsync(b => b.Id == dto.BoardId);
+            var currentBoardName = await _context.Boards.Where(b => b.Id == dto.BoardId && b.PipelineId == dto.PipelineId).Select(b => b.Name).FirstOrDefaultAsync();
+            var currentBoard = await _context.Boards.FirstOrDefaultAsync(b => b.Id == dto.BoardId && b.PipelineId == dto.PipelineId);
+
+            if (currentBoard == null)
+            {
+                await transaction.RollbackAsync();
+                return new DynamicResponseType<DeleteDealResponseType>
+                {
+                    StatusCode = 404,
+                    Message = $"Board with Id '{dto.BoardId}' not found!"
+                };
+            }
 
             var isRemarkMandatory = currentBoardName != null && (currentBoardName.Equals("Closed", StringComparison.OrdinalIgnoreCase) ||
                                      currentBoardName.Equals("Escalated", StringComparison.OrdinalIgnoreCase) ||
@@ -108,7 +118,7 @@ public partial class DealRepo : IDealRepo
                     $"  <div><span style='font-weight: 500;font-size: 16px;'>{currentUser?.Name} updated the ticket</span></div>\r\n" +
                     $"  <div><span style='color: #666;'>Status changed from</span> &nbsp;<span style='font-weight: 500;'> {lastBoardName} to {currentBoardName}</span></div>\r\n" +
                     $"</div>\r\n\r\n" +
-                    $"<div>\r\n    <span style='color: #666;'>Remarks</span>\r\n    <span style='font-weight: 500;'>{dto.Remarks}</span>\r\n</div>";
+                    $"<div>\r\n    <span style='color: #666;'>Remarks</span>\r\n    <span style='font-weight: 500;'>{System.Net.WebUtility.HtmlEncode(dto.Remarks)}</span>\r\n</div>";
             }
 
             await _dealLog.CreatDealLog(userId, currentDeal.Id, logDescription);
