@@ -38,6 +38,12 @@ namespace obnora.Repositories.SalesRepo.PipelinesRepo
 
                 var messages = messagesResponse?.Value?.ToList() ?? new List<Message>();
 
+                while (!string.IsNullOrEmpty(messagesResponse?.OdataNextLink))
+                {
+                    messagesResponse = await graphClient.Me.Messages.WithUrl(messagesResponse.OdataNextLink).GetAsync();
+                    messages.AddRange(messagesResponse?.Value ?? new List<Message>());
+                }
+
                 foreach (var message in messages)
                 {
                     var update = new Message
