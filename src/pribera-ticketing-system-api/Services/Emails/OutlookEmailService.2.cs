@@ -46,7 +46,7 @@ namespace obnora.Services.Emails
                     OdataType = "microsoft.graph.mailSearchFolder",
                     DisplayName = searchMessageDto.Query,
                     IncludeNestedFolders = true,
-                    SourceFolderIds = new List<string>(),
+                    SourceFolderIds = new List<string> { searchMessageDto.FolderId },
                     FilterQuery = "contains(subject, '" + searchMessageDto.Query?.Replace("'", "''") + "')"
                 };
 
