@@ -17,7 +17,7 @@ namespace obnora.Services.Emails;
 /// <summary>
 /// Provides services for sending emails using Outlook and Microsoft Graph API.
 /// </summary>
-public class OutlookEmailService : IEmailService
+public partial class OutlookEmailService : IEmailService
 {
 
     /// <summary>
@@ -183,10 +183,10 @@ public class OutlookEmailService : IEmailService
             requestInformation.Headers.Add("Prefer", "outlook.body-content-type=\"text\"");
 
             if (request.SearchCriteria is not null) 
-                requestInformation.QueryParameters.Search = request.SearchCriteria;
+                requestInformation.QueryParameters["%24search"] = request.SearchCriteria;
 
             if (request.StartDate.HasValue && request.EndDate.HasValue)
-                requestInformation.QueryParameters.Filter = "hasAttachments eq true and sentDateTime ge " + 
+                requestInformation.QueryParameters["%24filter"] = "hasAttachments eq true and sentDateTime ge " + 
                     request.StartDate.Value.ToString("yyyy-MM-ddTHH:mm:ssZ") +
                     " and sentDateTime le " + request.EndDate.Value.ToString("yyyy-MM-ddTHH:mm:ssZ");
 
