@@ -36,8 +36,12 @@ namespace obnora.Services.Emails
                 var simpleToken = new SimpleTokenCredential(emailAccount);
                 var graphClient = new GraphServiceClient(Settings.GraphAuthentication(simpleToken, scopes), Settings.GraphBaseUrl);
 
+                var movedIds = new HashSet<string>();
                 foreach (var messageId in moveMessageDto.MessageIds)
                 {
+                    if (movedIds.Contains(messageId))
+                        continue;
+
                     var system_message = await graphClient.Me.Messages[messageId].GetAsync();
 
                     if (system_message != null)
@@ -58,6 +62,7 @@ namespace obnora.Services.Emails
                             };
 
                             var result = await graphClient.Me.Messages[message.Id].Move.PostAsync(move_message);
+                            movedIds.Add(message.Id);
                         }
                     }
                     else
