@@ -126,6 +126,44 @@ public class DashboardTests(ObnoraFactory f) : IClassFixture<ObnoraFactory>
     }
 
     [Fact]
+    public async Task Team_times_keep_their_days_and_count_only_the_period()
+    {
+        var s = await SeedAsync();
+        var (closed, old) = f.Db(db => (db.Deals.Single(d => d.UserId == s.Admin.UserId && d.TicketClosedAt != null).Id, db.Deals.First(d => d.UserId == s.Admin.UserId && d.TicketClosedAt == null && d.DealTeams.Any()).Id));
+        f.Db(db => db.Deals.Where(d => d.Id == closed).ExecuteUpdate(u => u.SetProperty(d => d.TicketCreatedAt, d => d.TicketClosedAt!.Value.AddHours(-26)).SetProperty(d => d.FirstResponseTime, d => d.TicketClosedAt!.Value.AddHours(-25))));
+        f.Db(db => db.Deals.Where(d => d.Id == old).ExecuteUpdate(u => u.SetProperty(d => d.CreatedAt, DateTime.UtcNow.AddDays(-10)).SetProperty(d => d.IsResponded, true).SetProperty(d => d.FirstResponseTime, DateTime.UtcNow))); // made before the period
+        var dates = new { teamId = s.Team, userId = s.Member.UserId, startDate = DateTime.UtcNow.AddDays(-1), endDate = DateTime.UtcNow.AddDays(1) };
+        var team = (await s.Admin.Client.Send(Post, "/api/dashboard/get-team-average-response-and-resolution-time", dates)).Body.GetProperty("data");
+        Assert.Equal(("01:00:00", "26:00:00"), (team.GetProperty("averageResponseTime").GetString(), team.GetProperty("averageResolutionTime").GetString()));
+        Assert.Equal("26:00", (await s.Admin.Client.Send(Post, "/api/dashboard/get-user-average-response-and-resolution-time", dates)).Body.GetProperty("data")[0].GetProperty("averageResolutionTime").GetString());
+    }
+
+    [Fact]
+    public async Task Revenue_of_a_month_sums_its_days()
+    {
+        var s = await SeedAsync();
+        var first = new DateTime(TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, Detroit).Year, TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, Detroit).Month, 1).AddMonths(-1);
+        var other = f.Db(db => { var d = new Deal { Name = "TWon", BoardId = s.Won, UserId = s.Admin.UserId, Amount = 300 }; db.Add(d); db.SaveChanges(); return d.Id; });
+        foreach (var (day, won) in new[] { (0, f.Db(db => db.Deals.Single(d => d.BoardId == s.Won && d.Amount == 500).Id)), (1, other) }) // won on the 1st and the 2nd of last month
+        {
+            var noon = TimeZoneInfo.ConvertTimeToUtc(first.AddDays(day).AddHours(12), Detroit);
+            f.Db(db => db.Deals.Where(d => d.Id == won).ExecuteUpdate(u => u.SetProperty(d => d.CreatedAt, noon).SetProperty(d => d.UpdatedAt, noon)));
+        }
+        var (status, body) = await s.Admin.Client.Send(Post, "/api/dashboard/get-users-revenue", new { startDate = first.AddMonths(-1).ToString("yyyy-MM-dd"), endDate = DateTime.UtcNow.ToString("yyyy-MM-dd") });
+        var month = body.GetProperty("data").GetProperty("xaxis").EnumerateArray().Select(x => x.GetString()).ToList().IndexOf(first.ToString("MMM"));
+        Assert.Equal((200, 800d), (status, body.GetProperty("data").GetProperty("data")[month].GetDouble()));
+    }
+
+    [Fact]
+    public async Task A_sub_user_filters_the_pipelines_by_a_user()
+    {
+        var s = await SeedAsync();
+        f.Db(db => { db.Add(new PipelineUser { PipelineId = s.P1, UserId = s.Member.UserId }); return db.SaveChanges(); });
+        var (status, body) = await s.Member.Client.Send(Post, "/api/dashboard/get-pipelines-children-ddl", new { userTeamId = s.Member.UserId.ToString() });
+        Assert.Equal((200, "Support"), (status, body.GetProperty("data").GetProperty("name").GetString()));
+    }
+
+    [Fact]
     public async Task Email_figures_come_from_the_accounts_messages()
     {
         var s = await SeedAsync();
