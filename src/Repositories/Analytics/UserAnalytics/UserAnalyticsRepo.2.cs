@@ -42,9 +42,9 @@ public partial class UserAnalyticsRepo : IUserAnalyticsRepo
                     dto.StartDate.Value.Year,
                     dto.StartDate.Value.Month,
                     dto.StartDate.Value.Day,
-                    now.Hour,
-                    now.Minute,
-                    now.Second
+                    0,
+                    0,
+                    0
                 );
 
                 endDate = dto.EndDate.Value.Date
