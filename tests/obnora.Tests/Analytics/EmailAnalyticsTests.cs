@@ -106,4 +106,24 @@ public class EmailAnalyticsTests(ReportFactory f) : IClassFixture<ReportFactory>
         Assert.Equal(JsonValueKind.Null, row.GetProperty("readCount").ValueKind);
         Assert.Equal(404, (await s.Admin.Client.Send(Get, $"/api/email-analytics/download-generated-reports/{Guid.NewGuid()}")).Status);
     }
+
+    [Fact]
+    public async Task The_worker_counts_a_thread_the_user_answered_as_responded_and_a_waiting_one_not()
+    {
+        var s = await AnalyticsSeed.CreateAsync(f);
+        var address = NewAddress();
+        var outlook = await f.ConnectAsync(s.Admin, address);
+        var conversation = "AAQk" + Guid.NewGuid().ToString("N");
+        await DeliverAsync(address, "Quote", conversation, from: "cara@acme.test");
+        await DeliverAsync(address, "RE: Quote", conversation, from: address);
+        await DeliverAsync(address, "Hi", from: "bob@acme.test");
+
+        var (status, body) = await s.Admin.Client.Send(Post, "/api/email-analytics/generate-reports",
+            new { accountIds = new[] { outlook }, filtersBy = new[] { "responded", "notResponded" }, startDate = DateTime.Today.AddDays(-1), endDate = DateTime.Today.AddDays(1) });
+        Assert.Equal(200, status);
+        var id = body.GetProperty("data").GetProperty("id").GetGuid();
+        for (var i = 0; i < 100 && !f.Db(db => db.RequestedReports.Any(r => r.Id == id && r.IsReportGenerated)); i++) await Task.Delay(200);
+        var row = (await s.Admin.Client.Send(Get, $"/api/email-analytics/download-generated-reports/{id}")).Body.GetProperty("data").GetProperty("accounts")[0];
+        Assert.Equal(("1", "0"), (row.GetProperty("respondedCount").GetString(), row.GetProperty("notRespondedCount").GetString()));
+    }
 }

@@ -53,6 +53,17 @@ public class UserAnalyticsTests(ObnoraFactory f) : IClassFixture<ObnoraFactory>
     }
 
     [Fact]
+    public async Task Deals_working_with_counts_a_sub_users_deals_and_deals_by_stages_answers_without_child_pipelines()
+    {
+        var s = await AnalyticsSeed.CreateAsync(f);
+        var (status, body) = await s.Admin.Client.Send(Post, "/api/user-analytics/deals-working-with", new { filterBy = "Month", userTeamId = s.UserId.ToString() });
+        Assert.Equal(200, status);
+        Assert.Equal((2, 3), (body.GetProperty("data").GetProperty("wonDeals").GetInt32(), body.GetProperty("data").GetProperty("activeDeals").GetInt32()));
+        (status, body) = await s.Admin.Client.Send(Post, "/api/user-analytics/deals-by-stages", new { filterBy = "Month", userTeamId = s.Admin.UserId.ToString() });
+        Assert.True(status == 200, $"{status} {body}");
+    }
+
+    [Fact]
     public async Task Shared_routes_list_the_pipelines_statuses_users_and_teams_that_were_made()
     {
         var s = await AnalyticsSeed.CreateAsync(f);
