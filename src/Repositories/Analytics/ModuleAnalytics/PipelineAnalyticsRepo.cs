@@ -63,8 +63,8 @@ namespace obnora.Repositories.Analytics.ModuleAnalytics
                 {
                     var now = DateTime.Now;
 
-                    // Set start time as the start date at current time
-                    startDate = new DateTime(dto.StartDate.Value.Year, dto.StartDate.Value.Month, dto.StartDate.Value.Day, now.Hour, now.Minute, now.Second);
+                    // Set start time as the start date at midnight
+                    startDate = new DateTime(dto.StartDate.Value.Year, dto.StartDate.Value.Month, dto.StartDate.Value.Day);
 
                     // Set end time as the end date at 23:59:59.99 to ensure the whole day is included
                     endDate = dto.EndDate.Value.Date.AddDays(1).AddTicks(-1);
