@@ -1,4 +1,5 @@
 using System.Text.Json;
+using obnora.Models;
 using static obnora.Tests.Http;
 using static obnora.Tests.Analytics.UserAnalyticsTests;
 
@@ -52,7 +53,7 @@ public class ModuleAnalyticsTests(ObnoraFactory f) : IClassFixture<ObnoraFactory
         Assert.Equal(["Call Alpha", "Demo Gamma"], Names(await Data(s, "deal/recent-activities"), "activityName").Order().ToArray());
         var stages = await Data(s, "deal/deals-by-stages");
         Assert.Equal(("Won", 2.0), (Strings(stages.GetProperty("stages"))[0], Numbers(stages.GetProperty("deals"))[0]));
-        Assert.Equal(["Alpha", "Gamma"], Names((await Data(s, "deal/engaged-users")).GetProperty("usersDeals").EnumerateArray()
+        Assert.Equal(["Alpha", "Beta", "Delta", "Epsilon", "Gamma"], Names((await Data(s, "deal/engaged-users")).GetProperty("usersDeals").EnumerateArray()
             .Single(u => u.GetProperty("name").GetString() == "Uma Seller").GetProperty("deals")).Order().ToArray());
         var value = await Data(s, "deal/stages-wise-value", new { filterBy = "Month", pipelineValueId = s.Sales.ToString() });
         Assert.Equal(2000.0, value.GetProperty("totalAmount").GetDouble());
@@ -91,5 +92,33 @@ public class ModuleAnalyticsTests(ObnoraFactory f) : IClassFixture<ObnoraFactory
         var most = await Data(s, "activity/most-activities-by-users");
         Assert.Equal(["Uma Seller"], Strings(most.GetProperty("sublabel")));
         Assert.Equal(new[] { 3.0 }, Numbers(most.GetProperty("data")));
+    }
+
+    [Fact]
+    public async Task Deal_counts_reach_a_sub_user_who_sees_all_and_a_won_deal_without_amount()
+    {
+        var s = await AnalyticsSeed.CreateAsync(f);
+        f.Db(db =>
+        {
+            db.AppModules.Add(new AppModule { Name = "Module Based Analytics" });
+            db.Deals.Add(new Deal { Name = "Zeta", BoardId = s.Won, UserId = s.Admin.UserId });
+            return db.SaveChanges();
+        });
+        var analyst = await f.SignInAsync(TestAccounts.NewUser(s.Admin.UserId, await f.RoleAsync(s.Admin.Client, "Analyst")));
+        var (status, json) = await analyst.Client.Send(Post, "/api/module-analytics/deal/deals-activities-count", new { filterBy = "Month" });
+        Assert.True(status == 200, $"{status} {json}");
+        var counts = json.GetProperty("data");
+        Assert.Equal((6, 3, 1500.0), (counts.GetProperty("totalDeals").GetInt32(), counts.GetProperty("wonDeals").GetInt32(), counts.GetProperty("revenue").GetDouble()));
+    }
+
+    [Fact]
+    public async Task Organization_count_of_a_sub_user_leaves_out_assigned_organizations_outside_the_period()
+    {
+        var s = await AnalyticsSeed.CreateAsync(f);
+        var seller = await f.SignInAsync(TestAccounts.NewUser(s.Admin.UserId, null));
+        var old = new Organization { Name = "Old Co", UserId = s.Admin.UserId, CreatedAt = DateTime.UtcNow.AddYears(-2), UpdatedAt = DateTime.UtcNow.AddYears(-2) };
+        f.Db(db => { db.Organizations.Add(old); db.OrganizationUsers.Add(new OrganizationUser { OrganizationId = old.Id, UserId = seller.UserId }); return db.SaveChanges(); });
+        var (status, json) = await seller.Client.Send(Post, "/api/module-analytics/organization/organizations-count", new { filterBy = "Month" });
+        Assert.Equal((200, 0), (status, json.GetProperty("data").GetInt32()));
     }
 }
