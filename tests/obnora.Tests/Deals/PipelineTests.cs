@@ -68,6 +68,19 @@ public class PipelineTests(ObnoraFactory f) : IClassFixture<ObnoraFactory>
         Assert.True(f.Db(db => db.Pipelines.IgnoreQueryFilters().Single(p => p.Id == clone.Id).IsDeleted));
     }
 
+    // a pipeline made without a team list; a child of a pipeline that holds no deals takes the parent's boards
+    [Fact]
+    public async Task Pipelines_are_created_without_teams_and_from_a_parent_without_deals()
+    {
+        var admin = await f.AdminAsync();
+        var (status, body) = await admin.Client.Send(Post, "/api/pipelines", new { name = "No teams", boards = new[] { Board("Open", 0), Board("Closed", 1) }, userIds = new Guid[0] });
+        Assert.True(status == 200, body.ToString());
+        var parent = f.Db(db => db.Pipelines.Single(p => p.Name == "No teams" && p.UserId == admin.UserId).Id);
+        (status, body) = await admin.Client.Send(Post, "/api/pipelines", new { name = "Child", parentPipelineId = parent, boards = new object[0], teamIds = new Guid[0], userIds = new Guid[0] });
+        Assert.True(status == 200, body.ToString());
+        Assert.Equal(2, Boards(f, f.Db(db => db.Pipelines.Single(p => p.Name == "Child" && p.UserId == admin.UserId).Id)).Length);
+    }
+
     [Fact]
     public async Task Boards_are_moved_renamed_cloned_and_deleted()
     {
