@@ -131,6 +131,20 @@ public class DealMailTests(ObnoraFactory f) : IClassFixture<ObnoraFactory>
         Assert.Contains("Closed Auto Reply Sent", f.Db(db => string.Join(" ", db.DealLogs.Where(l => l.DealId == deal).Select(l => l.Text))));
     }
 
+    // the linked mail is gone: the ticket is closed all the same, without the reply
+    [Fact]
+    public async Task Closing_a_ticket_whose_linked_mail_is_gone_closes_it()
+    {
+        var d = await NewDesk();
+        await Template(d, 2, "<p>Closed</p>", triggerPoint: 2);
+        var deal = await DealTests.NewDeal(f, new DealTests.Desk(d.Admin, d.Pipeline, d.Boards[0], default, default), "Gone");
+        f.Db(db => { db.Deals.Single(x => x.Id == deal).LinkedMessageId = "gone"; return db.SaveChanges(); });
+        var (status, body) = await d.Admin.Client.Send(Put, "/api/deals/close-deal", new { dealId = deal, pipelineId = d.Pipeline, remarks = "done", sendAutoReply = true });
+        Assert.True(status == 200, body.ToString());
+        Assert.Equal(d.Boards[2], f.Db(db => db.Deals.Single(x => x.Id == deal).BoardId));
+        Assert.Contains("Closed Auto Reply not Sent", f.Db(db => string.Join(" ", db.DealLogs.Where(l => l.DealId == deal).Select(l => l.Text))));
+    }
+
     [Fact]
     public async Task Keep_in_closed_marks_the_conversation_in_the_linked_account()
     {
