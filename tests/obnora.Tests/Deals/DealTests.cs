@@ -108,6 +108,17 @@ public class DealTests(ObnoraFactory f) : IClassFixture<ObnoraFactory>
         Assert.Equal("5551234", f.Db(db => db.Deals.Single(x => x.Id == a).PhoneNumber));
     }
 
+    // the log of a ticket's details update names the old priority and the new one
+    [Fact]
+    public async Task Ticket_details_update_logs_the_old_priority()
+    {
+        var desk = await NewDesk(f);
+        var a = await NewDeal(f, desk, "Priority");
+        var (status, body) = await desk.Admin.Client.Send(Put, $"/api/deals/update-ticket-details/{a}", new { boardId = desk.Open, priority = 3 });
+        Assert.True(status is 200 or 204, body.ToString());
+        Assert.Contains("changed from</span> &nbsp;<span style='font-weight: 500;'>High</span>", f.Db(db => string.Join(" ", db.DealLogs.Where(l => l.DealId == a).Select(l => l.Text))));
+    }
+
     // the group C routes that read or attach deals answer with the deals made here
     [Fact]
     public async Task Contact_and_organization_routes_attach_and_list_the_deals()
