@@ -109,4 +109,17 @@ public class DealPartsTests(ObnoraFactory f) : IClassFixture<ObnoraFactory>
         Assert.Equal(200, (await c.Send(Delete, $"/api/deals/{deal}")).Status);
         Assert.False(f.Db(db => db.DealReasons.Any(r => r.DealId == deal) || db.ReasonRemarks.Any(r => r.DealId == deal)));
     }
+
+    // a deal read back shows the remark of its reason
+    [Fact]
+    public async Task A_deal_shows_the_remark_of_its_reason()
+    {
+        var desk = await DealTests.NewDesk(f);
+        var deal = await DealTests.NewDeal(f, desk, "Reasoned");
+        var reason = new Reason { Title = "No budget", ReasonType = obnora.Utils.Enums.ReasonType.Closed, UserId = desk.Admin.UserId };
+        f.Db(db => { db.Reasons.Add(reason); return db.SaveChanges(); });
+        Assert.Equal(200, (await desk.Admin.Client.Send(Post, "/api/deal-reasons", new { dealId = deal, reasonId = reason.Id, remarks = "next year" })).Status);
+        var (status, body) = await desk.Admin.Client.Send(Get, $"/api/deals/{deal}?piplelineId={desk.Pipeline}");
+        Assert.Equal((200, "next year"), (status, body.GetProperty("data").GetProperty("dealReasons").GetProperty("remark").GetString()));
+    }
 }
