@@ -69,12 +69,12 @@ public class PipelineImportWorker : BackgroundService // its loop runs beside th
                 {
                     foreach (PipelineRecord record in pipelineRecords)
                     {
-                        string filePath = await _storageService.GetAsync(record.FileUrl, 30);
                         
                         if (record.FileExtension == DocTypeEnum.Xls || record.FileExtension == DocTypeEnum.Xlsx)
                         {
                             try
                             {
+                                string filePath = await _storageService.GetAsync(record.FileUrl, 30);
                                 byte[] fileBytes = await httpClient.GetByteArrayAsync(filePath, stoppingToken);
                             
                                 // Parse Excel file
@@ -111,6 +111,7 @@ public class PipelineImportWorker : BackgroundService // its loop runs beside th
                             catch (Exception e)
                             {
                                 Console.WriteLine(e);
+                                continue;
                             }
                         }
 
