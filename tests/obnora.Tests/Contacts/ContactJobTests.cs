@@ -56,7 +56,9 @@ public class ContactJobTests(ObnoraFactory f) : IClassFixture<ObnoraFactory>
         var bytes = Encoding.UTF8.GetBytes("first version " + name);
         Assert.Equal(200, (await admin.Client.SendForm(Post, "/api/contacts/add-attachment", name, bytes, ("ContactId", id.ToString()), ("Description", "spec"))).Status);
         var attachment = f.Db(db => db.Attachments.Single(a => a.ContactId == id));
-        Assert.Equal($"contact-attachments/{name}", attachment.FilePath);
+        Assert.Matches($"^contact-attachments/.+_{name}$", attachment.FilePath);
+        var other = await f.ContactAsync(admin, "Hopper");
+        Assert.Equal(200, (await admin.Client.SendForm(Post, "/api/contacts/add-attachment", name, "another file"u8.ToArray(), ("ContactId", other.ToString()))).Status);
 
         var (_, list) = await admin.Client.Send(Get, $"/api/contacts/get-attachments/{id}");
         Assert.Equal([name], list.GetProperty("data").GetProperty("attachments").Names("fileName"));

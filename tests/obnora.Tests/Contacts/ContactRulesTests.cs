@@ -44,6 +44,11 @@ public class ContactRulesTests(ObnoraFactory f) : IClassFixture<ObnoraFactory>
         Assert.Equal(["Mine "], (await self.Client.Send(Get, "/api/search?searchTerm=i&filter=Contact")).Body.Texts("name"));
         Assert.Equal(404, (await member.Client.Send(Get, "/api/search?searchTerm=adminonly&filter=All")).Status);
         Assert.Equal(["ForTeam ", "OrgTeam"], (await member.Client.Send(Get, "/api/search?searchTerm=team&filter=All")).Body.Texts("name").Order());
+
+        // no team list and no user list: the sub-user becomes the contact's user
+        Assert.Equal(200, (await self.Client.Send(Post, "/api/contacts", new { firstName = "NoLists", countryCode = "US", customFields = Array.Empty<object>() })).Status);
+        Assert.Equal(200, (await self.Client.Send(Post, "/api/contacts/add-deal-contact", new { firstName = "NoLists2" })).Status);
+        Assert.Equal(["Mine", "NoLists", "NoLists2"], (await ContactNames(self)).Order());
     }
 
     [Fact]

@@ -71,7 +71,7 @@ public class OrganizationJobTests(ObnoraFactory f) : IClassFixture<ObnoraFactory
         var bytes = Encoding.UTF8.GetBytes("org file " + name);
         Assert.Equal(200, (await admin.Client.SendForm(Post, "/api/organizations/add-attachment", name, bytes, ("OrganizationId", id.ToString()))).Status);
         var attachment = f.Db(db => db.Attachments.Single(a => a.OrganizationId == id));
-        Assert.Equal($"organization-attachments/{name}", attachment.FilePath);
+        Assert.Matches($"^organization-attachments/.+_{name}$", attachment.FilePath);
         var (_, list) = await admin.Client.Send(Get, $"/api/organizations/get-attachments/{id}");
         Assert.Equal([name], list.GetProperty("data").GetProperty("data").Names("fileName"));
         Assert.Equal(bytes, await admin.Client.DownloadAsync($"/api/organizations/download-attachment/{attachment.Id}"));
@@ -108,6 +108,10 @@ public class OrganizationJobTests(ObnoraFactory f) : IClassFixture<ObnoraFactory
         var (_, activities) = await admin.Client.Send(Get, $"/api/organizations/get-activities/{id}");
         Assert.True(activities.GetProperty("statusCode").GetInt32() == 200, activities.ToString());
         Assert.Equal(["Pitch"], activities.GetProperty("data").GetProperty("items").Names("name"));
+        var (_, org) = await admin.Client.Send(Get, $"/api/organizations/get-organization/{id}");
+        Assert.Equal(1, org.GetProperty("data").GetProperty("pipelines").EnumerateArray().Single().GetProperty("dealsCount").GetInt32());
+        f.Db(db => { db.Deals.Find(deal.Id)!.Amount = null; return db.SaveChanges(); });
+        Assert.Equal(200, (await admin.Client.Send(Get, $"/api/organizations/get-activities/{id}")).Status);
 
         var ticket = f.Deal(admin.UserId, "Ticket 9");
         Assert.Equal(200, (await admin.Client.Send(Get, $"/api/organizations/attach-ticket-to-organization?organizationId={id}&ticketId={ticket.Id}")).Status);

@@ -104,6 +104,23 @@ public class ImportTests(ImportFactory f) : IClassFixture<ImportFactory>
     }
 
     [Fact]
+    public async Task A_deal_row_with_an_unknown_stage_does_not_stop_the_rows_after_it()
+    {
+        var desk = await DealTests.NewDesk((ObnoraFactory)f);
+        using var book = new XLWorkbook();
+        var ws = book.AddWorksheet("Deals");
+        string[] headers = ["DealStage", "DealName", "DealAmount", "DealClosingDate", "DealDescription", "ReasonTitle", "ReasonRemarks", "Note"];
+        for (var i = 0; i < headers.Length; i++) ws.Cell(1, i + 1).Value = headers[i];
+        ws.Cell(2, 1).Value = "Nowhere"; ws.Cell(2, 2).Value = "Lost row"; ws.Cell(2, 4).Value = "2031-05-01";
+        ws.Cell(3, 1).Value = "Open"; ws.Cell(3, 2).Value = "Row after"; ws.Cell(3, 4).Value = "2031-05-01";
+        var xlsx = new MemoryStream(); book.SaveAs(xlsx);
+        var (status, text) = await Upload(desk.Admin.Client, "upload-deals-file", Form("DealFile", "deals.xlsx", xlsx.ToArray(), ("PipelineId", desk.Pipeline.ToString())));
+        Assert.True(status == 200, text);
+        await Until(() => f.Db(db => db.DealRecords.All(r => r.IsCompleted)));
+        Assert.Equal(["Row after"], f.Db(db => db.Deals.Where(d => d.Board.PipelineId == desk.Pipeline).Select(d => d.Name).ToArray()));
+    }
+
+    [Fact]
     public async Task Empty_malformed_or_missing_files_are_refused()
     {
         var desk = await DealTests.NewDesk((ObnoraFactory)f);
