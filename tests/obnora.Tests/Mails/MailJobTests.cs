@@ -115,4 +115,24 @@ public class MailJobTests(ObnoraFactory f) : IClassFixture<ObnoraFactory>
         await WaitFor("mail1", "Archive", "Report " + tag);
         Assert.Null(await Find("mail1", "INBOX", "Report " + tag));
     }
+
+    [Fact]
+    public async Task A_mail_received_as_bcc_is_forwarded()
+    {
+        var admin = await f.AdminAsync();
+        var id = await f.AddAccount(admin.Client, "mail1");
+        var subject = "Blind " + Tag();
+        var message = new MimeKit.MimeMessage { Subject = subject, Body = new MimeKit.TextPart("plain") { Text = "hidden" } };
+        message.From.Add(MimeKit.MailboxAddress.Parse(Address("mail2")));
+        message.Bcc.Add(MimeKit.MailboxAddress.Parse(Address("mail1")));
+        using (var smtp = new MailKit.Net.Smtp.SmtpClient())
+        {
+            await smtp.ConnectAsync(Host, 465, true);
+            await smtp.AuthenticateAsync(Address("mail2"), "mail2-secret");
+            await smtp.SendAsync(message);
+        }
+        var (uid, _) = await WaitFor("mail1", "INBOX", subject);
+        Assert.Equal(200, Code((await admin.Client.Form("/api/Email/forward-email", new() { ["EmailId"] = id.ToString(), ["UniqueId"] = uid.ToString(), ["To"] = Address("mail2"), ["Body"] = "FYI" })).Body));
+        await WaitFor("mail2", "INBOX", "Fwd: " + subject);
+    }
 }
