@@ -101,4 +101,13 @@ public class MailRuleTests(ObnoraFactory f) : IClassFixture<ObnoraFactory>
         var (_, send) = await admin.Client.Form("/api/Email/send", new() { ["EmailId"] = Guid.NewGuid().ToString(), ["from"] = Address("mail3"), ["sendTo"] = Address("mail3") });
         Assert.Equal((500, "No email configurations found for the user"), (Code(send), send.GetProperty("message").GetString()));
     }
+
+    [Fact]
+    public async Task Marking_read_in_an_unknown_folder_is_not_answered_as_done()
+    {
+        var admin = await f.AdminAsync();
+        var id = await f.AddAccount(admin.Client, "mail3");
+        var (_, marked) = await admin.Client.Send(Post, $"/api/Email/EmailReadStatus?EmailId={id}&uniqueId=1&sourceFolderName=Nowhere&markAsRead=true");
+        Assert.Equal((400, "Folder not recognized."), (Code(marked), marked.GetProperty("message").GetString()));
+    }
 }
