@@ -1,4 +1,5 @@
 using System.Text.Json;
+using Microsoft.EntityFrameworkCore;
 using obnora.DTO.Survey;
 using obnora.Utils.Helper;
 using static obnora.Tests.Http;
@@ -67,5 +68,16 @@ public class SurveyTests(ObnoraFactory f) : IClassFixture<ObnoraFactory>
         Assert.Equal((1, id), (list.GetProperty("totalCount").GetInt32(), list.GetProperty("data")[0].GetProperty("id").GetGuid()));
         var kpis = (await admin.Client.Send(Get, "/api/survey/Contact-survey/kpis")).Body.GetProperty("data");
         Assert.Equal((1, 5.0), (kpis.GetProperty("totalSurveys").GetInt32(), kpis.GetProperty("averageRating").GetDouble()));
+    }
+
+    [Fact]
+    public async Task A_survey_made_in_the_afternoon_shows_its_hour_of_the_day()
+    {
+        var admin = await f.AdminAsync();
+        var (pipeline, _) = Seed.Pipeline(f, admin.UserId, "Open");
+        var id = (await admin.Client.Send(Post, "/api/survey/add-survey-template", Template(pipeline))).Body.GetProperty("id").GetGuid();
+        f.Db(db => db.Surveys.Where(s => s.Id == id).ExecuteUpdate(s => s.SetProperty(x => x.CreatedAt, new DateTime(2025, 1, 2, 15, 4, 5, DateTimeKind.Utc))));
+        var read = (await admin.Client.Send(Get, $"/api/survey/get-survey-template-byId/{id}")).Body.GetProperty("data");
+        Assert.Equal("02/01/2025 15:04:05", read.GetProperty("formattedCreatedAt").GetString());
     }
 }
