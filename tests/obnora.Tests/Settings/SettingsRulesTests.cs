@@ -33,6 +33,20 @@ public class SettingsRulesTests(ObnoraFactory f) : IClassFixture<ObnoraFactory>
     }
 
     [Fact]
+    public async Task A_role_without_the_note_templates_module_lists_its_own_templates()
+    {
+        var admin = await f.AdminAsync();
+        var category = new NoteCategory { Name = "W " + Guid.NewGuid().ToString("N")[..6] };
+        f.Db(db => { db.NoteCategories.Add(category); return db.SaveChanges(); });
+        var tags = f.Db(db => db.AppModules.First(m => m.Name == "Tags").Id);
+        Assert.Equal(200, (await admin.Client.Send(Post, "/api/roles", new { name = "TagsOnly", appmodulelists = new[] { new { appModuleId = tags, isView = true, visibilityLevel = "All" } } })).Status);
+        var member = await f.SignInAsync(TestAccounts.NewUser(admin.UserId, f.Db(db => db.Roles.First(r => r.UserId == admin.UserId).Id)));
+        Assert.Equal(200, (await member.Client.Send(Post, "/api/note-templates", new { name = "Own", categoryId = category.Id.ToString(), note = "x", accessType = "Personal" })).Status);
+        var (status, body) = await member.Client.Send(Get, "/api/note-templates");
+        Assert.Equal((200, "Own"), (status, body.GetProperty("data").GetProperty("paginatedData")[0].GetProperty("name").GetString()));
+    }
+
+    [Fact]
     public async Task Another_account_cannot_reach_the_settings_of_this_one()
     {
         var admin = await f.AdminAsync();
