@@ -123,14 +123,17 @@ public class ActivityJobsTests(ObnoraFactory f) : IClassFixture<ObnoraFactory>
         var files = (await admin.Client.Send(Get, $"{F}/{id}")).Data();
         Assert.Equal("agenda.txt", files.GetProperty("data")[0].GetProperty("fileName").GetString());
         var link = (await admin.Client.Send(Get, $"{F}/download/{fileId}")).Data().GetString()!;
-        Assert.Contains("/activity-attachments/agenda.txt?", link);
-        var stored = "/tmp/obnora-stubs/gcs/data/obnora/" + Uri.EscapeDataString("activity-attachments/agenda");
-        Assert.Equal("1. hello", File.ReadAllText(stored + ".txt"));
+        var path = f.Db(db => db.Attachments.First(a => a.Id == fileId).FilePath!);
+        Assert.Matches("^activity-attachments/[0-9a-f-]{36}_agenda.txt$", path);
+        Assert.Contains("/" + path + "?", link);
+        var stored = "/tmp/obnora-stubs/gcs/data/obnora/" + Uri.EscapeDataString(path);
+        Assert.Equal("1. hello", File.ReadAllText(stored));
         Assert.Equal(200, (await admin.Client.Upload(Put, $"{F}?Id={fileId}", "ActivityId", id, "agenda2.txt", "2. bye")).Status);
         Assert.Equal("agenda2.txt", f.Db(db => db.Attachments.First(a => a.Id == fileId).FileName));
+        stored = "/tmp/obnora-stubs/gcs/data/obnora/" + Uri.EscapeDataString(f.Db(db => db.Attachments.First(a => a.Id == fileId).FilePath!));
         Assert.Equal(200, (await admin.Client.Send(Delete, $"{F}?Id={fileId}&ActivityId={id}")).Status);
         Assert.False(f.Db(db => db.Attachments.Any(a => a.Id == fileId)));
-        Assert.False(File.Exists(stored + "2.txt"));
+        Assert.False(File.Exists(stored));
 
         var log = (await admin.Client.Send(Get, $"/api/activity/log/{id}")).Data();
         Assert.Equal(10, log.GetArrayLength());
