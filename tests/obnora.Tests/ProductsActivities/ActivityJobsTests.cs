@@ -138,4 +138,16 @@ public class ActivityJobsTests(ObnoraFactory f) : IClassFixture<ObnoraFactory>
         var log = (await admin.Client.Send(Get, $"/api/activity/log/{id}")).Data();
         Assert.Equal(10, log.GetArrayLength());
     }
+
+    [Fact]
+    public async Task Activity_notes_are_listed_in_the_requested_order()
+    {
+        var admin = await f.AdminAsync();
+        var id = (await Activities(f, admin, admin.UserId, ("Demo", 1, null)))["Demo"];
+        foreach (var note in new[] { "First", "Second" })
+            Assert.Equal(200, (await admin.Client.Send(Post, "/api/activity/note", new { activityId = id.ToString(), note })).Status);
+        async Task<string[]> Notes(int sortBy) => (await admin.Client.Send(Get, $"/api/activity/note/{id}?sortBy={sortBy}")).Data().GetProperty("data").EnumerateArray().Select(n => n.GetProperty("note").GetString()!).ToArray();
+        Assert.Equal(["First", "Second"], await Notes(1));
+        Assert.Equal(["Second", "First"], await Notes(2));
+    }
 }
