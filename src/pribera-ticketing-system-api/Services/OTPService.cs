@@ -27,6 +27,7 @@ namespace obnora.Services
 		private readonly IMailSender _emailSender;
 		private readonly Microsoft.Extensions.Logging.ILogger<OTPService> _logger;
 		private readonly IJwtToken _jwt;
+		private const int MaxOTPAttempts = 5;
 		public OTPService(DatabaseContext context, IMailSender emailSender, Microsoft.Extensions.Logging.ILogger<OTPService> logger, IJwtToken jwt)
         {
 			this._context = context;
@@ -61,6 +62,7 @@ namespace obnora.Services
                 catch (Exception e)
                 {
 					_logger.LogInformation(e.InnerException != null ? e.InnerException.Message : e.Message);
+					return ApiResult.ResponseServerError(e.InnerException != null ? e.InnerException.Message : e.Message);
                 }
 				var time_now = DateTime.Now;
 				var model = new OTP
@@ -104,6 +106,10 @@ namespace obnora.Services
                 {
 					return ApiResult.ResponseBadRequest("No OTP Found against this Id!");
                 }
+				if (db_otp.Attempts >= MaxOTPAttempts)
+				{
+					return ApiResult.ResponseBadRequest("Too many attempts! Please request a new OTP.");
+				}
 				var channel_verification = request.Channel == OTPChannels.Email ? db_otp.Email == request.Email : db_otp.PhoneNumber == request.PhoneNumber;
                 if (db_otp.Code == request.Code && channel_verification && request.OTPFor == db_otp.OTPFor && db_otp.ExpiryTime > DateTime.Now && !db_otp.IsUsed)
                 {
