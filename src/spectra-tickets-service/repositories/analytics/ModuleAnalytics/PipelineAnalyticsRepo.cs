@@ -137,7 +137,8 @@ namespace obnora.Repositories.Analytics.ModuleAnalytics
 							return p.PipelineUsers;
 
 						return p.Children
-							.Where(c => TimeRange.IsWithinDateRange(c.CreatedAt, startDate, endDate))
+							.Where(c => TimeRange.IsWithinDateRange(c.CreatedAt, startDate, endDate) ||
+										TimeRange.IsWithinDateRange(c.UpdatedAt, startDate, endDate))
 							.SelectMany(child => child.PipelineUsers);
 					})
 					.Where(pu => pu.UserId == authUserId && pu.User.Status == UserStatus.Active)
