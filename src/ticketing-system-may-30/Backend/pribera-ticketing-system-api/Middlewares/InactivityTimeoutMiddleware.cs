@@ -81,11 +81,11 @@ namespace obnora.Middlewares
                     var idleDuration = DateTime.UtcNow - user.LastAccessAt.Value;
 
                     int idleMinutes = 0;
-                    if (parentUser == null || parentUser.LogoutTimeoutType == LogoutTimeoutTypeEnum.Never)
+                    if (parentUser == null)
                     {
                         idleMinutes = 30;
                     }
-                    else
+                    else if (parentUser.LogoutTimeoutType != LogoutTimeoutTypeEnum.Never)
                     {
                         int.TryParse(parentUser.LogoutTimeoutHour, out int hrs);
                         int.TryParse(parentUser.LogoutTimeoutMinute, out int mins);
