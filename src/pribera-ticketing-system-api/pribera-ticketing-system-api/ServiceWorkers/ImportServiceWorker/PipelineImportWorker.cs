@@ -88,7 +88,7 @@ public class PipelineImportWorker : BackgroundService // its loop runs beside th
                                         {
                                             while (reader.Read()) 
                                             {
-                                                if(reader.Depth != 0)
+                                                if(reader.Depth != 0 && reader.GetValue(0) != null)
                                                 {
                                                    
                                                     PipelineRecordDto pipeline = new PipelineRecordDto
@@ -151,8 +151,7 @@ public class PipelineImportWorker : BackgroundService // its loop runs beside th
                         dynamic newPipeline = await CreatePipeline(item, record, parentId, dbContext, stoppingToken);
                         if (newPipeline.Status != 200)
                         {
-                            await transaction.RollbackAsync(stoppingToken);
-                            return;
+                            throw new InvalidOperationException((string)newPipeline.Message);
                         }
                         pipelineId = newPipeline.PipelineId;
                     }
@@ -177,8 +176,7 @@ public class PipelineImportWorker : BackgroundService // its loop runs beside th
                             dynamic newPipeline = await CreatePipeline(item, record, parentId, dbContext, stoppingToken);
                             if (newPipeline.Status != 200)
                             {
-                                await transaction.RollbackAsync(stoppingToken);
-                                return;
+                                throw new InvalidOperationException((string)newPipeline.Message);
                             }
                             pipelineId = newPipeline.PipelineId;
                         }
@@ -193,8 +191,7 @@ public class PipelineImportWorker : BackgroundService // its loop runs beside th
                     dynamic stageBoard = await CreateStages(pipelineId, index, item, dbContext, stoppingToken);
                     if (stageBoard.Status != 200)
                     {
-                        await transaction.RollbackAsync(stoppingToken);
-                        return;
+                        throw new InvalidOperationException((string)stageBoard.Message);
                     }
 
                     index++;
@@ -204,8 +201,10 @@ public class PipelineImportWorker : BackgroundService // its loop runs beside th
             }
             catch (Exception ex)
             {
+                dbContext.ChangeTracker.Clear();
                 await transaction.RollbackAsync(stoppingToken);
                 Console.WriteLine(ex);
+                throw;
             }
         }
     }
