@@ -121,6 +121,34 @@ public class ImportTests(ImportFactory f) : IClassFixture<ImportFactory>
     }
 
     [Fact]
+    public async Task A_row_with_an_empty_first_cell_does_not_stop_a_pipeline_or_organization_file()
+    {
+        var desk = await DealTests.NewDesk((ObnoraFactory)f);
+        using var book = new XLWorkbook();
+        var ws = book.AddWorksheet("Pipelines");
+        ws.Cell(1, 1).Value = "PipelineName"; ws.Cell(1, 2).Value = "SubPipelineName"; ws.Cell(1, 3).Value = "StageName";
+        ws.Cell(2, 1).Value = "Kept pipeline"; ws.Cell(2, 3).Value = "Lead";
+        ws.Cell(3, 3).Value = "Orphan stage";
+        var xlsx = new MemoryStream(); book.SaveAs(xlsx);
+        var (status, text) = await Upload(desk.Admin.Client, "upload-pipelines-file", Form("PipelineFile", "pipelines.xlsx", xlsx.ToArray()));
+        Assert.True(status == 200, text);
+        await Until(() => f.Db(db => db.PipelineRecords.All(r => r.IsCompleted)));
+        var kept = f.Db(db => db.Pipelines.Single(p => p.Name == "Kept pipeline" && p.UserId == desk.Admin.UserId).Id);
+        Assert.Equal(["Lead"], f.Db(db => db.Boards.Where(b => b.PipelineId == kept).Select(b => b.Name).ToArray()));
+
+        using var orgBook = new XLWorkbook();
+        ws = orgBook.AddWorksheet("Organizations");
+        string[] headers = ["OrganizationName", "OrganizationEmail", "OrganizationWebsite", "OrganizationAddress", "OrganizationDescription"];
+        for (var i = 0; i < headers.Length; i++) ws.Cell(1, i + 1).Value = headers[i];
+        ws.Cell(2, 1).Value = "Kept Org"; ws.Cell(3, 2).Value = "orphan@org.test";
+        xlsx = new MemoryStream(); orgBook.SaveAs(xlsx);
+        (status, text) = await Upload(desk.Admin.Client, "upload-organizations-file", Form("OrganizationFile", "orgs.xlsx", xlsx.ToArray()));
+        Assert.True(status == 200, text);
+        await Until(() => f.Db(db => db.OrganizationRecords.All(r => r.IsCompleted)));
+        Assert.Equal(["Kept Org"], f.Db(db => db.Organizations.Where(o => o.UserId == desk.Admin.UserId).Select(o => o.Name).ToArray()));
+    }
+
+    [Fact]
     public async Task Empty_malformed_or_missing_files_are_refused()
     {
         var desk = await DealTests.NewDesk((ObnoraFactory)f);
