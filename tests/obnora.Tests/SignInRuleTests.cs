@@ -1,5 +1,7 @@
 using System.IdentityModel.Tokens.Jwt;
 using System.Security.Claims;
+using Microsoft.EntityFrameworkCore;
+using obnora.Utils.Enums;
 using static obnora.Tests.SignIn;
 
 namespace obnora.Tests;
@@ -43,5 +45,20 @@ public class SignInRuleTests(ObnoraFactory factory) : IClassFixture<ObnoraFactor
         // the password is kept as a bcrypt hash, never as typed
         Assert.StartsWith("$2", user.Password);
         Assert.True(BCrypt.Net.BCrypt.Verify("Secret#123", user.Password));
+    }
+
+    [Fact]
+    public async Task An_idle_session_ends_after_the_custom_timeout_and_never_when_set_to_never()
+    {
+        var email = NewEmail();
+        var token = await NewUser(client, email);
+        async Task<int> AfterIdle(LogoutTimeoutTypeEnum type)
+        {
+            Assert.Equal(200, (await client.Call(HttpMethod.Post, "/api/profile/configure-logout-session", token, new { timeoutType = (int)type, timeout = 30 })).status);
+            factory.Db(db => db.Users.Where(u => u.Email == email).ExecuteUpdate(s => s.SetProperty(u => u.LastAccessAt, DateTime.UtcNow.AddMinutes(-40))));
+            return (await client.Call(HttpMethod.Get, "/api/audit-logs", token)).status;
+        }
+        Assert.Equal(200, await AfterIdle(LogoutTimeoutTypeEnum.Never));
+        Assert.Equal(401, await AfterIdle(LogoutTimeoutTypeEnum.Custom));
     }
 }
