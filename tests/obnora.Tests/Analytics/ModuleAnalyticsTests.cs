@@ -1,4 +1,5 @@
 using System.Text.Json;
+using Microsoft.EntityFrameworkCore;
 using obnora.Models;
 using static obnora.Tests.Http;
 using static obnora.Tests.Analytics.UserAnalyticsTests;
@@ -120,5 +121,24 @@ public class ModuleAnalyticsTests(ObnoraFactory f) : IClassFixture<ObnoraFactory
         f.Db(db => { db.Organizations.Add(old); db.OrganizationUsers.Add(new OrganizationUser { OrganizationId = old.Id, UserId = seller.UserId }); return db.SaveChanges(); });
         var (status, json) = await seller.Client.Send(Post, "/api/module-analytics/organization/organizations-count", new { filterBy = "Month" });
         Assert.Equal((200, 0), (status, json.GetProperty("data").GetInt32()));
+    }
+
+    [Fact]
+    public async Task Pipelines_connected_with_a_sub_user_who_sees_its_own_count_a_child_pipeline_updated_in_the_period()
+    {
+        var s = await AnalyticsSeed.CreateAsync(f);
+        var user = TestAccounts.NewUser(s.Admin.UserId, null);
+        var seller = await f.SignInAsync(user);
+        f.Db(db =>
+        {
+            var eu = db.Pipelines.Single(p => p.ParentId == s.Partners);
+            db.PipelineUsers.AddRange(new PipelineUser { PipelineId = s.Partners, UserId = seller.UserId }, new PipelineUser { PipelineId = eu.Id, UserId = seller.UserId });
+            db.SaveChanges();
+            return db.Pipelines.Where(p => p.Id == eu.Id).ExecuteUpdate(u => u.SetProperty(p => p.CreatedAt, DateTime.UtcNow.AddYears(-2)));
+        });
+        var (status, json) = await seller.Client.Send(Post, "/api/module-analytics/pipeline/pipelines-connected-with-users-teams", new { filterBy = "Month", pipelinesConnectedWith = "Users" });
+        Assert.True(status == 200, $"{status} {json}");
+        Assert.Equal([user.Name], Strings(json.GetProperty("data").GetProperty("pipelines")));
+        Assert.Equal(new[] { 1.0 }, Numbers(json.GetProperty("data").GetProperty("count")));
     }
 }
