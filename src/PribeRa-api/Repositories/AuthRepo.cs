@@ -89,6 +89,13 @@ namespace obnora.Repositories
                 bodyBuilder.HtmlBody = bodyBuilder.HtmlBody.Replace("{{URL}}", URL);
                 
                 var result = await _mail.SendEmail(forgotPasswordDto.Email, "Forgot Password For CRM", bodyBuilder.HtmlBody);
+                if (!result)
+                {
+                    await transaction.RollbackAsync();
+                    response.StatusCode = StatusCodes.Status503ServiceUnavailable;
+                    response.Message = "Reset link sends failed! something went wrong.";
+                    return response;
+                }
 
                 await transaction.CommitAsync();
 
@@ -432,6 +439,12 @@ namespace obnora.Repositories
                         response.Message = ex.InnerException?.Message ?? ex.Message;
                         return response;
                     }
+                }
+                else
+                {
+                    response.StatusCode = StatusCodes.Status503ServiceUnavailable;
+                    response.Message = "Otp sends failed! something went wrong.";
+                    return response;
                 }
 
                 response.StatusCode = StatusCodes.Status200OK;
