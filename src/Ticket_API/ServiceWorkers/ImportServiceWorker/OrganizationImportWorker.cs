@@ -99,7 +99,7 @@ namespace obnora.ServiceWorkers.ImportServiceWorker
                                             while (reader.Read())
                                             {
 
-                                                if (reader.Depth != 0)
+                                                if (reader.Depth != 0 && reader.GetValue(0) != null)
                                                 {
                                                     OrganizationRecordDto organizationRecordDto = new OrganizationRecordDto
                                                     {
