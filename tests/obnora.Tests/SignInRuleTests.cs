@@ -1,5 +1,6 @@
 using System.IdentityModel.Tokens.Jwt;
 using System.Security.Claims;
+using Microsoft.AspNetCore.Hosting;
 using Microsoft.EntityFrameworkCore;
 using obnora.Utils.Enums;
 using static obnora.Tests.SignIn;
@@ -60,5 +61,19 @@ public class SignInRuleTests(ObnoraFactory factory) : IClassFixture<ObnoraFactor
         }
         Assert.Equal(200, await AfterIdle(LogoutTimeoutTypeEnum.Never));
         Assert.Equal(401, await AfterIdle(LogoutTimeoutTypeEnum.Custom));
+    }
+
+    [Fact]
+    public async Task A_reset_link_or_code_that_the_mail_server_does_not_take_is_not_answered_as_sent()
+    {
+        var email = NewEmail();
+        await NewUser(client, email);
+        var before = factory.Db(db => db.Users.Where(u => u.Email == email).Select(u => new { u.Otp, u.EmailOtp }).Single());
+        using var noMail = factory.WithWebHostBuilder(b => b.UseSetting("Smtp:Port", "1"));
+        var offline = noMail.CreateClient();
+        var form = new MultipartFormDataContent { { new StringContent(email), "Email" } };
+        Assert.Equal(503, (int)(await offline.PostAsync("/api/account/forgot-password", form)).StatusCode);
+        Assert.Equal(503, (await offline.Call(HttpMethod.Post, "/api/auth/email-verification?email=" + email)).status);
+        Assert.Equal(before, factory.Db(db => db.Users.Where(u => u.Email == email).Select(u => new { u.Otp, u.EmailOtp }).Single()));
     }
 }
