@@ -56,7 +56,6 @@ namespace obnora.Repositories.Dashboard
 
                 if (dto.StartDate != null && dto.EndDate != null)
                 {
-                    var time = DateTime.Now;
                     var customStartDate = new DateTime(
                         dto.StartDate.Value.Year,
                         dto.StartDate.Value.Month,

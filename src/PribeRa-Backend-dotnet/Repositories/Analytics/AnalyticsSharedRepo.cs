@@ -360,7 +360,6 @@ namespace obnora.Repositories.Analytics
                 }
                 if (dto.StartDate.HasValue && dto.EndDate.HasValue)
                 {
-                    var now = DateTime.Now;
                     startDate = new DateTime(dto.StartDate.Value.Year, dto.StartDate.Value.Month, dto.StartDate.Value.Day);
                     endDate = dto.EndDate.Value.Date.AddDays(1).AddTicks(-1);
                     startDate = _timezoneHelper.ConvertToUtc(startDate, userTimezone);

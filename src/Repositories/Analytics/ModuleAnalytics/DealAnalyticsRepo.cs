@@ -35,7 +35,6 @@ public partial class DealAnalyticsRepo : IDealAnalyticsRepo
         if (dto.FilterBy != null) (startDate, endDate, _, _) = _analyticsSharedRepo.GetFilteredDates(dto.FilterBy.Value);
         if (dto.StartDate != null && dto.EndDate != null)
         {
-            var now = DateTime.Now;
             startDate = new DateTime(dto.StartDate.Value.Year, dto.StartDate.Value.Month, dto.StartDate.Value.Day);
             endDate = dto.EndDate.Value.Date.AddDays(1).AddTicks(-1);
         }

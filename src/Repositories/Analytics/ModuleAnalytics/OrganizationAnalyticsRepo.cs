@@ -40,7 +40,6 @@ public class OrganizationAnalyticsRepo: IOrganizationAnalyticsRepo
             
              if(dto.StartDate != null && dto.EndDate != null)
              {
-                 var currentTime = DateTime.Now;
                  timeFrame_startDate = new DateTime(dto.StartDate.Value.Year, dto.StartDate.Value.Month,  dto.StartDate.Value.Day);
                  timeFrame_endDate = dto.EndDate.Value.Date.AddDays(1).AddTicks(-1);
                  (previousTimeFrame_startDate, previousTimeFrame_endDate) = _analyticsSharedRepo.GetPreviousPeriod(timeFrame_startDate, timeFrame_endDate);
@@ -147,7 +146,6 @@ public class OrganizationAnalyticsRepo: IOrganizationAnalyticsRepo
             
                 if(dto.StartDate != null && dto.EndDate != null)
                 {
-                    var currentTime = DateTime.Now;
                     timeFrame_startDate = new DateTime(dto.StartDate.Value.Year, dto.StartDate.Value.Month,  dto.StartDate.Value.Day);
                     timeFrame_endDate = dto.EndDate.Value.Date.AddDays(1).AddTicks(-1);
                     (previousTimeFrame_startDate, previousTimeFrame_endDate) = _analyticsSharedRepo.GetPreviousPeriod(timeFrame_startDate, timeFrame_endDate);
@@ -249,7 +247,6 @@ public class OrganizationAnalyticsRepo: IOrganizationAnalyticsRepo
             
                 if(dto.StartDate != null && dto.EndDate != null)
                 {
-                    var currentTime = DateTime.Now;
                     timeFrame_startDate = new DateTime(dto.StartDate.Value.Year, dto.StartDate.Value.Month,  dto.StartDate.Value.Day);
                     timeFrame_endDate = dto.EndDate.Value.Date.AddDays(1).AddTicks(-1);
                     (previousTimeFrame_startDate, previousTimeFrame_endDate) = _analyticsSharedRepo.GetPreviousPeriod(timeFrame_startDate, timeFrame_endDate);

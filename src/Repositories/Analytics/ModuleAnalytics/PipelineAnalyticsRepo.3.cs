@@ -60,7 +60,6 @@ namespace obnora.Repositories.Analytics.ModuleAnalytics
 
                 if (dto.StartDate.HasValue && dto.EndDate.HasValue)
                 {
-                    var today = DateTime.Now;
                     startDate = new DateTime(dto.StartDate.Value.Year, dto.StartDate.Value.Month, dto.StartDate.Value.Day);
                     endDate = dto.EndDate.Value.Date.AddDays(1).AddTicks(-1);
                 }

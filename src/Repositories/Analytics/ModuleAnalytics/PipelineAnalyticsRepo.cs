@@ -61,7 +61,6 @@ namespace obnora.Repositories.Analytics.ModuleAnalytics
                 // Apply filter by start and end date
                 if (dto.StartDate.HasValue && dto.EndDate.HasValue)
                 {
-                    var now = DateTime.Now;
 
                     // Set start time as the start date at midnight
                     startDate = new DateTime(dto.StartDate.Value.Year, dto.StartDate.Value.Month, dto.StartDate.Value.Day);

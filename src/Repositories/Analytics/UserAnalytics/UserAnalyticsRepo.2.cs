@@ -37,7 +37,6 @@ public partial class UserAnalyticsRepo : IUserAnalyticsRepo
             // from start date to end date section
             if (dto.StartDate != null && dto.EndDate != null)
             {
-                var now = DateTime.Now;
                 startDate = new DateTime(
                     dto.StartDate.Value.Year,
                     dto.StartDate.Value.Month,

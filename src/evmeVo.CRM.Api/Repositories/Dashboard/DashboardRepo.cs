@@ -54,7 +54,6 @@ namespace obnora.Repositories.Dashboard
                 {
                     if (dto.EndDate.HasValue)
                     {
-                        var now = DateTime.Now;
                         var parsedStart = new DateTime(dto.StartDate.Value.Year, dto.StartDate.Value.Month, dto.StartDate.Value.Day, 0, 0, 0);
                         var parsedEnd = dto.EndDate.Value.Date.AddDays(1).AddTicks(-1);
 
@@ -274,7 +273,6 @@ namespace obnora.Repositories.Dashboard
                 {
                     if (dto.EndDate.HasValue)
                     {
-                        var now = DateTime.Now;
                         var parsedStart = new DateTime(dto.StartDate.Value.Year, dto.StartDate.Value.Month, dto.StartDate.Value.Day, 0, 0, 0);
                         var parsedEnd = dto.EndDate.Value.Date.AddDays(1).AddTicks(-1);
 

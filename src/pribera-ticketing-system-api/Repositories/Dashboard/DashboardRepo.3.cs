@@ -30,7 +30,6 @@ namespace obnora.Repositories.Dashboard
                 }
                 if ((dto.StartDate != null) && (dto.EndDate != null))
                 {
-                    var now = DateTime.Now;
 
 
 

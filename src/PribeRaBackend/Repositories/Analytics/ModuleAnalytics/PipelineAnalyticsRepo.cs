@@ -63,7 +63,6 @@ namespace obnora.Repositories.Analytics.ModuleAnalytics
 
                 if (dto.StartDate.HasValue && dto.EndDate.HasValue)
                 {
-                    var time = DateTime.Now;
                     startDate = dto.StartDate.Value.Date;
                     endDate = dto.EndDate.Value.Date.AddDays(1).AddTicks(-1);
                 }

@@ -34,7 +34,6 @@ namespace obnora.Repositories.Analytics.UserAnalytics
 
                 if (dto.StartDate != null && dto.EndDate != null)
                 {
-                    var now = DateTime.Now;
                     startDate = new DateTime(dto.StartDate.Value.Year, dto.StartDate.Value.Month, dto.StartDate.Value.Day);
                     endDate = dto.EndDate.Value.Date.AddDays(1).AddTicks(-1);
                     startDate = _utils.ConvertToUtc(startDate, timezone);

@@ -45,7 +45,6 @@ namespace obnora.Repositories.Analytics.UserAnalytics
                 // Filter by Start and End Date
                 if (dto.StartDate.HasValue && dto.EndDate.HasValue)
                 {
-                    var currentTime = DateTime.Now;
                     startDate = new DateTime(dto.StartDate.Value.Year, dto.StartDate.Value.Month, dto.StartDate.Value.Day);
                     endDate = dto.EndDate.Value.Date.AddDays(1).AddTicks(-1);
 
@@ -139,7 +138,6 @@ namespace obnora.Repositories.Analytics.UserAnalytics
                 // Filter by Start and End Date
                 if (dto.StartDate.HasValue && dto.EndDate.HasValue)
                 {
-                    var currentTime = DateTime.Now;
                     startDate = new DateTime(dto.StartDate.Value.Year, dto.StartDate.Value.Month, dto.StartDate.Value.Day);
                     endDate = dto.EndDate.Value.Date.AddDays(1).AddTicks(-1);
 

@@ -33,7 +33,6 @@ namespace obnora.Repositories.Analytics.UserAnalytics
 
                 if (dto.StartDate is not null && dto.EndDate is not null)
                 {
-                    var currentTime = DateTime.Now;
 
                     startDate = new DateTime(dto.StartDate.Value.Year,
                         dto.StartDate.Value.Month,

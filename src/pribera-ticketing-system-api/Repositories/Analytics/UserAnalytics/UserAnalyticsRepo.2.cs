@@ -42,7 +42,6 @@ public partial class UserAnalyticsRepo : IUserAnalyticsRepo
             // Handle Optional Custom Dates filter
             if (dto.StartDate != null && dto.EndDate != null)
             {
-                var now = DateTime.Now;
                 startDate = new DateTime(dto.StartDate.Value.Year, dto.StartDate.Value.Month, dto.StartDate.Value.Day, 0, 0, 0);
                 endDate = dto.EndDate.Value.Date.AddDays(1).AddTicks(-1); // end of day
 
