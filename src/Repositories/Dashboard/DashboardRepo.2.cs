@@ -14,10 +14,6 @@ namespace obnora.Repositories.Dashboard
 {
     public partial class DashboardRepo: IDashboardRepo
     {
-        private DatabaseContext ffn => _dbContext;
-        private IJwtToken ffo => _jwtToken;
-        private ITimezoneHelper ffp => _timezoneHelper;
-        private IExtractParentId ffr => _getParent;
         private Task<Guid> GetParentIdAsync(Guid userId) => _getParent.GetParentIdAsync(userId);
 
         private async Task<List<TicketMetric>> CountDealsAndActivities(DateTime startDate, DateTime endDate, List<string>? pipelineIds, Guid userId, bool isExportingReportData = false)
@@ -26,18 +22,18 @@ namespace obnora.Repositories.Dashboard
             var authUserId = userId;
             if (isExportingReportData == false)
             {
-                userTimezone = ffo.ExtractTimezone();
-                authUserId = ffo.ExtractUserId();
+                userTimezone = _jwtToken.ExtractTimezone();
+                authUserId = _jwtToken.ExtractUserId();
 
             }
             var parentId = await GetParentIdAsync(authUserId);
-            var getVisibilityLevel = new GetVisibilityLevel(ffn);
+            var getVisibilityLevel = new GetVisibilityLevel(_dbContext);
             var visibilityLevel = await getVisibilityLevel.GetVisibilityAsync(authUserId, "Dashboard");
 
-            startDate = ffp.ConvertToUtc(startDate, userTimezone!);
-            endDate = ffp.ConvertToUtc(endDate, userTimezone!);
+            startDate = _timezoneHelper.ConvertToUtc(startDate, userTimezone!);
+            endDate = _timezoneHelper.ConvertToUtc(endDate, userTimezone!);
 
-            IQueryable<Deal> query = ffn.Deals
+            IQueryable<Deal> query = _dbContext.Deals
                  .Include(d => d.Board)
                  .AsQueryable();
             if (pipelineIds == null || !pipelineIds.Any())
@@ -72,7 +68,7 @@ namespace obnora.Repositories.Dashboard
             }
             else if (visibilityLevel == VisibilityLevel.Team)
             {
-                var TeamIds = await ffn.UserTeams
+                var TeamIds = await _dbContext.UserTeams
                     .Where(x => x.UserId == authUserId)
                     .Select(x => x.TeamId)
                     .ToListAsync();

@@ -164,9 +164,9 @@ namespace obnora.Repositories.Dashboard
         {
             try
             {
-                Guid authUserId = ffo.ExtractUserId();
-                Guid parentId = await ffr.GetParentIdAsync(authUserId);
-                var visibilityLevel = new Utils.Helper.GetVisibilityLevel(ffn);
+                Guid authUserId = _jwtToken.ExtractUserId();
+                Guid parentId = await _getParent.GetParentIdAsync(authUserId);
+                var visibilityLevel = new Utils.Helper.GetVisibilityLevel(_dbContext);
                 Utils.Enums.RoleEnums.VisibilityLevel visibility = await visibilityLevel.GetVisibilityAsync(authUserId, "Dashboard");
 
                 if (parentId == authUserId || visibility == Utils.Enums.RoleEnums.VisibilityLevel.All)
@@ -200,7 +200,7 @@ namespace obnora.Repositories.Dashboard
                     userteamGuid = parsedGuid;
                 }
 
-                var pipelines = await ffn.Pipelines
+                var pipelines = await _dbContext.Pipelines
                     .AsNoTracking()
                     .Include(p => p.Children)
                         .ThenInclude(p => p.PipelineUsers)
@@ -275,7 +275,7 @@ namespace obnora.Repositories.Dashboard
 
             if (visibility == Utils.Enums.RoleEnums.VisibilityLevel.Team)
             {
-                userTeamIds = await ffn.UserTeams
+                userTeamIds = await _dbContext.UserTeams
                     .Where(x => x.UserId == userId)
                     .Select(x => x.TeamId)
                     .ToListAsync();
@@ -285,7 +285,7 @@ namespace obnora.Repositories.Dashboard
                 userTeamIds.Add(userId);
             }
 
-            var query = ffn.Pipelines.AsQueryable();
+            var query = _dbContext.Pipelines.AsQueryable();
 
             if (existingPipelineId != Guid.Empty)
             {
@@ -313,7 +313,7 @@ namespace obnora.Repositories.Dashboard
             }
 
             Guid parentId = parentPipeline.ParentId == null ? parentPipeline.Id : parentPipeline.ParentId.Value;
-            parentPipeline = await ffn.Pipelines
+            parentPipeline = await _dbContext.Pipelines
                 .Where(x => x.Id == parentId)
                 .AsNoTracking()
                 .Include(p => p.Children)
@@ -368,18 +368,18 @@ namespace obnora.Repositories.Dashboard
             var response = new Utils.ResponseTypes.ResponseType();
             try
             {
-                Guid authUserId = Guid.Parse(ffo.ExtractUserId().ToString());
-                var extractParentId = new Utils.Helper.ExtractParentId(ffn);
+                Guid authUserId = Guid.Parse(_jwtToken.ExtractUserId().ToString());
+                var extractParentId = new Utils.Helper.ExtractParentId(_dbContext);
                 Guid parentId = await extractParentId.GetParentIdAsync(authUserId);
 
-                var visibilityLevel = new Utils.Helper.GetVisibilityLevel(ffn);
+                var visibilityLevel = new Utils.Helper.GetVisibilityLevel(_dbContext);
                 Utils.Enums.RoleEnums.VisibilityLevel visibility = await visibilityLevel.GetVisibilityAsync(authUserId, "Accounts");
 
                 List<Models.Email> emailList = [];
 
                 if (authUserId == parentId || visibility == Utils.Enums.RoleEnums.VisibilityLevel.All)
                 {
-                    var emails = await ffn.Emails
+                    var emails = await _dbContext.Emails
                     .AsNoTracking()
                     .Include(x => x.Labels)
                     .Where(x => x.UserId == authUserId ||
@@ -389,12 +389,12 @@ namespace obnora.Repositories.Dashboard
                 }
                 else if (visibility == Utils.Enums.RoleEnums.VisibilityLevel.Team)
                 {
-                    var userTeamIds = await ffn.UserTeams
+                    var userTeamIds = await _dbContext.UserTeams
                         .Where(x => x.UserId == authUserId)
                         .Select(x => x.TeamId)
                         .ToListAsync();
 
-                    var emails = await ffn.Emails
+                    var emails = await _dbContext.Emails
                         .AsNoTracking()
                         .Include(x => x.EmailTeams)
                         .Where(x =>
@@ -406,7 +406,7 @@ namespace obnora.Repositories.Dashboard
                 }
                 else
                 {
-                    var emails = await ffn.Emails
+                    var emails = await _dbContext.Emails
                         .AsNoTracking()
                         .Include(x => x.EmailTeams)
                         .Where(x => x.UserId == authUserId && x.AccessType == Utils.Enums.EmailAccessType.Personal)

@@ -20,7 +20,7 @@ namespace obnora.Repositories.Analytics.ModuleAnalytics
         {
             try
             {
-                string userCurrency = fhc.ExtractCurrency();
+                string userCurrency = _jwtToken.ExtractCurrency();
 
                 DateTime startDate = DateTime.MinValue;
                 DateTime endDate = DateTime.MinValue;
@@ -28,19 +28,19 @@ namespace obnora.Repositories.Analytics.ModuleAnalytics
                 DateTime previousEndDate = DateTime.MinValue;
                 if (dto.FilterBy != null)
                 {
-                    (startDate, endDate, previousStartDate, previousEndDate) = fhe.GetFilteredDates(dto.FilterBy);
+                    (startDate, endDate, previousStartDate, previousEndDate) = _analyticsSharedRepo.GetFilteredDates(dto.FilterBy);
                 }
                 if (dto.StartDate != null && dto.EndDate != null)
                 {
                     DateTime now = DateTime.Now;
                     startDate = dto.StartDate.Value.Date;
                     endDate = dto.EndDate.Value.Date.AddDays(1).AddTicks(-1);
-                    (previousStartDate, previousEndDate) = fhe.GetPreviousPeriod(startDate, endDate);
+                    (previousStartDate, previousEndDate) = _analyticsSharedRepo.GetPreviousPeriod(startDate, endDate);
                 }
                 var (pipelineNames, revenue, totalAmount) = await PipelinesValue(startDate, endDate, dto.pipelineValueId);
                 var (previousPipelineNames, previousRevenue, previousTotalAmount) = await PipelinesValue(previousStartDate, previousEndDate, dto.pipelineValueId);
 
-                var growth = fhe.CalculateProgressPercentage((int)totalAmount, (int)previousTotalAmount);
+                var growth = _analyticsSharedRepo.CalculateProgressPercentage((int)totalAmount, (int)previousTotalAmount);
 
                 return new ResponseType
                 {
@@ -67,17 +67,17 @@ namespace obnora.Repositories.Analytics.ModuleAnalytics
         private async Task<(List<string> PipelineNames, List<double> Revenue, double TotalAmount)> PipelinesValue(DateTime startDate, DateTime endDate, string pipelineId)
         {
 
-            string userTimezone = fhc.ExtractTimezone();
-            Guid authUserId = fhc.ExtractUserId();
-            ExtractParentId extractParentId = new ExtractParentId(fhb);
+            string userTimezone = _jwtToken.ExtractTimezone();
+            Guid authUserId = _jwtToken.ExtractUserId();
+            ExtractParentId extractParentId = new ExtractParentId(_dbContext);
             Guid parentId = await extractParentId.GetParentIdAsync(authUserId);
 
-            var visibilityHelper = new GetVisibilityLevel(fhb);
+            var visibilityHelper = new GetVisibilityLevel(_dbContext);
             VisibilityLevel visibility = await visibilityHelper.GetVisibilityAsync(authUserId, "Module Based Analytics");
 
-            startDate = fhd.ConvertToUtc(startDate, userTimezone);
-            endDate = fhd.ConvertToUtc(endDate, userTimezone);
-            var cat = fhb.Pipelines
+            startDate = _timezoneHelper.ConvertToUtc(startDate, userTimezone);
+            endDate = _timezoneHelper.ConvertToUtc(endDate, userTimezone);
+            var cat = _dbContext.Pipelines
                             .AsNoTracking()
                             .Include(p => p.PipelineTeams)
                                 .ThenInclude(p => p.Team)
@@ -137,7 +137,7 @@ namespace obnora.Repositories.Analytics.ModuleAnalytics
             }
             else if (visibility == RoleEnums.VisibilityLevel.Team)
             {
-                var teamIds = await fhb.UserTeams
+                var teamIds = await _dbContext.UserTeams
                     .Where(ut => ut.UserId == authUserId)
                     .Select(ut => ut.TeamId)
                     .ToListAsync();

@@ -17,8 +17,8 @@ namespace obnora.Repositories.SalesRepo.ConfigRepo
         public async Task<ResponseType> UpdateCustomFieldIndexing(UpdateCustomFieldIndexingDto dto)
         {
             var response = new ResponseType();
-            var userId = fdu.ExtractUserId();
-            var extractParentId = new ExtractParentId(fdt);
+            var userId = _jwtToken.ExtractUserId();
+            var extractParentId = new ExtractParentId(_db);
             Guid parentId = await extractParentId.GetParentIdAsync(userId);
 
             try
@@ -26,7 +26,7 @@ namespace obnora.Repositories.SalesRepo.ConfigRepo
                 // 1. Handle Organization Fields
                 if (dto.FieldFor == CustomFieldFor.Organization)
                 {
-                    var fields = await fdt.CustomFieldOrganizations.Where(x => x.UserId == parentId).ToListAsync();
+                    var fields = await _db.CustomFieldOrganizations.Where(x => x.UserId == parentId).ToListAsync();
 
                     // Update Used Fields
                     foreach (var cf in dto.UsedCustomFields)
@@ -36,7 +36,7 @@ namespace obnora.Repositories.SalesRepo.ConfigRepo
                         {
                             field.IsUsed = true;
                             field.Index = cf.Index;
-                            fdt.CustomFieldOrganizations.Update(field);
+                            _db.CustomFieldOrganizations.Update(field);
                         }
                     }
                     // Update Unused Fields
@@ -47,16 +47,16 @@ namespace obnora.Repositories.SalesRepo.ConfigRepo
                         {
                             field.IsUsed = false;
                             field.Index = cf.Index;
-                            fdt.CustomFieldOrganizations.Update(field);
+                            _db.CustomFieldOrganizations.Update(field);
                         }
                     }
-                    await fdt.SaveChangesAsync();
+                    await _db.SaveChangesAsync();
                 }
 
                 // 2. Handle Contact Fields
                 if (dto.FieldFor == CustomFieldFor.Contact)
                 {
-                    var fields = await fdt.CustomFieldContacts.Where(x => x.UserId == parentId).ToListAsync();
+                    var fields = await _db.CustomFieldContacts.Where(x => x.UserId == parentId).ToListAsync();
 
                     // Update Used Fields
                     foreach (var cf in dto.UsedCustomFields)
@@ -66,7 +66,7 @@ namespace obnora.Repositories.SalesRepo.ConfigRepo
                         {
                             field.IsUsed = true;
                             field.Index = cf.Index;
-                            fdt.CustomFieldContacts.Update(field);
+                            _db.CustomFieldContacts.Update(field);
                         }
                     }
                     // Update Unused Fields
@@ -77,16 +77,16 @@ namespace obnora.Repositories.SalesRepo.ConfigRepo
                         {
                             field.IsUsed = false;
                             field.Index = cf.Index;
-                            fdt.CustomFieldContacts.Update(field);
+                            _db.CustomFieldContacts.Update(field);
                         }
                     }
-                    await fdt.SaveChangesAsync();
+                    await _db.SaveChangesAsync();
                 }
 
                 // 3. Handle Ticket Fields
                 if (dto.FieldFor == CustomFieldFor.Ticket)
                 {
-                    var fields = await fdt.CustomFieldTickets.Where(x => x.UserId == parentId).ToListAsync();
+                    var fields = await _db.CustomFieldTickets.Where(x => x.UserId == parentId).ToListAsync();
 
                     // Update Used Fields
                     foreach (var cf in dto.UsedCustomFields)
@@ -96,7 +96,7 @@ namespace obnora.Repositories.SalesRepo.ConfigRepo
                         {
                             field.IsUsed = true;
                             field.Index = cf.Index;
-                            fdt.CustomFieldTickets.Update(field);
+                            _db.CustomFieldTickets.Update(field);
                         }
                     }
                     // Update Unused Fields
@@ -107,16 +107,16 @@ namespace obnora.Repositories.SalesRepo.ConfigRepo
                         {
                             field.IsUsed = false;
                             field.Index = cf.Index;
-                            fdt.CustomFieldTickets.Update(field);
+                            _db.CustomFieldTickets.Update(field);
                         }
                     }
-                    await fdt.SaveChangesAsync();
+                    await _db.SaveChangesAsync();
                 }
 
                 // 4. Handle Product Fields
                 if (dto.FieldFor == CustomFieldFor.Product)
                 {
-                    var fields = await fdt.CustomFieldProducts.Where(x => x.UserId == parentId).ToListAsync();
+                    var fields = await _db.CustomFieldProducts.Where(x => x.UserId == parentId).ToListAsync();
 
                     // Update Used Fields
                     foreach (var cf in dto.UsedCustomFields)
@@ -126,7 +126,7 @@ namespace obnora.Repositories.SalesRepo.ConfigRepo
                         {
                             field.IsUsed = true;
                             field.Index = cf.Index;
-                            fdt.CustomFieldProducts.Update(field);
+                            _db.CustomFieldProducts.Update(field);
                         }
                     }
                     // Update Unused Fields
@@ -137,10 +137,10 @@ namespace obnora.Repositories.SalesRepo.ConfigRepo
                         {
                             field.IsUsed = false;
                             field.Index = cf.Index;
-                            fdt.CustomFieldProducts.Update(field);
+                            _db.CustomFieldProducts.Update(field);
                         }
                     }
-                    await fdt.SaveChangesAsync();
+                    await _db.SaveChangesAsync();
                 }
 
                 response.StatusCode = 200;

@@ -24,9 +24,9 @@ namespace obnora.Repositories.Dashboard
 
                 if (!isExportingReportData)
                 {
-                    userTimezone = ffo.ExtractTimezone();
+                    userTimezone = _jwtToken.ExtractTimezone();
                     userCurrency = "USD";
-                    ffo.ExtractCurrency();
+                    _jwtToken.ExtractCurrency();
                 }
 
                 // === 2. Initialize defaults ===
@@ -43,10 +43,10 @@ namespace obnora.Repositories.Dashboard
                 if (dto.FilterBy.HasValue)
                 {
                     (currentStartDate, currentEndDate, previousStartDate, previousEndDate) = GetFilteredDates(dto.FilterBy.Value, isExportingReportData);
-                    previousStartDate = ffp.ConvertToUtc(previousStartDate, userTimezone);
-                    previousEndDate = ffp.ConvertToUtc(previousEndDate, userTimezone);
-                    currentStartDate = ffp.ConvertToUtc(currentStartDate, userTimezone);
-                    currentEndDate = ffp.ConvertToUtc(currentEndDate, userTimezone);
+                    previousStartDate = _timezoneHelper.ConvertToUtc(previousStartDate, userTimezone);
+                    previousEndDate = _timezoneHelper.ConvertToUtc(previousEndDate, userTimezone);
+                    currentStartDate = _timezoneHelper.ConvertToUtc(currentStartDate, userTimezone);
+                    currentEndDate = _timezoneHelper.ConvertToUtc(currentEndDate, userTimezone);
                 }
 
                 // === 4. Handle custom date range ===
@@ -57,13 +57,13 @@ namespace obnora.Repositories.Dashboard
                         var parsedStart = new DateTime(dto.StartDate.Value.Year, dto.StartDate.Value.Month, dto.StartDate.Value.Day, 0, 0, 0);
                         var parsedEnd = dto.EndDate.Value.Date.AddDays(1).AddTicks(-1);
 
-                        currentStartDate = ffp.ConvertToUtc(parsedStart, userTimezone);
-                        currentEndDate = ffp.ConvertToUtc(parsedEnd, userTimezone);
+                        currentStartDate = _timezoneHelper.ConvertToUtc(parsedStart, userTimezone);
+                        currentEndDate = _timezoneHelper.ConvertToUtc(parsedEnd, userTimezone);
 
                         // Compute previous period for comparison
                         (previousStartDate, previousEndDate) = GetPreviousPeriod(currentStartDate, currentEndDate);
-                        previousStartDate = ffp.ConvertToUtc(previousStartDate, userTimezone);
-                        previousEndDate = ffp.ConvertToUtc(previousEndDate, userTimezone);
+                        previousStartDate = _timezoneHelper.ConvertToUtc(previousStartDate, userTimezone);
+                        previousEndDate = _timezoneHelper.ConvertToUtc(previousEndDate, userTimezone);
                     }
                 }
 
@@ -79,8 +79,8 @@ namespace obnora.Repositories.Dashboard
                 // Convert from UTC to User timezone
                 if (dto.FilterBy.HasValue)
                 {
-                    currentStartDate = ffp.ConvertToLocalTime(currentStartDate, userTimezone);
-                    currentEndDate = ffp.ConvertToLocalTime(currentEndDate, userTimezone);
+                    currentStartDate = _timezoneHelper.ConvertToLocalTime(currentStartDate, userTimezone);
+                    currentEndDate = _timezoneHelper.ConvertToLocalTime(currentEndDate, userTimezone);
                     categories = GenerateCategoriesByFilter(dto.FilterBy.Value, currentStartDate, currentEndDate);
                 }
 
@@ -88,8 +88,8 @@ namespace obnora.Repositories.Dashboard
                 {
                     if (dto.EndDate.HasValue)
                     {
-                        currentStartDate = ffp.ConvertToLocalTime(currentStartDate, userTimezone);
-                        currentEndDate = ffp.ConvertToLocalTime(currentEndDate, userTimezone);
+                        currentStartDate = _timezoneHelper.ConvertToLocalTime(currentStartDate, userTimezone);
+                        currentEndDate = _timezoneHelper.ConvertToLocalTime(currentEndDate, userTimezone);
                         categories = GenerateCategoriesByDateRange(currentStartDate, currentEndDate);
                         duration = (currentEndDate - currentStartDate).TotalDays;
                     }
@@ -134,20 +134,20 @@ namespace obnora.Repositories.Dashboard
 
             if (!isExportingReport)
             {
-                userTimezone = ffo.ExtractTimezone();
-                authUserId = ffo.ExtractUserId();
-                userDateformat = ffo.ExtractDateFormat();
+                userTimezone = _jwtToken.ExtractTimezone();
+                authUserId = _jwtToken.ExtractUserId();
+                userDateformat = _jwtToken.ExtractDateFormat();
             }
 
-            var parentId = await ffr.GetParentIdAsync(authUserId);
+            var parentId = await _getParent.GetParentIdAsync(authUserId);
 
-            var visibilityLevel = await new GetVisibilityLevel(ffn).GetVisibilityAsync(authUserId, "Dashboard");
+            var visibilityLevel = await new GetVisibilityLevel(_dbContext).GetVisibilityAsync(authUserId, "Dashboard");
 
             // 1. Fetch filtered deals based on authenticated user
             List<Deal> filteredDeals = new List<Deal>();
             if (parentId == authUserId || visibilityLevel == RoleEnums.VisibilityLevel.All)
             {
-                filteredDeals = await ffn.Deals
+                filteredDeals = await _dbContext.Deals
                     .AsNoTracking()
                     .Include(d => d.DealTeams)
                     .Include(d => d.DealUsers)
@@ -159,12 +159,12 @@ namespace obnora.Repositories.Dashboard
             {
                 if (visibilityLevel == RoleEnums.VisibilityLevel.Team)
                 {
-                    List<Guid> TeamIds = await ffn.UserTeams
+                    List<Guid> TeamIds = await _dbContext.UserTeams
                     .Where(x => x.UserId == authUserId)
                     .Select(x => x.TeamId)
                     .ToListAsync();
 
-                    filteredDeals = await ffn.Deals
+                    filteredDeals = await _dbContext.Deals
                     .AsNoTracking()
                     .Include(d => d.DealTeams)
                     .Include(d => d.DealUsers)
@@ -177,7 +177,7 @@ namespace obnora.Repositories.Dashboard
                 }
                 else
                 {
-                    filteredDeals = await ffn.Deals
+                    filteredDeals = await _dbContext.Deals
                         .AsNoTracking()
                         .Include(d => d.DealUsers)
                         .Include(d => d.DealTeams)
@@ -210,11 +210,11 @@ namespace obnora.Repositories.Dashboard
             new { Date = d.CreatedAt, Deal = d },
             new { Date = d.UpdatedAt, Deal = d }
                 })
-                .DistinctBy(s => (ffp.ConvertToLocalTime(s.Date, userTimezone).Date, s.Deal.Id)); // a deal made and changed on one day counts once
+                .DistinctBy(s => (_timezoneHelper.ConvertToLocalTime(s.Date, userTimezone).Date, s.Deal.Id)); // a deal made and changed on one day counts once
 
             // 5. Group by date (day level) and calculate revenue per day
             var groupedRevenue = snapshots
-                .GroupBy(d => ffp.ConvertToLocalTime(d.Date, userTimezone).Date)
+                .GroupBy(d => _timezoneHelper.ConvertToLocalTime(d.Date, userTimezone).Date)
                 .Select(g => new RevenueResponseDto
                 {
                     Date = g.Key.ToString(userDateformat),
@@ -247,7 +247,7 @@ namespace obnora.Repositories.Dashboard
             try
             {
                 // === 1. Determine user's timezone ===
-                var userTimezone = ffo.ExtractTimezone();
+                var userTimezone = _jwtToken.ExtractTimezone();
 
                 // === 2. Initialize defaults ===
                 List<string>? categories = null;
@@ -264,8 +264,8 @@ namespace obnora.Repositories.Dashboard
                 if (dto.FilterBy.HasValue)
                 {
                     (currentStartDate, currentEndDate, _, _) = GetFilteredDates(dto.FilterBy.Value, false);
-                    currentStartDate = ffp.ConvertToUtc(currentStartDate, userTimezone);
-                    currentEndDate = ffp.ConvertToUtc(currentEndDate, userTimezone);
+                    currentStartDate = _timezoneHelper.ConvertToUtc(currentStartDate, userTimezone);
+                    currentEndDate = _timezoneHelper.ConvertToUtc(currentEndDate, userTimezone);
                 }
 
                 // === 4. Handle custom date range ===
@@ -276,8 +276,8 @@ namespace obnora.Repositories.Dashboard
                         var parsedStart = new DateTime(dto.StartDate.Value.Year, dto.StartDate.Value.Month, dto.StartDate.Value.Day, 0, 0, 0);
                         var parsedEnd = dto.EndDate.Value.Date.AddDays(1).AddTicks(-1);
 
-                        currentStartDate = ffp.ConvertToUtc(parsedStart, userTimezone);
-                        currentEndDate = ffp.ConvertToUtc(parsedEnd, userTimezone);
+                        currentStartDate = _timezoneHelper.ConvertToUtc(parsedStart, userTimezone);
+                        currentEndDate = _timezoneHelper.ConvertToUtc(parsedEnd, userTimezone);
                     }
                 }
 
@@ -288,8 +288,8 @@ namespace obnora.Repositories.Dashboard
                 // Convert from UTC to User timezone
                 if (dto.FilterBy.HasValue)
                 {
-                    currentStartDate = ffp.ConvertToLocalTime(currentStartDate, userTimezone);
-                    currentEndDate = ffp.ConvertToLocalTime(currentEndDate, userTimezone);
+                    currentStartDate = _timezoneHelper.ConvertToLocalTime(currentStartDate, userTimezone);
+                    currentEndDate = _timezoneHelper.ConvertToLocalTime(currentEndDate, userTimezone);
                     categories = GenerateCategoriesByFilter(dto.FilterBy.Value, currentStartDate, currentEndDate);
                 }
 
@@ -297,8 +297,8 @@ namespace obnora.Repositories.Dashboard
                 {
                     if (dto.EndDate.HasValue)
                     {
-                        currentStartDate = ffp.ConvertToLocalTime(currentStartDate, userTimezone);
-                        currentEndDate = ffp.ConvertToLocalTime(currentEndDate, userTimezone);
+                        currentStartDate = _timezoneHelper.ConvertToLocalTime(currentStartDate, userTimezone);
+                        currentEndDate = _timezoneHelper.ConvertToLocalTime(currentEndDate, userTimezone);
                         categories = GenerateCategoriesByDateRange(currentStartDate, currentEndDate);
                         duration = (currentEndDate - currentStartDate).TotalDays;
                     }

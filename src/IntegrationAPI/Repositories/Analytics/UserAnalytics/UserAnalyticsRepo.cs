@@ -11,10 +11,10 @@ namespace obnora.Repositories.Analytics.UserAnalytics
         private async Task<(List<string> Labels, List<double> Revenues, double TotalRevenue)> PipelinesRevenue(DateTime startDate, DateTime endDate, string userTeamId)
         {
             // Resolve the user ID from the token
-            var userId = fgd.ExtractUserId();
-            var helper = new Utils.Helper.ExtractParentId(fgc);
+            var userId = _jwtToken.ExtractUserId();
+            var helper = new Utils.Helper.ExtractParentId(_dbContext);
             var parentId = await helper.GetParentIdAsync(userId);
-            var pipelines = await fgc.Pipelines
+            var pipelines = await _dbContext.Pipelines
                                       .AsNoTracking()
                                       .Include(p => p.PipelineTeams)
                                       .Include(p => p.PipelineUsers)

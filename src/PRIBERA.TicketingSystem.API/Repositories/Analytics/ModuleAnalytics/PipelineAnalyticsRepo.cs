@@ -11,7 +11,7 @@ public partial class PipelineAnalyticsRepo : IPipelineAnalyticsRepo
 {
     private async Task<Models.Pipeline> GetPipelineOverviewQuery(Guid parentId, string pipelineId)
     {
-        Models.Pipeline vm = await this.fhb.Pipelines
+        Models.Pipeline vm = await this._dbContext.Pipelines
                                              .AsNoTracking()
                                              .Include(p => p.PipelineTeams).ThenInclude(pt => pt.Team)
                                              .Include(p => p.PipelineUsers).ThenInclude(pu => pu.User)

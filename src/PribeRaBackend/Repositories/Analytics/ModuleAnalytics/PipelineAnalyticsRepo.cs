@@ -58,7 +58,7 @@ namespace obnora.Repositories.Analytics.ModuleAnalytics
 
                 if (dto.FilterBy.HasValue)
                 {
-                    (startDate, endDate, var _, var _) = fhe.GetFilteredDates(dto.FilterBy.Value);
+                    (startDate, endDate, var _, var _) = _analyticsSharedRepo.GetFilteredDates(dto.FilterBy.Value);
                 }
 
                 if (dto.StartDate.HasValue && dto.EndDate.HasValue)
@@ -88,17 +88,17 @@ namespace obnora.Repositories.Analytics.ModuleAnalytics
 
         private async Task<List<PipelineWithoutDealsDto>> PipelinesWithoutDeals(DateTime startDate, DateTime endDate)
         {
-            string userTimezone = fhc.ExtractTimezone();
-            var authUserId = fhc.ExtractUserId();
-            var extractParentId = new ExtractParentId(fhb);
+            string userTimezone = _jwtToken.ExtractTimezone();
+            var authUserId = _jwtToken.ExtractUserId();
+            var extractParentId = new ExtractParentId(_dbContext);
             var parentId = await extractParentId.GetParentIdAsync(authUserId);
-            var visibility = new GetVisibilityLevel(fhb);
+            var visibility = new GetVisibilityLevel(_dbContext);
             var cat = await visibility.GetVisibilityAsync(authUserId, "Module Based Analytics");
 
-            startDate = fhd.ConvertToUtc(startDate, userTimezone);
-            endDate = fhd.ConvertToUtc(endDate, userTimezone);
+            startDate = _timezoneHelper.ConvertToUtc(startDate, userTimezone);
+            endDate = _timezoneHelper.ConvertToUtc(endDate, userTimezone);
 
-            var query = fhb.Pipelines
+            var query = _dbContext.Pipelines
                 .AsNoTracking()
                 .Include(p => p.PipelineTeams)
                 .Include(p => p.PipelineUsers)
@@ -135,7 +135,7 @@ namespace obnora.Repositories.Analytics.ModuleAnalytics
             // Visibility = TEAM
             else if (cat == VisibilityLevel.Team)
             {
-                var userTeamIds = await fhb.UserTeams.Where(ut => ut.UserId == authUserId).Select(ut => ut.TeamId).ToListAsync();
+                var userTeamIds = await _dbContext.UserTeams.Where(ut => ut.UserId == authUserId).Select(ut => ut.TeamId).ToListAsync();
                 var queryResult = await query.ToListAsync();
                 queryResult = FilterPipelinesForTeam(queryResult, authUserId, userTeamIds, startDate, endDate);
                 pipelines = GetPipelinesWithoutDeals(queryResult, authUserId, userTeamIds, startDate, endDate, isParentUser).ToList();

@@ -14,22 +14,21 @@ namespace obnora.Repositories.SalesRepo.PipelinesRepo;
 
 public partial class DealRepo : IDealRepo
 {
-        private IDealLogRepo fdj => _dealLogRepo; private obnora.Repositories.GlobalModulesRepo.IAuditLogRepo fdp => _auditLogRepo;
     public async Task<object> UpdateTicketContact(Guid ticketId, UpdateTicketContactDto dto)
     {
         var response = new ResponseType();
 
         try
         {
-            var ticket = await fdh.Deals.Where(d => d.Id == ticketId).Include(query => query.DealUsers)
+            var ticket = await _context.Deals.Where(d => d.Id == ticketId).Include(query => query.DealUsers)
                 .Include(query => query.DealTeams)
                 .FirstOrDefaultAsync();
 
-            var oldTicket = ticket == null ? null : (Deal)fdh.Entry(ticket).OriginalValues.ToObject();
+            var oldTicket = ticket == null ? null : (Deal)_context.Entry(ticket).OriginalValues.ToObject();
             if (oldTicket != null) oldTicket.DealUsers = ticket.DealUsers.ToList();
 
-            var authUserId = fdi.ExtractUserId();
-            var userA = await fdh.Users.Where(u => u.Id == authUserId).FirstOrDefaultAsync();
+            var authUserId = _jwt.ExtractUserId();
+            var userA = await _context.Users.Where(u => u.Id == authUserId).FirstOrDefaultAsync();
 
             if (ticket == null)
             {
@@ -65,27 +64,27 @@ public partial class DealRepo : IDealRepo
 
             ticket.BoardId = dto.BoardId;
 
-            fdh.Deals.Update(ticket);
-            await fdh.SaveChangesAsync();
+            _context.Deals.Update(ticket);
+            await _context.SaveChangesAsync();
 
             var ticketOwners = dto.TicketOwners;
             var ownerType = dto.OwnerType;
             if (ownerType == "Users")
             {
-                var oldDealTeams = fdh.DealTeams.Where(du => du.DealId == ticket.Id);
-                fdh.DealTeams.RemoveRange(oldDealTeams);
+                var oldDealTeams = _context.DealTeams.Where(du => du.DealId == ticket.Id);
+                _context.DealTeams.RemoveRange(oldDealTeams);
 
-                var oldTags = fdh.DealUsers.Where(du => du.DealId == ticket.Id);
-                fdh.DealUsers.RemoveRange(oldTags);
+                var oldTags = _context.DealUsers.Where(du => du.DealId == ticket.Id);
+                _context.DealUsers.RemoveRange(oldTags);
                 foreach (var t in ticketOwners)
                 {
                     var dealUser = new DealUser() { DealId = ticket.Id, UserId = t };
-                    fdh.DealUsers.Add(dealUser);
+                    _context.DealUsers.Add(dealUser);
                 }
 
-                await fdh.SaveChangesAsync();
+                await _context.SaveChangesAsync();
 
-                var ticketUsers = fdh.DealUsers
+                var ticketUsers = _context.DealUsers
                     .Include(du => du.User)
                     .Where(du => ticketOwners.Contains(du.UserId));
 
@@ -94,20 +93,20 @@ public partial class DealRepo : IDealRepo
             }
             else if (ownerType == "Teams")
             {
-                var oldDealUsers = fdh.DealUsers.Where(du => du.DealId == ticket.Id);
-                fdh.DealUsers.RemoveRange(oldDealUsers);
+                var oldDealUsers = _context.DealUsers.Where(du => du.DealId == ticket.Id);
+                _context.DealUsers.RemoveRange(oldDealUsers);
 
-                var oldDealTeams = fdh.DealTeams.Where(du => du.DealId == ticket.Id);
-                fdh.DealTeams.RemoveRange(oldDealTeams);
+                var oldDealTeams = _context.DealTeams.Where(du => du.DealId == ticket.Id);
+                _context.DealTeams.RemoveRange(oldDealTeams);
                 foreach (var t in ticketOwners)
                 {
                     var dealTeam = new DealTeam() { DealId = ticket.Id, TeamId = t };
-                    fdh.DealTeams.Add(dealTeam);
+                    _context.DealTeams.Add(dealTeam);
                 }
 
-                await fdh.SaveChangesAsync();
+                await _context.SaveChangesAsync();
 
-                var ticketDealUsers = fdh.DealUsers
+                var ticketDealUsers = _context.DealUsers
                     .Include(du => du.User)
                     .Where(du => ticketOwners.Contains(du.UserId));
 
@@ -115,7 +114,7 @@ public partial class DealRepo : IDealRepo
                     $"  <div><span style='color: #666;'>Ticket Owners changed from</span> &nbsp;<span style='font-weight: 500;'>{String.Join(", ", oldTicket.DealUsers.Select(du => du.User?.Name ?? ""))}</span><span style='color: #666;'>to</span><span style='font-weight: 500;'>{String.Join(", ", ticketDealUsers.Select(du => du.User.Name ?? ""))}</span></div>";
             }
             
-            await fdj.CreatDealLog(authUserId, ticketId, logText);
+            await _dealLogRepo.CreatDealLog(authUserId, ticketId, logText);
 
 
             response.StatusCode = 200;
@@ -135,7 +134,7 @@ public partial class DealRepo : IDealRepo
     private async Task SyncDealUsersAsync(Guid dealId, List<Guid> newUserIds)
     {
 // Fetch existing users for the given deal
-        var existingDealUsers = await fdh.DealUsers
+        var existingDealUsers = await _context.DealUsers
             .Where(du => du.DealId == dealId)
             .ToListAsync();
 
@@ -151,13 +150,13 @@ public partial class DealRepo : IDealRepo
 // Remove outdated DealUsers
         if (usersToRemove.Any())
         {
-            fdh.DealUsers.RemoveRange(usersToRemove);
+            _context.DealUsers.RemoveRange(usersToRemove);
         }
 
 // Add new DealUsers
         foreach (var userId in usersToAdd)
         {
-            fdh.DealUsers.Add(new DealUser
+            _context.DealUsers.Add(new DealUser
             {
                 DealId = dealId,
                 UserId = userId
@@ -165,13 +164,13 @@ public partial class DealRepo : IDealRepo
         }
 
 // Save changes
-        await fdh.SaveChangesAsync();
+        await _context.SaveChangesAsync();
     }
 
     private async Task SyncDealTeamsAsync(Guid dealId, List<Guid> newTeamIds)
     {
 // Fetch existing teams for the given deal
-        var existingDealUsers = await fdh.DealTeams
+        var existingDealUsers = await _context.DealTeams
             .Where(du => du.DealId == dealId)
             .ToListAsync();
 
@@ -187,13 +186,13 @@ public partial class DealRepo : IDealRepo
 // Remove outdated DealTeams
         if (teamsToRemove.Any())
         {
-            fdh.DealTeams.RemoveRange(teamsToRemove);
+            _context.DealTeams.RemoveRange(teamsToRemove);
         }
 
 // Add new DealTeams
         foreach (var teamId in teamsToAdd)
         {
-            fdh.DealTeams.Add(new DealTeam
+            _context.DealTeams.Add(new DealTeam
             {
                 DealId = dealId,
                 TeamId = teamId
@@ -201,7 +200,7 @@ public partial class DealRepo : IDealRepo
         }
 
 // Save changes
-        await fdh.SaveChangesAsync();
+        await _context.SaveChangesAsync();
     }
 
     private static bool IsDateOnly(string input, out DateTime date)
@@ -264,15 +263,15 @@ public partial class DealRepo : IDealRepo
 
         try
         {
-            var deal = await fdh.Deals.Where(d => d.Id == dealId).FirstOrDefaultAsync();
+            var deal = await _context.Deals.Where(d => d.Id == dealId).FirstOrDefaultAsync();
 
             if (deal != null)
             {
                 deal.ClosingDate = datetime;
-                fdh.Deals.Update(deal);
-                await fdh.SaveChangesAsync();
+                _context.Deals.Update(deal);
+                await _context.SaveChangesAsync();
 
-                await fdp.CreateAuditLog(fdi.ExtractUserId(),
+                await _auditLogRepo.CreateAuditLog(_jwt.ExtractUserId(),
                     "Update",
                     "Ticket",
                     $"Updated closing date for ticket: {deal.Name}",
@@ -306,7 +305,7 @@ public partial class DealRepo : IDealRepo
                         TagId = tag.Id,
                         DealId = dealId,
                     };
-                    fdh.DealTags.Add(dealTag);
+                    _context.DealTags.Add(dealTag);
                 }
                 else
                 {
@@ -316,29 +315,29 @@ public partial class DealRepo : IDealRepo
                         UserId = userId
                     };
 
-                    fdh.Tags.Add(newTag);
+                    _context.Tags.Add(newTag);
 
                     var dealTag = new DealTag()
                     {
                         TagId = newTag.Id,
                         DealId = dealId,
                     };
-                    fdh.DealTags.Add(dealTag);
+                    _context.DealTags.Add(dealTag);
                 }
             }
 
-            await fdh.SaveChangesAsync();
+            await _context.SaveChangesAsync();
         }
     }
 
     private async Task UpdateTagsToDeal(IList<ListOfTags> tags, Guid dealId, Guid userId)
     {
-        var oldSkills = await fdh.DealTags
+        var oldSkills = await _context.DealTags
             .Where(x => x.DealId == dealId)
             .ToListAsync();
 
-        fdh.RemoveRange(oldSkills);
-        await fdh.SaveChangesAsync();
+        _context.RemoveRange(oldSkills);
+        await _context.SaveChangesAsync();
 
         foreach (var skill in tags)
         {
@@ -350,7 +349,7 @@ public partial class DealRepo : IDealRepo
                     DealId = dealId
                 };
 
-                fdh.DealTags.Add(dealSkill);
+                _context.DealTags.Add(dealSkill);
             }
             else
             {
@@ -361,7 +360,7 @@ public partial class DealRepo : IDealRepo
                     UpdatedAt = DateTime.UtcNow
                 };
 
-                fdh.Tags.Add(newSkill);
+                _context.Tags.Add(newSkill);
 
                 DealTag dealSkill = new DealTag()
                 {
@@ -370,21 +369,21 @@ public partial class DealRepo : IDealRepo
                     UpdatedAt = DateTime.UtcNow
                 };
 
-                fdh.DealTags.Add(dealSkill);
+                _context.DealTags.Add(dealSkill);
             }
         }
 
-        await fdh.SaveChangesAsync();
+        await _context.SaveChangesAsync();
     }
 
     private async Task UpdateDealContacts(Guid dealId, IList<Guid> contactIds)
     {
-        var oldDealContacts = await fdh.ContactDeals
+        var oldDealContacts = await _context.ContactDeals
             .Where(x => x.DealId == dealId)
             .ToListAsync();
 
-        fdh.ContactDeals.RemoveRange(oldDealContacts);
-        await fdh.SaveChangesAsync();
+        _context.ContactDeals.RemoveRange(oldDealContacts);
+        await _context.SaveChangesAsync();
 
         var newDealContacts = contactIds
             .Select(contactId => new ContactDeal
@@ -394,7 +393,7 @@ public partial class DealRepo : IDealRepo
             })
             .ToList();
 
-        fdh.ContactDeals.AddRange(newDealContacts);
-        await fdh.SaveChangesAsync();
+        _context.ContactDeals.AddRange(newDealContacts);
+        await _context.SaveChangesAsync();
     }
 }

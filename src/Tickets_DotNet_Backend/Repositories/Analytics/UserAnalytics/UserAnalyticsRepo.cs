@@ -22,12 +22,12 @@ namespace obnora.Repositories.Analytics.UserAnalytics
             try
             {
                 // Getting Timezone and Dateformat of logged in user
-                string userTimezone = fgd.ExtractTimezone();
-                string userDateformat = fgd.ExtractDateFormat();
+                string userTimezone = _jwtToken.ExtractTimezone();
+                string userDateformat = _jwtToken.ExtractDateFormat();
 
                 // Get the ParentId of the logged-in user
-                var userId = fgd.ExtractUserId();
-                ExtractParentId extractParentId = new ExtractParentId(fgc);
+                var userId = _jwtToken.ExtractUserId();
+                ExtractParentId extractParentId = new ExtractParentId(_dbContext);
                 Guid parentId = await extractParentId.GetParentIdAsync(userId);
 
                 List<string> formattedDates = null;
@@ -37,9 +37,9 @@ namespace obnora.Repositories.Analytics.UserAnalytics
                 // Filter by Days/Weeks/Months/Years
                 if (dto.FilterBy.HasValue)
                 {
-                    (startDate, endDate, _, _) = fgf.GetFilteredDates(dto.FilterBy.Value);
-                    startDate = fge.ConvertToUtc(startDate, userTimezone);
-                    endDate = fge.ConvertToUtc(endDate, userTimezone);
+                    (startDate, endDate, _, _) = _analyticsSharedRepo.GetFilteredDates(dto.FilterBy.Value);
+                    startDate = _timezoneHelper.ConvertToUtc(startDate, userTimezone);
+                    endDate = _timezoneHelper.ConvertToUtc(endDate, userTimezone);
                 }
 
                 // Filter by Start and End Date
@@ -49,14 +49,14 @@ namespace obnora.Repositories.Analytics.UserAnalytics
                     endDate = dto.EndDate.Value.Date.AddDays(1).AddTicks(-1);
 
                     // Convert dates to UTC using the user's timezone before proceeding
-                    startDate = fge.ConvertToUtc(startDate, userTimezone);
-                    endDate = fge.ConvertToUtc(endDate, userTimezone);
+                    startDate = _timezoneHelper.ConvertToUtc(startDate, userTimezone);
+                    endDate = _timezoneHelper.ConvertToUtc(endDate, userTimezone);
                 }
 
                 if (!string.IsNullOrEmpty(dto.userTeamId))
                 {
                     // Fetch products of the parent account created by the selected user
-                    var products = await fgc.Products.AsNoTracking().Include(p => p.User).Where(p =>
+                    var products = await _dbContext.Products.AsNoTracking().Include(p => p.User).Where(p =>
                         p.UserId == parentId && p.CreatedById == Guid.Parse(dto.userTeamId) && ((p.CreatedAt.Date >= startDate.Date && p.CreatedAt.Date <= endDate.Date) || (p.UpdatedAt.Date >= startDate.Date && p.UpdatedAt.Date <= endDate.Date))).ToListAsync();
 
                     if (products.Count() <= 0) return new ResponseType { StatusCode = 404, Message = "No products found!", };
@@ -65,19 +65,19 @@ namespace obnora.Repositories.Analytics.UserAnalytics
                     var cat = products.Select(p => new {
                         p.Id,
                         p.Name,
-                        CreatedAt = fge.ConvertToLocalTime(p.CreatedAt, userTimezone).ToString(userDateformat),
-                        UpdatedAt = fge.ConvertToLocalTime(p.UpdatedAt, userTimezone).ToString(userDateformat)
+                        CreatedAt = _timezoneHelper.ConvertToLocalTime(p.CreatedAt, userTimezone).ToString(userDateformat),
+                        UpdatedAt = _timezoneHelper.ConvertToLocalTime(p.UpdatedAt, userTimezone).ToString(userDateformat)
                     });
 
-                    startDate = fge.ConvertToLocalTime(startDate, userTimezone);
-                    endDate = fge.ConvertToLocalTime(endDate, userTimezone);
+                    startDate = _timezoneHelper.ConvertToLocalTime(startDate, userTimezone);
+                    endDate = _timezoneHelper.ConvertToLocalTime(endDate, userTimezone);
 
                     // Group Products by time
-                    formattedDates = dto.FilterBy.HasValue ? fgf.GenerateCategoriesByFilter(dto.FilterBy.Value, startDate, endDate) : fgf.GenerateCategoriesByDateRange(startDate, endDate);
+                    formattedDates = dto.FilterBy.HasValue ? _analyticsSharedRepo.GenerateCategoriesByFilter(dto.FilterBy.Value, startDate, endDate) : _analyticsSharedRepo.GenerateCategoriesByDateRange(startDate, endDate);
                     duration = (startDate - endDate).TotalDays;
 
                     var DateGroupedData = cat
-                        .GroupBy(p => fgf.FormatDateForGrouping(DateTime.ParseExact(p.CreatedAt, userDateformat, CultureInfo.CurrentCulture).CompareTo(DateTime.ParseExact(p.UpdatedAt, userDateformat, CultureInfo.CurrentCulture)) >= 0 ? DateTime.ParseExact(p.CreatedAt, userDateformat, CultureInfo.CurrentCulture) : DateTime.ParseExact(p.UpdatedAt, userDateformat, CultureInfo.CurrentCulture), dto.FilterBy, duration))
+                        .GroupBy(p => _analyticsSharedRepo.FormatDateForGrouping(DateTime.ParseExact(p.CreatedAt, userDateformat, CultureInfo.CurrentCulture).CompareTo(DateTime.ParseExact(p.UpdatedAt, userDateformat, CultureInfo.CurrentCulture)) >= 0 ? DateTime.ParseExact(p.CreatedAt, userDateformat, CultureInfo.CurrentCulture) : DateTime.ParseExact(p.UpdatedAt, userDateformat, CultureInfo.CurrentCulture), dto.FilterBy, duration))
                         .ToDictionary(g => g.Key, g => g.ToList());
 
                     List<int> counts = new();
@@ -115,12 +115,12 @@ namespace obnora.Repositories.Analytics.UserAnalytics
             try
             {
                 // Getting Timezone and Dateformat of logged in user
-                string userTimezone = fgd.ExtractTimezone();
-                string userDateformat = fgd.ExtractDateFormat();
+                string userTimezone = _jwtToken.ExtractTimezone();
+                string userDateformat = _jwtToken.ExtractDateFormat();
 
                 // Get the ParentId of the logged-in user
-                var userId = fgd.ExtractUserId();
-                ExtractParentId extractParentId = new ExtractParentId(fgc);
+                var userId = _jwtToken.ExtractUserId();
+                ExtractParentId extractParentId = new ExtractParentId(_dbContext);
                 Guid parentId = await extractParentId.GetParentIdAsync(userId);
 
                 List<string> formattedDates = null;
@@ -130,9 +130,9 @@ namespace obnora.Repositories.Analytics.UserAnalytics
                 // Filter by Days/Weeks/Months/Years
                 if (dto.FilterBy.HasValue)
                 {
-                    (startDate, endDate, _, _) = fgf.GetFilteredDates(dto.FilterBy.Value);
-                    startDate = fge.ConvertToUtc(startDate, userTimezone);
-                    endDate = fge.ConvertToUtc(endDate, userTimezone);
+                    (startDate, endDate, _, _) = _analyticsSharedRepo.GetFilteredDates(dto.FilterBy.Value);
+                    startDate = _timezoneHelper.ConvertToUtc(startDate, userTimezone);
+                    endDate = _timezoneHelper.ConvertToUtc(endDate, userTimezone);
                 }
 
                 // Filter by Start and End Date
@@ -142,14 +142,14 @@ namespace obnora.Repositories.Analytics.UserAnalytics
                     endDate = dto.EndDate.Value.Date.AddDays(1).AddTicks(-1);
 
                     // Convert dates to UTC using the user's timezone before proceeding
-                    startDate = fge.ConvertToUtc(startDate, userTimezone);
-                    endDate = fge.ConvertToUtc(endDate, userTimezone);
+                    startDate = _timezoneHelper.ConvertToUtc(startDate, userTimezone);
+                    endDate = _timezoneHelper.ConvertToUtc(endDate, userTimezone);
                 }
 
                 if (!string.IsNullOrEmpty(dto.userTeamId))
                 {
                     // Fetch won deals of the selected pipeline assigned to the selected user or team
-                    var deals = await fgc.Deals.AsNoTracking().Include(d => d.Board).Include(d => d.DealUsers).Include(d => d.DealTeams).Where(d =>
+                    var deals = await _dbContext.Deals.AsNoTracking().Include(d => d.Board).Include(d => d.DealUsers).Include(d => d.DealTeams).Where(d =>
                     ((d.CreatedAt.Date >= startDate.Date && d.CreatedAt.Date <= endDate.Date) || (d.UpdatedAt.Date >= startDate.Date && d.UpdatedAt.Date <= endDate.Date)) && d.Board.Name == "Won" && d.Board.PipelineId == Guid.Parse(dto.dealsClosedPipelineId) && (d.DealUsers.Any(pu => pu.UserId == Guid.Parse(dto.userTeamId)) || d.DealTeams.Any(dt => dt.TeamId == Guid.Parse(dto.userTeamId)))).ToListAsync();
 
                     if (deals.Count() <= 0) return new ResponseType { StatusCode = 404, Message = "No deals found", };
@@ -158,18 +158,18 @@ namespace obnora.Repositories.Analytics.UserAnalytics
                     var cat = deals.Select(d => new {
                         d.Id,
                         d.Name,
-                        ClosedDate = fge.ConvertToLocalTime(d.CreatedAt > d.UpdatedAt ? d.CreatedAt : d.UpdatedAt, userTimezone).ToString(userDateformat)
+                        ClosedDate = _timezoneHelper.ConvertToLocalTime(d.CreatedAt > d.UpdatedAt ? d.CreatedAt : d.UpdatedAt, userTimezone).ToString(userDateformat)
                     });
 
-                    startDate = fge.ConvertToLocalTime(startDate, userTimezone);
-                    endDate = fge.ConvertToLocalTime(endDate, userTimezone);
+                    startDate = _timezoneHelper.ConvertToLocalTime(startDate, userTimezone);
+                    endDate = _timezoneHelper.ConvertToLocalTime(endDate, userTimezone);
 
                     // Group Deals by time
-                    formattedDates = dto.FilterBy.HasValue ? fgf.GenerateCategoriesByFilter(dto.FilterBy.Value, startDate, endDate) : fgf.GenerateCategoriesByDateRange(startDate, endDate);
+                    formattedDates = dto.FilterBy.HasValue ? _analyticsSharedRepo.GenerateCategoriesByFilter(dto.FilterBy.Value, startDate, endDate) : _analyticsSharedRepo.GenerateCategoriesByDateRange(startDate, endDate);
                     duration = (startDate - endDate).TotalDays;
 
                     var DateGroupedData = cat
-                        .GroupBy(d => fgf.FormatDateForGrouping(DateTime.ParseExact(d.ClosedDate, userDateformat, CultureInfo.CurrentCulture), dto.FilterBy, duration))
+                        .GroupBy(d => _analyticsSharedRepo.FormatDateForGrouping(DateTime.ParseExact(d.ClosedDate, userDateformat, CultureInfo.CurrentCulture), dto.FilterBy, duration))
                         .ToDictionary(g => g.Key, g => g.ToList());
 
                     List<int> counts = new();

@@ -20,24 +20,20 @@ public partial class UserAnalyticsRepo : IUserAnalyticsRepo
     private readonly IAnalyticsSharedRepo _analyticsSharedRepo;
     // The pieces of this class name the same services under other names.
     private DatabaseContext _context => _dbContext;
-    private DatabaseContext fgc => _dbContext;
     private IJwtToken _clientDb => _jwtToken;
     private IJwtToken _http => _jwtToken;
     private IJwtToken _token => _jwtToken;
     private IJwtToken _headerCtx => _jwtToken;
     private IJwtToken _sessionWrapper => _jwtToken;
     private IJwtToken HttpContext => _jwtToken;
-    private IJwtToken fgd => _jwtToken;
     private ITimezoneHelper _utils => _timezoneHelper;
     private ITimezoneHelper _timeZoneConverter => _timezoneHelper;
     private ITimezoneHelper _timeZoneHelper => _timezoneHelper;
     private ITimezoneHelper _converTimeZone => _timezoneHelper;
     private ITimezoneHelper _converter => _timezoneHelper;
-    private ITimezoneHelper fge => _timezoneHelper;
     private IAnalyticsSharedRepo _sharedRepo => _analyticsSharedRepo;
     private IAnalyticsSharedRepo _analyticsSharedService => _analyticsSharedRepo;
     private IAnalyticsSharedRepo _analyticsShared => _analyticsSharedRepo;
-    private IAnalyticsSharedRepo fgf => _analyticsSharedRepo;
 
     public UserAnalyticsRepo(DatabaseContext _dbContext, IJwtToken _jwtToken,
         ITimezoneHelper _timezoneHelper,IAnalyticsSharedRepo _analyticsSharedRepo)

@@ -17,8 +17,8 @@ public partial class SaleCustomFieldRepo : ISaleCustomFieldRepo
      
     
   var response = new ResponseType();
-  var userId = fdu.ExtractUserId();
-  var extractParentId = new ExtractParentId(fdt);
+  var userId = _jwtToken.ExtractUserId();
+  var extractParentId = new ExtractParentId(_db);
     var parentId = await extractParentId.GetParentIdAsync(userId);
   var unusedCustomField = new List<CustomFieldDto>();
   var UnSortedCustomField = new List<CustomFieldDto>(); 
@@ -30,7 +30,7 @@ public partial class SaleCustomFieldRepo : ISaleCustomFieldRepo
       switch (customFieldFor)
       {
           case CustomFieldFor.Ticket:
-          unusedCustomField =  await fdt.CustomFieldTickets
+          unusedCustomField =  await _db.CustomFieldTickets
           .Where(query => query.UserId == parentId)
           .Select(customField => new CustomFieldDto{
               Id=customField.Id,
@@ -104,7 +104,7 @@ public partial class SaleCustomFieldRepo : ISaleCustomFieldRepo
           break;
            case CustomFieldFor.Product:
           
-          unusedCustomField=  await fdt.CustomFieldProducts
+          unusedCustomField=  await _db.CustomFieldProducts
           .Where(query => query.UserId == parentId)
           .Select(customField => new CustomFieldDto{
               Id=customField.Id,
@@ -146,7 +146,7 @@ public partial class SaleCustomFieldRepo : ISaleCustomFieldRepo
           break;
            case CustomFieldFor.Organization:
         
-          unusedCustomField =  await fdt.CustomFieldOrganizations
+          unusedCustomField =  await _db.CustomFieldOrganizations
           .Where(query => query.UserId == parentId)
           .Select(customField => new CustomFieldDto{
               Id=customField.Id,
@@ -189,7 +189,7 @@ public partial class SaleCustomFieldRepo : ISaleCustomFieldRepo
           
           case CustomFieldFor.Contact:
           
-          unusedCustomField =  await fdt.CustomFieldContacts
+          unusedCustomField =  await _db.CustomFieldContacts
           .Where(query => query.UserId == parentId)
           .Select(customField => new CustomFieldDto{
               Id=customField.Id,

@@ -17,17 +17,14 @@ using Microsoft.Extensions.Options;
 namespace obnora.Repositories.SalesRepo.ActivitiesRepo;
 public partial class ActivityRepo : IActivitiesRepo
 {
-    private DatabaseContext fei => _dbContext;
-    private IJwtToken fej => _jwt;
-    private IActivityLogsRepo fek => _activityLogsRepo;
 
     #region Fetch Filter DDL (with permission filtering)
     public async Task<ResponseType> GetPipelineDealsDDL()
     {
         try
         {
-            Guid userId = fej.ExtractUserId();
-            var ep = new ExtractParentId(fei);
+            Guid userId = _jwt.ExtractUserId();
+            var ep = new ExtractParentId(_dbContext);
             Guid parentId = await ep.GetParentIdAsync(userId);
             bool isParent = parentId == userId;
 
@@ -73,7 +70,7 @@ public partial class ActivityRepo : IActivitiesRepo
     // The account's top pipelines with their deals and their child pipelines.
     private async Task<List<PipelineDealsDto>> FetchPipelinesForParent(Guid parentId)
     {
-        var pipelines = await fei.Pipelines.AsNoTracking().Where(p => p.UserId == parentId && !p.IsDeleted)
+        var pipelines = await _dbContext.Pipelines.AsNoTracking().Where(p => p.UserId == parentId && !p.IsDeleted)
             .Select(p => new { p.Id, p.Name, p.ParentId, Deals = p.Boards!.SelectMany(b => b.Deals!).Where(d => !d.IsDeleted).Select(d => new DealInPipelineDto { Id = d.Id, Label = d.Name }).ToList() })
             .OrderBy(p => p.Name).ToListAsync();
         return pipelines.Where(p => p.ParentId == null).Select(p => new PipelineDealsDto
@@ -90,12 +87,12 @@ public partial class ActivityRepo : IActivitiesRepo
         try
         {
 
-            Guid authUserId = fej.ExtractUserId();
+            Guid authUserId = _jwt.ExtractUserId();
 
-            var ep = new ExtractParentId(fei);
+            var ep = new ExtractParentId(_dbContext);
             Guid parentId = await ep.GetParentIdAsync(authUserId);
 
-            var activity = await fei.Activities.FirstOrDefaultAsync(a => a.Id == Id && a.UserId == parentId);
+            var activity = await _dbContext.Activities.FirstOrDefaultAsync(a => a.Id == Id && a.UserId == parentId);
             if (activity is null)
             {
                 return new ResponseType
@@ -107,11 +104,11 @@ public partial class ActivityRepo : IActivitiesRepo
 
             activity.ActivityStatusId = statusId != Guid.Empty ? statusId : null;
 
-            fei.Activities.Update(activity);
-            await fei.SaveChangesAsync();
+            _dbContext.Activities.Update(activity);
+            await _dbContext.SaveChangesAsync();
 
             // Create Activity Log
-            await fek.CreateActivityLog(authUserId, activity.Id, $"<div><div>Activity status updated</div>" + $"<div style='font-weight: 600;'>{System.Net.WebUtility.HtmlEncode(activity.Name)}</div></div>");
+            await _activityLogsRepo.CreateActivityLog(authUserId, activity.Id, $"<div><div>Activity status updated</div>" + $"<div style='font-weight: 600;'>{System.Net.WebUtility.HtmlEncode(activity.Name)}</div></div>");
 
             return new ResponseType
             {
@@ -135,12 +132,12 @@ public partial class ActivityRepo : IActivitiesRepo
     {
         try
         {
-            Guid authUserId = fej.ExtractUserId();
+            Guid authUserId = _jwt.ExtractUserId();
 
-            var ep = new ExtractParentId(fei);
+            var ep = new ExtractParentId(_dbContext);
             Guid parentId = await ep.GetParentIdAsync(authUserId);
 
-            var activity = await fei.Activities
+            var activity = await _dbContext.Activities
                 .Include(a => a.ActivityStatus)
                 .FirstOrDefaultAsync(a => a.Id == activityId && a.UserId == parentId);
 
@@ -169,11 +166,11 @@ public partial class ActivityRepo : IActivitiesRepo
             string previousStatusName = activity.ActivityStatus?.Name ?? "Open";
             activity.ActivityStatusId = closedStatus.Id;
 
-            fei.Activities.Update(activity);
-            await fei.SaveChangesAsync();
+            _dbContext.Activities.Update(activity);
+            await _dbContext.SaveChangesAsync();
 
             // Create Activity Log
-            await fek.CreateActivityLog(authUserId, activity.Id, $"<div><div>Activity status updated from {previousStatusName} to {closedStatus.Name}</div>" + $"<div style='font-weight: 600;'>{System.Net.WebUtility.HtmlEncode(activity.Name)}</div></div>");
+            await _activityLogsRepo.CreateActivityLog(authUserId, activity.Id, $"<div><div>Activity status updated from {previousStatusName} to {closedStatus.Name}</div>" + $"<div style='font-weight: 600;'>{System.Net.WebUtility.HtmlEncode(activity.Name)}</div></div>");
 
             return new ResponseType
             {
@@ -197,12 +194,12 @@ public partial class ActivityRepo : IActivitiesRepo
     {
         try
         {
-            Guid authUserId = fej.ExtractUserId();
+            Guid authUserId = _jwt.ExtractUserId();
 
-            var ep = new ExtractParentId(fei);
+            var ep = new ExtractParentId(_dbContext);
             Guid parentId = await ep.GetParentIdAsync(authUserId);
 
-            var activity = await fei.Activities
+            var activity = await _dbContext.Activities
                 .Include(a => a.ActivityStatus)
                 .FirstOrDefaultAsync(a => a.Id == activityId && a.UserId == parentId);
 
@@ -231,11 +228,11 @@ public partial class ActivityRepo : IActivitiesRepo
             string previousStatusName = activity.ActivityStatus?.Name ?? "Closed";
             activity.ActivityStatusId = openStatus.Id;
 
-            fei.Activities.Update(activity);
-            await fei.SaveChangesAsync();
+            _dbContext.Activities.Update(activity);
+            await _dbContext.SaveChangesAsync();
 
             // Create Activity Log
-            await fek.CreateActivityLog(authUserId, activity.Id, $"<div><div>Activity status updated from {previousStatusName} to {openStatus.Name}</div>" + $"<div style='font-weight: 600;'>{System.Net.WebUtility.HtmlEncode(activity.Name)}</div></div>");
+            await _activityLogsRepo.CreateActivityLog(authUserId, activity.Id, $"<div><div>Activity status updated from {previousStatusName} to {openStatus.Name}</div>" + $"<div style='font-weight: 600;'>{System.Net.WebUtility.HtmlEncode(activity.Name)}</div></div>");
 
             return new ResponseType
             {
@@ -260,11 +257,11 @@ public partial class ActivityRepo : IActivitiesRepo
         try
         {
 
-            Guid authUserId = fej.ExtractUserId();
-            var ep = new ExtractParentId(fei);
+            Guid authUserId = _jwt.ExtractUserId();
+            var ep = new ExtractParentId(_dbContext);
             Guid parentId = await ep.GetParentIdAsync(authUserId);
 
-            var activity = await fei.Activities
+            var activity = await _dbContext.Activities
                 .Include(x => x.ActivityUsers)
                 .Where(a => a.Id == Id && a.UserId == parentId)
                 .FirstOrDefaultAsync();
@@ -277,43 +274,43 @@ public partial class ActivityRepo : IActivitiesRepo
                 };
             }
 
-            var notes = await fei.Notes.Where(a => a.ActivityId == activity.Id).ToListAsync();
+            var notes = await _dbContext.Notes.Where(a => a.ActivityId == activity.Id).ToListAsync();
             if (notes.Any())
             {
-                fei.Notes.RemoveRange(notes);
-                await fei.SaveChangesAsync();
+                _dbContext.Notes.RemoveRange(notes);
+                await _dbContext.SaveChangesAsync();
             }
 
-            var attachments = await fei.Attachments.Where(a => a.ActivityId == activity.Id).ToListAsync();
+            var attachments = await _dbContext.Attachments.Where(a => a.ActivityId == activity.Id).ToListAsync();
             if (attachments.Any())
             {
-                fei.Attachments.RemoveRange(attachments);
-                await fei.SaveChangesAsync();
+                _dbContext.Attachments.RemoveRange(attachments);
+                await _dbContext.SaveChangesAsync();
             }
 
             if (activity.ActivityUsers != null)
             {
-                var users = await fei.ActivityUsers.Where(a => a.ActivityId == activity.Id).ToListAsync();
-                fei.ActivityUsers.RemoveRange(users);
-                await fei.SaveChangesAsync();
+                var users = await _dbContext.ActivityUsers.Where(a => a.ActivityId == activity.Id).ToListAsync();
+                _dbContext.ActivityUsers.RemoveRange(users);
+                await _dbContext.SaveChangesAsync();
             }
 
-            var logs = await fei.ActivityLogs.Where(a => a.ActivityId == activity.Id).ToListAsync();
+            var logs = await _dbContext.ActivityLogs.Where(a => a.ActivityId == activity.Id).ToListAsync();
             if (logs.Any())
             {
-                fei.ActivityLogs.RemoveRange(logs);
-                await fei.SaveChangesAsync();
+                _dbContext.ActivityLogs.RemoveRange(logs);
+                await _dbContext.SaveChangesAsync();
             }
 
-            var activityTask = await fei.ActivityTasks.Where(a => a.ActivityId == activity.Id).ToListAsync();
+            var activityTask = await _dbContext.ActivityTasks.Where(a => a.ActivityId == activity.Id).ToListAsync();
             if (activityTask.Any())
             {
-                fei.ActivityTasks.RemoveRange(activityTask);
-                await fei.SaveChangesAsync();
+                _dbContext.ActivityTasks.RemoveRange(activityTask);
+                await _dbContext.SaveChangesAsync();
             }
 
-            fei.Activities.Remove(activity);
-            await fei.SaveChangesAsync();
+            _dbContext.Activities.Remove(activity);
+            await _dbContext.SaveChangesAsync();
 
             return new ResponseType
             {
@@ -337,11 +334,11 @@ public partial class ActivityRepo : IActivitiesRepo
     {
         try
         {
-            Guid authUserId = fej.ExtractUserId();
-            var ep = new ExtractParentId(fei);
+            Guid authUserId = _jwt.ExtractUserId();
+            var ep = new ExtractParentId(_dbContext);
             Guid parentId = await ep.GetParentIdAsync(authUserId);
 
-            var activityStatus = await fei.ActivityStatuses
+            var activityStatus = await _dbContext.ActivityStatuses
                 .Include(a => a.Activities)
                 .Where(a => a.Id == Id && a.UserId == parentId)
                 .FirstOrDefaultAsync();
@@ -371,12 +368,12 @@ public partial class ActivityRepo : IActivitiesRepo
                     activity.ActivityStatusId = statusId;
                 }
 
-                fei.Activities.UpdateRange(activityStatus.Activities);
-                await fei.SaveChangesAsync();
+                _dbContext.Activities.UpdateRange(activityStatus.Activities);
+                await _dbContext.SaveChangesAsync();
             }
 
-            fei.ActivityStatuses.Remove(activityStatus);
-            await fei.SaveChangesAsync();
+            _dbContext.ActivityStatuses.Remove(activityStatus);
+            await _dbContext.SaveChangesAsync();
 
             return new ResponseType
             {
@@ -398,7 +395,7 @@ public partial class ActivityRepo : IActivitiesRepo
     #region Private Methods for Default Activity Statuses
     private async Task<(ActivityStatus openStatus, ActivityStatus closedStatus)> GetOrCreateDefaultActivityStatusesAsync(Guid parentUserId)
     {
-        var existingStatuses = await fei.ActivityStatuses
+        var existingStatuses = await _dbContext.ActivityStatuses
             .Where(s => s.UserId == parentUserId && (s.Name.ToLower() == "open" || s.Name.ToLower() == "closed"))
             .ToListAsync();
 
@@ -417,7 +414,7 @@ public partial class ActivityRepo : IActivitiesRepo
                 CreatedAt = DateTime.UtcNow,
                 UpdatedAt = DateTime.UtcNow
             };
-            fei.ActivityStatuses.Add(openStatus);
+            _dbContext.ActivityStatuses.Add(openStatus);
         }
 
         if (closedStatus == null)
@@ -432,12 +429,12 @@ public partial class ActivityRepo : IActivitiesRepo
                 CreatedAt = DateTime.UtcNow,
                 UpdatedAt = DateTime.UtcNow
             };
-            fei.ActivityStatuses.Add(closedStatus);
+            _dbContext.ActivityStatuses.Add(closedStatus);
         }
 
-        if (openStatus == null || closedStatus == null || fei.ChangeTracker.HasChanges())
+        if (openStatus == null || closedStatus == null || _dbContext.ChangeTracker.HasChanges())
         {
-            await fei.SaveChangesAsync();
+            await _dbContext.SaveChangesAsync();
         }
 
         return (openStatus, closedStatus);

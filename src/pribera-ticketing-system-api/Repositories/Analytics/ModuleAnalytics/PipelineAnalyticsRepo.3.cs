@@ -30,21 +30,21 @@ namespace obnora.Repositories.Analytics.ModuleAnalytics
     {
         private async Task<(List<string> topPipelinesWithHighestRevenue, List<double> revenue)> Top5PipelinesWithHighestRevenue(DateTime startDate, DateTime endDate)
         {
-            var userTimezone = fhc.ExtractTimezone();
-            var authUserId = fhc.ExtractUserId();
+            var userTimezone = _jwtToken.ExtractTimezone();
+            var authUserId = _jwtToken.ExtractUserId();
 
-            var extractParentId = new ExtractParentId(fhb);
+            var extractParentId = new ExtractParentId(_dbContext);
             var parentId = await extractParentId.GetParentIdAsync(authUserId);
 
             // Retrieve user visibility level
-            var visibility_handler = new GetVisibilityLevel(fhb);
+            var visibility_handler = new GetVisibilityLevel(_dbContext);
             var visibility = await visibility_handler.GetVisibilityAsync(authUserId, "Module Based Analytics");
 
-            startDate = fhd.ConvertToUtc(startDate, userTimezone);
-            endDate = fhd.ConvertToUtc(endDate, userTimezone);
+            startDate = _timezoneHelper.ConvertToUtc(startDate, userTimezone);
+            endDate = _timezoneHelper.ConvertToUtc(endDate, userTimezone);
 
             //added Hierarchy of Child Pipelines so that we can track nested pipelines both Header pipelines and Child pipelines
-            var cat = fhb.Pipelines
+            var cat = _dbContext.Pipelines
                 .Include(p => p.PipelineTeams)
                 .Include(p => p.PipelineUsers)
                 .Include(p => p.Boards)
@@ -82,7 +82,7 @@ namespace obnora.Repositories.Analytics.ModuleAnalytics
             {
 
                 // get all the team ids of the user'
-                var teamIds = await fhb.UserTeams.Where(ut => ut.UserId == authUserId).Select(ut => ut.TeamId).ToListAsync();
+                var teamIds = await _dbContext.UserTeams.Where(ut => ut.UserId == authUserId).Select(ut => ut.TeamId).ToListAsync();
 
                 pipelines = FilterPipelinesForTeam(pipelines, authUserId, teamIds, startDate, endDate);
                 TopPipelines = TopPipelinesHighestRevenue(pipelines, startDate, endDate, authUserId, teamIds);
@@ -149,10 +149,10 @@ namespace obnora.Repositories.Analytics.ModuleAnalytics
         {
             try
             {
-                var authUserId = fhc.ExtractUserId();
+                var authUserId = _jwtToken.ExtractUserId();
 
                 // Retrieve user visibility level
-                var visibility_handler = new GetVisibilityLevel(fhb);
+                var visibility_handler = new GetVisibilityLevel(_dbContext);
                 var visibility = await visibility_handler.GetVisibilityAsync(authUserId, "Module Based Analytics");
 
                 DateTime startDate_1 = DateTime.MinValue;
@@ -161,7 +161,7 @@ namespace obnora.Repositories.Analytics.ModuleAnalytics
                 if(dto.FilterBy.HasValue)
                 {
                     // Get standardized date range based on filter
-                    (startDate_1, endDate_1, _, _) = fhe.GetFilteredDates(dto.FilterBy.Value);
+                    (startDate_1, endDate_1, _, _) = _analyticsSharedRepo.GetFilteredDates(dto.FilterBy.Value);
                 }
 
                 //retrive custom date Range

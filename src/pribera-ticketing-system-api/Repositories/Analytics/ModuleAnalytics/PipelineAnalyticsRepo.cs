@@ -64,7 +64,7 @@ namespace obnora.Repositories.Analytics.ModuleAnalytics
 
                 if (dto.FilterBy != null)
                 {
-                    (startDate, endDate, _, _) = fhe.GetFilteredDates(dto.FilterBy.Value);
+                    (startDate, endDate, _, _) = _analyticsSharedRepo.GetFilteredDates(dto.FilterBy.Value);
                 }
 
                 if (dto.StartDate != null && dto.EndDate != null)
@@ -88,19 +88,19 @@ namespace obnora.Repositories.Analytics.ModuleAnalytics
         private async Task<List<Top5PipelinesByWonDeals>> Top5PipelinesByWonDeals(
         DateTime startDate, DateTime endDate)
         {
-            string userTimezone = fhc.ExtractTimezone();
-            string userCurrency = fhc.ExtractCurrency();
+            string userTimezone = _jwtToken.ExtractTimezone();
+            string userCurrency = _jwtToken.ExtractCurrency();
 
-            var authUserId = fhc.ExtractUserId();
-            var extractParentId = new ExtractParentId(fhb);
+            var authUserId = _jwtToken.ExtractUserId();
+            var extractParentId = new ExtractParentId(_dbContext);
             Guid parentId = await extractParentId.GetParentIdAsync(authUserId);
 
-            var visibility = await new GetVisibilityLevel(fhb).GetVisibilityAsync(authUserId, "Module Based Analytics");
+            var visibility = await new GetVisibilityLevel(_dbContext).GetVisibilityAsync(authUserId, "Module Based Analytics");
 
-            startDate = fhd.ConvertToUtc(startDate, userTimezone);
-            endDate = fhd.ConvertToUtc(endDate, userTimezone);
+            startDate = _timezoneHelper.ConvertToUtc(startDate, userTimezone);
+            endDate = _timezoneHelper.ConvertToUtc(endDate, userTimezone);
 
-            var query = fhb.Pipelines
+            var query = _dbContext.Pipelines
                 .AsNoTracking()
                 .Include(p => p.PipelineTeams)
                 .Include(p => p.PipelineUsers)
@@ -136,7 +136,7 @@ namespace obnora.Repositories.Analytics.ModuleAnalytics
             }
             else if (visibility == VisibilityLevel.Team)
             {
-                var teamIds = await fhb.UserTeams
+                var teamIds = await _dbContext.UserTeams
                     .Where(ut => ut.UserId == authUserId)
                     .Select(ut => ut.TeamId)
                     .ToListAsync();

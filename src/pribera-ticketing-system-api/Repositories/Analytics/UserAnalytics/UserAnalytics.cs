@@ -19,12 +19,12 @@ namespace obnora.Repositories.Analytics.UserAnalytics
         {
             try
             {
-                string userTimezone = fgd.ExtractTimezone();
-                string userDateformat = fgd.ExtractDateFormat();
+                string userTimezone = _jwtToken.ExtractTimezone();
+                string userDateformat = _jwtToken.ExtractDateFormat();
 
-                Guid userId = fgd.ExtractUserId();
+                Guid userId = _jwtToken.ExtractUserId();
 
-                ExtractParentId extractParentId = new ExtractParentId(fgc);
+                ExtractParentId extractParentId = new ExtractParentId(_dbContext);
                 Guid parentId = await extractParentId.GetParentIdAsync(userId);
 
                 List<string>? labels = null;
@@ -38,9 +38,9 @@ namespace obnora.Repositories.Analytics.UserAnalytics
                 if (dto.FilterBy != null)
                 {
                     // Get StartDate and EndDate from FilterBy
-                    (startDate, endDate, _, _) = fgf.GetFilteredDates(dto.FilterBy);
-                    startDate = fge.ConvertToUtc(startDate, userTimezone);
-                    endDate = fge.ConvertToUtc(endDate, userTimezone);
+                    (startDate, endDate, _, _) = _analyticsSharedRepo.GetFilteredDates(dto.FilterBy);
+                    startDate = _timezoneHelper.ConvertToUtc(startDate, userTimezone);
+                    endDate = _timezoneHelper.ConvertToUtc(endDate, userTimezone);
                 }
 
                 // Check if StartDate and EndDate are provided
@@ -52,14 +52,14 @@ namespace obnora.Repositories.Analytics.UserAnalytics
                         startDate = new DateTime(dto.StartDate.Value.Year, dto.StartDate.Value.Month, dto.StartDate.Value.Day);
                         endDate = dto.EndDate.Value.Date.AddDays(1).AddTicks(-1);
 
-                        startDate = fge.ConvertToUtc(startDate, userTimezone);
-                        endDate = fge.ConvertToUtc(endDate, userTimezone);
+                        startDate = _timezoneHelper.ConvertToUtc(startDate, userTimezone);
+                        endDate = _timezoneHelper.ConvertToUtc(endDate, userTimezone);
                     }
                 }
 
                 if (!string.IsNullOrEmpty(dto.userTeamId))
                 {
-                    var contacts = await fgc.Contacts
+                    var contacts = await _dbContext.Contacts
                               .AsNoTracking()
                               .Include(c => c.ContactTeams)
                               .Include(c => c.ContactUsers)
@@ -67,7 +67,7 @@ namespace obnora.Repositories.Analytics.UserAnalytics
                               && (c.ContactTeams.Any(ct => ct.TeamId == Guid.Parse(dto.userTeamId!)) || c.ContactUsers.Any(cu => cu.UserId == Guid.Parse(dto.userTeamId!)))).ToListAsync();
 
 
-                    var organizations = await fgc.Organizations
+                    var organizations = await _dbContext.Organizations
                               .AsNoTracking()
                               .Include(c => c.OrganizationTeams)
                               .Include(c => c.OrganizationUsers)
@@ -79,39 +79,39 @@ namespace obnora.Repositories.Analytics.UserAnalytics
                     {
                         Id = p.Id,
                         Name = p.FirstName + " " + (p.LastName != null ? p.LastName : ""),
-                        CreatedAt = fge.ConvertToLocalTime(p.CreatedAt, userTimezone).ToString(userDateformat),
-                        UpdatedAt = fge.ConvertToLocalTime(p.UpdatedAt, userTimezone).ToString(userDateformat)
+                        CreatedAt = _timezoneHelper.ConvertToLocalTime(p.CreatedAt, userTimezone).ToString(userDateformat),
+                        UpdatedAt = _timezoneHelper.ConvertToLocalTime(p.UpdatedAt, userTimezone).ToString(userDateformat)
                     });
 
                     var projectedOrganizations = organizations.Select(p => new
                     {
                         Id = p.Id,
                         Name = p.Name,
-                        CreatedAt = fge.ConvertToLocalTime(p.CreatedAt, userTimezone).ToString(userDateformat),
-                        UpdatedAt = fge.ConvertToLocalTime(p.UpdatedAt, userTimezone).ToString(userDateformat),
+                        CreatedAt = _timezoneHelper.ConvertToLocalTime(p.CreatedAt, userTimezone).ToString(userDateformat),
+                        UpdatedAt = _timezoneHelper.ConvertToLocalTime(p.UpdatedAt, userTimezone).ToString(userDateformat),
                     });
 
                     //Adjust startDate and endDate to the correct timezone
 
-                    startDate = fge.ConvertToLocalTime(startDate, userTimezone);
-                    endDate = fge.ConvertToLocalTime(endDate, userTimezone);
+                    startDate = _timezoneHelper.ConvertToLocalTime(startDate, userTimezone);
+                    endDate = _timezoneHelper.ConvertToLocalTime(endDate, userTimezone);
 
                     //Generate catogeries by filters
                     labels = dto.FilterBy != null
-                        ? fgf.GenerateCategoriesByFilter(dto.FilterBy.Value, startDate, endDate)
-                        : fgf.GenerateCategoriesByDateRange(startDate, endDate);
+                        ? _analyticsSharedRepo.GenerateCategoriesByFilter(dto.FilterBy.Value, startDate, endDate)
+                        : _analyticsSharedRepo.GenerateCategoriesByDateRange(startDate, endDate);
 
                     //Calculate Duration
                     duration = (startDate - endDate).TotalDays;
 
                     var groupedContacts = projectedContacts
-                              .GroupBy(p => fgf.FormatDateForGrouping(DateTime.ParseExact(p.CreatedAt, userDateformat, CultureInfo.CurrentCulture).CompareTo(DateTime.ParseExact(p.UpdatedAt, userDateformat, CultureInfo.CurrentCulture)) >= 0 ? DateTime.ParseExact(p.CreatedAt, userDateformat, CultureInfo.CurrentCulture) : DateTime.ParseExact(p.UpdatedAt, userDateformat, CultureInfo.CurrentCulture), dto.FilterBy, duration))
+                              .GroupBy(p => _analyticsSharedRepo.FormatDateForGrouping(DateTime.ParseExact(p.CreatedAt, userDateformat, CultureInfo.CurrentCulture).CompareTo(DateTime.ParseExact(p.UpdatedAt, userDateformat, CultureInfo.CurrentCulture)) >= 0 ? DateTime.ParseExact(p.CreatedAt, userDateformat, CultureInfo.CurrentCulture) : DateTime.ParseExact(p.UpdatedAt, userDateformat, CultureInfo.CurrentCulture), dto.FilterBy, duration))
                               .ToDictionary(g => g.Key, g => g.ToList());
 
 
 
                     var groupedOrganizations = projectedOrganizations
-                              .GroupBy(p => fgf.FormatDateForGrouping(DateTime.ParseExact(p.CreatedAt, userDateformat, CultureInfo.CurrentCulture).CompareTo(DateTime.ParseExact(p.UpdatedAt, userDateformat, CultureInfo.CurrentCulture)) >= 0 ? DateTime.ParseExact(p.CreatedAt, userDateformat, CultureInfo.CurrentCulture) : DateTime.ParseExact(p.UpdatedAt, userDateformat, CultureInfo.CurrentCulture), dto.FilterBy, duration))
+                              .GroupBy(p => _analyticsSharedRepo.FormatDateForGrouping(DateTime.ParseExact(p.CreatedAt, userDateformat, CultureInfo.CurrentCulture).CompareTo(DateTime.ParseExact(p.UpdatedAt, userDateformat, CultureInfo.CurrentCulture)) >= 0 ? DateTime.ParseExact(p.CreatedAt, userDateformat, CultureInfo.CurrentCulture) : DateTime.ParseExact(p.UpdatedAt, userDateformat, CultureInfo.CurrentCulture), dto.FilterBy, duration))
                               .ToDictionary(g => g.Key, g => g.ToList());
 
                     // Initialize lists for chart data
@@ -191,11 +191,11 @@ namespace obnora.Repositories.Analytics.UserAnalytics
         {
             try
             {
-                string userTimezone = fgd.ExtractTimezone();
-                string userDateformat = fgd.ExtractDateFormat();
+                string userTimezone = _jwtToken.ExtractTimezone();
+                string userDateformat = _jwtToken.ExtractDateFormat();
 
-                Guid userId = fgd.ExtractUserId();
-                ExtractParentId extractParentId = new ExtractParentId(fgc);
+                Guid userId = _jwtToken.ExtractUserId();
+                ExtractParentId extractParentId = new ExtractParentId(_dbContext);
                 Guid parentId = await extractParentId.GetParentIdAsync(userId);
 
                 // Initialize StartDate and EndDate
@@ -206,9 +206,9 @@ namespace obnora.Repositories.Analytics.UserAnalytics
                 if (dto.FilterBy != null)
                 {
                     // Get StartDate and EndDate from FilterBy
-                    (startDate, endDate, _, _) = fgf.GetFilteredDates(dto.FilterBy);
-                    startDate = fge.ConvertToUtc(startDate, userTimezone);
-                    endDate = fge.ConvertToUtc(endDate, userTimezone);
+                    (startDate, endDate, _, _) = _analyticsSharedRepo.GetFilteredDates(dto.FilterBy);
+                    startDate = _timezoneHelper.ConvertToUtc(startDate, userTimezone);
+                    endDate = _timezoneHelper.ConvertToUtc(endDate, userTimezone);
                 }
 
                 // Check if StartDate and EndDate are provided
@@ -220,12 +220,12 @@ namespace obnora.Repositories.Analytics.UserAnalytics
                         startDate = new DateTime(dto.StartDate.Value.Year, dto.StartDate.Value.Month, dto.StartDate.Value.Day);
                         endDate = dto.EndDate.Value.Date.AddDays(1).AddTicks(-1);
 
-                        startDate = fge.ConvertToUtc(startDate, userTimezone);
-                        endDate = fge.ConvertToUtc(endDate, userTimezone);
+                        startDate = _timezoneHelper.ConvertToUtc(startDate, userTimezone);
+                        endDate = _timezoneHelper.ConvertToUtc(endDate, userTimezone);
                     }
                 }
 
-                var agentDeals = await fgc.Boards.Include(b => b.Deals)
+                var agentDeals = await _dbContext.Boards.Include(b => b.Deals)
                 .ThenInclude(d => d.MovedFrom)
                 .Include(b => b.Pipeline)
                 .ThenInclude(p => p.Boards)
@@ -240,7 +240,7 @@ namespace obnora.Repositories.Analytics.UserAnalytics
                 })
                 .ToListAsync();
 
-                var userDeals = await fgc.Deals
+                var userDeals = await _dbContext.Deals
                     .AsNoTracking()
                     .Include(d => d.Board)
                         .ThenInclude(b => b.Pipeline)
@@ -258,18 +258,18 @@ namespace obnora.Repositories.Analytics.UserAnalytics
                     Index = deal.Board.Index,
                     MovedFrom = deal.MovedFrom != null ? deal.MovedFrom.Name : "Deal Creation",
                     MovedTo = deal.Board != null ? deal.Board.Name : "Deal Creation",
-                    Date = fge.ConvertToLocalTime(deal.UpdatedAt, userTimezone).ToString(userDateformat),
+                    Date = _timezoneHelper.ConvertToLocalTime(deal.UpdatedAt, userTimezone).ToString(userDateformat),
                 });
 
                 //Adjust startDate and endDate to the correct timezone
 
-                startDate = fge.ConvertToLocalTime(startDate, userTimezone);
-                endDate = fge.ConvertToLocalTime(endDate, userTimezone);
+                startDate = _timezoneHelper.ConvertToLocalTime(startDate, userTimezone);
+                endDate = _timezoneHelper.ConvertToLocalTime(endDate, userTimezone);
 
                 //Generate catogeries by filters
                 List<string> labels = dto.FilterBy != null
-                    ? fgf.GenerateCategoriesByFilter(dto.FilterBy.Value, startDate, endDate)
-                    : fgf.GenerateCategoriesByDateRange(startDate, endDate);
+                    ? _analyticsSharedRepo.GenerateCategoriesByFilter(dto.FilterBy.Value, startDate, endDate)
+                    : _analyticsSharedRepo.GenerateCategoriesByDateRange(startDate, endDate);
 
                 //Calculate Duration
                 var duration = (startDate - endDate).TotalDays;
@@ -278,7 +278,7 @@ namespace obnora.Repositories.Analytics.UserAnalytics
                 {
                     label = d.MovedFrom.Name + "-to-" + agentDeal.Board.Name, // Trigger
                     status = d.Board.Index.ToString(), // Deal count
-                    date = fgf.FormatDateForGrouping(d.UpdatedAt, dto.FilterBy, duration) // Grouping key
+                    date = _analyticsSharedRepo.FormatDateForGrouping(d.UpdatedAt, dto.FilterBy, duration) // Grouping key
                 }).GroupBy(p => new { p.date, p.label }) // Group by the processed date
                   .Select(group => new
                   {
@@ -294,7 +294,7 @@ namespace obnora.Repositories.Analytics.UserAnalytics
                           {
                               label = d.MovedFrom + "-to-" + d.MovedTo, // Trigger
                               status = d.Index.ToString(), // Deal count
-                              date = fgf.FormatDateForGrouping(DateTime.ParseExact(d.Date, userDateformat, CultureInfo.CurrentCulture), dto.FilterBy, duration) // Grouping key
+                              date = _analyticsSharedRepo.FormatDateForGrouping(DateTime.ParseExact(d.Date, userDateformat, CultureInfo.CurrentCulture), dto.FilterBy, duration) // Grouping key
                           })
                           .GroupBy(p => new { p.date, p.label }) // Group by the processed date
                           .Select(group => new
@@ -343,7 +343,7 @@ namespace obnora.Repositories.Analytics.UserAnalytics
                 }
 
                 var groupedDeals = projectedDeals
-                          .GroupBy(p => fgf.FormatDateForGrouping(DateTime.ParseExact(p.Date, userDateformat, CultureInfo.CurrentCulture), dto.FilterBy, duration))
+                          .GroupBy(p => _analyticsSharedRepo.FormatDateForGrouping(DateTime.ParseExact(p.Date, userDateformat, CultureInfo.CurrentCulture), dto.FilterBy, duration))
                           .ToDictionary(g => g.Key, g => g.ToList());
 
                 // Initialize lists for chart data
@@ -366,7 +366,7 @@ namespace obnora.Repositories.Analytics.UserAnalytics
                             MovedTo = p.MovedTo,
                             Index = p.Index,
                             Date = p.Date,
-                            Month = fgf.FormatDateForGrouping(DateTime.ParseExact(p.Date, userDateformat, CultureInfo.CurrentCulture), dto.FilterBy, duration)
+                            Month = _analyticsSharedRepo.FormatDateForGrouping(DateTime.ParseExact(p.Date, userDateformat, CultureInfo.CurrentCulture), dto.FilterBy, duration)
 
                         }).Cast<object>().ToList() ?? new List<object>()
                     });

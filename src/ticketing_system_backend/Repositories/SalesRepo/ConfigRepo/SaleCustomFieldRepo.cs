@@ -18,22 +18,20 @@ namespace obnora.Repositories.SalesRepo.ConfigRepo
 {
     public partial class SaleCustomFieldRepo : ISaleCustomFieldRepo
     {
-        // The pieces read the context and the token service as fdt and fdu.
-        private DatabaseContext fdt => _db;
-        private IJwtToken fdu => _jwtToken;
+        // The pieces read the context and the token service as _db and _jwtToken.
 
         public async Task<DynamicResponseType<GetSaleCustomFieldResponseDto>> GetById(Guid customFieldId)
         {
             DynamicResponseType<GetSaleCustomFieldResponseDto> response = new();
 
-            Guid authUserId = fdu.ExtractUserId();
+            Guid authUserId = _jwtToken.ExtractUserId();
 
-            ExtractParentId extractParentId = new ExtractParentId(fdt);
+            ExtractParentId extractParentId = new ExtractParentId(_db);
             Guid parentId = await extractParentId.GetParentIdAsync(authUserId);
 
             try
             {
-                CustomFieldTicket? customFieldEntityTicket = await fdt.CustomFieldTickets.FirstOrDefaultAsync(query => query.Id == customFieldId && query.UserId == parentId);
+                CustomFieldTicket? customFieldEntityTicket = await _db.CustomFieldTickets.FirstOrDefaultAsync(query => query.Id == customFieldId && query.UserId == parentId);
                 if (customFieldEntityTicket is not null)
                 {
                     response.StatusCode = 200;
@@ -55,7 +53,7 @@ namespace obnora.Repositories.SalesRepo.ConfigRepo
                 }
                 else
                 {
-                    CustomFieldProduct? customFieldEntityProduct = await fdt.CustomFieldProducts.FirstOrDefaultAsync(query => query.Id == customFieldId && query.UserId == parentId);
+                    CustomFieldProduct? customFieldEntityProduct = await _db.CustomFieldProducts.FirstOrDefaultAsync(query => query.Id == customFieldId && query.UserId == parentId);
                     if (customFieldEntityProduct is not null)
                     {
                         response.StatusCode = 200;
@@ -76,7 +74,7 @@ namespace obnora.Repositories.SalesRepo.ConfigRepo
                     }
                     else
                     {
-                        CustomFieldOrganization? customFieldEntityOrganization = await fdt.CustomFieldOrganizations.FirstOrDefaultAsync(query => query.Id == customFieldId && query.UserId == parentId);
+                        CustomFieldOrganization? customFieldEntityOrganization = await _db.CustomFieldOrganizations.FirstOrDefaultAsync(query => query.Id == customFieldId && query.UserId == parentId);
                         if (customFieldEntityOrganization is not null)
                         {
                             response.StatusCode = 200;
@@ -97,7 +95,7 @@ namespace obnora.Repositories.SalesRepo.ConfigRepo
                         }
                         else
                         {
-                            CustomFieldContact? customFieldEntityContact = await fdt.CustomFieldContacts.FirstOrDefaultAsync(query => query.Id == customFieldId && query.UserId == parentId);
+                            CustomFieldContact? customFieldEntityContact = await _db.CustomFieldContacts.FirstOrDefaultAsync(query => query.Id == customFieldId && query.UserId == parentId);
                             if (customFieldEntityContact is not null)
                             {
                                 response.StatusCode = 200;
@@ -136,17 +134,17 @@ namespace obnora.Repositories.SalesRepo.ConfigRepo
         {
             DynamicResponseType<GetSaleCustomFieldResponseDto> response = new();
 
-            Guid authUserId = fdu.ExtractUserId();
-            User? authenticatedSaleUser = await fdt.Users.FindAsync(authUserId);
+            Guid authUserId = _jwtToken.ExtractUserId();
+            User? authenticatedSaleUser = await _db.Users.FindAsync(authUserId);
 
-            ExtractParentId extractParentId = new ExtractParentId(fdt);
+            ExtractParentId extractParentId = new ExtractParentId(_db);
             Guid parentId = await extractParentId.GetParentIdAsync(authUserId);
 
             try
             {
                 if (saleCustomFieldStoreDto.fieldFor == CustomFieldFor.Ticket)
                 {
-                    bool isPresent = await fdt.CustomFieldTickets.AnyAsync(query => query.FieldName.ToLower() == saleCustomFieldStoreDto.fieldName.ToLower() && query.UserId == parentId);
+                    bool isPresent = await _db.CustomFieldTickets.AnyAsync(query => query.FieldName.ToLower() == saleCustomFieldStoreDto.fieldName.ToLower() && query.UserId == parentId);
                     if (isPresent)
                     {
                         response.StatusCode = 409;
@@ -165,19 +163,19 @@ namespace obnora.Repositories.SalesRepo.ConfigRepo
                         FieldMultiValue = saleCustomFieldStoreDto.fieldMultiValue,
                         DefaultValue = saleCustomFieldStoreDto.defaultValue,
                         FieldFor = saleCustomFieldStoreDto.fieldFor,
-                        User = fdt.Users.FirstOrDefault(query => query.Id == parentId),
+                        User = _db.Users.FirstOrDefault(query => query.Id == parentId),
                         UpdatedStatus = false,
                         CreatedAt = DateTime.UtcNow,
                     };
 
-                    fdt.CustomFieldTickets.Add(customFieldTicketEntity);
+                    _db.CustomFieldTickets.Add(customFieldTicketEntity);
 
-                    DealDisplayField? possibleExistingDealDisplayField = await fdt.DealDisplayFields.FirstOrDefaultAsync(x => x.Name == saleCustomFieldStoreDto.fieldName && x.UserId == parentId);
+                    DealDisplayField? possibleExistingDealDisplayField = await _db.DealDisplayFields.FirstOrDefaultAsync(x => x.Name == saleCustomFieldStoreDto.fieldName && x.UserId == parentId);
                     if (possibleExistingDealDisplayField is null)
                     {
                         DealDisplayField additionalFieldDisplayEntity = new DealDisplayField()
                         {
-                            User = fdt.Users.FirstOrDefault(query => query.Id == parentId),
+                            User = _db.Users.FirstOrDefault(query => query.Id == parentId),
                             Name = saleCustomFieldStoreDto.fieldName,
                             Sort = 100,
                             IsDefault = false,
@@ -189,10 +187,10 @@ namespace obnora.Repositories.SalesRepo.ConfigRepo
                             IsColumnDefault = false,
                             CreatedAt = DateTime.UtcNow
                         };
-                        fdt.DealDisplayFields.Add(additionalFieldDisplayEntity);
+                        _db.DealDisplayFields.Add(additionalFieldDisplayEntity);
                     }
 
-                    await fdt.SaveChangesAsync();
+                    await _db.SaveChangesAsync();
 
                     response.StatusCode = 201;
                     response.Message = "Custom field created successfully!";
@@ -201,7 +199,7 @@ namespace obnora.Repositories.SalesRepo.ConfigRepo
 
                 if (saleCustomFieldStoreDto.fieldFor == CustomFieldFor.Product)
                 {
-                    bool isPresent = await fdt.CustomFieldProducts.AnyAsync(query => query.FieldName.ToLower() == saleCustomFieldStoreDto.fieldName.ToLower() && query.UserId == parentId);
+                    bool isPresent = await _db.CustomFieldProducts.AnyAsync(query => query.FieldName.ToLower() == saleCustomFieldStoreDto.fieldName.ToLower() && query.UserId == parentId);
                     if (isPresent)
                     {
                         response.StatusCode = 409;
@@ -220,19 +218,19 @@ namespace obnora.Repositories.SalesRepo.ConfigRepo
                         FieldMultiValue = saleCustomFieldStoreDto.fieldMultiValue,
                         DefaultValue = saleCustomFieldStoreDto.defaultValue,
                         FieldFor = saleCustomFieldStoreDto.fieldFor,
-                        User = fdt.Users.FirstOrDefault(query => query.Id == parentId),
+                        User = _db.Users.FirstOrDefault(query => query.Id == parentId),
                         UpdatedStatus = false,
                         CreatedAt = DateTime.UtcNow,
                     };
 
-                    fdt.CustomFieldProducts.Add(customFieldProductEntity);
+                    _db.CustomFieldProducts.Add(customFieldProductEntity);
 
-                    ProductDisplayField? possibleExistingDisplayField = await fdt.ProductDisplayFields.FirstOrDefaultAsync(x => x.Name == saleCustomFieldStoreDto.fieldName && x.UserId == parentId);
+                    ProductDisplayField? possibleExistingDisplayField = await _db.ProductDisplayFields.FirstOrDefaultAsync(x => x.Name == saleCustomFieldStoreDto.fieldName && x.UserId == parentId);
                     if (possibleExistingDisplayField is null)
                     {
                         ProductDisplayField additionalFieldDisplayEntity = new ProductDisplayField()
                         {
-                            User = fdt.Users.FirstOrDefault(query => query.Id == parentId),
+                            User = _db.Users.FirstOrDefault(query => query.Id == parentId),
                             Name = saleCustomFieldStoreDto.fieldName,
                             Sort = 100,
                             IsDefault = false,
@@ -244,10 +242,10 @@ namespace obnora.Repositories.SalesRepo.ConfigRepo
                             IsColumnDefault = false,
                             CreatedAt = DateTime.UtcNow
                         };
-                        fdt.ProductDisplayFields.Add(additionalFieldDisplayEntity);
+                        _db.ProductDisplayFields.Add(additionalFieldDisplayEntity);
                     }
 
-                    await fdt.SaveChangesAsync();
+                    await _db.SaveChangesAsync();
 
                     response.StatusCode = 201;
                     response.Message = "Custom field created successfully!";
@@ -256,7 +254,7 @@ namespace obnora.Repositories.SalesRepo.ConfigRepo
 
                 if (saleCustomFieldStoreDto.fieldFor == CustomFieldFor.Organization)
                 {
-                    bool isPresent = await fdt.CustomFieldOrganizations.AnyAsync(query => query.FieldName.ToLower() == saleCustomFieldStoreDto.fieldName.ToLower() && query.UserId == parentId);
+                    bool isPresent = await _db.CustomFieldOrganizations.AnyAsync(query => query.FieldName.ToLower() == saleCustomFieldStoreDto.fieldName.ToLower() && query.UserId == parentId);
                     if (isPresent)
                     {
                         response.StatusCode = 409;
@@ -275,19 +273,19 @@ namespace obnora.Repositories.SalesRepo.ConfigRepo
                         FieldMultiValue = saleCustomFieldStoreDto.fieldMultiValue,
                         DefaultValue = saleCustomFieldStoreDto.defaultValue,
                         FieldFor = saleCustomFieldStoreDto.fieldFor,
-                        User = fdt.Users.FirstOrDefault(query => query.Id == parentId),
+                        User = _db.Users.FirstOrDefault(query => query.Id == parentId),
                         UpdatedStatus = false,
                         CreatedAt = DateTime.UtcNow,
                     };
 
-                    fdt.CustomFieldOrganizations.Add(customFieldOrganizationEntity);
+                    _db.CustomFieldOrganizations.Add(customFieldOrganizationEntity);
 
-                    OrganizationDisplayField? possibleExistingDisplayField = await fdt.OrganizationDisplayFields.FirstOrDefaultAsync(x => x.Name == saleCustomFieldStoreDto.fieldName && x.UserId == parentId);
+                    OrganizationDisplayField? possibleExistingDisplayField = await _db.OrganizationDisplayFields.FirstOrDefaultAsync(x => x.Name == saleCustomFieldStoreDto.fieldName && x.UserId == parentId);
                     if (possibleExistingDisplayField is null)
                     {
                         OrganizationDisplayField additionalFieldDisplayEntity = new OrganizationDisplayField()
                         {
-                            User = fdt.Users.FirstOrDefault(query => query.Id == parentId),
+                            User = _db.Users.FirstOrDefault(query => query.Id == parentId),
                             Name = saleCustomFieldStoreDto.fieldName,
                             Sort = 100,
                             IsDefault = false,
@@ -299,10 +297,10 @@ namespace obnora.Repositories.SalesRepo.ConfigRepo
                             IsColumnDefault = false,
                             CreatedAt = DateTime.UtcNow
                         };
-                        fdt.OrganizationDisplayFields.Add(additionalFieldDisplayEntity);
+                        _db.OrganizationDisplayFields.Add(additionalFieldDisplayEntity);
                     }
 
-                    await fdt.SaveChangesAsync();
+                    await _db.SaveChangesAsync();
 
                     response.StatusCode = 201;
                     response.Message = "Custom field created successfully!";
@@ -311,7 +309,7 @@ namespace obnora.Repositories.SalesRepo.ConfigRepo
 
                 if (saleCustomFieldStoreDto.fieldFor == CustomFieldFor.Contact)
                 {
-                    bool isPresent = await fdt.CustomFieldContacts.AnyAsync(query => query.FieldName.ToLower() == saleCustomFieldStoreDto.fieldName.ToLower() && query.UserId == parentId);
+                    bool isPresent = await _db.CustomFieldContacts.AnyAsync(query => query.FieldName.ToLower() == saleCustomFieldStoreDto.fieldName.ToLower() && query.UserId == parentId);
                     if (isPresent)
                     {
                         response.StatusCode = 409;
@@ -330,19 +328,19 @@ namespace obnora.Repositories.SalesRepo.ConfigRepo
                         FieldMultiValue = saleCustomFieldStoreDto.fieldMultiValue,
                         DefaultValue = saleCustomFieldStoreDto.defaultValue,
                         FieldFor = saleCustomFieldStoreDto.fieldFor,
-                        User = fdt.Users.FirstOrDefault(query => query.Id == parentId),
+                        User = _db.Users.FirstOrDefault(query => query.Id == parentId),
                         UpdatedStatus = false,
                         CreatedAt = DateTime.UtcNow,
                     };
 
-                    fdt.CustomFieldContacts.Add(customFieldContactEntity);
+                    _db.CustomFieldContacts.Add(customFieldContactEntity);
 
-                    ContactDisplayField? possibleExistingDisplayField = await fdt.ContactDisplayFields.FirstOrDefaultAsync(x => x.Name.ToLower() == saleCustomFieldStoreDto.fieldName.ToLower() && x.UserId == parentId);
+                    ContactDisplayField? possibleExistingDisplayField = await _db.ContactDisplayFields.FirstOrDefaultAsync(x => x.Name.ToLower() == saleCustomFieldStoreDto.fieldName.ToLower() && x.UserId == parentId);
                     if (possibleExistingDisplayField is null)
                     {
                         ContactDisplayField additionalFieldDisplayEntity = new ContactDisplayField()
                         {
-                            User = fdt.Users.FirstOrDefault(query => query.Id == parentId),
+                            User = _db.Users.FirstOrDefault(query => query.Id == parentId),
                             Name = saleCustomFieldStoreDto.fieldName,
                             Sort = 100,
                             IsDefault = false,
@@ -354,10 +352,10 @@ namespace obnora.Repositories.SalesRepo.ConfigRepo
                             IsColumnDefault = false,
                             CreatedAt = DateTime.UtcNow
                         };
-                        fdt.ContactDisplayFields.Add(additionalFieldDisplayEntity);
+                        _db.ContactDisplayFields.Add(additionalFieldDisplayEntity);
                     }
 
-                    await fdt.SaveChangesAsync();
+                    await _db.SaveChangesAsync();
 
                     response.StatusCode = 201;
                     response.Message = "Custom field created successfully!";
@@ -380,16 +378,16 @@ namespace obnora.Repositories.SalesRepo.ConfigRepo
         {
             DynamicResponseType<GetSaleCustomFieldResponseDto> response = new();
 
-            Guid authUserId = fdu.ExtractUserId();
+            Guid authUserId = _jwtToken.ExtractUserId();
 
-            ExtractParentId extractParentId = new ExtractParentId(fdt);
+            ExtractParentId extractParentId = new ExtractParentId(_db);
             Guid parentId = await extractParentId.GetParentIdAsync(authUserId);
 
             try
             {
                 if (updateSaleCustomFieldRequest.fieldFor == CustomFieldFor.Ticket)
                 {
-                    CustomFieldTicket? customField = await fdt.CustomFieldTickets.FirstOrDefaultAsync(query => query.Id == customFieldId && query.UserId == parentId);
+                    CustomFieldTicket? customField = await _db.CustomFieldTickets.FirstOrDefaultAsync(query => query.Id == customFieldId && query.UserId == parentId);
 
                     if (customField is null)
                     {
@@ -398,7 +396,7 @@ namespace obnora.Repositories.SalesRepo.ConfigRepo
                         return response;
                     }
 
-                    bool isPresent = fdt.CustomFieldTickets.Any(query => query.FieldName.ToLower() == updateSaleCustomFieldRequest.fieldName.ToLower() && query.UserId == parentId && query.Id != customField.Id);
+                    bool isPresent = _db.CustomFieldTickets.Any(query => query.FieldName.ToLower() == updateSaleCustomFieldRequest.fieldName.ToLower() && query.UserId == parentId && query.Id != customField.Id);
                     if (isPresent)
                     {
                         response.StatusCode = 409;
@@ -406,7 +404,7 @@ namespace obnora.Repositories.SalesRepo.ConfigRepo
                         return response;
                     }
 
-                    DealDisplayField? dealDisplayField = await fdt.DealDisplayFields.Where(x => x.Name == customField.FieldName && x.UserId == parentId).FirstOrDefaultAsync();
+                    DealDisplayField? dealDisplayField = await _db.DealDisplayFields.Where(x => x.Name == customField.FieldName && x.UserId == parentId).FirstOrDefaultAsync();
 
                     customField.FieldName = updateSaleCustomFieldRequest.fieldName;
                     customField.CustomFieldType = updateSaleCustomFieldRequest.fieldType;
@@ -418,22 +416,22 @@ namespace obnora.Repositories.SalesRepo.ConfigRepo
                     customField.DefaultValue = updateSaleCustomFieldRequest.defaultValue;
                     customField.UpdatedAt = DateTime.UtcNow;
 
-                    fdt.CustomFieldTickets.Update(customField);
+                    _db.CustomFieldTickets.Update(customField);
 
                     if (dealDisplayField is not null)
                     {
                         dealDisplayField.Name = updateSaleCustomFieldRequest.fieldName;
                         dealDisplayField.UpdatedAt = DateTime.UtcNow;
-                        fdt.DealDisplayFields.Update(dealDisplayField);
+                        _db.DealDisplayFields.Update(dealDisplayField);
                     }
 
-                    await fdt.SaveChangesAsync();
+                    await _db.SaveChangesAsync();
                 }
 
 
                 if (updateSaleCustomFieldRequest.fieldFor == CustomFieldFor.Product)
                 {
-                    CustomFieldProduct? customField = await fdt.CustomFieldProducts.FirstOrDefaultAsync(query => query.Id == customFieldId && query.UserId == parentId);
+                    CustomFieldProduct? customField = await _db.CustomFieldProducts.FirstOrDefaultAsync(query => query.Id == customFieldId && query.UserId == parentId);
 
                     if (customField is null)
                     {
@@ -442,7 +440,7 @@ namespace obnora.Repositories.SalesRepo.ConfigRepo
                         return response;
                     }
 
-                    bool isPresent = fdt.CustomFieldProducts.Any(query => query.FieldName.ToLower() == updateSaleCustomFieldRequest.fieldName.ToLower() && query.UserId == parentId && query.Id != customField.Id);
+                    bool isPresent = _db.CustomFieldProducts.Any(query => query.FieldName.ToLower() == updateSaleCustomFieldRequest.fieldName.ToLower() && query.UserId == parentId && query.Id != customField.Id);
                     if (isPresent)
                     {
                         response.StatusCode = 409;
@@ -450,7 +448,7 @@ namespace obnora.Repositories.SalesRepo.ConfigRepo
                         return response;
                     }
 
-                    ProductDisplayField? productDisplayField = await fdt.ProductDisplayFields.Where(x => x.Name == customField.FieldName && x.UserId == parentId).FirstOrDefaultAsync();
+                    ProductDisplayField? productDisplayField = await _db.ProductDisplayFields.Where(x => x.Name == customField.FieldName && x.UserId == parentId).FirstOrDefaultAsync();
 
                     customField.FieldName = updateSaleCustomFieldRequest.fieldName;
                     customField.CustomFieldType = updateSaleCustomFieldRequest.fieldType;
@@ -462,21 +460,21 @@ namespace obnora.Repositories.SalesRepo.ConfigRepo
                     customField.DefaultValue = updateSaleCustomFieldRequest.defaultValue;
                     customField.UpdatedAt = DateTime.UtcNow;
 
-                    fdt.CustomFieldProducts.Update(customField);
+                    _db.CustomFieldProducts.Update(customField);
 
                     if (productDisplayField is not null)
                     {
                         productDisplayField.Name = updateSaleCustomFieldRequest.fieldName;
                         productDisplayField.UpdatedAt = DateTime.UtcNow;
-                        fdt.ProductDisplayFields.Update(productDisplayField);
+                        _db.ProductDisplayFields.Update(productDisplayField);
                     }
 
-                    await fdt.SaveChangesAsync();
+                    await _db.SaveChangesAsync();
                 }
 
                 if (updateSaleCustomFieldRequest.fieldFor == CustomFieldFor.Organization)
                 {
-                    CustomFieldOrganization? customField = await fdt.CustomFieldOrganizations.FirstOrDefaultAsync(query => query.Id == customFieldId && query.UserId == parentId);
+                    CustomFieldOrganization? customField = await _db.CustomFieldOrganizations.FirstOrDefaultAsync(query => query.Id == customFieldId && query.UserId == parentId);
 
                     if (customField is null)
                     {
@@ -485,7 +483,7 @@ namespace obnora.Repositories.SalesRepo.ConfigRepo
                         return response;
                     }
 
-                    bool isPresent = fdt.CustomFieldOrganizations.Any(query => query.FieldName.ToLower() == updateSaleCustomFieldRequest.fieldName.ToLower() && query.UserId == parentId && query.Id != customField.Id);
+                    bool isPresent = _db.CustomFieldOrganizations.Any(query => query.FieldName.ToLower() == updateSaleCustomFieldRequest.fieldName.ToLower() && query.UserId == parentId && query.Id != customField.Id);
                     if (isPresent)
                     {
                         response.StatusCode = 409;
@@ -493,7 +491,7 @@ namespace obnora.Repositories.SalesRepo.ConfigRepo
                         return response;
                     }
 
-                    OrganizationDisplayField? organizationDisplayField = await fdt.OrganizationDisplayFields.Where(x => x.Name == customField.FieldName && x.UserId == parentId).FirstOrDefaultAsync();
+                    OrganizationDisplayField? organizationDisplayField = await _db.OrganizationDisplayFields.Where(x => x.Name == customField.FieldName && x.UserId == parentId).FirstOrDefaultAsync();
 
                     customField.FieldName = updateSaleCustomFieldRequest.fieldName;
                     customField.CustomFieldType = updateSaleCustomFieldRequest.fieldType;
@@ -505,21 +503,21 @@ namespace obnora.Repositories.SalesRepo.ConfigRepo
                     customField.DefaultValue = updateSaleCustomFieldRequest.defaultValue;
                     customField.UpdatedAt = DateTime.UtcNow;
 
-                    fdt.CustomFieldOrganizations.Update(customField);
+                    _db.CustomFieldOrganizations.Update(customField);
 
                     if (organizationDisplayField is not null)
                     {
                         organizationDisplayField.Name = updateSaleCustomFieldRequest.fieldName;
                         organizationDisplayField.UpdatedAt = DateTime.UtcNow;
-                        fdt.OrganizationDisplayFields.Update(organizationDisplayField);
+                        _db.OrganizationDisplayFields.Update(organizationDisplayField);
                     }
 
-                    await fdt.SaveChangesAsync();
+                    await _db.SaveChangesAsync();
                 }
 
                 if (updateSaleCustomFieldRequest.fieldFor == CustomFieldFor.Contact)
                 {
-                    CustomFieldContact? customField = await fdt.CustomFieldContacts.FirstOrDefaultAsync(query => query.Id == customFieldId && query.UserId == parentId);
+                    CustomFieldContact? customField = await _db.CustomFieldContacts.FirstOrDefaultAsync(query => query.Id == customFieldId && query.UserId == parentId);
                     if (customField is null)
                     {
                         response.StatusCode = 404;
@@ -527,7 +525,7 @@ namespace obnora.Repositories.SalesRepo.ConfigRepo
                         return response;
                     }
 
-                    bool isPresent = fdt.CustomFieldContacts.Any(query => query.FieldName.ToLower() == updateSaleCustomFieldRequest.fieldName.ToLower() && query.UserId == parentId && query.Id != customField.Id);
+                    bool isPresent = _db.CustomFieldContacts.Any(query => query.FieldName.ToLower() == updateSaleCustomFieldRequest.fieldName.ToLower() && query.UserId == parentId && query.Id != customField.Id);
                     if (isPresent)
                     {
                         response.StatusCode = 409;
@@ -535,7 +533,7 @@ namespace obnora.Repositories.SalesRepo.ConfigRepo
                         return response;
                     }
 
-                    ContactDisplayField? contactDisplayField = await fdt.ContactDisplayFields.Where(x => x.Name.ToLower() == customField.FieldName.ToLower() && x.UserId == parentId).FirstOrDefaultAsync();
+                    ContactDisplayField? contactDisplayField = await _db.ContactDisplayFields.Where(x => x.Name.ToLower() == customField.FieldName.ToLower() && x.UserId == parentId).FirstOrDefaultAsync();
 
                     customField.FieldName = updateSaleCustomFieldRequest.fieldName;
                     customField.CustomFieldType = updateSaleCustomFieldRequest.fieldType;
@@ -547,16 +545,16 @@ namespace obnora.Repositories.SalesRepo.ConfigRepo
                     customField.DefaultValue = updateSaleCustomFieldRequest.defaultValue;
                     customField.UpdatedAt = DateTime.UtcNow;
 
-                    fdt.CustomFieldContacts.Update(customField);
+                    _db.CustomFieldContacts.Update(customField);
 
                     if (contactDisplayField is not null)
                     {
                         contactDisplayField.Name = updateSaleCustomFieldRequest.fieldName;
                         contactDisplayField.UpdatedAt = DateTime.UtcNow;
-                        fdt.ContactDisplayFields.Update(contactDisplayField);
+                        _db.ContactDisplayFields.Update(contactDisplayField);
                     }
 
-                    await fdt.SaveChangesAsync();
+                    await _db.SaveChangesAsync();
                 }
 
                 response.StatusCode = 200;
@@ -575,10 +573,10 @@ namespace obnora.Repositories.SalesRepo.ConfigRepo
         {
             DynamicResponseType<DeleteSaleCustomFieldResponse> response = new();
 
-            Guid authUserId = fdu.ExtractUserId();
-            User? authenticatedSaleUser = await fdt.Users.FindAsync(authUserId);
+            Guid authUserId = _jwtToken.ExtractUserId();
+            User? authenticatedSaleUser = await _db.Users.FindAsync(authUserId);
 
-            ExtractParentId extractParentId = new ExtractParentId(fdt);
+            ExtractParentId extractParentId = new ExtractParentId(_db);
             Guid parentId = await extractParentId.GetParentIdAsync(authUserId);
 
             try
@@ -594,10 +592,10 @@ namespace obnora.Repositories.SalesRepo.ConfigRepo
                 switch (customFieldType)
                 {
                     case CustomFieldFor.Ticket:
-                        CustomFieldTicket? customField = await fdt.CustomFieldTickets.FirstOrDefaultAsync(query => query.Id == customFieldId && query.UserId == parentId);
+                        CustomFieldTicket? customField = await _db.CustomFieldTickets.FirstOrDefaultAsync(query => query.Id == customFieldId && query.UserId == parentId);
                         if (customField is not null)
                         {
-                            fdt.CustomFieldTickets.Remove(customField);
+                            _db.CustomFieldTickets.Remove(customField);
                         }
                         else
                         {
@@ -608,10 +606,10 @@ namespace obnora.Repositories.SalesRepo.ConfigRepo
                         break;
 
                     case CustomFieldFor.Product:
-                        CustomFieldProduct? customProductField = await fdt.CustomFieldProducts.FirstOrDefaultAsync(query => query.Id == customFieldId && query.UserId == parentId);
+                        CustomFieldProduct? customProductField = await _db.CustomFieldProducts.FirstOrDefaultAsync(query => query.Id == customFieldId && query.UserId == parentId);
                         if (customProductField is not null)
                         {
-                            fdt.CustomFieldProducts.Remove(customProductField);
+                            _db.CustomFieldProducts.Remove(customProductField);
                         }
                         else
                         {
@@ -622,10 +620,10 @@ namespace obnora.Repositories.SalesRepo.ConfigRepo
                         break;
 
                     case CustomFieldFor.Organization:
-                        CustomFieldOrganization? customOrganizationField = await fdt.CustomFieldOrganizations.FirstOrDefaultAsync(query => query.Id == customFieldId && query.UserId == parentId);
+                        CustomFieldOrganization? customOrganizationField = await _db.CustomFieldOrganizations.FirstOrDefaultAsync(query => query.Id == customFieldId && query.UserId == parentId);
                         if (customOrganizationField is not null)
                         {
-                            fdt.CustomFieldOrganizations.Remove(customOrganizationField);
+                            _db.CustomFieldOrganizations.Remove(customOrganizationField);
                         }
                         else
                         {
@@ -636,15 +634,15 @@ namespace obnora.Repositories.SalesRepo.ConfigRepo
                         break;
 
                     case CustomFieldFor.Contact:
-                        CustomFieldContact? customContactField = await fdt.CustomFieldContacts.FirstOrDefaultAsync(query => query.Id == customFieldId && query.UserId == parentId);
+                        CustomFieldContact? customContactField = await _db.CustomFieldContacts.FirstOrDefaultAsync(query => query.Id == customFieldId && query.UserId == parentId);
                         if (customContactField is not null)
                         {
-                            fdt.CustomFieldContacts.Remove(customContactField);
+                            _db.CustomFieldContacts.Remove(customContactField);
 
-                            ContactDisplayField? contactDisplayField = await fdt.ContactDisplayFields.Where(x => x.UserId == parentId && x.Name == customContactField.FieldName).FirstOrDefaultAsync();
+                            ContactDisplayField? contactDisplayField = await _db.ContactDisplayFields.Where(x => x.UserId == parentId && x.Name == customContactField.FieldName).FirstOrDefaultAsync();
                             if (contactDisplayField is not null)
                             {
-                                fdt.ContactDisplayFields.Remove(contactDisplayField);
+                                _db.ContactDisplayFields.Remove(contactDisplayField);
                             }
                         }
                         else
@@ -661,7 +659,7 @@ namespace obnora.Repositories.SalesRepo.ConfigRepo
                         return response;
                 }
 
-                await fdt.SaveChangesAsync();
+                await _db.SaveChangesAsync();
                 response.StatusCode = 200;
                 response.Message = "Custom field removed successfully!";
                 return response;
@@ -683,19 +681,19 @@ namespace obnora.Repositories.SalesRepo.ConfigRepo
             switch (customField)
             {
                 case CustomFieldFor.Ticket:
-                    isUsed = await fdt.DealCustomFields.AnyAsync(x => x.CustomFieldDealId == customFieldid);
+                    isUsed = await _db.DealCustomFields.AnyAsync(x => x.CustomFieldDealId == customFieldid);
                     break;
 
                 case CustomFieldFor.Product:
-                    isUsed = await fdt.ProductCustomFields.AnyAsync(x => x.CustomFieldProductId == customFieldid);
+                    isUsed = await _db.ProductCustomFields.AnyAsync(x => x.CustomFieldProductId == customFieldid);
                     break;
 
                 case CustomFieldFor.Organization:
-                    isUsed = await fdt.OrganizationCustomFields.AnyAsync(x => x.CustomFieldOrganizationId == customFieldid);
+                    isUsed = await _db.OrganizationCustomFields.AnyAsync(x => x.CustomFieldOrganizationId == customFieldid);
                     break;
 
                 case CustomFieldFor.Contact:
-                    isUsed = await fdt.ContactCustomFields.AnyAsync(x => x.CustomFieldContactId == customFieldid);
+                    isUsed = await _db.ContactCustomFields.AnyAsync(x => x.CustomFieldContactId == customFieldid);
                     break;
 
                 default:

@@ -43,13 +43,12 @@ namespace obnora.Repositories.SalesRepo.PipelinesRepo
 {
     public partial class DealRepo : IDealRepo 
     {
-        private obnora.Configurations.DatabaseContext fdh => _context; private obnora.Utils.TokenClaims.IJwtToken fdi => _jwt; private obnora.Utils.Helper.TimezoneHelpers.ITimezoneHelper fdk => _timezoneHelper; private IServiceScopeFactory fdl => _serviceScopeFactory;
 
 
         private async Task<IQueryable<Deal>> ApplyDealFilterBy(IQueryable<Deal> deals, DealFilterBy? filter, Guid userId, Guid parentId)
         {
 
-            deals.Where(d => d.ClosingDate != null).ToList().ForEach(d => d.ClosingDate = fdk.ConvertToLocalTime(d.ClosingDate.Value, fdi.ExtractTimezone()));
+            deals.Where(d => d.ClosingDate != null).ToList().ForEach(d => d.ClosingDate = _timezoneHelper.ConvertToLocalTime(d.ClosingDate.Value, _jwt.ExtractTimezone()));
 
             var nextMonthStart = new DateTime(DateTime.Now.Year, DateTime.Now.Month, 1).AddMonths(1);
             var nextMonthEnd = nextMonthStart.AddMonths(1).AddDays(-1);
@@ -83,7 +82,7 @@ namespace obnora.Repositories.SalesRepo.PipelinesRepo
                         }
                         else
                         {
-                            var TeamIds = await fdh.UserTeams
+                            var TeamIds = await _context.UserTeams
                             .Where(x => x.UserId == userId)
                             .Select(x => x.TeamId)
                             .ToListAsync();
@@ -101,7 +100,7 @@ namespace obnora.Repositories.SalesRepo.PipelinesRepo
                         }
                         else
                         {
-                            var TeamIds = await fdh.UserTeams
+                            var TeamIds = await _context.UserTeams
                             .Where(x => x.UserId == userId)
                             .Select(x => x.TeamId)
                             .ToListAsync();
@@ -122,7 +121,7 @@ namespace obnora.Repositories.SalesRepo.PipelinesRepo
         {
             try 
             {
-                using (var scope = fdl.CreateScope())
+                using (var scope = _serviceScopeFactory.CreateScope())
                 {
                     var dbContext = scope.ServiceProvider.GetRequiredService<DatabaseContext>();
 
