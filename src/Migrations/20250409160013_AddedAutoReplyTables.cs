@@ -1,15 +1,22 @@
-using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
-using obnora.Configurations;
 
 #nullable disable
 
 namespace obnora.Migrations
 {
-    /// <inheritdoc />
-    [DbContext(typeof(DatabaseContext))]
-    [Migration("20250409160013_AddedAutoReplyTables")]
     public partial class AddedAutoReplyTables : Migration
     {
+        protected override void Up(MigrationBuilder migrationBuilder) { }
+        protected override void Down(MigrationBuilder migrationBuilder)
+        {
+            migrationBuilder.DropTable(
+                name: "AutoReplyCategoryConditions");
+
+            migrationBuilder.DropTable(
+                name: "AutoReplyTemplates");
+
+            migrationBuilder.DropTable(
+                name: "AutoReplyCategories");
+        }
     }
 }
