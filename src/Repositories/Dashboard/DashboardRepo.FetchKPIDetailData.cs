@@ -12,7 +12,6 @@ namespace obnora.Repositories.Dashboard
 {
     public partial class DashboardRepo : IDashboardRepo
     {
-        private IExtractParentId userRepository => _getParent;
         private Utils.Helper.TimezoneHelpers.ITimezoneHelper timezoneHelper => _timezoneHelper;
 
         public async Task<ResponseType> FetchKPIDetailData(DashboardKPIDetailDto dto, PaginationFilter paginationFilter)
@@ -46,10 +45,10 @@ namespace obnora.Repositories.Dashboard
 
                 #region FILTER DEALS BY USER JWT TOKEN
 
-                var userTimezone = httpContextAccessor.ExtractTimezone();
+                var userTimezone = _jwtToken.ExtractTimezone();
 
-                var authUserId = httpContextAccessor.ExtractUserId();
-                var parentId = await userRepository.GetParentIdAsync(authUserId);
+                var authUserId = _jwtToken.ExtractUserId();
+                var parentId = await _getParent.GetParentIdAsync(authUserId);
 
                 var visibility = new GetVisibilityLevel(context);
                 var visibilityLevel = await visibility.GetVisibilityAsync(authUserId, "Dashboard");

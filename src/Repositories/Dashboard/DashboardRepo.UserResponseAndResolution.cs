@@ -14,7 +14,6 @@ namespace obnora.Repositories.Dashboard
 {
     public partial class DashboardRepo : IDashboardRepo
     {
-        private Utils.TokenClaims.IJwtToken httpContextAccessor => _jwtToken;
         private Configurations.DatabaseContext context => _dbContext;
 
         #region Get User Dashboard Resolution Time
@@ -28,8 +27,8 @@ namespace obnora.Repositories.Dashboard
                 Guid currentUserId = userId;
                 if (!isExportingReportData)
                 {
-                    timezone = this.httpContextAccessor.ExtractTimezone();
-                    currentUserId = this.httpContextAccessor.ExtractUserId();
+                    timezone = this._jwtToken.ExtractTimezone();
+                    currentUserId = this._jwtToken.ExtractUserId();
                 }
 
                 var parentId = await this.GetParentIdAsync(currentUserId);

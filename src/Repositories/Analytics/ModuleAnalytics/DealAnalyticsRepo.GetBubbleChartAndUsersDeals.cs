@@ -17,8 +17,8 @@ namespace obnora.Repositories.Analytics.ModuleAnalytics
     {
         public async Task<(List<BubbleChartDto>, List<UserDealDetailsDto>)> GetBubbleChartAndUsersDealsAsync(DateTime startDate, DateTime endDate)
         {
-            string timeZone = _httpContextAccessor.ExtractTimezone();
-            Guid authUserId = _httpContextAccessor.ExtractUserId();
+            string timeZone = _claimsService.ExtractTimezone();
+            Guid authUserId = _claimsService.ExtractUserId();
             Guid parentId = await new ExtractParentId(_context).GetParentIdAsync(authUserId);
             VisibilityLevel visebilityLevel = await new GetVisibilityLevel(_context).GetVisibilityAsync(authUserId, "Module Based Analytics");
 

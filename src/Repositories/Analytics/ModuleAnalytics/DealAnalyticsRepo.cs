@@ -17,7 +17,6 @@ public partial class DealAnalyticsRepo : IDealAnalyticsRepo
     private readonly IJwtToken _claimsService;
     private readonly ITimezoneHelper _helperRepo;
     private readonly IAnalyticsSharedRepo _analyticsSharedRepo;
-    private IJwtToken _httpContextAccessor => _claimsService;
     private ITimezoneHelper _timeZoneService => _helperRepo;
 
     public DealAnalyticsRepo(DatabaseContext _context, IJwtToken _claimsService, ITimezoneHelper _helperRepo, IAnalyticsSharedRepo _analyticsSharedRepo)

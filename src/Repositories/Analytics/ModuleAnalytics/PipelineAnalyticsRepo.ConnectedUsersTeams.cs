@@ -9,8 +9,8 @@ namespace obnora.Repositories.Analytics.ModuleAnalytics
 	{
 		private async Task<(List<string>, List<int>)> PipelinesConnectedWithUsersTeams(DateTime startDate, DateTime endDate, string connectedWith)
 		{
-			string userTimezone = _httpContextAccessor.ExtractTimezone();
-			Guid authUserId = _httpContextAccessor.ExtractUserId();
+			string userTimezone = _jwtToken.ExtractTimezone();
+			Guid authUserId = _jwtToken.ExtractUserId();
 
 			Utils.Helper.ExtractParentId extractParentId = new Utils.Helper.ExtractParentId(_context);
 			Guid parentId = await extractParentId.GetParentIdAsync(authUserId);
@@ -18,8 +18,8 @@ namespace obnora.Repositories.Analytics.ModuleAnalytics
 			Utils.Helper.GetVisibilityLevel getVisibility = new Utils.Helper.GetVisibilityLevel(_context);
 			var visibility = await getVisibility.GetVisibilityAsync(authUserId, "Module Based Analytics");
 
-			startDate = _dateTimeRepo.ConvertToUtc(startDate, userTimezone);
-			endDate = _dateTimeRepo.ConvertToUtc(endDate, userTimezone);
+			startDate = _timezoneHelper.ConvertToUtc(startDate, userTimezone);
+			endDate = _timezoneHelper.ConvertToUtc(endDate, userTimezone);
 
 			var pipelines = _context.Pipelines
 				.AsNoTracking()

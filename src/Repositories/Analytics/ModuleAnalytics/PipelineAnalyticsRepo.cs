@@ -21,10 +21,6 @@ namespace obnora.Repositories.Analytics.ModuleAnalytics
         private readonly IAnalyticsSharedRepo _analyticsSharedRepo;
         // The pieces of this class name the same services under other names.
         private DatabaseContext _context => _dbContext;
-        private IJwtToken _httpContextAccessor => _jwtToken;
-        private ITimezoneHelper _dateTimeRepo => _timezoneHelper;
-        private ITimezoneHelper _converTimeZone => _timezoneHelper;
-        private IAnalyticsSharedRepo _sharedRepo => _analyticsSharedRepo;
 
         public PipelineAnalyticsRepo(
             DatabaseContext _dbContext,

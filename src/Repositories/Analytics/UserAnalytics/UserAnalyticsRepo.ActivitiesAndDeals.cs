@@ -20,13 +20,7 @@ public partial class UserAnalyticsRepo : IUserAnalyticsRepo
     private readonly IAnalyticsSharedRepo _analyticsSharedRepo;
     // The pieces of this class name the same services under other names.
     private DatabaseContext _context => _dbContext;
-    private IJwtToken _clientDb => _jwtToken;
-    private IJwtToken _http => _jwtToken;
     private IJwtToken _token => _jwtToken;
-    private IJwtToken _headerCtx => _jwtToken;
-    private IJwtToken _sessionWrapper => _jwtToken;
-    private IJwtToken HttpContext => _jwtToken;
-    private ITimezoneHelper _utils => _timezoneHelper;
     private ITimezoneHelper _timeZoneConverter => _timezoneHelper;
     private ITimezoneHelper _timeZoneHelper => _timezoneHelper;
     private ITimezoneHelper _converTimeZone => _timezoneHelper;

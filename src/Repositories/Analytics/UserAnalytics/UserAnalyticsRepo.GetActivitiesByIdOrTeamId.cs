@@ -13,8 +13,8 @@ namespace obnora.Repositories.Analytics.UserAnalytics
         {
             try
             {
-                string timeZone = HttpContext.ExtractTimezone();
-                Guid userId = HttpContext.ExtractUserId();
+                string timeZone = _jwtToken.ExtractTimezone();
+                Guid userId = _jwtToken.ExtractUserId();
                 Guid parentId = await new ExtractParentId(_context).GetParentIdAsync(userId);
 
 

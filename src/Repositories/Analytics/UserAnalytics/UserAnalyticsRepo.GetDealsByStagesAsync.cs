@@ -20,24 +20,24 @@ namespace obnora.Repositories.Analytics.UserAnalytics
         {
             try
             {
-                var timezone = _clientDb.ExtractTimezone();
-                var userId = _clientDb.ExtractUserId();
+                var timezone = _jwtToken.ExtractTimezone();
+                var userId = _jwtToken.ExtractUserId();
                 var parentId = await new ExtractParentId(_dbContext).GetParentIdAsync(userId);
                 DateTime startDate = DateTime.MinValue, endDate = DateTime.MinValue;
 
                 if (dto.FilterBy != null)
                 {
                     (startDate, endDate, _, _) = _sharedRepo.GetFilteredDates(dto.FilterBy);
-                    startDate = _utils.ConvertToUtc(startDate, timezone);
-                    endDate = _utils.ConvertToUtc(endDate, timezone);
+                    startDate = _timezoneHelper.ConvertToUtc(startDate, timezone);
+                    endDate = _timezoneHelper.ConvertToUtc(endDate, timezone);
                 }
 
                 if (dto.StartDate != null && dto.EndDate != null)
                 {
                     startDate = new DateTime(dto.StartDate.Value.Year, dto.StartDate.Value.Month, dto.StartDate.Value.Day);
                     endDate = dto.EndDate.Value.Date.AddDays(1).AddTicks(-1);
-                    startDate = _utils.ConvertToUtc(startDate, timezone);
-                    endDate = _utils.ConvertToUtc(endDate, timezone);
+                    startDate = _timezoneHelper.ConvertToUtc(startDate, timezone);
+                    endDate = _timezoneHelper.ConvertToUtc(endDate, timezone);
                 }
 
                 #region Without visibility check - only TeamId

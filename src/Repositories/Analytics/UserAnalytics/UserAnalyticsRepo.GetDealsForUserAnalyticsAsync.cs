@@ -15,8 +15,8 @@ public partial class UserAnalyticsRepo : IUserAnalyticsRepo
     {
         try
         {
-            var timeZone = _http.ExtractTimezone();
-            var requestedUserId = _http.ExtractUserId();
+            var timeZone = _jwtToken.ExtractTimezone();
+            var requestedUserId = _jwtToken.ExtractUserId();
             var helper = new ExtractParentId(_context);
             var admin = await helper.GetParentIdAsync(requestedUserId);
 

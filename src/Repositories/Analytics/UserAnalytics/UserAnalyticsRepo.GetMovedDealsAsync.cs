@@ -16,9 +16,9 @@ namespace obnora.Repositories.Analytics.UserAnalytics
         {
             try
             {
-                var timezone = _sessionWrapper.ExtractTimezone();
-                var dateFormat = _sessionWrapper.ExtractDateFormat();
-                Guid userId = _sessionWrapper.ExtractUserId();
+                var timezone = _jwtToken.ExtractTimezone();
+                var dateFormat = _jwtToken.ExtractDateFormat();
+                Guid userId = _jwtToken.ExtractUserId();
                 var extractParentId = new ExtractParentId(_context);
                 Guid parentId = await extractParentId.GetParentIdAsync(userId);
 

@@ -20,8 +20,8 @@ public partial class UserAnalyticsRepo : IUserAnalyticsRepo
         try
         {
              // Fetch the timezone, user ID and parent ID
-            var timeZone = _headerCtx.ExtractTimezone();
-            var userId = _headerCtx.ExtractUserId();
+            var timeZone = _jwtToken.ExtractTimezone();
+            var userId = _jwtToken.ExtractUserId();
             var parentIdHelper = new ExtractParentId(_context);
             var parentId = await parentIdHelper.GetParentIdAsync(userId);
 

@@ -12,7 +12,7 @@ using obnora.Utils.ResponseTypes;
 namespace obnora.Repositories.GlobalModulesRepo.ListRepo
 {
     // The members of IContactRepo that no copy of ContactRepo holds, written after their OrganizationRepo twins
-    // (ddl, by id, deals, activities, update) and the list helpers that ContactRepo.2.cs calls.
+    // (ddl, by id, deals, activities, update) and the list helpers that ContactRepo.GetContacts.cs calls.
     public partial class ContactRepo
     {
         public async Task<ResponseType> GetContactsDropDownlist()

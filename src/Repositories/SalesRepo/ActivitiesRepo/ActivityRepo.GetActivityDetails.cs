@@ -15,14 +15,13 @@ namespace obnora.Repositories.SalesRepo.ActivitiesRepo
     public partial class ActivityRepo : IActivitiesRepo
     {
         private DatabaseContext context => _dbContext;
-        private IJwtToken extractUserId => _jwt;
 
         public async Task<ResponseType> GetActivityDetails(Guid activityId)
         {
             var responseType = new ResponseType();
             try
             {
-                var parentId = await new ExtractParentId(context).GetParentIdAsync(extractUserId.ExtractUserId());
+                var parentId = await new ExtractParentId(context).GetParentIdAsync(_jwt.ExtractUserId());
 
                 var activity = context.Activities
                     .AsNoTracking(). Where(a => a.UserId == parentId && a.Id == activityId)

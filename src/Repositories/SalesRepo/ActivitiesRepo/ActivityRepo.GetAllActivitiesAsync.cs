@@ -13,17 +13,16 @@ namespace obnora.Repositories.SalesRepo.ActivitiesRepo
 {
     public partial class ActivityRepo : IActivitiesRepo
     {
-        private IJwtToken _user => _jwt;
         private async Task<ActivityTableResponse> CreateTableResponse(IQueryable<Activity> activitiesQuery, string search, int? sortBy, ActivityFilter? filterBy, PaginationFilter paginationFilter) =>
             (await GetAllActivitiesAsync(filterBy, sortBy, paginationFilter, search))!.ResponseTable;
         public async Task<ActivityDisplayTypeResponse?> GetAllActivitiesAsync(ActivityFilter? filterBy, int? sortBy, PaginationFilter paginationFilter, string search)
         {
 
-            string userTimezone = _user.ExtractTimezone();
-            string userDateFormat = _user.ExtractDateFormat();
-            string userTimeFormat = _user.ExtractTimeFormat();
-            string userCurrency = _user.ExtractCurrency();
-            Guid userId = _user.ExtractUserId();
+            string userTimezone = _jwt.ExtractTimezone();
+            string userDateFormat = _jwt.ExtractDateFormat();
+            string userTimeFormat = _jwt.ExtractTimeFormat();
+            string userCurrency = _jwt.ExtractCurrency();
+            Guid userId = _jwt.ExtractUserId();
             Guid parentId = await new ExtractParentId(_dbContext).GetParentIdAsync(userId);
             VisibilityLevel visibilityLevel = await new GetVisibilityLevel(_dbContext).GetVisibilityAsync(userId, "Activities");
 

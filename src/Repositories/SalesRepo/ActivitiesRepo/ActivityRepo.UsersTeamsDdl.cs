@@ -8,7 +8,6 @@ namespace obnora.Repositories.SalesRepo.ActivitiesRepo
 {
     public partial class ActivityRepo : IActivitiesRepo
     {
-        private IJwtToken _httpContextAccessor => _jwt;
         public Task<ResponseType> GetUsersTeamsDDL() => GetJuniorUsersTeamNameOnly();
 
         public async Task<ResponseType> GetJuniorUsersTeamNameOnly()
@@ -16,7 +15,7 @@ namespace obnora.Repositories.SalesRepo.ActivitiesRepo
             ResponseType response = new ResponseType();
             try
             {
-                Guid userId = _httpContextAccessor.ExtractUserId();
+                Guid userId = _jwt.ExtractUserId();
                 ExtractParentId extractParentId =
                     new ExtractParentId(_context);
                 Guid parentId = await extractParentId.GetParentIdAsync(userId);

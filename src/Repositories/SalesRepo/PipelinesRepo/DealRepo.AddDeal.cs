@@ -14,7 +14,6 @@ namespace obnora.Repositories.SalesRepo.PipelinesRepo
 {
     public partial class DealRepo : IDealRepo
     {
-        private obnora.Utils.TokenClaims.IJwtToken _userClaims => _jwt;
 
         public async Task<object> AddDeal(CreateDealRequestDto dealDto) // a ResponseType, or the ValidationErrorResponse of the custom fields
         {
@@ -39,7 +38,7 @@ namespace obnora.Repositories.SalesRepo.PipelinesRepo
 
             try
             {
-                var userId = this._userClaims.ExtractUserId();
+                var userId = this._jwt.ExtractUserId();
                 var user = await this._context.Users.FirstOrDefaultAsync(u => u.Id == userId);
 
                 // Get the parent user ID if the current user is a sub-user
@@ -47,7 +46,7 @@ namespace obnora.Repositories.SalesRepo.PipelinesRepo
                 var parentId = await extractParentId.GetParentIdAsync(userId);
 
                 // Get the timezone of the authenticated user
-                var timezone = this._userClaims.ExtractTimezone();
+                var timezone = this._jwt.ExtractTimezone();
 
                 var maxIndex = await this._context.Deals
        .Where(deal => deal.UserId == parentId && deal.BoardId == dealDto.boardId)

@@ -22,7 +22,7 @@ public partial class DealRepo : IDealRepo
 
     try
     {
-        var authUserId = _httpContextAccessor.ExtractUserId();
+        var authUserId = _jwt.ExtractUserId();
 
         // Fetch the authenticated user once
         var authUser = await _applicationDbContext.Users

@@ -22,7 +22,7 @@ namespace obnora.Repositories.SalesRepo.PipelinesRepo
 {
     public partial class DealRepo : IDealRepo
     {
-        private obnora.Utils.Helper.TimezoneHelpers.ITimezoneHelper _dateTimeHelper => _timezoneHelper; private obnora.Utils.TokenClaims.IJwtToken _helper => _jwt; private IConfiguration _config => _configuration; private obnora.Repositories.GlobalModulesRepo.IAuditLogRepo _auditlogRepo => _auditLogRepo;
+        private obnora.Utils.Helper.TimezoneHelpers.ITimezoneHelper _dateTimeHelper => _timezoneHelper; private IConfiguration _config => _configuration; private obnora.Repositories.GlobalModulesRepo.IAuditLogRepo _auditlogRepo => _auditLogRepo;
         public async Task<DynamicResponseType<DeleteDealResponseType>> MoveToBoard(MoveToBoardDto dto)
         {
             using var transaction = await _dbContext.Database.BeginTransactionAsync();
@@ -30,8 +30,8 @@ namespace obnora.Repositories.SalesRepo.PipelinesRepo
 
             try
             {
-                var userId = _helper.ExtractUserId();
-                var tzid = _helper.ExtractTimezone();
+                var userId = _jwt.ExtractUserId();
+                var tzid = _jwt.ExtractTimezone();
                 var parentIdHelper = new ExtractParentId(_dbContext);
                 var currentUserId = await parentIdHelper.GetParentIdAsync(userId);
                 var currentUser = await _dbContext.Users.FirstOrDefaultAsync(u => u.Id == userId);

@@ -20,7 +20,7 @@ namespace obnora.Repositories.SalesRepo.PipelinesRepo;
 
 public partial class DealRepo : IDealRepo
 {
-        private obnora.Utils.TokenClaims.IJwtToken _httpContextAccessor => _jwt; private obnora.Utils.Helper.TimezoneHelpers.ITimezoneHelper _datetime => _timezoneHelper; private IDealLogRepo _dealLog => _dealLogRepo;
+        private obnora.Utils.Helper.TimezoneHelpers.ITimezoneHelper _datetime => _timezoneHelper; private IDealLogRepo _dealLog => _dealLogRepo;
     public async Task<DynamicResponseType<DeleteDealResponseType>> MoveToBoards(MoveToBoardDto dto)
     {
         // Transaction to ensure that the deal is only moved if the email is sent successfully.
@@ -29,11 +29,11 @@ public partial class DealRepo : IDealRepo
 
         try
         {
-            var userId = _httpContextAccessor.ExtractUserId();
+            var userId = _jwt.ExtractUserId();
             var currentUserId = await new ExtractParentId(_context).GetParentIdAsync(userId);
 
             var currentUser = await _context.Users.FirstOrDefaultAsync(u => u.Id == userId);
-            var timezone = _httpContextAccessor.ExtractTimezone();
+            var timezone = _jwt.ExtractTimezone();
 
             // Fetching the current deal
             var currentDeal = await _context.Deals

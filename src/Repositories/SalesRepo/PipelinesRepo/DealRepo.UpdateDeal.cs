@@ -27,7 +27,7 @@ namespace obnora.Repositories.SalesRepo.PipelinesRepo
 {
     public partial class DealRepo : IDealRepo
     {
-        private obnora.Configurations.DatabaseContext dealContext => _context; private obnora.Utils.Helper.TimezoneHelpers.ITimezoneHelper helperFunctionRepo => _timezoneHelper; private obnora.Utils.TokenClaims.IJwtToken claimsHelper => _jwt; private IDealLogRepo logContext => _dealLogRepo; private IConfiguration config => _configuration; private obnora.Repositories.GlobalModulesRepo.IAuditLogRepo AuditLogger => _auditLogRepo;
+        private obnora.Configurations.DatabaseContext dealContext => _context; private obnora.Repositories.GlobalModulesRepo.IAuditLogRepo AuditLogger => _auditLogRepo;
 
         public async Task<object> UpdateDeal( // a ResponseType, or the ValidationErrorResponse of the custom fields
             UpdateDealRequestDto dealDto,
@@ -45,7 +45,7 @@ namespace obnora.Repositories.SalesRepo.PipelinesRepo
                     Message = "You cannot specify both users and teams at the same time. Please select either users or teams, but not both."
                 };
             }
-            var TimeZone = this.claimsHelper.ExtractTimezone();
+            var TimeZone = this._jwt.ExtractTimezone();
             var boardName = await this.dealContext.Boards.FindAsync(dealDto.boardId);
             bool IsEditable =
             boardName != null && (
@@ -69,7 +69,7 @@ namespace obnora.Repositories.SalesRepo.PipelinesRepo
             await using IDbContextTransaction transaction = await this.dealContext.Database.BeginTransactionAsync();
             try
             {
-                Guid userClaimsId = this.claimsHelper.ExtractUserId();
+                Guid userClaimsId = this._jwt.ExtractUserId();
                 Guid parentId = await new ExtractParentId(dealContext).GetParentIdAsync(userClaimsId);
                 Guid userId = parentId;
                 var userName = await this.dealContext.Users.FindAsync(userClaimsId);
@@ -103,7 +103,7 @@ namespace obnora.Repositories.SalesRepo.PipelinesRepo
 
                 if (dealDto.closingDate != null)
                 {
-                    existingDeal.ClosingDate = this.helperFunctionRepo.ConvertToUtc(dealDto.closingDate.Value, TimeZone);
+                    existingDeal.ClosingDate = this._timezoneHelper.ConvertToUtc(dealDto.closingDate.Value, TimeZone);
                 }
                 existingDeal.TicketPriority = dealDto.Priority switch
                 {
@@ -538,7 +538,7 @@ namespace obnora.Repositories.SalesRepo.PipelinesRepo
                             mailContent = mailContent.Replace("{{ticket_id}}", existingDeal.TicketId);
                             mailContent = mailContent.Replace("{{ticket_name}}", existingDeal.Name);
                             mailContent = mailContent.Replace("{{ticket_status}}", boardName.Name);
-                            mailContent = mailContent.Replace("{{created_at}}", this.helperFunctionRepo.ConvertToLocalTime(DateTime.UtcNow, TimeZone).ToString());
+                            mailContent = mailContent.Replace("{{created_at}}", this._timezoneHelper.ConvertToLocalTime(DateTime.UtcNow, TimeZone).ToString());
                             mailContent = mailContent.Replace("{{organization_name}}", existingDeal?.Organization?.Name ?? "");
                             var email = await this.dealContext.Emails.FirstOrDefaultAsync(qurey => qurey.PipelineId == Guid.Parse(pipelineId));
 
@@ -571,7 +571,7 @@ namespace obnora.Repositories.SalesRepo.PipelinesRepo
                             mailContent = mailContent.Replace("{{ticket_id}}", existingDeal.TicketId);
                             mailContent = mailContent.Replace("{{ticket_name}}", existingDeal.Name);
                             mailContent = mailContent.Replace("{{ticket_status}}", boardName.Name);
-                            mailContent = mailContent.Replace("{{created_at}}", this.helperFunctionRepo.ConvertToLocalTime(DateTime.UtcNow, TimeZone).ToString());
+                            mailContent = mailContent.Replace("{{created_at}}", this._timezoneHelper.ConvertToLocalTime(DateTime.UtcNow, TimeZone).ToString());
                             mailContent = mailContent.Replace("{{organization_name}}", existingDeal?.Organization?.Name ?? "");
                             var email = await this.dealContext.Emails.FirstOrDefaultAsync(qurey => qurey.PipelineId == Guid.Parse(pipelineId));
                             string[] userScopes = { "Mail.Read" };
@@ -603,7 +603,7 @@ namespace obnora.Repositories.SalesRepo.PipelinesRepo
                             mailContent = mailContent.Replace("{{ticket_id}}", existingDeal.TicketId);
                             mailContent = mailContent.Replace("{{ticket_name}}", existingDeal.Name);
                             mailContent = mailContent.Replace("{{ticket_status}}", boardName.Name);
-                            mailContent = mailContent.Replace("{{created_at}}", this.helperFunctionRepo.ConvertToLocalTime(DateTime.UtcNow, TimeZone).ToString());
+                            mailContent = mailContent.Replace("{{created_at}}", this._timezoneHelper.ConvertToLocalTime(DateTime.UtcNow, TimeZone).ToString());
                             mailContent = mailContent.Replace("{{organization_name}}", existingDeal?.Organization?.Name ?? "");
                             var email = await this.dealContext.Emails.FirstOrDefaultAsync(qurey => qurey.PipelineId == Guid.Parse(pipelineId));
                             string[] userScopes = { "Mail.Read" };
@@ -637,7 +637,7 @@ namespace obnora.Repositories.SalesRepo.PipelinesRepo
                             mailContent = mailContent.Replace("{{ticket_id}}", existingDeal.TicketId);
                             mailContent = mailContent.Replace("{{ticket_name}}", existingDeal.Name);
                             mailContent = mailContent.Replace("{{ticket_status}}", boardName.Name);
-                            mailContent = mailContent.Replace("{{created_at}}", this.helperFunctionRepo.ConvertToLocalTime(DateTime.UtcNow, TimeZone).ToString());
+                            mailContent = mailContent.Replace("{{created_at}}", this._timezoneHelper.ConvertToLocalTime(DateTime.UtcNow, TimeZone).ToString());
                             mailContent = mailContent.Replace("{{organization_name}}", existingDeal?.Organization?.Name ?? "");
                             var email = await this.dealContext.Emails.FirstOrDefaultAsync(qurey => qurey.PipelineId == Guid.Parse(pipelineId));
                             string[] userScopes = { "Mail.Read" };
@@ -667,7 +667,7 @@ namespace obnora.Repositories.SalesRepo.PipelinesRepo
                         else if (existingDeal.Board.Name == "Closed")
                         {
                             {
-                                var baseUrl = this.config["Frontend:URL"];
+                                var baseUrl = this._configuration["Frontend:URL"];
                                 Guid pipelineIdGuid = existingDeal?.Board?.Pipeline?.Id ?? Guid.Empty;
                                 Survey survey = this.dealContext.Surveys.Where(x => x.PipelineId == pipelineIdGuid).FirstOrDefault();
                                 Guid surveyId = survey?.Id ?? Guid.Empty;
@@ -690,7 +690,7 @@ namespace obnora.Repositories.SalesRepo.PipelinesRepo
                                 mailContent = mailContent.Replace("{{ticket_id}}", existingDeal.TicketId);
                                 mailContent = mailContent.Replace("{{ticket_name}}", existingDeal.Name);
                                 mailContent = mailContent.Replace("{{ticket_status}}", boardName.Name);
-                                mailContent = mailContent.Replace("{{created_at}}", this.helperFunctionRepo.ConvertToLocalTime(DateTime.UtcNow, TimeZone).ToString());
+                                mailContent = mailContent.Replace("{{created_at}}", this._timezoneHelper.ConvertToLocalTime(DateTime.UtcNow, TimeZone).ToString());
                                 mailContent = mailContent.Replace("{{organization_name}}", existingDeal?.Organization?.Name ?? "");
                                 mailContent = mailContent.Replace("{{survey_link}}", surveyLink);
                             }
@@ -732,7 +732,7 @@ namespace obnora.Repositories.SalesRepo.PipelinesRepo
                        $"{(IsAutoReplySent ? "<b>Closed Auto Reply Sent</b>" : "<b>Closed Auto Reply not Sent</b>")}" +
                        $"</div>";
                 }
-                await this.logContext.CreatDealLog(userClaimsId, dealId, log);
+                await this._dealLogRepo.CreatDealLog(userClaimsId, dealId, log);
 
                 await AuditLogger.CreateAuditLog(
                     userClaimsId,

@@ -15,18 +15,18 @@ namespace obnora.Repositories.SalesRepo.PipelinesRepo
 {
     public partial class DealRepo : IDealRepo
     {
-        private obnora.Utils.TokenClaims.IJwtToken _iHttpContextAccessor => _jwt; private obnora.Utils.Helper.TimezoneHelpers.ITimezoneHelper _timeZoneConverter => _timezoneHelper;
+        private obnora.Utils.Helper.TimezoneHelpers.ITimezoneHelper _timeZoneConverter => _timezoneHelper;
         public async Task<DynamicResponseType<UpdateDealPositionResponse>> UpdateDealPositionAsync(Guid pipelineId, UpdateDealPositionRequestDto updateDealPositionRequestDto)
         {
             var response = new DynamicResponseType<UpdateDealPositionResponse>();
             using var transaction = await _context.Database.BeginTransactionAsync();
             try
             {
-                var currentUserId = _iHttpContextAccessor.ExtractUserId();
+                var currentUserId = _jwt.ExtractUserId();
                 var currentUser = await _context.Users.FindAsync(currentUserId);
                 ExtractParentId extractParentId = new(_context);
                 var organizationId = await extractParentId.GetParentIdAsync(currentUserId);
-                var timezone = _iHttpContextAccessor.ExtractTimezone();
+                var timezone = _jwt.ExtractTimezone();
 
                 var currentPipeline = await _context.Pipelines.FindAsync(pipelineId);
                 if (currentPipeline == null)

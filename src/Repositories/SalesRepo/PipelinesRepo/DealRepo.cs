@@ -15,7 +15,7 @@ namespace obnora.Repositories.SalesRepo.PipelinesRepo;
 
 public partial class DealRepo : IDealRepo
 {
-        private IDealLogRepo _dealLogHelper => _dealLogRepo; private obnora.Utils.Helper.TimezoneHelpers.ITimezoneHelper _arrayFilter => _timezoneHelper;
+        private IDealLogRepo _dealLogHelper => _dealLogRepo;
     public async Task<ResponseType> CloseDeal(CloseDealRequestDto dto)
     {
         await using var tx = await _context.Database.BeginTransactionAsync();
@@ -121,7 +121,7 @@ public partial class DealRepo : IDealRepo
                         .Replace("{{ticket_id}}", WebUtility.HtmlEncode(deal.TicketId))
                         .Replace("{{ticket_name}}", WebUtility.HtmlEncode(deal.Name))
                         .Replace("{{ticket_status}}", WebUtility.HtmlEncode(closedBoard.Name))
-                        .Replace("{{created_at}}", _arrayFilter.ConvertToLocalTime(DateTime.UtcNow, timezone).ToString())
+                        .Replace("{{created_at}}", _timezoneHelper.ConvertToLocalTime(DateTime.UtcNow, timezone).ToString())
                         .Replace("{{organization_name}}", WebUtility.HtmlEncode(deal?.Organization?.Name ?? ""));
 
                     var currentPipelineId = closedBoard.PipelineId.ToString();

@@ -41,7 +41,7 @@ namespace obnora.Repositories.SalesRepo.PipelinesRepo
             return new DynamicResponseType<PiplelineDisplayTypeResponse> { StatusCode = r.StatusCode, Message = r.Message, Data = r.Data };
         }
 
-        // The grid of FetchPiplelineById is GetPipelineDetails (PipelineRepo.3.cs) with its arguments in another order.
+        // The grid of FetchPiplelineById is GetPipelineDetails (PipelineRepo.GetPipelineDetails.cs) with its arguments in another order.
         private Task<PipelineDetailResponse> GetGridDeals(Guid pipelineId, Guid parentId, string? activityType, DealFilterBy? filter, WorkModes workMode,
             string? searchQuery, PipelineDealSearchFilterBy pipelineDealSearchFilterBy) =>
             GetPipelineDetails(searchQuery, pipelineDealSearchFilterBy, workMode, parentId, pipelineId, activityType, filter);
