@@ -82,6 +82,21 @@ public class ActivityRulesTests(ObnoraFactory f) : IClassFixture<ObnoraFactory>
     }
 
     [Fact]
+    public async Task The_day_filters_take_the_day_in_the_user_zone_at_any_hour()
+    {
+        var admin = await f.AdminAsync();
+        await ActivityJobsTests.Activities(f, admin, admin.UserId, ("Early", 0, null), ("Late", 0, null), ("Next", 0, null));
+        var detroit = TimeZoneInfo.FindSystemTimeZoneById("America/Detroit");
+        var today = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, detroit).Date;
+        var local = new Dictionary<string, DateTime> { ["Early"] = today.AddMinutes(30), ["Late"] = today.AddHours(23.5), ["Next"] = today.AddDays(1).AddMinutes(30) };
+        f.Db(db => { foreach (var a in db.Activities.Where(a => a.UserId == admin.UserId)) a.Date = TimeZoneInfo.ConvertTimeToUtc(local[a.Name!], detroit); return db.SaveChanges(); });
+        async Task<string[]> Filtered(ActivityFilter filter) => (await admin.Client.Send(Get, $"{A}?displayType=table&FilterBy={filter}")).Data()
+            .GetProperty("responseTable").GetProperty("data").EnumerateArray().Select(a => a.GetProperty("name").GetString()!).Order().ToArray();
+        Assert.Equal(["Early", "Late"], await Filtered(ActivityFilter.Today));
+        Assert.Equal(["Next"], await Filtered(ActivityFilter.Tomorrow));
+    }
+
+    [Fact]
     public async Task A_member_with_self_visibility_sees_only_the_activities_assigned_to_it()
     {
         var admin = await f.AdminAsync();
