@@ -519,7 +519,7 @@ namespace obnora.Repositories.Analytics
                 if (parentId == authUserId || visibility == VisibilityLevel.All)
                 {
                     var team = await _dbContext.Users
-                        .Where(u => u.ParentId == parentId && u.Status == 0)
+                        .Where(u => u.ParentId == parentId && u.Status == UserStatus.Active)
                         .Select(u => new { u.Id, u.Name })
                         .OrderBy(u => u.Name)  // ✅ Sort users alphabetically
                         .ToArrayAsync();
@@ -543,7 +543,7 @@ namespace obnora.Repositories.Analytics
                         .ToListAsync();
 
                     var users = await _dbContext.UserTeams.Include(ut => ut.User)
-                        .Where(ut => userTeamIds.Contains(ut.TeamId) && ut.User.Status == 0)
+                        .Where(ut => userTeamIds.Contains(ut.TeamId) && ut.User.Status == UserStatus.Active)
                         .Select(ut => new { Id = ut.User.Id, Name = ut.User.Name })  // ✅ Extract user details
                         .OrderBy(u => u.Name)
                         .ToArrayAsync();

@@ -53,7 +53,7 @@ namespace obnora.Repositories.Emails
                                                         Name = query.Name,
                                                         Body = query.Body,
                                                         Subject = query.Subject,
-                                                        AccessType = (int?)(int)query.AccessType,
+                                                        AccessType = (int)query.AccessType,
                                                         CategoryId = query.EmailTemplateCategoryId,
                                                         CreatedAt = timezoneHelper.ConvertToLocalTime(query.CreatedAt, userTimezone).ToString(userDateFormat + " " + userTimeFormat),
                                                         Teams = query.EmailTemplateTeams.Any() ? query.EmailTemplateTeams.Select(query => new GetEmailTemplateTeamDto
@@ -148,7 +148,7 @@ namespace obnora.Repositories.Emails
                 var extractParentId = new ExtractParentId(dbContext);
                 Guid parentId = await extractParentId.GetParentIdAsync(userId);
 
-                var emailCategory = (EmailTemplateCategory?)await dbContext.EmailTemplateCategories
+                var emailCategory = await dbContext.EmailTemplateCategories
                                                                             .FirstOrDefaultAsync(c => c.Id == Id && c.UserId == parentId);
 
                 if (emailCategory == null)

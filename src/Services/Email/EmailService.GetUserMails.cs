@@ -39,7 +39,7 @@ public partial class EmailService
                                                         .ToListAsync();
 
                 var userSpecificEmails = await _context.Emails.Where(e => e.UserId == userId
-                                                                     && e.AccessType == 0)
+                                                                     && e.AccessType == EmailAccessType.Personal)
                                                                  .Select(e => new GetEmailsDDL
                                                                  {
                                                                      Email = e.UserEmail,

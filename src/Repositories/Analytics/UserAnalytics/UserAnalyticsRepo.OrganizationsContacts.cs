@@ -355,7 +355,7 @@ namespace obnora.Repositories.Analytics.UserAnalytics
                 {
                     groupedDeals.TryGetValue(label, out var dealsInCategory);
 
-                    counts.Add((double?)(dealsInCategory?.Count ?? 0));
+                    counts.Add(dealsInCategory?.Count ?? 0);
 
                     charts.Add(new
                     {

@@ -122,7 +122,7 @@ namespace obnora.Repositories.GlobalModulesRepo.ListRepo
           today = now.Date;
           // Calculate This week's start (Monday)
           int daysUntilStartOfWeek = -(int)now.DayOfWeek;
-          var startOfThisWeek = today.AddDays(daysUntilStartOfWeek + ((int)now.DayOfWeek == (int)DayOfWeek.Sunday ? -6 : 1));
+          var startOfThisWeek = today.AddDays(daysUntilStartOfWeek + (now.DayOfWeek == DayOfWeek.Sunday ? -6 : 1));
           filteredOrganizations = organizations.Where(x => x.CreatedAt.Date >= startOfThisWeek).ToList();
           break;
         case OrganizationFilterBy.RecentlyCreatedOrganizations:

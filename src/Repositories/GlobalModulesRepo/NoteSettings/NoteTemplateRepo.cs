@@ -392,7 +392,7 @@ public class NoteTemplateRepo :  INoteTemplateRepo
 
             var HasPreviousPage = (filter.PageNumber > 1);
 
-            double pageCount = (double)totalCount / (double)filter.PageSize;
+            double pageCount = (double)totalCount / filter.PageSize;
 
             int totalPages = Convert.ToInt32(Math.Ceiling(pageCount));
 

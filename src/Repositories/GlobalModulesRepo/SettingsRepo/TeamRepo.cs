@@ -320,7 +320,7 @@ namespace obnora.Repositories.GlobalModulesRepo.SettingsRepo
                 // Fetch data with projection using Select
                 var userList = await _dbContext.Users
                              
-               .Where(x => x.ParentId == parentId && (x.Status == 0 || x.Status == Utils.Enums.UserStatus.Invited))
+               .Where(x => x.ParentId == parentId && (x.Status == Utils.Enums.UserStatus.Active || x.Status == Utils.Enums.UserStatus.Invited))
                .Select(role => new
                 {
                     Id = role.Id,

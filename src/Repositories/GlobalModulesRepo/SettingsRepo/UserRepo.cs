@@ -143,7 +143,7 @@ public partial class UserRepo : IUserRepo
             // calculate pagination metadata
             bool isNextPage = filter.PageNumber * filter.PageSize < totalRecords;
             bool isPreviousPage = filter.PageNumber > 1;
-            double pageCount = (double)totalRecords / (double)filter.PageSize;
+            double pageCount = (double)totalRecords / filter.PageSize;
             int totalPages = Convert.ToInt32(Math.Ceiling(pageCount));
 
             if (!viewUsers.Any())

@@ -175,7 +175,7 @@ public class ActivityNotesRepo : IActivityNotesRepo
             response.Message = "Notes fetched successfully.";
             response.Data = new
             {
-                nextPage = filter.PageNumber * filter.PageSize < (int)totalRecords,
+                nextPage = filter.PageNumber * filter.PageSize < totalRecords,
                 previousPage = filter.PageNumber > 1,
                 pageNumber = filter.PageNumber,
                 pageSize = filter.PageSize,

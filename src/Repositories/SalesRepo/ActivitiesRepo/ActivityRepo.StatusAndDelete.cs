@@ -352,7 +352,7 @@ public partial class ActivityRepo : IActivitiesRepo
                 };
             }
 
-            if (activityStatus.StatusType == ActivityStatusType.Active || activityStatus.StatusType == 0)
+            if (activityStatus.StatusType == ActivityStatusType.Active || activityStatus.StatusType == ActivityStatusType.Closed)
             {
                 return new ResponseType
                 {

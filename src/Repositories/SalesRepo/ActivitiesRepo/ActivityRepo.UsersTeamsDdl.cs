@@ -23,7 +23,7 @@ namespace obnora.Repositories.SalesRepo.ActivitiesRepo
                 List<object> teams = new List<object>();
                 if (userId == parentId)
                 {
-                    users = await _context.Users.Where(u => u.ParentId == parentId && (int)u.Status == 0)
+                    users = await _context.Users.Where(u => u.ParentId == parentId && u.Status == Utils.Enums.UserStatus.Active)
                         .Select(u => new {
                             Id = u.Id,        
                             Name = u.Name  
@@ -41,7 +41,7 @@ namespace obnora.Repositories.SalesRepo.ActivitiesRepo
                 {
                     List<Guid> teamIds = await _context.UserTeams.Where(x => x.UserId == userId).Select(x => x.TeamId).ToListAsync();
                     users = await _context.UserTeams.Include(x => x.User)
-                        .Where(x => teamIds.Contains(x.TeamId) && (int)x.User.Status == 0)
+                        .Where(x => teamIds.Contains(x.TeamId) && x.User.Status == Utils.Enums.UserStatus.Active)
                         .Select(u => new
                         {
                             Id = u.UserId,

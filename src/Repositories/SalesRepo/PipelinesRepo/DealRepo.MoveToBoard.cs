@@ -158,7 +158,7 @@ namespace obnora.Repositories.SalesRepo.PipelinesRepo
                     var template = await _dbContext.ArTemplates
                         .Include(query => query.ArTemplateConditions)
                         .Where(query => query.PipelineId == currentBoard.PipelineId
-                            && (int)query.TriggerPoint == 1
+                            && query.TriggerPoint == Utils.Enums.TriggerPointEnum.TicketMoving
                             && query.ArTemplateConditions.Any(query => query.StatusValue == currentBoard.Id))
                         .FirstOrDefaultAsync();
 

@@ -129,7 +129,7 @@ public partial class DealRepo : IDealRepo
                 // Fetch ARTemplate if there is any related to the current board
                 var arTemplate = await _context.ArTemplates
                     .Include(query => query.ArTemplateConditions)
-                    .Where(query => query.PipelineId == currentBoard.PipelineId && (int)query.TriggerPoint == 1 && query.ArTemplateConditions.Any(query => query.StatusValue == currentBoard.Id))
+                    .Where(query => query.PipelineId == currentBoard.PipelineId && query.TriggerPoint == Utils.Enums.TriggerPointEnum.TicketMoving && query.ArTemplateConditions.Any(query => query.StatusValue == currentBoard.Id))
                     .FirstOrDefaultAsync();
                     
                 if (arTemplate != null && arTemplate.IsActive)

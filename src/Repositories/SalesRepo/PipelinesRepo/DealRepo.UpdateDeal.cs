@@ -522,7 +522,7 @@ namespace obnora.Repositories.SalesRepo.PipelinesRepo
                 if (!string.IsNullOrWhiteSpace(existingDeal.LinkedMessageId) && (existingDeal.Board.Name != "Closed" || dealDto.SendAutoReply))
                 {
                     var args = await this.dealContext.ArTemplates.Include(query => query.ArTemplateConditions)
-                        .Where(query => query.PipelineId == boardName.PipelineId && (int)query.TriggerPoint == 1 && query.ArTemplateConditions.Any(query => query.StatusValue == boardName.Id))
+                        .Where(query => query.PipelineId == boardName.PipelineId && query.TriggerPoint == TriggerPointEnum.TicketMoving && query.ArTemplateConditions.Any(query => query.StatusValue == boardName.Id))
                         .FirstOrDefaultAsync();
                     if (args != null && args.IsActive)
                     {

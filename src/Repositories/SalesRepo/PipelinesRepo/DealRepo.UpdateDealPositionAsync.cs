@@ -108,7 +108,7 @@ namespace obnora.Repositories.SalesRepo.PipelinesRepo
                                             var _graphClient = new GraphServiceClient(obnora.Utils.Config.Settings.GraphAuthentication(tokenCredential, scopes), obnora.Utils.Config.Settings.GraphBaseUrl);
 
                                             // getting the notification settings.
-                                            var ARTemplates = await _context.ArTemplates.Include(query => query.ArTemplateConditions).Where(query => query.PipelineId == currentBoard.PipelineId && (int)query.TriggerPoint == 1 && query.ArTemplateConditions.Any(query => query.StatusValue == currentBoard.Id)).FirstOrDefaultAsync();
+                                            var ARTemplates = await _context.ArTemplates.Include(query => query.ArTemplateConditions).Where(query => query.PipelineId == currentBoard.PipelineId && query.TriggerPoint == TriggerPointEnum.TicketMoving && query.ArTemplateConditions.Any(query => query.StatusValue == currentBoard.Id)).FirstOrDefaultAsync();
 
                                             // making a reply mail.
                                             if (ARTemplates == null)

@@ -92,7 +92,7 @@ public partial class PipelineRepo : IPipelineRepo
                     Color = "",
                     Index = 3,
                     PipelineId = pipelineId,
-                    DealCount = deals.Count(d => d.UserId == parentId && d.Board.PipelineId == pipelineId && (int)d.TicketPriority == 3)
+                    DealCount = deals.Count(d => d.UserId == parentId && d.Board.PipelineId == pipelineId && d.TicketPriority == TicketPriorityStatusEnum.Low)
                 },
                 new PipelineBoardResponseDto()
                 {
@@ -101,7 +101,7 @@ public partial class PipelineRepo : IPipelineRepo
                     Color = "",
                     Index = 2,
                     PipelineId = pipelineId,
-                    DealCount = deals.Count(d => d.UserId == parentId && d.Board.PipelineId == pipelineId && (int)d.TicketPriority == 2)
+                    DealCount = deals.Count(d => d.UserId == parentId && d.Board.PipelineId == pipelineId && d.TicketPriority == TicketPriorityStatusEnum.Medium)
                 },
                 new PipelineBoardResponseDto()
                 {
@@ -110,7 +110,7 @@ public partial class PipelineRepo : IPipelineRepo
                     Color = "",
                     Index = 1,
                     PipelineId = pipelineId,
-                    DealCount = deals.Count(d => d.UserId == parentId && d.Board.PipelineId == pipelineId && (int)d.TicketPriority == 1)
+                    DealCount = deals.Count(d => d.UserId == parentId && d.Board.PipelineId == pipelineId && d.TicketPriority == TicketPriorityStatusEnum.High)
                 }
             };
         }
