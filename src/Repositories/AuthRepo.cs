@@ -522,8 +522,6 @@ namespace obnora.Repositories
                     return response;
                 }
 
-                bool isSuccessful = false;
-
                 if (user.EmailOtp.Equals(Emailotp))
                 {
                     DateTime istOtpTime = DateTime.Parse(user.EmailOTPTime.ToString());
@@ -532,8 +530,6 @@ namespace obnora.Repositories
                     DateTime nowDate = DateTime.Now;
                     if (newTime >= nowDate)
                     {
-                        isSuccessful = true;
-
                         user.IsEmailEnable = IsEnable;
                         _context.Users.Update(user);
                         _context.SaveChanges();
@@ -581,7 +577,6 @@ namespace obnora.Repositories
                     return response;
                 }
 
-                bool isSuccessful = false;
                 if (user.PhoneOTP.Equals(phoneotp))
                 {
                     DateTime istOtpTime = DateTime.Parse(user.PhoneOTPTime.ToString());
@@ -590,8 +585,6 @@ namespace obnora.Repositories
                     DateTime nowDate = DateTime.Now;
                     if (newTime >= nowDate)
                     {
-                        isSuccessful = true;
-
                         user.IsPhoneEnable = true;
                         _context.Users.Update(user);
                         _context.SaveChanges();

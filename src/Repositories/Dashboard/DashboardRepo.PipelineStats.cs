@@ -43,7 +43,7 @@ namespace obnora.Repositories.Dashboard
                 DateTime currentEndDate = DateTime.MinValue;
                 DateTime previousStartDate = DateTime.MinValue;
                 DateTime previousEndDate = DateTime.MinValue;
-                DateTime startDate, endDate;
+                DateTime startDate;
                 DateTime startDateTime, endDateTime;
 
                 List<string>? categories = null;
@@ -338,7 +338,7 @@ namespace obnora.Repositories.Dashboard
                 DateTime previousStartDate = DateTime.MinValue;
                 DateTime previousEndDate = DateTime.MinValue;
 
-                DateTime startDate, endDate;
+                DateTime startDate;
                 DateTime startDateTime, endDateTime;
 
                 if(dto.FilterBy != null)

@@ -76,7 +76,7 @@ namespace obnora.ServiceWorkers.ImportServiceWorker
                                 List<OrganizationRecordDto> organizationRecords = csv.GetRecords<OrganizationRecordDto>().ToList();
                                 await ProcessOrganizations(organizationRecords, record, dbContext, stoppingToken);
                             }
-                            catch (Exception ex)
+                            catch (Exception)
                             {
                                 _logger.LogInformation("############################################# ---- [Organization Import]: Failed to process the uploaded deals file.");
                                 continue;

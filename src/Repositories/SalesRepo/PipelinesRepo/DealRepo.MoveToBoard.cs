@@ -123,7 +123,7 @@ namespace obnora.Repositories.SalesRepo.PipelinesRepo
                     _dbContext.Deals.Update(deal);
                     await _dbContext.SaveChangesAsync();
                 }
-                catch (DbUpdateConcurrencyException ex)
+                catch (DbUpdateConcurrencyException)
                 {
                     result = 1;
                 }
