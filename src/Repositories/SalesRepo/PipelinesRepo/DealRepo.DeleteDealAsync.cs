@@ -26,7 +26,9 @@ namespace obnora.Repositories.SalesRepo.PipelinesRepo
 {
     public partial class DealRepo : IDealRepo
     {
-        private obnora.Configurations.DatabaseContext _ticketingSystemDbContext => _context; private obnora.Utils.TokenClaims.IJwtToken _userClaimService => _jwt; private obnora.Repositories.GlobalModulesRepo.IAuditLogRepo _auditLogService => _auditLogRepo;
+        private obnora.Configurations.DatabaseContext _ticketingSystemDbContext => _context;
+        private obnora.Utils.TokenClaims.IJwtToken _userClaimService => _jwt;
+        private obnora.Repositories.GlobalModulesRepo.IAuditLogRepo _auditLogService => _auditLogRepo;
         // ==================== DELETE TICKET ==================== //
         public async Task<DynamicResponseType<DeleteDealResponseType>> DeleteDealAsync(Guid dealId)
         {

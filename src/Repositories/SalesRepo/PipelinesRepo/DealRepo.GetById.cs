@@ -21,7 +21,8 @@ namespace obnora.Repositories.SalesRepo.PipelinesRepo
 {
     public partial class DealRepo : IDealRepo
     {
-        private obnora.Configurations.DatabaseContext _dbContext => _context; private obnora.Utils.TokenClaims.IJwtToken _userIdFromJwtClaimService => _jwt;
+        private obnora.Configurations.DatabaseContext _dbContext => _context;
+        private obnora.Utils.TokenClaims.IJwtToken _userIdFromJwtClaimService => _jwt;
 
 
         public async Task<DynamicResponseType<GetDealResponseDto>> GetById(Guid dealId, Guid pipelineId)

@@ -22,7 +22,9 @@ namespace obnora.Repositories.SalesRepo.PipelinesRepo
 {
     public partial class DealRepo : IDealRepo
     {
-        private obnora.Utils.Helper.TimezoneHelpers.ITimezoneHelper _dateTimeHelper => _timezoneHelper; private IConfiguration _config => _configuration; private obnora.Repositories.GlobalModulesRepo.IAuditLogRepo _auditlogRepo => _auditLogRepo;
+        private obnora.Utils.Helper.TimezoneHelpers.ITimezoneHelper _dateTimeHelper => _timezoneHelper;
+        private IConfiguration _config => _configuration;
+        private obnora.Repositories.GlobalModulesRepo.IAuditLogRepo _auditlogRepo => _auditLogRepo;
         public async Task<DynamicResponseType<DeleteDealResponseType>> MoveToBoard(MoveToBoardDto dto)
         {
             using var transaction = await _dbContext.Database.BeginTransactionAsync();

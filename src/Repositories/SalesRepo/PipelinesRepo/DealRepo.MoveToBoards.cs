@@ -20,7 +20,8 @@ namespace obnora.Repositories.SalesRepo.PipelinesRepo;
 
 public partial class DealRepo : IDealRepo
 {
-        private obnora.Utils.Helper.TimezoneHelpers.ITimezoneHelper _datetime => _timezoneHelper; private IDealLogRepo _dealLog => _dealLogRepo;
+        private obnora.Utils.Helper.TimezoneHelpers.ITimezoneHelper _datetime => _timezoneHelper;
+        private IDealLogRepo _dealLog => _dealLogRepo;
     public async Task<DynamicResponseType<DeleteDealResponseType>> MoveToBoards(MoveToBoardDto dto)
     {
         // Transaction to ensure that the deal is only moved if the email is sent successfully.

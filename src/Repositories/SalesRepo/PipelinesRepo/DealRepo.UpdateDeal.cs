@@ -27,7 +27,8 @@ namespace obnora.Repositories.SalesRepo.PipelinesRepo
 {
     public partial class DealRepo : IDealRepo
     {
-        private obnora.Configurations.DatabaseContext dealContext => _context; private obnora.Repositories.GlobalModulesRepo.IAuditLogRepo AuditLogger => _auditLogRepo;
+        private obnora.Configurations.DatabaseContext dealContext => _context;
+        private obnora.Repositories.GlobalModulesRepo.IAuditLogRepo AuditLogger => _auditLogRepo;
 
         public async Task<object> UpdateDeal( // a ResponseType, or the ValidationErrorResponse of the custom fields
             UpdateDealRequestDto dealDto,
