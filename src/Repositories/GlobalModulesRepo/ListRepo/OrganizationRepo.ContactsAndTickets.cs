@@ -4,6 +4,7 @@ using obnora.DTO.Global.ListDto.ContactDtos;
 using obnora.DTO.Global.ListDto.OrganizationDtos;
 using obnora.DTO.Pagination;
 using obnora.Models;
+using obnora.Utils.Helper;
 using obnora.Utils.Helper.TimezoneHelpers;
 using obnora.Utils.ResponseTypes;
 using obnora.Utils.TokenClaims;
@@ -21,6 +22,7 @@ namespace obnora.Repositories.GlobalModulesRepo.ListRepo
             {
                 PaginationFilter filter = new(paginationFilter.PageNumber, paginationFilter.PageSize);
                 List<Contact> data = new List<Contact>();
+                var parentId = await new ExtractParentId(_context).GetParentIdAsync(_jwt.ExtractUserId());
 
                 data = await _context.Contacts.AsNoTracking()
                                               .Include(c => c.ContactTeams)
@@ -32,7 +34,7 @@ namespace obnora.Repositories.GlobalModulesRepo.ListRepo
                                               .Include(x => x.ContactCustomFields)
                                               .ThenInclude(ocf => ocf.CustomFieldContact)
                                               .AsNoTracking()
-                                              .Where(c => c.OrganizationId == organizationId)
+                                              .Where(c => c.UserId == parentId && c.OrganizationId == organizationId)
                                               .OrderBy(c => c.FirstName)
                                               .ToListAsync();
 
@@ -172,8 +174,9 @@ namespace obnora.Repositories.GlobalModulesRepo.ListRepo
         {
             try
             {
+                var parentId = await new ExtractParentId(_context).GetParentIdAsync(_jwt.ExtractUserId());
                 // Check if the ticket exists
-                var ticket = await _context.Deals.FirstOrDefaultAsync(x => x.Id == ticketId);
+                var ticket = await _context.Deals.FirstOrDefaultAsync(x => x.Id == ticketId && x.UserId == parentId);
                 if (ticket == null)
                 {
                     return new ResponseType
@@ -186,7 +189,7 @@ namespace obnora.Repositories.GlobalModulesRepo.ListRepo
 
                 // Check if the organization exists
                 var organization = await _context.Organizations
-                    .FirstOrDefaultAsync(org => org.Id == organizationId);
+                    .FirstOrDefaultAsync(org => org.Id == organizationId && org.UserId == parentId);
 
                 if (organization == null)
                 {
