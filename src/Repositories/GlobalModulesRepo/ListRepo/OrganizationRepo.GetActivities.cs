@@ -9,6 +9,7 @@ using AutoMapper;
 using Microsoft.EntityFrameworkCore;
 using obnora.Utils.ResponseTypes;
 using obnora.Utils.TokenClaims;
+using obnora.Utils.Helper;
 using obnora.Utils.Helper.TimezoneHelpers;
 using obnora.Configurations;
 
@@ -55,6 +56,7 @@ namespace obnora.Repositories.GlobalModulesRepo.ListRepo
                 var userDateFormat = _jwt.ExtractDateFormat();
                 var userTimeFormat = _jwt.ExtractTimeFormat();
                 var userCurrency = _jwt.ExtractCurrency();
+                var parentId = await new ExtractParentId(_context).GetParentIdAsync(_jwt.ExtractUserId());
 
                 var activityModels = await _context.Activities
                     .AsNoTracking()
@@ -64,7 +66,7 @@ namespace obnora.Repositories.GlobalModulesRepo.ListRepo
                     .Include(x => x.ActivityUsers)
                     .ThenInclude(a => a.User)
                     .Include(x => x.ActivityStatus)
-                    .Where(x => x.Deal.ContactDeals.Any(cd => cd.Contact.Organization.Id == organizationId))
+                    .Where(x => x.Deal.UserId == parentId && x.Deal.ContactDeals.Any(cd => cd.Contact.Organization.Id == organizationId))
                     .OrderBy(x => x.Name)
                     .ToListAsync();
 
@@ -93,10 +95,10 @@ namespace obnora.Repositories.GlobalModulesRepo.ListRepo
                             Amount = a.Deal.Amount.HasValue ? userCurrency[0] + " " + a.Deal.Amount.Value.ToString("N2") : null,
                             Stage = a.Deal.Board.Name,
                         } : null,
-                        Date = _timezoneHelper.ConvertToLocalTime(a.Date, userTimezone).ToString(userDateFormat),
+                        Date = a.Date.ToString(userDateFormat),
                         Comments = a.Description,
-                        CreatedAt = _timezoneHelper.ConvertToLocalTime(a.CreatedAt, userTimezone).ToString($"{userDateFormat} - {userTimeFormat}"),
-                        UpdatedAt = _timezoneHelper.ConvertToLocalTime(a.UpdatedAt, userTimezone).ToString($"{userDateFormat} - {userTimeFormat}"),
+                        CreatedAt = a.CreatedAt.ToString($"{userDateFormat} - {userTimeFormat}"),
+                        UpdatedAt = a.UpdatedAt.ToString($"{userDateFormat} - {userTimeFormat}"),
                         AssignTo = a.ActivityUsers.Select(au => new ActivityUserTeamDto
                         {
                             Id = au.UserId,
