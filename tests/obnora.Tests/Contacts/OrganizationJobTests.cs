@@ -120,6 +120,30 @@ public class OrganizationJobTests(ObnoraFactory f) : IClassFixture<ObnoraFactory
     }
 
     [Fact]
+    public async Task An_organizations_contacts_activities_and_tickets_stay_in_its_account_and_show_local_times()
+    {
+        var admin = await f.AdminAsync();
+        var other = await f.AdminAsync();
+        var id = await f.OrganizationAsync(admin, "Hooli");
+        var contact = await f.ContactAsync(admin, "Gavin", orgId: id);
+        var deal = f.Deal(admin.UserId, "Nucleus", organizationId: id);
+        var at = new DateTime(2026, 1, 10, 8, 0, 0, DateTimeKind.Utc);
+        f.Db(db => { db.ContactDeals.Add(new ContactDeal { ContactId = contact, DealId = deal.Id }); db.Activities.Add(new Activity { Name = "Demo", DealId = deal.Id, UserId = admin.UserId, Date = at, CreatedAt = at }); return db.SaveChanges(); });
+
+        var (_, activities) = await admin.Client.Send(Get, $"/api/organizations/get-activities/{id}");
+        var item = activities.GetProperty("data").GetProperty("items")[0];
+        Assert.Equal("10 January, 2026", item.GetProperty("date").GetString());
+        Assert.Equal("10 January, 2026 - 03:00:00", item.GetProperty("createdAt").GetString());
+
+        Assert.Equal(404, (await other.Client.Send(Get, $"/api/organizations/get-contacts/{id}")).Status);
+        Assert.Equal(404, (await other.Client.Send(Get, $"/api/organizations/get-activities/{id}")).Status);
+        var theirs = f.Deal(other.UserId, "Their ticket");
+        Assert.Equal(404, (await admin.Client.Send(Get, $"/api/organizations/attach-ticket-to-organization?organizationId={id}&ticketId={theirs.Id}")).Status);
+        Assert.Equal(404, (await other.Client.Send(Get, $"/api/organizations/attach-ticket-to-organization?organizationId={id}&ticketId={theirs.Id}")).Status);
+        Assert.Null(f.Db(db => db.Deals.Find(theirs.Id)!.OrganizationId));
+    }
+
+    [Fact]
     public async Task Global_search_finds_contacts_and_organizations_by_part_of_the_name()
     {
         var admin = await f.AdminAsync();
