@@ -71,6 +71,9 @@ namespace obnora.Repositories.Dashboard
                     // If the user is neither a parent nor a team user, fetch only their own deals
                     allDeals = await _context.Deals
                         .AsNoTracking()
+                        .Include(d => d.DealTeams)
+                            .ThenInclude(d => d.Team)
+                                .ThenInclude(d => d.UserTeams)
                         .Include(d => d.DealUsers)
                         .Include(d => d.Board)
                         .Where(d => d.DealUsers.Any(dt => dt.UserId == authUserId))
