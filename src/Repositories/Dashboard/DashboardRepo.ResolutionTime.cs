@@ -16,7 +16,8 @@ namespace obnora.Repositories.Dashboard
             var query = appDbContext.Deals
                 .Include(d => d.Board)
                 .Where(d => d.TicketCreatedAt >= dto.StartDate
-                    && d.TicketCreatedAt <= dto.EndDate)
+                    && d.TicketCreatedAt <= dto.EndDate
+                    && d.DealUsers.Any(du => du.UserId == authUserId))
                 .AsNoTracking()
                 .Include(d => d.SupportSlaPolicy);
 
