@@ -155,12 +155,15 @@ public class DashboardTests(ObnoraFactory f) : IClassFixture<ObnoraFactory>
     }
 
     [Fact]
-    public async Task A_sub_user_filters_the_pipelines_by_a_user()
+    public async Task A_sub_user_filters_the_pipelines_and_the_deals_by_a_user()
     {
         var s = await SeedAsync();
         f.Db(db => { db.Add(new PipelineUser { PipelineId = s.P1, UserId = s.Member.UserId }); return db.SaveChanges(); });
         var (status, body) = await s.Member.Client.Send(Post, "/api/dashboard/get-pipelines-children-ddl", new { userTeamId = s.Member.UserId.ToString() });
         Assert.Equal((200, "Support"), (status, body.GetProperty("data").GetProperty("name").GetString()));
+        (status, body) = await s.Member.Client.Send(Post, "/api/dashboard/get-users-deals", Range(null, s.Team.ToString()));
+        Assert.True(status == 200, body.ToString());
+        Assert.Equal(4, body.GetProperty("data").GetProperty("users").EnumerateArray().Single().GetProperty("totalTickets").GetInt32());
     }
 
     [Fact]
