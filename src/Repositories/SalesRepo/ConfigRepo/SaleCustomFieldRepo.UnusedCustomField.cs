@@ -23,6 +23,15 @@ public partial class SaleCustomFieldRepo : ISaleCustomFieldRepo
   var unusedCustomField = new List<CustomFieldDto>();
   var UnSortedCustomField = new List<CustomFieldDto>(); 
   var sortedCustomField = new List<CustomFieldDto>();
+  // Sorts the product, organization and contact fields by sortBy and order as the ticket fields are sorted below
+  List<CustomFieldDto> SortByRequest(List<CustomFieldDto> fields) =>
+      string.IsNullOrEmpty(order) || string.Equals(order, "none", StringComparison.OrdinalIgnoreCase) ? fields : sortBy.ToLower() switch
+      {
+          "fieldname" => order.ToLower() == "asc" ? fields.OrderBy(x => x.FieldName).ToList() : fields.OrderByDescending(x => x.FieldName).ToList(),
+          "fieldtype" => order.ToLower() == "asc" ? fields.OrderBy(x => x.FieldType).ToList() : fields.OrderByDescending(x => x.FieldType).ToList(),
+          "isrequired" => order.ToLower() == "asc" ? fields.OrderBy(x => x.IsRequired).ToList() : fields.OrderByDescending(x => x.IsRequired).ToList(),
+          _ => fields
+      };
   try
   {
 
@@ -137,6 +146,8 @@ public partial class SaleCustomFieldRepo : ISaleCustomFieldRepo
           sortedCustomField = unusedCustomField.Where(field => !field.IsUsed)
                                                .OrderByDescending(field => field.CreatedAt)
                                                .ToList();
+          UnSortedCustomField = SortByRequest(UnSortedCustomField);
+          sortedCustomField = SortByRequest(sortedCustomField);
            response.StatusCode = (int) (APIStatusCode.Ok);
            response.Message =  "Custom field fetched successfully.";
              response.Data = new {UnSortedCustomField,sortedCustomField};
@@ -179,6 +190,8 @@ public partial class SaleCustomFieldRepo : ISaleCustomFieldRepo
           sortedCustomField = unusedCustomField.Where(field => !field.IsUsed)
                                                .OrderByDescending(field => field.CreatedAt)
                                                .ToList();
+          UnSortedCustomField = SortByRequest(UnSortedCustomField);
+          sortedCustomField = SortByRequest(sortedCustomField);
            response.StatusCode = (int) (APIStatusCode.Ok);
            response.Message =  "Custom field fetched successfully.";
              response.Data = new {UnSortedCustomField,sortedCustomField};
@@ -222,6 +235,8 @@ public partial class SaleCustomFieldRepo : ISaleCustomFieldRepo
           sortedCustomField = unusedCustomField.Where(field => !field.IsUsed)
                                                .OrderByDescending(field => field.CreatedAt)
                                                .ToList();
+          UnSortedCustomField = SortByRequest(UnSortedCustomField);
+          sortedCustomField = SortByRequest(sortedCustomField);
            response.StatusCode = (int) (APIStatusCode.Ok);
            response.Message =  "Custom field fetched successfully.";
              response.Data = new {UnSortedCustomField,sortedCustomField};
