@@ -89,6 +89,8 @@ public class SettingsRulesTests(ObnoraFactory f) : IClassFixture<ObnoraFactory>
         var body = (await admin.Client.Send(Get, "/api/custom-fields-configuration/UnusedCustomField?customFieldFor=Contact")).Body.GetProperty("data");
         Assert.Equal(new[] { "C", "A" }, body.GetProperty("unSortedCustomField").EnumerateArray().Select(x => x.GetProperty("fieldName").GetString()));
         Assert.Equal("B", body.GetProperty("sortedCustomField")[0].GetProperty("fieldName").GetString());
+        body = (await admin.Client.Send(Get, "/api/custom-fields-configuration/UnusedCustomField?customFieldFor=Contact&order=asc&sortBy=fieldName")).Body.GetProperty("data");
+        Assert.Equal(new[] { "A", "C" }, body.GetProperty("unSortedCustomField").EnumerateArray().Select(x => x.GetProperty("fieldName").GetString()));
     }
 
     [Fact]
