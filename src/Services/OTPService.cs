@@ -166,7 +166,7 @@ namespace obnora.Services
         {
 			var path_for_dir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
 			var email_path = Path.Combine(path_for_dir, "Utils/Templates/EmailTemplates/OTP");
-            string subject = "", content = "", file_path = "";
+            string subject = "Your verification code for CRM", content = "", file_path = "";
             switch (oTPFor)
             {
                 case OTPFor.ProfileChangePassword:
