@@ -5,6 +5,7 @@ using obnora.DTO.Pagination;
 using obnora.Migrations;
 using obnora.Models;
 using obnora.Repositories.GlobalModulesRepo.ListRepo;
+using obnora.Utils.Helper;
 using obnora.Utils.Helper.TimezoneHelpers;
 using obnora.Utils.ResponseTypes;
 using obnora.Utils.TokenClaims;
@@ -26,11 +27,12 @@ namespace obnora.Repositories.GlobalModulesRepo.ListRepo
                 var userDateFormat = _jwt.ExtractDateFormat();
                 var userTimeFormat = _jwt.ExtractTimeFormat();
 
+                var parentId = await new ExtractParentId(_context).GetParentIdAsync(_jwt.ExtractUserId());
                 var notesQuery = await _context.Notes
                                               .AsNoTracking()
                                                .Include(x => x.User)
                                                .AsNoTracking()
-                                               .Where(x => x.OrganizationId == organizationId)
+                                               .Where(x => x.OrganizationId == organizationId && _context.Organizations.IgnoreQueryFilters().Any(o => o.Id == organizationId && o.UserId == parentId))
                                                .OrderByDescending(x => x.CreatedAt)
                                                .ToListAsync();
 
@@ -128,11 +130,12 @@ namespace obnora.Repositories.GlobalModulesRepo.ListRepo
                 var userDateFormat = _jwt.ExtractDateFormat();
                 var userTimeFormat = _jwt.ExtractTimeFormat();
 
+                var parentId = await new ExtractParentId(_context).GetParentIdAsync(_jwt.ExtractUserId());
                 var logsQuery = await _context.OrganizationsLogs
                                               .AsNoTracking()
                                               .Include(o => o.User)
                                               .AsNoTracking()
-                                              .Where(x => x.OrganizationId == organizationId)
+                                              .Where(x => x.OrganizationId == organizationId && _context.Organizations.IgnoreQueryFilters().Any(o => o.Id == organizationId && o.UserId == parentId))
                                               .OrderByDescending(x => x.CreatedAt)
                                               .ToListAsync();
 
@@ -187,11 +190,12 @@ namespace obnora.Repositories.GlobalModulesRepo.ListRepo
 
                 var filter = new PaginationFilter(paginationFilter.PageNumber, paginationFilter.PageSize);
 
+                var parentId = await new ExtractParentId(_context).GetParentIdAsync(_jwt.ExtractUserId());
                 var dealQuery = await _context.Deals
                                               .AsNoTracking()
                                               .Include(x => x.Board)
                                               .ThenInclude(x => x.Pipeline)
-                                              .Where(x => x.OrganizationId == organizationId)
+                                              .Where(x => x.UserId == parentId && x.OrganizationId == organizationId)
                                               .OrderBy(x => x.Name)
                                               .ToListAsync();
 
