@@ -138,11 +138,12 @@ namespace obnora.Repositories.GlobalModulesRepo.ListRepo
                 var userDateFormat = _jwt.ExtractDateFormat();
                 var userTimeFormat = _jwt.ExtractTimeFormat();
 
+                var parentId = await new ExtractParentId(_context).GetParentIdAsync(_jwt.ExtractUserId());
                 var attachments = await _context.Attachments
                     .AsNoTracking()
                     .Include(x => x.User)
                     .AsNoTracking()
-                    .Where(x => x.OrganizationId == organizationId)
+                    .Where(x => x.OrganizationId == organizationId && _context.Organizations.IgnoreQueryFilters().Any(o => o.Id == organizationId && o.UserId == parentId))
                     .OrderByDescending(x => x.CreatedAt)
                     .ToListAsync();
 
