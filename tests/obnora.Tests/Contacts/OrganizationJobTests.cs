@@ -137,6 +137,9 @@ public class OrganizationJobTests(ObnoraFactory f) : IClassFixture<ObnoraFactory
 
         Assert.Equal(404, (await other.Client.Send(Get, $"/api/organizations/get-contacts/{id}")).Status);
         Assert.Equal(404, (await other.Client.Send(Get, $"/api/organizations/get-activities/{id}")).Status);
+        f.Db(db => { db.AddRange(new Note { Notes = "Nucleus", UserId = admin.UserId, OrganizationId = id }, new OrganizationLog { Text = "Nucleus", UserId = admin.UserId, OrganizationId = id }, new Attachment { FileName = "Nucleus.pdf", UserId = admin.UserId, OrganizationId = id }); return db.SaveChanges(); });
+        foreach (var url in new[] { $"get-deals?organizationId={id}", $"notes/{id}", $"get-logs/{id}", $"get-attachments/{id}" })
+            Assert.DoesNotContain("Nucleus", (await other.Client.Send(Get, "/api/organizations/" + url)).Body.ToString());
         var theirs = f.Deal(other.UserId, "Their ticket");
         Assert.Equal(404, (await admin.Client.Send(Get, $"/api/organizations/attach-ticket-to-organization?organizationId={id}&ticketId={theirs.Id}")).Status);
         Assert.Equal(404, (await other.Client.Send(Get, $"/api/organizations/attach-ticket-to-organization?organizationId={id}&ticketId={theirs.Id}")).Status);
