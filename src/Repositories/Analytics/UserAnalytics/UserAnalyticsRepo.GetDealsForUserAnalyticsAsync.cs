@@ -69,6 +69,7 @@ public partial class UserAnalyticsRepo : IUserAnalyticsRepo
                 .Include(p => p.DealUsers)
                 .Include(p => p.DealTeams)
                 .Where(p =>
+                    p.UserId == admin &&
                     // date filter
                     ((p.CreatedAt.Date >= startDate.Date && p.CreatedAt.Date <= endDate.Date) ||
                     (p.UpdatedAt.Date >= startDate.Date && p.UpdatedAt.Date <= endDate.Date))
