@@ -54,7 +54,7 @@ namespace obnora.Repositories.Analytics.UserAnalytics
                         .Include(d => d.Board)
                         .Include(d => d.DealUsers)
                         .Include(d => d.DealTeams)
-                        .Where(d => (d.CreatedAt.Date >= startDate.Date && d.CreatedAt.Date <= endDate.Date ||
+                        .Where(d => d.UserId == partnerId && (d.CreatedAt.Date >= startDate.Date && d.CreatedAt.Date <= endDate.Date ||
                                     d.UpdatedAt.Date >= startDate.Date && d.UpdatedAt.Date <= endDate.Date) && d.Board.Name.Equals("Won") &&
                                     (d.DealUsers.Any(pu => pu.UserId == Guid.Parse(dto.userTeamId))
                                     || d.DealTeams.Any(dt => dt.TeamId == Guid.Parse(dto.userTeamId))))
