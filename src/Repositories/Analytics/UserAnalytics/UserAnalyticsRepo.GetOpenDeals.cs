@@ -58,6 +58,7 @@ public partial class UserAnalyticsRepo : IUserAnalyticsRepo
                     .Include(d => d.DealUsers)
                     .Include(d => d.DealTeams)
                     .Where(d =>
+                        d.UserId == parentId &&
                         (
                             (
                                 (
