@@ -53,7 +53,7 @@ namespace obnora.Repositories.Analytics.UserAnalytics
 
                 if (!String.IsNullOrEmpty(dto.userTeamId))
                 {
-                    List<Top5PipelinesByUserLostDeals> deals = await LostDeals(startDate, endDate, dto.userTeamId);
+                    List<Top5PipelinesByUserLostDeals> deals = await LostDeals(startDate, endDate, dto.userTeamId, parentId);
 
                     if (deals.Count > 0)
                     {
@@ -67,14 +67,14 @@ namespace obnora.Repositories.Analytics.UserAnalytics
             catch (Exception ex) { return new ResponseType { StatusCode = 500, Message = ex.InnerException?.Message ?? ex.Message }; }
         }
 
-        private async Task<List<Top5PipelinesByUserLostDeals>> LostDeals(DateTime startDate, DateTime endDate, string userTeamId)
+        private async Task<List<Top5PipelinesByUserLostDeals>> LostDeals(DateTime startDate, DateTime endDate, string userTeamId, Guid parentId)
         {
             return await _context.Deals
                 .AsNoTracking()
                 .Include(d => d.Board)
                 .Include(d => d.DealUsers)
                 .Include(d => d.DealTeams)
-                .Where(d =>
+                .Where(d => d.UserId == parentId &&
                 ((d.CreatedAt.Date >= startDate.Date && d.CreatedAt.Date <= endDate.Date) ||
                 (d.UpdatedAt.Date >= startDate.Date && d.UpdatedAt.Date <= endDate.Date)) && d.Board.Name.Equals("Loss") &&
                 (d.DealUsers.Any(pu => pu.UserId == Guid.Parse(userTeamId)) ||
