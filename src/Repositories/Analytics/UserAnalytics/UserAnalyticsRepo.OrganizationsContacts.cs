@@ -63,7 +63,7 @@ namespace obnora.Repositories.Analytics.UserAnalytics
                               .AsNoTracking()
                               .Include(c => c.ContactTeams)
                               .Include(c => c.ContactUsers)
-                              .Where(c => ((c.CreatedAt.Date >= startDate.Date && c.CreatedAt.Date <= endDate.Date) || (c.UpdatedAt.Date >= startDate.Date && c.UpdatedAt.Date <= endDate.Date))
+                              .Where(c => c.UserId == parentId && ((c.CreatedAt.Date >= startDate.Date && c.CreatedAt.Date <= endDate.Date) || (c.UpdatedAt.Date >= startDate.Date && c.UpdatedAt.Date <= endDate.Date))
                               && (c.ContactTeams.Any(ct => ct.TeamId == Guid.Parse(dto.userTeamId!)) || c.ContactUsers.Any(cu => cu.UserId == Guid.Parse(dto.userTeamId!)))).ToListAsync();
 
 
@@ -71,7 +71,7 @@ namespace obnora.Repositories.Analytics.UserAnalytics
                               .AsNoTracking()
                               .Include(c => c.OrganizationTeams)
                               .Include(c => c.OrganizationUsers)
-                              .Where(c => ((c.CreatedAt.Date >= startDate.Date && c.CreatedAt.Date <= endDate.Date) || (c.UpdatedAt.Date >= startDate.Date && c.UpdatedAt.Date <= endDate.Date))
+                              .Where(c => c.UserId == parentId && ((c.CreatedAt.Date >= startDate.Date && c.CreatedAt.Date <= endDate.Date) || (c.UpdatedAt.Date >= startDate.Date && c.UpdatedAt.Date <= endDate.Date))
                               && (c.OrganizationTeams.Any(ct => ct.TeamId == Guid.Parse(dto.userTeamId!)) || c.OrganizationUsers.Any(cu => cu.UserId == Guid.Parse(dto.userTeamId!)))).ToListAsync();
 
                     // Step 2: Project into specific data structure
@@ -229,7 +229,7 @@ namespace obnora.Repositories.Analytics.UserAnalytics
                 .ThenInclude(d => d.MovedFrom)
                 .Include(b => b.Pipeline)
                 .ThenInclude(p => p.Boards)
-                .Where(board => board.Deals.Any(d => d.MovedFrom != null && d.UpdatedAt.Date >= startDate.Date && d.UpdatedAt.Date <= endDate.Date
+                .Where(board => board.Deals.Any(d => d.UserId == parentId && d.MovedFrom != null && d.UpdatedAt.Date >= startDate.Date && d.UpdatedAt.Date <= endDate.Date
                 && (d.DealUsers.Any(du => du.UserId == Guid.Parse(dto.userTeamId)) || d.DealTeams.Any(dt => dt.TeamId == Guid.Parse(dto.userTeamId))))) // Ensure the board has deals
                 .Select(board => new
                 {
@@ -245,7 +245,7 @@ namespace obnora.Repositories.Analytics.UserAnalytics
                     .Include(d => d.Board)
                         .ThenInclude(b => b.Pipeline)
                     .Include(d => d.MovedFrom)
-                    .Where(d => (d.CreatedAt.Date >= startDate.Date && d.CreatedAt.Date <= endDate.Date || d.UpdatedAt.Date >= startDate.Date && d.UpdatedAt.Date <= endDate.Date) &&
+                    .Where(d => d.UserId == parentId && (d.CreatedAt.Date >= startDate.Date && d.CreatedAt.Date <= endDate.Date || d.UpdatedAt.Date >= startDate.Date && d.UpdatedAt.Date <= endDate.Date) &&
                     (d.DealUsers.Any(du => du.UserId == Guid.Parse(dto.userTeamId)) ||
                      d.DealTeams.Any(dt => dt.TeamId == Guid.Parse(dto.userTeamId))))
                     .ToListAsync();
