@@ -149,7 +149,7 @@ namespace obnora.Repositories.Analytics.UserAnalytics
                 if (!string.IsNullOrEmpty(dto.userTeamId))
                 {
                     // Fetch won deals of the selected pipeline assigned to the selected user or team
-                    var deals = await _dbContext.Deals.AsNoTracking().Include(d => d.Board).Include(d => d.DealUsers).Include(d => d.DealTeams).Where(d =>
+                    var deals = await _dbContext.Deals.AsNoTracking().Include(d => d.Board).Include(d => d.DealUsers).Include(d => d.DealTeams).Where(d => d.UserId == parentId &&
                     ((d.CreatedAt.Date >= startDate.Date && d.CreatedAt.Date <= endDate.Date) || (d.UpdatedAt.Date >= startDate.Date && d.UpdatedAt.Date <= endDate.Date)) && d.Board.Name == "Won" && d.Board.PipelineId == Guid.Parse(dto.dealsClosedPipelineId) && (d.DealUsers.Any(pu => pu.UserId == Guid.Parse(dto.userTeamId)) || d.DealTeams.Any(dt => dt.TeamId == Guid.Parse(dto.userTeamId)))).ToListAsync();
 
                     if (deals.Count() <= 0) return new ResponseType { StatusCode = 404, Message = "No deals found", };
