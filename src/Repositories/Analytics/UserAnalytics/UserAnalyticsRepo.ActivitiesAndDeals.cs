@@ -522,12 +522,12 @@ public partial class UserAnalyticsRepo : IUserAnalyticsRepo
                     isDealStageAdded = true;
                     wonDealsCount += 1;
                 }
-                if (deal.Board.Name.Equals("lost", StringComparison.OrdinalIgnoreCase))
+                if (deal.Board.Name.Equals("loss", StringComparison.OrdinalIgnoreCase))
                 {
                     isDealStageAdded = true;
                     lostDealsCount += 1;
                 }
-                if (!deal.Board.Name.Equals("won", StringComparison.OrdinalIgnoreCase) && !deal.Board.Name.Equals("lost", StringComparison.OrdinalIgnoreCase)) activeDealsCount += 1;
+                if (!deal.Board.Name.Equals("won", StringComparison.OrdinalIgnoreCase) && !deal.Board.Name.Equals("loss", StringComparison.OrdinalIgnoreCase)) activeDealsCount += 1;
             }
 
             inActiveDealsCount = inActiveDealsCount - (isDealStageAdded ? (activeDealsCount + wonDealsCount + lostDealsCount) : activeDealsCount);
