@@ -25,7 +25,7 @@ public class UserAnalyticsTests(ObnoraFactory f) : IClassFixture<ObnoraFactory>
 
         Assert.Equal(["Partners EU", "Sales"], Names(await Data("engaged-pipelines", user)));
         var working = await Data("deals-working-with", team);
-        Assert.Equal((1, 2), (working.GetProperty("wonDeals").GetInt32(), working.GetProperty("activeDeals").GetInt32()));
+        Assert.Equal((1, 1, 1), (working.GetProperty("wonDeals").GetInt32(), working.GetProperty("lostDeals").GetInt32(), working.GetProperty("activeDeals").GetInt32()));
         var revenue = await Data("pipelines-revenue", user);
         Assert.Equal(["Sales"], Strings(revenue.GetProperty("pipelineNames")));
         Assert.Equal(new[] { 1500.0 }, Numbers(revenue.GetProperty("revenue")));
@@ -58,9 +58,23 @@ public class UserAnalyticsTests(ObnoraFactory f) : IClassFixture<ObnoraFactory>
         var s = await AnalyticsSeed.CreateAsync(f);
         var (status, body) = await s.Admin.Client.Send(Post, "/api/user-analytics/deals-working-with", new { filterBy = "Month", userTeamId = s.UserId.ToString() });
         Assert.Equal(200, status);
-        Assert.Equal((2, 3), (body.GetProperty("data").GetProperty("wonDeals").GetInt32(), body.GetProperty("data").GetProperty("activeDeals").GetInt32()));
+        Assert.Equal((2, 1, 2), (body.GetProperty("data").GetProperty("wonDeals").GetInt32(), body.GetProperty("data").GetProperty("lostDeals").GetInt32(), body.GetProperty("data").GetProperty("activeDeals").GetInt32()));
         (status, body) = await s.Admin.Client.Send(Post, "/api/user-analytics/deals-by-stages", new { filterBy = "Month", userTeamId = s.Admin.UserId.ToString() });
         Assert.True(status == 200, $"{status} {body}");
+    }
+
+    [Fact]
+    public async Task User_analytics_routes_answer_nothing_of_another_accounts_user()
+    {
+        var s = await AnalyticsSeed.CreateAsync(f);
+        var other = await f.AdminAsync();
+        var body = new { filterBy = "Month", userTeamId = s.UserId.ToString(), dealsClosedPipelineId = s.Sales.ToString() };
+        async Task<(int Status, JsonElement Body)> Ask(string route) => await other.Client.Send(Post, "/api/user-analytics/" + route, body);
+        foreach (var route in new[] { "won-deals", "lost-deals", "open-deals", "closed-deals" })
+            Assert.Equal((route, 404), (route, (await Ask(route)).Status));
+        var orgContacts = (await Ask("organizations-contacts")).Body.GetProperty("data");
+        Assert.Equal((0.0, 0.0), (Numbers(orgContacts.GetProperty("countValues")).Sum(), Numbers(orgContacts.GetProperty("organizationsCount")).Sum()));
+        Assert.Equal(0, (await Ask("moved-deals")).Body.GetProperty("data").GetProperty("count").GetInt32());
     }
 
     [Fact]
