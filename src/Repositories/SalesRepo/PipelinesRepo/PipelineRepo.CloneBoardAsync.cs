@@ -32,7 +32,9 @@ namespace obnora.Repositories.SalesRepo.PipelinesRepo
 
             try
             {
-                var board = await _context.Boards.Include(b => b.Deals).FirstOrDefaultAsync(x => x.Id == dto.boardId);
+                var parentId = await ParentIdAsync();
+                var board = await _context.Boards.Include(b => b.Deals).FirstOrDefaultAsync(x => x.Id == dto.boardId &&
+                    _context.Pipelines.Any(p => p.Id == x.PipelineId && p.UserId == parentId));
                 if (board == null)
                 {
                     await transaction.RollbackAsync();
