@@ -42,7 +42,7 @@ namespace obnora.Repositories.SalesRepo.PipelinesRepo
                     await this
                         ._dbContext
                         .DealTypes
-                        .AnyAsync(et => et.Name.ToLower() == dto.Name.ToLower())
+                        .AnyAsync(et => et.Name.ToLower() == dto.Name.ToLower() && et.UserId == parentId)
                 )
                 {
                     return new ResponseType
@@ -89,7 +89,7 @@ namespace obnora.Repositories.SalesRepo.PipelinesRepo
                     await this
                         ._dbContext
                         .DealTypes
-                        .AnyAsync(et => et.Name.ToLower() == dto.Name.ToLower())
+                        .AnyAsync(et => et.Name.ToLower() == dto.Name.ToLower() && et.Id != Id && et.UserId == parentId)
                 )
                 {
                     return new ResponseType
