@@ -20,7 +20,8 @@ public partial class DealRepo : IDealRepo
 
         try
         {
-            var ticket = await _context.Deals.Where(d => d.Id == ticketId).Include(query => query.DealUsers)
+            var parentId = await ParentIdAsync();
+            var ticket = await _context.Deals.Where(d => d.Id == ticketId && d.UserId == parentId).Include(query => query.DealUsers)
                 .Include(query => query.DealTeams)
                 .FirstOrDefaultAsync();
 
@@ -86,7 +87,7 @@ public partial class DealRepo : IDealRepo
 
                 var ticketUsers = _context.DealUsers
                     .Include(du => du.User)
-                    .Where(du => ticketOwners.Contains(du.UserId));
+                    .Where(du => du.DealId == ticket.Id && ticketOwners.Contains(du.UserId));
 
                 logText +=
                     $"  <div><span style='color: #666;'>Ticket Owners changed from</span> &nbsp;<span style='font-weight: 500;'>{String.Join(", ", oldTicket.DealUsers.Select(du => du.User?.Name ?? ""))}</span><span style='color: #666;'>to</span><span style='font-weight: 500;'>{String.Join(", ", ticketUsers.Select(du => du.User.Name ?? ""))}</span></div>";
@@ -106,12 +107,12 @@ public partial class DealRepo : IDealRepo
 
                 await _context.SaveChangesAsync();
 
-                var ticketDealUsers = _context.DealUsers
-                    .Include(du => du.User)
-                    .Where(du => ticketOwners.Contains(du.UserId));
+                var ticketDealTeams = _context.DealTeams
+                    .Include(dt => dt.Team)
+                    .Where(dt => dt.DealId == ticket.Id && ticketOwners.Contains(dt.TeamId));
 
                 logText +=
-                    $"  <div><span style='color: #666;'>Ticket Owners changed from</span> &nbsp;<span style='font-weight: 500;'>{String.Join(", ", oldTicket.DealUsers.Select(du => du.User?.Name ?? ""))}</span><span style='color: #666;'>to</span><span style='font-weight: 500;'>{String.Join(", ", ticketDealUsers.Select(du => du.User.Name ?? ""))}</span></div>";
+                    $"  <div><span style='color: #666;'>Ticket Owners changed from</span> &nbsp;<span style='font-weight: 500;'>{String.Join(", ", oldTicket.DealUsers.Select(du => du.User?.Name ?? ""))}</span><span style='color: #666;'>to</span><span style='font-weight: 500;'>{String.Join(", ", ticketDealTeams.Select(dt => dt.Team.Name ?? ""))}</span></div>";
             }
             
             await _dealLogRepo.CreatDealLog(authUserId, ticketId, logText);
