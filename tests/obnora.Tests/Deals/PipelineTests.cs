@@ -117,6 +117,17 @@ public class PipelineTests(ObnoraFactory f) : IClassFixture<ObnoraFactory>
         Assert.Equal(200, (await admin.Client.Send(Delete, $"/api/pipeline-boards/{b[0]}")).Status);
     }
 
+    // a board of another account's pipeline is not cloned
+    [Fact]
+    public async Task Boards_of_another_account_are_not_cloned()
+    {
+        var admin = await f.AdminAsync();
+        var id = await NewPipeline(f, admin, "Theirs", "Open");
+        var other = await f.AdminAsync();
+        Assert.Equal(404, (await other.Client.Send(Post, "/api/pipelines/board-clone", new { boardId = Boards(f, id)[0] })).Status);
+        Assert.Single(Boards(f, id));
+    }
+
     [Fact]
     public async Task Deal_types_are_added_listed_updated_and_deleted()
     {
@@ -128,5 +139,19 @@ public class PipelineTests(ObnoraFactory f) : IClassFixture<ObnoraFactory>
         Assert.Equal(200, (await admin.Client.Send(Put, $"/api/deal/type/update/{id}", new { name = "Renewal" })).Status);
         Assert.Equal("Renewal", f.Db(db => db.DealTypes.Single(t => t.Id == id).Name));
         Assert.Equal(200, (await admin.Client.Send(Delete, $"/api/deal/type/delete/{id}")).Status);
+    }
+
+    // a deal type's name is unique within its account: an update may keep it or change its case, another account may use it too
+    [Fact]
+    public async Task Deal_type_names_are_unique_within_an_account()
+    {
+        var admin = await f.AdminAsync();
+        var other = await f.AdminAsync();
+        Assert.Equal(200, (await admin.Client.Send(Post, "/api/deal/type/add", new { name = "Support" })).Status);
+        Assert.Equal(200, (await other.Client.Send(Post, "/api/deal/type/add", new { name = "Support" })).Status);
+        Assert.Equal(409, (await admin.Client.Send(Post, "/api/deal/type/add", new { name = "support" })).Status);
+        var id = f.Db(db => db.DealTypes.Single(t => t.Name == "Support" && t.UserId == admin.UserId).Id);
+        Assert.Equal(200, (await admin.Client.Send(Put, $"/api/deal/type/update/{id}", new { name = "SUPPORT" })).Status);
+        Assert.Equal("SUPPORT", f.Db(db => db.DealTypes.Single(t => t.Id == id).Name));
     }
 }
