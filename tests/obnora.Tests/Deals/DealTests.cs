@@ -119,6 +119,26 @@ public class DealTests(ObnoraFactory f) : IClassFixture<ObnoraFactory>
         Assert.Contains("changed from</span> &nbsp;<span style='font-weight: 500;'>High</span>", f.Db(db => string.Join(" ", db.DealLogs.Where(l => l.DealId == a).Select(l => l.Text))));
     }
 
+    // the log of a ticket's details update names the new owners: the teams given, or each user given once
+    [Fact]
+    public async Task Ticket_details_update_logs_the_new_owners()
+    {
+        var desk = await NewDesk(f);
+        var c = desk.Admin.Client;
+        var a = await NewDeal(f, desk, "Owners");
+        var b = await NewDeal(f, desk, "Other owners");
+        var team = new obnora.Models.Team { Name = "Field", UserId = desk.Admin.UserId };
+        f.Db(db => { db.Teams.Add(team); return db.SaveChanges(); });
+        var to = "to</span><span style='font-weight: 500;'>";
+        Assert.Equal(200, (await c.Send(Put, $"/api/deals/update-ticket-details/{a}", new { boardId = desk.Open, ownerType = "Teams", ticketOwners = new[] { team.Id } })).Status);
+        Assert.Contains(to + "Field</span>", f.Db(db => string.Join(" ", db.DealLogs.Where(l => l.DealId == a).Select(l => l.Text))));
+
+        var name = f.Db(db => db.Users.Single(u => u.Id == desk.Admin.UserId).Name);
+        Assert.Equal(200, (await c.Send(Put, $"/api/deals/update-ticket-details/{b}", new { boardId = desk.Open, ownerType = "Users", ticketOwners = new[] { desk.Admin.UserId } })).Status);
+        Assert.Equal(200, (await c.Send(Put, $"/api/deals/update-ticket-details/{a}", new { boardId = desk.Open, ownerType = "Users", ticketOwners = new[] { desk.Admin.UserId } })).Status);
+        Assert.Contains(to + name + "</span>", f.Db(db => string.Join(" ", db.DealLogs.Where(l => l.DealId == a).Select(l => l.Text))));
+    }
+
     // the group C routes that read or attach deals answer with the deals made here
     [Fact]
     public async Task Contact_and_organization_routes_attach_and_list_the_deals()
