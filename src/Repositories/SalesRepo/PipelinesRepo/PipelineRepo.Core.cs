@@ -153,7 +153,9 @@ namespace obnora.Repositories.SalesRepo.PipelinesRepo
         {
             try
             {
-                var board = await _context.Boards.FirstOrDefaultAsync(b => b.Id == dto.BoardId && !b.IsDeleted);
+                var parentId = await ParentIdAsync();
+                var board = await _context.Boards.FirstOrDefaultAsync(b => b.Id == dto.BoardId && !b.IsDeleted &&
+                    _context.Pipelines.Any(p => p.Id == b.PipelineId && p.UserId == parentId));
                 if (board == null) return new ResponseType { StatusCode = 404, Message = "board not found." };
                 board.Name = dto.Name;
                 if (dto.Color != null) board.Color = dto.Color;
