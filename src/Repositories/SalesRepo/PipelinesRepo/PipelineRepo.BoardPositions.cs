@@ -44,7 +44,7 @@ namespace obnora.Repositories.SalesRepo.PipelinesRepo
                 parentId = await new Helper.ExtractParentId(_context).GetParentIdAsync(userId);
 
                 // fetch baords
-                var fetchBoardDetailsFromDatabse = await _context.Boards.FirstOrDefaultAsync(query => query.Id == updatePipelineBoardPositionRequestDto.Boards.First().BoardId);
+                var fetchBoardDetailsFromDatabse = await _context.Boards.FirstOrDefaultAsync(query => query.Id == updatePipelineBoardPositionRequestDto.Boards.First().BoardId && _context.Pipelines.Any(p => p.Id == pipelineId && p.UserId == parentId));
 
                 if (fetchBoardDetailsFromDatabse is null)
                 {
