@@ -119,13 +119,14 @@ public class PipelineTests(ObnoraFactory f) : IClassFixture<ObnoraFactory>
 
     // a board of another account's pipeline is not cloned
     [Fact]
-    public async Task Boards_of_another_account_are_not_cloned_or_renamed()
+    public async Task Boards_of_another_account_are_not_cloned_renamed_or_moved()
     {
         var admin = await f.AdminAsync();
         var id = await NewPipeline(f, admin, "Theirs", "Open");
         var other = await f.AdminAsync();
         Assert.Equal(404, (await other.Client.Send(Post, "/api/pipelines/board-clone", new { boardId = Boards(f, id)[0] })).Status);
         Assert.Equal(404, (await other.Client.Send(Put, "/api/pipelines/update-board", new { boardId = Boards(f, id)[0], name = "Mine" })).Status);
+        Assert.Equal(404, (await other.Client.Send(Put, $"/api/pipelines/{id}/board-positions", new { boards = new[] { new { boardId = Boards(f, id)[0], boardIndex = 5 } } })).Status);
         Assert.Single(Boards(f, id));
     }
 
