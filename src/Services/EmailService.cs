@@ -145,7 +145,7 @@ using Task = System.Threading.Tasks.Task;
                 var email = await _context.Emails
                     .FirstOrDefaultAsync(e => e.Id == sendEmails.EmailId);
 
-                if (email == null)
+                if (email == null || !await CanAccessEmail(email.Id))
                 {
                     _logger.LogError("No email configurations found for the user.");
                     throw new InvalidOperationException("No email configurations found for the user");
@@ -189,6 +189,7 @@ using Task = System.Threading.Tasks.Task;
             try
             {
 
+                if (!await CanAccessEmail(EmailId)) throw new InvalidOperationException("No email configurations found for the user.");
                 using (var client = await _emailClientHelper.ConnectAndAuthenticateAsync(EmailId)) {
 
                     var defaultFolders = new List<string>
@@ -366,7 +367,7 @@ using Task = System.Threading.Tasks.Task;
                     .FirstOrDefaultAsync();
 
 
-                if (email == null)
+                if (email == null || !await CanAccessEmail(email.Id))
                 {
                     response.StatusCode = 404;
                     response.Message = "Email configuration not found";
