@@ -30,7 +30,7 @@ public partial class EmailService
             var email = await _context.Emails.FirstOrDefaultAsync(e => e.Id == EmailId);
             var messageUid = UniqueId.Parse(uid);
 
-            if (email == null)
+            if (email == null || !await CanAccessEmail(email.Id))
             {
                 response.StatusCode = 400;
                 response.Message = "No email configurations found for the user.";
@@ -168,7 +168,7 @@ public partial class EmailService
                 .Where(e => e.Id == EmailId)
                 .FirstOrDefaultAsync();
 
-            if (email == null)
+            if (email == null || !await CanAccessEmail(email.Id))
             {
                 response.StatusCode = 404;
                 response.Message = "No such email found against this id.";
@@ -237,7 +237,7 @@ public partial class EmailService
                     .Where(e => e.Id == EmailId)
                     .FirstOrDefaultAsync();
 
-            if (email == null)
+            if (email == null || !await CanAccessEmail(email.Id))
             {
                 response.StatusCode = 200;
                 response.Message = "No email configurations found for the user.";
