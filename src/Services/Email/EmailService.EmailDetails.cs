@@ -23,7 +23,7 @@ public partial class EmailService
         try
         {
             var emailConfig = await _context.Emails.FirstOrDefaultAsync(e => e.Id == emailId);
-            if (emailConfig == null)
+            if (emailConfig == null || !await CanAccessEmail(emailConfig.Id))
             {
                 emailres.StatusCode = 400;
                 emailres.Message = "No email configurations found for the user.";
