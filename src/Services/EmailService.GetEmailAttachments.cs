@@ -38,7 +38,7 @@ public partial class EmailService
             var userEmail = await _context.Emails.FirstOrDefaultAsync(e=>e.Id == EmailId);
             var messageUid = UniqueId.Parse(uid);
 
-            if (userEmail == null)
+            if (userEmail == null || !await CanAccessEmail(userEmail.Id))
             {
                 response.StatusCode = 400;
                 response.Message = "No email configurations found for the user.";
