@@ -307,7 +307,7 @@ public partial class EmailService
                  .Where(m => m.Id == EmailId)
                  .FirstOrDefaultAsync();
 
-            if (email == null)
+            if (email == null || !await CanAccessEmail(email.Id))
             {
                 response.StatusCode = 200;
                 response.Message = "No email configurations found for the user.";
