@@ -215,6 +215,8 @@ public partial class EmailService
 
             if (dto.PipelineId != null)
             {
+                var parentId = await new ExtractParentId(_context).GetParentIdAsync(authUserId);
+                if (!await _context.Pipelines.AnyAsync(query => query.Id == Guid.Parse(dto.PipelineId) && query.UserId == parentId)) return new ResponseType { StatusCode = 404, Message = "No such pipeline exist with the provided Id." };
                 var oldLinkedPipeline = await _context.Pipelines.Where(query => query.LinkedAccountId == emailData.Id).FirstOrDefaultAsync();
                 if (oldLinkedPipeline != null)
                 {
