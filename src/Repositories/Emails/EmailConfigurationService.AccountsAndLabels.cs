@@ -142,7 +142,7 @@ namespace obnora.Repositories.Emails
                 Guid parentId = await obj.GetParentIdAsync(authUserId);
 
                 Pipeline? account = await _context.Pipelines
-                    .Where(query => query.Id == pipelineId && query.LinkedAccountId.HasValue)
+                    .Where(query => query.Id == pipelineId && query.LinkedAccountId.HasValue && query.UserId == parentId)
                     .FirstOrDefaultAsync();
 
                 if (account == null)
