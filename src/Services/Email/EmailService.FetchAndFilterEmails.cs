@@ -42,7 +42,7 @@ using Twilio.Rest.Api.V2010.Account;
             ResponseType response = new ResponseType();
             try
             {
-                ResponseType res = await FetchFilterEmails(EmailId, folder, pageNumber, pageSize);
+                ResponseType res = await FetchFilterEmails(EmailId, folder, 1, int.MaxValue); // the whole folder: the search, dates and sort below see every message, and the page is cut after them
                 res.Data = (res.Data?.GetType().GetProperty("Emails") ?? res.Data?.GetType().GetProperty("mails"))?.GetValue(res.Data) ?? res.Data; // the listings hold the messages under "Emails" or "mails"
                 if (res.StatusCode == (int)HttpStatusCodes.OK)
                 {
@@ -109,6 +109,7 @@ using Twilio.Rest.Api.V2010.Account;
                                                            t.Priority == MessagePriority.NonUrgent ? 2 : 3)];
                         }
                     }
+                    emails = emails.Skip((pageNumber - 1) * pageSize).Take(pageSize).ToList();
                     if (emails == null || !emails.Any())
                     {
                         response.StatusCode = (int)HttpStatusCodes.OK;
