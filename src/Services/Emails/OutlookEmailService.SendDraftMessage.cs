@@ -137,7 +137,7 @@ public partial class OutlookEmailService : IEmailService
                     var checkMessage = await graphClient.Me.MailFolders["sentItems"].Messages.GetAsync(x =>
                     {
                         x.QueryParameters.Filter =
-                            $"extensions/any(e: e/id eq 'Microsoft.OutlookServices.OpenTypeExtension.Com.XertexLabs.ezCRM.Ticketing.EmailLabel' and e/id eq '{identifierKey?.Replace("'", "''")}' and e/CustomProperties/any(p: p eq '{newEmailIdentifierValue?.Replace("'", "''")}'))";
+                            $"extensions/any(e: e/id eq 'Microsoft.OutlookServices.OpenTypeExtension.Com.XertexLabs.ezCRM.Ticketing.EmailLabel' and e/CustomProperties/any(p: p/key eq '{identifierKey?.Replace("'", "''")}' and p/value eq '{newEmailIdentifierValue?.Replace("'", "''")}'))";
                         x.QueryParameters.Select = ["id"];
                     });
                     if (checkMessage != null && checkMessage.Value?.Count > 0)
