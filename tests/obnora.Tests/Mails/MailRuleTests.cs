@@ -35,6 +35,51 @@ public class MailRuleTests(ObnoraFactory f) : IClassFixture<ObnoraFactory>
     }
 
     [Fact]
+    public async Task A_search_finds_a_match_that_lies_beyond_the_first_page()
+    {
+        var admin = await f.AdminAsync();
+        var id = await f.AddAccount(admin.Client, "mail3");
+        string tag = Tag(), later = Tag();
+        await Deliver("mail3", "Needle " + tag);
+        await WaitFor("mail3", "INBOX", "Needle " + tag);
+        foreach (var n in new[] { 1, 2 }) { await Deliver("mail3", $"Hay {later} {n}"); await WaitFor("mail3", "INBOX", $"Hay {later} {n}"); }
+        var (_, found) = await admin.Client.Send(Post, $"/api/Email/filter?EmailId={id}&folder=inbox&searchQuery={tag}&pageNumber=1&pageSize=2", new { });
+        Assert.Equal("Needle " + tag, found.GetProperty("data").EnumerateArray().Single().GetProperty("subject").GetString());
+    }
+
+    [Fact]
+    public async Task Another_accounts_mailbox_and_pipeline_are_not_read_changed_or_deleted()
+    {
+        var admin = await f.AdminAsync();
+        var other = await f.AdminAsync();
+        var id = await f.AddAccount(admin.Client, "mail3");
+        var tag = Tag();
+        await Deliver("mail3", "Private " + tag, "private.txt");
+        var (uid, _) = await WaitFor("mail3", "INBOX", "Private " + tag);
+
+        Assert.Equal(500, Code((await other.Client.Send(Get, $"/api/Email/get-all-folders?EmailId={id}")).Body));
+        Assert.Equal(JsonValueKind.Null, (await other.Client.Send(Post, $"/api/Email/filter?EmailId={id}&folder=inbox&searchQuery={tag}", new { })).Body.GetProperty("data").ValueKind);
+        Assert.Equal(400, Code((await other.Client.Send(Get, $"/api/Email/email-detail?emailId={id}&uid={uid}&FolderName=inbox")).Body));
+        Assert.Equal(400, Code((await other.Client.Send(Get, $"/api/Email/get-attachments?EmailId={id}&uid={uid}&folderName=INBOX")).Body));
+        await other.Client.Send(Post, $"/api/Email/EmailReadStatus?EmailId={id}&uniqueId={uid}&sourceFolderName=inbox&markAsRead=true");
+        Assert.False(await Seen("mail3", uid));
+        Assert.Equal(404, Code((await other.Client.Send(Post, $"/api/Email/change-folder?uniqueId={uid}&EmailId={id}&sourceFolderName=INBOX&destinationFolderName=Archive")).Body));
+        Assert.NotNull(await Find("mail3", "INBOX", "Private " + tag));
+        Assert.Equal(500, Code((await other.Client.Form("/api/Email/savedraft", new() { ["EmailId"] = id.ToString(), ["from"] = Address("mail3"), ["sendTo"] = Address("mail2"), ["subject"] = "Draft " + tag })).Body));
+        Assert.Null(await Find("mail3", "Drafts", "Draft " + tag));
+        Assert.Equal(404, Code((await other.Client.Send(Delete, $"/api/Email/delete?EmailId={id}")).Body));
+        Assert.True(f.Db(db => db.Emails.Any(e => e.Id == id)));
+
+        // the account is linked to a pipeline of its own account, not to another account's
+        var (own, theirs) = (new obnora.Models.Pipeline { Name = "Own", UserId = admin.UserId }, new obnora.Models.Pipeline { Name = "Theirs", UserId = other.UserId });
+        f.Db(db => { db.Pipelines.AddRange(own, theirs); return db.SaveChanges(); });
+        Assert.Equal(404, Code((await admin.Client.Send(Put, $"/api/Email/update/{id}", new { accessType = 0, pipelineId = theirs.Id.ToString() })).Body));
+        Assert.Null(f.Db(db => db.Pipelines.Single(p => p.Id == theirs.Id).LinkedAccountId));
+        Assert.Equal(200, Code((await admin.Client.Send(Put, $"/api/Email/update/{id}", new { accessType = 0, pipelineId = own.Id.ToString() })).Body));
+        Assert.Equal(id, f.Db(db => db.Pipelines.Single(p => p.Id == own.Id).LinkedAccountId));
+    }
+
+    [Fact]
     public async Task Folders_are_found_by_their_names_and_an_unknown_folder_is_not_recognized()
     {
         var admin = await f.AdminAsync();
