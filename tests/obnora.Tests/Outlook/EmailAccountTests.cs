@@ -24,6 +24,7 @@ public class EmailAccountTests(ObnoraFactory f) : IClassFixture<ObnoraFactory>
         Assert.Equal(accountId.ToString(), (await admin.Client.Send(Get, $"/api/emails/is-linked-with-message/{pipeline.Id}/{Guid.NewGuid()}")).Data().GetProperty("id").GetString());
         Assert.Equal(address, (await admin.Client.Send(Get, $"/api/emails/load-pipeline-account-details/{pipeline.Id}")).Data().GetProperty("linkedEmailAddress").GetString());
         Assert.Equal(404, (await admin.Client.Send(Get, $"/api/emails/load-pipeline-account-details/{Guid.NewGuid()}")).Status);
+        Assert.Equal(404, (await (await f.AdminAsync()).Client.Send(Get, $"/api/emails/load-pipeline-account-details/{pipeline.Id}")).Status); // another account's pipeline
 
         Assert.Equal(200, (await admin.Client.Send(Post, "/api/emails/update-email-configuration", new { provider = "Outlook", accountId, isReadReceipt = true, accessType = 1 })).Status);
         Assert.True(f.Db(db => db.Emails.First(e => e.Id == accountId)) is { IsReadReceipt: true, AccessType: obnora.Utils.Enums.EmailAccessType.Shared });
