@@ -2,7 +2,9 @@ using obnora.Configurations;
 using obnora.DTO.Sales.PipelineDto;
 using obnora.Models;
 using obnora.Repositories.GlobalModulesRepo;
+using obnora.Utils.Helper;
 using obnora.Utils.ResponseTypes;
+using obnora.Utils.TokenClaims;
 using Microsoft.EntityFrameworkCore;
 
 namespace obnora.Repositories.SalesRepo.PipelinesRepo
@@ -12,12 +14,21 @@ namespace obnora.Repositories.SalesRepo.PipelinesRepo
         private readonly DatabaseContext _dbContext;
         private readonly ILogger<PipelineBoardRepo> _logger;
         private readonly IAuditLogRepo _auditLogRepo;
+        private readonly IJwtToken _jwtToken;
 
-        public PipelineBoardRepo(DatabaseContext dbContext, ILogger<PipelineBoardRepo> logger, IAuditLogRepo auditLogRepo)
+        public PipelineBoardRepo(DatabaseContext dbContext, ILogger<PipelineBoardRepo> logger, IAuditLogRepo auditLogRepo, IJwtToken jwtToken)
         {
             _dbContext = dbContext;
             _logger = logger;
             _auditLogRepo = auditLogRepo;
+            _jwtToken = jwtToken;
+        }
+
+        // Boards of the signed-in user's account: those of its owner's pipelines.
+        private async Task<IQueryable<Board>> AccountBoardsAsync()
+        {
+            var parentId = await new ExtractParentId(_dbContext).GetParentIdAsync(_jwtToken.ExtractUserId());
+            return _dbContext.Boards.Where(b => _dbContext.Pipelines.Any(p => p.Id == b.PipelineId && p.UserId == parentId));
         }
 
         public async Task<ResponseType> GetPipelineBoards(Guid id)
@@ -25,7 +36,7 @@ namespace obnora.Repositories.SalesRepo.PipelinesRepo
             ResponseType response = new ResponseType();
             try
             {
-                var result = await _dbContext.Boards
+                var result = await (await AccountBoardsAsync())
                     .Include(b => b.Pipeline)
                     .ThenInclude(p => p.PipelineTeams)
                     .Where(query => query.PipelineId == id)
@@ -55,7 +66,7 @@ namespace obnora.Repositories.SalesRepo.PipelinesRepo
             ResponseType response = new ResponseType();
             try
             {
-                var result = await _dbContext.Boards
+                var result = await (await AccountBoardsAsync())
                     .Where(query => query.Id == id)
                     .FirstOrDefaultAsync();
                 if (result == null)
@@ -82,7 +93,7 @@ namespace obnora.Repositories.SalesRepo.PipelinesRepo
             ResponseType response = new ResponseType();
             try
             {
-                var result = await _dbContext.Boards.FindAsync(id);
+                var result = await (await AccountBoardsAsync()).FirstOrDefaultAsync(b => b.Id == id);
                 if (result == null)
                 {
                     response.StatusCode = 404;
@@ -113,7 +124,7 @@ namespace obnora.Repositories.SalesRepo.PipelinesRepo
             ResponseType response = new ResponseType();
             try
             {
-                var result = await _dbContext.Boards.FindAsync(id);
+                var result = await (await AccountBoardsAsync()).FirstOrDefaultAsync(b => b.Id == id);
                 if (result == null)
                 {
                     response.StatusCode = 404;
