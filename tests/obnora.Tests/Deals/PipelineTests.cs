@@ -127,6 +127,10 @@ public class PipelineTests(ObnoraFactory f) : IClassFixture<ObnoraFactory>
         Assert.Equal(404, (await other.Client.Send(Post, "/api/pipelines/board-clone", new { boardId = Boards(f, id)[0] })).Status);
         Assert.Equal(404, (await other.Client.Send(Put, "/api/pipelines/update-board", new { boardId = Boards(f, id)[0], name = "Mine" })).Status);
         Assert.Equal(404, (await other.Client.Send(Put, $"/api/pipelines/{id}/board-positions", new { boards = new[] { new { boardId = Boards(f, id)[0], boardIndex = 5 } } })).Status);
+        Assert.Equal(404, (await other.Client.Send(Get, $"/api/pipeline-boards/{id}")).Status);
+        Assert.Equal(404, (await other.Client.Send(Get, $"/api/pipeline-boards/get-board/{Boards(f, id)[0]}")).Status);
+        Assert.Equal(404, (await other.Client.Send(Put, $"/api/pipeline-boards/{Boards(f, id)[0]}", new { id = Boards(f, id)[0], name = "Mine" })).Status);
+        Assert.Equal(404, (await other.Client.Send(Delete, $"/api/pipeline-boards/{Boards(f, id)[0]}")).Status);
         Assert.Single(Boards(f, id));
     }
 
