@@ -137,6 +137,8 @@ public class DealTests(ObnoraFactory f) : IClassFixture<ObnoraFactory>
         Assert.Equal(200, (await c.Send(Put, $"/api/deals/update-ticket-details/{b}", new { boardId = desk.Open, ownerType = "Users", ticketOwners = new[] { desk.Admin.UserId } })).Status);
         Assert.Equal(200, (await c.Send(Put, $"/api/deals/update-ticket-details/{a}", new { boardId = desk.Open, ownerType = "Users", ticketOwners = new[] { desk.Admin.UserId } })).Status);
         Assert.Contains(to + name + "</span>", f.Db(db => string.Join(" ", db.DealLogs.Where(l => l.DealId == a).Select(l => l.Text))));
+        var other = await f.AdminAsync();
+        Assert.Equal(404, (await other.Client.Send(Put, $"/api/deals/update-ticket-details/{a}", new { boardId = desk.Open, ownerType = "Users", ticketOwners = new[] { other.UserId } })).Status);
     }
 
     // the group C routes that read or attach deals answer with the deals made here
