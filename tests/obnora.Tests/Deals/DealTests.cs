@@ -119,7 +119,7 @@ public class DealTests(ObnoraFactory f) : IClassFixture<ObnoraFactory>
         Assert.Contains("changed from</span> &nbsp;<span style='font-weight: 500;'>High</span>", f.Db(db => string.Join(" ", db.DealLogs.Where(l => l.DealId == a).Select(l => l.Text))));
     }
 
-    // the log of a ticket's details update names the new owners: the teams given, or each user given once
+    // the log of a ticket's details update names the new owners: the teams given, or each user given once; another account's ticket is not found
     [Fact]
     public async Task Ticket_details_update_logs_the_new_owners()
     {

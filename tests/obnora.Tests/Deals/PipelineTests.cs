@@ -117,7 +117,7 @@ public class PipelineTests(ObnoraFactory f) : IClassFixture<ObnoraFactory>
         Assert.Equal(200, (await admin.Client.Send(Delete, $"/api/pipeline-boards/{b[0]}")).Status);
     }
 
-    // a board of another account's pipeline is not cloned
+    // a board of another account's pipeline is not cloned, renamed, moved, read or deleted
     [Fact]
     public async Task Boards_of_another_account_are_not_cloned_renamed_or_moved()
     {
