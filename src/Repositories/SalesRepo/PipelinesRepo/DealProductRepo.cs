@@ -19,7 +19,8 @@ namespace obnora.Repositories.SalesRepo.PipelinesRepo
 
         private async Task<ResponseType> Attach(Guid dealId, Product product, decimal price, int quantity, decimal discount, string what)
         {
-            var deal = await context.Deals.FirstOrDefaultAsync(d => d.Id == dealId && !d.IsDeleted);
+            var parentId = await ParentId();
+            var deal = await context.Deals.FirstOrDefaultAsync(d => d.Id == dealId && d.UserId == parentId && !d.IsDeleted);
             if (deal == null) return new ResponseType { StatusCode = 404, Message = "Deal not found." };
             deal.ProductId = product.Id;
             deal.Amount = (double)(price * Math.Max(quantity, 1) - discount);
@@ -72,8 +73,9 @@ namespace obnora.Repositories.SalesRepo.PipelinesRepo
         {
             try
             {
+                var parentId = await ParentId();
                 var dealId = Guid.TryParse(dto.dealId, out var d) ? d : Id;
-                var product = Guid.TryParse(dto.productId, out var p) ? await context.Products.FirstOrDefaultAsync(x => x.Id == p && !x.IsDeleted) : null;
+                var product = Guid.TryParse(dto.productId, out var p) ? await context.Products.FirstOrDefaultAsync(x => x.Id == p && x.UserId == parentId && !x.IsDeleted) : null;
                 if (product == null) return new ResponseType { StatusCode = 404, Message = "Product not found." };
                 return await Attach(dealId, product, dto.price, dto.quantity, dto.Discount, "updated");
             }
