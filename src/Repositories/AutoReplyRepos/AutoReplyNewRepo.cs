@@ -40,7 +40,7 @@ namespace obnora.Repositories.AutoReplyRepos
                     .Where(t => t.PipelineId == pipelineId && t.UserId == parentId && t.TriggerPoint == TriggerPointEnum.TicketMoving)
                     .ToListAsync();
                 var boards = await _context.Boards
-                    .Where(b => b.PipelineId == pipelineId && !b.IsDeleted)
+                    .Where(b => b.PipelineId == pipelineId && b.Pipeline!.UserId == parentId && !b.IsDeleted)
                     .OrderBy(b => b.Index)
                     .Select(b => new { b.Id, b.Name, b.Color, b.Index })
                     .ToListAsync();
@@ -152,7 +152,7 @@ namespace obnora.Repositories.AutoReplyRepos
             {
                 var userId = _jwt.ExtractUserId();
                 var parentId = await ParentId();
-                if (!await _context.Pipelines.AnyAsync(p => p.Id == dto.PipelineId))
+                if (!await _context.Pipelines.AnyAsync(p => p.Id == dto.PipelineId && p.UserId == parentId))
                     return new ResponseType { StatusCode = 404, Message = "Pipeline not found!" };
                 var invalid = await CheckTemplate(dto.PipelineId, null, dto);
                 if (invalid != null) return invalid;
