@@ -221,7 +221,7 @@ namespace obnora.Repositories.AutoReplyRepos
                 return new ResponseType { StatusCode = 400, Message = "Title and body are required." };
             if (!await _context.AutoReplyCategories.AnyAsync(c => c.Id == dto.CategoryId && c.UserId == parentId))
                 return new ResponseType { StatusCode = 404, Message = "Category not found!" };
-            if (!await _context.Pipelines.AnyAsync(p => p.Id == dto.PipelineId))
+            if (!await _context.Pipelines.AnyAsync(p => p.Id == dto.PipelineId && p.UserId == parentId))
                 return new ResponseType { StatusCode = 404, Message = "Pipeline not found!" };
             if (await _context.AutoReplyTemplates.AnyAsync(t => t.Id != id && t.AutoReplyCategoryId == dto.CategoryId && t.PipelineId == dto.PipelineId))
                 return new ResponseType { StatusCode = 409, Message = "This pipeline already has a template in this category." };
