@@ -162,6 +162,8 @@ namespace obnora.Repositories
         {
             var user = await CurrentUser();
             if (user == null) return NoSession();
+            if (!await _context.OtpCodes.AnyAsync(o => o.UserId == user.Id && o.Type == OtpType.TwoFactorAuth && o.IsUsed && o.UpdatedAt >= DateTime.UtcNow - OtpManagerService.Lifetime))
+                return Result(StatusCodes.Status403Forbidden, "Please verify your password and the OTP sent to your current email first.");
             if (await _context.Users.AnyAsync(u => u.Email == dto.Email))
                 return Result(StatusCodes.Status409Conflict, "This email is already in use.");
 
