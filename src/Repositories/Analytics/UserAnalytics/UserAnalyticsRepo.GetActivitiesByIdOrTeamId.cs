@@ -34,8 +34,8 @@ namespace obnora.Repositories.Analytics.UserAnalytics
                 {
                     (startDate, endDate, _, _) = _sharedRepo.GetFilteredDates(dto.FilterBy.Value);
 
-                    startDate = _converTimeZone.ConvertToUtc(startDate, timeZone);
-                    endDate = _converTimeZone.ConvertToUtc(endDate, timeZone);
+                    startDate = _converTimeZone.ConvertToUtc(startDate.Date, timeZone);
+                    endDate = _converTimeZone.ConvertToUtc(endDate.Date.AddDays(1).AddTicks(-1), timeZone);
                 }
 
                 if (dto.StartDate != null && dto.EndDate != null)
@@ -56,9 +56,9 @@ namespace obnora.Repositories.Analytics.UserAnalytics
                     var activities = await _context.Activities.Include(a => a.ActivityStatus)
                         .Include(a => a.ActivityUsers).Where(a =>
                             a.UserId == parentId && a.ActivityStatus != null &&
-                            (a.CreatedAt.Date >= startDate.Date && a.CreatedAt.Date <= endDate.Date ||
-                             a.UpdatedAt.Date >= startDate.Date && a.UpdatedAt.Date <= endDate.Date) &&
-                            a.ActivityUsers.Any(au => au.UserId == Guid.Parse(dto.userTeamId)))
+                            (a.CreatedAt >= startDate && a.CreatedAt <= endDate ||
+                             a.UpdatedAt >= startDate && a.UpdatedAt <= endDate) &&
+                            a.ActivityUsers.Any(au => _context.UserTeams.Any(ut => ut.UserId == au.UserId && ut.TeamId == Guid.Parse(dto.userTeamId))))
                         .Select(a => new { Id = a.Id, Name = a.Name })
                         .ToListAsync();
 
@@ -82,8 +82,8 @@ namespace obnora.Repositories.Analytics.UserAnalytics
                     var activities = await _context.Activities.Include(a => a.ActivityStatus)
                         .Include(a => a.ActivityUsers).Where(a =>
                             a.UserId == parentId && a.ActivityStatus != null &&
-                            (a.CreatedAt.Date >= startDate.Date && a.CreatedAt.Date <= endDate.Date ||
-                             a.UpdatedAt.Date >= startDate.Date && a.UpdatedAt.Date <= endDate.Date) &&
+                            (a.CreatedAt >= startDate && a.CreatedAt <= endDate ||
+                             a.UpdatedAt >= startDate && a.UpdatedAt <= endDate) &&
                             a.ActivityUsers.Any(au => au.UserId == Guid.Parse(dto.userId)))
                         .Select(a => new { Id = a.Id, Name = a.Name })
                         .ToListAsync();
