@@ -69,8 +69,8 @@ public class OrganizationAnalyticsRepo: IOrganizationAnalyticsRepo
             var visibilityLevel =
                 await visibility.GetVisibilityAsync(authUserId, "Module Based Analytics");
 
-             startDate = _timezoneHelper.ConvertToUtc(startDate, userTimezone);
-             endDate = _timezoneHelper.ConvertToUtc(endDate, userTimezone);
+             startDate = _timezoneHelper.ConvertToUtc(startDate.Date, userTimezone);
+             endDate = _timezoneHelper.ConvertToUtc(endDate.Date.AddDays(1).AddTicks(-1), userTimezone);
             
             var OrgAnalysis = new List<OrganizationAnalysisDto>();
             
@@ -83,8 +83,8 @@ public class OrganizationAnalyticsRepo: IOrganizationAnalyticsRepo
                     d.UserId == parentId &&
                     d.Organization != null &&
                     (
-                        (d.CreatedAt.Date >= startDate.Date && d.CreatedAt.Date <= endDate.Date) ||
-                        (d.UpdatedAt.Date >= startDate.Date && d.UpdatedAt.Date <= endDate.Date)
+                        (d.CreatedAt >= startDate && d.CreatedAt <= endDate) ||
+                        (d.UpdatedAt >= startDate && d.UpdatedAt <= endDate)
                     )
                 );
             
@@ -175,8 +175,8 @@ public class OrganizationAnalyticsRepo: IOrganizationAnalyticsRepo
             var visibilityLevel =
                 await visibility.GetVisibilityAsync(authUserId, "Module Based Analytics");
 
-             startDate = _timezoneHelper.ConvertToUtc(startDate, userTimezone);
-             endDate = _timezoneHelper.ConvertToUtc(endDate, userTimezone);
+             startDate = _timezoneHelper.ConvertToUtc(startDate.Date, userTimezone);
+             endDate = _timezoneHelper.ConvertToUtc(endDate.Date.AddDays(1).AddTicks(-1), userTimezone);
             int organizationCount = 0;
             if(parentId == authUserId || visibilityLevel == RoleEnums.VisibilityLevel.All)
             {
@@ -184,8 +184,8 @@ public class OrganizationAnalyticsRepo: IOrganizationAnalyticsRepo
                     .Where(o => 
                         o.UserId == parentId && 
                         (
-                            (o.CreatedAt.Date >= startDate.Date && o.CreatedAt.Date <= endDate.Date) ||
-                            (o.UpdatedAt.Date >= startDate.Date && o.UpdatedAt.Date <= endDate.Date)
+                            (o.CreatedAt >= startDate && o.CreatedAt <= endDate) ||
+                            (o.UpdatedAt >= startDate && o.UpdatedAt <= endDate)
                         )
                     )
                     .CountAsync();
@@ -207,8 +207,8 @@ public class OrganizationAnalyticsRepo: IOrganizationAnalyticsRepo
                                   o.CreatedById == authUserId
                                   ) && 
                                   (
-                                      (o.CreatedAt.Date >= startDate.Date && o.CreatedAt.Date <= endDate.Date) ||
-                                      (o.UpdatedAt.Date >= startDate.Date && o.UpdatedAt.Date <= endDate.Date)
+                                      (o.CreatedAt >= startDate && o.CreatedAt <= endDate) ||
+                                      (o.UpdatedAt >= startDate && o.UpdatedAt <= endDate)
                                   )
                     )
                     .CountAsync();
@@ -225,8 +225,8 @@ public class OrganizationAnalyticsRepo: IOrganizationAnalyticsRepo
                                      o.CreatedById == authUserId
                                  ) && 
                                      (
-                                         (o.CreatedAt.Date >= startDate.Date && o.CreatedAt.Date <= endDate.Date) ||
-                                         (o.UpdatedAt.Date >= startDate.Date && o.UpdatedAt.Date <= endDate.Date)
+                                         (o.CreatedAt >= startDate && o.CreatedAt <= endDate) ||
+                                         (o.UpdatedAt >= startDate && o.UpdatedAt <= endDate)
                                      )
                    )
                    .CountAsync(); 
@@ -276,8 +276,8 @@ public class OrganizationAnalyticsRepo: IOrganizationAnalyticsRepo
          var visibilityLevel =
              await visibility.GetVisibilityAsync(authUserId, "Module Based Analytics");
 
-         startDate = _timezoneHelper.ConvertToUtc(startDate, userTimezone);
-         endDate = _timezoneHelper.ConvertToUtc(endDate, userTimezone);
+         startDate = _timezoneHelper.ConvertToUtc(startDate.Date, userTimezone);
+         endDate = _timezoneHelper.ConvertToUtc(endDate.Date.AddDays(1).AddTicks(-1), userTimezone);
 
          var organizations = new List<RecentOrganizationDto>();
 
@@ -288,8 +288,8 @@ public class OrganizationAnalyticsRepo: IOrganizationAnalyticsRepo
                  .Where(o => 
                      o.UserId == parentId && 
                      (
-                         (o.CreatedAt.Date >= startDate.Date && o.CreatedAt.Date <= endDate.Date) ||
-                         (o.UpdatedAt.Date >= startDate.Date && o.UpdatedAt.Date <= endDate.Date)
+                         (o.CreatedAt >= startDate && o.CreatedAt <= endDate) ||
+                         (o.UpdatedAt >= startDate && o.UpdatedAt <= endDate)
                      )                      
                  )
                  .OrderByDescending(o => o.CreatedAt)
@@ -318,8 +318,8 @@ public class OrganizationAnalyticsRepo: IOrganizationAnalyticsRepo
                          o.CreatedById == authUserId
                      ) &&
                          (
-                             (o.CreatedAt.Date >= startDate.Date && o.CreatedAt.Date <= endDate.Date) ||
-                             (o.UpdatedAt.Date >= startDate.Date && o.UpdatedAt.Date <= endDate.Date)
+                             (o.CreatedAt >= startDate && o.CreatedAt <= endDate) ||
+                             (o.UpdatedAt >= startDate && o.UpdatedAt <= endDate)
                          )  
                  )
                  .OrderByDescending(o => o.CreatedAt)
@@ -343,8 +343,8 @@ public class OrganizationAnalyticsRepo: IOrganizationAnalyticsRepo
                           o.CreatedById == authUserId
                       ) &&
                          (
-                             (o.CreatedAt.Date >= startDate.Date && o.CreatedAt.Date <= endDate.Date) ||
-                             (o.UpdatedAt.Date >= startDate.Date && o.UpdatedAt.Date <= endDate.Date)
+                             (o.CreatedAt >= startDate && o.CreatedAt <= endDate) ||
+                             (o.UpdatedAt >= startDate && o.UpdatedAt <= endDate)
                          )  
                  )
                  .OrderByDescending(o => o.CreatedAt)
