@@ -150,6 +150,7 @@ public class SignInJobTests(ObnoraFactory factory) : IClassFixture<ObnoraFactory
         Assert.Equal("Ada King", factory.Db(db => db.Users.Single(u => u.Email == email).Name));
         Assert.Equal(409, (await client.Call(Put, "/api/profile/activate-account", token)).status);
 
+        Assert.Equal(403, (await client.Call(Post, "/api/profile/add-profile-email", token, new { email = NewEmail() })).status); // not before the password and the old address's OTP
         Assert.Equal(409, (await client.Call(Post, "/api/profile/profile-verify-pass", token, new { password = "nope" })).status);
         Assert.Equal(200, (await client.Call(Post, "/api/profile/profile-verify-pass", token, new { password = "Secret#123" })).status);
         var otp = await Mail(email, 2, @"<b>(\d+)</b>");

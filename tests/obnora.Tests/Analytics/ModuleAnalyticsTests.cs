@@ -71,6 +71,11 @@ public class ModuleAnalyticsTests(ObnoraFactory f) : IClassFixture<ObnoraFactory
         Assert.Equal(["Acme"], Names(await Data(s, "organization/recent-organizations")));
         var analysis = (await Data(s, "organization/organization-analysis")).GetProperty("organizationAnalysis")[0];
         Assert.Equal(("Acme", 5), (analysis.GetProperty("name").GetString(), analysis.GetProperty("noOfDeals").GetInt32()));
+        // a date range holds the user's own days: 03:00 UTC on 10 January is still 9 January in Detroit
+        var late = new DateTime(2024, 1, 10, 3, 0, 0, DateTimeKind.Utc);
+        f.Db(db => { db.Organizations.Add(new Organization { Name = "Late Co", UserId = s.Admin.UserId, CreatedAt = late, UpdatedAt = late }); return db.SaveChanges(); });
+        Assert.Equal(0, (await Data(s, "organization/organizations-count", new { startDate = "2024-01-10", endDate = "2024-01-10" })).GetInt32());
+        Assert.Equal(1, (await Data(s, "organization/organizations-count", new { startDate = "2024-01-09", endDate = "2024-01-09" })).GetInt32());
 
         Assert.Equal(3, (await Data(s, "product/products-count")).GetProperty("totalProducts").GetProperty("current").GetInt32());
         var active = await Data(s, "product/active-Inactive-count");

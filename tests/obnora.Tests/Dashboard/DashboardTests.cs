@@ -232,6 +232,16 @@ public class DashboardTests(ObnoraFactory f) : IClassFixture<ObnoraFactory>
                 Assert.Contains(data.EnumerateArray(), m => m.GetProperty("name").GetString() == "Total Tickets");
         }
         finally { foreach (var hub in hubs) await hub.DisposeAsync(); }
+
+        // a JWT in the query string opens the hub until it is logged out
+        HubConnection ByQuery() => new HubConnectionBuilder().WithUrl(new Uri(f.Server.BaseAddress, "/hubs/dashboard?access_token=" + s.Admin.Client.DefaultRequestHeaders.Authorization!.Parameter),
+            o => { o.HttpMessageHandlerFactory = _ => f.Server.CreateHandler(); o.Transports = HttpTransportType.LongPolling; }).Build();
+        await using var open = ByQuery();
+        await open.StartAsync();
+        await open.InvokeAsync("UnsubscribeFromDashboard");
+        Assert.Equal(200, (await s.Admin.Client.Send(Post, "/api/auth/logout")).Status);
+        await using var revoked = ByQuery();
+        await Assert.ThrowsAnyAsync<Exception>(async () => { await revoked.StartAsync(); await revoked.InvokeAsync("UnsubscribeFromDashboard"); });
     }
 
     [Fact]

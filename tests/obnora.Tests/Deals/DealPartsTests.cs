@@ -50,6 +50,13 @@ public class DealPartsTests(ObnoraFactory f) : IClassFixture<ObnoraFactory>
         Assert.Equal(paper.Id, f.Db(db => db.Deals.Single(d => d.Id == deal).ProductId));
         Assert.Equal(200, (await c.Send(Put, $"/api/deal/product/update-product-in-deal/{deal}", new { productId = paper.Id.ToString(), dealId = deal.ToString(), price = 5, quantity = 10 })).Status);
         Assert.Equal(50.0, f.Db(db => db.Deals.Single(d => d.Id == deal).Amount));
+        // another account neither puts its product on this deal nor this account's product on its own deals
+        var other = await DealTests.NewDesk(f);
+        var ink = new Product { Name = "Ink", Code = "P-3", Price = 1, UserId = other.Admin.UserId };
+        f.Db(db => { db.Products.Add(ink); return db.SaveChanges(); });
+        Assert.Equal(404, (await other.Admin.Client.Send(Post, "/api/deal/product/add-product-in-deal", new { id = ink.Id, pipelineId = other.Pipeline, dealId = deal, price = 1, quantity = 1 })).Status);
+        Assert.Equal(404, (await c.Send(Put, $"/api/deal/product/update-product-in-deal/{deal}", new { productId = ink.Id.ToString(), dealId = deal.ToString(), price = 1, quantity = 1 })).Status);
+        Assert.Equal((paper.Id, 50.0), f.Db(db => (db.Deals.Single(d => d.Id == deal).ProductId, db.Deals.Single(d => d.Id == deal).Amount!.Value))!);
         (status, body) = await c.Send(Get, $"/api/deal/product?dealId={deal}&pageNumber=1&pageSize=10");
         Assert.Equal((200, 1), (status, body.GetProperty("data").GetProperty("count").GetInt32()));
         Assert.Equal(200, (await c.Send(Delete, $"/api/deal/product/delete-product-in-deal/{paper.Id}")).Status);

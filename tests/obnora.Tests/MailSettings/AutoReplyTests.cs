@@ -27,6 +27,9 @@ public class AutoReplyTests(ObnoraFactory f) : IClassFixture<ObnoraFactory>
         (status, created) = await admin.Client.Send(Post, "/api/old-implementation-auto-reply/templates", template);
         Assert.Equal(200, status);
         var tid = created.GetProperty("data").GetProperty("id").GetGuid();
+        var other = await f.AdminAsync(); // another account's template names no pipeline of this account
+        var otherCategory = (await other.Client.Send(Post, "/api/old-implementation-auto-reply/categories", category)).Body.GetProperty("data").GetProperty("id").GetGuid();
+        Assert.Equal(404, (await other.Client.Send(Post, "/api/old-implementation-auto-reply/templates", template with { categoryId = otherCategory })).Status);
         Assert.Equal("Bye", (await admin.Client.Send(Get, $"/api/old-implementation-auto-reply/category/templates/{id}")).Body.GetProperty("data")[0].GetProperty("title").GetString());
         Assert.Equal(200, (await admin.Client.Send(Put, $"/api/old-implementation-auto-reply/templates/{tid}", template with { body = "Done" })).Status);
         Assert.Equal("Done", (await admin.Client.Send(Get, $"/api/old-implementation-auto-reply/templates/{tid}")).Body.GetProperty("data").GetProperty("body").GetString());
@@ -57,6 +60,10 @@ public class AutoReplyTests(ObnoraFactory f) : IClassFixture<ObnoraFactory>
         Assert.Equal(System.Text.Json.JsonValueKind.Null, read[0].GetProperty("template").ValueKind);
         Assert.Equal((boards[1], "We are on {{ticket_id}}", 2000), (read[1].GetProperty("boardId").GetGuid(),
             read[1].GetProperty("template").GetProperty("body").GetString(), read[1].GetProperty("template").GetProperty("delay").GetInt32()));
+        // another account neither puts a template on this pipeline nor reads its boards
+        var other = await f.AdminAsync();
+        Assert.Equal(404, (await other.Client.Send(Post, "/api/auto-reply/templates", dto with { boardIds = new[] { boards[0] } })).Status);
+        Assert.Equal(404, (await other.Client.Send(Get, $"/api/auto-reply/template-boards/{pipeline}")).Status);
 
         Assert.Equal(200, (await admin.Client.Send(Put, $"/api/auto-reply/templates/{id}", dto with { body = "Closed: {{ticket_id}}", boardIds = new[] { boards[2] } })).Status);
         // what the deal code reads when a ticket moves to the Closed board
