@@ -108,8 +108,8 @@ namespace obnora.Repositories.Analytics.ModuleAnalytics
             Guid parentId = await _extractParentId.GetParentIdAsync(authUserId);
             RoleEnums.VisibilityLevel visibility = await new GetVisibilityLevel(_dbContext).GetVisibilityAsync(authUserId, "Module Based Analytics");
 
-            startDate = _timezoneHelper.ConvertToUtc(startDate, userTimezone);
-            endDate = _timezoneHelper.ConvertToUtc(endDate, userTimezone);
+            startDate = _timezoneHelper.ConvertToUtc(startDate.Date, userTimezone);
+            endDate = _timezoneHelper.ConvertToUtc(endDate.Date.AddDays(1).AddTicks(-1), userTimezone);
 
             // Fetch User Data Based on Visibility
             List<Models.Activity> currentUserActivities = new List<Models.Activity>();
@@ -120,8 +120,8 @@ namespace obnora.Repositories.Analytics.ModuleAnalytics
                     .Include(a => a.ActivityStatus)
                     .Include(a => a.Deal)
                     .Where(a => a.UserId == parentId &&
-                                ((a.CreatedAt.Date >= startDate.Date && a.CreatedAt.Date <= endDate.Date) ||
-                                 (a.UpdatedAt.Date >= startDate.Date && a.UpdatedAt.Date <= endDate.Date)))
+                                ((a.CreatedAt >= startDate && a.CreatedAt <= endDate) ||
+                                 (a.UpdatedAt >= startDate && a.UpdatedAt <= endDate)))
                     .ToListAsync();
             }
             else if (visibility == RoleEnums.VisibilityLevel.Team)
@@ -136,8 +136,8 @@ namespace obnora.Repositories.Analytics.ModuleAnalytics
                     .Include(a => a.Deal)
                     .Include(a => a.ActivityUsers)
                     .Where(a => a.ActivityUsers.Any(au => au.UserId == authUserId || _dbContext.UserTeams.Any(ut => ut.UserId == au.UserId && userTeamIds.Contains(ut.TeamId))) &&
-                                ((a.CreatedAt.Date >= startDate.Date && a.CreatedAt.Date <= endDate.Date) ||
-                                 (a.UpdatedAt.Date >= startDate.Date && a.UpdatedAt.Date <= endDate.Date)))
+                                ((a.CreatedAt >= startDate && a.CreatedAt <= endDate) ||
+                                 (a.UpdatedAt >= startDate && a.UpdatedAt <= endDate)))
                     .ToListAsync();
             }
             else
@@ -147,8 +147,8 @@ namespace obnora.Repositories.Analytics.ModuleAnalytics
                     .Include(a => a.Deal)
                     .Include(a => a.ActivityUsers)
                     .Where(a => a.ActivityUsers.Any(au => au.UserId == authUserId) &&
-                                ((a.CreatedAt.Date >= startDate.Date && a.CreatedAt.Date <= endDate.Date) ||
-                                 (a.UpdatedAt.Date >= startDate.Date && a.UpdatedAt.Date <= endDate.Date)))
+                                ((a.CreatedAt >= startDate && a.CreatedAt <= endDate) ||
+                                 (a.UpdatedAt >= startDate && a.UpdatedAt <= endDate)))
                     .ToListAsync();
             }
 
@@ -225,8 +225,8 @@ namespace obnora.Repositories.Analytics.ModuleAnalytics
             Guid parentId = await _extractParentId.GetParentIdAsync(authUserId);
             RoleEnums.VisibilityLevel visibility = await new GetVisibilityLevel(_dbContext).GetVisibilityAsync(authUserId, "Module Based Analytics");
 
-            startDate = _timezoneHelper.ConvertToUtc(startDate, userTimezone);
-            endDate = _timezoneHelper.ConvertToUtc(endDate, userTimezone);
+            startDate = _timezoneHelper.ConvertToUtc(startDate.Date, userTimezone);
+            endDate = _timezoneHelper.ConvertToUtc(endDate.Date.AddDays(1).AddTicks(-1), userTimezone);
 
             int result = 0;
 
@@ -236,8 +236,8 @@ namespace obnora.Repositories.Analytics.ModuleAnalytics
                     .Include(a => a.ActivityStatus)
                     .Where(a => a.UserId == parentId &&
                                 a.ActivityStatus == null &&
-                                ((a.CreatedAt.Date >= startDate.Date && a.CreatedAt.Date <= endDate.Date) ||
-                                 (a.UpdatedAt.Date >= startDate.Date && a.UpdatedAt.Date <= endDate.Date)))
+                                ((a.CreatedAt >= startDate && a.CreatedAt <= endDate) ||
+                                 (a.UpdatedAt >= startDate && a.UpdatedAt <= endDate)))
                     .CountAsync();
 
                 result = response;
@@ -255,8 +255,8 @@ namespace obnora.Repositories.Analytics.ModuleAnalytics
                     .Include(a => a.ActivityUsers)
                     .Where(a => a.ActivityUsers.Any(au => au.UserId == authUserId || _dbContext.UserTeams.Any(ut => ut.UserId == au.UserId && userTeamIds.Contains(ut.TeamId))) &&
                                 a.ActivityStatus == null &&
-                                ((a.CreatedAt.Date >= startDate.Date && a.CreatedAt.Date <= endDate.Date) ||
-                                 (a.UpdatedAt.Date >= startDate.Date && a.UpdatedAt.Date <= endDate.Date)))
+                                ((a.CreatedAt >= startDate && a.CreatedAt <= endDate) ||
+                                 (a.UpdatedAt >= startDate && a.UpdatedAt <= endDate)))
                     .CountAsync();
 
                 result = response;
@@ -269,8 +269,8 @@ namespace obnora.Repositories.Analytics.ModuleAnalytics
                     .Include(a => a.ActivityUsers)
                     .Where(a => a.ActivityUsers.Any(au => au.UserId == authUserId) &&
                                 a.ActivityStatus == null &&
-                                ((a.CreatedAt.Date >= startDate.Date && a.CreatedAt.Date <= endDate.Date) ||
-                                 (a.UpdatedAt.Date >= startDate.Date && a.UpdatedAt.Date <= endDate.Date)))
+                                ((a.CreatedAt >= startDate && a.CreatedAt <= endDate) ||
+                                 (a.UpdatedAt >= startDate && a.UpdatedAt <= endDate)))
                     .CountAsync();
 
                 result = response;
@@ -332,8 +332,8 @@ namespace obnora.Repositories.Analytics.ModuleAnalytics
             Guid parentId = await _extractParentId.GetParentIdAsync(authUserId);
             RoleEnums.VisibilityLevel visibility = await new GetVisibilityLevel(_dbContext).GetVisibilityAsync(authUserId, "Module Based Analytics");
 
-            startDate = _timezoneHelper.ConvertToUtc(startDate, userTimezone);
-            endDate = _timezoneHelper.ConvertToUtc(endDate, userTimezone);
+            startDate = _timezoneHelper.ConvertToUtc(startDate.Date, userTimezone);
+            endDate = _timezoneHelper.ConvertToUtc(endDate.Date.AddDays(1).AddTicks(-1), userTimezone);
 
             List<string> result = new List<string>();
             List<string> sublabel = new List<string>();
@@ -345,8 +345,8 @@ namespace obnora.Repositories.Analytics.ModuleAnalytics
                     .Include(a => a.ActivityUsers)
                         .ThenInclude(au => au.User)
                     .Where(a => a.UserId == parentId &&
-                                ((a.CreatedAt.Date >= startDate.Date && a.CreatedAt.Date <= endDate.Date) ||
-                                 (a.UpdatedAt.Date >= startDate.Date && a.UpdatedAt.Date <= endDate.Date)))
+                                ((a.CreatedAt >= startDate && a.CreatedAt <= endDate) ||
+                                 (a.UpdatedAt >= startDate && a.UpdatedAt <= endDate)))
                     .ToListAsync();
 
                 var tagDistribution = response
@@ -371,8 +371,8 @@ namespace obnora.Repositories.Analytics.ModuleAnalytics
                     .Include(a => a.ActivityUsers)
                         .ThenInclude(au => au.User)
                     .Where(a => a.ActivityUsers.Any(au => au.UserId == authUserId || _dbContext.UserTeams.Any(ut => ut.UserId == au.UserId && userTeamIds.Contains(ut.TeamId))) &&
-                                ((a.CreatedAt.Date >= startDate.Date && a.CreatedAt.Date <= endDate.Date) ||
-                                 (a.UpdatedAt.Date >= startDate.Date && a.UpdatedAt.Date <= endDate.Date)))
+                                ((a.CreatedAt >= startDate && a.CreatedAt <= endDate) ||
+                                 (a.UpdatedAt >= startDate && a.UpdatedAt <= endDate)))
                     .ToListAsync();
 
                 var tagDistribution = response
@@ -393,8 +393,8 @@ namespace obnora.Repositories.Analytics.ModuleAnalytics
                     .Include(a => a.ActivityUsers)
                         .ThenInclude(au => au.User)
                     .Where(a => a.ActivityUsers.Any(au => au.UserId == authUserId) &&
-                                ((a.CreatedAt.Date >= startDate.Date && a.CreatedAt.Date <= endDate.Date) ||
-                                 (a.UpdatedAt.Date >= startDate.Date && a.UpdatedAt.Date <= endDate.Date)))
+                                ((a.CreatedAt >= startDate && a.CreatedAt <= endDate) ||
+                                 (a.UpdatedAt >= startDate && a.UpdatedAt <= endDate)))
                     .ToListAsync();
 
                 var tagDistribution = response
@@ -461,8 +461,8 @@ namespace obnora.Repositories.Analytics.ModuleAnalytics
             Guid parentId = await _extractParentId.GetParentIdAsync(authUserId);
             RoleEnums.VisibilityLevel visibility = await new GetVisibilityLevel(_dbContext).GetVisibilityAsync(authUserId, "Module Based Analytics");
 
-            startDate = _timezoneHelper.ConvertToUtc(startDate, userTimezone);
-            endDate = _timezoneHelper.ConvertToUtc(endDate, userTimezone);
+            startDate = _timezoneHelper.ConvertToUtc(startDate.Date, userTimezone);
+            endDate = _timezoneHelper.ConvertToUtc(endDate.Date.AddDays(1).AddTicks(-1), userTimezone);
 
             var query = _dbContext.Activities.AsNoTracking().Include(a => a.ActivityStatus).AsQueryable();
 
@@ -471,8 +471,8 @@ namespace obnora.Repositories.Analytics.ModuleAnalytics
                 query = query
                     .Where(a => a.UserId == parentId &&
                                 a.ActivityStatus != null &&
-                                ((a.CreatedAt.Date >= startDate.Date && a.CreatedAt.Date <= endDate.Date) ||
-                                 (a.UpdatedAt.Date >= startDate.Date && a.UpdatedAt.Date <= endDate.Date)))
+                                ((a.CreatedAt >= startDate && a.CreatedAt <= endDate) ||
+                                 (a.UpdatedAt >= startDate && a.UpdatedAt <= endDate)))
                     .OrderByDescending(a => a.CreatedAt);
             }
             else if (visibility == RoleEnums.VisibilityLevel.Team)
@@ -486,8 +486,8 @@ namespace obnora.Repositories.Analytics.ModuleAnalytics
                     .Include(a => a.ActivityUsers)
                     .Where(a => a.ActivityUsers.Any(au => au.UserId == authUserId || _dbContext.UserTeams.Any(ut => ut.UserId == au.UserId && userTeamIds.Contains(ut.TeamId))) &&
                                 a.ActivityStatus != null &&
-                                ((a.CreatedAt.Date >= startDate.Date && a.CreatedAt.Date <= endDate.Date) ||
-                                 (a.UpdatedAt.Date >= startDate.Date && a.UpdatedAt.Date <= endDate.Date)))
+                                ((a.CreatedAt >= startDate && a.CreatedAt <= endDate) ||
+                                 (a.UpdatedAt >= startDate && a.UpdatedAt <= endDate)))
                     .OrderByDescending(a => a.CreatedAt);
             }
             else
@@ -496,7 +496,7 @@ namespace obnora.Repositories.Analytics.ModuleAnalytics
                     .Include(a => a.ActivityUsers)
                     .Where(a => a.ActivityUsers.Any(au => au.UserId == authUserId) &&
                                 a.ActivityStatus != null &&
-                                ((a.CreatedAt.Date >= startDate.Date && a.CreatedAt.Date <= endDate.Date)))
+                                ((a.CreatedAt >= startDate && a.CreatedAt <= endDate)))
                     .OrderByDescending(a => a.CreatedAt);
             }
 
