@@ -77,8 +77,8 @@ namespace obnora.Repositories.Analytics.ModuleAnalytics
             var parentId = await extractParentId.GetParentIdAsync(authUserId);
             VisibilityLevel visibilityLevel = await new GetVisibilityLevel(_context).GetVisibilityAsync(authUserId, "Module Based Analytics");
 
-            startDate = _timezoneHelper.ConvertToUtc(startDate, userTimezone);
-            endDate = _timezoneHelper.ConvertToUtc(endDate, userTimezone);
+            startDate = _timezoneHelper.ConvertToUtc(startDate.Date, userTimezone);
+            endDate = _timezoneHelper.ConvertToUtc(endDate.Date.AddDays(1).AddTicks(-1), userTimezone);
 
             var contactsQuery = new List<Models.Contact>();
 
@@ -86,8 +86,8 @@ namespace obnora.Repositories.Analytics.ModuleAnalytics
             {
                 var contacts = await _context.Contacts
                     .Where(c => c.UserId == parentId &&
-                        ((c.CreatedAt.Date >= startDate.Date && c.CreatedAt.Date <= endDate.Date) ||
-                         (c.UpdatedAt.Date >= startDate.Date && c.UpdatedAt.Date <= endDate.Date)))
+                        ((c.CreatedAt >= startDate && c.CreatedAt <= endDate) ||
+                         (c.UpdatedAt >= startDate && c.UpdatedAt <= endDate)))
                     .ToListAsync();
 
                 contactsQuery = contacts;
@@ -104,8 +104,8 @@ namespace obnora.Repositories.Analytics.ModuleAnalytics
                     var contacts = await _context.Contacts
                         .Include(c => c.ContactTeams)
                         .Where(c => c.ContactTeams.Any(ct => userTeamIds.Contains(ct.TeamId)) &&
-                            ((c.CreatedAt.Date >= startDate.Date && c.CreatedAt.Date <= endDate.Date) ||
-                             (c.UpdatedAt.Date >= startDate.Date && c.UpdatedAt.Date <= endDate.Date)))
+                            ((c.CreatedAt >= startDate && c.CreatedAt <= endDate) ||
+                             (c.UpdatedAt >= startDate && c.UpdatedAt <= endDate)))
                         .ToListAsync();
 
                     contactsQuery = contacts;
@@ -115,8 +115,8 @@ namespace obnora.Repositories.Analytics.ModuleAnalytics
                     var contacts = await _context.Contacts
                         .Include(c => c.ContactUsers)
                         .Where(c => c.ContactUsers.Any(cu => cu.UserId == authUserId) &&
-                            ((c.CreatedAt.Date >= startDate.Date && c.CreatedAt.Date <= endDate.Date) ||
-                             (c.UpdatedAt.Date >= startDate.Date && c.UpdatedAt.Date <= endDate.Date)))
+                            ((c.CreatedAt >= startDate && c.CreatedAt <= endDate) ||
+                             (c.UpdatedAt >= startDate && c.UpdatedAt <= endDate)))
                         .ToListAsync();
 
                     contactsQuery = contacts;
@@ -188,8 +188,8 @@ namespace obnora.Repositories.Analytics.ModuleAnalytics
             var parentId = await extractParentId.GetParentIdAsync(authUserId);
             VisibilityLevel visibilityLevel = await new GetVisibilityLevel(_context).GetVisibilityAsync(authUserId, "Module Based Analytics");
 
-            startDate = _timezoneHelper.ConvertToUtc(startDate, userTimezone);
-            endDate = _timezoneHelper.ConvertToUtc(endDate, userTimezone);
+            startDate = _timezoneHelper.ConvertToUtc(startDate.Date, userTimezone);
+            endDate = _timezoneHelper.ConvertToUtc(endDate.Date.AddDays(1).AddTicks(-1), userTimezone);
 
             var response = new List<ContactAnalysisDto>();
 
@@ -205,10 +205,10 @@ namespace obnora.Repositories.Analytics.ModuleAnalytics
 
             // Filter by date using the creation or update timestamp of the associated Contact or Deal.
             dealsQuery = dealsQuery.Where(cd =>
-                ((cd.Contact.CreatedAt.Date >= startDate.Date && cd.Contact.CreatedAt.Date <= endDate.Date) ||
-                 (cd.Contact.UpdatedAt.Date >= startDate.Date && cd.Contact.UpdatedAt.Date <= endDate.Date))
-                 || ((cd.Deal.CreatedAt.Date >= startDate.Date && cd.Deal.CreatedAt.Date <= endDate.Date) ||
-                 (cd.Deal.UpdatedAt.Date >= startDate.Date && cd.Deal.UpdatedAt.Date <= endDate.Date)));
+                ((cd.Contact.CreatedAt >= startDate && cd.Contact.CreatedAt <= endDate) ||
+                 (cd.Contact.UpdatedAt >= startDate && cd.Contact.UpdatedAt <= endDate))
+                 || ((cd.Deal.CreatedAt >= startDate && cd.Deal.CreatedAt <= endDate) ||
+                 (cd.Deal.UpdatedAt >= startDate && cd.Deal.UpdatedAt <= endDate)));
 
             if (parentId == authUserId || visibilityLevel == VisibilityLevel.All)
             {
