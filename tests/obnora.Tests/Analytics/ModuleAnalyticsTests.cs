@@ -88,10 +88,16 @@ public class ModuleAnalyticsTests(ObnoraFactory f) : IClassFixture<ObnoraFactory
         Assert.Equal((1, 1), (contacts.GetProperty("totalContacts").GetInt32(), contacts.GetProperty("activeContacts").GetInt32()));
         var contactDeals = (await Data(s, "contact/contact-analysis")).GetProperty("analysis")[0];
         Assert.Equal(("Cara Buyer", 2), (contactDeals.GetProperty("name").GetString(), contactDeals.GetProperty("deals").GetInt32()));
+        f.Db(db => { db.Contacts.Add(new Contact { FirstName = "Late", LastName = "Lead", UserId = s.Admin.UserId, CreatedAt = late, UpdatedAt = late }); return db.SaveChanges(); });
+        Assert.Equal(0, (await Data(s, "contact/contacts-count", new { startDate = "2024-01-10", endDate = "2024-01-10" })).GetProperty("totalContacts").GetInt32());
+        Assert.Equal(1, (await Data(s, "contact/contacts-count", new { startDate = "2024-01-09", endDate = "2024-01-09" })).GetProperty("totalContacts").GetInt32());
 
         var activities = await Data(s, "activity/activities-count");
         Assert.Equal((4, 2, 1), (activities.GetProperty("totalActivities").GetProperty("current").GetInt32(),
             activities.GetProperty("activitiesWithoutDeals").GetProperty("current").GetInt32(), activities.GetProperty("completedActivities").GetProperty("current").GetInt32()));
+        f.Db(db => { db.Activities.Add(new Activity { Name = "Late call", UserId = s.Admin.UserId, CreatedById = s.Admin.UserId, CreatedAt = late, UpdatedAt = late }); return db.SaveChanges(); });
+        Assert.Equal(0, (await Data(s, "activity/activities-count", new { startDate = "2024-01-10", endDate = "2024-01-10" })).GetProperty("totalActivities").GetProperty("current").GetInt32());
+        Assert.Equal(1, (await Data(s, "activity/activities-count", new { startDate = "2024-01-09", endDate = "2024-01-09" })).GetProperty("totalActivities").GetProperty("current").GetInt32());
         Assert.Equal(1, (await Data(s, "activity/activities-without-status")).GetInt32());
         Assert.Equal(["Call Alpha", "Demo Gamma", "Plan"], Names(await Data(s, "activity/recent-activities"), "activityName").Order().ToArray());
         Assert.Equal(["Demo Gamma"], Names(await Data(s, "activity/recent-activities", new { filterBy = "Month", statusId = s.ClosedStatus.ToString() }), "activityName"));
