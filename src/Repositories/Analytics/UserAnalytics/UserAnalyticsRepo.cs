@@ -33,8 +33,8 @@ namespace obnora.Repositories.Analytics.UserAnalytics
                 {
                     (startDate, endDate, _, _) = _analyticsSharedRepo.GetFilteredDates(dto.FilterBy.Value);
 
-                    startDate = _timeZoneHelper.ConvertToUtc(startDate, userTimezone);
-                    endDate = _timeZoneHelper.ConvertToUtc(endDate, userTimezone);
+                    startDate = _timeZoneHelper.ConvertToUtc(startDate.Date, userTimezone);
+                    endDate = _timeZoneHelper.ConvertToUtc(endDate.Date.AddDays(1).AddTicks(-1), userTimezone);
                 }
 
                 if (dto.StartDate.HasValue)
@@ -75,8 +75,8 @@ namespace obnora.Repositories.Analytics.UserAnalytics
                 .Include(d => d.DealUsers)
                 .Include(d => d.DealTeams)
                 .Where(d => d.UserId == parentId &&
-                ((d.CreatedAt.Date >= startDate.Date && d.CreatedAt.Date <= endDate.Date) ||
-                (d.UpdatedAt.Date >= startDate.Date && d.UpdatedAt.Date <= endDate.Date)) && d.Board.Name.Equals("Loss") &&
+                ((d.CreatedAt >= startDate && d.CreatedAt <= endDate) ||
+                (d.UpdatedAt >= startDate && d.UpdatedAt <= endDate)) && d.Board.Name.Equals("Loss") &&
                 (d.DealUsers.Any(pu => pu.UserId == Guid.Parse(userTeamId)) ||
                 d.DealTeams.Any(dt => dt.TeamId == Guid.Parse(userTeamId))))
                 .Select(d => new Top5PipelinesByUserLostDeals
@@ -107,10 +107,10 @@ namespace obnora.Repositories.Analytics.UserAnalytics
                 {
                     (startDate, endDate, previousStartDate, previousEndDate) = _analyticsSharedRepo.GetFilteredDates(dto.FilterBy.Value);
 
-                    startDate = _timeZoneHelper.ConvertToUtc(startDate, userTimezone);
-                    endDate = _timeZoneHelper.ConvertToUtc(endDate, userTimezone);
-                    previousStartDate = _timeZoneHelper.ConvertToUtc(previousStartDate, userTimezone);
-                    previousEndDate = _timeZoneHelper.ConvertToUtc(previousEndDate, userTimezone);
+                    startDate = _timeZoneHelper.ConvertToUtc(startDate.Date, userTimezone);
+                    endDate = _timeZoneHelper.ConvertToUtc(endDate.Date.AddDays(1).AddTicks(-1), userTimezone);
+                    previousStartDate = _timeZoneHelper.ConvertToUtc(previousStartDate.Date, userTimezone);
+                    previousEndDate = _timeZoneHelper.ConvertToUtc(previousEndDate.Date.AddDays(1).AddTicks(-1), userTimezone);
                 }
 
                 if (dto.StartDate.HasValue)
