@@ -55,8 +55,8 @@ namespace obnora.Repositories.Analytics.UserAnalytics
                        new PipelineValueDto{Name = pipeline.Name , Revenue = pipeline.Boards
                       .Where(b => b.Name.Equals("Won"))
                       .SelectMany(b => b.Deals)
-                      .Where(d => ((d.CreatedAt.Date >= startDate.Date && d.CreatedAt.Date <= endDate.Date) ||
-                                  (d.UpdatedAt.Date >= startDate.Date && d.UpdatedAt.Date <= endDate.Date)) &&
+                      .Where(d => ((d.CreatedAt >= startDate && d.CreatedAt <= endDate) ||
+                                  (d.UpdatedAt >= startDate && d.UpdatedAt <= endDate)) &&
                                   (d.DealTeams.Any(dt => dt.TeamId == Guid.Parse(userTeamId)) ||
                                     d.DealUsers.Any(du => du.UserId == Guid.Parse(userTeamId))))
                       .Sum(d => d.Amount.Value)}
@@ -70,8 +70,8 @@ namespace obnora.Repositories.Analytics.UserAnalytics
                         Revenue = child.Boards
                       .Where(b => b.Name.Equals("Won"))
                       .SelectMany(b => b.Deals)
-                      .Where(d => ((d.CreatedAt.Date >= startDate.Date && d.CreatedAt.Date <= endDate.Date) ||
-                                  (d.UpdatedAt.Date >= startDate.Date && d.UpdatedAt.Date <= endDate.Date)) &&
+                      .Where(d => ((d.CreatedAt >= startDate && d.CreatedAt <= endDate) ||
+                                  (d.UpdatedAt >= startDate && d.UpdatedAt <= endDate)) &&
                                   (d.DealTeams.Any(dt => dt.TeamId == Guid.Parse(userTeamId)) ||
                                     d.DealUsers.Any(du => du.UserId == Guid.Parse(userTeamId))))
                       .Sum(d => d.Amount.Value)
