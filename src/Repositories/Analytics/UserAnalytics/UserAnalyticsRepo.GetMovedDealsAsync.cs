@@ -27,8 +27,8 @@ namespace obnora.Repositories.Analytics.UserAnalytics
                 if (dto.FilterBy != null)
                 {
                     (startDate, endDate, DateTime dc, DateTime df) = _analyticsSharedRepo.GetFilteredDates(dto.FilterBy);
-                    startDate = _timezoneHelper.ConvertToUtc(startDate, timezone);
-                    endDate = _timezoneHelper.ConvertToUtc(endDate, timezone);
+                    startDate = _timezoneHelper.ConvertToUtc(startDate.Date, timezone);
+                    endDate = _timezoneHelper.ConvertToUtc(endDate.Date.AddDays(1).AddTicks(-1), timezone);
                 }
 
                 if (dto.StartDate != null && dto.EndDate != null)
@@ -59,14 +59,14 @@ namespace obnora.Repositories.Analytics.UserAnalytics
                         .Where(p =>
                                 (p.UserId == parentId || p.ParentId == null) &&
                                 (
-                                    (p.CreatedAt.Date >= startDate.Date && p.CreatedAt.Date <= endDate.Date) ||
-                                    (p.UpdatedAt.Date >= startDate.Date && p.UpdatedAt.Date <= endDate.Date)
+                                    (p.CreatedAt >= startDate && p.CreatedAt <= endDate) ||
+                                    (p.UpdatedAt >= startDate && p.UpdatedAt <= endDate)
                                 )
                                 &&
                                 (
                                     p.Boards.Any(b => b.Deals.Any(d =>
-                                    (d.CreatedAt.Date >= startDate.Date && d.CreatedAt.Date <= endDate.Date) ||
-                                        (d.UpdatedAt.Date >= startDate.Date && d.UpdatedAt.Date <= endDate.Date)
+                                    (d.CreatedAt >= startDate && d.CreatedAt <= endDate) ||
+                                        (d.UpdatedAt >= startDate && d.UpdatedAt <= endDate)
                                     ))
                                 ) &&
                                 (
@@ -94,8 +94,8 @@ namespace obnora.Repositories.Analytics.UserAnalytics
                     {
                         var allDealsInPipeline = pipeline.Boards.Select(b => b.Deals).ToList();
                         var allDeals = allDealsInPipeline.SelectMany(d => d).Where(d => d.MovedFrom != null &&
-                            ((d.CreatedAt.Date >= startDate.Date && d.CreatedAt.Date <= endDate.Date) ||
-                             (d.UpdatedAt.Date >= startDate.Date && d.UpdatedAt.Date <= endDate.Date))).OrderBy(d => d.Board.Index).ToList();
+                            ((d.CreatedAt >= startDate && d.CreatedAt <= endDate) ||
+                             (d.UpdatedAt >= startDate && d.UpdatedAt <= endDate))).OrderBy(d => d.Board.Index).ToList();
                         if (allDeals.Count > 0)
                         {
 
