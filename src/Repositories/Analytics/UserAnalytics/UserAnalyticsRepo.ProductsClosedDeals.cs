@@ -38,8 +38,8 @@ namespace obnora.Repositories.Analytics.UserAnalytics
                 if (dto.FilterBy.HasValue)
                 {
                     (startDate, endDate, _, _) = _analyticsSharedRepo.GetFilteredDates(dto.FilterBy.Value);
-                    startDate = _timezoneHelper.ConvertToUtc(startDate, userTimezone);
-                    endDate = _timezoneHelper.ConvertToUtc(endDate, userTimezone);
+                    startDate = _timezoneHelper.ConvertToUtc(startDate.Date, userTimezone);
+                    endDate = _timezoneHelper.ConvertToUtc(endDate.Date.AddDays(1).AddTicks(-1), userTimezone);
                 }
 
                 // Filter by Start and End Date
@@ -57,7 +57,7 @@ namespace obnora.Repositories.Analytics.UserAnalytics
                 {
                     // Fetch products of the parent account created by the selected user
                     var products = await _dbContext.Products.AsNoTracking().Include(p => p.User).Where(p =>
-                        p.UserId == parentId && p.CreatedById == Guid.Parse(dto.userTeamId) && ((p.CreatedAt.Date >= startDate.Date && p.CreatedAt.Date <= endDate.Date) || (p.UpdatedAt.Date >= startDate.Date && p.UpdatedAt.Date <= endDate.Date))).ToListAsync();
+                        p.UserId == parentId && p.CreatedById == Guid.Parse(dto.userTeamId) && ((p.CreatedAt >= startDate && p.CreatedAt <= endDate) || (p.UpdatedAt >= startDate && p.UpdatedAt <= endDate))).ToListAsync();
 
                     if (products.Count() <= 0) return new ResponseType { StatusCode = 404, Message = "No products found!", };
 
@@ -131,8 +131,8 @@ namespace obnora.Repositories.Analytics.UserAnalytics
                 if (dto.FilterBy.HasValue)
                 {
                     (startDate, endDate, _, _) = _analyticsSharedRepo.GetFilteredDates(dto.FilterBy.Value);
-                    startDate = _timezoneHelper.ConvertToUtc(startDate, userTimezone);
-                    endDate = _timezoneHelper.ConvertToUtc(endDate, userTimezone);
+                    startDate = _timezoneHelper.ConvertToUtc(startDate.Date, userTimezone);
+                    endDate = _timezoneHelper.ConvertToUtc(endDate.Date.AddDays(1).AddTicks(-1), userTimezone);
                 }
 
                 // Filter by Start and End Date
@@ -150,7 +150,7 @@ namespace obnora.Repositories.Analytics.UserAnalytics
                 {
                     // Fetch won deals of the selected pipeline assigned to the selected user or team
                     var deals = await _dbContext.Deals.AsNoTracking().Include(d => d.Board).Include(d => d.DealUsers).Include(d => d.DealTeams).Where(d => d.UserId == parentId &&
-                    ((d.CreatedAt.Date >= startDate.Date && d.CreatedAt.Date <= endDate.Date) || (d.UpdatedAt.Date >= startDate.Date && d.UpdatedAt.Date <= endDate.Date)) && d.Board.Name == "Won" && d.Board.PipelineId == Guid.Parse(dto.dealsClosedPipelineId) && (d.DealUsers.Any(pu => pu.UserId == Guid.Parse(dto.userTeamId)) || d.DealTeams.Any(dt => dt.TeamId == Guid.Parse(dto.userTeamId)))).ToListAsync();
+                    ((d.CreatedAt >= startDate && d.CreatedAt <= endDate) || (d.UpdatedAt >= startDate && d.UpdatedAt <= endDate)) && d.Board.Name == "Won" && d.Board.PipelineId == Guid.Parse(dto.dealsClosedPipelineId) && (d.DealUsers.Any(pu => pu.UserId == Guid.Parse(dto.userTeamId)) || d.DealTeams.Any(dt => dt.TeamId == Guid.Parse(dto.userTeamId)))).ToListAsync();
 
                     if (deals.Count() <= 0) return new ResponseType { StatusCode = 404, Message = "No deals found", };
 
