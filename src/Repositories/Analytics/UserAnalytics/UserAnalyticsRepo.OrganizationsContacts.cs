@@ -39,8 +39,8 @@ namespace obnora.Repositories.Analytics.UserAnalytics
                 {
                     // Get StartDate and EndDate from FilterBy
                     (startDate, endDate, _, _) = _analyticsSharedRepo.GetFilteredDates(dto.FilterBy);
-                    startDate = _timezoneHelper.ConvertToUtc(startDate, userTimezone);
-                    endDate = _timezoneHelper.ConvertToUtc(endDate, userTimezone);
+                    startDate = _timezoneHelper.ConvertToUtc(startDate.Date, userTimezone);
+                    endDate = _timezoneHelper.ConvertToUtc(endDate.Date.AddDays(1).AddTicks(-1), userTimezone);
                 }
 
                 // Check if StartDate and EndDate are provided
@@ -63,7 +63,7 @@ namespace obnora.Repositories.Analytics.UserAnalytics
                               .AsNoTracking()
                               .Include(c => c.ContactTeams)
                               .Include(c => c.ContactUsers)
-                              .Where(c => c.UserId == parentId && ((c.CreatedAt.Date >= startDate.Date && c.CreatedAt.Date <= endDate.Date) || (c.UpdatedAt.Date >= startDate.Date && c.UpdatedAt.Date <= endDate.Date))
+                              .Where(c => c.UserId == parentId && ((c.CreatedAt >= startDate && c.CreatedAt <= endDate) || (c.UpdatedAt >= startDate && c.UpdatedAt <= endDate))
                               && (c.ContactTeams.Any(ct => ct.TeamId == Guid.Parse(dto.userTeamId!)) || c.ContactUsers.Any(cu => cu.UserId == Guid.Parse(dto.userTeamId!)))).ToListAsync();
 
 
@@ -71,7 +71,7 @@ namespace obnora.Repositories.Analytics.UserAnalytics
                               .AsNoTracking()
                               .Include(c => c.OrganizationTeams)
                               .Include(c => c.OrganizationUsers)
-                              .Where(c => c.UserId == parentId && ((c.CreatedAt.Date >= startDate.Date && c.CreatedAt.Date <= endDate.Date) || (c.UpdatedAt.Date >= startDate.Date && c.UpdatedAt.Date <= endDate.Date))
+                              .Where(c => c.UserId == parentId && ((c.CreatedAt >= startDate && c.CreatedAt <= endDate) || (c.UpdatedAt >= startDate && c.UpdatedAt <= endDate))
                               && (c.OrganizationTeams.Any(ct => ct.TeamId == Guid.Parse(dto.userTeamId!)) || c.OrganizationUsers.Any(cu => cu.UserId == Guid.Parse(dto.userTeamId!)))).ToListAsync();
 
                     // Step 2: Project into specific data structure
@@ -207,8 +207,8 @@ namespace obnora.Repositories.Analytics.UserAnalytics
                 {
                     // Get StartDate and EndDate from FilterBy
                     (startDate, endDate, _, _) = _analyticsSharedRepo.GetFilteredDates(dto.FilterBy);
-                    startDate = _timezoneHelper.ConvertToUtc(startDate, userTimezone);
-                    endDate = _timezoneHelper.ConvertToUtc(endDate, userTimezone);
+                    startDate = _timezoneHelper.ConvertToUtc(startDate.Date, userTimezone);
+                    endDate = _timezoneHelper.ConvertToUtc(endDate.Date.AddDays(1).AddTicks(-1), userTimezone);
                 }
 
                 // Check if StartDate and EndDate are provided
@@ -229,13 +229,13 @@ namespace obnora.Repositories.Analytics.UserAnalytics
                 .ThenInclude(d => d.MovedFrom)
                 .Include(b => b.Pipeline)
                 .ThenInclude(p => p.Boards)
-                .Where(board => board.Deals.Any(d => d.UserId == parentId && d.MovedFrom != null && d.UpdatedAt.Date >= startDate.Date && d.UpdatedAt.Date <= endDate.Date
+                .Where(board => board.Deals.Any(d => d.UserId == parentId && d.MovedFrom != null && d.UpdatedAt >= startDate && d.UpdatedAt <= endDate
                 && (d.DealUsers.Any(du => du.UserId == Guid.Parse(dto.userTeamId)) || d.DealTeams.Any(dt => dt.TeamId == Guid.Parse(dto.userTeamId))))) // Ensure the board has deals
                 .Select(board => new
                 {
                     Board = board,
                     Deals = board.Deals
-                        .Where(d => d.MovedFrom != null && d.UpdatedAt.Date >= startDate.Date && d.UpdatedAt.Date <= endDate.Date
+                        .Where(d => d.MovedFrom != null && d.UpdatedAt >= startDate && d.UpdatedAt <= endDate
                         && (d.DealUsers.Any(du => du.UserId == Guid.Parse(dto.userTeamId)) || d.DealTeams.Any(dt => dt.TeamId == Guid.Parse(dto.userTeamId)))) // Ensure each deal passes the condition
                 })
                 .ToListAsync();
@@ -245,7 +245,7 @@ namespace obnora.Repositories.Analytics.UserAnalytics
                     .Include(d => d.Board)
                         .ThenInclude(b => b.Pipeline)
                     .Include(d => d.MovedFrom)
-                    .Where(d => d.UserId == parentId && (d.CreatedAt.Date >= startDate.Date && d.CreatedAt.Date <= endDate.Date || d.UpdatedAt.Date >= startDate.Date && d.UpdatedAt.Date <= endDate.Date) &&
+                    .Where(d => d.UserId == parentId && (d.CreatedAt >= startDate && d.CreatedAt <= endDate || d.UpdatedAt >= startDate && d.UpdatedAt <= endDate) &&
                     (d.DealUsers.Any(du => du.UserId == Guid.Parse(dto.userTeamId)) ||
                      d.DealTeams.Any(dt => dt.TeamId == Guid.Parse(dto.userTeamId))))
                     .ToListAsync();
