@@ -35,8 +35,8 @@ public partial class UserAnalyticsRepo : IUserAnalyticsRepo
             {
                 (startDate, endDate, _, _) = _analyticsShared.GetFilteredDates(dto.FilterBy!.Value);
                 // Convert dates to utc
-                startDate = _timezoneHelper.ConvertToUtc(startDate, timeZone);
-                endDate = _timezoneHelper.ConvertToUtc(endDate, timeZone);
+                startDate = _timezoneHelper.ConvertToUtc(startDate.Date, timeZone);
+                endDate = _timezoneHelper.ConvertToUtc(endDate.Date.AddDays(1).AddTicks(-1), timeZone);
             }
 
             // Handle Optional Custom Dates filter
@@ -62,13 +62,13 @@ public partial class UserAnalyticsRepo : IUserAnalyticsRepo
                         (
                             (
                                 (
-                                    d.CreatedAt.Date >= startDate.Date &&
-                                    d.CreatedAt.Date <= endDate.Date
+                                    d.CreatedAt >= startDate &&
+                                    d.CreatedAt <= endDate
                                 )
                                 ||
                                 (
-                                    d.UpdatedAt.Date >= startDate.Date &&
-                                    d.UpdatedAt.Date <= endDate.Date
+                                    d.UpdatedAt >= startDate &&
+                                    d.UpdatedAt <= endDate
                                 )
                             )
                         )
