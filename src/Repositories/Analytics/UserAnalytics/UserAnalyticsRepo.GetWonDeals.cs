@@ -27,8 +27,8 @@ namespace obnora.Repositories.Analytics.UserAnalytics
                 {
                     (startDate, endDate, var previousRangeStartDate, var previousRangeEndDate) = _sharedRepo.GetFilteredDates((AnalyticsFilterBy)dto.FilterBy);
 
-                    startDate = _converter.ConvertToUtc(startDate, timeZone);
-                    endDate = _converter.ConvertToUtc(endDate, timeZone);
+                    startDate = _converter.ConvertToUtc(startDate.Date, timeZone);
+                    endDate = _converter.ConvertToUtc(endDate.Date.AddDays(1).AddTicks(-1), timeZone);
                 }
 
                 if (dto.StartDate is not null && dto.EndDate is not null)
@@ -54,8 +54,8 @@ namespace obnora.Repositories.Analytics.UserAnalytics
                         .Include(d => d.Board)
                         .Include(d => d.DealUsers)
                         .Include(d => d.DealTeams)
-                        .Where(d => d.UserId == partnerId && (d.CreatedAt.Date >= startDate.Date && d.CreatedAt.Date <= endDate.Date ||
-                                    d.UpdatedAt.Date >= startDate.Date && d.UpdatedAt.Date <= endDate.Date) && d.Board.Name.Equals("Won") &&
+                        .Where(d => d.UserId == partnerId && (d.CreatedAt >= startDate && d.CreatedAt <= endDate ||
+                                    d.UpdatedAt >= startDate && d.UpdatedAt <= endDate) && d.Board.Name.Equals("Won") &&
                                     (d.DealUsers.Any(pu => pu.UserId == Guid.Parse(dto.userTeamId))
                                     || d.DealTeams.Any(dt => dt.TeamId == Guid.Parse(dto.userTeamId))))
                         .Select(d => new
