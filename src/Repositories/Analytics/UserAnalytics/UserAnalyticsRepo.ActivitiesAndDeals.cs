@@ -56,8 +56,8 @@ public partial class UserAnalyticsRepo : IUserAnalyticsRepo
             if (dto.FilterBy.HasValue)
             {
                 (startDate, endDate, _, _) = _analyticsSharedRepo.GetFilteredDates(dto.FilterBy);
-                startDate = _timezoneHelper.ConvertToUtc(startDate.Value, userTimezone);
-                endDate = _timezoneHelper.ConvertToUtc(endDate.Value, userTimezone);
+                startDate = _timezoneHelper.ConvertToUtc(startDate.Value.Date, userTimezone);
+                endDate = _timezoneHelper.ConvertToUtc(endDate.Value.Date.AddDays(1).AddTicks(-1), userTimezone);
             }
 
             if (dto.StartDate != null)
@@ -78,8 +78,8 @@ public partial class UserAnalyticsRepo : IUserAnalyticsRepo
                 .Include(a => a.ActivityUsers)
                 .Where(a => a.UserId == parentId &&
                             a.ActivityStatus != null && a.ActivityStatus.StatusType != ActivityStatusType.Closed &&
-                            ((a.CreatedAt.Date >= startDate.Value.Date && a.CreatedAt.Date <= endDate.Value.Date) ||
-                            (a.UpdatedAt.Date >= startDate.Value.Date && a.UpdatedAt.Date <= endDate.Value.Date)) 
+                            ((a.CreatedAt >= startDate.Value && a.CreatedAt <= endDate.Value) ||
+                            (a.UpdatedAt >= startDate.Value && a.UpdatedAt <= endDate.Value)) 
                             && !a.ActivityUsers.Any(au => au.UserId == parentId))
                 .OrderByDescending(a => a.CreatedAt);
 
@@ -142,8 +142,8 @@ public partial class UserAnalyticsRepo : IUserAnalyticsRepo
             if (dto.FilterBy.HasValue)
             {
                 (startDate, endDate, _, _) = _analyticsSharedRepo.GetFilteredDates(dto.FilterBy.Value);
-                startDate = _timezoneHelper.ConvertToUtc(startDate.Value, userTimezone);
-                endDate = _timezoneHelper.ConvertToUtc(endDate.Value, userTimezone);
+                startDate = _timezoneHelper.ConvertToUtc(startDate.Value.Date, userTimezone);
+                endDate = _timezoneHelper.ConvertToUtc(endDate.Value.Date.AddDays(1).AddTicks(-1), userTimezone);
             }
 
             if (dto.StartDate != null)
@@ -166,8 +166,8 @@ public partial class UserAnalyticsRepo : IUserAnalyticsRepo
                     .Include(a => a.ActivityUsers)
                     .Where(a => a.UserId == parentId &&
                         a.ActivityStatus != null && a.ActivityStatus.StatusType != ActivityStatusType.Closed &&
-                        ((a.CreatedAt.Date >= startDate.Value.Date && a.CreatedAt.Date <= endDate.Value.Date) ||
-                            (a.UpdatedAt.Date >= startDate.Value.Date && a.UpdatedAt.Date <= endDate.Value.Date)) &&
+                        ((a.CreatedAt >= startDate.Value && a.CreatedAt <= endDate.Value) ||
+                            (a.UpdatedAt >= startDate.Value && a.UpdatedAt <= endDate.Value)) &&
                             a.ActivityUsers.Any(au => au.UserId == Guid.Parse(dto.userTeamId)))
                     .OrderByDescending(a => a.CreatedAt);
 
@@ -231,8 +231,8 @@ public partial class UserAnalyticsRepo : IUserAnalyticsRepo
             if (dto.FilterBy.HasValue)
             {
                 (startDate, endDate, _, _) = _analyticsSharedRepo.GetFilteredDates(dto.FilterBy.Value);
-                startDate = _timezoneHelper.ConvertToUtc(startDate.Value, userTimezone);
-                endDate = _timezoneHelper.ConvertToUtc(endDate.Value, userTimezone);
+                startDate = _timezoneHelper.ConvertToUtc(startDate.Value.Date, userTimezone);
+                endDate = _timezoneHelper.ConvertToUtc(endDate.Value.Date.AddDays(1).AddTicks(-1), userTimezone);
             }
 
             if (dto.StartDate != null)
@@ -255,8 +255,8 @@ public partial class UserAnalyticsRepo : IUserAnalyticsRepo
                     .Include(a => a.ActivityUsers)
                     .Where(a => a.UserId == parentId && a.ActivityStatus != null &&
                             a.ActivityStatus.StatusType == ActivityStatusType.Closed &&
-                            ((a.CreatedAt.Date >= startDate.Value.Date && a.CreatedAt.Date <= endDate.Value.Date) ||
-                            (a.UpdatedAt.Date >= startDate.Value.Date && a.UpdatedAt.Date <= endDate.Value.Date)) &&
+                            ((a.CreatedAt >= startDate.Value && a.CreatedAt <= endDate.Value) ||
+                            (a.UpdatedAt >= startDate.Value && a.UpdatedAt <= endDate.Value)) &&
                             a.ActivityUsers.Any(au => au.UserId == Guid.Parse(dto.userTeamId)))
                     .OrderByDescending(a => a.CreatedAt);
 
@@ -322,9 +322,9 @@ public partial class UserAnalyticsRepo : IUserAnalyticsRepo
             {
                 (startDate, endDate, _, _) = _analyticsSharedRepo.GetFilteredDates(dto.FilterBy);
 
-                startDate = _timezoneHelper.ConvertToUtc(startDate.Value, userTimezone);
+                startDate = _timezoneHelper.ConvertToUtc(startDate.Value.Date, userTimezone);
 
-                endDate = _timezoneHelper.ConvertToUtc(endDate.Value, userTimezone);
+                endDate = _timezoneHelper.ConvertToUtc(endDate.Value.Date.AddDays(1).AddTicks(-1), userTimezone);
             }
 
             if (dto.StartDate != null)
@@ -351,10 +351,10 @@ public partial class UserAnalyticsRepo : IUserAnalyticsRepo
                     .Include(p => p.Boards)
                     .ThenInclude(b => b.Deals)
                     .Where(p => p.UserId == parentId &&
-                        (p.CreatedAt.Date >= startDate.Value.Date && p.CreatedAt.Date <= endDate.Value.Date ||
-                         p.UpdatedAt.Date >= startDate.Value.Date && p.UpdatedAt.Date <= endDate.Value.Date ||
-                         p.Boards.Any(b => b.Deals.Any(d => d.CreatedAt.Date >= startDate.Value.Date && d.CreatedAt.Date <= endDate.Value.Date ||
-                         d.UpdatedAt.Date >= startDate.Value.Date && d.UpdatedAt.Date <= endDate.Value.Date))) &&
+                        (p.CreatedAt >= startDate.Value && p.CreatedAt <= endDate.Value ||
+                         p.UpdatedAt >= startDate.Value && p.UpdatedAt <= endDate.Value ||
+                         p.Boards.Any(b => b.Deals.Any(d => d.CreatedAt >= startDate.Value && d.CreatedAt <= endDate.Value ||
+                         d.UpdatedAt >= startDate.Value && d.UpdatedAt <= endDate.Value))) &&
                         (p.PipelineUsers.Any(pu => pu.UserId == Guid.Parse(dto.userTeamId)) ||
                          p.PipelineTeams.Any(pt => pt.TeamId == Guid.Parse(dto.userTeamId))));
 
@@ -408,8 +408,8 @@ public partial class UserAnalyticsRepo : IUserAnalyticsRepo
                         Count = await _dbContext.Deals
                             .AsNoTracking()
                             .CountAsync(d => d.Board.PipelineId == pipeline.Id &&
-                            (d.CreatedAt.Date >= startDate.Value.Date && d.CreatedAt.Date <= endDate.Value.Date
-                             || d.UpdatedAt.Date >= startDate.Value.Date && d.UpdatedAt.Date <= endDate.Value.Date) &&
+                            (d.CreatedAt >= startDate.Value && d.CreatedAt <= endDate.Value
+                             || d.UpdatedAt >= startDate.Value && d.UpdatedAt <= endDate.Value) &&
                             (d.DealUsers.Any(du => du.UserId == Guid.Parse(dto.userTeamId)) || d.DealTeams.Any(dt => dt.TeamId == Guid.Parse(dto.userTeamId))))
                     },
                     Boards = await _dbContext.Boards.AsNoTracking()
@@ -420,8 +420,8 @@ public partial class UserAnalyticsRepo : IUserAnalyticsRepo
                             Stage = dp.Name,
                             Order = dp.Index,
                             Count = dp.Deals.Count(d =>
-                            (d.CreatedAt.Date >= startDate.Value.Date && d.CreatedAt.Date <= endDate.Value.Date
-                             || d.UpdatedAt.Date >= startDate.Value.Date && d.UpdatedAt.Date <= endDate.Value.Date) &&
+                            (d.CreatedAt >= startDate.Value && d.CreatedAt <= endDate.Value
+                             || d.UpdatedAt >= startDate.Value && d.UpdatedAt <= endDate.Value) &&
                              (d.DealUsers.Any(du => du.UserId == Guid.Parse(dto.userTeamId)) || d.DealTeams.Any(dt => dt.TeamId == Guid.Parse(dto.userTeamId))))
                         })
                         .ToListAsync(),
@@ -478,9 +478,9 @@ public partial class UserAnalyticsRepo : IUserAnalyticsRepo
             {
                 (startDate, endDate, _, _) = _analyticsSharedRepo.GetFilteredDates(dto.FilterBy);
 
-                startDate = _timezoneHelper.ConvertToUtc(startDate.Value, userTimezone);
+                startDate = _timezoneHelper.ConvertToUtc(startDate.Value.Date, userTimezone);
 
-                endDate = _timezoneHelper.ConvertToUtc(endDate.Value, userTimezone);
+                endDate = _timezoneHelper.ConvertToUtc(endDate.Value.Date.AddDays(1).AddTicks(-1), userTimezone);
             }
 
             if (dto.StartDate != null)
@@ -505,8 +505,8 @@ public partial class UserAnalyticsRepo : IUserAnalyticsRepo
             {
                 deals = await _dbContext.Deals.Include(a => a.Board).Include(a => a.DealTeams)
                     .Where(p => p.UserId == parentId &&
-                               (p.CreatedAt.Date >= startDate.Value.Date && p.CreatedAt.Date <= endDate.Value.Date ||
-                               p.UpdatedAt.Date >= startDate.Value.Date && p.UpdatedAt.Date <= endDate.Value.Date) &&
+                               (p.CreatedAt >= startDate.Value && p.CreatedAt <= endDate.Value ||
+                               p.UpdatedAt >= startDate.Value && p.UpdatedAt <= endDate.Value) &&
                                (p.DealUsers.Any(du => du.UserId == Guid.Parse(dto.userTeamId)) || p.DealTeams.Any(dt => dt.TeamId == Guid.Parse(dto.userTeamId)))).ToListAsync();
             }
 
@@ -585,9 +585,9 @@ public partial class UserAnalyticsRepo : IUserAnalyticsRepo
             {
                 (startDate, endDate, _, _) = _analyticsSharedRepo.GetFilteredDates(dto.FilterBy);
 
-                startDate = _timezoneHelper.ConvertToUtc(startDate.Value, userTimezone);
+                startDate = _timezoneHelper.ConvertToUtc(startDate.Value.Date, userTimezone);
 
-                endDate = _timezoneHelper.ConvertToUtc(endDate.Value, userTimezone);
+                endDate = _timezoneHelper.ConvertToUtc(endDate.Value.Date.AddDays(1).AddTicks(-1), userTimezone);
             }
 
             if (dto.StartDate != null)
@@ -614,10 +614,10 @@ public partial class UserAnalyticsRepo : IUserAnalyticsRepo
                     .Include(p => p.PipelineUsers)
                     .Include(p => p.PipelineTeams)
                     .Where(p => p.UserId == parentId && p.ParentId == null &&
-                        (p.CreatedAt.Date >= startDate.Value.Date && p.CreatedAt.Date <= endDate.Value.Date ||
-                         p.UpdatedAt.Date >= startDate.Value.Date && p.UpdatedAt.Date <= endDate.Value.Date ||
-                         p.Boards.Any(b => b.Deals.Any(d => d.CreatedAt.Date >= startDate.Value.Date && d.CreatedAt.Date <= endDate.Value.Date ||
-                         d.UpdatedAt.Date >= startDate.Value.Date && d.UpdatedAt.Date <= endDate.Value.Date))) &&
+                        (p.CreatedAt >= startDate.Value && p.CreatedAt <= endDate.Value ||
+                         p.UpdatedAt >= startDate.Value && p.UpdatedAt <= endDate.Value ||
+                         p.Boards.Any(b => b.Deals.Any(d => d.CreatedAt >= startDate.Value && d.CreatedAt <= endDate.Value ||
+                         d.UpdatedAt >= startDate.Value && d.UpdatedAt <= endDate.Value))) &&
                         (p.PipelineUsers.Any(pu => pu.UserId == Guid.Parse(dto.userTeamId)) ||
                          p.PipelineTeams.Any(pt => pt.TeamId == Guid.Parse(dto.userTeamId))))
                     .OrderBy(p => p.Name)
