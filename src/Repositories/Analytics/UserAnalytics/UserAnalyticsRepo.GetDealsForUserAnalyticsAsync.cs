@@ -31,8 +31,8 @@ public partial class UserAnalyticsRepo : IUserAnalyticsRepo
             {
                 (startDate, endDate, _, _) = _analyticsSharedService.GetFilteredDates(dto.FilterBy);
 
-                startDate = _timeZoneConverter.ConvertToUtc(startDate, timeZone);
-                endDate = _timeZoneConverter.ConvertToUtc(endDate, timeZone);
+                startDate = _timeZoneConverter.ConvertToUtc(startDate.Date, timeZone);
+                endDate = _timeZoneConverter.ConvertToUtc(endDate.Date.AddDays(1).AddTicks(-1), timeZone);
             }
             // from start date to end date section
             if (dto.StartDate != null && dto.EndDate != null)
@@ -71,8 +71,8 @@ public partial class UserAnalyticsRepo : IUserAnalyticsRepo
                 .Where(p =>
                     p.UserId == admin &&
                     // date filter
-                    ((p.CreatedAt.Date >= startDate.Date && p.CreatedAt.Date <= endDate.Date) ||
-                    (p.UpdatedAt.Date >= startDate.Date && p.UpdatedAt.Date <= endDate.Date))
+                    ((p.CreatedAt >= startDate && p.CreatedAt <= endDate) ||
+                    (p.UpdatedAt >= startDate && p.UpdatedAt <= endDate))
 
                     // user filter
                     &&
