@@ -29,6 +29,21 @@ public class AnalyticsRulesTests(ObnoraFactory f) : IClassFixture<ObnoraFactory>
         Assert.Equal((404, "No data found!"), (status, body.GetProperty("message").GetString()));
         (status, body) = await Post(s, "/api/module-analytics/deal/deals-activities-count", empty);
         Assert.Equal(0, body.GetProperty("data").GetProperty("totalDeals").GetInt32());
+
+        // a date range holds the user's own days: 03:00 UTC on 10 January is still 9 January in Detroit
+        var late = new DateTime(2024, 1, 10, 3, 0, 0, DateTimeKind.Utc);
+        var deal = new Deal { Name = "Late", BoardId = s.Won, UserId = s.Admin.UserId, Amount = 700, CreatedAt = late, UpdatedAt = late, DealUsers = [new DealUser { UserId = s.UserId }] };
+        f.Db(db => { db.Deals.Add(deal); return db.SaveChanges(); });
+        object Day(string day) => new { startDate = day, endDate = day, userTeamId = s.UserId.ToString(), dealsClosedPipelineId = s.Sales.ToString() };
+        async Task<(int Status, JsonElement Body)> Ask(string route, string day = "2024-01-10") => await Post(s, "/api/user-analytics/" + route, Day(day));
+        Assert.Equal((200, 404, 404), ((await Ask("won-deals", "2024-01-09")).Status, (await Ask("won-deals")).Status, (await Ask("closed-deals")).Status));
+        Assert.Empty(Numbers((await Ask("pipelines-revenue")).Body.GetProperty("data").GetProperty("revenue")));
+        Assert.Equal(0, (await Ask("deals-working-with")).Body.GetProperty("data").GetProperty("wonDeals").GetInt32());
+        Assert.Equal(0, (await Ask("moved-deals")).Body.GetProperty("data").GetProperty("count").GetInt32());
+        f.Db(db => { db.Deals.Find(deal.Id)!.BoardId = s.Loss; return db.SaveChanges(); });
+        Assert.Equal(404, (await Ask("lost-deals")).Status);
+        f.Db(db => { db.Deals.Find(deal.Id)!.BoardId = s.Lead; return db.SaveChanges(); });
+        Assert.Equal(404, (await Ask("open-deals")).Status);
     }
 
     [Fact]
