@@ -108,8 +108,8 @@ namespace obnora.Repositories.Analytics.ModuleAnalytics
             var getVisibilityLevel = new GetVisibilityLevel(_dbContext);
             var visibilityAccess = await getVisibilityLevel.GetVisibilityAsync(authUserId, "Module Based Analytics");
 
-            startDate = _timezoneHelper.ConvertToUtc(startDate, userTimezone);
-            endDate = _timezoneHelper.ConvertToUtc(endDate, userTimezone);
+            startDate = _timezoneHelper.ConvertToUtc(startDate.Date, userTimezone);
+            endDate = _timezoneHelper.ConvertToUtc(endDate.Date.AddDays(1).AddTicks(-1), userTimezone);
 
             List<Models.Product> allProducts = new List<Models.Product>();
 
@@ -118,7 +118,7 @@ namespace obnora.Repositories.Analytics.ModuleAnalytics
             {
                 // Superadmin: Access all Products created by subordinates/admin
                 allProducts = await _dbContext.Products
-                .Where(p => (p.UserId == parentId && p.IsDeleted == false) && ((p.CreatedAt.Date >= startDate.Date && p.CreatedAt.Date <= endDate.Date) || (p.UpdatedAt.Date >= startDate.Date && p.UpdatedAt.Date <= endDate.Date)))
+                .Where(p => (p.UserId == parentId && p.IsDeleted == false) && ((p.CreatedAt >= startDate && p.CreatedAt <= endDate) || (p.UpdatedAt >= startDate && p.UpdatedAt <= endDate)))
                 .ToListAsync();
             }
             else
@@ -133,14 +133,14 @@ namespace obnora.Repositories.Analytics.ModuleAnalytics
 
                     // Products created by users in the same team (including the user themselves)
                     allProducts = await _dbContext.Products
-                        .Where(p => (userIdsFromTeam.Contains(p.CreatedById.Value) && p.IsDeleted == false) && ((p.CreatedAt.Date >= startDate.Date && p.CreatedAt.Date <= endDate.Date) || (p.UpdatedAt.Date >= startDate.Date && p.UpdatedAt.Date <= endDate.Date)))
+                        .Where(p => (userIdsFromTeam.Contains(p.CreatedById.Value) && p.IsDeleted == false) && ((p.CreatedAt >= startDate && p.CreatedAt <= endDate) || (p.UpdatedAt >= startDate && p.UpdatedAt <= endDate)))
                         .ToListAsync();
                 }
                 else
                 {
                     // Logged-in role: Access only the Products created by the user themselves
                     allProducts = await _dbContext.Products
-                        .Where(p => (p.CreatedById == authUserId && p.IsDeleted == false) && ((p.CreatedAt.Date >= startDate.Date && p.CreatedAt.Date <= endDate.Date) || (p.UpdatedAt.Date >= startDate.Date && p.UpdatedAt.Date <= endDate.Date)))
+                        .Where(p => (p.CreatedById == authUserId && p.IsDeleted == false) && ((p.CreatedAt >= startDate && p.CreatedAt <= endDate) || (p.UpdatedAt >= startDate && p.UpdatedAt <= endDate)))
                         .ToListAsync();
                 }
             }
@@ -216,8 +216,8 @@ namespace obnora.Repositories.Analytics.ModuleAnalytics
             var getVisibilityLevel = new GetVisibilityLevel(_dbContext);
             var visibilityAccess = await getVisibilityLevel.GetVisibilityAsync(authUserId, "Module Based Analytics");
 
-            startDate = _timezoneHelper.ConvertToUtc(startDate, userTimezone);
-            endDate = _timezoneHelper.ConvertToUtc(endDate, userTimezone);
+            startDate = _timezoneHelper.ConvertToUtc(startDate.Date, userTimezone);
+            endDate = _timezoneHelper.ConvertToUtc(endDate.Date.AddDays(1).AddTicks(-1), userTimezone);
 
             // Active and inactive products count based on visibility
             var activeProducts = 0;
@@ -228,11 +228,11 @@ namespace obnora.Repositories.Analytics.ModuleAnalytics
             {
                 // Superadmin: Access all Products created by subordinates/admin
                 activeProducts = await _dbContext.Products
-                .Where(p => (p.UserId == parentId && p.Status == ProductStatus.Active && p.IsDeleted == false) && ((p.CreatedAt.Date >= startDate.Date && p.CreatedAt.Date <= endDate.Date) || (p.UpdatedAt.Date >= startDate.Date && p.UpdatedAt.Date <= endDate.Date)))
+                .Where(p => (p.UserId == parentId && p.Status == ProductStatus.Active && p.IsDeleted == false) && ((p.CreatedAt >= startDate && p.CreatedAt <= endDate) || (p.UpdatedAt >= startDate && p.UpdatedAt <= endDate)))
                 .CountAsync();
 
                 var inactive = await _dbContext.Products
-                .Where(p =>(p.UserId == parentId && p.Status == ProductStatus.InActive && p.IsDeleted == false) && ((p.CreatedAt.Date >= startDate.Date && p.CreatedAt.Date <= endDate.Date) || (p.UpdatedAt.Date >= startDate.Date && p.UpdatedAt.Date <= endDate.Date)))
+                .Where(p =>(p.UserId == parentId && p.Status == ProductStatus.InActive && p.IsDeleted == false) && ((p.CreatedAt >= startDate && p.CreatedAt <= endDate) || (p.UpdatedAt >= startDate && p.UpdatedAt <= endDate)))
                 .CountAsync();
                 inActiveProducts = inactive;
             }
@@ -248,11 +248,11 @@ namespace obnora.Repositories.Analytics.ModuleAnalytics
 
                     // Products created by users in the same team (including the user themselves)
                     activeProducts = await _dbContext.Products
-                        .Where(p => (userIdsFromTeam.Contains(p.CreatedById.Value) && p.Status == ProductStatus.Active && p.IsDeleted == false) && ((p.CreatedAt.Date >= startDate.Date && p.CreatedAt.Date <= endDate.Date) || (p.UpdatedAt.Date >= startDate.Date && p.UpdatedAt.Date <= endDate.Date)))
+                        .Where(p => (userIdsFromTeam.Contains(p.CreatedById.Value) && p.Status == ProductStatus.Active && p.IsDeleted == false) && ((p.CreatedAt >= startDate && p.CreatedAt <= endDate) || (p.UpdatedAt >= startDate && p.UpdatedAt <= endDate)))
                         .CountAsync();
 
                     var inactive = await _dbContext.Products
-                        .Where(p => (userIdsFromTeam.Contains(p.CreatedById.Value) && p.Status == ProductStatus.InActive && p.IsDeleted == false) && ((p.CreatedAt.Date >= startDate.Date && p.CreatedAt.Date <= endDate.Date) || (p.UpdatedAt.Date >= startDate.Date && p.UpdatedAt.Date <= endDate.Date)))
+                        .Where(p => (userIdsFromTeam.Contains(p.CreatedById.Value) && p.Status == ProductStatus.InActive && p.IsDeleted == false) && ((p.CreatedAt >= startDate && p.CreatedAt <= endDate) || (p.UpdatedAt >= startDate && p.UpdatedAt <= endDate)))
                         .CountAsync();
 
                     inActiveProducts = inactive;
@@ -261,11 +261,11 @@ namespace obnora.Repositories.Analytics.ModuleAnalytics
                 {
                     // Logged-in role: Access only the Products created by the user themselves
                     activeProducts = await _dbContext.Products
-                        .Where(p => (p.CreatedById == authUserId && p.Status == ProductStatus.Active && p.IsDeleted == false) && ((p.CreatedAt.Date >= startDate.Date && p.CreatedAt.Date <= endDate.Date) || (p.UpdatedAt.Date >= startDate.Date && p.UpdatedAt.Date <= endDate.Date)))
+                        .Where(p => (p.CreatedById == authUserId && p.Status == ProductStatus.Active && p.IsDeleted == false) && ((p.CreatedAt >= startDate && p.CreatedAt <= endDate) || (p.UpdatedAt >= startDate && p.UpdatedAt <= endDate)))
                         .CountAsync();
 
                     var inActive = await _dbContext.Products
-                        .Where(p => (p.CreatedById == authUserId && p.Status == ProductStatus.InActive && p.IsDeleted == false) && ((p.CreatedAt.Date >= startDate.Date && p.CreatedAt.Date <= endDate.Date) || (p.UpdatedAt.Date >= startDate.Date && p.UpdatedAt.Date <= endDate.Date)))
+                        .Where(p => (p.CreatedById == authUserId && p.Status == ProductStatus.InActive && p.IsDeleted == false) && ((p.CreatedAt >= startDate && p.CreatedAt <= endDate) || (p.UpdatedAt >= startDate && p.UpdatedAt <= endDate)))
                         .CountAsync();
 
                     inActiveProducts = inActive;
@@ -337,8 +337,8 @@ namespace obnora.Repositories.Analytics.ModuleAnalytics
             var getVisibilityLevel = new GetVisibilityLevel(_dbContext);
             var visibilityAccess = await getVisibilityLevel.GetVisibilityAsync(authUserId, "Module Based Analytics");
 
-            startDate = _timezoneHelper.ConvertToUtc(startDate, userTimezone);
-            endDate = _timezoneHelper.ConvertToUtc(endDate, userTimezone);
+            startDate = _timezoneHelper.ConvertToUtc(startDate.Date, userTimezone);
+            endDate = _timezoneHelper.ConvertToUtc(endDate.Date.AddDays(1).AddTicks(-1), userTimezone);
 
             List<Models.Product> allProducts = new List<Models.Product>();
 
@@ -347,7 +347,7 @@ namespace obnora.Repositories.Analytics.ModuleAnalytics
             {
                 // Superadmin: Access all Products created by subordinates/admin
                 allProducts = await _dbContext.Products.Include(p => p.CreatedBy)
-                .Where(p => (p.UserId == parentId && p.IsDeleted == false) && ((p.CreatedAt.Date >= startDate.Date && p.CreatedAt.Date <= endDate.Date) || (p.UpdatedAt.Date >= startDate.Date && p.UpdatedAt.Date <= endDate.Date)))
+                .Where(p => (p.UserId == parentId && p.IsDeleted == false) && ((p.CreatedAt >= startDate && p.CreatedAt <= endDate) || (p.UpdatedAt >= startDate && p.UpdatedAt <= endDate)))
                 .ToListAsync();
             }
             else
@@ -362,14 +362,14 @@ namespace obnora.Repositories.Analytics.ModuleAnalytics
 
                     // Products created by users in the same team (including the user themselves)
                     allProducts = await _dbContext.Products.Include(p => p.CreatedBy)
-                        .Where(p => (userIdsFromTeam.Contains(p.CreatedById.Value) && p.IsDeleted == false) && ((p.CreatedAt.Date >= startDate.Date && p.CreatedAt.Date <= endDate.Date) || (p.UpdatedAt.Date >= startDate.Date && p.UpdatedAt.Date <= endDate.Date)))
+                        .Where(p => (userIdsFromTeam.Contains(p.CreatedById.Value) && p.IsDeleted == false) && ((p.CreatedAt >= startDate && p.CreatedAt <= endDate) || (p.UpdatedAt >= startDate && p.UpdatedAt <= endDate)))
                         .ToListAsync();
                 }
                 else
                 {
                     // Logged-in role: Access only the Products created by the user themselves
                     allProducts = await _dbContext.Products.Include(p => p.CreatedBy)
-                        .Where(p => (p.CreatedById == authUserId && p.Status == ProductStatus.Active && p.IsDeleted == false) && ((p.CreatedAt.Date >= startDate.Date && p.CreatedAt.Date <= endDate.Date) || (p.UpdatedAt.Date >= startDate.Date && p.UpdatedAt.Date <= endDate.Date)))
+                        .Where(p => (p.CreatedById == authUserId && p.Status == ProductStatus.Active && p.IsDeleted == false) && ((p.CreatedAt >= startDate && p.CreatedAt <= endDate) || (p.UpdatedAt >= startDate && p.UpdatedAt <= endDate)))
                         .ToListAsync();
                 }
             }
@@ -449,8 +449,8 @@ namespace obnora.Repositories.Analytics.ModuleAnalytics
             var getVisibilityLevel = new GetVisibilityLevel(_dbContext);
             var visibilityAccess = await getVisibilityLevel.GetVisibilityAsync(authUserId, "Module Based Analytics");
 
-            startDate = _timezoneHelper.ConvertToUtc(startDate, userTimezone);
-            endDate = _timezoneHelper.ConvertToUtc(endDate, userTimezone);
+            startDate = _timezoneHelper.ConvertToUtc(startDate.Date, userTimezone);
+            endDate = _timezoneHelper.ConvertToUtc(endDate.Date.AddDays(1).AddTicks(-1), userTimezone);
 
             List<Models.Product> allProducts = new List<Models.Product>();
 
@@ -459,7 +459,7 @@ namespace obnora.Repositories.Analytics.ModuleAnalytics
             {
                 // Superadmin: Access all Products created by subordinates/admin
                 allProducts = await _dbContext.Products
-                    .Where(p => (p.UserId == parentId && p.IsDeleted == false) && ((p.CreatedAt.Date >= startDate.Date && p.CreatedAt.Date <= endDate.Date) || (p.UpdatedAt.Date >= startDate.Date && p.UpdatedAt.Date <= endDate.Date)))
+                    .Where(p => (p.UserId == parentId && p.IsDeleted == false) && ((p.CreatedAt >= startDate && p.CreatedAt <= endDate) || (p.UpdatedAt >= startDate && p.UpdatedAt <= endDate)))
                     .ToListAsync();
             }
             else
@@ -474,14 +474,14 @@ namespace obnora.Repositories.Analytics.ModuleAnalytics
 
                     // Products created by users in the same team (including the user themselves)
                     allProducts = await _dbContext.Products
-                        .Where(p => (userIdsFromTeam.Contains(p.CreatedById.Value) && p.IsDeleted == false) && ((p.CreatedAt.Date >= startDate.Date && p.CreatedAt.Date <= endDate.Date) || (p.UpdatedAt.Date >= startDate.Date && p.UpdatedAt.Date <= endDate.Date)))
+                        .Where(p => (userIdsFromTeam.Contains(p.CreatedById.Value) && p.IsDeleted == false) && ((p.CreatedAt >= startDate && p.CreatedAt <= endDate) || (p.UpdatedAt >= startDate && p.UpdatedAt <= endDate)))
                         .ToListAsync();
                 }
                 else
                 {
                     // Logged-in role: Access only the Products created by the user themselves
                     allProducts = await _dbContext.Products
-                        .Where(p => (p.CreatedById == authUserId && p.Status == ProductStatus.Active && p.IsDeleted == false) && ((p.CreatedAt.Date >= startDate.Date && p.CreatedAt.Date <= endDate.Date) || (p.UpdatedAt.Date >= startDate.Date && p.UpdatedAt.Date <= endDate.Date)))
+                        .Where(p => (p.CreatedById == authUserId && p.Status == ProductStatus.Active && p.IsDeleted == false) && ((p.CreatedAt >= startDate && p.CreatedAt <= endDate) || (p.UpdatedAt >= startDate && p.UpdatedAt <= endDate)))
                         .ToListAsync();
                 }
             }
