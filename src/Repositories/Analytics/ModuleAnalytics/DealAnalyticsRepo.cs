@@ -48,15 +48,15 @@ public partial class DealAnalyticsRepo : IDealAnalyticsRepo
     {
         var timezone = _claimsService.ExtractTimezone();
         var parentId = await new ExtractParentId(_context).GetParentIdAsync(_claimsService.ExtractUserId());
-        startDate = _helperRepo.ConvertToUtc(startDate, timezone);
-        endDate = _helperRepo.ConvertToUtc(endDate, timezone);
+        startDate = _helperRepo.ConvertToUtc(startDate.Date, timezone);
+        endDate = _helperRepo.ConvertToUtc(endDate.Date.AddDays(1).AddTicks(-1), timezone);
         return await _context.Deals.AsNoTracking()
             .Include(d => d.Board).ThenInclude(b => b.Pipeline)
             .Include(d => d.DealUsers!).ThenInclude(du => du.User)
             .Include(d => d.DealTeams!).ThenInclude(dt => dt.Team)
             .Where(d => d.UserId == parentId && !d.IsDeleted &&
-                        ((d.CreatedAt.Date >= startDate.Date && d.CreatedAt.Date <= endDate.Date) ||
-                         (d.UpdatedAt.Date >= startDate.Date && d.UpdatedAt.Date <= endDate.Date)))
+                        ((d.CreatedAt >= startDate && d.CreatedAt <= endDate) ||
+                         (d.UpdatedAt >= startDate && d.UpdatedAt <= endDate)))
             .ToListAsync();
     }
 
