@@ -23,8 +23,8 @@ namespace obnora.Repositories.Analytics.ModuleAnalytics
             VisibilityLevel visebilityLevel = await new GetVisibilityLevel(_context).GetVisibilityAsync(authUserId, "Module Based Analytics");
 
             // Convert to UTC
-            startDate = _timeZoneService.ConvertToUtc(startDate, timeZone);
-            endDate = _timeZoneService.ConvertToUtc(endDate, timeZone);
+            startDate = _timeZoneService.ConvertToUtc(startDate.Date, timeZone);
+            endDate = _timeZoneService.ConvertToUtc(endDate.Date.AddDays(1).AddTicks(-1), timeZone);
 
             var deals = await _context.Deals
                  .AsNoTracking()
@@ -34,11 +34,11 @@ namespace obnora.Repositories.Analytics.ModuleAnalytics
                      .ThenInclude(d => d.Team)
                      .ThenInclude(t => t.UserTeams)
                      .ThenInclude(ut => ut.User)
-                 .Where(d => (d.CreatedAt.Date >= startDate.Date)
-                      && (d.CreatedAt.Date <= endDate.Date)
+                 .Where(d => (d.CreatedAt >= startDate)
+                      && (d.CreatedAt <= endDate)
                       ||
-                      (d.UpdatedAt.Date >= startDate.Date)
-                      && (d.UpdatedAt.Date <= endDate.Date))
+                      (d.UpdatedAt >= startDate)
+                      && (d.UpdatedAt <= endDate))
                  .ToListAsync();
 
             if (parentId == authUserId || visebilityLevel == VisibilityLevel.All)
