@@ -19,8 +19,8 @@ namespace obnora.Repositories.Analytics.ModuleAnalytics
 
             VisibilityLevel visibilityLevel = await new GetVisibilityLevel(_context).GetVisibilityAsync(authUserId, "Module Based Analytics");
 
-            startDate = _helperRepo.ConvertToUtc(startDate, userTimezone);
-            endDate = _helperRepo.ConvertToUtc(endDate, userTimezone);
+            startDate = _helperRepo.ConvertToUtc(startDate.Date, userTimezone);
+            endDate = _helperRepo.ConvertToUtc(endDate.Date.AddDays(1).AddTicks(-1), userTimezone);
 
             var query = _context.Deals.AsNoTracking()
                         .Include(d => d.DealTeams)
@@ -28,7 +28,7 @@ namespace obnora.Repositories.Analytics.ModuleAnalytics
                             .Include(d => d.Board)
                             .Include(d => d.Activities)
                                 .ThenInclude(a => a.ActivityStatus)
-                            .Where(d => (d.CreatedAt.Date >= startDate.Date && d.CreatedAt.Date <= endDate.Date) || (d.UpdatedAt.Date >= startDate.Date && d.UpdatedAt.Date <= endDate.Date))
+                            .Where(d => (d.CreatedAt >= startDate && d.CreatedAt <= endDate) || (d.UpdatedAt >= startDate && d.UpdatedAt <= endDate))
                             .Where(d => d.UserId == parentId);
 
             List<Deal> deals = await query.ToListAsync();
