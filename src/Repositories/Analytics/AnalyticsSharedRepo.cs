@@ -355,8 +355,8 @@ namespace obnora.Repositories.Analytics
                 if (dto.FilterBy.HasValue)
                 {
                     (startDate, endDate, _, _) = GetFilteredDates(dto.FilterBy.Value);
-                    startDate = _timezoneHelper.ConvertToUtc(startDate, userTimezone);
-                    endDate = _timezoneHelper.ConvertToUtc(endDate, userTimezone);
+                    startDate = _timezoneHelper.ConvertToUtc(startDate.Date, userTimezone);
+                    endDate = _timezoneHelper.ConvertToUtc(endDate.Date.AddDays(1).AddTicks(-1), userTimezone);
                 }
                 if (dto.StartDate.HasValue && dto.EndDate.HasValue)
                 {
@@ -398,8 +398,8 @@ namespace obnora.Repositories.Analytics
                                   .Where(p =>
                                       p.ParentId == null &&  // Only parent pipelines
                                       p.UserId == parentId &&  // Must be created by the given parent user
-                                      p.CreatedAt.Date >= startDate.Date &&
-                                      p.CreatedAt.Date <= endDate.Date
+                                      p.CreatedAt >= startDate &&
+                                      p.CreatedAt <= endDate
                                   )
                                   .OrderByDescending(p => p.Children.Any())  // ✅ Parents with children first
                                   .ThenBy(p => p.Name)  // ✅ Then sort by name
@@ -456,7 +456,7 @@ namespace obnora.Repositories.Analytics
                   .Include(p => p.Children).ThenInclude(p => p.PipelineUsers)
                   .Where(p =>
                       p.UserId == parentId  // Ensure it is created by the same parent
-                      && p.CreatedAt.Date >= startDate.Date && p.CreatedAt.Date <= endDate.Date
+                      && p.CreatedAt >= startDate && p.CreatedAt <= endDate
                   )
                   .ToListAsync();
 
