@@ -88,7 +88,7 @@ namespace obnora.Repositories.Dashboard
                 var pipelineGuidIds = pipelineIds.Select(id => Guid.Parse(id)).ToList();
                 query = query.Where(d => pipelineGuidIds.Contains(d.Board.PipelineId));
             }
-            var queryForClosedTickets = query.Where(d=>(d.CreatedAt.Date >=startDate.Date && d.CreatedAt.Date <= endDate.Date)|| (d.UpdatedAt.Date>=startDate.Date && d.UpdatedAt.Date <= endDate.Date));
+            var queryForClosedTickets = query.Where(d=>(d.CreatedAt >=startDate && d.CreatedAt <= endDate)|| (d.UpdatedAt>=startDate && d.UpdatedAt <= endDate));
           
             if (!queryForClosedTickets.Any())
             {
@@ -114,7 +114,7 @@ namespace obnora.Repositories.Dashboard
             }
             return new List<TicketMetric>
             {
-                 new TicketMetric { Name = "Total Tickets", Count = query.Count(d=>(d.CreatedAt.Date >=startDate.Date && d.CreatedAt.Date <= endDate.Date)) },
+                 new TicketMetric { Name = "Total Tickets", Count = query.Count(d=>(d.CreatedAt >=startDate && d.CreatedAt <= endDate)) },
                 new TicketMetric { Name = "Open Tickets", Count = queryForClosedTickets.Count(od=>od.Board.Name!= "Closed") },
                 new TicketMetric { Name = "On Hold Tickets", Count =queryForClosedTickets.Count(wd=>wd.Board.Name =="On Hold") },
                 new TicketMetric { Name = "Escalated Tickets", Count =queryForClosedTickets.Count(wd=>wd.Board.Name =="Escalated") },
