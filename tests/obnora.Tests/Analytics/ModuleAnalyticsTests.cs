@@ -61,6 +61,13 @@ public class ModuleAnalyticsTests(ObnoraFactory f) : IClassFixture<ObnoraFactory
         Assert.Equal(["Won", "Loss", "Lead"], Strings(value.GetProperty("stages")));
         var byPipeline = (await Data(s, "deal/deals-by-pipelines")).EnumerateArray().ToDictionary(p => p.GetProperty("pipelineName").GetString()!, p => p.GetProperty("dealsCount").GetInt32());
         Assert.Equal((4, 1, 0), (byPipeline["Sales"], byPipeline["Partners"], byPipeline["Support"]));
+        // a date range holds the user's own days: 03:00 UTC on 10 January is still 9 January in Detroit
+        var late = new DateTime(2024, 1, 10, 3, 0, 0, DateTimeKind.Utc);
+        f.Db(db => { db.Deals.Add(new Deal { Name = "Late", BoardId = s.Lead, UserId = s.Admin.UserId, DealUsers = [new DealUser { UserId = s.UserId }], CreatedAt = late, UpdatedAt = late }); return db.SaveChanges(); });
+        async Task<int> OnDay(string route, int day, Func<JsonElement, int> count) => count(await Data(s, route, new { startDate = $"2024-01-{day:00}", endDate = $"2024-01-{day:00}" }));
+        Assert.Equal((0, 1), (await OnDay("deal/deals-activities-count", 10, d => d.GetProperty("totalDeals").GetInt32()), await OnDay("deal/deals-activities-count", 9, d => d.GetProperty("totalDeals").GetInt32())));
+        Assert.Equal((0, 1), (await OnDay("deal/deals-by-stages", 10, d => d.GetProperty("stages").GetArrayLength()), await OnDay("deal/deals-by-stages", 9, d => d.GetProperty("stages").GetArrayLength())));
+        Assert.Equal((0, 1), (await OnDay("deal/engaged-users", 10, d => d.GetProperty("usersDeals").GetArrayLength()), await OnDay("deal/engaged-users", 9, d => d.GetProperty("usersDeals").GetArrayLength())));
     }
 
     [Fact]
@@ -83,6 +90,9 @@ public class ModuleAnalyticsTests(ObnoraFactory f) : IClassFixture<ObnoraFactory
         var byUsers = await Data(s, "product/most-products-by-users");
         Assert.Equal(1.0, Numbers(byUsers.GetProperty("productCounts"))[Array.IndexOf(Strings(byUsers.GetProperty("usernames")), "Uma Seller")]);
         Assert.Equal(["Relic", "Gadget", "Widget"], Names(await Data(s, "product/recent-products")));
+        f.Db(db => { db.Products.Add(new Product { Name = "Late", Price = 1, Status = obnora.Utils.Enums.ProductStatus.Active, UserId = s.Admin.UserId, CreatedById = s.Admin.UserId, CreatedAt = late, UpdatedAt = late }); return db.SaveChanges(); });
+        Assert.Equal(0, (await Data(s, "product/products-count", new { startDate = "2024-01-10", endDate = "2024-01-10" })).GetProperty("totalProducts").GetProperty("current").GetInt32());
+        Assert.Equal(1, (await Data(s, "product/products-count", new { startDate = "2024-01-09", endDate = "2024-01-09" })).GetProperty("totalProducts").GetProperty("current").GetInt32());
 
         var contacts = await Data(s, "contact/contacts-count");
         Assert.Equal((1, 1), (contacts.GetProperty("totalContacts").GetInt32(), contacts.GetProperty("activeContacts").GetInt32()));

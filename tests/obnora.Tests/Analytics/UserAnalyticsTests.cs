@@ -86,6 +86,11 @@ public class UserAnalyticsTests(ObnoraFactory f) : IClassFixture<ObnoraFactory>
         var pipelines = body.GetProperty("data");
         Assert.Equal(["Partners", "Sales", "Support"], Names(pipelines));
         Assert.Equal(["Partners EU"], Names(pipelines[0].GetProperty("childPipelines")));
+        // a date range holds the user's own days: 03:00 UTC on 10 January is still 9 January in Detroit
+        var late = new DateTime(2024, 1, 10, 3, 0, 0, DateTimeKind.Utc);
+        f.Db(db => { db.Pipelines.Add(new obnora.Models.Pipeline { Name = "Late", UserId = s.Admin.UserId, CreatedAt = late, UpdatedAt = late }); return db.SaveChanges(); });
+        Assert.Equal(404, (await s.Admin.Client.Send(Post, "/api/shared-analytics-detail/pipelines-DDL", new { startDate = "2024-01-10", endDate = "2024-01-10" })).Status);
+        Assert.Equal(["Late"], Names((await s.Admin.Client.Send(Post, "/api/shared-analytics-detail/pipelines-DDL", new { startDate = "2024-01-09", endDate = "2024-01-09" })).Body.GetProperty("data")));
         Assert.Equal(["Done", "Open"], Names((await s.Admin.Client.Send(Get, "/api/shared-analytics-detail/activity-statuses-DDL")).Body.GetProperty("data")).Order().ToArray());
         Assert.Equal(["Uma Seller"], Names((await s.Admin.Client.Send(Get, "/api/shared-analytics-detail/users")).Body.GetProperty("data")));
         Assert.Equal(["Closers"], Names((await s.Admin.Client.Send(Get, "/api/shared-analytics-detail/teams")).Body.GetProperty("data")));

@@ -81,6 +81,11 @@ public class DashboardTests(ObnoraFactory f) : IClassFixture<ObnoraFactory>
             Assert.Equal("[1,1,1]", (await c.Send(Post, "/api/dashboard/open-tickets-by-priority", new { pipelineIds = new[] { s.P1.ToString() }, filterBy = period })).Body.GetProperty("data").GetProperty("counts").GetRawText());
         (status, body) = await c.Send(Post, "/api/dashboard/open-tickets-by-priority", Range());
         Assert.Equal("[1,1,2]", body.GetProperty("data").GetProperty("counts").GetRawText());
+        // a date range holds the user's own days: 03:00 UTC on 10 January is still 9 January in Detroit
+        var late = new DateTime(2024, 1, 10, 3, 0, 0, DateTimeKind.Utc);
+        f.Db(db => { db.Deals.Add(new Deal { Name = "Late", BoardId = s.Open, UserId = s.Admin.UserId, CreatedAt = late, UpdatedAt = late }); return db.SaveChanges(); });
+        Assert.Equal(0, Metric((await c.Send(Post, "/api/dashboard/get-deals-activities-count", new { startDate = "2024-01-10", endDate = "2024-01-10", pipelineIds = new[] { s.P1.ToString() } })).Body, "Total Tickets"));
+        Assert.Equal(1, Metric((await c.Send(Post, "/api/dashboard/get-deals-activities-count", new { startDate = "2024-01-09", endDate = "2024-01-09", pipelineIds = new[] { s.P1.ToString() } })).Body, "Total Tickets"));
     }
 
     [Fact]
