@@ -18,8 +18,8 @@ namespace obnora.Repositories.Analytics.ModuleAnalytics
 			Utils.Helper.GetVisibilityLevel getVisibility = new Utils.Helper.GetVisibilityLevel(_context);
 			var visibility = await getVisibility.GetVisibilityAsync(authUserId, "Module Based Analytics");
 
-			startDate = _timezoneHelper.ConvertToUtc(startDate, userTimezone);
-			endDate = _timezoneHelper.ConvertToUtc(endDate, userTimezone);
+			startDate = _timezoneHelper.ConvertToUtc(startDate.Date, userTimezone);
+			endDate = _timezoneHelper.ConvertToUtc(endDate.Date.AddDays(1).AddTicks(-1), userTimezone);
 
 			var pipelines = _context.Pipelines
 				.AsNoTracking()
@@ -66,8 +66,8 @@ namespace obnora.Repositories.Analytics.ModuleAnalytics
 								return p.PipelineUsers;
 
 							return p.Children
-								.Where(c => TimeRange.IsWithinDateRange(c.CreatedAt, startDate, endDate) ||
-											TimeRange.IsWithinDateRange(c.UpdatedAt, startDate, endDate))
+								.Where(c => (c.CreatedAt >= startDate && c.CreatedAt <= endDate) ||
+											(c.UpdatedAt >= startDate && c.UpdatedAt <= endDate))
 								.SelectMany(child => child.PipelineUsers);
 						})
 						.Where(pu => pu.User.Status == UserStatus.Active)
@@ -87,8 +87,8 @@ namespace obnora.Repositories.Analytics.ModuleAnalytics
 								return p.PipelineTeams;
 
 							return p.Children
-								.Where(c => TimeRange.IsWithinDateRange(c.CreatedAt, startDate, endDate) ||
-											TimeRange.IsWithinDateRange(c.UpdatedAt, startDate, endDate))
+								.Where(c => (c.CreatedAt >= startDate && c.CreatedAt <= endDate) ||
+											(c.UpdatedAt >= startDate && c.UpdatedAt <= endDate))
 								.SelectMany(child => child.PipelineTeams);
 						})
 						.GroupBy(pt => pt.Team.Name)
@@ -114,8 +114,8 @@ namespace obnora.Repositories.Analytics.ModuleAnalytics
 							return p.PipelineTeams;
 
 						return p.Children
-							.Where(c => TimeRange.IsWithinDateRange(c.CreatedAt, startDate, endDate) ||
-										TimeRange.IsWithinDateRange(c.UpdatedAt, startDate, endDate))
+							.Where(c => (c.CreatedAt >= startDate && c.CreatedAt <= endDate) ||
+										(c.UpdatedAt >= startDate && c.UpdatedAt <= endDate))
 							.SelectMany(child => child.PipelineTeams);
 					})
 					.Where(pt => userTeamIds.Contains(pt.TeamId))
@@ -137,8 +137,8 @@ namespace obnora.Repositories.Analytics.ModuleAnalytics
 							return p.PipelineUsers;
 
 						return p.Children
-							.Where(c => TimeRange.IsWithinDateRange(c.CreatedAt, startDate, endDate) ||
-										TimeRange.IsWithinDateRange(c.UpdatedAt, startDate, endDate))
+							.Where(c => (c.CreatedAt >= startDate && c.CreatedAt <= endDate) ||
+										(c.UpdatedAt >= startDate && c.UpdatedAt <= endDate))
 							.SelectMany(child => child.PipelineUsers);
 					})
 					.Where(pu => pu.UserId == authUserId && pu.User.Status == UserStatus.Active)
