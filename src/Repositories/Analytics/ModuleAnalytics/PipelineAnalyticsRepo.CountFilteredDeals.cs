@@ -13,8 +13,8 @@ public partial class PipelineAnalyticsRepo : IPipelineAnalyticsRepo
             (userTeamIds == null ||
              d.DealTeams.Any(dt => userTeamIds.Contains(dt.TeamId)) ||
              !authUserId.HasValue || d.DealUsers.Any(du => du.UserId == authUserId)) &&
-            (TimeRange.IsWithinDateRange(d.CreatedAt, startDate, endDate) ||
-             TimeRange.IsWithinDateRange(d.UpdatedAt, startDate, endDate))
+            ((d.CreatedAt >= startDate && d.CreatedAt <= endDate) ||
+             (d.UpdatedAt >= startDate && d.UpdatedAt <= endDate))
         );
     }
 }
