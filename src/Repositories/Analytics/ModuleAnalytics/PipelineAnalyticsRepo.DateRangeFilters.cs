@@ -17,7 +17,7 @@ namespace obnora.Repositories.Analytics.ModuleAnalytics
                 // For "All" option, no team or user filtering needed
                 return boards
                     .SelectMany(b => b.Deals)
-                    .Where(d => TimeRange.IsWithinDateRange(d.CreatedAt, startDate, endDate) || TimeRange.IsWithinDateRange(d.UpdatedAt, startDate, endDate))
+                    .Where(d => (d.CreatedAt >= startDate && d.CreatedAt <= endDate) || (d.UpdatedAt >= startDate && d.UpdatedAt <= endDate))
                     .Select(d => new PipelineDealDto
                     {
                         DealName = d.Name,
@@ -29,7 +29,7 @@ namespace obnora.Repositories.Analytics.ModuleAnalytics
                 .SelectMany(b => b.Deals)
                 .Where(d =>
                     (teamIds != null && d.DealTeams.Any(dt => teamIds.Contains(dt.TeamId)) || d.DealUsers.Any(du => du.UserId == userId)) &&
-                    (TimeRange.IsWithinDateRange(d.CreatedAt, startDate, endDate) || TimeRange.IsWithinDateRange(d.UpdatedAt, startDate, endDate)))
+                    ((d.CreatedAt >= startDate && d.CreatedAt <= endDate) || (d.UpdatedAt >= startDate && d.UpdatedAt <= endDate)))
                 .Select(d => new PipelineDealDto
                 {
                     DealName = d.Name,
@@ -45,7 +45,7 @@ namespace obnora.Repositories.Analytics.ModuleAnalytics
                 return boards
                     .SelectMany(b => b.Deals)
                     .SelectMany(d => d.Activities)
-                    .Where(a => TimeRange.IsWithinDateRange(a.CreatedAt, startDate, endDate) || TimeRange.IsWithinDateRange(a.UpdatedAt, startDate, endDate))
+                    .Where(a => (a.CreatedAt >= startDate && a.CreatedAt <= endDate) || (a.UpdatedAt >= startDate && a.UpdatedAt <= endDate))
                     .Select(a => new ActivityDto
                     {
                         ActivityName = a.Name
@@ -56,7 +56,7 @@ namespace obnora.Repositories.Analytics.ModuleAnalytics
                 .SelectMany(b => b.Deals)
                 .SelectMany(d => d.Activities)
                 .Where(a => a.ActivityUsers.Any(du => du.UserId == userId) &&
-                    (TimeRange.IsWithinDateRange(a.CreatedAt, startDate, endDate) || TimeRange.IsWithinDateRange(a.UpdatedAt, startDate, endDate)))
+                    ((a.CreatedAt >= startDate && a.CreatedAt <= endDate) || (a.UpdatedAt >= startDate && a.UpdatedAt <= endDate)))
                 .Select(a => new ActivityDto
                 {
                     ActivityName = a.Name
@@ -70,7 +70,7 @@ namespace obnora.Repositories.Analytics.ModuleAnalytics
                 // For "All" option, no team or user filtering needed
                 return boards
                     .SelectMany(b => b.Deals)
-                    .Where(d => TimeRange.IsWithinDateRange(d.CreatedAt, startDate, endDate) || TimeRange.IsWithinDateRange(d.UpdatedAt, startDate, endDate))
+                    .Where(d => (d.CreatedAt >= startDate && d.CreatedAt <= endDate) || (d.UpdatedAt >= startDate && d.UpdatedAt <= endDate))
                     .Select(d => new PipelineDealDto
                     {
                         DealName = d.Name,
@@ -83,7 +83,7 @@ namespace obnora.Repositories.Analytics.ModuleAnalytics
                 .SelectMany(b => b.Deals)
                 .Where(d =>
                     (teamIds != null && d.DealTeams.Any(dt => teamIds.Contains(dt.TeamId)) || d.DealUsers.Any(du => du.UserId == userId)) &&
-                    (TimeRange.IsWithinDateRange(d.CreatedAt, startDate, endDate) || TimeRange.IsWithinDateRange(d.UpdatedAt, startDate, endDate)))
+                    ((d.CreatedAt >= startDate && d.CreatedAt <= endDate) || (d.UpdatedAt >= startDate && d.UpdatedAt <= endDate)))
                 .Select(d => new PipelineDealDto
                 {
                     DealName = d.Name,
@@ -99,7 +99,7 @@ namespace obnora.Repositories.Analytics.ModuleAnalytics
                 return boards
                     .SelectMany(b => b.Deals)
                     .SelectMany(d => d.Activities)
-                    .Where(a => TimeRange.IsWithinDateRange(a.CreatedAt, startDate, endDate) || TimeRange.IsWithinDateRange(a.UpdatedAt, startDate, endDate))
+                    .Where(a => (a.CreatedAt >= startDate && a.CreatedAt <= endDate) || (a.UpdatedAt >= startDate && a.UpdatedAt <= endDate))
                     .Select(a => new ActivityDto
                     {
                         ActivityName = a.Name
@@ -111,7 +111,7 @@ namespace obnora.Repositories.Analytics.ModuleAnalytics
                 .SelectMany(b => b.Deals)
                 .SelectMany(d => d.Activities)
                 .Where(a => a.ActivityUsers.Any(du => du.UserId == userId) &&
-                    (TimeRange.IsWithinDateRange(a.CreatedAt, startDate, endDate) || TimeRange.IsWithinDateRange(a.UpdatedAt, startDate, endDate)))
+                    ((a.CreatedAt >= startDate && a.CreatedAt <= endDate) || (a.UpdatedAt >= startDate && a.UpdatedAt <= endDate)))
                 .Select(a => new ActivityDto
                 {
                     ActivityName = a.Name
@@ -123,12 +123,12 @@ namespace obnora.Repositories.Analytics.ModuleAnalytics
             // For "All" option 
             return pipelines
                 .Where(p =>
-                    TimeRange.IsWithinDateRange(p.CreatedAt, startDate, endDate) ||
-                    TimeRange.IsWithinDateRange(p.UpdatedAt, startDate, endDate) ||
+                    (p.CreatedAt >= startDate && p.CreatedAt <= endDate) ||
+                    (p.UpdatedAt >= startDate && p.UpdatedAt <= endDate) ||
                     HasDealsWithinDateRange(p.Boards, startDate, endDate) ||
                     p.Children.Any(child =>
-                        TimeRange.IsWithinDateRange(child.CreatedAt, startDate, endDate) ||
-                        TimeRange.IsWithinDateRange(child.UpdatedAt, startDate, endDate) ||
+                        (child.CreatedAt >= startDate && child.CreatedAt <= endDate) ||
+                        (child.UpdatedAt >= startDate && child.UpdatedAt <= endDate) ||
                         HasDealsWithinDateRange(child.Boards, startDate, endDate)))
                 .ToList();
         }
@@ -138,8 +138,8 @@ namespace obnora.Repositories.Analytics.ModuleAnalytics
             // For "Team" option: show pipelines where any of the user's teams is attached, or where they are involved in a deal
             return pipelines
                 .Where(p =>
-                    ((TimeRange.IsWithinDateRange(p.CreatedAt, startDate, endDate) ||
-                      TimeRange.IsWithinDateRange(p.UpdatedAt, startDate, endDate)) &&
+                    (((p.CreatedAt >= startDate && p.CreatedAt <= endDate) ||
+                      (p.UpdatedAt >= startDate && p.UpdatedAt <= endDate)) &&
                      (p.PipelineTeams.Any(pt => userTeamIds.Contains(pt.TeamId)) || p.PipelineUsers.Any(pu => pu.UserId == authUserId))) ||
                     p.Children.Any(child =>
                         (child.PipelineTeams.Any(pt => userTeamIds.Contains(pt.TeamId)) || child.PipelineUsers.Any(pu => pu.UserId == authUserId)) &&
@@ -153,8 +153,8 @@ namespace obnora.Repositories.Analytics.ModuleAnalytics
             // For "Self" option: show pipelines where the user is involved in a deal
             return pipelines
                 .Where(p =>
-                    ((TimeRange.IsWithinDateRange(p.CreatedAt, startDate, endDate) ||
-                      TimeRange.IsWithinDateRange(p.UpdatedAt, startDate, endDate)) && p.PipelineUsers.Any(pu => pu.UserId == authUserId)) ||
+                    (((p.CreatedAt >= startDate && p.CreatedAt <= endDate) ||
+                      (p.UpdatedAt >= startDate && p.UpdatedAt <= endDate)) && p.PipelineUsers.Any(pu => pu.UserId == authUserId)) ||
                     p.Children.Any(child =>
                         child.PipelineUsers.Any(pu => pu.UserId == authUserId) &&
                         HasDealsWithinDateRange(child.Boards, startDate, endDate, null, authUserId)) ||
@@ -169,7 +169,7 @@ namespace obnora.Repositories.Analytics.ModuleAnalytics
                 ((teamIds == null && userId == null) ||
                  (teamIds != null && d.DealTeams.Any(dt => teamIds.Contains(dt.TeamId))) ||
                  (userId != null && d.DealUsers.Any(du => du.UserId == userId))) &&
-                (TimeRange.IsWithinDateRange(d.CreatedAt, startDate, endDate) || TimeRange.IsWithinDateRange(d.UpdatedAt, startDate, endDate))));
+                ((d.CreatedAt >= startDate && d.CreatedAt <= endDate) || (d.UpdatedAt >= startDate && d.UpdatedAt <= endDate))));
         }
     }
 }
