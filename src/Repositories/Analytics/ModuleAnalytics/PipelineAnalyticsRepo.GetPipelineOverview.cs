@@ -112,8 +112,8 @@ namespace obnora.Repositories.Analytics.ModuleAnalytics
             var visibilityLevel = new GetVisibilityLevel(_context);
             var visibility = await visibilityLevel.GetVisibilityAsync(authUserId, "Module Based Analytics");
 
-            startDate = _timezoneHelper.ConvertToUtc(startDate, userTimezone);
-            endDate = _timezoneHelper.ConvertToUtc(endDate, userTimezone);
+            startDate = _timezoneHelper.ConvertToUtc(startDate.Date, userTimezone);
+            endDate = _timezoneHelper.ConvertToUtc(endDate.Date.AddDays(1).AddTicks(-1), userTimezone);
 
             var pipeline = await GetPipelineOverviewQuery(parentId, pipelineId);
             if (pipeline == null)
