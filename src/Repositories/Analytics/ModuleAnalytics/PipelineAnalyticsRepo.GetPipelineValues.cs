@@ -75,8 +75,8 @@ namespace obnora.Repositories.Analytics.ModuleAnalytics
             var visibilityHelper = new GetVisibilityLevel(_dbContext);
             VisibilityLevel visibility = await visibilityHelper.GetVisibilityAsync(authUserId, "Module Based Analytics");
 
-            startDate = _timezoneHelper.ConvertToUtc(startDate, userTimezone);
-            endDate = _timezoneHelper.ConvertToUtc(endDate, userTimezone);
+            startDate = _timezoneHelper.ConvertToUtc(startDate.Date, userTimezone);
+            endDate = _timezoneHelper.ConvertToUtc(endDate.Date.AddDays(1).AddTicks(-1), userTimezone);
             var cat = _dbContext.Pipelines
                             .AsNoTracking()
                             .Include(p => p.PipelineTeams)
