@@ -79,8 +79,8 @@ namespace obnora.Repositories.Analytics.ModuleAnalytics
             GetVisibilityLevel visibilityLevel = new GetVisibilityLevel(_context);
             VisibilityLevel visibility = await visibilityLevel.GetVisibilityAsync(authUserId, "Module Based Analytics");
 
-            startDate = _timezoneHelper.ConvertToUtc(startDate, userTimezone);
-            endDate = _timezoneHelper.ConvertToUtc(endDate, userTimezone);
+            startDate = _timezoneHelper.ConvertToUtc(startDate.Date, userTimezone);
+            endDate = _timezoneHelper.ConvertToUtc(endDate.Date.AddDays(1).AddTicks(-1), userTimezone);
 
             var vm = _context.Pipelines
                 .AsNoTracking()
