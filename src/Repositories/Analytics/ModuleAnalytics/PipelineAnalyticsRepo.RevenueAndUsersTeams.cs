@@ -40,8 +40,8 @@ namespace obnora.Repositories.Analytics.ModuleAnalytics
             var visibility_handler = new GetVisibilityLevel(_dbContext);
             var visibility = await visibility_handler.GetVisibilityAsync(authUserId, "Module Based Analytics");
 
-            startDate = _timezoneHelper.ConvertToUtc(startDate, userTimezone);
-            endDate = _timezoneHelper.ConvertToUtc(endDate, userTimezone);
+            startDate = _timezoneHelper.ConvertToUtc(startDate.Date, userTimezone);
+            endDate = _timezoneHelper.ConvertToUtc(endDate.Date.AddDays(1).AddTicks(-1), userTimezone);
 
             //added Hierarchy of Child Pipelines so that we can track nested pipelines both Header pipelines and Child pipelines
             var cat = _dbContext.Pipelines
