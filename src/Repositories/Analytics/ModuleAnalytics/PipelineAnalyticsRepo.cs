@@ -84,8 +84,8 @@ namespace obnora.Repositories.Analytics.ModuleAnalytics
             VisibilityLevel visibility = await new GetVisibilityLevel(_dbContext).GetVisibilityAsync(authUserId, "Module Based Analytics");
 
             // Update the time range as per the user timezone
-            startDate = _timezoneHelper.ConvertToUtc(startDate, userTimezone);
-            endDate = _timezoneHelper.ConvertToUtc(endDate, userTimezone);
+            startDate = _timezoneHelper.ConvertToUtc(startDate.Date, userTimezone);
+            endDate = _timezoneHelper.ConvertToUtc(endDate.Date.AddDays(1).AddTicks(-1), userTimezone);
 
             // Fetch pipelines with deals
             IQueryable<Pipeline> query = GetPipelineDeals(parentId);
