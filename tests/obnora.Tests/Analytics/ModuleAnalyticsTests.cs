@@ -38,6 +38,12 @@ public class ModuleAnalyticsTests(ObnoraFactory f) : IClassFixture<ObnoraFactory
         Assert.Equal(["Sales"], Strings(values.GetProperty("pipelinesNames")));
         Assert.Equal(new[] { 1500.0 }, Numbers(values.GetProperty("reveue")));
         Assert.Equal(new[] { 3.0, 2.0 }, Numbers((await Data(s, "pipeline/pipeline-overview", sales)).GetProperty("series"))[..2]);
+        // a date range holds the user's own days: 03:00 UTC on 10 January is still 9 January in Detroit
+        var late = new DateTime(2024, 1, 10, 3, 0, 0, DateTimeKind.Utc);
+        f.Db(db => { db.Deals.Add(new Deal { Name = "Late", BoardId = s.Lead, UserId = s.Admin.UserId, DealUsers = [new DealUser { UserId = s.Admin.UserId }], CreatedAt = late, UpdatedAt = late }); return db.SaveChanges(); });
+        async Task<int> OnDay(string route, int day, Func<JsonElement, int> count) => count(await Data(s, route, new { startDate = $"2024-01-{day:00}", endDate = $"2024-01-{day:00}", pipelineOverviewId = s.Sales.ToString() }));
+        Assert.Equal((0, 1), (await OnDay("pipeline/pipelines-with-dealscount", 10, d => d.EnumerateArray().Sum(p => p.GetProperty("totalDeals").GetInt32())), await OnDay("pipeline/pipelines-with-dealscount", 9, d => d.EnumerateArray().Sum(p => p.GetProperty("totalDeals").GetInt32()))));
+        Assert.Equal((0, 1), (await OnDay("pipeline/pipeline-overview", 10, d => (int)Numbers(d.GetProperty("series"))[1]), await OnDay("pipeline/pipeline-overview", 9, d => (int)Numbers(d.GetProperty("series"))[1])));
     }
 
     [Fact]
