@@ -44,7 +44,7 @@ namespace obnora.Repositories.Dashboard
                 {
                     (currentStartDate, currentEndDate, previousStartDate, previousEndDate) = GetFilteredDates(dto.FilterBy.Value, isExportingReportData);
                     previousStartDate = _timezoneHelper.ConvertToUtc(previousStartDate, userTimezone);
-                    previousEndDate = _timezoneHelper.ConvertToUtc(previousEndDate, userTimezone);
+                    previousEndDate = _timezoneHelper.ConvertToUtc(previousEndDate.Date.AddDays(1).AddTicks(-1), userTimezone);
                     currentStartDate = _timezoneHelper.ConvertToUtc(currentStartDate, userTimezone);
                     currentEndDate = _timezoneHelper.ConvertToUtc(currentEndDate, userTimezone);
                 }
@@ -61,7 +61,7 @@ namespace obnora.Repositories.Dashboard
                         currentEndDate = _timezoneHelper.ConvertToUtc(parsedEnd, userTimezone);
 
                         // Compute previous period for comparison
-                        (previousStartDate, previousEndDate) = GetPreviousPeriod(currentStartDate, currentEndDate);
+                        (previousStartDate, previousEndDate) = GetPreviousPeriod(parsedStart, parsedEnd);
                         previousStartDate = _timezoneHelper.ConvertToUtc(previousStartDate, userTimezone);
                         previousEndDate = _timezoneHelper.ConvertToUtc(previousEndDate, userTimezone);
                     }
@@ -190,8 +190,8 @@ namespace obnora.Repositories.Dashboard
 
             // 2. Filter deals within date range
             var filteredDealsByDate = filteredDeals
-                .Where(d => d.CreatedAt.IsWithinDateRange(startDate, endDate) ||
-                            d.UpdatedAt.IsWithinDateRange(startDate, endDate))
+                .Where(d => (d.CreatedAt >= startDate && d.CreatedAt <= endDate) ||
+                            (d.UpdatedAt >= startDate && d.UpdatedAt <= endDate))
                 .ToList();
 
             // 3. Further filter by user team if provided
