@@ -82,7 +82,7 @@ namespace obnora.Repositories.Dashboard
             }
 
             // Filter deals by date range
-            var filtered_deals = allDeals.Where(d => TimeRange.IsWithinDateRange(d.CreatedAt, startDate, endDate) || TimeRange.IsWithinDateRange(d.UpdatedAt, startDate, endDate)).ToList();
+            var filtered_deals = allDeals.Where(d => (d.CreatedAt >= startDate && d.CreatedAt <= endDate) || (d.UpdatedAt >= startDate && d.UpdatedAt <= endDate)).ToList();
 
             // Apply userTeamId filtering
             if (!string.IsNullOrEmpty(userTeamId))
