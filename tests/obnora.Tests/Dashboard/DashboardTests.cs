@@ -128,6 +128,12 @@ public class DashboardTests(ObnoraFactory f) : IClassFixture<ObnoraFactory>
         Assert.Equal(1, (await c.Send(Post, "/api/dashboard/deals-card?search=sal", Range())).Body.GetProperty("data").GetArrayLength());
         Assert.Equal(2, (await c.Send(Get, "/api/dashboard/get-users")).Body.GetProperty("data").GetArrayLength());
         Assert.Equal("Desk", (await c.Send(Get, "/api/dashboard/get-teams")).Body.GetProperty("data")[0].GetProperty("name").GetString());
+        // a date range holds the user's own days: 03:00 UTC on 10 January is still 9 January in Detroit
+        var late = new DateTime(2024, 1, 10, 3, 0, 0, DateTimeKind.Utc);
+        f.Db(db => { db.Deals.Add(new Deal { Name = "Late", BoardId = s.Won, UserId = s.Admin.UserId, Amount = 700, DealUsers = [new DealUser { UserId = s.Member.UserId }], CreatedAt = late, UpdatedAt = late }); return db.SaveChanges(); });
+        object Day(string day) => new { startDate = day, endDate = day, dealsUserTeamId = s.Member.UserId.ToString(), revenueUserTeamId = s.Member.UserId.ToString() };
+        Assert.Equal(-100, (await c.Send(Post, "/api/dashboard/get-users-revenue", Day("2024-01-10"))).Body.GetProperty("data").GetProperty("progressPercentage").GetDouble()); // none on the 10th, 700 on the 9th before it
+        Assert.Equal((0, 1), ((await c.Send(Post, "/api/dashboard/get-users-deals", Day("2024-01-10"))).Body.GetProperty("data").GetProperty("users").GetArrayLength(), (await c.Send(Post, "/api/dashboard/get-users-deals", Day("2024-01-09"))).Body.GetProperty("data").GetProperty("users").GetArrayLength()));
     }
 
     [Fact]
