@@ -65,8 +65,8 @@ public record AnalyticsSeed(Signed Admin, Guid UserId, Guid TeamId, Guid Sales, 
             db.ActivityStatuses.AddRange(open, closed);
             db.Activities.AddRange(Act("Call Alpha", alpha, open), Act("Demo Gamma", gamma, closed), Act("Plan", null, open),
                 new Activity { Name = "Loose end", UserId = a, CreatedById = a });
-            db.Products.AddRange(new Product { Name = "Widget", Price = 10, Status = ProductStatus.Active, UserId = a, CreatedById = user.Id },
-                new Product { Name = "Gadget", Price = 20, Status = ProductStatus.Active, UserId = a, CreatedById = a },
+            db.Products.AddRange(new Product { Name = "Widget", Price = 10, Status = ProductStatus.Active, UserId = a, CreatedById = user.Id, CreatedAt = DateTime.UtcNow.AddMilliseconds(-2) },
+                new Product { Name = "Gadget", Price = 20, Status = ProductStatus.Active, UserId = a, CreatedById = a, CreatedAt = DateTime.UtcNow.AddMilliseconds(-1) },
                 new Product { Name = "Relic", Price = 5, Status = ProductStatus.InActive, UserId = a, CreatedById = a });
             return db.SaveChanges();
         });
